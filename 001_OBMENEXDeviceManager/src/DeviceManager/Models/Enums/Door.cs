@@ -1,0 +1,8 @@
+namespace OBMENEX.DeviceManager.Models.Enums
+{
+    public enum Door
+    {
+        Unknown,
+        BackDoor
+    }
+}

@@ -1,0 +1,9 @@
+namespace OBMENEX.DeviceManager.Models.Enums
+{
+    public enum Light
+    {
+        Off,
+        CoinAcceptorLight,
+        BillAcceptorLight
+    }
+}

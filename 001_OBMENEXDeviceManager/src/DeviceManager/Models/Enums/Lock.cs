@@ -1,0 +1,7 @@
+namespace OBMENEX.DeviceManager.Models.Enums
+{
+    internal enum Lock
+    {
+        DoorLock
+    }
+}

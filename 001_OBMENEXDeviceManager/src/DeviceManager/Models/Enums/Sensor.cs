@@ -1,0 +1,10 @@
+namespace OBMENEX.DeviceManager.Models.Enums
+{
+    public enum Sensor
+    {
+        Unknown,
+        BackDoor,
+        FrontDoor,
+        Printer
+    }
+}

@@ -1,0 +1,8 @@
+namespace OBMENEX.DeviceManager.Models.Enums
+{
+    public enum SensorState
+    {
+        Closed,
+        Open
+    }
+}

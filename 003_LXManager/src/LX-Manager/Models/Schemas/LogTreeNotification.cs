@@ -1,0 +1,14 @@
+using OBMENEX.Embedded.Newtonsoft.Json;
+
+namespace OBMENEX.LX_Manager.Models.Schemas
+{
+    internal class LogTreeNotification
+    {
+        [JsonProperty(PropertyName = "request_id")]
+        internal string RequestId
+        {
+            get;
+            set;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TalviVo.Models.Request.Paguitos
+{
+    public class GetEnganchePaguitosRequest
+    {
+        public string reference { get; set; }
+    }
+}
