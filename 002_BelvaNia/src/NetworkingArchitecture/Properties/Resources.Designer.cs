@@ -143,6 +143,12 @@ namespace BelvaNia.Properties {
             }
         }
         
+        internal static string ERROR_SUCCESS {
+            get {
+                return ResourceManager.GetString("ERROR_SUCCESS", resourceCulture);
+            }
+        }
+        
         internal static string FILE_EMPTY_ERROR {
             get {
                 return ResourceManager.GetString("FILE_EMPTY_ERROR", resourceCulture);

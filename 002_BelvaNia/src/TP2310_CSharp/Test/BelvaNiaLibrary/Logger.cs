@@ -352,7 +352,7 @@ namespace BelvaNia
                             dataBuffers.Add(BitConverter.GetBytes((uint)cuT.CashUnitDeviceType));
                             dataBuffers.Add(BitConverter.GetBytes((uint)cuT.Position));
                             dataBuffers.Add(BitConverter.GetBytes((uint)cuT.Status));
-                            dataBuffers.Add(BitConverter.GetBytes(cuT.Capacity));
+                            dataBuffers.Add(BitConverter.GetBytes((uint)cuT.Capacity));
                             dataBuffers.Add(BitConverter.GetBytes((uint)cuT.Mode));
 
                             if (!string.IsNullOrEmpty(cuT.Currency.CurrencyCode))
@@ -432,7 +432,7 @@ namespace BelvaNia
                             dataBuffers.Add(BitConverter.GetBytes((uint)cuT.CashUnitDeviceType));
                             dataBuffers.Add(BitConverter.GetBytes((uint)cuT.Position));
                             dataBuffers.Add(BitConverter.GetBytes((uint)cuT.Status));
-                            dataBuffers.Add(BitConverter.GetBytes(cuT.Capacity));
+                            dataBuffers.Add(BitConverter.GetBytes((uint)cuT.Capacity));
                             dataBuffers.Add(BitConverter.GetBytes((uint)cuT.Mode));
 
                             if (!string.IsNullOrEmpty(cuT.Currency.CurrencyCode))

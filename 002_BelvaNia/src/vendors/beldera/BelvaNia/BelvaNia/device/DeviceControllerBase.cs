@@ -1,6 +1,3 @@
-using csDatabase;
-using csLogger;
-using csShared.Vendor;
 using BelvaNia.Properties;
 using System;
 using System.Collections.Concurrent;
