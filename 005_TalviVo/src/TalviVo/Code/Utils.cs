@@ -26,8 +26,8 @@ namespace TalviVo.Controllers
 
         public static decimal TotalValue(this IEnumerable<Document> documents) => documents.Sum(x => x.Count * x.Value);
         public static decimal Sum(this IEnumerable<Document> documents, DocumentType? documentType = null) => documents.Where(x => x.Type == documentType || documentType == null).Select(x => x.Count * x.Value).Sum();
-        public static decimal TotalBillsValue(this IEnumerable<Document> documents) => documents.Sum(DocumentType.Bills);
-        public static decimal TotalCoinsValue(this IEnumerable<Document> documents) => documents.Sum(DocumentType.Coins);
+        public static decimal TotalBillsValue(this IEnumerable<Document> documents) => documents.Sum(DocumentType.Bill);
+        public static decimal TotalCoinsValue(this IEnumerable<Document> documents) => documents.Sum(DocumentType.Coin);
         public static void Stack(this List<Document> documents, Document document)
         {
             Document existing = documents.FirstOrDefault(d => d.Value == document.Value && d.Type == document.Type);

@@ -1,0 +1,4 @@
+namespace OBMENEX.Enums.DeviceManager
+{
+    public enum MessageType { Request, Response, Event }
+}
