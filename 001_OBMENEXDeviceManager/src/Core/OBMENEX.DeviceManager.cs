@@ -65,7 +65,7 @@ namespace OBMENEX.DeviceManager
                     var scTask = scToStop ? _sc.Disable() : Task.Run(() => new Response { Action = DeviceAction.DeviceDisable, Successful = true, Params = new[] { ("Omitido") } });
                     var ccTalkTask = ccTalkToStop ? _cctalk.Disable() : Task.Run(() => new Response { Action = DeviceAction.DeviceDisable, Successful = true, Params = new[] { ("Omitido") } });
                     Task[] tasks = new[] { scTask, ccTalkTask };
-                    Task.WaitAll(tasks, timeout: 15000);
+                    Task.WaitAll(tasks, millisecondsTimeout: 15000);
                     var result = new[]
                     {
                         new DeviceResponse{ Device = Device.Sc, Response = scTask.Result },
@@ -103,7 +103,7 @@ namespace OBMENEX.DeviceManager
                     var ccTalkTask = _cctalk.Dispense(ccTalkDocsToDispense);
                     var billAcceptorTask = _f53.Dispense(billAcceptorDocsToDispense);
                     var tasks = new[] { billAcceptorTask, ccTalkTask };
-                    Task.WaitAll(tasks, timeout: 15000);
+                    Task.WaitAll(tasks, millisecondsTimeout: 15000);
                     var responses = new[]
                     {
                         new DeviceResponse<Document[]>{ Device = Device.CcTalk, Response = ccTalkTask.Result },
@@ -147,6 +147,16 @@ namespace OBMENEX.DeviceManager
 
                 var docs = new List<Document>();
                 var remaining = amount;
+
+                var units = _config.F53.Cassettes.Select(x => new Document { Type = DocumentType.Bill, Value = x.Value, Currency = x.Currency })
+                    .Concat(_config.CcTalk.Hoppers.Select(x => new Document { Type = DocumentType.Coin, Value = x.Value, Currency = x.Currency }))
+                    .Where(x => prev?.DocsToIgnoreNext?.Any(y => y.Value == x.Value && y.Type == x.Type && y.Currency == x.Currency) != true);
+                foreach (var doc in units.OrderByDescending(x => x.Value))
+                {
+                    doc.Count = (int)(remaining / doc.Value);
+                    remaining -= doc.Count * doc.Value;
+                    docs.Add(doc);
+                }
 
                 docs = docs.Where(x => x.Count > 0).ToList();
                 if (!docs.Any())
@@ -212,7 +222,7 @@ namespace OBMENEX.DeviceManager
 
                     var t = _cctalk.Empty(containerId);
                     var tasks = new Task<Response<Document>>[] { t };
-                    Task.WaitAll(tasks, timeout: 90000);
+                    Task.WaitAll(tasks, millisecondsTimeout: 90000);
                     var response = new Response<Document>
                     {
                         Action = DeviceAction.EmptyDispenser,
@@ -269,7 +279,7 @@ namespace OBMENEX.DeviceManager
                     var scTask = scToStop ? _sc.Enable() : Task.Run(() => new Response { Action = DeviceAction.DeviceEnable, Successful = true, Params = new[] { ("Omitido") } });
                     var ccTalkTask = ccTalkToStop ? _cctalk.Enable() : Task.Run(() => new Response { Action = DeviceAction.DeviceEnable, Successful = true, Params = new[] { ("Omitido") } });
                     Task[] tasks = new[] { scTask, ccTalkTask };
-                    Task.WaitAll(tasks, timeout: 15000);
+                    Task.WaitAll(tasks, millisecondsTimeout: 15000);
                     var result = new[]
                     {
                         new DeviceResponse{ Device = Device.Sc, Response = scTask.Result },
@@ -314,7 +324,7 @@ namespace OBMENEX.DeviceManager
                     var t3 = _f53.Open("COM2");
                     var t4 = _masterboard.Open("COM12");
                     Task[] tasks = new[] { t1, t2, t3, t4 };
-                    Task.WaitAll(tasks, timeout: 30000);
+                    Task.WaitAll(tasks, millisecondsTimeout: 30000);
                     _initialized = true;
                     var result = new[] { new DeviceResponse { Device = Device.Sc, Response = t1.IsCompleted ? t1?.Result : null }, new DeviceResponse { Device = Device.CcTalk, Response = t2.IsCompleted ? t2?.Result : null }, new DeviceResponse { Device = Device.F53, Response = t3.IsCompleted ? t3?.Result : null }, new DeviceResponse { Device = Device.Masterboard, Response = t4.IsCompleted ? t4?.Result : null } };
                     var status = result.Any(x => x.Response?.Successful != true) ? "ERROR" : "OK";
@@ -444,7 +454,7 @@ namespace OBMENEX.DeviceManager
 
                     var t1 = _cctalk.Reset();
                     var tasks = new[] { t1 };
-                    Task.WaitAll(tasks, timeout: 15000);
+                    Task.WaitAll(tasks, millisecondsTimeout: 15000);
                     var result = new[] { new DeviceResponse { Device = Device.CcTalk, Response = t1.Result } };
                     var status = result.Any(x => x.Response?.Successful != true) ? "ERROR" : "OK";
                     Logger.Message(result.Serialize(Serializer.Xml), $"RESULT-RESET-{status}");
@@ -476,7 +486,7 @@ namespace OBMENEX.DeviceManager
                     var t3 = _f53.Close();
                     var t4 = _masterboard.Close();
                     var tasks = new Task<Response>[] { t1, t2, t3, t4 };
-                    Task.WaitAll(tasks, timeout: 30000);
+                    Task.WaitAll(tasks, millisecondsTimeout: 30000);
                     var result = new[] { new DeviceResponse { Device = Device.Sc, Response = t1.Result }, new DeviceResponse { Device = Device.CcTalk, Response = t2.Result }, new DeviceResponse { Device = Device.F53, Response = t3.Result }, new DeviceResponse { Device = Device.Masterboard, Response = t4.Result } };
                     var status = result.Any(x => x.Response?.Successful != true) ? "ERROR" : "OK";
                     Logger.Message(result.Serialize(Serializer.Xml), $"RESULT-TERMINATE-{status}");

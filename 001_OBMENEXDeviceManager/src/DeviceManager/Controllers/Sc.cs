@@ -74,7 +74,7 @@ namespace OBMENEX.DeviceManager.Controllers
         /// </summary>
         internal void SimulateInsertion(Document doc)
         {
-            if (doc.Type != DocumentType.Coin || !_isEnabledForAcceptance) return;
+            if (doc.Type != DocumentType.Bill || !_isEnabledForAcceptance) return;
             BillAccepted?.Invoke(doc);
         }
 
