@@ -1,5 +1,4 @@
 using DLib;
-using BelvaNia.Core;
 using BelvaNia.ModelEnums;
 using BelvaNia.ModelEnums.G60;
 using System;
@@ -166,7 +165,7 @@ namespace BelvaNia.Models.G60
         {
             if (e.DLibError.Error != 32000)
             {
-                InvokeErrorOccurredEvent(new BelvaNia.Models.ErrorOccurredEventArgs((ushort)e.DLibError.Error, e.DLibError.Description,0));
+                InvokeErrorOccurredEvent(new BelvaNia.ErrorOccurredEventArgs((ushort)e.DLibError.Error, e.DLibError.Description,0));
             }
         }
         

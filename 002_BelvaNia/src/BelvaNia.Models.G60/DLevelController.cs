@@ -7,8 +7,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
 using System.Windows;
-using BelvaNia.Engine;
-using BelvaNia.Models.G60.Types;
 using DLib;
 using System.Windows.Threading;
 
@@ -390,7 +388,7 @@ namespace BelvaNia.Models.G60
             new Thread(new ThreadStart(() => ProcessProgressReceivedEvent(e))).Start();
         }
 
-        private void dLevel_ErrorOccurred(object sender, ErrorOccurredEventArgs e)
+        private void dLevel_ErrorOccurred(object sender, DLib.ErrorOccurredEventArgs e)
         {
             disp.Invoke(new Action(() => ProcessErrorOccurredEvent(e)));
         }

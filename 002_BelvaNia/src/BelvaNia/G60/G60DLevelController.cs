@@ -10,8 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 
 using DLib;
-using DLib.Framework.FileBrowser;
-using BelvaNia.Models.G50;
 
 namespace BelvaNia.Models.G60
 {

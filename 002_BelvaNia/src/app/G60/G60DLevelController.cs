@@ -1,7 +1,6 @@
 using System.Security;
 
 using DLib;
-using PaymentControl;
 
 namespace BelvaNia.Models.G60
 {

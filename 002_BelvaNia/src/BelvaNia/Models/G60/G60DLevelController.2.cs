@@ -1,5 +1,4 @@
 using DLib;
-using BelvaNia.Misc;
 using Microsoft.PointOfService;
 using System;
 using System.Collections.Generic;

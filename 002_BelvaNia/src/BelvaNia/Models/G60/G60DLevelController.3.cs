@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 
 using DLib;
-using BelvaNia.Models.ModelEvents;
 using BelvaNia.Models.G60;
-using BelvaNia.ModelInterfaces;
 using BelvaNia.ModelEnums.G60;
 using System.Diagnostics;
 using BelvaNia.Models;

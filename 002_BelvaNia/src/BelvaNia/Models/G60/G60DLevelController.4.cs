@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Text;
 using DLib;
 using WFSImplementation;
-using Counterfeits = WFSImplementation.Counterfeits;
 
 namespace BelvaNia.Models.G60
 {

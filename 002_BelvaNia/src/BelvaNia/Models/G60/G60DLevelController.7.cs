@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using DLib;
-using BelvaNia.Models.Common;
 using BelvaNia.Properties;
 
 namespace BelvaNia.Models.G60

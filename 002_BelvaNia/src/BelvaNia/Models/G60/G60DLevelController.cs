@@ -11,7 +11,7 @@ namespace BelvaNia.Models.G60
     /// <summary>
     /// D-level controller class for the G60
     /// </summary>
-    internal class G60DLevelController : DeviceControllerDLevelBase
+    internal partial class G60DLevelController : DeviceControllerDLevelBase
     {
         /// <summary>Device driver</summary>
         private G60DLevelDriver dLevel = null;
@@ -226,14 +226,6 @@ namespace BelvaNia.Models.G60
         }
 
         /// <summary>
-        /// Gets connection status
-        /// </summary>
-        public override bool IsConnected
-        {
-            get { return dLevel == null ? false : dLevel.IsConnected; }
-        }
-
-        /// <summary>
         /// Gets the supported model type
         /// </summary>
         public override SupportedModel SelectedModel
@@ -276,10 +268,10 @@ namespace BelvaNia.Models.G60
         /// <param name="cmdType">Command type</param>
         /// <param name="cmdArgs">Command arguments</param>
         /// <returns>True if the command can be executed on the device, false otherwise</returns>
-        public override bool CanExecuteCommand(CommandType cmdType, ref ErrorOccurredEventArgs eoa, object[] cmdArgs = null)
+        public override bool CanExecuteCommand(CommandType cmdType, ref BelvaNia.ErrorOccurredEventArgs eoa, object[] cmdArgs = null)
         {
             bool blRet = false;
-            ErrorOccurredEventArgs eoaRet = null;
+            BelvaNia.ErrorOccurredEventArgs eoaRet = null;
 
             if (IsConnected)
             {
@@ -288,7 +280,7 @@ namespace BelvaNia.Models.G60
                     case CommandType.Disconnect:
                     case CommandType.Reconnect:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.DisconnectError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.DisconnectError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = (eoaRet == null);
                             break;
@@ -301,11 +293,11 @@ namespace BelvaNia.Models.G60
                             {
                                 if (executingCommand != 0)
                                 {
-                                    eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.DispenseError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                                    eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.DispenseError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
                                 }
                                 else if (cashUnits.Where(c => c.Status == CashUnitStatus.Manipulated).Count() > 0)
                                 {
-                                    eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.DispenseError, BelvaNia.Properties.Resources.INVALID_CU_STATE, 0);
+                                    eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.DispenseError, BelvaNia.Properties.Resources.INVALID_CU_STATE, 0);
                                 }
                             }
 
@@ -319,7 +311,7 @@ namespace BelvaNia.Models.G60
                             {
                                 if (cashUnits.Where(c => c.Status == CashUnitStatus.Manipulated).Count() > 0)
                                 {
-                                    eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.AcceptError, BelvaNia.Properties.Resources.INVALID_CU_STATE, 0);
+                                    eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.AcceptError, BelvaNia.Properties.Resources.INVALID_CU_STATE, 0);
                                     break;
                                 }
 
@@ -329,7 +321,7 @@ namespace BelvaNia.Models.G60
                                 }
                                 else
                                 {
-                                    eoaRet = new ErrorOccurredEventArgs(usErrorCode, BelvaNia.Properties.Resources.INVALID_STATE, 0);
+                                    eoaRet = new BelvaNia.ErrorOccurredEventArgs(usErrorCode, BelvaNia.Properties.Resources.INVALID_STATE, 0);
                                 }
                             }
                             else
@@ -340,7 +332,7 @@ namespace BelvaNia.Models.G60
                                 {
                                     if (!asyncExecution)
                                     {
-                                        eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.AcceptError, BelvaNia.Properties.Resources.INVALID_STATE, 0);
+                                        eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.AcceptError, BelvaNia.Properties.Resources.INVALID_STATE, 0);
                                         break;
                                     }
 
@@ -348,7 +340,7 @@ namespace BelvaNia.Models.G60
                                 }
                                 else
                                 {
-                                    eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.AcceptError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                                    eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.AcceptError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
                                 }
                             }
                             break;
@@ -359,7 +351,7 @@ namespace BelvaNia.Models.G60
                             {
                                 if (!VerifyInitialConditionsForCommand(CommandType.RollbackAcceptCash, true))
                                 {
-                                    eoaRet = new ErrorOccurredEventArgs(usErrorCode, BelvaNia.Properties.Resources.INVALID_STATE, 0);
+                                    eoaRet = new BelvaNia.ErrorOccurredEventArgs(usErrorCode, BelvaNia.Properties.Resources.INVALID_STATE, 0);
                                 }
                             }
                             else
@@ -369,12 +361,12 @@ namespace BelvaNia.Models.G60
                                 {
                                     if (!asyncExecution)
                                     {
-                                        eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.RollbackAcceptError, BelvaNia.Properties.Resources.INVALID_STATE, 0);
+                                        eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.RollbackAcceptError, BelvaNia.Properties.Resources.INVALID_STATE, 0);
                                     }
                                 }
                                 else
                                 {
-                                    eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.RollbackAcceptError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                                    eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.RollbackAcceptError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
                                 }
                             }
 
@@ -392,16 +384,16 @@ namespace BelvaNia.Models.G60
                                     DirectoryInfo diFile = new DirectoryInfo(file);
                                     eoaRet = diFile.Exists &&
                                         ((diFile.Attributes & System.IO.FileAttributes.Hidden) == 0) &&
-                                        ((diFile.Attributes & System.IO.FileAttributes.System) == 0) ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.ScanMediaError, BelvaNia.Properties.Resources.FOLDER_EXIST_ERROR, 0);
+                                        ((diFile.Attributes & System.IO.FileAttributes.System) == 0) ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.ScanMediaError, BelvaNia.Properties.Resources.FOLDER_EXIST_ERROR, 0);
                                 }
                                 else
                                 {
-                                    eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.ScanMediaError, BelvaNia.Properties.Resources.FILE_EMPTY_ERROR, 0);
+                                    eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.ScanMediaError, BelvaNia.Properties.Resources.FILE_EMPTY_ERROR, 0);
                                 }
                             }
                             else
                             {
-                                eoaRet = executingCommand != 0 ? new ErrorOccurredEventArgs((ushort)ErrorConditions.ScanMediaError, BelvaNia.Properties.Resources.CTRL_BUSY, 0) : null;
+                                eoaRet = executingCommand != 0 ? new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.ScanMediaError, BelvaNia.Properties.Resources.CTRL_BUSY, 0) : null;
                             }
 
                             blRet = eoaRet == null;
@@ -409,35 +401,35 @@ namespace BelvaNia.Models.G60
                         }
                     case CommandType.GetState:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.GetStateError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.GetStateError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
                         }
                     case CommandType.GetDeviceCashUnits:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.GetCashUnitsError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.GetCashUnitsError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
                         }
                     case CommandType.GetIOPort:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.GetIOPortError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.GetIOPortError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
                         }
                     case CommandType.GetNoteSignature:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.GetNoteSignatureError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.GetNoteSignatureError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
                         }
                     case CommandType.ExtractTransactions:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.ExtractTransactionsError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.ExtractTransactionsError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
@@ -446,11 +438,11 @@ namespace BelvaNia.Models.G60
                         {
                             if (executingCommand != 0)
                             {
-                                eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.EmptyUnitError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                                eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.EmptyUnitError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
                             }
                             else if (cashUnits.Where(c => c.Status == CashUnitStatus.Manipulated).Count() > 0)
                             {
-                                eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.EmptyUnitError, BelvaNia.Properties.Resources.INVALID_CU_STATE, 0);
+                                eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.EmptyUnitError, BelvaNia.Properties.Resources.INVALID_CU_STATE, 0);
                             }
 
                             blRet = eoaRet == null;
@@ -460,11 +452,11 @@ namespace BelvaNia.Models.G60
                         {
                             if (executingCommand != 0)
                             {
-                                eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.RefillUnitError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                                eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.RefillUnitError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
                             }
                             else if (cashUnits.Where(c => c.Status == CashUnitStatus.Manipulated).Count() > 0)
                             {
-                                eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.RefillUnitError, BelvaNia.Properties.Resources.INVALID_CU_STATE, 0);
+                                eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.RefillUnitError, BelvaNia.Properties.Resources.INVALID_CU_STATE, 0);
                             }
 
                             blRet = eoaRet == null;
@@ -472,7 +464,7 @@ namespace BelvaNia.Models.G60
                         }
                     case CommandType.ResetUnit:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.ResetUnitError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.ResetUnitError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
@@ -483,7 +475,7 @@ namespace BelvaNia.Models.G60
 
                             if (blArgs && executingCommand != 0)
                             {
-                                eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.SetCashUnitError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                                eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.SetCashUnitError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
                             }
 
                             blRet = blArgs && eoaRet == null;
@@ -493,7 +485,7 @@ namespace BelvaNia.Models.G60
                         {
                             if (executingCommand != 0)
                             {
-                                eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.SetAcceptedNotesError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                                eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.SetAcceptedNotesError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
                             }
                             else
                             {
@@ -511,7 +503,7 @@ namespace BelvaNia.Models.G60
 
                                 if (newConfig.Count == 0)
                                 {
-                                    eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.SetAcceptedNotesError, BelvaNia.Properties.Resources.NOTE_ID_ERROR, 0);
+                                    eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.SetAcceptedNotesError, BelvaNia.Properties.Resources.NOTE_ID_ERROR, 0);
                                 }
                             }
 
@@ -522,7 +514,7 @@ namespace BelvaNia.Models.G60
                         {
                             if (!IsConnected)
                             {
-                                eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.CancelError, BelvaNia.Properties.Resources.CANCEL_ERROR, 0);
+                                eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.CancelError, BelvaNia.Properties.Resources.CANCEL_ERROR, 0);
                                 break;
                             }
 
@@ -562,7 +554,7 @@ namespace BelvaNia.Models.G60
                             DirectoryInfo diFile = new DirectoryInfo((string)cmdArgs[1]);
                             eoaRet = diFile.Exists &&
                                 ((diFile.Attributes & System.IO.FileAttributes.Hidden) == 0) &&
-                                ((diFile.Attributes & System.IO.FileAttributes.System) == 0) ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.InvalidFWFolder, BelvaNia.Properties.Resources.FOLDER_EXIST_ERROR, 0);
+                                ((diFile.Attributes & System.IO.FileAttributes.System) == 0) ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.InvalidFWFolder, BelvaNia.Properties.Resources.FOLDER_EXIST_ERROR, 0);
 
                             blRet = eoaRet == null;
 
@@ -570,35 +562,35 @@ namespace BelvaNia.Models.G60
                         }
                     case CommandType.OpenShutter:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.OpenShutterError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.OpenShutterError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
                         }
                     case CommandType.CloseShutter:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.CloseShutterError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.CloseShutterError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
                         }
                     case CommandType.ExerciseMotor:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.ExerciseMotorError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.ExerciseMotorError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
                         }
                     case CommandType.ExerciseSolenoid:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.ExerciseSolenoidError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.ExerciseSolenoidError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
                         }
                     case CommandType.ExtractDeviceLog:
                         {
-                            eoaRet = executingCommand == 0 ? null : new ErrorOccurredEventArgs((ushort)ErrorConditions.ExtractLogError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
+                            eoaRet = executingCommand == 0 ? null : new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.ExtractLogError, BelvaNia.Properties.Resources.CTRL_BUSY, 0);
 
                             blRet = eoaRet == null;
                             break;
@@ -624,7 +616,7 @@ namespace BelvaNia.Models.G60
                 }
                 else
                 {
-                    eoaRet = new ErrorOccurredEventArgs((ushort)ErrorConditions.NoConnection, BelvaNia.Properties.Resources.NO_CONNECTION_ERROR, 0);
+                    eoaRet = new BelvaNia.ErrorOccurredEventArgs((ushort)ErrorConditions.NoConnection, BelvaNia.Properties.Resources.NO_CONNECTION_ERROR, 0);
                 }
             }
             

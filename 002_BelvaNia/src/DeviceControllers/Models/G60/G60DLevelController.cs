@@ -4,11 +4,7 @@ using System.Linq;
 using System.Windows;
 using CX25Lib;
 using DLib;
-using DLib.Commands;
-using DLib.Operations;
-using BelvaNia.DatabaseConnections;
 using BelvaNia.ModelEnums.G60;
-using BelvaNia.UI.Language.G60;
 
 namespace BelvaNia.Models.G60
 {

@@ -7,13 +7,8 @@ using BelvaNia.ModelEnums.G60;
 
 namespace BelvaNia.Models.G60
 {
-    internal class G60DLevelController : DeviceControllerDLevelBase
+    internal partial class G60DLevelController : DeviceControllerDLevelBase
     {
-        private DeviceState deviceState;
-        private CashUnitPosition[] presentUnits;
-        private ManualResetEvent eventUnitStateAvailable;
-        private DParameter f0UnitState;
-        private List<CashUnit> cashUnits;
 
         private bool VerifyInitialConditionsForCommand(CommandType cType, bool blSilent = false)
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Data.SQLite;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Messaging;

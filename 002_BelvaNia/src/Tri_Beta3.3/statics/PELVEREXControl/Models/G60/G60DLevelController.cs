@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using System.Timers;
 using System.Data;
 using DLib;
-using System.Data.SQLite;
 
 namespace BelvaNia.Models.G60
 {
