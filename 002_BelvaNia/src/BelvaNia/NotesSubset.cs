@@ -351,6 +351,7 @@ namespace BelvaNia
         PresentCash = 0x0000000040000000,
         ArchiveLogs = 0x0000000080000000,
         ClearLogs = 0x0000000100000000,
+        StopAcceptCash = 0x0000000200000000,
         RejectCash = 0x0000000400000000
     }
 

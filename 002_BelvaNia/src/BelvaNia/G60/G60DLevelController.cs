@@ -69,7 +69,7 @@ namespace BelvaNia.Models.G60
             }
             if (!bValid)
             {
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((int)usErrorCode, string.Empty, 0));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usErrorCode, string.Empty, 0));
             }
             return bValid;
         }

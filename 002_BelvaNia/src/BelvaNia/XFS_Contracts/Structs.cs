@@ -397,6 +397,8 @@ namespace BelvaNia
 		/// </summary>
 		public uint NoteID;
 
+		internal CurrencyType Type;
+
 		/// <summary>
 		/// Initializes an instance of the object.
 		/// </summary>
@@ -415,6 +417,8 @@ namespace BelvaNia
 	/// </summary>
 	[Serializable, ComVisible(true), Guid("CDC79352-C323-47BE-9815-88A446E56597")]
 	public struct DeviceState : ICloneable {
+		internal const uint T_LEVEL_STATE_1 = 8, T_MODULE_STATE_BIT_1 = 10, T_SENSOR_24_DATA_LONG = 18;
+
 		/// <summary>
 		/// Device's name, as reported by the device adapter's service provider.  If service
 		/// has not been implemented for the device, then this field provides the device's

@@ -224,7 +224,7 @@ namespace BelvaNia.Models.G60
 
                         case KnownCommands.ST:
 
-                            if ((executingCommand & CommandType.GetState) > 0 || (executingCommand & CommandType.GetIOPortReading) > 0)
+                            if ((executingCommand & CommandType.GetState) > 0 || (executingCommand & CommandType.GetIOPort) > 0)
                             {
                                 ExtractDeviceState(e.Response, e.Error, ref deviceState);
 
@@ -232,7 +232,7 @@ namespace BelvaNia.Models.G60
                                 DeviceState deviceStateInstance = (DeviceState)deviceState.Clone();
                                 deviceStateInstance.SupportedCurrencies = deviceStateInstance.SupportedCurrencies.Except(deviceStateInstance.SupportedCurrencies.Where(c => c.Type == CurrencyType.Dump))
                                     .ToArray();
-                                CommandType tmpCommand = ((executingCommand & CommandType.GetState) > 0 ? CommandType.GetState : CommandType.GetIOPortReading);
+                                CommandType tmpCommand = ((executingCommand & CommandType.GetState) > 0 ? CommandType.GetState : CommandType.GetIOPort);
 
                                 if ((executingCommand & CommandType.GetState) > 0)
                                 {
@@ -258,14 +258,14 @@ namespace BelvaNia.Models.G60
 
                             if (deviceState.Status.Motors != null)
                             {
-                                maintenanceList.AddRange(deviceState.Status.Motors.Where(m => m.ServicePhase == ServicePhase.Service)
+                                maintenanceList.AddRange(deviceState.Status.Motors.Where(m => m.NearLife)
                                     .Select(m => m.PartInfo)
                                     .ToList());
                             }
 
                             if (deviceState.Status.Solenoids != null)
                             {
-                                maintenanceList.AddRange(deviceState.Status.Solenoids.Where(m => m.ServicePhase == ServicePhase.Service)
+                                maintenanceList.AddRange(deviceState.Status.Solenoids.Where(m => m.NearLife)
                                     .Select(m => m.PartInfo)
                                     .ToList());
                             }
@@ -322,7 +322,7 @@ namespace BelvaNia.Models.G60
                                         for (int i = 0; i < cashUnits.Count; i++)
                                         {
                                             CashUnit cuTemp = cashUnits[i];
-                                            cuTemp.Status = appliedCashUnits.FirstOrDefault(cu => cu.PositionID == cuTemp.PositionID).Status;
+                                            cuTemp.Status = appliedCashUnits.FirstOrDefault(cu => cu.Position == cuTemp.Position).Status;
                                             cashUnits[i] = cuTemp;
                                         }
                                     }
@@ -474,7 +474,7 @@ namespace BelvaNia.Models.G60
                                 InvokeUnitEvent(new UnitEventArgs(EventClass.Service, EventType.InputP6, p6signatures.ToArray()));
                             }
 
-                            ProcessedNote[] refusedNotes = processedNotes.Where(p => p.Destination.RetrieveVerum() == VerumSlot.ReturnSlot).ToArray();
+                            ProcessedNote[] refusedNotes = processedNotes.Where(p => p.Destination == NoteLocation.ExitSlot).ToArray();
 
                             if (refusedNotes != null && refusedNotes.Length > 0)
                             {
@@ -492,17 +492,8 @@ namespace BelvaNia.Models.G60
 
                             List<NoteDenominationAmount> validatedNotes = new List<NoteDenominationAmount>();
 
-                            foreach (var result in processedNotes.Where(p => (p.Destination == CashUnitPosition.OutputSlotParked
-                                      || p.Destination == CashUnitPosition.DX1
-                                      || p.Destination == CashUnitPosition.DX2
-                                      || p.Destination == CashUnitPosition.DX3
-                                      || p.Destination == CashUnitPosition.DX4
-                                      || p.Destination == CashUnitPosition.CashCassetteParked
-                                      || p.Destination == CashUnitPosition.CashCassetteAt1
-                                      || p.Destination == CashUnitPosition.CashCassetteAt2
-                                      || p.Destination == CashUnitPosition.CashCassetteAt3
-                                      || p.Destination == CashUnitPosition.CashCassetteAt4)
-                                      && p.Category == NoteCategory.Genuine)
+                            foreach (var result in processedNotes.Where(p => p.Destination != NoteLocation.ExitSlot && p.Destination != NoteLocation.EntrySlot
+                                      && p.Category == ProcessedNoteCategory.Genuine)
                                     .GroupBy(p => new { p.Currency, p.Denomination })
                                     .Select(g => new { Note = g.Key, Count = g.Count() })
                                     )
@@ -1067,7 +1058,7 @@ namespace BelvaNia.Models.G60
                     {
                         if (kcResult == KnownCommands.S1)
                         {
-                            ProcessedNote[] refusedNotes = processedNotes.Where(p => p.Destination == CashUnitPosition.RejectCassette2).ToArray();
+                            ProcessedNote[] refusedNotes = processedNotes.Where(p => p.Destination == NoteLocation.ExitSlot).ToArray();
 
                             if (refusedNotes != null && refusedNotes.Length > 0)
                             {
@@ -1131,10 +1122,7 @@ namespace BelvaNia.Models.G60
                                         G0 g0Info = Utilities.BytesToStructure<G0>(requestParam.ToBytes());
                                         rejectSlot = Utilities.ReverseNumber(g0Info.StoreCountExitSlot);
 
-                                        var tmpDict = processedNotes.Where(p => p.Destination != CashUnitPosition.ParkingCassette &&
-                                                                               p.Destination != CashUnitPosition.OutputSlotParked &&
-                                                                               p.Destination != CashUnitPosition.CashCassetteParked &&
-                                                                               !(p.Destination.RetrieveVerum() == VerumSlot.ReturnSlot))
+                                        var tmpDict = processedNotes.Where(p => p.Destination != NoteLocation.ExitSlot)
                                             .GroupBy(p => new { p.Currency, p.Denomination })
                                             .Select(g => new { Note = g.Key, Count = g.Count() });
 
@@ -1153,29 +1141,17 @@ namespace BelvaNia.Models.G60
                                         }
                                     }
 
-                                    var tmpNotesPerCashSum = notesPerCash.Where(kv => kv.Key != CashUnitPosition.RejectCassette2
-                                                                       && kv.Key != CashUnitPosition.RejectCassette1
-                                                                       && kv.Key != CashUnitPosition.ParkingCassette
-                                                                       && kv.Key != CashUnitPosition.CashCassetteParked
-                                                                       && kv.Key != CashUnitPosition.OutputSlotParked)
+                                    var tmpNotesPerCashSum = notesPerCash.Where(kv => kv.Key != CashUnitPosition.INOUT)
                                                              .SelectMany(kv => kv.Value)
                                                              .Sum(nda => nda.Amount);
 
                                     if (tmpNotesPerCashSum != processedNotes.Count)
                                     {
-                                        var tmpDict = processedNotes.Where(p => p.Destination == CashUnitPosition.RejectCassette2 ||
-                                                p.Destination == CashUnitPosition.RejectCassette1 ||
-                                                p.Destination == CashUnitPosition.ParkingCassette ||
-                                                p.Destination == CashUnitPosition.CashCassetteParked ||
-                                                p.Destination == CashUnitPosition.OutputSlotParked
+                                        var tmpDict = processedNotes.Where(p => p.Destination == NoteLocation.ExitSlot
                                               ).GroupBy(p => new { p.Currency, p.Denomination })
                                                .Select(g => new { Note = g.Key, Count = g.Count() });
 
-                                        foreach (var notesPerCashPositions in notesPerCash.Where(kv => kv.Key != CashUnitPosition.RejectCassette2 &&
-                                                                                                            kv.Key != CashUnitPosition.RejectCassette1 &&
-                                                                                                            kv.Key != CashUnitPosition.ParkingCassette &&
-                                                                                                            kv.Key != CashUnitPosition.CashCassetteParked &&
-                                                                                                            kv.Key != CashUnitPosition.OutputSlotParked))
+                                        foreach (var notesPerCashPositions in notesPerCash.Where(kv => kv.Key != CashUnitPosition.INOUT))
                                         {
                                             foreach (var nda in notesPerCashPositions.Value)
                                             {
@@ -1193,7 +1169,7 @@ namespace BelvaNia.Models.G60
                                                     InvokeNoteProcessedEvent(new NoteProcessedEventArgs(new Note()
                                                     {
                                                         Currency = nda.Currency,
-                                                        Denomination = nda.Denomination,
+                                                        Denomination = (float)nda.Denomination,
                                                         Destination = notesPerCashPositions.Key,
                                                         Category = BelvaNia.NoteCategory.Genuine,
                                                         CurrencyType = ControllerDeviceType.Bill
@@ -1205,11 +1181,7 @@ namespace BelvaNia.Models.G60
                                 }
                                 catch { }
 
-                                cashedInNotes.AddRange(notesPerCash.Where(kv => kv.Key != CashUnitPosition.RejectCassette2
-                                    && kv.Key != CashUnitPosition.RejectCassette1
-                                    && kv.Key != CashUnitPosition.ParkingCassette
-                                    && kv.Key != CashUnitPosition.CashCassetteParked
-                                    && kv.Key != CashUnitPosition.OutputSlotParked)
+                                cashedInNotes.AddRange(notesPerCash.Where(kv => kv.Key != CashUnitPosition.INOUT)
                                     .SelectMany(kv => kv.Value));
 
                                 uiRejectedNotes = rejectSlot;
@@ -1217,11 +1189,7 @@ namespace BelvaNia.Models.G60
                                 CommandType cmdType2 = ((executingCommand & CommandType.AcceptCash) > 0 ?
                                     CommandType.AcceptCash : CommandType.AcceptCash);
 
-                                eventData = new CommandExecutedEventArgs(cmdType2, notesPerCash.Where(kv => kv.Key != CashUnitPosition.RejectCassette2
-                                    && kv.Key != CashUnitPosition.RejectCassette1
-                                    && kv.Key != CashUnitPosition.ParkingCassette
-                                    && kv.Key != CashUnitPosition.CashCassetteParked
-                                    && kv.Key != CashUnitPosition.OutputSlotParked)
+                                eventData = new CommandExecutedEventArgs(cmdType2, notesPerCash.Where(kv => kv.Key != CashUnitPosition.INOUT)
                                     .SelectMany(kv => kv.Value).ToArray(),
                                     (uint)uiRejectedNotes, (uint)((usErrorCode == 32000 && unitSettings.ContinuousCashIn) ? 0 : usErrorCode),
                                     syncFlags.ContainsKey(CommandType.AcceptCash) ? syncFlags[CommandType.AcceptCash] : false);

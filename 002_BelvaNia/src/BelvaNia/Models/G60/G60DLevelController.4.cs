@@ -339,7 +339,7 @@ namespace BelvaNia.Models.G60
                                   {
                                       NoteID =
                                           (((uint) noteDesc[0]) << 24) | ((uint) (noteDesc[1]) << 16) |
-                                          (Convert.ToUInt16(noteDesc[2]) << 8) | (Convert.ToUInt16(noteDesc[3])),
+                                          (uint)(Convert.ToUInt16(noteDesc[2]) << 8) | (Convert.ToUInt16(noteDesc[3])),
                                       CurrencyCode = listCodeToCurrency[noteDesc[2]],
                                       Denomination = (uint) listCodeToDenomination[noteDesc[3]]
                                   });
@@ -362,7 +362,7 @@ namespace BelvaNia.Models.G60
                               {
                                   NoteID =
                                       (((uint) noteDesc[0]) << 24) | ((uint) (noteDesc[1]) << 16) |
-                                      (Convert.ToUInt16(noteDesc[2]) << 8) | (Convert.ToUInt16(noteDesc[3])),
+                                      (uint)(Convert.ToUInt16(noteDesc[2]) << 8) | (Convert.ToUInt16(noteDesc[3])),
                                   CurrencyCode = listCodeToCurrency[noteDesc[2]],
                                   Denomination = (uint) listCodeToDenomination[noteDesc[3]]
                               });

@@ -28,7 +28,7 @@ namespace BelvaNia.Models.G60
         private byte[] encryptionKeyFixedTemp = null;
 
         /// <summary>Device state</summary>
-        private DeviceState deviceState = null;
+        private DeviceState deviceState;
 
         /// <summary>List of supported note codes</summary>
         private Dictionary<string, byte> listCurrencyToCode = new Dictionary<string, byte>();
@@ -327,8 +327,8 @@ namespace BelvaNia.Models.G60
                             else
                             {
                                 // Async execution of post-acceptance commands
-                                if ((executingCommand & KnownCommands.BD) > 0 ||
-                                    (executingCommand & KnownCommands.BZ) > 0)
+                                if (kcIssued == KnownCommands.BD ||
+                                    kcIssued == KnownCommands.BZ)
                                 {
                                     if (!asyncExecution)
                                     {
@@ -356,8 +356,8 @@ namespace BelvaNia.Models.G60
                             }
                             else
                             {
-                                if ((executingCommand & KnownCommands.BD) > 0 ||
-                                    (executingCommand & KnownCommands.BZ) > 0)
+                                if (kcIssued == KnownCommands.BD ||
+                                    kcIssued == KnownCommands.BZ)
                                 {
                                     if (!asyncExecution)
                                     {
