@@ -70,4 +70,27 @@ namespace BelvaNia.Models.CX25
         SNOOP,
         AutoConfig,
     }
+
+    internal enum DeviceError : ushort
+    {
+        NoError = 0,
+        ConnectError,
+        DisconnectError,
+        ReconnectError,
+        ControllerInvalidState,
+        ControllerIsBusy,
+        GetStatusFailed,
+        GetCashUnitsFailure,
+        SetCashUnitInfoError,
+        DispenseHardwareError,
+        DispenseInvalidState,
+        ImpossibleToDispense,
+        ImpossibleToRollback,
+        InsertInvalidState,
+        CanCancelInvalidState,
+        PurgeHardwareError,
+        ResetHardwareError,
+        UpdateFirmwareHardwareError,
+        UnsupportedCommand,
+    }
 }
