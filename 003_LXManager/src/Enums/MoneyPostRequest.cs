@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
-using OBMENEX.Embedded.Newtonsoft.Json;
-using OBMENEX.Embedded.Newtonsoft.Json.Converters;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 
 namespace OBMENEX.LX_Manager.Enums
 {

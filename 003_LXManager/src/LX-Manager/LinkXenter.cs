@@ -37,7 +37,7 @@ namespace OBMENEX.LX_Manager
         public string Host { get; }
         public long KioskId { get; }
         public string Password { get; }
-        public string Token { get; }
+        public string Token { get => token; private set => token = value; }
         public string Username { get; }
         internal Restful RestClient { get; }
         #endregion

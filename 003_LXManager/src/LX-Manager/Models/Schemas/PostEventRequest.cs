@@ -1,4 +1,4 @@
-using OBMENEX.Embedded.Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace OBMENEX.LX_Manager.Models.Schemas
 {

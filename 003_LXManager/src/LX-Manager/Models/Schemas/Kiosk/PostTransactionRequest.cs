@@ -1,5 +1,5 @@
 using System;
-using OBMENEX.Embedded.Newtonsoft.Json;
+using Newtonsoft.Json;
 using OBMENEX.LX_Manager.Enums;
 using OBMENEX.Models;
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using OBMENEX.Embedded.Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace OBMENEX.LX_Manager.Models.Schemas
 {
