@@ -53,7 +53,7 @@ namespace LinkXenterServer
             var path = context.Request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
             var body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
             var method = context.Request.HttpMethod;
-            Console.WriteLine($"{method} /{string.Join("/", path)} {body}");
+            Console.WriteLine($"{method} /{string.Join("/", path)}");
 
             if (method == "GET" && path.Length == 5 && path[0] == "v1" && path[1] == "auth")
             {
