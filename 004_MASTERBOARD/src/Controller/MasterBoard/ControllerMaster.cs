@@ -160,7 +160,7 @@ namespace MasterBoard
                     var OnTimeStream = Dividir2Bytes(onTime);
                     var OffTimeStream = Dividir2Bytes(offTime);
                     var COLORS = BYTESCOLORSGRB(color);
-                    var result = WriteReadData(new[]
+                    var result = WriteReadData(new byte[]
                     {
                     //PACKAGE
                     Convert.ToByte(0X80),

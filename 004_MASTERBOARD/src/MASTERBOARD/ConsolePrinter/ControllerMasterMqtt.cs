@@ -41,7 +41,7 @@ namespace MasterBoard
             };
             try {
                 SerialPortSettings serialPorts = this.ValidateDeserialize<SerialPortSettings>(mqttMessage, null);
-                if (serialPorts == null) return response;
+                if (serialPorts == null) { response.Error = mqttMessage.Error; return response; }
 
                 Response r = controllerMaster.Open(serialPorts.Port);
                 r.SensorStatus = null;
@@ -89,7 +89,7 @@ namespace MasterBoard
             try {
 
                 SettingMasterBoard settingMasterBoard = this.ValidateDeserialize<SettingMasterBoard>(mqttMessage, null);
-                if (settingMasterBoard == null) return response;
+                if (settingMasterBoard == null) { response.Error = mqttMessage.Error; return response; }
                 Response r = controllerMaster.Input(settingMasterBoard.DeviceAddress);
                 response.Args = r.SensorStatus;
                 response.Success = r.Ok;
@@ -112,7 +112,7 @@ namespace MasterBoard
             };
             try {
                 SettingMasterBoard settingMasterBoard = this.ValidateDeserialize<SettingMasterBoard>(mqttMessage, null);
-                if (settingMasterBoard == null) return response;
+                if (settingMasterBoard == null) { response.Error = mqttMessage.Error; return response; }
                 Response r = new Response();
                 switch (settingMasterBoard.DeviceOptions) {
                     case DeviceOptions.Inputs:
@@ -166,7 +166,7 @@ namespace MasterBoard
             };
             try {
                 SettingMasterBoard settingMasterBoard = this.ValidateDeserialize<SettingMasterBoard>(mqttMessage, null);
-                if (settingMasterBoard == null) return response;
+                if (settingMasterBoard == null) { response.Error = mqttMessage.Error; return response; }
                 Response r = new Response();
                 switch (settingMasterBoard.DeviceOptions) {
                     case DeviceOptions.Inputs:

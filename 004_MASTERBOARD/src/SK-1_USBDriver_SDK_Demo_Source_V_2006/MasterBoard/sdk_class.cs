@@ -274,7 +274,7 @@ namespace MasterBoard.UpdSdk
 		}
 
 		// Registry から　ドライバフォルダの場所を取得する。
-		public static bool GetDriverFolder(string printer)
+		public static string GetDriverFolder(string printer)
 		{
 			bool status = false;
 
@@ -300,7 +300,7 @@ namespace MasterBoard.UpdSdk
 				@global.INIFILE_NAME  = @global.InstallDir + printer + @"\" + int_define.INIFILE_BASE;
 				status = true;
 			}
-			return status;
+			return status ? @global.InstallDir + printer : null;
 		}
 	} // end of class PrintData
 }

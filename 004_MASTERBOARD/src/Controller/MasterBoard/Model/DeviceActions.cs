@@ -1,0 +1,17 @@
+namespace MasterBoard.Model
+{
+    public enum DeviceActions
+    {
+        Open,
+        Close,
+        Lights,
+        Outs,
+        Buzzer,
+        Inputs,
+        SensorChange,
+        PowerDown,
+        PowerUp,
+        Disconnected,
+        Reconnected
+    }
+}

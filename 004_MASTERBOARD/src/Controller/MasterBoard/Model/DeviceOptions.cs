@@ -1,0 +1,11 @@
+namespace MasterBoard.Model
+{
+    public enum DeviceOptions
+    {
+        None,
+        Inputs,
+        Out,
+        Light,
+        Buzzer
+    }
+}

@@ -1,0 +1,7 @@
+namespace MasterBoard.Model
+{
+    public class SerialPortSettings
+    {
+        public string Port { get; set; }
+    }
+}
