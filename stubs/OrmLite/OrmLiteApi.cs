@@ -88,7 +88,7 @@ namespace ServiceStack.OrmLite
                 case Enum item: return item.ToString();
                 case DateTime date: return date.ToString("o", CultureInfo.InvariantCulture);
                 case object number when IsInteger(number.GetType()): return Convert.ToInt64(number);
-                default: return JsonConvert.SerializeObject(value);
+                default: return JsonConvert.SerializeObject(value, new DecimalConverter());
             }
         }
 
@@ -100,6 +100,16 @@ namespace ServiceStack.OrmLite
             if (type == typeof(DateTime)) return DateTime.Parse((string)value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
             if (IsInteger(type)) return Convert.ChangeType(value, type);
             return JsonConvert.DeserializeObject((string)value, type);
+        }
+
+        /// <summary>Writes decimals as they are (100 stays 100, not 100.0), so that they read back whole.</summary>
+        private class DecimalConverter : JsonConverter
+        {
+            public override bool CanRead => false;
+            public override bool CanConvert(Type type) => type == typeof(decimal);
+            public override object ReadJson(JsonReader reader, Type type, object existing, JsonSerializer serializer) => throw new NotSupportedException();
+            public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+                => writer.WriteRawValue(((decimal)value).ToString(CultureInfo.InvariantCulture));
         }
         #endregion
 

@@ -25,7 +25,7 @@ namespace Kiosk.Tests.LXManager
             new Document { ContainerId = container, Value = value, Count = count, Inserted = inserted, Currency = Currency.MXN };
 
         private static string Inventory(Document[] accounting) =>
-            string.Join(" ", accounting.Order().Select(x => $"{x.ContainerId}:{x.Value:0.##}x{x.Count}"));
+            string.Join(" ", accounting.Order().Select(x => $"{x.ContainerId}:{x.Value}x{x.Count}"));
 
         // Pays 2x100 and 1x50 into "bills", 3x5 into "coins".
         private long Pay(int hour = 0) =>
