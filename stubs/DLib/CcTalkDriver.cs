@@ -18,16 +18,19 @@ namespace DLib
         {
             this.portName = portName;
             IsConnected = true;
+            Complete(new byte[0], null);
         }
 
         public void Reconnect()
         {
             IsConnected = true;
+            Complete(new byte[0], null);
         }
 
         public void Disconnect()
         {
             IsConnected = false;
+            Complete(new byte[0], null);
         }
 
         public void Send(byte[] request)
@@ -40,7 +43,12 @@ namespace DLib
                 return;
             }
 
-            byte[] response = Answer(request);
+            Complete(request, Answer(request));
+        }
+
+        /// <summary>Reports a request done; an empty request is the answer to Connect/Reconnect/Disconnect</summary>
+        private void Complete(byte[] request, byte[] response)
+        {
             new Thread(() =>
             {
                 CommandCompletedDelegate handler = CommandCompleted;

@@ -71,26 +71,29 @@ namespace BelvaNia.Models.CX25
         AutoConfig,
     }
 
+    /// <summary>
+    /// Errors of the CX25 controller, on the library's error codes (DeviceControllerBase)
+    /// </summary>
     internal enum DeviceError : ushort
     {
         NoError = 0,
-        ConnectError,
-        DisconnectError,
-        ReconnectError,
-        ControllerInvalidState,
-        ControllerIsBusy,
-        GetStatusFailed,
-        GetCashUnitsFailure,
-        SetCashUnitInfoError,
-        DispenseHardwareError,
-        DispenseInvalidState,
-        ImpossibleToDispense,
-        ImpossibleToRollback,
-        InsertInvalidState,
-        CanCancelInvalidState,
-        PurgeHardwareError,
-        ResetHardwareError,
-        UpdateFirmwareHardwareError,
-        UnsupportedCommand,
+        DispenseInvalidState = 0x300,
+        ControllerIsBusy = 0x400,
+        ConnectError = 0x401,
+        DisconnectError = 0x402,
+        GetStatusFailed = 0x403,
+        GetCashUnitsFailure = 0x404,
+        SetCashUnitInfoError = 0x405,
+        ResetHardwareError = 0x406,
+        DispenseHardwareError = 0x407,
+        InsertInvalidState = 0x40A,
+        PurgeHardwareError = 0x40C,
+        CanCancelInvalidState = 0x40E,
+        ImpossibleToRollback = 0x411,
+        ReconnectError = 0x415,
+        ControllerInvalidState = 0x425,
+        UnsupportedCommand = 0x430,
+        UpdateFirmwareHardwareError = 0x433,
+        ImpossibleToDispense = 0x3225,
     }
 }

@@ -213,7 +213,7 @@ namespace BelvaNia.Models.CR100
             InitializeCurrencyMaps();
             InitCashInWatchTimer();
 
-            this.unitSettings = new CR100Series.Settings();
+            this.unitSettings = new Settings();
             this.unitSettings.Init(model);
             this.unitSettings.ReadSettings();
 
@@ -783,7 +783,7 @@ namespace BelvaNia.Models.CR100
 
             // Log command data
             if ( ! commandEntry.IsIgnorable )
-                logger.LogData( new BelvaNia.Models.CR100Series.DLevelLogEntry( BinaryLogPacketType.In, BinaryLogDataType.Cmd, (ushort)commandToSend.CommandCode, commandEntry.GetBytes() ) );
+                logger.LogData( new DLevelLogEntry( BinaryLogPacketType.In, BinaryLogDataType.Cmd, (ushort)commandToSend.CommandCode, commandEntry.GetBytes() ) );
             
             this.dLevel.Send(commandEntry.GetBytes());
 

@@ -1,6 +1,4 @@
 using DLib;
-using Pk.CashHandling.cc.cctalk.core.containers;
-using Pk.CashHandling.cc.cctalk.core.logger;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -1662,6 +1660,66 @@ namespace BelvaNia.Models.V2Eagle
                         this.usErrorCode, blAsync));
                 }
             }
+        }
+
+        /// <summary>
+        /// Reconnects a previously connected device control
+        /// </summary>
+        /// <param name="blAsync">Indicates if Reconnect method is asynchronous.</param>
+        protected override void Reconnect(bool blAsync = true)
+        {
+            AutoResetEvent are = (blAsync ? null : new AutoResetEvent(false));
+            if (!syncFlags.ContainsKey(CommandType.Reconnect))
+            {
+                syncFlags.Add(CommandType.Reconnect, blAsync);
+            }
+
+            StopStateWatchTimer();
+
+            if (this.IsConnected)
+            {
+                this.usErrorCode = ErrorCodes.ErrorSuccess;
+
+                List<CCTCommandQueueEntry> cmds = new List<CCTCommandQueueEntry>();
+                cmds.Add(new CCTCommandQueueEntry(CCTCommandType.Reset, new CCTCommand(CCTCommandType.Reset)));
+
+                configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.Reconnect, cmds, are));
+                eventQueueAdded.Set();
+            }
+            else
+            {
+                if (are != null && !finishedEvents.ContainsKey(CommandType.Reconnect))
+                {
+                    finishedEvents.Add(CommandType.Reconnect, are);
+                }
+
+                deviceState = new DeviceState();
+                supportedCoins = new List<Currency>();
+                cashUnits.Clear();
+                denomMap.Clear();
+                coinMap.Clear();
+
+                this.usErrorCode = ErrorCodes.ErrorSuccess;
+                blFirstConnect = true;
+                blConnectedOK = false;
+                this.executingCommand = CommandType.Connect;
+                this.kcIssued = CCTCommandType.None;
+                dLevel.Reconnect();
+            }
+
+            if (are != null)
+            {
+                are.WaitOne();
+            }
+        }
+
+        /// <summary>
+        /// The device gives no IO port reading
+        /// </summary>
+        /// <param name="blAsync">Indicates if call is asynchronous</param>
+        protected override object GetIOPortReading(bool blAsync = true)
+        {
+            return null;
         }
 
         /// <summary>
