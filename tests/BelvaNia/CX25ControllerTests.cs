@@ -1,0 +1,23 @@
+using BelvaNia;
+using BelvaNia.Models.CX25;
+using Xunit;
+
+namespace Kiosk.Tests.BelvaNia
+{
+    public class CX25ControllerTests
+    {
+        [Fact]
+        public void ConnectsAndReadsTheDeviceState()
+        {
+            CX25Controller controller = new CX25Controller();
+
+            controller.ExecuteCommand(CommandType.Connect, false);
+            DeviceState state = (DeviceState)controller.ExecuteCommand(CommandType.GetState, false);
+
+            Assert.True(controller.IsConnected);
+            Assert.Equal("DEVONLINE", state.Status.Status);
+            Assert.Equal("CX25 STAND-IN 1.00", state.Versions[0].Version);
+            Assert.Equal(new[] { 0.05, 0.10, 0.25, 1.00 }, System.Linq.Enumerable.Select(state.SupportedCurrencies, c => c.Denomination));
+        }
+    }
+}
