@@ -11,6 +11,7 @@ using System.Linq;
 using System.Printing;
 using System.Threading.Tasks;
 using BelvaNia;
+using SensorState = OBMENEX.DeviceManager.Models.Enums.SensorState;
 
 namespace OBMENEX.DeviceManager
 {
