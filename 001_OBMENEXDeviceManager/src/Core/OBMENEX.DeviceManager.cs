@@ -10,8 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Printing;
 using System.Threading.Tasks;
-using BelvaNia;
-using SensorState = OBMENEX.DeviceManager.Models.Enums.SensorState;
+using CashUnit = BelvaNia.CashUnit;
 
 namespace OBMENEX.DeviceManager
 {
