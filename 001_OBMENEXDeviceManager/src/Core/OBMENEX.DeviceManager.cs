@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Printing;
 using System.Threading.Tasks;
-using BelvaNia;
+using CashUnit = BelvaNia.CashUnit;
 
 namespace OBMENEX.DeviceManager
 {
