@@ -94,7 +94,12 @@ namespace DLib
         {
             Dictionary<string, DParameter> reply = new Dictionary<string, DParameter>();
             foreach (KeyValuePair<string, DParameter> requestParam in command.requestParams)
-                reply[requestParam.Key] = new DParameter(requestParam.Key, requestParam.Value.ToBytes());
+            {
+                DParameter echo = new DParameter(requestParam.Key, null);
+                foreach (Element element in requestParam.Value.Elements.Values)
+                    echo.Elements[element.Number] = new Element(element.Number, element.Name, element.Type, element.Length, element.Format, element.Value);
+                reply[requestParam.Key] = echo;
+            }
 
             reply["F0"] = CreateStateParameter();
             return reply;
