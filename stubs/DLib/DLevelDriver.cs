@@ -105,14 +105,19 @@ namespace DLib
             return reply;
         }
 
-        /// <summary>F0: element 1 is the operation state ("N" normal, "E" error), 4 the error code, 6 the error category</summary>
+        /// <summary>
+        /// F0: element 1 is the operation state ("N" normal, "E" error), 2 the reason of a progress report, 4 the error
+        /// code, 6 the error category
+        /// </summary>
         protected virtual DParameter CreateStateParameter()
         {
             DParameter f0 = new DParameter("F0", null);
             f0.Elements[1] = new Element(1, "Operation state", DataType.ASCII, 1, null, "N");
             for (uint number = 2; number <= StateElementCount; number++)
             {
-                if (number == 4)
+                if (number == 2)
+                    f0.Elements[number] = new Element(number, "Send factor", DataType.Byte, 1, null, (byte)0);
+                else if (number == 4)
                     f0.Elements[number] = new Element(number, "Error code", DataType.Opaque, 4, null, new byte[] { 0x30, 0x30, 0, 0 });
                 else if (number == 6)
                     f0.Elements[number] = new Element(number, "Error category", DataType.Byte, 1, null, (byte)0);
