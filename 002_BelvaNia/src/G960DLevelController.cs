@@ -177,7 +177,7 @@ namespace BelvaNia.Models.G960
             dLevel = new G960DLevelDriver();
 
             dLevel.CommandExecuted += new CommandCompletedDelegate(dLevel_CommandExecuted);
-            dLevel.ErrorOccurred += new ErrorOccurredDelegate(dLevel_ErrorOccurred);
+            dLevel.ErrorOccurred += new DLib.ErrorOccurredDelegate(dLevel_ErrorOccurred);
             dLevel.ProgressReceived += new ProgressReceivedDelegate(dLevel_ProgressReceived);
 
             if (encryptionKeyFixed != null)

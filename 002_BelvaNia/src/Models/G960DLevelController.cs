@@ -17,7 +17,7 @@ namespace BelvaNia.Models.G960
 
 			if( !blByAmount )
 			{
-				if( ndaNotes.Sum( n => n.Count ) > Convert.ToInt32( unitSettings.MaxNotesOut ) )
+				if( ndaNotes.Sum( n => n.Amount ) > Convert.ToInt32( unitSettings.MaxNotesOut ) )
 				{
 					usErrorCode	= 2817;
 				}
@@ -170,7 +170,7 @@ namespace BelvaNia.Models.G960
 		{
 			List<NoteIDCount>	lcResult	= new List<NoteIDCount>( );
 
-			foreach( var n in from p in processed where p.ProcessedNoteCategory.Equals( cat ) group p by new {p.Currency, p.Denomination} into g select new {g.Key, Count = g.Count( )} )
+			foreach( var n in from p in processed where p.Category.Equals( cat ) group p by new {p.Currency, p.Denomination} into g select new {g.Key, Count = g.Count( )} )
 			{
 				lcResult.Add( new NoteIDCount( )
 							  {

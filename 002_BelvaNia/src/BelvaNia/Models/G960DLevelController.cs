@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DLib;
-using BelvaNia.Exceptions;
 using BelvaNia.ModelEnums.G960DL;
 
 namespace BelvaNia.Models.G960
@@ -10,7 +9,7 @@ namespace BelvaNia.Models.G960
     /// <summary>
     ///  G960系列机具分捡模块底层控制类
     /// </summary>
-    internal class G960DLevelController : DeviceControllerDLevelBase
+    internal partial class G960DLevelController : DeviceControllerDLevelBase
     {
         #region G960分捡机具特有的方法
 

@@ -8,20 +8,8 @@ using System.Text;
 
 namespace BelvaNia.Models.G960
 {
-    internal class G960DLevelController : DeviceControllerDLevelBase
+    internal partial class G960DLevelController : DeviceControllerDLevelBase
     {
-        #region Declarations
-        CashUnitPosition[] unitPositions;
-        CashUnitPosition[] presentUnits;
-        List<ProcessedNote> processedNotes;
-        List<byte[]> bvInfo;
-        DParameter f0UnitState;
-        Dictionary<byte, string> listCodeToCurrency;
-        Dictionary<byte, float> listCodeToDenomination;
-        List<Currency> availableNotes;
-        List<CashUnit> cashUnits;
-        List<NoteDenominationAmount> replenishedNotes;
-        #endregion Declarations
 
         #region Extraction
         private void ExtractCassetteCounts(DParameter mX, CashUnitPosition pos, ref List<CashUnit> cus)
@@ -248,7 +236,7 @@ namespace BelvaNia.Models.G960
                 {
                     G0 g0 = Utilities.BytesToStructure<G0>(dpG0.ToBytes(), 0);
                     uiRejected = Utilities.ReverseNumber(g0.StoreCountCashPocket);
-                    var groups = processedNotes.Where(n => n.Destination == NoteLocation.CashIn).GroupBy(n => new { n.Currency, n.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() });
+                    var groups = processedNotes.Where(n => n.Destination == NoteLocation.CashPocket).GroupBy(n => new { n.Currency, n.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() });
                     int passToCashPocket = groups != null && groups.Count() > 0 ? (int)(groups.ElementAt(0).Count - uiRejected) : (int)uiRejected;
                     for (int i = 0; i < passToCashPocket; i++)
                         InvokeNoteProcessedEvent(new NoteProcessedEventArgs(new Note { Currency = string.Empty, Denomination = 0, Category = NoteCategory.None }));
@@ -256,7 +244,7 @@ namespace BelvaNia.Models.G960
                 
                 if (acceptedNotes.Where(kv => kv.Key != CashUnitPosition.Collection).SelectMany(kv => kv.Value).Sum(nda => nda.Amount) != processedNotes.Count)
                 {
-                    var groups = processedNotes.Where(n => n.Destination != NoteLocation.CashIn).GroupBy(n => new { n.Currency, n.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() });
+                    var groups = processedNotes.Where(n => n.Destination != NoteLocation.CashPocket).GroupBy(n => new { n.Currency, n.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() });
                     foreach (var item in acceptedNotes.Where(kv => kv.Key != CashUnitPosition.Collection))
                     {
                         foreach (NoteDenominationAmount nda in item.Value)
@@ -268,7 +256,7 @@ namespace BelvaNia.Models.G960
                                 InvokeNoteProcessedEvent(new NoteProcessedEventArgs(new Note
                                 {
                                     Currency = nda.Currency,
-                                    Denomination = nda.Denomination,
+                                    Denomination = (float)nda.Denomination,
                                     Destination = item.Key,
                                     Category = NoteCategory.Genuine,
                                     CurrencyType = ControllerDeviceType.Bill

@@ -2,9 +2,6 @@ using System;
 using BelvaNia.Models;
 using DLib;
 using System.Runtime.Serialization.Formatters.Binary;
-using BelvaNia.InterfaceSupply;
-using BelvaNia.Controllers;
-using BelvaNia.AdditionalClasses;
 using BelvaNia.Models.G960;
 
 namespace BelvaNia.Models.G960

@@ -2,7 +2,7 @@ using DLib;
 
 namespace BelvaNia.Models.G960
 {
-    partial class G960DLevelController : Models.DeviceControllerDLevelBase
+    partial class G960DLevelController : DeviceControllerDLevelBase
     {
         private void FillParameterADForDP(ref DParameter aD)
         {

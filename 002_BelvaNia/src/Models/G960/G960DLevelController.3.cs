@@ -1,6 +1,5 @@
 using System.Messaging;
 using DLib;
-using DLib.ADFile;
 
 namespace BelvaNia.Models.G960
 {

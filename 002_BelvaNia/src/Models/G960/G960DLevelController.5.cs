@@ -1,6 +1,4 @@
 using DLib;
-using DLib.Messages;
-using BelvaNia.Serial;
 using System;
 
 namespace BelvaNia.Models.G960

@@ -3,11 +3,10 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Collections.Generic;
-using DPOSDeviceLib.Classes;
 
 namespace BelvaNia.Models.G960
 {
-    internal partial class G960DLevelController : BelvaNia.Models.DeviceControllerDLevelBase
+    internal partial class G960DLevelController : DeviceControllerDLevelBase
     {
         #region Driver Level Methods
         private void FillDamageLevels(uint uiStartingIndex, ref DParameter param)

@@ -7,14 +7,8 @@ using System.Threading;
 
 namespace BelvaNia.Models.G960
 {
-    internal class G960DLevelController : DeviceControllerDLevelBase
+    internal partial class G960DLevelController : DeviceControllerDLevelBase
     {
-       
-        private DeviceState deviceState;
-        private CashUnitPosition[] presentUnits;
-        private ManualResetEvent eventUnitStateAvailable;
-        private DParameter f0UnitState;
-        private List<CashUnit> cashUnits;
 
         private bool VerifyInitialConditionsForCommand(CommandType cType, bool blSilent = false)
         {
@@ -72,7 +66,7 @@ namespace BelvaNia.Models.G960
                             this.usErrorCode = (ushort)ControllerError.HardwareError;
                             break;
                         }
-                        priorities = ((SettingEntry[])unitSettings.CurrentSettings).Where(s => s.Name.StartsWith("PriorityofStoring")&& (BelvaNia.ModelEnums.G960DL.StoringPosition)s.Value != BelvaNia.ModelEnums.G960DL.StoringPosition.Other).ToArray();
+                        priorities = ((SettingEntry[])unitSettings.CurrentSettings).Where(s => s.Name.StartsWith("PriorityofStoring")&& (BelvaNia.ModelEnums.G960DL.StoringPosition)s.Value != BelvaNia.ModelEnums.G960DL.StoringPosition.None).ToArray();
                         foreach (SettingEntry priority in priorities)
                         {
                             CashUnitPosition position = (CashUnitPosition)Enum.Parse(typeof(CashUnitPosition), priority.Value.ToString());
@@ -135,22 +129,22 @@ namespace BelvaNia.Models.G960
                             this.usErrorCode = (ushort)ControllerError.HardwareErrorOpenR;
                             break;
                         }
-                        if ((BelvaNia.ModelEnums.G960DL.StoringPosition)unitSettings.CurrentSettings.PriorityStoring0 == BelvaNia.ModelEnums.G960DL.StoringPosition.Other)
+                        if ((BelvaNia.ModelEnums.G960DL.StoringPosition)unitSettings.CurrentSettings.PriorityStoring0 == BelvaNia.ModelEnums.G960DL.StoringPosition.None)
                         {
                             this.usErrorCode = (ushort)ControllerError.DirectDepositPriority0Incorrect;
                             break;
                         }
-                        if ((BelvaNia.ModelEnums.G960DL.StoringPosition)unitSettings.CurrentSettings.PriorityStoring1 == BelvaNia.ModelEnums.G960DL.StoringPosition.Other)
+                        if ((BelvaNia.ModelEnums.G960DL.StoringPosition)unitSettings.CurrentSettings.PriorityStoring1 == BelvaNia.ModelEnums.G960DL.StoringPosition.None)
                         {
                             this.usErrorCode = (ushort)ControllerError.DirectDepositPriority1Incorrect;
                             break;
                         }
-                        if ((BelvaNia.ModelEnums.G960DL.StoringPosition)unitSettings.CurrentSettings.PriorityStoring2 == BelvaNia.ModelEnums.G960DL.StoringPosition.Other)
+                        if ((BelvaNia.ModelEnums.G960DL.StoringPosition)unitSettings.CurrentSettings.PriorityStoring2 == BelvaNia.ModelEnums.G960DL.StoringPosition.None)
                         {
                             this.usErrorCode = (ushort)ControllerError.DirectDepositPriority2Incorrect;
                             break;
                         }
-                        if ((BelvaNia.ModelEnums.G960DL.StoringPosition)unitSettings.CurrentSettings.PriorityStoring3 == BelvaNia.ModelEnums.G960DL.StoringPosition.Other)
+                        if ((BelvaNia.ModelEnums.G960DL.StoringPosition)unitSettings.CurrentSettings.PriorityStoring3 == BelvaNia.ModelEnums.G960DL.StoringPosition.None)
                         {
                             this.usErrorCode = (ushort)ControllerError.DirectDepositPriority3Incorrect;
                             break;
@@ -158,7 +152,7 @@ namespace BelvaNia.Models.G960
                         flag = true;
                         break;
                     case CommandType.DispenseCash:
-                        priorities = ((SettingEntry[])unitSettings.CurrentSettings).Where(s => s.Name.StartsWith("PriorityofFeeding")&& (BelvaNia.ModelEnums.G960DL.FeedingPosition)s.Value!= BelvaNia.ModelEnums.G960DL.FeedingPosition.Other).ToArray();
+                        priorities = ((SettingEntry[])unitSettings.CurrentSettings).Where(s => s.Name.StartsWith("PriorityofFeeding")&& (BelvaNia.ModelEnums.G960DL.FeedingPosition)s.Value!= BelvaNia.ModelEnums.G960DL.FeedingPosition.None).ToArray();
                         foreach (SettingEntry priority in priorities)
                         {
                             CashUnitPosition position = (CashUnitPosition)Enum.Parse(typeof(CashUnitPosition), priority.Value.ToString());

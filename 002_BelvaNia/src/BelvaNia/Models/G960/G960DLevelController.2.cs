@@ -32,7 +32,6 @@ using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Runtime.Serialization.Formatters.Soap;
 using Microsoft.PointOfService;
-using BelvaNia.Global;
 
 using DLib;
 
@@ -396,13 +395,11 @@ namespace BelvaNia.Models.G960
                 {
                     switch (cunit.Position)
                     {
-                        case CashUnitPosition.ValidatingUnit:
-                        case CashUnitPosition.Temporary:
-                        case CashUnitPosition.First:
-                        case CashUnitPosition.Second:
-                        case CashUnitPosition.Third:
-                        case CashUnitPosition.Fourth:
-                        case CashUnitPosition.Transport:
+                        case CashUnitPosition.Cassette1:
+                        case CashUnitPosition.Cassette2:
+                        case CashUnitPosition.Cassette3:
+                        case CashUnitPosition.Cassette4:
+                        case CashUnitPosition.CassetteA:
                             {
                                 XmlNodeList nodeList = doc.GetElementsByTagName("Stacker");
                                 for (int x = 0; x < nodeList.Count; x++)
@@ -504,8 +501,9 @@ namespace BelvaNia.Models.G960
                                 }
                             }
                             break;
-                        case CashUnitPosition.Recycle:
-                        case CashUnitPosition.RecycleRecirculate:
+                        case CashUnitPosition.RejectA:
+                        case CashUnitPosition.RejectB:
+                        case CashUnitPosition.RejectC:
                             {
                                 XmlNodeList nodeList = doc.GetElementsByTagName("ExceptBox");
                                 for (int x = 0; x < nodeList.Count; x++)
@@ -616,7 +614,7 @@ namespace BelvaNia.Models.G960
         /// <param name="cur">The target currency</param>
         private byte[] GetDenominationCode(Currency cur)
         {
-            return new byte[] { (byte)(cur.NoteID >> 24), (byte)((cur.NoteID << 8) >> 24), listCurrencyToCode.ContainsKey(cur.CurrencyCode) ? listCurrencyToCode[cur.CurrencyCode] : (byte)0x00, listDenominationToCode.ContainsKey(cur.Denomination) ? listDenominationToCode[cur.Denomination] : (byte)0x00 };
+            return new byte[] { (byte)(cur.NoteID >> 24), (byte)((cur.NoteID << 8) >> 24), listCurrencyToCode.ContainsKey(cur.CurrencyCode) ? listCurrencyToCode[cur.CurrencyCode] : (byte)0x00, listDenominationToCode.ContainsKey((float)cur.Denomination) ? listDenominationToCode[(float)cur.Denomination] : (byte)0x00 };
         }
     }
 }

@@ -1,7 +1,5 @@
 using DLib;
 using BelvaNia.ModelEnums.G960DL;
-using BelvaNia.ModelEnums.G960DL.Helpers;
-using BelvaNia.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

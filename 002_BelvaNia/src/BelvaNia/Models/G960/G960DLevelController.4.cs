@@ -5,7 +5,6 @@ using System.Text;
 using DLib;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using BelvaNia.Views;
 using System.Windows;
 using System.IO;
 

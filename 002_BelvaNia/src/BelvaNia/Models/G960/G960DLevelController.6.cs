@@ -1,5 +1,4 @@
 using DLib;
-using BelvaNia.Controllers;
 
 namespace BelvaNia.Models.G960
 {

@@ -4,33 +4,12 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using DLib;
-using BelvaNia.Models.Spectral;
-using BelvaNia.ViewModels;
 using Microsoft.PointOfService;
-using Bcr5000;
-using GMechLN;
 
 namespace BelvaNia.Models.G960
 {
-    internal class G960DLevelController : DeviceControllerDLevelBase
+    internal partial class G960DLevelController : DeviceControllerDLevelBase
     {
-        private new G960DLevelDriver dLevel;
-        private ManualResetEvent eventExtractingMaintenanceLogs;
-        private Timer timerUnitStateWatch;
-        private ManualResetEvent eventSuspendTimer;
-        private CommandQueueEntry cqeHeartbeat;
-
-        private Thread threadMainControl;
-        private ManualResetEvent eventExitMainThread,
-                                  eventMainThreadExited,
-                                  eventExecutingCommand,
-                                  eventCommandExecuted,
-                                  eventErrorExecuting,
-                                  eventQueueAdded,
-                                  eventHeartbeat;
-
-        private List<CommandExecutionEntry> configurationQueue;
-
         public override object ExecuteCommand(CommandType cmdType, Boolean blAsync = true, object[] cmdArgs = null)
         {
             object objResult = null;

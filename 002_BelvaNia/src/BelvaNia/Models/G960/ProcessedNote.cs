@@ -8,7 +8,7 @@ namespace BelvaNia.Models.G960
         public BelvaNia.Models.G960.NoteLocation Source;
         public BelvaNia.Models.G960.NoteLocation Destination;
         public BelvaNia.Models.G960.ProcessedNoteCategory Category;
-        public BelvaNia.Models.G960.NoteDirection Direction;
+        public BelvaNia.NoteDirection Direction;
         public string Currency;
         public float Denomination;
         public string SerialNumber;

@@ -1,13 +1,7 @@
 using System.Management;
 using System.Timers;
 using DLib;
-using DInOutReader = DReceiptConverter.DInOutReader;
-using DReceiptConverter;
-using DTouchFL3000;
-using DScanner;
-using DDSR;
 using System.ServiceProcess;
-using Unit;
 
 namespace BelvaNia.Models.G960
 {

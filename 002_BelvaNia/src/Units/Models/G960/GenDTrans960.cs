@@ -9,12 +9,6 @@ using System.Security.Cryptography;
 using System.Management;
 using System.ServiceProcess;
 using DLib;
-using DLib.Enums;
-using DLib.Tasks;
-using BelvaNia.Utilities;
-using BelvaNia.Models.G960.Events;
-using BelvaNia.Core.Models;
-using BelvaNia.Core.Exceptions.G960;
 
 namespace BelvaNia.Models.G960
 {
@@ -286,7 +280,7 @@ namespace BelvaNia.Models.G960
 
                                 #region S0
 
-                                if ((executingCommand & CommandType.GetState) > 0 || (executingCommand & CommandType.GetIOPortStateReading) > 0)
+                                if ((executingCommand & CommandType.GetState) > 0 || (executingCommand & CommandType.GetIOPort) > 0)
                                 {
                                     ExtractDeviceState(e.Response, e.Error, ref deviceState);
                                     DeviceState devStateLocal;
@@ -299,7 +293,7 @@ namespace BelvaNia.Models.G960
                                     devStateLocal = (DeviceState)deviceState.Clone();
                                     devStateLocal.SupportedCurrencies = devStateLocal.SupportedCurrencies.Except(
                                         devStateLocal.SupportedCurrencies.Where(s => s.Denomination.Equals(0))).ToArray();
-                                    eventCommand = (executingCommand & CommandType.GetState) > 0 ? CommandType.GetState : CommandType.GetIOPortStateReading;
+                                    eventCommand = (executingCommand & CommandType.GetState) > 0 ? CommandType.GetState : CommandType.GetIOPort;
                                     if ((executingCommand & CommandType.GetState) > 0)
                                     {
                                         procEvent = new CommandExecutedEventArgs(eventCommand, devStateLocal, (uint)usErrorCode, syncFlags.ContainsKey(eventCommand) ? syncFlags[eventCommand] : false);
@@ -499,7 +493,7 @@ namespace BelvaNia.Models.G960
                                         Amount = (uint)noteGroup.c
                                     });
                                 }
-                                uint uiRejected = (uint)processedNotes.Count(n => n.Destination != NoteLocation.CashPocket && n.Category != ProcessedNoteCategory.Authentic && n.Category != ProcessedNoteCategory.Test);
+                                uint uiRejected = (uint)processedNotes.Count(n => n.Destination != NoteLocation.CashPocket && n.Category != ProcessedNoteCategory.Genuine && n.Category != ProcessedNoteCategory.Test);
                                 cashedInNotes.AddRange(notesDenomination);
                                 uiRejectedNotes = uiRejected;
 
@@ -664,11 +658,11 @@ namespace BelvaNia.Models.G960
 
                                 if (bvInfo != null && bvInfo.Count > 0)
                                 {
-                                    NoteSignatureHeader signatureHeader = Utilities.Utilities.BytesToStructure<NoteSignatureHeader>(bvInfo.SelectMany(b => b).ToArray());
+                                    NoteSignatureHeader signatureHeader = Utilities.BytesToStructure<NoteSignatureHeader>(bvInfo.SelectMany(b => b).ToArray());
                                     processedSignature.SerialNumber = Encoding.ASCII.GetString(signatureHeader.SerialNumber);
-                                    if (Utilities.Utilities.ReverseNumber(signatureHeader.DataLength) > 1688)
+                                    if (Utilities.ReverseNumber(signatureHeader.DataLength) > 1688)
                                     {
-                                        NoteSignatureData signatureData = Utilities.Utilities.BytesToStructure<NoteSignatureData>(bvInfo.SelectMany(b => b).ToArray());
+                                        NoteSignatureData signatureData = Utilities.BytesToStructure<NoteSignatureData>(bvInfo.SelectMany(b => b).ToArray());
                                         byte[] widthBytes = new byte[2];
                                         Buffer.BlockCopy(signatureHeader.Various, 696, widthBytes, 0, 2);
                                         Array.Reverse(widthBytes);  //Big Endian..
@@ -900,7 +894,7 @@ namespace BelvaNia.Models.G960
 
                                 #region RS
 
-                                CommandType resSecCmd = (executingCommand & CommandType.MaintenanceUpgrade) > 0 ? CommandType.MaintenanceUpgrade : CommandType.SecondaryUpgrade;
+                                CommandType resSecCmd = (executingCommand & CommandType.UpdateFirmware) > 0 ? CommandType.UpdateFirmware : CommandType.UpdateFirmware;
                                 procEvent = new CommandExecutedEventArgs(resSecCmd, (uint)usErrorCode, syncFlags.ContainsKey(resSecCmd) ? syncFlags[resSecCmd] : false);
                                 finishedEvents.TryGetValue(resSecCmd, out eventFinished);
                                 blForceExitRequired = true;
@@ -1223,7 +1217,7 @@ namespace BelvaNia.Models.G960
 
                                     #region RS
 
-                                    CommandType resSecCmd = (executingCommand & CommandType.MaintenanceUpgrade) > 0 ? CommandType.MaintenanceUpgrade : CommandType.SecondaryUpgrade;
+                                    CommandType resSecCmd = (executingCommand & CommandType.UpdateFirmware) > 0 ? CommandType.UpdateFirmware : CommandType.UpdateFirmware;
                                     procEvent = new CommandExecutedEventArgs(resSecCmd, (uint)usErrorCode, syncFlags.ContainsKey(resSecCmd) ? syncFlags[resSecCmd] : false);
                                     finishedEvents.TryGetValue(resSecCmd, out eventFinished);
                                     blForceExitRequired = true;

@@ -1,27 +1,11 @@
 using DLib;
 using Microsoft.PointOfService;
-using System.Data.SQLite;
 using System.Xml;// XmlDocument
 using BelvaNia.Models;
-using BelvaNia.Models.MessageModel;
-using BelvaNia.Models.ErrorModel;
-using LibDataStructures.Sim;
-using static BelvaNia.Models.SimControllerBase;
-using static BelvaNia.Models.PELVEREXLib;
-using static BelvaNia.Models.RauSettings;
-using static BelvaNia.Models.HardwareSettings;
 using System.IO.Compression;
-using static BelvaNia.Models.TransactionHistory;
-using static BelvaNia.Models.Constants;
-using BelvaNia.Models.Logs.DeviceLog;
 using System.Xml.Serialization;
-using BelvaNia.Models.SubCassettes;
 
-using BelvaNia.Models.ApiBank;
-using BelvaNia.Models.ErrorModel.GenErrorCodes20.Lib.GenCodes;
-using BelvaNia.Models.CounterModel;
 using System.Net.Sockets;
-using BelvaNia.Models.ExFatLibModel;
 
 namespace BelvaNia.Models.G960
 {

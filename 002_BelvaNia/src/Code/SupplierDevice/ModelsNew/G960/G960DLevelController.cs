@@ -1,6 +1,5 @@
 using DLib;
 using System.IO.Ports;
-using BelvaNia.ModelsNew;
 
 namespace BelvaNia.Models.G960
 {

@@ -1,11 +1,7 @@
 using System.Runtime.Serialization.Formatters.Soap;
 
 using DLib;
-using DLib.IO;
 
-using BelvaNia.Controls;
-using BelvaNia.Models.TUPLib;
-using BelvaNia.Models.JPTLib;
 
 namespace BelvaNia.Models.G960
 {

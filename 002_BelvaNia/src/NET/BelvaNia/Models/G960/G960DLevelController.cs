@@ -8,9 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using BelvaNia.Views;
-using BelvaNia.Models.Database;
-using System.Data.SQLite;
 
 #endregion
 
@@ -179,7 +176,7 @@ namespace BelvaNia.Models.G960
                 default:
                 {
                     usErrorCode = 0x4A00;
-                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usErrorCode));
+                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usErrorCode, string.Empty));
                     InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CancelLastCommand, (uint)usErrorCode, true));
                     break;
                 }

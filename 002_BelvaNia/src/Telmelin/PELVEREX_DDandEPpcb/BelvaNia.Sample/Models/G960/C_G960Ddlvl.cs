@@ -3,19 +3,6 @@ using System.Windows;
 using System.Xml.Serialization;
 using SiO = System.IO.File;
 
-using DLibErr = DLib.ErrorCode;
-using DLibRej = DLib.RejectCode;
-using DLibDeviceErr = DLib.DeviceErrorCode;
-using DLibCD = DLib.CountryDenomination;
-using DLibPD = DLib.PageDirection;
-using DLibIM = DLib.ImageMark;
-using DLibDDCode = DLib.DDCodeLine;
-using CST = BelvaNia.ConstantDefinition;
-using CME = BelvaNia.Models.CommonMaster;
-using CMS = BelvaNia.Models.CommonSettings;
-using DLSW = DLib.ConstDeviceSwitches;
-using DLW = DLib.ConstDeviceWords;
-using DLE = DLib.ConstDeviceElements;
 
 namespace BelvaNia.Models.G960
 {
