@@ -3,7 +3,6 @@ using DLib;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.Linq;
 using System.Management;
 using System.Messaging;

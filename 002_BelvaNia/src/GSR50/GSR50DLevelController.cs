@@ -9,12 +9,9 @@ using System.Text;
 using System.Threading;
 using System.Timers;
 using DLib;
-using DException;
 using BelvaNia.ModelEnums;
 using BelvaNia.ModelEnums.GSR50;
-using ProcessedNoteCategory = BelvaNia.ModelEnums.GSR50.ProcessedNoteCategory;
 using Timer = System.Timers.Timer;
-using BelvaNia.Helpers;
 
 namespace BelvaNia.Models.GSR50
 {

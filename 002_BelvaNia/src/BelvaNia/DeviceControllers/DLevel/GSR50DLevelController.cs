@@ -1,13 +1,10 @@
 using DLib;
-using BelvaNia.DeviceControllers.DLevel;
-using BelvaNia.Inferfaces.DLevel;
 using BelvaNia.ModelEnums;
 using BelvaNia.ModelEnums.GSR50;
 using BelvaNia.Models.GSR50;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Utilities = BelvaNia.Models.GSR50.Utilities;
 
 namespace BelvaNia.Models.GSR50
 {
@@ -40,13 +37,6 @@ namespace BelvaNia.Models.GSR50
         List<ProcessedNote> processedNotes = new List<ProcessedNote>();
         List<ProcessedNote> deleted = new List<ProcessedNote>();
         List<ProcessedNote> replaced = new List<ProcessedNote>();
-        DParameter f0UnitState;
-
-        List<Currency> supportedNotes = new List<Currency>();
-        List<Currency> availableNotes = new List<Currency>();
-        List<CashUnit> cashUnits = new List<CashUnit>();
-        List<CashUnit> cashUnitsDispensed = new List<CashUnit>();
-        List<NoteDenominationAmount> replenishedNotes;
         private bool ExtractMissingStatus(CashUnitPosition pos)
         {
             bool isMissing = false;

@@ -1,10 +1,8 @@
 using DLib;
 using BelvaNia.ModelEnums.GSR50;
 using BelvaNia.Properties;
-using Ini;
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.Drawing.Imaging;

@@ -2,7 +2,6 @@ using DLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GALRARO.DeviceLib.Miscellaneous;
 
 namespace BelvaNia.Models.GSR50
 {

@@ -1,8 +1,6 @@
 using DLib;
 using System;
 using System.Linq;
-using static BelvaNia.Constants.Constants;
-using static BelvaNia.Constants.Models.GSR50.Constants;
 using BelvaNia.ModelEnums.GSR50;
 
 namespace BelvaNia.Models.GSR50

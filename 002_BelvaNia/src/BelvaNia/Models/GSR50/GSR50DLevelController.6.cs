@@ -1,5 +1,4 @@
 using DLib;
-using ISSP.Internal;
 using System;
 using System.Windows.Forms;
 using System.Linq;

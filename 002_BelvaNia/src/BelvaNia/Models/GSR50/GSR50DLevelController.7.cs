@@ -1,6 +1,4 @@
 using DLib;
-using BelvaNia.MainForm;
-using BelvaNia.PublicCommandControls;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 

@@ -7,15 +7,8 @@ using System.Threading;
 
 namespace BelvaNia.Models.GSR50
 {
-    class GSR50DLevelController : DeviceControllerDLevelBase
+    partial class GSR50DLevelController : DeviceControllerDLevelBase
     {
-        CashUnitPosition[] presentUnits;
-        Dictionary<string, byte> listCurrencyToCode;
-        Dictionary<float, byte> listDenominationToCode;
-        List<Currency> supportedNotes;
-        List<Currency> availableNotes;
-        List<CashUnit> cashUnits;
-
         protected override void SetDeviceCashUnits(CashUnit[] cashUnits, bool blAsync = true)
         {
             usErrorCode = 0;

@@ -1,7 +1,3 @@
-using CDLevel;
-using CCommonLib;
-using DLib.Events.DeviceEventArgs;
-using BelvaNia.Models.Common;
 using BelvaNia.ModelEnums.GSR50;
 using System;
 using System.Collections.Generic;
@@ -10,43 +6,8 @@ using System.Threading;
 
 namespace BelvaNia.Models.GSR50
 {
-    internal class GSR50DLevelController : DeviceControllerDLevelBase
+    internal partial class GSR50DLevelController : DeviceControllerDLevelBase
     {
-        #region Fields
-        private DLib.Gsr50DLevelDriver dLevel;
-
-        #region Security
-
-        private byte[] encryptionKeyFixed;
-        private byte[] encryptionKeyFixedTemp;
-
-        #endregion
-
-        #region Cash-in
-
-        private List<ProcessedNote> processedNotes;
-        private NoteSignature processedSignature;
-        private List<byte[]> bvInfo;
-        private List<NoteSignature> signatures;
-        #endregion
-
-        bool blFPError;
-        bool blCashInAbortFinish;
-
-        ManualResetEvent eventCommandExecuted;
-        ManualResetEvent eventQueueAdded;
-
-        List<Currency> supportedNotes;
-        List<Currency> availableNotes;
-
-        List<CashUnit> cashUnits;
-        List<CashUnit> cashUnitsDispensed;
-
-        List<NoteDenominationAmount> cashedInNotes;
-        List<NoteDenominationAmount> dispensedNotes;
-
-        List<CommandExecutionEntry> configurationQueue;
-        #endregion
 
         protected override void SetAcceptedNotes(Currency[] notes, bool blAsync = true)
         {

@@ -37,8 +37,6 @@ namespace BelvaNia.Models.GSR50
     private NoteLocation[] acceptedDestinations;
 
     // Sorting and Dispensing Section
-    private CashUnitPosition[] unitPositions;
-    private CashUnitPosition[] presentUnits;
     private List<CashUnitPosition> stackerPositions;
 
     #endregion
@@ -65,12 +63,6 @@ namespace BelvaNia.Models.GSR50
     private Dictionary<string, UploadChunk> fwUpload;
 
     private Dictionary<NoteLocation, CashUnitPosition> locationPositionMap;
-
-    private List<ProcessedNote> processedNotes;
-
-    private List<ProcessedNote> deleted;
-
-    private List<ProcessedNote> replaced;
 
     private const byte UNCERTAIN_NOTE = 0x80;
 

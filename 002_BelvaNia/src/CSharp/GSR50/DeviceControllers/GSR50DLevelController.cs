@@ -1,8 +1,6 @@
 using DLib;
 using BelvaNia.ModelEnums.GSR50;
-using BelvaNia.ModelStructures.GSR50;
 using BelvaNia.ModelEnums;
-using BelvaNia.ModelStructures;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.IO;
-using System.Data.SQLite;
 
 namespace BelvaNia.Models.GSR50
 {

@@ -1,5 +1,4 @@
 using DLib;
-using BelvaNia.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

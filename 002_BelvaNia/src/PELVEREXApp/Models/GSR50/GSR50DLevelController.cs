@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using DLib;
-using BelvaNia.HAL;
 using BelvaNia.ModelEnums.GSR50;
 
 namespace BelvaNia.Models.GSR50 {

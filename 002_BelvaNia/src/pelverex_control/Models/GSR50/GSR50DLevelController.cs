@@ -1,4 +1,5 @@
 using DLib;
+using BX = BelvaNia.Models.G60.BX;
 using System;
 using System.Collections.Generic;
 using System.Linq;

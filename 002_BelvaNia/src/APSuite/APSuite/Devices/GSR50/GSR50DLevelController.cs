@@ -1,10 +1,5 @@
-using DDevice = DLib.DDevice;
-using DDeviceProvider = DLib.DDeviceProvider;
-using DDeviceProviderProperties = DLib.DDeviceProviderProperties;
 using DLibError = DLib.DLibError;
 using DParameter = DLib.DParameter;
-using DProcedure = DLib.DProcedure;
-using DProcedureNegotiate = DLib.DProcedureNegotiate;
 using Gsr50DLevelDriver = DLib.Gsr50DLevelDriver;
 using System;
 using System.Collections.Generic;
@@ -13,7 +8,6 @@ using System.Linq;
 using System.Messaging;
 using System.Text;
 using System.Xml.Serialization;
-using BelvaNia.Common;
 using BelvaNia.Models;
 using BelvaNia.Models.GSR50;
 using WFSImplementation;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SQLite;
 using System.Linq;
 using System.Messaging;
 using System.Net.Sockets;
@@ -11,8 +10,6 @@ using System.Windows;
 using System.Windows.Threading;
 using DLib;
 using BelvaNia.Models.GSR50;
-using BelvaNia.Resources;
-using T = BelvaNia.ModelEnums.GSR50.Transaction;
 
 namespace BelvaNia.Models.GSR50
 {

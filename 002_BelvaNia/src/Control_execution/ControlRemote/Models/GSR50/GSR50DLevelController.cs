@@ -1,5 +1,4 @@
 using DLib;
-using BelvaNia.Models.XFS;
 using System;
 using System.Collections.Generic;
 using System.Linq;

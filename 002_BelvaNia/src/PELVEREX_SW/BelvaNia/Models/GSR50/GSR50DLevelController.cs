@@ -1,8 +1,5 @@
 using CX25Lib;
 using BelvaNia.Models;
-using BelvaNia.Models.BVUParameters;
-using BelvaNia.Models.GSR50.DataContractHelpers;
-using BelvaNia.Models.GSR50.Parameters;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
 using DLib;
-using BelvaNia.Models.GSR50.Adapters;
 using BelvaNia.ModelEnums.GSR50;
 using Microsoft.PointOfService;
 using System;

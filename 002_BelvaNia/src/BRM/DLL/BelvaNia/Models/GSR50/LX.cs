@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using BX = BelvaNia.Models.G60.BX;
 
 namespace BelvaNia.Models.GSR50
 {

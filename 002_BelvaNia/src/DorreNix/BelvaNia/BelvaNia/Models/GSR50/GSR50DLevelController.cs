@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using DLib;
-using BelvaNia.ViewModels;
 
 namespace BelvaNia.Models.GSR50
 {

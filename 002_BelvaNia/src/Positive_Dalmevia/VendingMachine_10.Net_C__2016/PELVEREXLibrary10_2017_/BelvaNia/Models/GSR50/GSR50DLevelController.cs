@@ -8,7 +8,7 @@ using BelvaNia.ModelEnums.GSR50;
 
 namespace BelvaNia.Models.GSR50
 {
-    internal class GSR50DLevelController : DeviceControllerDLevelBase
+    internal partial class GSR50DLevelController : DeviceControllerDLevelBase
     {
         #region ExecuteConfiguration Method
 
