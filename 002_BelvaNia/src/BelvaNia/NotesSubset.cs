@@ -571,6 +571,8 @@ namespace BelvaNia
         FWUploadEnd,
         Power24VLost,
         Power24VAdded,
+        ShutterClosed,
+        ShutterStuckOpen,
     }
 
     [Serializable]

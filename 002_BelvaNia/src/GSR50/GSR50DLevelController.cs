@@ -12,6 +12,8 @@ using DLib;
 using BelvaNia.ModelEnums;
 using BelvaNia.ModelEnums.GSR50;
 using Timer = System.Timers.Timer;
+using NoteError = BelvaNia.Note.NoteError;
+using NoteErrorType = BelvaNia.Note.NoteErrorType;
 
 namespace BelvaNia.Models.GSR50
 {

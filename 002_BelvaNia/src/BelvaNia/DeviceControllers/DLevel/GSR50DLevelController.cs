@@ -93,7 +93,7 @@ namespace BelvaNia.Models.GSR50
                         CashUnitPosition pos = AssignPosition(par.Name);
                         if (pos == 0)
                         {
-                            if ((EscrowPositions)unitSettings.EscrowPosition == EscrowPositions.REAR)
+                            if ((EscrowPositions)unitSettings.EscrowPosition == EscrowPositions.NoEscrow)
                                 continue;
                             else if (!par.Name.Equals("G2")) continue;
                         }
@@ -115,18 +115,18 @@ namespace BelvaNia.Models.GSR50
                 DParameter g0_par = null;
                 if (response.TryGetValue("G0", out g0_par))
                 {
-                    G0 g0 = BelvaNia.Models.GSR50.Utilities.BytesToStructure<G0>(g0_par.ToBytes(), 0);
-                    uiRejected = BelvaNia.Models.GSR50.Utilities.ReverseNumber(g0.StoreCountExitSlot);
-                    var exitslotNotes = processedNotes.Where(pn => pn.Category == NoteCategory.Rejected).GroupBy(pn => new { pn.Currency, pn.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() });
+                    G0 g0 = Utilities.BytesToStructure<G0>(g0_par.ToBytes(), 0);
+                    uiRejected = Utilities.ReverseNumber(g0.StoreCountExitSlot);
+                    var exitslotNotes = processedNotes.Where(pn => pn.Destination == NoteLocation.ExitSlot).GroupBy(pn => new { pn.Currency, pn.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() });
                     for (int i = (exitslotNotes != null && exitslotNotes.Count() > 0) ? (int)(exitslotNotes.ElementAt(0).Count - uiRejected) : (int)uiRejected; i > 0; i--)
                         InvokeNoteProcessedEvent(new NoteProcessedEventArgs(new Note() { Currency = "", Denomination = 0, Category = NoteCategory.None }));
                 }
 
-                if (acceptedNotes.Where(a => a.Key != CashUnitPosition.ExitSlot).SelectMany(a => a.Value).Sum(n => n.Amount) != processedNotes.Count)
+                if (acceptedNotes.Where(a => a.Key != CashUnitPosition.INOUT).SelectMany(a => a.Value).Sum(n => n.Amount) != processedNotes.Count)
                 {
                     var groupedNotes = processedNotes.Where(pn => pn.Destination != NoteLocation.ExitSlot).GroupBy(pn => new { pn.Currency, pn.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() });
 
-                    foreach (var acc in acceptedNotes.Where(k => k.Key != CashUnitPosition.ExitSlot))
+                    foreach (var acc in acceptedNotes.Where(k => k.Key != CashUnitPosition.INOUT))
                     {
                         foreach (var nda in acc.Value)
                         {
@@ -325,7 +325,7 @@ namespace BelvaNia.Models.GSR50
                 List<NoteIDCount> newList = unitTemp.Notes.ToList();
                 foreach (var repNotes in replaced.Where(r => r.Destination == pos).GroupBy(n => new { n.Currency, n.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() }))
                 {
-                    uint noteId = BelvaNia.Models.GSR50.Utilities.ReverseNumber(BitConverter.ToUInt32(GetDenominationCode(new Currency() { CurrencyCode = repNotes.Note.Currency, Denomination = repNotes.Note.Denomination }), 0));
+                    uint noteId = Utilities.ReverseNumber(BitConverter.ToUInt32(GetDenominationCode(new Currency() { CurrencyCode = repNotes.Note.Currency, Denomination = repNotes.Note.Denomination }), 0));
                     if (!supportedNotes.Select(n => n.NoteID).Contains(noteId))
                         noteId = supportedNotes.OrderBy(n => n.NoteID).FirstOrDefault(n => n.Denomination == repNotes.Note.Denomination).NoteID;
                     newList.Add(new NoteIDCount()

@@ -214,7 +214,7 @@ namespace BelvaNia.Models.GSR50
                                                 new UnitEventArgs(
                                                     EventClass.System,
                                                     EventType.CashUnitInserted,
-                                                    cashUnits.Where(c => refreshingPositions.Contains(c.PositionIndex) && CashUnitStatus.Defective != c.Status).ToArray()));
+                                                    cashUnits.Where(c => refreshingPositions.Contains(c.Position) && CashUnitStatus.Inoperational != c.Status).ToArray()));
                                             refreshingPositions.Clear();
                                         }
                                     }
@@ -316,15 +316,15 @@ namespace BelvaNia.Models.GSR50
 
                             #region Estado "Near Full/Near Empty"
                             case KnownCommands.ST:
-                                if ((executingCommand & CommandType.GetState) > 0 || (executingCommand & CommandType.SyncGetState) > 0)
+                                if ((executingCommand & CommandType.GetState) > 0 || (executingCommand & CommandType.GetState) > 0)
                                 {
                                     ExtractDeviceState(e.Response, e.Error, kcReceived, ref deviceState);
 
                                     deviceState.AvailableCurrencies = availableNotes.ToArray();
                                     DeviceState newDeviceState = (DeviceState)deviceState.Clone();
-                                    newDeviceState.SupportedCurrencies = newDeviceState.SupportedCurrencies.Except(newDeviceState.SupportedCurrencies.Where(c => KnownCurrencies.Unknown.currencyCode == c?.currencyCode)).ToArray();
+                                    newDeviceState.SupportedCurrencies = newDeviceState.SupportedCurrencies.Except(newDeviceState.SupportedCurrencies.Where(c => c.Type == CurrencyType.Dump)).ToArray();
 
-                                    CommandType ctAll = ((executingCommand & CommandType.GetState) > 0 ? CommandType.GetState : CommandType.SyncGetState);
+                                    CommandType ctAll = ((executingCommand & CommandType.GetState) > 0 ? CommandType.GetState : CommandType.GetState);
                                     if ((executingCommand & CommandType.GetState) > 0)
                                     {
                                         cee = new CommandExecutedEventArgs(ctAll, newDeviceState, (uint)usErrorCode, (syncFlags.ContainsKey(ctAll) ? syncFlags[ctAll] : false));
@@ -347,7 +347,7 @@ namespace BelvaNia.Models.GSR50
                                 {
                                     partsRequiringServicing.AddRange(
                                         deviceState.Status.Motors
-                                            .Where(p => p.State && p.MaintenanceLevel != MotorMaintenanceLevel.NA)
+                                            .Where(p => p.NearLife)
                                             .Select(p => p.PartInfo)
                                             .ToList());
                                 }
@@ -355,7 +355,7 @@ namespace BelvaNia.Models.GSR50
                                 {
                                     partsRequiringServicing.AddRange(
                                         deviceState.Status.Solenoids
-                                            .Where(p => p.State && p.MaintenanceLevel != SolenoidMaintenanceLevel.NA)
+                                            .Where(p => p.NearLife)
                                             .Select(p => p.PartInfo)
                                             .ToList());
                                 }
@@ -386,7 +386,7 @@ namespace BelvaNia.Models.GSR50
                                             null,
                                             sensorlLevelValue.ToArray(),
                                             null,
-                                            cashUnits.Select(c => (long)c.CashunitCapacity).ToArray()).SensorInfos
+                                            cashUnits.Select(c => (long)c.MaximumCount).ToArray()).SensorInfos
                                                 .Where(so => so.MaintenanceLevel == SensorMaintenanceLevel.ReplacementNeeded)
                                                 .Select(s => s.PartInfo).ToList());
                                 }
@@ -414,7 +414,7 @@ namespace BelvaNia.Models.GSR50
                                         for (int cu = 0; cu < cashUnits.Count; cu++)
                                         {
                                             CashUnit cuSource = cashUnits[cu];
-                                            CashUnit cuTarget = appliedCashUnits.FirstOrDefault(a => a.PositionIndex == cuSource.PositionIndex);
+                                            CashUnit cuTarget = appliedCashUnits.FirstOrDefault(a => a.Position == cuSource.Position);
                                             cuSource.Status = cuTarget.Status;
                                             cuSource.Count = cuTarget.Count;
                                             cuSource.Currency = cuTarget.Currency;
@@ -509,7 +509,7 @@ namespace BelvaNia.Models.GSR50
                                 }
                                 #endregion
                                 #region Comprobación de los Refuse y Présent
-                                ProcessedNote[] refuseProcessedNotes = processedNotes.Where(n => n.State == SensorState.On).ToArray();
+                                ProcessedNote[] refuseProcessedNotes = processedNotes.Where(n => n.Destination == NoteLocation.ExitSlot).ToArray();
                                 if (null != refuseProcessedNotes && refuseProcessedNotes.Length > 0)
                                 {
                                     InvokeUnitEvent(new UnitEventArgs(EventClass.Service, EventType.InputRefuse));
@@ -536,7 +536,7 @@ namespace BelvaNia.Models.GSR50
                                 ExtractAcceptedNotes(e.Response, ref acceptedNotes2, ref uiRejectedNotes);
                                 cashedInNotes = acceptedNotes2.Where(a => a.Value != null).SelectMany(b => b.Value).ToList();
                                 uiRejectedNotReportedNotes = uiRejectedNotes;
-                                if ((RetrieveNotePicture)((dynamic)unitSettings).RetrieveNotePicture != RetrieveNotePicture.Disabled && cashedInNotes.Count > 0)
+                                if ((RetrieveNotePicture)((dynamic)unitSettings).RetrieveNotePicture != RetrieveNotePicture.None && cashedInNotes.Count > 0)
                                 {
                                     // Se piden las imágenes de los billetes aceptados con el comando PN
                                     if (!(bool)((dynamic)unitSettings).ContinuousCashIn && (executingCommand & CommandType.CancelLastCommand) == 0)
@@ -899,7 +899,7 @@ namespace BelvaNia.Models.GSR50
                                 {
                                     if (!blCashInAbortFinish)
                                     {
-                                        if ((RetrieveNotePicture)((dynamic)unitSettings).RetrieveNotePicture == RetrieveNotePicture.Disabled || cashedInNotes.Count == 0)
+                                        if ((RetrieveNotePicture)((dynamic)unitSettings).RetrieveNotePicture == RetrieveNotePicture.None || cashedInNotes.Count == 0)
                                         {
                                             cee = new CommandExecutedEventArgs(CommandType.CancelLastCommand, (uint)usErrorCode, (syncFlags.ContainsKey(CommandType.CancelLastCommand) ? syncFlags[CommandType.CancelLastCommand] : false));
                                             finishedEvents.TryGetValue(CommandType.CancelLastCommand, out eventFinished);
@@ -945,7 +945,7 @@ namespace BelvaNia.Models.GSR50
                                 }
                                 else
                                 {
-                                    CommandType ct = ((executingCommand & CommandType.HaltUnit) > 0 ? CommandType.CancelLastCommand : executingCommand);
+                                    CommandType ct = ((executingCommand & CommandType.CancelLastCommand) > 0 ? CommandType.CancelLastCommand : executingCommand);
                                     cee = new CommandExecutedEventArgs(ct, (uint)usErrorCode, (syncFlags.ContainsKey(ct) ? syncFlags[ct] : false));
 
                                     finishedEvents.TryGetValue(CommandType.CancelLastCommand, out eventFinished);
@@ -982,7 +982,7 @@ namespace BelvaNia.Models.GSR50
                                     InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.AcceptCash, cashedInNotes.ToArray(), uiRejectedNotes, bvNoteInfo.ToArray(), (uint)usErrorCode, (syncFlags.ContainsKey(CommandType.AcceptCash) ? syncFlags[CommandType.AcceptCash] : false)));
 
                                     // Provocar el evento de cancelación de la transacción
-                                    CommandType ct = ((executingCommand & CommandType.HaltUnit) > 0 ? CommandType.CancelLastCommand : executingCommand);
+                                    CommandType ct = ((executingCommand & CommandType.CancelLastCommand) > 0 ? CommandType.CancelLastCommand : executingCommand);
                                     cee = new CommandExecutedEventArgs(ct, (uint)usErrorCode, (syncFlags.ContainsKey(ct) ? syncFlags[ct] : false));
                                     finishedEvents.TryGetValue(CommandType.CancelLastCommand, out eventFinished);
                                 }
@@ -1017,7 +1017,7 @@ namespace BelvaNia.Models.GSR50
 
                             #region RS: Event/Log related
                             case KnownCommands.RS:
-                                CommandType ctEvent = ((executingCommand & CommandType.LogDeviceEvents) > 0 ? CommandType.LogDeviceEvents : CommandType.StopLogDeviceEvents);
+                                CommandType ctEvent = ((executingCommand & CommandType.ExtractDeviceLog) > 0 ? CommandType.ExtractDeviceLog : CommandType.ExtractDeviceLog);
                                 cee = new CommandExecutedEventArgs(ctEvent, (uint)usErrorCode, (syncFlags.ContainsKey(ctEvent) ? syncFlags[ctEvent] : false));
                                 finishedEvents.TryGetValue(ctEvent, out eventFinished);
                                 blTransactionFinish = true;
@@ -1253,7 +1253,7 @@ namespace BelvaNia.Models.GSR50
                                             }
                                             responseAcceptCash = null;
                                         }
-                                        if ((executingCommand & CommandType.HaltUnit) > 0)
+                                        if ((executingCommand & CommandType.CancelLastCommand) > 0)
                                         {
                                             cee = new CommandExecutedEventArgs(CommandType.CancelLastCommand, (uint)usErrorCode, (syncFlags.ContainsKey(CommandType.CancelLastCommand) ? syncFlags[CommandType.CancelLastCommand] : false));
                                             finishedEvents.TryGetValue(CommandType.CancelLastCommand, out eventFinished);
@@ -1318,7 +1318,7 @@ namespace BelvaNia.Models.GSR50
                                     }
                                     break;
                                 case KnownCommands.RS:
-                                    CommandType ctEvent = ((executingCommand & CommandType.LogDeviceEvents) > 0 ? CommandType.LogDeviceEvents : CommandType.StopLogDeviceEvents);
+                                    CommandType ctEvent = ((executingCommand & CommandType.ExtractDeviceLog) > 0 ? CommandType.ExtractDeviceLog : CommandType.ExtractDeviceLog);
                                     cee = new CommandExecutedEventArgs(ctEvent, (uint)usErrorCode, (syncFlags.ContainsKey(ctEvent) ? syncFlags[ctEvent] : false));
                                     finishedEvents.TryGetValue(ctEvent, out eventFinished);
                                     blTransactionFinish = true;

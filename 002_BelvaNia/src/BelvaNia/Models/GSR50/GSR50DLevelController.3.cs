@@ -1,4 +1,9 @@
 using DLib;
+using L78 = BelvaNia.Models.GSR50.LX;
+using L9A = BelvaNia.Models.GSR50.LX;
+using LBC = BelvaNia.Models.GSR50.LX;
+using LNO = BelvaNia.Models.GSR50.LX;
+using LPQ = BelvaNia.Models.GSR50.LX;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -87,7 +87,7 @@ namespace BelvaNia.Models.GSR50
                 syncFlags.Add(CommandType.SetDeviceCashUnits, blAsync);
             }
 
-            ReadSettings(unitSettings);
+            unitSettings.ReadSettings();
             usErrorCode = 0;
             ExecuteSetConfiguration(CommandType.SetDeviceCashUnits, notes, sender);
             if (sender != null)

@@ -47,7 +47,7 @@ namespace BelvaNia.Models.GSR50
     private readonly Dictionary<byte, string> listCodeToCurrency = new Dictionary<byte, string>();
     private readonly Dictionary<float, byte> listDenominationToCode = new Dictionary<float, byte>();
     private readonly Dictionary<byte, float> listCodeToDenomination = new Dictionary<byte, float>();
-    private readonly List<Currency> supportedNotes = new List<Currency>();
+    private List<Currency> supportedNotes = new List<Currency>();
     private List<Currency> availableNotes = new List<Currency>();
     private List<CashUnit> cashUnits = new List<CashUnit>();
     private List<CashUnit> cashUnitsDispensed = new List<CashUnit>();
@@ -345,7 +345,7 @@ namespace BelvaNia.Models.GSR50
                 {
                   eoaError = new ErrorOccurredEventArgs(1034, Resources.INVALID_CU_STATE);
                 }
-                else if (VerifyInitialConditionsForCommand(CommandType.AcceptCash, blCheckFlags: true))
+                else if (VerifyInitialConditionsForCommand(CommandType.AcceptCash, blSilent: true))
                 {
                   blIsValid = true;
                 }
@@ -376,7 +376,7 @@ namespace BelvaNia.Models.GSR50
             {
               if (executingCommand == CommandType.None)
               {
-                if (!VerifyInitialConditionsForCommand(CommandType.RollbackAcceptCash, blCheckFlags: true))
+                if (!VerifyInitialConditionsForCommand(CommandType.RollbackAcceptCash, blSilent: true))
                 {
                   eoaError = new ErrorOccurredEventArgs(usErrorCode, Resources.INVALID_STATE);
                 }

@@ -80,4 +80,62 @@ namespace BelvaNia.Models.GSR50
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16, ArraySubType = UnmanagedType.I1)]
         public byte[] VersionInfo;
     }
+
+    /// <summary>FT: the transport of one note</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [ComVisible(false)]
+    internal struct FT
+    {
+        public byte FeedingLocation;
+        public byte Destination;
+        public byte NoteCategory;
+        public byte Orientation;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4, ArraySubType = UnmanagedType.I1)]
+        public byte[] DenominationCode;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16, ArraySubType = UnmanagedType.I1)]
+        public byte[] SerialNumber;
+    }
+
+    /// <summary>FT of a device that reports thickness: the transport of one note with its lengths and thickness</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [ComVisible(false)]
+    internal struct FT2
+    {
+        public byte FeedingLocation;
+        public byte Destination;
+        public byte NoteCategory;
+        public byte Orientation;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4, ArraySubType = UnmanagedType.I1)]
+        public byte[] DenominationCode;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16, ArraySubType = UnmanagedType.I1)]
+        public byte[] SerialNumber;
+        public ushort LengthBRU;
+        public ushort LengthBV;
+        public ushort Thickness1;
+        public ushort Thickness2;
+        public ushort Thickness3;
+    }
+
+    /// <summary>GL: notes left, by denomination (the counts follow it)</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [ComVisible(false)]
+    internal struct GL
+    {
+        public ushort UnrecognizedNotes;
+        public ushort NonvalidatedNotes;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 7, ArraySubType = UnmanagedType.I1)]
+        public byte[] Reserved;
+        public byte DenomCount;
+    }
+
+    /// <summary>A note's images in BMP, front and back</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [ComVisible(false)]
+    internal struct NoteImageBMP
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 20726, ArraySubType = UnmanagedType.I1)]
+        public byte[] FrontImage;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 20726, ArraySubType = UnmanagedType.I1)]
+        public byte[] BackImage;
+    }
 }

@@ -1,4 +1,5 @@
 using DLib;
+using BX = BelvaNia.Models.G60.BX;
 using BelvaNia.ModelEnums.GSR50;
 using BelvaNia.ModelEnums;
 using System;

@@ -65,7 +65,7 @@ namespace BelvaNia.Models.GSR50
 						ioPortReading = ((byte[])f0.Elements[20].Value);
 
 						//update sensors status
-						SensorMaintenanceEntry sdCleaner = unitMaintenance.DecodeSensorData((byte[])f0.Elements[20].Value, (byte[])f0.Elements[19].Value, sensorlLevelValue.ToArray(), (byte[])f0.Elements[9].Value, cashUnits == null ? null : cashUnits.Select(c => c.TotalCounter).ToArray());
+						SensorMaintenanceEntry sdCleaner = unitMaintenance.DecodeSensorData((byte[])f0.Elements[20].Value, (byte[])f0.Elements[19].Value, sensorlLevelValue.ToArray(), (byte[])f0.Elements[9].Value, cashUnits == null ? null : cashUnits.Select(c => (long)c.Count).ToArray());
 						ds.Status.Sensors = sdCleaner.SensorInfos;
 
 						//update specific statuses

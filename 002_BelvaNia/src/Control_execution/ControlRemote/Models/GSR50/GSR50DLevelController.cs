@@ -360,7 +360,7 @@ namespace BelvaNia.Models.GSR50
 
 
                 //Execute Log Extraction command, only after the queue has been completed
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.None, queue, default(ManualResetEvent)));
+                configurationQueue.Add(new CommandExecutionEntry(CommandType.None, queue, default(AutoResetEvent)));
 
                 eventQueueAdded.Set();
 
@@ -379,7 +379,7 @@ namespace BelvaNia.Models.GSR50
                 //peform a connect command to restore RAS connection
                 List<CommandQueueEntry> queue = new List<CommandQueueEntry>();
                 queue.Add(new CommandQueueEntry(KnownCommands.HT, dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
-                configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue, default(ManualResetEvent)));
+                configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue, default(AutoResetEvent)));
 
                 eventQueueAdded.Set();
                 eventCommandExecuted.Set();
@@ -405,7 +405,7 @@ namespace BelvaNia.Models.GSR50
             queue.Add(new CommandQueueEntry(KnownCommands.RT, RTCmd, false));
 
             //Throw RT Command 
-            configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue, default(ManualResetEvent)));
+            configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue, default(AutoResetEvent)));
 
             eventQueueAdded.Set();
         }
@@ -483,7 +483,7 @@ namespace BelvaNia.Models.GSR50
                     SICmd.requestParams["A0"] = SIA0Param;
                     queue.Add(new CommandQueueEntry(KnownCommands.SI, SICmd, false));
 
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.None, queue, default(ManualResetEvent)));
+                    configurationQueue.Add(new CommandExecutionEntry(CommandType.None, queue, default(AutoResetEvent)));
 
                     eventQueueAdded.Set();
                 }

@@ -17,7 +17,7 @@ namespace BelvaNia.Models.GSR50
       if (!blByAmount)
       {
         // By count
-        if (ndaNotes.Sum(nda => nda.Noteace) > 
+        if (ndaNotes.Sum(nda => nda.Amount) > 
           Convert.ToInt32(unitSettings.MaxNotesOut))
         {
           usErrorCode = (ushort)DeviceErrors.DispenseMethodErrors.ErrorNoterefusedoverEjectLimit;
@@ -31,7 +31,7 @@ namespace BelvaNia.Models.GSR50
       {
         double dblTotalCounted = 0.0;
         int iNotecount = 0;
-        foreach (CashUnit cu in cashUnits.Where(cu => cu.IsValid).OrderByDescending(cu => cu.Currency.Denomination))
+        foreach (CashUnit cu in cashUnits.Where(cu => cu.Status == CashUnitStatus.OK).OrderByDescending(cu => cu.Currency.Denomination))
         {
           for (int i = 0; i < cu.Count; i++)
           {
@@ -180,9 +180,9 @@ namespace BelvaNia.Models.GSR50
               partsRequiringService = partsRequiringService.OrderBy(p => p.Code).ToList();
               InvokeUnitEvent(new UnitEventArgs
               (
-                EventClass: EventClass.System,
-                EventType: EventType.MaintenanceRequired,
-                Parts: partsRequiringService.ToArray()
+                eventClass: EventClass.System,
+                eventType: EventType.MaintenanceRequired,
+                parts: partsRequiringService.ToArray()
               ));
               return;
             }

@@ -76,7 +76,7 @@ namespace BelvaNia.Models.GSR50
                                         else
                                         {
                                             SettingEntry[] array = (from s in (SettingEntry[])this.unitSettings.CurrentSettings
-                                                                    where s.Name.StartsWith("PriorityofStoring") && (StoringPosition)s.Value != StoringPosition.NotSet
+                                                                    where s.Name.StartsWith("PriorityofStoring") && (StoringPosition)s.Value != StoringPosition.None
                                                                     select s).ToArray<SettingEntry>();
                                             for (int i = 0; i < array.Length; i++)
                                             {
@@ -148,7 +148,7 @@ namespace BelvaNia.Models.GSR50
                     case CommandType.DispenseCash:
                         {
                             SettingEntry[] array2 = (from s in (SettingEntry[])this.unitSettings.CurrentSettings
-                                                     where s.Name.StartsWith("PriorityofFeeding") && (FeedingPosition)s.Value != FeedingPosition.NotSet
+                                                     where s.Name.StartsWith("PriorityofFeeding") && (FeedingPosition)s.Value != FeedingPosition.None
                                                      select s).ToArray<SettingEntry>();
                             for (int j = 0; j < array2.Length; j++)
                             {

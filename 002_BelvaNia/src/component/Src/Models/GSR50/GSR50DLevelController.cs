@@ -124,7 +124,7 @@ namespace BelvaNia.Models.GSR50
                     break;
                 default:
                     this.usErrorCode = 18944;
-                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(this.usErrorCode));
+                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(this.usErrorCode, string.Empty));
                     InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CancelLastCommand, (uint)this.usErrorCode, true));
                     break;
             }
