@@ -65,9 +65,11 @@ namespace DLib
             Connect();
         }
 
+        /// <summary>Closes the device; the answer comes through CommandExecuted without a command</summary>
         public void Disconnect()
         {
             IsConnected = false;
+            Answer(null, new Dictionary<string, DParameter>());
         }
 
         public void Send(DCommand command, int timeout = 0, object userData = null)
