@@ -5,6 +5,8 @@ namespace BelvaNia
 {
     // The library's public types that follow ISettingsEvents (NotesSubset.cs holds those before it), sorted by name.
 
+    public delegate void InternalCommandExecutedDelegate(object sender, CommandExecutedEventArgs e);
+
     [ComVisible(true)]
     [Guid("20A4A6C9-8171-44C7-94B6-539C0EE51B18")]
     public interface IUnitEvent
