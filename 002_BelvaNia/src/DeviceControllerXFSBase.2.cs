@@ -16,7 +16,7 @@ namespace BelvaNia
             WFSCDM.WFSCDMCUINFO head;
             WFSCDM.WFSCDMCASHUNIT cashUnitRecord;
             WFSCDM.WFSCDMPHCU physicalUnitRecord;
-            Int32 intReturn = WFSConstants.WFS_SUCCESS;
+            Int32 intReturn = WFS.WFS_SUCCESS;
             uint infTimeOut = 60000;
             IntPtr ipResult = IntPtr.Zero;
             IntPtr ipCDMCUInfo = IntPtr.Zero;
@@ -121,8 +121,8 @@ namespace BelvaNia
                 if (ipCDMCUInfo != IntPtr.Zero && Marshal.ReadIntPtr(ipCDMCUInfo) != IntPtr.Zero)
                 {
                     executingService = hServiceCDM;
-                    if ((intReturn = WFS.WFSAsyncExecute(hServiceCDM, WFSCDM.WFS_CMD_CDM_SET_CASH_UNIT_INFO, ipCDMCUInfo, infTimeOut,
-                            wndHandle, ref executingRequest)) != WFSConstants.WFS_SUCCESS)
+                    if ((intReturn = WFS.WFSAsyncExecute(hServiceCDM, (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_SET_CASH_UNIT_INFO, ipCDMCUInfo, infTimeOut,
+                            wndHandle, ref executingRequest)) != WFS.WFS_SUCCESS)
                     {
                         FreePointers();
                         NotifyError("CDM", intReturn);
@@ -151,7 +151,7 @@ namespace BelvaNia
             listIPToFree = new List<IntPtr>();
             listIPToFree = new List<IntPtr>();
             WFSCDM.WFSCDMSTARTEX startArg = new WFSCDM.WFSCDMSTARTEX();
-            Int32 intReturn = WFSConstants.WFS_SUCCESS;
+            Int32 intReturn = WFS.WFS_SUCCESS;
             uint infTimeOut = 60000;
             IntPtr ipResult = IntPtr.Zero;
             startArg.fwExchangeType = 1;
@@ -162,11 +162,11 @@ namespace BelvaNia
             Marshal.StructureToPtr(startArg, ipCDMStart, true);
             listIPToFree.Add(ipCDMStart);
             executingService = hServiceCDM;
-            intReturn = WFS.WFSExecute(hServiceCDM, WFSCDM.WFS_CMD_CDM_START_EXCHANGE, ipCDMStart, infTimeOut, ref ipResult);
-            if (intReturn == WFSConstants.WFS_SUCCESS)
+            intReturn = WFS.WFSExecute(hServiceCDM, (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_START_EXCHANGE, ipCDMStart, infTimeOut, ref ipResult);
+            if (intReturn == WFS.WFS_SUCCESS)
             {
                 WFS.WFSRESULT wfsResult = (WFS.WFSRESULT)Marshal.PtrToStructure(ipResult, typeof(WFS.WFSRESULT));
-                if (wfsResult.hResult == WFSConstants.WFS_SUCCESS)
+                if (wfsResult.hResult == WFS.WFS_SUCCESS)
                 {
                     try
                     {
@@ -261,8 +261,8 @@ namespace BelvaNia
                         if (ipCDMCUInfo != IntPtr.Zero && Marshal.ReadIntPtr(ipCDMCUInfo) != IntPtr.Zero)
                         {
                             executingService = hServiceCDM;
-                            if ((intReturn = WFS.WFSExecute(hServiceCDM, WFSCDM.WFS_CMD_CDM_SET_CASH_UNIT_INFO, ipCDMCUInfo, infTimeOut, ref ipResult))
-                                != WFSConstants.WFS_SUCCESS)
+                            if ((intReturn = WFS.WFSExecute(hServiceCDM, (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_SET_CASH_UNIT_INFO, ipCDMCUInfo, infTimeOut, ref ipResult))
+                                != WFS.WFS_SUCCESS)
                             {
                                 FreePointers();
                                 NotifyError("CDM", intReturn);

@@ -1,4 +1,3 @@
-using BelvaNia.EventDispatcher;
 using System;
 using System.Collections.Generic;
 using System.Messaging;
@@ -23,7 +22,7 @@ namespace BelvaNia
             {
                 executingService = this.hServiceCIM;
 
-                if ((iStatus = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, 1395u, IntPtr.Zero, dwTimeout, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.ErrorCode.WFS_SUCCESS)
+                if ((iStatus = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, 1395u, IntPtr.Zero, dwTimeout, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     FreePointers();
                     NotifyError("CIM", iStatus);
@@ -59,11 +58,11 @@ namespace BelvaNia
 
             executingService = this.hServiceCIM;
 
-            if ((iStatus = WFSImplementation.WFS.WFSExecute(hServiceCIM, 1393u, ipDDStart, dwTimeout, ref ipResult)) == (int)WFS.ErrorCode.WFS_SUCCESS)
+            if ((iStatus = WFSImplementation.WFS.WFSExecute(hServiceCIM, 1393u, ipDDStart, dwTimeout, ref ipResult)) == (int)WFS.WFS_SUCCESS)
             {
-                if ((iStatus = WFSImplementation.WFS.WFSExecute(hServiceCIM, 1394u, IntPtr.Zero, dwTimeout, ref ipResult)) == (int)WFS.ErrorCode.WFS_SUCCESS)
+                if ((iStatus = WFSImplementation.WFS.WFSExecute(hServiceCIM, 1394u, IntPtr.Zero, dwTimeout, ref ipResult)) == (int)WFS.WFS_SUCCESS)
                 {
-                    if ((iStatus = WFSImplementation.WFS.WFSExecute(hServiceCIM, 1395u, IntPtr.Zero, dwTimeout, ref ipResult)) != (int)WFS.ErrorCode.WFS_SUCCESS)
+                    if ((iStatus = WFSImplementation.WFS.WFSExecute(hServiceCIM, 1395u, IntPtr.Zero, dwTimeout, ref ipResult)) != (int)WFS.WFS_SUCCESS)
                     {
                         NotifyError("CIM", iStatus);
                     }
@@ -87,7 +86,7 @@ namespace BelvaNia
 
             this.blCancellingLastCommand = true;
 
-            if ((iStatus = WFSImplementation.WFS.WFSCancelAsyncRequest(executingService, executingRequest)) != (int)WFSImplementation.WFS.ErrorCode.WFS_SUCCESS)
+            if ((iStatus = WFSImplementation.WFS.WFSCancelAsyncRequest(executingService, executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
             {
                 this.blCancellingLastCommand = false;
                 NotifyError(executingService == this.hServiceCDM ? "CDM" : "CIM", iStatus);
@@ -103,7 +102,7 @@ namespace BelvaNia
 
                 executingService = this.hServiceCIM;
 
-                if ((iStatus = WFSImplementation.WFS.WFSAsyncGetInfo(hServiceCIM, WFSCIM.WFS_INF_CIM_GETIOPORT, IntPtr.Zero, dwTimeout, wndHandle, ref executingRequest)) != (int)WFS.ErrorCode.WFS_SUCCESS)
+                if ((iStatus = WFSImplementation.WFS.WFSAsyncGetInfo(hServiceCIM, (uint)WFSCIM.CIMInfoCommands.WFS_INF_CIM_EXT_GET_IOPORT, IntPtr.Zero, dwTimeout, wndHandle, ref executingRequest)) != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", iStatus);
                     InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.GetIOPort, (uint)this.usLastError, true));
@@ -128,7 +127,7 @@ namespace BelvaNia
 
                 executingService = this.hServiceCIM;
 
-                if ((iStatus = WFSImplementation.WFS.WFSGetInfo(hServiceCIM, WFSCIM.WFS_INF_CIM_GETIOPORT, IntPtr.Zero, dwTimeout, ref ipResult)) != (int)WFS.ErrorCode.WFS_SUCCESS)
+                if ((iStatus = WFSImplementation.WFS.WFSGetInfo(hServiceCIM, (uint)WFSCIM.CIMInfoCommands.WFS_INF_CIM_EXT_GET_IOPORT, IntPtr.Zero, dwTimeout, ref ipResult)) != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", iStatus);
                 }
@@ -166,11 +165,11 @@ namespace BelvaNia
 
                 executingService = this.hServiceCIM;
 
-                if (WFSImplementation.WFS.WFSGetInfo(hServiceCIM, WFSCIM.WFS_INF_CIM_GETIOPORT, IntPtr.Zero, dwTimeout, ref ipResult) == (int)WFS.ErrorCode.WFS_SUCCESS)
+                if (WFSImplementation.WFS.WFSGetInfo(hServiceCIM, (uint)WFSCIM.CIMInfoCommands.WFS_INF_CIM_EXT_GET_IOPORT, IntPtr.Zero, dwTimeout, ref ipResult) == (int)WFS.WFS_SUCCESS)
                 {
                     WFSImplementation.WFS.WFSRESULT result = (WFSImplementation.WFS.WFSRESULT)Marshal.PtrToStructure(ipResult, typeof(WFSImplementation.WFS.WFSRESULT));
 
-                    if (result.hResult == (int)WFS.ErrorCode.WFS_SUCCESS)
+                    if (result.hResult == (int)WFS.WFS_SUCCESS)
                     {
                         this.wfsIOPortInfo = (WFSImplementation.WFSCIM.WFSCIMEXTGETIOPORT)Marshal.PtrToStructure(result.lpBuffer, typeof(WFSImplementation.WFSCIM.WFSCIMEXTGETIOPORT));
                     }
@@ -196,11 +195,11 @@ namespace BelvaNia
 
                 executingService = this.hServiceCIM;
 
-                if (WFSImplementation.WFS.WFSGetInfo(hServiceCIM, WFSCIM.WFS_INF_CIM_GETIOPORT, IntPtr.Zero, dwTimeout, ref ipResult) == (int)WFS.ErrorCode.WFS_SUCCESS)
+                if (WFSImplementation.WFS.WFSGetInfo(hServiceCIM, (uint)WFSCIM.CIMInfoCommands.WFS_INF_CIM_EXT_GET_IOPORT, IntPtr.Zero, dwTimeout, ref ipResult) == (int)WFS.WFS_SUCCESS)
                 {
                     WFSImplementation.WFS.WFSRESULT result = (WFSImplementation.WFS.WFSRESULT)Marshal.PtrToStructure(ipResult, typeof(WFSImplementation.WFS.WFSRESULT));
 
-                    if (result.hResult == (int)WFS.ErrorCode.WFS_SUCCESS)
+                    if (result.hResult == (int)WFS.WFS_SUCCESS)
                     {
                         this.wfsIOPortInfo = (WFSImplementation.WFSCIM.WFSCIMEXTGETIOPORT)Marshal.PtrToStructure(result.lpBuffer, typeof(WFSImplementation.WFSCIM.WFSCIMEXTGETIOPORT));
                     }
@@ -230,7 +229,7 @@ namespace BelvaNia
 
                 IntPtr ipResult = IntPtr.Zero;
 
-                if ((iStatus = WFSImplementation.WFS.WFSGetInfo(this.hServiceCIM, 1308u, IntPtr.Zero, dwTimeout, ref ipResult)) == (int)WFS.ErrorCode.WFS_SUCCESS)
+                if ((iStatus = WFSImplementation.WFS.WFSGetInfo(this.hServiceCIM, 1308u, IntPtr.Zero, dwTimeout, ref ipResult)) == (int)WFS.WFS_SUCCESS)
                 {
                     WFSImplementation.WFS.WFSRESULT result = (WFSImplementation.WFS.WFSRESULT)Marshal.PtrToStructure(ipResult, typeof(WFSImplementation.WFS.WFSRESULT));
                     P6SignatureData[] p6Info = ExtractCIMP6Info(result.lpBuffer, false);
@@ -244,7 +243,7 @@ namespace BelvaNia
                         WFSCIM.WFSCIMGETP6SIGNATURE p6Signature = new WFSCIM.WFSCIMGETP6SIGNATURE() { usLevel = usLevel, usIndex = usIndex };
                         Marshal.StructureToPtr(p6Signature, ipP6Signature, true);
 
-                        if ((iStatus = WFSImplementation.WFS.WFSGetInfo(this.hServiceCIM, 1309u, ipP6Signature, dwTimeout, ref ipResult)) == (int)WFS.ErrorCode.WFS_SUCCESS)
+                        if ((iStatus = WFSImplementation.WFS.WFSGetInfo(this.hServiceCIM, 1309u, ipP6Signature, dwTimeout, ref ipResult)) == (int)WFS.WFS_SUCCESS)
                         {
                             result = (WFSImplementation.WFS.WFSRESULT)Marshal.PtrToStructure(ipResult, typeof(WFSImplementation.WFS.WFSRESULT));
                             byte[][] p6Signatures = ExtractCIMP6Signature(result.lpBuffer, usIndex);
@@ -303,7 +302,7 @@ namespace BelvaNia
                 executingService = this.hServiceCIM;
                 this.p6Levels = levels;
 
-                if ((iStatus = WFSImplementation.WFS.WFSAsyncGetInfo(this.hServiceCIM, 1308u, IntPtr.Zero, dwTimeout, wndHandle, ref uiRequestId)) != (int)WFS.ErrorCode.WFS_SUCCESS)
+                if ((iStatus = WFSImplementation.WFS.WFSAsyncGetInfo(this.hServiceCIM, 1308u, IntPtr.Zero, dwTimeout, wndHandle, ref uiRequestId)) != (int)WFS.WFS_SUCCESS)
                 {
                     this.p6Levels = null;
                     NotifyError("CIM", iStatus);
@@ -334,7 +333,7 @@ namespace BelvaNia
                 WFSCIM.WFSCIMGETP6SIGNATURE p6Signature = new WFSCIM.WFSCIMGETP6SIGNATURE() { usLevel = usLevel, usIndex = usIndex };
                 Marshal.StructureToPtr(p6Signature, ipP6Signature, true);
 
-                if ((iStatus = WFSImplementation.WFS.WFSAsyncGetInfo(this.hServiceCIM, 1309u, ipP6Signature, dwTimeout, wndHandle, ref uiRequestId)) != (int)WFS.ErrorCode.WFS_SUCCESS)
+                if ((iStatus = WFSImplementation.WFS.WFSAsyncGetInfo(this.hServiceCIM, 1309u, ipP6Signature, dwTimeout, wndHandle, ref uiRequestId)) != (int)WFS.WFS_SUCCESS)
                 {
                     FreePointers();
 
@@ -377,14 +376,14 @@ namespace BelvaNia
 
                 if (blOpen)
                 {
-                    iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCIM, WFSCIM.WFS_CMD_CIM_OPEN_SHUTTER, ipShutterPosition, dwTimeout, wndHandle, ref executingRequest);
+                    iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCIM, (uint)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_OPEN_SHUTTER, ipShutterPosition, dwTimeout, wndHandle, ref executingRequest);
                 }
                 else
                 {
-                    iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCIM, WFSCIM.WFS_CMD_CIM_CLOSE_SHUTTER, ipShutterPosition, dwTimeout, wndHandle, ref executingRequest);
+                    iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCIM, (uint)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CLOSE_SHUTTER, ipShutterPosition, dwTimeout, wndHandle, ref executingRequest);
                 }
 
-                if (iStatus != (int)WFS.ErrorCode.WFS_SUCCESS)
+                if (iStatus != (int)WFS.WFS_SUCCESS)
                 {
                     FreePointers();
                     NotifyError("CIM", iStatus);
@@ -420,14 +419,14 @@ namespace BelvaNia
 
                 if (blOpen)
                 {
-                    iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCDM, WFSCDM.WFS_CMD_CDM_OPEN_SHUTTER, ipShutterPosition, dwTimeout, wndHandle, ref executingRequest);
+                    iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCDM, (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_OPEN_SHUTTER, ipShutterPosition, dwTimeout, wndHandle, ref executingRequest);
                 }
                 else
                 {
-                    iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCDM, WFSCDM.WFS_CMD_CDM_CLOSE_SHUTTER, ipShutterPosition, dwTimeout, wndHandle, ref executingRequest);
+                    iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCDM, (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_CLOSE_SHUTTER, ipShutterPosition, dwTimeout, wndHandle, ref executingRequest);
                 }
 
-                if (iStatus != (int)WFS.ErrorCode.WFS_SUCCESS)
+                if (iStatus != (int)WFS.WFS_SUCCESS)
                 {
                     FreePointers();
                     NotifyError("CDM", iStatus);
@@ -464,14 +463,14 @@ namespace BelvaNia
 
                 if (blOpen)
                 {
-                    iStatus = WFSImplementation.WFS.WFSExecute(this.hServiceCIM, WFSCIM.WFS_CMD_CIM_OPEN_SHUTTER, ipShutterPosition, dwTimeout, ref ipResult);
+                    iStatus = WFSImplementation.WFS.WFSExecute(this.hServiceCIM, (uint)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_OPEN_SHUTTER, ipShutterPosition, dwTimeout, ref ipResult);
                 }
                 else
                 {
-                    iStatus = WFSImplementation.WFS.WFSExecute(this.hServiceCIM, WFSCIM.WFS_CMD_CIM_CLOSE_SHUTTER, ipShutterPosition, dwTimeout, ref ipResult);
+                    iStatus = WFSImplementation.WFS.WFSExecute(this.hServiceCIM, (uint)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CLOSE_SHUTTER, ipShutterPosition, dwTimeout, ref ipResult);
                 }
 
-                if (iStatus != (int)WFS.ErrorCode.WFS_SUCCESS)
+                if (iStatus != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", iStatus);
                 }
@@ -509,14 +508,14 @@ namespace BelvaNia
 
                 if (blOpen)
                 {
-                    iStatus = WFSImplementation.WFS.WFSExecute(this.hServiceCDM, WFSCDM.WFS_CMD_CDM_OPEN_SHUTTER, ipShutterPosition, dwTimeout, ref ipResult);
+                    iStatus = WFSImplementation.WFS.WFSExecute(this.hServiceCDM, (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_OPEN_SHUTTER, ipShutterPosition, dwTimeout, ref ipResult);
                 }
                 else
                 {
-                    iStatus = WFSImplementation.WFS.WFSExecute(this.hServiceCDM, WFSCDM.WFS_CMD_CDM_CLOSE_SHUTTER, ipShutterPosition, dwTimeout, ref ipResult);
+                    iStatus = WFSImplementation.WFS.WFSExecute(this.hServiceCDM, (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_CLOSE_SHUTTER, ipShutterPosition, dwTimeout, ref ipResult);
                 }
 
-                if (iStatus != (int)WFS.ErrorCode.WFS_SUCCESS)
+                if (iStatus != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CDM", iStatus);
                 }
@@ -556,7 +555,7 @@ namespace BelvaNia
 
             executingService = this.hServiceCIM;
 
-            if ((iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCIM, 1310u, ipCashInStart, dwTimeout, wndHandle, ref executingRequest)) != (int)WFS.ErrorCode.WFS_SUCCESS)
+            if ((iStatus = WFSImplementation.WFS.WFSAsyncExecute(this.hServiceCIM, 1310u, ipCashInStart, dwTimeout, wndHandle, ref executingRequest)) != (int)WFS.WFS_SUCCESS)
             {
                 FreePointers();
                 NotifyError("CIM", iStatus);

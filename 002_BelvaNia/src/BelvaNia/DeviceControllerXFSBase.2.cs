@@ -6,28 +6,12 @@ using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Text;
+using WFSImplementation;
 
 namespace BelvaNia
 {
 	abstract partial class DeviceControllerXFSBase : DeviceControllerBase
 	{
-		#region Properties
-		protected object pelverexSettings;
-		protected UInt16 hServiceCIM;
-		protected UInt16 hServiceCDM;
-		protected CommandType executingCommand;
-		protected UInt16 executingService = NO_SERVICE;
-		protected UInt32 executingRequest = NO_REQUEST;
-		protected UInt16 usLastError = (UInt16)ErrorCodes.WFS_SUCCESS;
-		protected List<IntPtr> listIPToFree = new List<IntPtr>();
-		protected List<KeyValuePair<CashUnitPosition, WFSImplementation.WFSCIM.WFSCIMNOTENUMBER[]>> cuNoteIDs = new List<KeyValuePair<CashUnitPosition, WFSImplementation.WFSCIM.WFSCIMNOTENUMBER[]>>();
-		protected WFSImplementation.WFSCIM.WFSCIMNOTETYPE[] bankNotes;
-		protected List<CashUnit> cashUnitsGet = new List<CashUnit>();
-		protected SupportedModel model;
-		protected string strLastError = Resources.ERROR_SUCCESS;
-		protected IntPtr wndHandle;
-		#endregion
-
 		#region CIM Internal methods
 		protected void ServiceSetCIMCashUnits(CashUnit[] availableUnits)
 		{
@@ -39,7 +23,7 @@ namespace BelvaNia
 			uint timeOut = 60000;
 			IntPtr pResult = IntPtr.Zero;
 
-			wfsCIMStartExStr.fwExchangeType = Convert.ToUInt16(WFSInterfaceRequests.WFS_START_FULL_EXCHANGE);
+			wfsCIMStartExStr.fwExchangeType = Convert.ToUInt16(WFSCIM.WFS_CIM_EXCHANGE_TYPE.WFS_CIM_EXBYHAND);
 			wfsCIMStartExStr.usTellerID = 0;
 			wfsCIMStartExStr.usCount = 0;
 			wfsCIMStartExStr.lpusCUNumList = 0;
@@ -52,12 +36,12 @@ namespace BelvaNia
 			listIPToFree.Add(ip);
 
 			executingService = hServiceCIM;
-			rc = (int)WFSImplementation.WFS.WFSExecute(hServiceCIM, (UInt16)WFSInterfaceRequests.WFS_CMD_CIM_START_EXCHANGE, ip, timeOut, ref pResult);
+			rc = (int)WFSImplementation.WFS.WFSExecute(hServiceCIM, (UInt16)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_START_EXCHANGE, ip, timeOut, ref pResult);
 
-			if (rc == (int)ErrorCodes.WFS_SUCCESS)
+			if (rc == (int)WFS.WFS_SUCCESS)
 			{
 				WFSImplementation.WFS.WFSRESULT wfsCIMStartExResult = (WFSImplementation.WFS.WFSRESULT)Marshal.PtrToStructure(pResult, typeof(WFSImplementation.WFS.WFSRESULT));
-				if (wfsCIMStartExResult.hResult == (int)ErrorCodes.WFS_SUCCESS)
+				if (wfsCIMStartExResult.hResult == (int)WFS.WFS_SUCCESS)
 				{
 					this.ExtractCIMCashUnitNoteIDs(wfsCIMStartExResult.lpBuffer);
 					WFSImplementation.WFS.WFSFreeResult(pResult);
@@ -77,7 +61,7 @@ namespace BelvaNia
 
 					try
 					{
-						var activeCashUnits = availableUnits.Where(c => c.Active == true).ToList();
+						var activeCashUnits = availableUnits.Where(c => c.Mode != CashUnitMode.None).ToList();
 						ushort UShortCounter = 0;
 
 						foreach (var unitToConfigInfo in activeCashUnits)
@@ -85,8 +69,8 @@ namespace BelvaNia
 							if (configuredCUs.Contains(unitToConfigInfo))
 								continue;
 
-							List<CashUnit> cashUnitsToConfig = (((dynamic)pelverexSettings).OneLogicalPerPhysical == 0 ? activeCashUnits.Where(c => c.Currency == unitToConfigInfo.Currency && c.Denomination == unitToConfigInfo.Denomination) :
-								activeCashUnits.Where(c => c.Currency == unitToConfigInfo.Currency && c.Denomination == unitToConfigInfo.Denomination && c.Position == unitToConfigInfo.Position)).ToList();
+							List<CashUnit> cashUnitsToConfig = (((dynamic)pelverexSettings).OneLogicalPerPhysical == 0 ? activeCashUnits.Where(c => c.Currency.CurrencyCode == unitToConfigInfo.Currency.CurrencyCode && c.Currency.Denomination == unitToConfigInfo.Currency.Denomination) :
+								activeCashUnits.Where(c => c.Currency.CurrencyCode == unitToConfigInfo.Currency.CurrencyCode && c.Currency.Denomination == unitToConfigInfo.Currency.Denomination && c.Position == unitToConfigInfo.Position)).ToList();
 
 							List<CashUnitPosition> phisicalUnitPositionPerLogical = cashUnitsToConfig.Select(x => x.Position).ToList();
 
@@ -145,18 +129,18 @@ namespace BelvaNia
 							cashUnitInfo.ulCashInCount = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.Count).Sum();
 							cashUnitInfo.ulDispensedCount = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.DispensedCount).Sum();
 							cashUnitInfo.ulInitialCount = unitToConfigInfo.InitialCount;
-							cashUnitInfo.ulMinimum = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.MinimumCount).Max();
+							cashUnitInfo.ulMinimum = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.LowLimitCount).Max();
 							cashUnitInfo.ulMaximum = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.MaximumCount).Sum();
 							cashUnitInfo.ulPresentedCount = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.PresentedCount).Sum();
-							cashUnitInfo.ulRejectCount = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.MinimumCount).Sum();
-							cashUnitInfo.ulRetractedCount = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.RetractCount).Sum();
+							cashUnitInfo.ulRejectCount = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.RejectCount).Sum();
+							cashUnitInfo.ulRetractedCount = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.RetractedCount).Sum();
 							cashUnitInfo.bAppLock = Convert.ToInt32(false);
 							cashUnitInfo.cUnitID = new byte[5];  // hardcode UnitID
 							cashUnitInfo.cCurrencyID = string.IsNullOrEmpty(unitToConfigInfo.Currency.CurrencyCode) ? new byte[3] { 0x20, 0x20, 0x20 } : Encoding.ASCII.GetBytes(unitToConfigInfo.Currency.CurrencyCode);
 							cashUnitInfo.usNumber = (UInt16)(UShortCounter + 1);
 							cashUnitInfo.ulValues = (uint)unitToConfigInfo.Currency.Denomination;
-							cashUnitInfo.ulCount = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.LogicalCashUnitCount).Sum();
-							cashUnitInfo.usStatus = Convert.ToUInt16(WFSCIMStatus.WFS_CIM_STATCUOK);
+							cashUnitInfo.ulCount = (uint)cashUnitsToConfig.Select<CashUnit, float>(u => u.Count).Sum();
+							cashUnitInfo.usStatus = Convert.ToUInt16(WFSCIM.WFS_CIM_STATE.WFS_CIM_STATCUOK);
 							cashUnitInfo.lpszExtra = IntPtr.Zero;
 							cashUnitInfo.lpszCashUnitName = IntPtr.Zero;
 							cashUnitInfo.usNumPhysicalCUs = (ushort)cashUnitsToConfig.Count;
@@ -181,7 +165,7 @@ namespace BelvaNia
 								listIPToFree.Add(pUnitPositionName);
 								physicalCashUnitInfo.lpPhysicalPositionName = pUnitPositionName;
 								physicalCashUnitInfo.ulCount = physUnit.Count;
-								physicalCashUnitInfo.usPStatus = Convert.ToUInt16(WFSCIMStatus.WFS_CIM_PSOK);
+								physicalCashUnitInfo.usPStatus = Convert.ToUInt16(WFSCIM.WFS_CIM_STATE.WFS_CIM_STATCUOK);
 								physicalCashUnitInfo.lpszExtra = IntPtr.Zero;
 								physicalCashUnitInfo.cUnitID = pUnitID;
 
@@ -227,7 +211,7 @@ namespace BelvaNia
 						if (iPtrCashUnitStruct != IntPtr.Zero && Marshal.ReadIntPtr(iPtrCashUnitStruct) != IntPtr.Zero)
 						{
 							executingService = hServiceCIM;
-							if ((rc = (int)WFSImplementation.WFS.WFSExecute(hServiceCIM, (UInt16)WFSInterfaceRequests.WFS_CMD_CIM_END_EXCHANGE, iPtrCashUnitStruct, timeOut, ref pResult)) != (int)ErrorCodes.WFS_SUCCESS)
+							if ((rc = (int)WFSImplementation.WFS.WFSExecute(hServiceCIM, (UInt16)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_END_EXCHANGE, iPtrCashUnitStruct, timeOut, ref pResult)) != (int)WFS.WFS_SUCCESS)
 							{
 								FreePointers();
 								NotifyError("CIM", rc);
@@ -301,14 +285,14 @@ namespace BelvaNia
 
 						if (blAsync)
 						{
-							rc = (int)WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (UInt16)WFSInterfaceRequests.WFS_CMD_CDM_EXT_MINISELFAUDIT, ptrExtCount2, timeOut, wndHandle, ref executingRequest);
+							rc = (int)WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (UInt16)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_EXT_COUNT2, ptrExtCount2, timeOut, wndHandle, ref executingRequest);
 						}
 						else
 						{
-							rc = (int)WFSImplementation.WFS.WFSExecute(hServiceCDM, (UInt16)WFSInterfaceRequests.WFS_CMD_CDM_EXT_MINISELFAUDIT, ptrExtCount2, timeOut, ref pResult);
+							rc = (int)WFSImplementation.WFS.WFSExecute(hServiceCDM, (UInt16)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_EXT_COUNT2, ptrExtCount2, timeOut, ref pResult);
 						}
 
-						if (rc != (int)ErrorCodes.WFS_SUCCESS)
+						if (rc != (int)WFS.WFS_SUCCESS)
 						{
 							WFSImplementation.WFS.WFSFreeResult(pResult);
 							NotifyError("CDM", rc);
@@ -348,8 +332,8 @@ namespace BelvaNia
 			try
 			{
 				WFSImplementation.WFSCDM.WFSCDMRETRACT wfsRetractStruct = new WFSImplementation.WFSCDM.WFSCDMRETRACT();
-				wfsRetractStruct.fwOutputPosition = Convert.ToUInt16(WFSCDMPositionEnum.WFS_CDM_POSFRONT);
-				wfsRetractStruct.usRetractArea = (ushort)((model == SupportedModel.G730_SP || model == SupportedModel.G960_SP) ? (int)WFSCDMCashOutLocation.WFS_CDM_RTCASHOUT : (int)WFSCDMRetractAreaEnum.WFS_CDM_RA_RETRACT);
+				wfsRetractStruct.fwOutputPosition = Convert.ToUInt16(WFS_CDM_POSITION.WFS_CDM_POSFRONT);
+				wfsRetractStruct.usRetractArea = (ushort)((model == SupportedModel.G730_SP || model == SupportedModel.G960_SP) ? (int)WFSCDM.WFS_CDM_RETRACT_AREAS.WFS_CDM_RA_ITEMCASSETTE : (int)WFSCDM.WFS_CDM_RETRACT_AREAS.WFS_CDM_RA_RETRACT);
 
 				//alocando memória para a estrutura de retract a ser enviada
 				IntPtr iPtrRetractStruct = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WFSImplementation.WFSCDM.WFSCDMRETRACT)));
@@ -362,7 +346,7 @@ namespace BelvaNia
 					int rc = 0;
 
 					//PELVEREX Async command execution
-					if ((rc = (int)WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (UInt16)WFSInterfaceRequests.WFS_CMD_CDM_RETRACT, iPtrRetractStruct, timeOut, wndHandle, ref executingRequest)) != (int)ErrorCodes.WFS_SUCCESS)
+					if ((rc = (int)WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (UInt16)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_RETRACT, iPtrRetractStruct, timeOut, wndHandle, ref executingRequest)) != (int)WFS.WFS_SUCCESS)
 					{
 						FreePointers();
 						NotifyError("CDM", rc);

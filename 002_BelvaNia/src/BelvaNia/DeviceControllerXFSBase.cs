@@ -62,7 +62,7 @@ namespace BelvaNia
 
         protected string strImageFolderPath = string.Empty;
         protected UInt16 usLastError = 0;
-        protected string strLastError = string.Empty;
+        protected string strLastError = Resources.ERROR_SUCCESS;
 
         protected string strLogPath = string.Empty;
 
@@ -82,7 +82,7 @@ namespace BelvaNia
 
         protected List<KeyValuePair<CashUnitPosition, UInt32>> cuInOperation;
 
-        protected List<KeyValuePair<CashUnitPosition, WFSCIM.WFSCIMNOTENUMBER[]>> cuNoteIDs;
+        protected List<KeyValuePair<CashUnitPosition, WFSCIM.WFSCIMNOTENUMBER[]>> cuNoteIDs = new List<KeyValuePair<CashUnitPosition, WFSCIM.WFSCIMNOTENUMBER[]>>();
 
         protected IntPtr wndHandle = IntPtr.Zero;
 
@@ -100,7 +100,7 @@ namespace BelvaNia
         protected List<WFSCIM.WFSCIMP6INFO> p6Infos;
         protected List<byte[]> p6Images;
 
-        protected List<CashUnit> cashUnitsGet;
+        protected List<CashUnit> cashUnitsGet = new List<CashUnit>();
 
         protected bool blSelfAuditStarted = false;
         protected bool blSelfAuditCountNotesFromSrc = true;
@@ -354,7 +354,7 @@ namespace BelvaNia
                 else
                 {
                     usLastError = 1033;
-                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((UInt32)usLastError, string.Empty, 0));
+                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)usLastError, string.Empty, 0));
                     InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.RejectCash, (UInt32)usLastError, blAsync));
                 }
             }
@@ -404,7 +404,7 @@ namespace BelvaNia
                 else
                 {
                     usLastError = 1033;
-                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((UInt32)usLastError, string.Empty, 0));
+                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)usLastError, string.Empty, 0));
                     InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.RetractCash, (UInt32)usLastError, blAsync));
                 }
             }
@@ -446,7 +446,7 @@ namespace BelvaNia
                 else
                 {
                     usLastError = 1033;
-                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((UInt32)usLastError, string.Empty, 0));
+                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)usLastError, string.Empty, 0));
                     InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.PresentCash, (UInt32)usLastError, blAsync));
                 }
             }

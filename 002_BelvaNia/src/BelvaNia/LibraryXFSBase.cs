@@ -6,8 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using CommonTypesXFSNET;
-using DLib;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Reflection;
@@ -38,7 +36,7 @@ namespace BelvaNia
 
             //Check for existing cash units with this position name
 
-            iResult = WFSImplementation.WFS.WFSGetInfo(hServiceCDM, WFSImplementation.WFSConstants.WFS_INF_CDM_CASH_UNIT_INFO, IntPtr.Zero, dwTimeOut, ref ipWFSResult);
+            iResult = WFSImplementation.WFS.WFSGetInfo(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMInfoCommands.WFS_INF_CDM_CASH_UNIT_INFO, IntPtr.Zero, dwTimeOut, ref ipWFSResult);
             if (ipWFSResult != IntPtr.Zero) { WFSResult = (WFSImplementation.WFS.WFSRESULT)System.Runtime.InteropServices.Marshal.PtrToStructure(ipWFSResult, typeof(WFSImplementation.WFS.WFSRESULT)); }
 
             if (iResult == 0 && WFSResult.hResult == 0)
@@ -278,7 +276,7 @@ namespace BelvaNia
 
             //Check for existing cash units with this position name
 
-            iResult = WFSImplementation.WFS.WFSGetInfo(hServiceCDM, WFSImplementation.WFSConstants.WFS_INF_CDM_CASH_UNIT_INFO, IntPtr.Zero, dwTimeOut, ref ipWFSResult);
+            iResult = WFSImplementation.WFS.WFSGetInfo(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMInfoCommands.WFS_INF_CDM_CASH_UNIT_INFO, IntPtr.Zero, dwTimeOut, ref ipWFSResult);
             if (ipWFSResult != IntPtr.Zero) { WFSResult = (WFSImplementation.WFS.WFSRESULT)System.Runtime.InteropServices.Marshal.PtrToStructure(ipWFSResult, typeof(WFSImplementation.WFS.WFSRESULT)); }
 
             if (iResult == 0 && WFSResult.hResult == 0)

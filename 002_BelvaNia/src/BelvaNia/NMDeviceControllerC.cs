@@ -12,7 +12,6 @@ using System.Management;
 using System.IO.Compression;
 
 
-using eg = NMGlobalization.ErrorsGlobalizer;
 
 namespace BelvaNia
 {
@@ -71,11 +70,11 @@ namespace BelvaNia
 
                     if (blAsync)
                     {
-                        iReturnCode = WFS.WFSAsyncExecute(hServiceCIM, 1376u, ip, uiTimeout, wndHandle, out executingRequest);
+                        iReturnCode = WFS.WFSAsyncExecute(hServiceCIM, 1376u, ip, uiTimeout, wndHandle, ref executingRequest);
                     }
                     else
                     {
-                        iReturnCode = WFS.WFSExecute(hServiceCIM, 1376u, ip, uiTimeout, out res);
+                        iReturnCode = WFS.WFSExecute(hServiceCIM, 1376u, ip, uiTimeout, ref res);
                     }
 
                     if (blAsync && (iReturnCode == 0))
@@ -115,7 +114,7 @@ namespace BelvaNia
             {
                 FreePointers();
 
-                usLastError = (ushort)ErrorType.SelfAudit;
+                usLastError = ERROR_SELF_AUDIT;
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, ex.Message));
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.SelfAudit, (uint)usLastError, true));
@@ -170,11 +169,11 @@ namespace BelvaNia
 
                     if (blAsync)
                     {
-                        iReturnCode = WFS.WFSAsyncExecute(hServiceCIM, 1352u, ip, uiTimeout, wndHandle, out executingRequest);
+                        iReturnCode = WFS.WFSAsyncExecute(hServiceCIM, 1352u, ip, uiTimeout, wndHandle, ref executingRequest);
                     }
                     else
                     {
-                        iReturnCode = WFS.WFSExecute(hServiceCIM, 1352u, ip, uiTimeout, out res);
+                        iReturnCode = WFS.WFSExecute(hServiceCIM, 1352u, ip, uiTimeout, ref res);
                     }
 
                     if (blAsync && (iReturnCode == 0))
@@ -214,7 +213,7 @@ namespace BelvaNia
             {
                 FreePointers();
 
-                usLastError = (ushort)ErrorType.SelfAudit;
+                usLastError = ERROR_SELF_AUDIT;
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, ex.Message));
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.SelfAudit, (uint)usLastError, true));
@@ -280,7 +279,7 @@ namespace BelvaNia
 
                         Marshal.StructureToPtr(cim, ip, true);
 
-                        iReturnCode = WFS.WFSAsyncExecute(hServiceCIM, 1376u, ip, dwTimeOut, wndHandle, out executingRequest);
+                        iReturnCode = WFS.WFSAsyncExecute(hServiceCIM, 1376u, ip, dwTimeOut, wndHandle, ref executingRequest);
 
                         if (iReturnCode != 0)
                         {
@@ -306,7 +305,7 @@ namespace BelvaNia
             {
                 FreePointers();
 
-                usLastError = (ushort)ErrorType.Generic;
+                usLastError = ERROR_COMMAND_PROCESS;
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError));
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(cmd, (uint)usLastError, true));
@@ -373,7 +372,7 @@ namespace BelvaNia
 
                             Marshal.StructureToPtr(cim, ip, true);
 
-                            iReturnCode = WFS.WFSExecute(hServiceCIM, 1376u, ip, dwTimeOut, out ipCIMRes);
+                            iReturnCode = WFS.WFSExecute(hServiceCIM, 1376u, ip, dwTimeOut, ref ipCIMRes);
 
                             if (iReturnCode != 0)
                             {
@@ -402,7 +401,7 @@ namespace BelvaNia
             {
                 FreePointers();
 
-                usLastError = (ushort)ErrorType.Generic;
+                usLastError = ERROR_COMMAND_PROCESS;
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError));
             }
@@ -416,7 +415,7 @@ namespace BelvaNia
             {
                 WFS.WFSSYSEDEVICESTATUS dStatus = (WFS.WFSSYSEDEVICESTATUS)Marshal.PtrToStructure(ipCDMSTATUS, typeof(WFS.WFSSYSEDEVICESTATUS));
 
-                strStatus = ((WFS_DEVICE_STATE)dStatus.dwStatus).ToString();
+                strStatus = ((WFS.WFS_DEVICE_STATE)dStatus.dwStatus).ToString();
                 deviceState.Status.Status = strStatus;
             }
 
@@ -437,7 +436,7 @@ namespace BelvaNia
                 strCassetteRegister2 = Utilities.ReadProperty(split, "Cassette register2");              
 
                 state.Name = Utilities.ReadProperty(split, "Device");
-                state.Status.Status = Enum.Parse(typeof(WFS_DEVICE_STATE), cdmstat.fwDevice.ToString()).ToString();
+                state.Status.Status = Enum.Parse(typeof(WFS.WFS_DEVICE_STATE), cdmstat.fwDevice.ToString()).ToString();
                 state.Status.DevicePosition = Enum.Parse(typeof(WFSCDM.WFS_CDM_DEVICE_POS), cdmstat.wDevicePosition.ToString()).ToString();
                 state.Status.SafeDoor = Enum.Parse(typeof(WFS_SAFE_DOOR), cdmstat.fwSafeDoor.ToString()).ToString();
                 state.Status.Dispenser = Enum.Parse(typeof(WFS_DISPENSER), cdmstat.fwDispenser.ToString()).ToString();

@@ -197,7 +197,8 @@ namespace BelvaNia
         Full = 0x01,
         High = 0x02,
         Low = 0x03,
-        Empty = 0x04
+        Empty = 0x04,
+        Unknown = 0xFF
     }
 
     [Serializable]
@@ -289,11 +290,13 @@ namespace BelvaNia
     public enum CashUnitStatus
     {
         OK = (int)CassetteStatus.OK,
+        Ok = OK,
         Inoperational = (int)CassetteStatus.Inoperational,
         Missing = (int)CassetteStatus.Missing,
         ValueUnavailable = (int)CassetteStatus.ValueUnavailable,
         ReferenceUnavailable = (int)CassetteStatus.ReferenceUnavailable,
-        Manipulated = (int)CassetteStatus.Manipulated
+        Manipulated = (int)CassetteStatus.Manipulated,
+        Unknown = 0xFF
     }
 
     internal enum CassetteStatus
@@ -318,6 +321,10 @@ namespace BelvaNia
     public enum CommandType : ulong
     {
         None = 0x0000000000000000,
+        NONE = None,
+        NA = None,
+        Idle = None,
+        NoCommand = None,
         Connect = 0x0000000000000001,
         Disconnect = 0x0000000000000002,
         Reconnect = 0x0000000000000004,
@@ -371,6 +378,8 @@ namespace BelvaNia
     [Guid("F172CC9C-211F-4C92-BF93-1C4AFB792931")]
     public enum ControllerDeviceType
     {
+        None = 0x00,
+        NotSet = None,
         Bill = 0x01,
         Coin = 0x02
     }
@@ -515,7 +524,10 @@ namespace BelvaNia
     {
         Service,
         User,
-        System
+        System,
+        ServiceEvent = Service,
+        UserEvent = User,
+        SystemEvent = System
     }
 
     [Serializable]

@@ -17,7 +17,7 @@ namespace BelvaNia
             List<String> returnMessage = new List<string>();
             try
             {
-                returnMessage.Add(string.Format("hResult = {0}", (WFSImplementation.WFS_CALL_ERROR)wfsResult.hResult));
+                returnMessage.Add(string.Format("hResult = {0}", (WFSImplementation.WFS.WFS_CALL_ERROR)wfsResult.hResult));
                 returnMessage.Add(string.Format("hService = {0}", wfsResult.hService));
                 returnMessage.Add(string.Format("RequestID = {0}", wfsResult.RequestID));
                 strTimestamp = string.Format("{0}/{1:D2}/{2:D2} {3:D2}:{4:D2}:{5:D2}.{6:D3}", wfsResult.tsTimestamp.wYear, wfsResult.tsTimestamp.wMonth, wfsResult.tsTimestamp.wDay, wfsResult.tsTimestamp.wHour, wfsResult.tsTimestamp.wMinute, wfsResult.tsTimestamp.wSecond, wfsResult.tsTimestamp.wMilliseconds);
@@ -80,7 +80,7 @@ namespace BelvaNia
                     WFSImplementation.WFSCIM.WFSCIMSTATUS status = Utilities.BytesToStructure<WFSImplementation.WFSCIM.WFSCIMSTATUS>(data, 0);
                     bool isWFSCIMSTATUS_EX = Enum.IsDefined(typeof(WFSImplementation.WFSCIM.WFS_CIM_DEVICE_POSITION), (int)status.wDevicePosition);
                     returnMessage.Add(string.Empty);
-                    returnMessage.Add(String.Format("fwDevice = {0}", (WFSImplementation.WFS_DEVICE_STATE)status.fwDevice));
+                    returnMessage.Add(String.Format("fwDevice = {0}", (WFSImplementation.WFS.WFS_DEVICE_STATE)status.fwDevice));
                     returnMessage.Add(String.Format("fwSafeDoor = {0}", (WFSImplementation.WFSCIM.WFS_CIM_SAFE_DOOR_STATUS)status.fwSafeDoor));
                     returnMessage.Add(String.Format("fwAcceptor = {0}", (WFSImplementation.WFSCIM.WFS_CIM_ACCEPTOR_STATUS)status.fwAcceptor));
                     returnMessage.Add(String.Format("fwIntermediateStacker = {0}", (WFSImplementation.WFSCIM.WFS_CIM_IM_STACKER_STATUS)status.fwIntermediateStacker));
@@ -323,7 +323,7 @@ namespace BelvaNia
                 case WFSImplementation.WFSCDM.CDMInfoCommands.WFS_INF_CDM_STATUS:
                     WFSImplementation.WFSCDM.WFSCDMSTATUS cdmstatus = Utilities.BytesToStructure<WFSImplementation.WFSCDM.WFSCDMSTATUS>(data, 0);
                     returnMessage.Add(string.Empty);
-                    returnMessage.Add(String.Format("fwDevice = {0}", (WFSImplementation.WFS_DEVICE_STATE)cdmstatus.fwDevice));
+                    returnMessage.Add(String.Format("fwDevice = {0}", (WFSImplementation.WFS.WFS_DEVICE_STATE)cdmstatus.fwDevice));
                     returnMessage.Add(String.Format("fwSafeDoor = {0}", (WFSImplementation.WFS_SAFE_DOOR)cdmstatus.fwSafeDoor));
                     returnMessage.Add(String.Format("fwDispenser = {0}", (WFSImplementation.WFS_DISPENSER)cdmstatus.fwDispenser));
                     returnMessage.Add(String.Format("fwIntermediateStacker = {0}", (WFSImplementation.WFSCDM.WFS_CDM_IM_STACKER)cdmstatus.fwIntermediateStacker));

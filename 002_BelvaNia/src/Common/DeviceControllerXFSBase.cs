@@ -83,7 +83,7 @@ namespace BelvaNia {
                                                 || sOutFormat.sEntryType == 7 && strServiceType.Equals("CDM") && Enum.IsDefined(typeof(WFSImplementation.WFSCDM.CDMInfoCommands), (int)sOutFormat.wfsResult.dwCommandCode)
                                                 || sOutFormat.sEntryType == 8 && Enum.IsDefined(typeof(WFSImplementation.WFSCDM.CDMExecuteCommands), (int)sOutFormat.wfsResult.dwCommandCode)) {
 
-                                                if(sOutFormat.wfsResult.hResult != (int)WFSImplementation.WFS_CALL_ERROR.WFS_SUCCESS) {
+                                                if(sOutFormat.wfsResult.hResult != (int)WFSImplementation.WFS.WFS_CALL_ERROR.WFS_SUCCESS) {
                                                     bCheckString = new byte[EOR.Length];
                                                     int iDataSize = (int)sOutFormat.uiDataSize;
                                                     iDataSize -= Marshal.SizeOf<WFSImplementation.WFS.WFSRESULT>(sOutFormat.wfsResult);
@@ -158,9 +158,9 @@ namespace BelvaNia {
                 GetServiceErrorCode(strService, wResult.tsTimestamp);
 
                 // コール戻り値取得
-                if(Enum.IsDefined(typeof(WFSImplementation.WFS_CALL_ERROR), wResult.hResult)) {
+                if(Enum.IsDefined(typeof(WFSImplementation.WFS.WFS_CALL_ERROR), wResult.hResult)) {
                     strLastError = (strLastError.Equals(string.Empty)) ?
-                        string.Format("{0}", (WFSImplementation.WFS_CALL_ERROR)wResult.hResult) : string.Format("{0} {1}", strLastError, (WFSImplementation.WFS_CALL_ERROR)wResult.hResult);
+                        string.Format("{0}", (WFSImplementation.WFS.WFS_CALL_ERROR)wResult.hResult) : string.Format("{0} {1}", strLastError, (WFSImplementation.WFS.WFS_CALL_ERROR)wResult.hResult);
                 }
             } catch {
             }
@@ -186,7 +186,7 @@ namespace BelvaNia {
 
                 // コール戻り値取得
                 strLastError = (strLastError.Equals(string.Empty)) ?
-                    string.Format("{0}", (WFSImplementation.WFS_CALL_ERROR)iCallResult) : string.Format("{0} {1}", strLastError, (WFSImplementation.WFS_CALL_ERROR)iCallResult);
+                    string.Format("{0}", (WFSImplementation.WFS.WFS_CALL_ERROR)iCallResult) : string.Format("{0} {1}", strLastError, (WFSImplementation.WFS.WFS_CALL_ERROR)iCallResult);
             } catch {
             }
 

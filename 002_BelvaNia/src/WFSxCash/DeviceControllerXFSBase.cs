@@ -1,13 +1,13 @@
-using BelvaNia.WFSImplementation;
+using WFSImplementation;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using static BelvaNia.WFSImplementation.WFSCIM;
-using static BelvaNia.WFSImplementation.WFSCDM;
-using static BelvaNia.WFSImplementation.WFS;
+using static WFSImplementation.WFSCIM;
+using static WFSImplementation.WFSCDM;
+using static WFSImplementation.WFS;
 
 namespace BelvaNia
 {
@@ -82,7 +82,7 @@ namespace BelvaNia
                             {
                                 c.Status = DecodeUnitStatus(unit.usPStatus);
                             }
-                            if(c.Capacity == CashUnitCapacity.Unknown)
+                            if(c.Capacity == CashUnitCapacityStatus.Unknown)
                             {
                                 c.Capacity = DecodeUnitCapacityStatus(unit.usPStatus);
                             }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
-using DLib;
 using System.Windows.Forms;
 
 namespace BelvaNia

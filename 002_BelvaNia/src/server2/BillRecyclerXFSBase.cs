@@ -156,7 +156,7 @@ namespace BelvaNia
                         FreePointers();
                         executingReconnect = false;
 
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             NotifyError("CIM", res);
                             InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.Connect, (uint)usLastError));
@@ -172,7 +172,7 @@ namespace BelvaNia
                     else if (res.hService == hServiceCDM)
                     {
                         FreePointers();
-                        if (res.hResult == (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult == (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             hServiceCDM = res.hService;
                             RegisterForEvents(hServiceCDM, true, true);
@@ -197,7 +197,7 @@ namespace BelvaNia
                         hServiceCIM = 0;
                         pAppIDCIM = IntPtr.Zero;
                         bankNotes = null;
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", res);
                         
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.Disconnect, (uint)usLastError));
@@ -209,7 +209,7 @@ namespace BelvaNia
                     {
                         hServiceCDM = 0;
                         pAppIDCDM = IntPtr.Zero;
-                        if (res.hResult == (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult == (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             if (hServiceCIM != 0)
                                 ServiceAsyncClose(hServiceCIM, "CIM");
@@ -272,7 +272,7 @@ namespace BelvaNia
 
                     case 1303: //WFS_INF_CIM_CASH_UNIT_INFO
                         #region WFS_INF_CIM_CASH_UNIT_INFO
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", res);
 
                         ExtractCIMCashUnits(res.lpBuffer, ref cashUnitsGet);
@@ -282,7 +282,7 @@ namespace BelvaNia
                     #endregion
                     case 1301: //WFS_INF_CIM_STATUS
                         #region WFS_INF_CIM_STATUS
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CIM", res);
@@ -305,7 +305,7 @@ namespace BelvaNia
                     #endregion
                     case 1302: // WFS_INF_CIM_CAPABILITIES
                         #region WFS_INF_CIM_CAPABILITIES
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CIM", res);
@@ -333,7 +333,7 @@ namespace BelvaNia
                     #endregion
                     case 1306: // WFS_INF_CIM_SUPPORTED_BANKNOTES
                         #region WFS_INF_CIM_SUPPORTED_BANKNOTES
-                        if (res.hResult == (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult == (int)WFSImplementation.WFS.WFS_SUCCESS)
                             ExtractCIMSupportedBankNotes(res.lpBuffer);
                         else
                             NotifyError("CIM", res);
@@ -344,7 +344,7 @@ namespace BelvaNia
                     case 1351: //WFS_INF_CIM_EXT_GET_IO_PORT
                         #region WFS_INF_CIM_EXT_GET_IO_PORT
                         WFSCIM.WFSCIMEXTGETIOPORT ioPortInfo = new WFSCIM.WFSCIMEXTGETIOPORT();
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", res);
                         else
                             ioPortInfo = (WFSCIM.WFSCIMEXTGETIOPORT)Marshal.PtrToStructure(res.lpBuffer, typeof(WFSCIM.WFSCIMEXTGETIOPORT));
@@ -356,7 +356,7 @@ namespace BelvaNia
 
                     case 1308: //WFS_INF_CIM_GET_P6_INFO
                         #region WFS_INF_CIM_GET_P6_INFO
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             NotifyError("CIM", res);
                             WFS.WFSFreeResult(m.LParam);
@@ -395,7 +395,7 @@ namespace BelvaNia
                         #region WFS_INF_CIM_GET_P6_SIGNATURE
                         FreePointers();
 
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CIM", res);
@@ -452,7 +452,7 @@ namespace BelvaNia
                 {
                     case 303: //WFS_INF_CDM_CASH_UNIT_INFO
                         #region WFS_INF_CDM_CASH_UNIT_INFO
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CDM", res);
@@ -482,7 +482,7 @@ namespace BelvaNia
                     #endregion
                     case 301: //WFS_INF_CDM_STATUS
                         #region WFS_INF_CDM_STATUS
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CDM", res);
@@ -509,7 +509,7 @@ namespace BelvaNia
                     #endregion
                     case 302: // WFS_INF_CDM_CAPABILITIES
                         #region WFS_INF_CDM_CAPABILITIES
-                        if (res.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (res.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CDM", res);
@@ -569,7 +569,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_RESET
                         WFS.WFSFreeResult(m.LParam);
 
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
 
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.ResetUnit, (uint)usLastError));
@@ -579,7 +579,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_CASH_IN_START
                         FreePointers();
                         WFS.WFSFreeResult(m.LParam);
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             NotifyError("CIM", recRes);
                             InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError));
@@ -602,7 +602,7 @@ namespace BelvaNia
                         FreePointers(); //Free pointers
                         executingAcceptCash = false;
                         NoteDenominationAmount[] recognizedNotes = null;
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             if (!finishingAcceptCash)
                                 NotifyError("CIM", recRes);
@@ -628,7 +628,7 @@ namespace BelvaNia
                     case 1304: //WFS_CMD_CIM_CASH_IN_ROLLBACK
                         #region WFS_CMD_CIM_CASH_IN_ROLLBACK
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
                         WFS.WFSFreeResult(m.LParam);
                         switch (executingCommand)
@@ -645,7 +645,7 @@ namespace BelvaNia
                     #endregion
                     case 1357:
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
                         WFS.WFSFreeResult(m.LParam);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, GetScannedImages(), (uint)usLastError));
@@ -656,7 +656,7 @@ namespace BelvaNia
                         WFS.WFSFreeResult(m.LParam);
                         asyncExecution = false;
 
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
 
                         switch (executingCommand)
@@ -674,7 +674,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_CONFIGURE_NOTETYPES
                         FreePointers(); //Free pointers
                         WFS.WFSFreeResult(m.LParam);
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
                         else
                         {
@@ -690,7 +690,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_EXT_REFILL_REQUEST
                         FreePointers();
                         WFS.WFSFreeResult(m.LParam);
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             NotifyError("CIM", recRes);
                             InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, (uint)usLastError));
@@ -703,7 +703,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_EXT_REFILL_END
                         FreePointers();
                         WFS.WFSFreeResult(m.LParam);
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
                         ServiceAsynRefillUnitEndExtDD();
                         break;
@@ -712,7 +712,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_EXT_REFILL
                         FreePointers();
                         WFS.WFSFreeResult(m.LParam);
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.RefillUnit, (uint)usLastError));
                         break;
@@ -721,7 +721,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_EXT_SAVE_TRANSACTION_IMAGES_ONLY_2
                         FreePointers();
                         string fileName = String.Empty;
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
                         else
                         {
@@ -735,7 +735,7 @@ namespace BelvaNia
                     case 1310: //WFS_CMD_CIM_START_EXCHANGE
                         #region WFS_CMD_CIM_START_EXCHANGE
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CIM", recRes);
@@ -765,7 +765,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_OPEN_SHUTTER
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.OpenShutter, (uint)usLastError));
                         break;
@@ -774,7 +774,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_CLOSE_SHUTTER
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CloseShutter, (uint)usLastError));
                         break;
@@ -782,7 +782,7 @@ namespace BelvaNia
                     case 1352: //WFS_CMD_CIM_EXT_STATUS_UPDATE
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             NotifyError("CIM", recRes);
                             InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, (uint)usLastError));
@@ -824,7 +824,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_EXT_RETRACT
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             blSelfAuditStarted = false;
                             NotifyError("CIM", recRes);
@@ -850,7 +850,7 @@ namespace BelvaNia
                         #region WFS_CMD_CIM_RETRACT
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             blSelfAuditStarted = false;
                             NotifyError("CIM", recRes);
@@ -862,7 +862,7 @@ namespace BelvaNia
                         #region Default
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CIM", recRes);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, (uint)usLastError));
                         break;
@@ -879,7 +879,7 @@ namespace BelvaNia
                         #region WFS_CMD_CDM_RESET
                         WFS.WFSFreeResult(m.LParam);
 
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CDM", recRes);
 
                         if (hServiceCIM != 0)
@@ -889,7 +889,7 @@ namespace BelvaNia
                                 case SupportedModel.G60_SP:
                                     if (SensorIsBlocked(3, 32))
                                     {
-                                        InvokeUnitEvent(new Events.UnitEventArgs(Events.EventClass.Service, Events.EventType.PickPresentedItems));
+                                        InvokeUnitEvent(new UnitEventArgs(EventClass.Service, EventType.PickPresentedItems));
                                     }
                                     while (SensorIsBlocked(3, 32))
                                     {
@@ -909,7 +909,7 @@ namespace BelvaNia
                         #region WFS_CMD_CDM_START_EXCHANGE
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", recRes);
                             ServiceAsyncCancelLastCommand();
@@ -933,7 +933,7 @@ namespace BelvaNia
                         #region WFS_CMD_CDM_END_EXCHANGE
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CDM", recRes);
                         if (usLastError == 0 || ignorableWarnings.Contains(usLastError))
                         {
@@ -969,7 +969,7 @@ namespace BelvaNia
                         #region WFS_CMD_CDM_DISPENSE
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CDM", recRes);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.DispenseCash, ExtractCDMDispenseCounts(recRes.lpBuffer), (uint)usLastError));
                         break;
@@ -978,7 +978,7 @@ namespace BelvaNia
                         #region WFS_CMD_CDM_OPEN_SHUTTER
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CDM", recRes);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.OpenShutter, (uint)usLastError));
                         break;
@@ -987,7 +987,7 @@ namespace BelvaNia
                         #region WFS_CMD_CDM_CLOSE_SHUTTER
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CDM", recRes);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CloseShutter, (uint)usLastError));
                         break;
@@ -996,7 +996,7 @@ namespace BelvaNia
                         #region WFS_CMD_CDM_EXT_DO_SELF_AUDIT
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CDM", recRes);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.MiniSelfAudit, (uint)usLastError));
                         break;
@@ -1005,7 +1005,7 @@ namespace BelvaNia
 
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CDM", recRes);
 
                         if (model == SupportedModel.G730_SP ||
@@ -1020,7 +1020,7 @@ namespace BelvaNia
                         #region Default
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (recRes.hResult != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                        if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CDM", recRes);
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, (uint)usLastError));
                         break;
@@ -1040,9 +1040,9 @@ namespace BelvaNia
         {
             bool skipFreeResult = false, skipDefaultInvocation = false;
             WFS.WFSRESULT res = (WFS.WFSRESULT)Marshal.PtrToStructure(m.LParam, typeof(WFS.WFSRESULT));
-            Events.EventClass eventClass = (Events.EventClass)(m.Msg == 1045 ? 0 : m.Msg == 1047 ? 2 : 1);
-            Events.EventType eventType = Events.EventType.None;
-            Events.UnitEventArgs args = null;
+            EventClass eventClass = (EventClass)(m.Msg == 1045 ? 0 : m.Msg == 1047 ? 2 : 1);
+            EventType eventType = EventType.None;
+            UnitEventArgs args = null;
             if (res.hService == hServiceCIM)
             {
                 #region CIM
@@ -1050,10 +1050,10 @@ namespace BelvaNia
                 {
                     case 1: //WFS_SYSE_UNDELIVERABLE_MSG
                         #region WFS_SYSE_UNDELIVERABLE_MSG
-                        eventType = Events.EventType.UndeliverableMessage;
+                        eventType = EventType.UndeliverableMessage;
                         ushort errorReqId = 0;
                         WFS.WFSRESULT errorRes = new WFS.WFSRESULT();
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractMessageDetails(res.lpBuffer, ref errorReqId, ref errorRes));
+                        args = new UnitEventArgs(eventClass, eventType, ExtractMessageDetails(res.lpBuffer, ref errorReqId, ref errorRes));
                         if (errorReqId >= (ushort)WFS.WFSEvents.WFS_OPEN_COMPLETE && errorReqId <= 1124)
                         {
                             try
@@ -1072,40 +1072,40 @@ namespace BelvaNia
                     #endregion
                     case 5: //WFS_SYSE_APP_DISCONNECT
                         #region WFS_SYSE_APP_DISCONNECT
-                        eventType = Events.EventType.AppDisconnect;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractAppDisconnectDetails(res.lpBuffer));
+                        eventType = EventType.AppDisconnect;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractAppDisconnectDetails(res.lpBuffer));
                         break;
                     #endregion
                     case 2: //WFS_SYSE_HARDWARE_ERROR
-                        eventType = Events.EventType.HardwareError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
+                        eventType = EventType.HardwareError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
                         break;
                     case 6: //WFS_SYSE_SOFTWARE_ERROR
-                        eventType = Events.EventType.SoftwareError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
+                        eventType = EventType.SoftwareError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
                         break;
                     case 7: //WFS_SYSE_USER_ERROR
-                        eventType = Events.EventType.UserError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
+                        eventType = EventType.UserError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
                         break;
                     case 3: //WFS_SYSE_VERSION_ERROR
-                        eventType = Events.EventType.VersionError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractVersionErrorDetails(res.lpBuffer));
+                        eventType = EventType.VersionError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractVersionErrorDetails(res.lpBuffer));
                         break;
                     case 4: //WFS_SYSE_DEVICE_STATUS
-                        eventType = Events.EventType.DeviceStatus;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractStatus(res.lpBuffer));
+                        eventType = EventType.DeviceStatus;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractStatus(res.lpBuffer));
                         break;
                     case 8: //WFS_SYSE_LOCK_REQUESTED
-                        eventType = Events.EventType.LockRequested;
+                        eventType = EventType.LockRequested;
                         break;
                     case 9: //WFS_SYSE_FRAUD_ATTEMPT
-                        eventType = Events.EventType.FraudAttempt;
+                        eventType = EventType.FraudAttempt;
                         break;
                     case 1307: //WFS_SRVE_CIM_ITEMSTAKEN
                         #region WFS_SRVE_CIM_ITEMSTAKEN
-                        eventType = Events.EventType.ItemsTaken;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCIMPositionInfo(res.lpBuffer));
+                        eventType = EventType.ItemsTaken;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCIMPositionInfo(res.lpBuffer));
                         if (executingCommand == CommandType.ScanMedia)
                         {
                             skipFreeResult = true;
@@ -1116,116 +1116,116 @@ namespace BelvaNia
                     #endregion
                     case 1306: //WFS_EXEE_CIM_CASHUNITERROR
                         #region WFS_EXEE_CIM_CASHUNITERROR
-                        eventType = Events.EventType.CashUnitError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCIMCashUnitError(res.lpBuffer));
+                        eventType = EventType.CashUnitError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCIMCashUnitError(res.lpBuffer));
                         break;
                     #endregion
                     case 1320: //WFS_EXEE_CIM_INCOMPLETEREPLENISH
                         #region WFS_EXEE_CIM_INCOMPLETEREPLENISH
-                        eventType = Events.EventType.IncompleteReplenish;
+                        eventType = EventType.IncompleteReplenish;
                         break;
                     #endregion
 
                     case 1316: //WFS_EXEE_CIM_INFO_AVAILABLE
                         #region WFS_EXEE_CIM_INFO_AVAILABLE
-                        eventType = Events.EventType.InfoAvailable;
+                        eventType = EventType.InfoAvailable;
                         break;
                     #endregion
                     case 1315: //WFS_EXEE_CIM_INPUT_P6
                         #region WFS_EXEE_CIM_INPUT_P6
-                        eventType = Events.EventType.InputP6;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCIMP6Info(res.lpBuffer, false));
+                        eventType = EventType.InputP6;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCIMP6Info(res.lpBuffer, false));
                         break;
                     #endregion
                     case 1309: //WFS_EXEE_CIM_INPUTREFUSE
                         #region WFS_EXEE_CIM_INPUTREFUSE
-                        eventType = Events.EventType.InputRefuse;
+                        eventType = EventType.InputRefuse;
                         if (res.lpBuffer != IntPtr.Zero)
-                            args = new Events.UnitEventArgs(eventClass, eventType, ((WFSCIM.WFS_CIM_INPUTREFUSE_REASON)(ushort)Marshal.PtrToStructure(res.lpBuffer, typeof(ushort))).ToString());
+                            args = new UnitEventArgs(eventClass, eventType, ((WFSCIM.WFS_CIM_INPUTREFUSE_REASON)(ushort)Marshal.PtrToStructure(res.lpBuffer, typeof(ushort))).ToString());
                         break;
                     #endregion
                     case 1317: //WFS_EXEE_CIM_INSERTITEMS
                         #region WFS_EXEE_CIM_INSERTITEMS
-                        eventType = Events.EventType.InsertItems;
+                        eventType = EventType.InsertItems;
                         break;
                     #endregion
                     case 1312: //WFS_EXEE_CIM_NOTEERROR
                         #region WFS_EXEE_CIM_NOTEERROR
-                        eventType = Events.EventType.NoteError;
+                        eventType = EventType.NoteError;
                         if (res.lpBuffer != IntPtr.Zero)
-                            args = new Events.UnitEventArgs(eventClass, eventType, ((WFSCIM.WFS_CIM_NOTE_ERROR)(ushort)Marshal.PtrToStructure(res.lpBuffer, typeof(ushort))).ToString());
+                            args = new UnitEventArgs(eventClass, eventType, ((WFSCIM.WFS_CIM_NOTE_ERROR)(ushort)Marshal.PtrToStructure(res.lpBuffer, typeof(ushort))).ToString());
                         break;
                     #endregion
                     case 1313: //WFS_EXEE_CIM_SUBCASHIN
                         #region WFS_EXEE_CIM_SUBCASHIN
-                        eventType = Events.EventType.SubCashIn;
+                        eventType = EventType.SubCashIn;
                         break;
                     #endregion
 
                     case 1304: //WFS_SRVE_CIM_CASHUNITINFOCHANGED
                         #region WFS_SRVE_CIM_CASHUNITINFOCHANGED
-                        eventType = Events.EventType.CashUnitInfoChanged;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCIMCashUnit(res.lpBuffer));
+                        eventType = EventType.CashUnitInfoChanged;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCIMCashUnit(res.lpBuffer));
                         break;
                     #endregion
                     case 1308: //WFS_SRVE_CIM_COUNTS_CHANGED
                         #region WFS_SRVE_CIM_COUNTS_CHANGED
-                        eventType = Events.EventType.CountsChanged;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCIMCounts(res.lpBuffer));
+                        eventType = EventType.CountsChanged;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCIMCounts(res.lpBuffer));
                         break;
                     #endregion
                     case 1318: //WFS_SRVE_CIM_DEVICEPOSITION
                         #region WFS_SRVE_CIM_DEVICEPOSITION
-                        eventType = Events.EventType.DevicePosition;
+                        eventType = EventType.DevicePosition;
                         break;
                     #endregion
                     case 1311: //WFS_SRVE_CIM_ITEMSINSERTED
                         #region WFS_SRVE_CIM_ITEMSINSERTED
-                        eventType = Events.EventType.ItemsInserted;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCIMPositionInfo(res.lpBuffer));
+                        eventType = EventType.ItemsInserted;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCIMPositionInfo(res.lpBuffer));
                         break;
                     #endregion
                     case 1310: //WFS_SRVE_CIM_ITEMSPRESENTED
                         #region WFS_SRVE_CIM_ITEMSPRESENTED
-                        eventType = Events.EventType.ItemsPresented;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCIMPositionInfo(res.lpBuffer));
+                        eventType = EventType.ItemsPresented;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCIMPositionInfo(res.lpBuffer));
                         break;
                     #endregion
                     case 1314: //WFS_SRVE_CIM_MEDIADETECTED
                         #region WFS_SRVE_CIM_MEDIADETECTED
-                        eventType = Events.EventType.MediaDetected;
+                        eventType = EventType.MediaDetected;
                         break;
                     #endregion
                     case 1319: //WFS_SRVE_CIM_POWER_SAVE_CHANGE
                         #region WFS_SRVE_CIM_POWER_SAVE_CHANGE
-                        eventType = Events.EventType.PowerSaveChange;
+                        eventType = EventType.PowerSaveChange;
                         break;
                     #endregion
                     case 1302: //WFS_SRVE_CIM_SAFEDOORCLOSED
                         #region WFS_SRVE_CIM_SAFEDOORCLOSED
-                        eventType = Events.EventType.SafeDoorClosed;
+                        eventType = EventType.SafeDoorClosed;
                         break;
                     #endregion
                     case 1301: //WFS_SRVE_CIM_SAFEDOOROPEN
                         #region WFS_SRVE_CIM_SAFEDOOROPEN
-                        eventType = Events.EventType.SafeDoorOpen;
+                        eventType = EventType.SafeDoorOpen;
                         break;
                     #endregion
                     case 1305: //WFS_SRVE_CIM_TELLERINFOCHANGED
                         #region WFS_SRVE_CIM_TELLERINFOCHANGED
-                        eventType = Events.EventType.TellerInfoChanged;
+                        eventType = EventType.TellerInfoChanged;
                         break;
                     #endregion
                     case 1303: //WFS_USRE_CIM_CASHUNITTHRESHOLD
                         #region WFS_USRE_CIM_CASHUNITTHRESHOLD
-                        eventType = Events.EventType.CashUnitThreshold;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCIMCashUnit(res.lpBuffer));
+                        eventType = EventType.CashUnitThreshold;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCIMCashUnit(res.lpBuffer));
                         break;
                     #endregion
                     case 1352: //WFS_USRE_CIM_NOTE_DATA
                         #region WFS_USRE_CIM_NOTE_DATA
-                        eventType = Events.EventType.NoteData;
-                        args = new Events.UnitEventArgs(eventClass, eventType, m.LParam);
+                        eventType = EventType.NoteData;
+                        args = new UnitEventArgs(eventClass, eventType, m.LParam);
                         skipFreeResult = true;
                         break;
                     #endregion
@@ -1246,10 +1246,10 @@ namespace BelvaNia
                 {
                     case 1: //WFS_SYSE_UNDELIVERABLE_MSG
                         #region WFS_SYSE_UNDELIVERABLE_MSG
-                        eventType = Events.EventType.UndeliverableMessage;
+                        eventType = EventType.UndeliverableMessage;
                         ushort errorReqId = 0;
                         WFS.WFSRESULT errorRes = new WFS.WFSRESULT();
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractMessageDetails(res.lpBuffer, ref errorReqId, ref errorRes));
+                        args = new UnitEventArgs(eventClass, eventType, ExtractMessageDetails(res.lpBuffer, ref errorReqId, ref errorRes));
                         if (errorReqId >= (ushort)WFS.WFSEvents.WFS_OPEN_COMPLETE && errorReqId <= 1124)
                         {
                             try
@@ -1269,105 +1269,105 @@ namespace BelvaNia
                     #endregion
                     case 5: //WFS_SYSE_APP_DISCONNECT
                         #region WFS_SYSE_APP_DISCONNECT
-                        eventType = Events.EventType.AppDisconnect;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractAppDisconnectDetails(res.lpBuffer));
+                        eventType = EventType.AppDisconnect;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractAppDisconnectDetails(res.lpBuffer));
                         break;
                     #endregion
                     case 2: //WFS_SYSE_HARDWARE_ERROR
-                        eventType = Events.EventType.HardwareError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
+                        eventType = EventType.HardwareError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
                         break;
                     case 6: //WFS_SYSE_SOFTWARE_ERROR
-                        eventType = Events.EventType.SoftwareError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
+                        eventType = EventType.SoftwareError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
                         break;
                     case 7: //WFS_SYSE_USER_ERROR
-                        eventType = Events.EventType.UserError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
+                        eventType = EventType.UserError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractErrorDetails(res.lpBuffer));
                         break;
                     case 3: //WFS_SYSE_VERSION_ERROR
-                        eventType = Events.EventType.VersionError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractVersionErrorDetails(res.lpBuffer));
+                        eventType = EventType.VersionError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractVersionErrorDetails(res.lpBuffer));
                         break;
                     case 4: //WFS_SYSE_DEVICE_STATUS
-                        eventType = Events.EventType.DeviceStatus;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractStatus(res.lpBuffer));
+                        eventType = EventType.DeviceStatus;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractStatus(res.lpBuffer));
                         break;
                     case 8: //WFS_SYSE_LOCK_REQUESTED
-                        eventType = Events.EventType.LockRequested;
+                        eventType = EventType.LockRequested;
                         break;
                     case 9: //WFS_SYSE_FRAUD_ATTEMPT
-                        eventType = Events.EventType.FraudAttempt;
+                        eventType = EventType.FraudAttempt;
                         break;
                     case 308: //WFS_EXEE_CDM_CASHUNITERROR
                         #region WFS_EXEE_CDM_CASHUNITERROR
-                        eventType = Events.EventType.CashUnitError;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCDMCashUnitError(res.lpBuffer));
+                        eventType = EventType.CashUnitError;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCDMCashUnitError(res.lpBuffer));
                         break;
                     #endregion
                     case 306: //WFS_EXEE_CDM_DELAYEDDISPENSE
                         #region WFS_EXEE_CDM_DELAYEDDISPENSE
-                        eventType = Events.EventType.DelayedDispense;
+                        eventType = EventType.DelayedDispense;
                         break;
                     #endregion
                     case 315: //WFS_EXEE_CDM_INCOMPLETEDISPENSE
                         #region WFS_EXEE_CDM_INCOMPLETEDISPENSE
-                        eventType = Events.EventType.IncompleteDispense;
+                        eventType = EventType.IncompleteDispense;
                         break;
                     #endregion
                     case 318: //WFS_EXEE_CDM_INPUT_P6
                         #region WFS_EXEE_CDM_INPUT_P6
-                        eventType = Events.EventType.InputP6;
+                        eventType = EventType.InputP6;
                         break;
                     #endregion
                     case 316: //WFS_EXEE_CDM_NOTEERROR
                         #region WFS_EXEE_CDM_NOTEERROR
-                        eventType = Events.EventType.NoteError;
+                        eventType = EventType.NoteError;
                         if (res.lpBuffer != IntPtr.Zero)
-                            args = new Events.UnitEventArgs(eventClass, eventType, ((WFSCDM.WFS_CDM_NOTE_ERROR)(ushort)Marshal.PtrToStructure(res.lpBuffer, typeof(ushort))).ToString());
+                            args = new UnitEventArgs(eventClass, eventType, ((WFSCDM.WFS_CDM_NOTE_ERROR)(ushort)Marshal.PtrToStructure(res.lpBuffer, typeof(ushort))).ToString());
                         break;
                     #endregion
                     case 310: //WFS_EXEE_CDM_PARTIALDISPENSE
                         #region WFS_EXEE_CDM_PARTIALDISPENSE
-                        eventType = Events.EventType.PartialDispense;
+                        eventType = EventType.PartialDispense;
                         break;
                     #endregion
                     case 307: //WFS_EXEE_CDM_STARTDISPENSE
                         #region WFS_EXEE_CDM_STARTDISPENSE
-                        eventType = Events.EventType.StartDispense;
+                        eventType = EventType.StartDispense;
                         break;
                     #endregion
                     case 311: //WFS_EXEE_CDM_SUBDISPENSEOK
                         #region WFS_EXEE_CDM_SUBDISPENSEOK
-                        eventType = Events.EventType.SubDispenseOK;
+                        eventType = EventType.SubDispenseOK;
                         break;
                     #endregion
                     case 304: //WFS_SRVE_CDM_CASHUNITINFOCHANGED
                         #region WFS_SRVE_CDM_CASHUNITINFOCHANGED
-                        eventType = Events.EventType.CashUnitInfoChanged;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCDMCashUnit(res.lpBuffer));
+                        eventType = EventType.CashUnitInfoChanged;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCDMCashUnit(res.lpBuffer));
                         break;
                     #endregion
                     case 314: //WFS_SRVE_CDM_COUNTS_CHANGED
                         #region WFS_SRVE_CDM_COUNTS_CHANGED
-                        eventType = Events.EventType.CountsChanged;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCDMCounts(res.lpBuffer));
+                        eventType = EventType.CountsChanged;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCDMCounts(res.lpBuffer));
                         break;
                     #endregion
                     case 319: //WFS_SRVE_CDM_DEVICEPOSITION
                         #region WFS_SRVE_CDM_DEVICEPOSITION
-                        eventType = Events.EventType.DevicePosition;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCDMDevicePosition(res.lpBuffer));
+                        eventType = EventType.DevicePosition;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCDMDevicePosition(res.lpBuffer));
                         break;
                     #endregion
                     case 313: //WFS_SRVE_CDM_ITEMSPRESENTED
-                        eventType = Events.EventType.ItemsPresented;
+                        eventType = EventType.ItemsPresented;
                         break;
                     case 309: //WFS_SRVE_CDM_ITEMSTAKEN
                         #region WFS_SRVE_CDM_ITEMSTAKEN
-                        eventType = Events.EventType.ItemsTaken;
+                        eventType = EventType.ItemsTaken;
                         if (res.lpBuffer != IntPtr.Zero)
-                            args = new Events.UnitEventArgs(eventClass, eventType, ((WFS_CDM_POSITION)(ushort)Marshal.PtrToStructure(res.lpBuffer, typeof(ushort))).ToString());
+                            args = new UnitEventArgs(eventClass, eventType, ((WFS_CDM_POSITION)(ushort)Marshal.PtrToStructure(res.lpBuffer, typeof(ushort))).ToString());
 
                         if (executingCommand == CommandType.SelfAudit)
                         {
@@ -1384,39 +1384,39 @@ namespace BelvaNia
                     #endregion
                     case 317: //WFS_SRVE_CDM_MEDIADETECTED
                         #region WFS_SRVE_CDM_MEDIADETECTED
-                        eventType = Events.EventType.MediaDetected;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCDMItemPosition(res.lpBuffer));
+                        eventType = EventType.MediaDetected;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCDMItemPosition(res.lpBuffer));
                         break;
                     #endregion
                     case 320: //WFS_SRVE_CDM_POWER_SAVE_CHANGE
                         #region WFS_SRVE_CDM_POWER_SAVE_CHANGE
-                        eventType = Events.EventType.PowerSaveChange;
+                        eventType = EventType.PowerSaveChange;
                         break;
                     #endregion
                     case 302: //WFS_SRVE_CDM_SAFEDOORCLOSED
                         #region WFS_SRVE_CDM_SAFEDOORCLOSED
-                        eventType = Events.EventType.SafeDoorClosed;
+                        eventType = EventType.SafeDoorClosed;
                         break;
                     #endregion
                     case 301: //WFS_SRVE_CDM_SAFEDOOROPEN
                         #region WFS_SRVE_CDM_SAFEDOOROPEN
-                        eventType = Events.EventType.SafeDoorOpen;
+                        eventType = EventType.SafeDoorOpen;
                         break;
                     #endregion
                     case 305: //WFS_SRVE_CDM_TELLERINFOCHANGED
                         #region WFS_SRVE_CDM_TELLERINFOCHANGED
-                        eventType = Events.EventType.TellerInfoChanged;
+                        eventType = EventType.TellerInfoChanged;
                         break;
                     #endregion
                     case 303: //WFS_USRE_CDM_CASHUNITTHRESHOLD
                         #region WFS_USRE_CDM_CASHUNITTHRESHOLD
-                        eventType = Events.EventType.CashUnitThreshold;
-                        args = new Events.UnitEventArgs(eventClass, eventType, ExtractCDMCashUnit(res.lpBuffer));
+                        eventType = EventType.CashUnitThreshold;
+                        args = new UnitEventArgs(eventClass, eventType, ExtractCDMCashUnit(res.lpBuffer));
                         break;
                     #endregion
                     case 352: //WFS_USRE_CDM_NOTE_DATA
-                        eventType = Events.EventType.NoteData;
-                        args = new Events.UnitEventArgs(eventClass, eventType, m.LParam);
+                        eventType = EventType.NoteData;
+                        args = new UnitEventArgs(eventClass, eventType, m.LParam);
                         skipFreeResult = true;
                         break;
                     case 350: //WFS_SRVE_CDM_EXT_GET_P6_CONFIRM
@@ -1429,7 +1429,7 @@ namespace BelvaNia
                 WFS.WFSFreeResult(m.LParam);
 
             if (!skipDefaultInvocation)
-                InvokeUnitEvent(args == null ? new Events.UnitEventArgs(eventClass, eventType) : args);
+                InvokeUnitEvent(args == null ? new UnitEventArgs(eventClass, eventType) : args);
         }
         #endregion
 
@@ -1453,27 +1453,27 @@ namespace BelvaNia
                 if (executingCommand != CommandType.None)
                     throw new Exception(BelvaNia.Properties.Resources.CTRL_BUSY);
 
-                int res = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
-                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                int res = (int)WFSImplementation.WFS.WFS_SUCCESS;
+                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                 executingCommand = CommandType.Connect;
                 executingService = 0;
                 executingRequest = 0;
 
                 pAppIDCIM = new IntPtr();
-                if ((res = WFSImplementation.WFS.WFSCreateAppHandle(ref pAppIDCIM)) != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                if ((res = WFSImplementation.WFS.WFSCreateAppHandle(ref pAppIDCIM)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
                     NotifyError("CIM", res);
 
-                if (usLastError == (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                if (usLastError == (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     pAppIDCDM = new IntPtr();
-                    if ((res = WFSImplementation.WFS.WFSCreateAppHandle(ref pAppIDCDM)) == (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                    if ((res = WFSImplementation.WFS.WFSCreateAppHandle(ref pAppIDCDM)) == (int)WFSImplementation.WFS.WFS_SUCCESS)
                     {
                         if (blAsync)
                             ServiceAsyncOpen(pAppIDCDM, mServiceProviderNameCDM, ref hServiceCDM, "CDM");
                         else
                         {
-                            if ((res = ServiceOpen(pAppIDCDM, mServiceProviderNameCDM, ref hServiceCDM, "CDM")) == (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS &&
-                                (res = ServiceOpen(pAppIDCIM, mServiceProviderNameCIM, ref hServiceCIM, "CIM")) == (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                            if ((res = ServiceOpen(pAppIDCDM, mServiceProviderNameCDM, ref hServiceCDM, "CDM")) == (int)WFSImplementation.WFS.WFS_SUCCESS &&
+                                (res = ServiceOpen(pAppIDCIM, mServiceProviderNameCIM, ref hServiceCIM, "CIM")) == (int)WFSImplementation.WFS.WFS_SUCCESS)
                             {
                                 FreePointers(); //Free pointers
                                 RegisterForEvents(hServiceCDM, true, true);
@@ -1521,7 +1521,7 @@ namespace BelvaNia
 
                     if (hServiceCDM != 0)
                     {
-                        usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                        usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.Disconnect;
                         executingService = 0;
                         executingRequest = 0;
@@ -1575,7 +1575,7 @@ namespace BelvaNia
                 {
                     if (pAppIDCDM != IntPtr.Zero)
                     {
-                        usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                        usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.GetState;
                         executingService = 0;
                         executingRequest = 0;
@@ -1628,11 +1628,11 @@ namespace BelvaNia
         {
             try
             {
-                int res = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                int res = (int)WFSImplementation.WFS.WFS_SUCCESS;
                 uint m_timeout = 60000;
                 executingService = (ushort)hServiceCIM;
                 if ((res = WFSImplementation.WFS.WFSAsyncGetInfo(hServiceCIM, 1306 /*WFS_INF_CIM_SUPPORTED_BANKNOTES*/,
-                    IntPtr.Zero, m_timeout, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                    IntPtr.Zero, m_timeout, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", res);
                     InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.GetState, (uint)usLastError));
@@ -1652,13 +1652,13 @@ namespace BelvaNia
         {
             try
             {
-                int res = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                int res = (int)WFSImplementation.WFS.WFS_SUCCESS;
                 uint m_timeout = 60000;
                 executingService = (ushort)hServiceCIM;
 
                 IntPtr resPointer = IntPtr.Zero;
                 if ((res = WFSImplementation.WFS.WFSGetInfo(hServiceCIM, 1306/*WFS_INF_CIM_SUPPORTED_BANKNOTES*/,
-                    IntPtr.Zero, m_timeout, ref resPointer)) != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                    IntPtr.Zero, m_timeout, ref resPointer)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
                     NotifyError("CIM", res);
                 else
                 {
@@ -1695,7 +1695,7 @@ namespace BelvaNia
             {
                 if (pAppIDCDM != IntPtr.Zero)
                 {
-                    usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                    usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                     executingService = 0;
                     executingRequest = 0;
                     cashUnitsGet = new List<CashUnit>();
@@ -1749,7 +1749,7 @@ namespace BelvaNia
                     {
                         cashUnits = cashUnits.Where(u => u.CashUnitDeviceType == ControllerDeviceType.Bill).ToArray();
 
-                        usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                        usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.SetDeviceCashUnits;
                         executingService = 0;
                         executingRequest = 0;
@@ -1791,7 +1791,7 @@ namespace BelvaNia
                 {
                     if (pAppIDCDM != IntPtr.Zero)
                     {
-                        usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                        usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.ResetUnit;
                         executingService = 0;
                         executingRequest = 0;
@@ -1845,11 +1845,11 @@ namespace BelvaNia
                         throw new Exception(BelvaNia.Properties.Resources.CTRL_BUSY);
                     else
                     {
-                        usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                        usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.AcceptCash;
 
                         WFSCIM.WFSCIMCASHINSTATUS cashInStatus = ExtractCIMAcceptCashStatus();
-                        if (cashInStatus.wStatus == (ushort)WFSCIM.WFSCIMCashInStatus.WFS_CIM_CASHINACTIVE)
+                        if (cashInStatus.wStatus == (ushort)WFSCIM.WFS_CIM_CASHIN_STATUS.WFS_CIM_CIACTIVE)
                         {
                             if (blFinishAccepting)
                                 ServiceAcceptCashEnd();
@@ -1908,10 +1908,10 @@ namespace BelvaNia
                     switch (executingCommand)
                     {
                         case CommandType.None:
-                            usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                            usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                             executingCommand = CommandType.AcceptCash;
                             finishingAcceptCash = false;
-                            if (cashInStatus.wStatus == (ushort)WFSCIM.WFSCIMCashInStatus.WFS_CIM_CASHINACTIVE)
+                            if (cashInStatus.wStatus == (ushort)WFSCIM.WFS_CIM_CASHIN_STATUS.WFS_CIM_CIACTIVE)
                             {
                                 if (blFinishAccepting)
                                     ServiceAsyncAcceptCashEnd();
@@ -1988,11 +1988,11 @@ namespace BelvaNia
                     switch (executingCommand)
                     {
                         case CommandType.None:
-                            usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                            usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                             executingCommand = CommandType.RollbackAcceptCash;
 
                             WFSCIM.WFSCIMCASHINSTATUS cashInStatus = ExtractCIMAcceptCashStatus();
-                            if (cashInStatus.wStatus == (ushort)WFSCIM.WFSCIMCashInStatus.WFS_CIM_CASHINACTIVE)
+                            if (cashInStatus.wStatus == (ushort)WFSCIM.WFS_CIM_CASHIN_STATUS.WFS_CIM_CIACTIVE)
                             {
                                 if (blAsync)
                                     ServiceAsyncRollbackAcceptCash();
@@ -2007,7 +2007,7 @@ namespace BelvaNia
                         case CommandType.AcceptCash:
                             if (asyncExecution && blAsync)
                             {
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.RollbackAcceptCash;
                                 ServiceAsyncCancelLastCommand();
                             }
@@ -2048,7 +2048,7 @@ namespace BelvaNia
                             DirectoryInfo dInfo = new DirectoryInfo(strFolderName);
                             if (dInfo.Exists && ((dInfo.Attributes & System.IO.FileAttributes.Hidden) == 0) && ((dInfo.Attributes & System.IO.FileAttributes.System) == 0))
                             {
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.ScanMedia;
                                 executingService = 0;
                                 executingRequest = 0;
@@ -2088,7 +2088,7 @@ namespace BelvaNia
                     }
                     else
                     {
-                        usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                        usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.SetAcceptedNotes;
 
                         List<WFSCIM.WFSCIMNOTETYPE> selectedNotes = new List<WFSCIM.WFSCIMNOTETYPE>();
@@ -2141,7 +2141,7 @@ namespace BelvaNia
                         {
                             case SupportedModel.G60_SP:
                             case SupportedModel.GSR50_SP:
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.EmptyUnit;
                                 executingService = 0;
                                 executingRequest = 0;
@@ -2156,7 +2156,7 @@ namespace BelvaNia
                                 }
                                 break;
                             case SupportedModel.G600_SP:
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.EmptyUnit;
                                 executingService = 0;
                                 executingRequest = 0;
@@ -2175,7 +2175,7 @@ namespace BelvaNia
                                 break;
                             case SupportedModel.G750_SP:
                             case SupportedModel.G730_SP:
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.EmptyUnit;
                                 executingService = 0;
                                 executingRequest = 0;
@@ -2193,7 +2193,7 @@ namespace BelvaNia
                                 }
                                 break;
                             case SupportedModel.G960_SP:
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.EmptyUnit;
                                 executingService = 0;
                                 executingRequest = 0;
@@ -2249,7 +2249,7 @@ namespace BelvaNia
                     {
                         if (pAppIDCIM != IntPtr.Zero)
                         {
-                            usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                            usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                             executingCommand = CommandType.EmptyUnit;
                             executingService = 0;
                             executingRequest = 0;
@@ -2384,7 +2384,7 @@ namespace BelvaNia
                             case SupportedModel.G960_SP:
                                 if (pAppIDCIM != IntPtr.Zero)
                                 {
-                                    usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                    usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                     executingCommand = CommandType.RefillUnit;
                                     executingService = 0;
                                     executingRequest = 0;
@@ -2406,7 +2406,7 @@ namespace BelvaNia
                                 {
                                     if (pAppIDCIM != IntPtr.Zero)
                                     {
-                                        usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                        usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                         executingCommand = CommandType.RefillUnit;
                                         executingService = 0;
                                         executingRequest = 0;
@@ -2425,7 +2425,7 @@ namespace BelvaNia
                                 }
                                 else if (pAppIDCDM != IntPtr.Zero)
                                 {
-                                    usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                    usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                     executingCommand = CommandType.RefillUnit;
                                     executingService = 0;
                                     executingRequest = 0;
@@ -2473,7 +2473,7 @@ namespace BelvaNia
                     throw new Exception(BelvaNia.Properties.Resources.CTRL_BUSY);
                 else if (pAppIDCDM != IntPtr.Zero)
                 {
-                    usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                    usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                     executingCommand = CommandType.GetIOPort;
                     executingService = 0;
                     executingRequest = 0;
@@ -2509,7 +2509,7 @@ namespace BelvaNia
             try
             {
                 listIPToFree = new List<IntPtr>();
-                int res = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                int res = (int)WFSImplementation.WFS.WFS_SUCCESS;
                 uint m_timeout = 60000;
 
                 WFSCIM.WFSCIMEXTSAVEBVINFO saveInfo = new WFSCIM.WFSCIMEXTSAVEBVINFO();
@@ -2522,7 +2522,7 @@ namespace BelvaNia
                 Marshal.StructureToPtr(saveInfo, ipSaveInfo, true);
 
                 if ((res = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, 1351 /*WFS_CMD_CIM_EXT_SAVE_TRANSACTION_IMAGES_ONLY_2*/,
-                    ipSaveInfo, m_timeout, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                    ipSaveInfo, m_timeout, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     FreePointers();
                     NotifyError("CIM", res);
@@ -2549,7 +2549,7 @@ namespace BelvaNia
                     throw new Exception(BelvaNia.Properties.Resources.CTRL_BUSY);
                 else if (pAppIDCIM != IntPtr.Zero)
                 {
-                    usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                    usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                     executingCommand = CommandType.GetP6NoteImages;
                     executingService = 0;
                     executingRequest = 0;
@@ -2580,7 +2580,7 @@ namespace BelvaNia
                     throw new Exception(BelvaNia.Properties.Resources.CTRL_BUSY);
                 else if (pAppIDCIM != IntPtr.Zero)
                 {
-                    usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                    usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                     executingCommand = CommandType.GetNoteSignature;
                     executingService = 0;
                     executingRequest = 0;
@@ -2630,7 +2630,7 @@ namespace BelvaNia
                         case SupportedModel.G730_SP:
                             if (pAppIDCDM != IntPtr.Zero)
                             {
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.MiniSelfAudit;
                                 executingService = 0;
                                 executingRequest = 0;
@@ -2643,7 +2643,7 @@ namespace BelvaNia
                         case SupportedModel.G960_SP:
                             if (pAppIDCDM != IntPtr.Zero)
                             {
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.MiniSelfAudit;
                                 executingService = 0;
                                 executingRequest = 0;
@@ -2694,7 +2694,7 @@ namespace BelvaNia
                         case SupportedModel.G730_SP:
                             if (pAppIDCIM != IntPtr.Zero)
                             {
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.SelfAudit;
                                 executingService = 0;
                                 executingRequest = 0;
@@ -2709,7 +2709,7 @@ namespace BelvaNia
                         case SupportedModel.G960_SP:
                             if (pAppIDCIM != IntPtr.Zero)
                             {
-                                usLastError = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                                usLastError = (int)WFSImplementation.WFS.WFS_SUCCESS;
                                 executingCommand = CommandType.SelfAudit;
                                 executingService = 0;
                                 executingRequest = 0;
@@ -2748,12 +2748,12 @@ namespace BelvaNia
         {
             try
             {
-                int res = (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS;
+                int res = (int)WFSImplementation.WFS.WFS_SUCCESS;
                 if (register)
                     res = WFSImplementation.WFS.WFSRegister(hService, 15, wndHandle);
                 else
                     res = WFSImplementation.WFS.WFSDeregister(hService, 15, wndHandle);
-                if (res != (int)WFSImplementation.WFS.WFSResult.WFS_SUCCESS)
+                if (res != (int)WFSImplementation.WFS.WFS_SUCCESS)
                     NotifyError(hService == hServiceCIM ? "CIM" : "CDM", res);
             }
             catch (Exception ex)
@@ -2810,7 +2810,7 @@ namespace BelvaNia
             {
                 usLastError = 1043;
                 strLastError = ex.Message;
-                InvokeErrorOccurredEvent(new Events.ErrorOccurredEventArgs(usLastError, strLastError));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError));
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, (uint)usLastError));
             }
             return logPath;

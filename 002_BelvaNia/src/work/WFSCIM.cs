@@ -340,6 +340,14 @@ namespace WFSImplementation
 
 
         // values of WFS_CIM_P6SIGNATURE_LEVEL field
+        public enum WFS_CIM_NOTE_CATEGORY
+        {
+            WFS_CIM_NC_2ND_CATEGORY = 2,
+            WFS_CIM_NC_3RD_CATEGORY = 3,
+            WFS_CIM_NC_GENUINE = 4,
+            WFS_CIM_NC_DAMAGED = 5
+        }
+
         public enum WFS_CIM_P6SIGNATURE_LEVEL
         {
             WFS_CIM_LEVEL_2 = 2,
@@ -407,6 +415,7 @@ namespace WFSImplementation
         // values of WFS_CIM_RETRACT_AREAS field
         public enum WFS_CIM_RETRACT_AREAS
         {
+            WFS_CIM_RA_INVALID = 0,
             WFS_CIM_RA_RETRACT = 1,
             WFS_CIM_RA_TRANSPORT = 2,
             WFS_CIM_RA_STACKER = 4,

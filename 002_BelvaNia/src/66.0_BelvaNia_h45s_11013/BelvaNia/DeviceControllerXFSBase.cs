@@ -38,7 +38,7 @@ namespace BelvaNia
 
             try
             {
-                List<CashUnit> cashUnits = availableUnits.Where(a => a.Type != CashUnitType.None).ToList();
+                List<CashUnit> cashUnits = availableUnits.Where(a => a.Mode != CashUnitMode.None).ToList();
 
                 UInt16 currencyCounter = 0;
                 foreach (CashUnit cashUnit in cashUnits)
@@ -62,10 +62,10 @@ namespace BelvaNia
 
                         WFSCIMNOTETYPE[] notes;
                         if (!string.IsNullOrWhiteSpace(cashUnit.Currency.CurrencyCode))
-                            notes = bankNotes.Where(a => a.cCurrencyID == cashUnit.Currency.CurrencyCode).ToList().ToArray();
+                            notes = bankNotes.Where(a => Encoding.ASCII.GetString(a.cCurrencyID) == cashUnit.Currency.CurrencyCode).ToList().ToArray();
                         else
                             if (cashUnit.Currencies != null && cashUnit.Currencies.Length > 0)
-                                notes = bankNotes.Where(a => cashUnit.Currencies.Contains(a.cCurrencyID)).ToList().ToArray();
+                                notes = bankNotes.Where(a => cashUnit.Currencies.Any(c => c.CurrencyCode == Encoding.ASCII.GetString(a.cCurrencyID))).ToList().ToArray();
                             else
                                 notes = bankNotes.ToList().ToArray();
 
@@ -107,18 +107,18 @@ namespace BelvaNia
                         wfsCashIn.ulCashInCount = (UInt32)physicalUnits.Select(a => (float)a.CashInCount).Sum();
                         wfsCashIn.ulDispensedCount = (UInt32)physicalUnits.Select(a => (float)a.DispensedCount).Sum();
                         wfsCashIn.ulInitialCount = cashUnit.InitialCount;
-                        wfsCashIn.ulMinimum = (UInt32)physicalUnits.Select(a => (float)a.MinimumCount).Max();
+                        wfsCashIn.ulMinimum = (UInt32)physicalUnits.Select(a => (float)a.LowLimitCount).Max();
                         wfsCashIn.ulMaximum = (UInt32)physicalUnits.Select(a => (float)a.MaximumCount).Sum();
                         wfsCashIn.ulPresentedCount = (UInt32)physicalUnits.Select(a => (float)a.PresentedCount).Sum();
                         wfsCashIn.ulRejectCount = (UInt32)physicalUnits.Select(a => (float)a.RejectCount).Sum();
-                        wfsCashIn.ulRetractedCount = (UInt32)physicalUnits.Select(a => (float)a.RetractCount).Sum();
+                        wfsCashIn.ulRetractedCount = (UInt32)physicalUnits.Select(a => (float)a.RetractedCount).Sum();
                         wfsCashIn.bAppLock = Convert.ToInt32(false);
                         wfsCashIn.cUnitID = new byte[5];
                         wfsCashIn.cCurrencyID = string.IsNullOrEmpty(cashUnit.Currency.CurrencyCode) ? new byte[] { (byte)' ', (byte)' ', (byte)' ' } : Encoding.ASCII.GetBytes(cashUnit.Currency.CurrencyCode);
                         wfsCashIn.usNumber = (ushort)(currencyCounter + 1);
                         wfsCashIn.ulValues = (UInt32)cashUnit.Currency.Denomination;
                         wfsCashIn.ulCount = (UInt32)physicalUnits.Select(a => (float)a.Count).Sum();
-                        wfsCashIn.usStatus = WFSImplementation.WFSCIM.CIM_STATCUOK;
+                        wfsCashIn.usStatus = (ushort)WFSImplementation.WFSCIM.WFS_CIM_STATE.WFS_CIM_STATCUOK;
                         wfsCashIn.lpszExtra = IntPtr.Zero;
                         wfsCashIn.lpszCashUnitName = IntPtr.Zero;
                         wfsCashIn.usNumPhysicalCUs = (UInt16)physicalUnits.Count;

@@ -781,18 +781,18 @@ namespace BelvaNia
                 if (VerifyControl())
                 {
                     belvaNia.GetDeviceState(false);
-                    switch ((WFSImplementation.WFS_DEVICE_STATE)Enum.Parse(typeof(WFSImplementation.WFS_DEVICE_STATE), belvaNia.CurrentDevice.Status.Status))
+                    switch ((WFSImplementation.WFS.WFS_DEVICE_STATE)Enum.Parse(typeof(WFSImplementation.WFS.WFS_DEVICE_STATE), belvaNia.CurrentDevice.Status.Status))
                     {
-                        case WFSImplementation.WFS_DEVICE_STATE.WFS_STAT_DEVPOWEROFF:
+                        case WFSImplementation.WFS.WFS_DEVICE_STATE.WFS_STAT_DEVPOWEROFF:
                             powerState = Microsoft.PointOfService.PowerState.Off;
                             break;
-                        case WFSImplementation.WFS_DEVICE_STATE.WFS_STAT_DEVOFFLINE:
+                        case WFSImplementation.WFS.WFS_DEVICE_STATE.WFS_STAT_DEVOFFLINE:
                             powerState = Microsoft.PointOfService.PowerState.Offline;
                             break;
-                        case WFSImplementation.WFS_DEVICE_STATE.WFS_STAT_DEVONLINE:
+                        case WFSImplementation.WFS.WFS_DEVICE_STATE.WFS_STAT_DEVONLINE:
                             powerState = Microsoft.PointOfService.PowerState.Online;
                             break;
-                        case WFSImplementation.WFS_DEVICE_STATE.WFS_STAT_DEVNODEVICE:
+                        case WFSImplementation.WFS.WFS_DEVICE_STATE.WFS_STAT_DEVNODEVICE:
                             powerState = Microsoft.PointOfService.PowerState.OffOffline;
                             break;
                         default:

@@ -26,6 +26,7 @@ namespace WFSImplementation
     internal enum WFS_CDM_POSITION  // 이동 위치
     {
         WFS_CDM_POSNULL = 0, // NULL 위치 (이동하지 않음)
+        WFS_CDM_POSNOTSUPP = WFS_CDM_POSNULL,
         WFS_CDM_POSLEFT = 0x0001,  // 왼쪽 위치
         WFS_CDM_POSRIGHT = 0x0002,  // 오른쪽 위치
         WFS_CDM_POSCENTER = 0x0004,  // 가운데 위치
@@ -38,6 +39,7 @@ namespace WFSImplementation
     internal enum WFS_CIM_POSITION // 이동 위치
     {
         WFS_CIM_POSNULL = 0, // NULL 위치 (이동하지 않음)
+        WFS_CIM_POSNOTSUPP = WFS_CIM_POSNULL,
         WFS_CIM_POSINLEFT = 0x0001,  // 왼쪽 위치
         WFS_CIM_POSINRIGHT = 0x0002,  // 오른쪽 위치
         WFS_CIM_POSINCENTER = 0x0004,  // 가운데 위치

@@ -1,5 +1,5 @@
 using BelvaNia.ClassLib.Logging;
-using BelvaNia.WFSImplementation;
+using WFSImplementation;
 using BelvaNia.XFSWrapper;
 using System;
 using System.Collections.Generic;
@@ -331,7 +331,7 @@ namespace BelvaNia
                                                             lstWfsStarts.Remove(errStr);
                                                             iLineStart += iOutParamsSize + iStopSize;
 
-                                                            if (stopLeading.wfsResult.hResult != (int)WFS_CALL_ERROR.WFS_SUCCESS)
+                                                            if (stopLeading.wfsResult.hResult != (int)WFS.WFS_CALL_ERROR.WFS_SUCCESS)
                                                             {
                                                                 byte[] barrSubHeader = new byte[barrBinaryEntryDelimiter.Length];
                                                                 for (int i = iLineStart; i < (iLineStart + 20) && i < (iFileLen - (barrBinaryEntryDelimiter.Length + 18)); i++)
@@ -363,7 +363,7 @@ namespace BelvaNia
                                                                 WFSCommand = sWfsCmd,
                                                                 EntryType = (EntryType)stopLeading.sEntryType,
                                                                 Service = serviceType.ToString(),
-                                                                Error = ((WFS_CALL_ERROR)(stopLeading.wfsResult.hResult)).ToString(),
+                                                                Error = ((WFS.WFS_CALL_ERROR)(stopLeading.wfsResult.hResult)).ToString(),
                                                                 ErrorCode = sCode.ToUpper(),
                                                                 Direction = OperationDirection.Out
                                                             };
@@ -395,7 +395,7 @@ namespace BelvaNia
                                                                 WFSCommand = sWfsCmd,
                                                                 EntryType = EntryType.Event,
                                                                 Service = serviceType.ToString(),
-                                                                Error = ((WFS_CALL_ERROR)(stopLeading.wfsResult.hResult)).ToString(),
+                                                                Error = ((WFS.WFS_CALL_ERROR)(stopLeading.wfsResult.hResult)).ToString(),
                                                                 ErrorCode = sCode.ToUpper(),
                                                                 Direction = OperationDirection.Out
                                                             };

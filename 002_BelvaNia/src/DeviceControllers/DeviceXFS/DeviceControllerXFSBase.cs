@@ -9,6 +9,7 @@ using System.Windows.Media.Imaging;
 using System.Text;
 
 using WFSImplementation;
+using BelvaNia.Models.G60;
 
 namespace BelvaNia
 {
@@ -485,8 +486,8 @@ namespace BelvaNia
 
                         // This is just guesswork; because returned information does not specify mode of
                         // original cash unit. However, sense on this is less as CIM unregisters CDM. Just used for testing HP NDC Desktop.
-                        if (cmCDMU.usType != (ushort)WFSCDM.WFS_CDM_TYPE.WFS_CDM_TYPEREJECTCASSETTE &&
-                            cmCDMU.usType != (ushort)WFSCDM.WFS_CDM_TYPE.WFS_CDM_TYPERETRACTCASSETTE)
+                        if (cmCDMU.usType != (ushort)WFSCDM.CDM_TYPE.WFS_CDM_TYPEREJECTCASSETTE &&
+                            cmCDMU.usType != (ushort)WFSCDM.CDM_TYPE.WFS_CDM_TYPERETRACTCASSETTE)
                         {
                             cashUnit.Mode = CashUnitMode.Dispense;
                         }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using WFSImplementation.WFSCDM;
-using WFSImplementation.WFSCIM;
+using static WFSImplementation.WFSCDM;
+using static WFSImplementation.WFSCIM;
 using System.Linq;
 using System.Messaging;
 using System.IO;

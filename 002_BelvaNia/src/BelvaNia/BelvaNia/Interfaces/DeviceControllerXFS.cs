@@ -32,13 +32,13 @@ namespace BelvaNia
             listIPToFree.Add(pBuffer);
 
             executingService = hServiceCIM;
-            iReturn = WFS.WFSExecute(hServiceCIM, Constants.WFS_CMD_CIM_START_EXCHANGE, pBuffer, timeout, ref pOutputData);
+            iReturn = WFS.WFSExecute(hServiceCIM, (uint)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_START_EXCHANGE, pBuffer, timeout, ref pOutputData);
 
             //Proceed only if success
             if (pOutputData != IntPtr.Zero)
             {
                 WFS.WFSRESULT wfsResult = (WFS.WFSRESULT)Marshal.PtrToStructure(pOutputData, typeof(WFS.WFSRESULT));
-                if (iReturn == Constants.WFS_SUCCESS && wfsResult.hResult == Constants.WFS_SUCCESS)
+                if (iReturn == WFS.WFS_SUCCESS && wfsResult.hResult == WFS.WFS_SUCCESS)
                 {
                     ceCashInfoIn = (WFSImplementation.WFSCIM.WFSCIMCASHINFO)Marshal.PtrToStructure(wfsResult.lpBuffer, typeof(WFSImplementation.WFSCIM.WFSCIMCASHINFO));
                     ceCashInfoOut = ceCashInfoIn;
@@ -141,10 +141,10 @@ namespace BelvaNia
                     WFSImplementation.WFS.WFSFreeResult(pOutputData);
                     if (pExecuteData != IntPtr.Zero)
                     {
-                        iReturn = WFSImplementation.WFS.WFSExecute(hServiceCIM, Constants.WFS_CMD_CIM_END_EXCHANGE,
+                        iReturn = WFSImplementation.WFS.WFSExecute(hServiceCIM, (uint)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_END_EXCHANGE,
                                                    pExecuteData, (uint)timeout,
                                                    ref pOutputData);
-                        if (iReturn != Constants.WFS_SUCCESS)
+                        if (iReturn != WFS.WFS_SUCCESS)
                         {
                             NotifyError("CIM", iReturn);
                         }
@@ -269,7 +269,7 @@ namespace BelvaNia
                                 timeout,
                                 wndHandle,
                                 ref executingRequest);
-                            if (iReturn != Constants.WFS_SUCCESS)
+                            if (iReturn != WFS.WFS_SUCCESS)
                             {
                                 FreePointers();
                                 NotifyError("CIM", iReturn);
@@ -396,7 +396,7 @@ namespace BelvaNia
                                         1352,
                                         pMoveIn,
                                         timeout, ref pMoveOut);
-                                    if (iReturn != Constants.WFS_SUCCESS)
+                                    if (iReturn != WFS.WFS_SUCCESS)
                                     {
                                         FreePointers();
                                         NotifyError("CIM", iReturn);
@@ -476,7 +476,7 @@ namespace BelvaNia
                             timeout,
                             wndHandle,
                             ref executingRequest);
-                        if (iReturn != Constants.WFS_SUCCESS)
+                        if (iReturn != WFS.WFS_SUCCESS)
                         {
                             FreePointers();
                             NotifyError("CIM", iReturn);
@@ -551,7 +551,7 @@ namespace BelvaNia
                                 1352,
                                 pMoveIn,
                                 timeout, ref pMoveOut);
-                            if (iReturn != Constants.WFS_SUCCESS)
+                            if (iReturn != WFS.WFS_SUCCESS)
                             {
                                 FreePointers();
                                 NotifyError("CIM", iReturn);
@@ -633,7 +633,7 @@ namespace BelvaNia
                         timeout,
                         wndHandle,
                         ref executingRequest);
-                    if (ret != Constants.WFS_SUCCESS)
+                    if (ret != WFS.WFS_SUCCESS)
                     {
                         FreePointers();
                         NotifyError("CIM", ret);
@@ -708,7 +708,7 @@ namespace BelvaNia
                         1376,
                         pMoveIn,
                         timeout, ref pMoveOut);
-                    if (ret != Constants.WFS_SUCCESS)
+                    if (ret != WFS.WFS_SUCCESS)
                     {
                         FreePointers();
                         NotifyError("CIM", ret);

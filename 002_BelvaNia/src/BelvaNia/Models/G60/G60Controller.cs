@@ -1,14 +1,13 @@
 using Microsoft.Win32.SafeHandles;
 using BelvaNia.Models;
 using BelvaNia.Properties;
-using Microsoft.PointOfService;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using WFSImplementation.WFSCDM;
-using WFSImplementation.WFSCIM;
+using static WFSImplementation.WFSCDM;
+using static WFSImplementation.WFSCIM;
 
 namespace BelvaNia.Models.G60
 {
@@ -41,7 +40,7 @@ namespace BelvaNia.Models.G60
                                     this.ServiceGetCashUnitsCIM();
                                 }
                                 bool blExcludeLowAndEmpty = (bool)cmdArgs[2];
-                                List<CashUnit> lstDispensable = this.cashUnitsGet.Where(g => g.Count > 0 && g.Status == CashUnitStatusDetail.OK && (g.Mode == CashUnitMode.Dispense || g.Mode == CashUnitMode.Recycle) && (!blExcludeLowAndEmpty || g.Capacity != CashUnitCapacityStatus.Empty)).ToList<CashUnit>();
+                                List<CashUnit> lstDispensable = this.cashUnitsGet.Where(g => g.Count > 0 && g.Status == CashUnitStatus.OK && (g.Mode == CashUnitMode.Dispense || g.Mode == CashUnitMode.Recycle) && (!blExcludeLowAndEmpty || g.Capacity != CashUnitCapacityStatus.Empty)).ToList<CashUnit>();
                                 foreach (NoteDenominationAmount nda in ((NoteDenominationAmount[])cmdArgs[0]).Where(s => s.CashType == ControllerDeviceType.Bill || s.CashType == ControllerDeviceType.None)) {
                                     if (lstDispensable.Where(g => g.Currency.CurrencyCode.Equals(nda.Currency) && g.Currency.Denomination.Equals(nda.Denomination)).Sum(g => g.Count) < (long)nda.Amount) {
                                         oErrorToReturn = new ErrorOccurredEventArgs((ushort)768, BelvaNia.Properties.Resources.CANOT_DISPENSE_AMOUNT, 0);

@@ -5,11 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Timers;
 using System.Windows.Forms;
-using XFS4IoT;
-using static BelvaNia.PELVEREXLogicStructures;
-using static WFSCDMSERVICE;
-using static WFSCIMSERVICE;
-using static WFSMGRSERVICE;
 
 
 namespace BelvaNia.Models.G750
@@ -328,7 +323,7 @@ namespace BelvaNia.Models.G750
                 {
                     if (pAppIDCIM != IntPtr.Zero)
                     {
-                        usLastError = (ushort)ERROR.xfsSUCCESS;
+                        usLastError = (ushort)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.OpenShutter;
                         executingService = 0;
                         executingRequest = 0;
@@ -352,7 +347,7 @@ namespace BelvaNia.Models.G750
                 {
                     if (pAppIDCDM != (IntPtr)IntPtr.Zero)
                     {
-                        usLastError = (ushort)ERROR.xfsSUCCESS;
+                        usLastError = (ushort)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.OpenShutter;
                         executingService = 0;
                         executingRequest = 0;
@@ -397,7 +392,7 @@ namespace BelvaNia.Models.G750
                 {
                     if (pAppIDCIM != IntPtr.Zero)
                     {
-                        usLastError = (ushort)ERROR.xfsSUCCESS;
+                        usLastError = (ushort)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.CloseShutter;
                         executingService = 0;
                         executingRequest = 0;
@@ -421,7 +416,7 @@ namespace BelvaNia.Models.G750
                 {
                     if (pAppIDCDM != IntPtr.Zero)
                     {
-                        usLastError = (ushort)ERROR.xfsSUCCESS;
+                        usLastError = (ushort)WFSImplementation.WFS.WFS_SUCCESS;
                         executingCommand = CommandType.CloseShutter;
                         executingService = 0;
                         executingRequest = 0;

@@ -533,26 +533,26 @@ namespace BelvaNia.Models.GSR50
 						//set device to c user stop mode if any of the status values from the group are any number other than zero
 						ds.Status.Acceptor = WFSCIM.WFS_CIM_ACCEPTOR_STATUS.WFS_CIM_ACCCUSTOP.ToString();
 						ds.Status.Dispenser = WFS_DISPENSER.WFS_CDM_DISPCUSTOP.ToString();
-						ds.Status.Status = WFS_DEVICE_STATE.WFS_STAT_DEVHWERROR.ToString();
+						ds.Status.Status = WFS.WFS_DEVICE_STATE.WFS_STAT_DEVHWERROR.ToString();
 					}
 					else if (((ioPort[2] & 0x80) == 0) || ((ioPort[2] & 0x40) == 0))
 					{
 						//set device to c user stop mode if unit's lid is opened, or when stacker/cassette is not fully inserted 
 						ds.Status.Acceptor = WFSCIM.WFS_CIM_ACCEPTOR_STATUS.WFS_CIM_ACCCUSTOP.ToString();
 						ds.Status.Dispenser = WFS_DISPENSER.WFS_CDM_DISPCUSTOP.ToString();
-						ds.Status.Status = WFS_DEVICE_STATE.WFS_STAT_DEVUSERERROR.ToString();
+						ds.Status.Status = WFS.WFS_DEVICE_STATE.WFS_STAT_DEVUSERERROR.ToString();
 					}
 					else if ((ioPort[3] & 0x01) == 0)
 					{
 						//set device to c user stop mode if power supply is removed 
 						ds.Status.Acceptor = WFSCIM.WFS_CIM_ACCEPTOR_STATUS.WFS_CIM_ACCCUSTOP.ToString();
 						ds.Status.Dispenser = WFS_DISPENSER.WFS_CDM_DISPCUSTOP.ToString();
-						ds.Status.Status = WFS_DEVICE_STATE.WFS_STAT_DEVPOWEROFF.ToString();
+						ds.Status.Status = WFS.WFS_DEVICE_STATE.WFS_STAT_DEVPOWEROFF.ToString();
 					}
 					else
 					{
 						//normal status, evaluate each cash unit status and storage status
-						ds.Status.Status = WFS_DEVICE_STATE.WFS_STAT_DEVONLINE.ToString();
+						ds.Status.Status = WFS.WFS_DEVICE_STATE.WFS_STAT_DEVONLINE.ToString();
 						if (cus != null)
 						{
 							if (cus.Where(c => c.Capacity != CashUnitCapacityStatus.Full && c.Status == CashUnitStatus.OK).Count() == 0)

@@ -13,7 +13,7 @@ namespace BelvaNia
         protected bool ServiceAcceptCashStart()
         {
             this.listIPToFree = new List<IntPtr>();
-            int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+            int iRetVal = (int)WFS.WFS_SUCCESS;
             uint durationTimeout = 60 * 1000;
             IntPtr pResult = IntPtr.Zero;
             IntPtr inputStruct = IntPtr.Zero;
@@ -34,14 +34,14 @@ namespace BelvaNia
 
             executingService = hServiceCIM;
 
-            if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.WFSCIMCOMMANDS.WFS_CMD_CIM_CASH_IN_START, inputStruct, durationTimeout, out pResult)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+            if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CASH_IN_START, inputStruct, durationTimeout, ref pResult)) != (int)WFS.WFS_SUCCESS)
             {
                 FreePointers();
                 NotifyError("CIM", iRetVal);
             }
 
             WFS.WFSFreeResult(pResult);
-            return iRetVal == (int)WFS.WFSERRORS.WFS_SUCCESS;
+            return iRetVal == (int)WFS.WFS_SUCCESS;
         }
 
         protected object ServiceAcceptCash()
@@ -49,13 +49,13 @@ namespace BelvaNia
             NoteDenominationAmount[] realAmounts = null;
             try
             {
-                int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+                int iRetVal = (int)WFS.WFS_SUCCESS;
                 uint durationTimeout = 60 * 1000;
                 IntPtr pResult = IntPtr.Zero;
 
                 executingService = hServiceCIM;
 
-                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.WFSCIMCOMMANDS.WFS_CMD_CIM_CASH_IN, IntPtr.Zero, durationTimeout, out pResult)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CASH_IN, IntPtr.Zero, durationTimeout, ref pResult)) != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", iRetVal);
                 }
@@ -69,9 +69,9 @@ namespace BelvaNia
             }
             catch (Exception ex)
             {
-                usLastError = (ushort)Constants.WOSA_WARNING.CASH_IN_NOT_STARTED;
+                usLastError = ERROR_CASHIN_EXCEPTION;
                 strLastError = ex.Message;
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((Int32)this.usLastError, strLastError));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)this.usLastError, strLastError));
             }
 
             return realAmounts;
@@ -82,12 +82,12 @@ namespace BelvaNia
             try
             {
                 IntPtr pResult = IntPtr.Zero;
-                int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+                int iRetVal = (int)WFS.WFS_SUCCESS;
                 uint durationTimeout = 60 * 1000;
 
                 executingService = hServiceCIM;
 
-                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.WFSCIMCOMMANDS.WFS_CMD_CIM_CASH_IN_ROLLBACK, IntPtr.Zero, durationTimeout, out pResult)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CASH_IN_ROLLBACK, IntPtr.Zero, durationTimeout, ref pResult)) != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", iRetVal);
                 }
@@ -95,16 +95,16 @@ namespace BelvaNia
             }
             catch (Exception ex)
             {
-                usLastError = (ushort)Constants.WOSA_WARNING.CASH_IN_ROLLBACK_FAILURE;
+                usLastError = ERROR_ROLLBACK_EXCEPTION;
                 strLastError = ex.Message;
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((Int32)this.usLastError, strLastError));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)this.usLastError, strLastError));
             }
         }
 
         protected void ServiceSetAcceptedNotes(List<WFSCIM.WFSCIMNOTETYPE> verified)
         {
             IntPtr pResult = IntPtr.Zero;
-            int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+            int iRetVal = (int)WFS.WFS_SUCCESS;
             uint durationTimeout = 60 * 1000;
             executingService = hServiceCIM;
             int wsCount = Marshal.SizeOf(typeof(ushort));
@@ -124,7 +124,7 @@ namespace BelvaNia
                 }
                 Marshal.WriteIntPtr(inputStruct + pins - ipSize, IntPtr.Zero);
 
-                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.WFSCIMCOMMANDS.WFS_CMD_CIM_CONFIGURE_NOTETYPES, inputStruct, durationTimeout, out pResult)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CONFIGURE_NOTETYPES, inputStruct, durationTimeout, ref pResult)) != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", iRetVal);
                 }
@@ -153,11 +153,11 @@ namespace BelvaNia
             try
             {
                 IntPtr pResult = IntPtr.Zero;
-                int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+                int iRetVal = (int)WFS.WFS_SUCCESS;
                 uint durationTimeout = 60 * 1000;
 
                 executingService = hServiceCIM;
-                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.WFSCIMCOMMANDS.WFS_CMD_CIM_CASH_IN_END, IntPtr.Zero, durationTimeout, out pResult)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CASH_IN_END, IntPtr.Zero, durationTimeout, ref pResult)) != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", iRetVal);
                 }
@@ -166,9 +166,9 @@ namespace BelvaNia
             }
             catch (Exception ex)
             {
-                usLastError = (ushort)Constants.WOSA_WARNING.CASH_IN_NOT_STARTED;
+                usLastError = ERROR_CASHIN_EXCEPTION;
                 strLastError = ex.Message;
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((Int32)this.usLastError, strLastError));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)this.usLastError, strLastError));
             }
         }
 
@@ -176,7 +176,7 @@ namespace BelvaNia
         {
             try
             {
-                int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+                int iRetVal = (int)WFS.WFS_SUCCESS;
                 uint durationTimeout = 60 * 1000;
                 WFSCDM.WFSCDMITEMPOSITION itemNos;
                 itemNos.usNumber = 0;
@@ -189,7 +189,7 @@ namespace BelvaNia
 
                 executingService = hServiceCDM;
 
-                if ((iRetVal = WFS.WFSAsyncExecute(hServiceCDM, (int)WFSCDM.WFSCDMCOMMANDS.WFS_CMD_CDM_RESET, inputStruct, durationTimeout, this.wndHandle, out this.executingRequest)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                if ((iRetVal = WFS.WFSAsyncExecute(hServiceCDM, (int)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_RESET, inputStruct, durationTimeout, this.wndHandle, ref this.executingRequest)) != (int)WFS.WFS_SUCCESS)
                 {
                     FreePointers();
                     NotifyError("CDM", iRetVal);
@@ -199,9 +199,9 @@ namespace BelvaNia
             catch (Exception ex)
             {
                 FreePointers();
-                this.usLastError = (ushort)Constants.WOSA_WARNING.RESET_FAILURE;
+                this.usLastError = ERROR_RESET_EXCEPTION;
                 this.strLastError = ex.Message;
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((Int32)this.usLastError, strLastError));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)this.usLastError, strLastError));
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.ResetUnit, (uint)this.usLastError, true));
             }
         }
@@ -210,7 +210,7 @@ namespace BelvaNia
         {
             try
             {
-                int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+                int iRetVal = (int)WFS.WFS_SUCCESS;
                 uint durationTimeout = 60 * 1000;
                 WFSCIM.WFSCIMITEMPOSITION itemNos;
                 itemNos.usNumber = 0;
@@ -223,7 +223,7 @@ namespace BelvaNia
 
                 executingService = hServiceCDM;
 
-                if ((iRetVal = WFS.WFSAsyncExecute(hServiceCIM, (int)WFSCIM.WFSCIMCOMMANDS.WFS_CMD_CIM_RESET, inputStruct, durationTimeout, this.wndHandle, out this.executingRequest)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                if ((iRetVal = WFS.WFSAsyncExecute(hServiceCIM, (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_RESET, inputStruct, durationTimeout, this.wndHandle, ref this.executingRequest)) != (int)WFS.WFS_SUCCESS)
                 {
                     FreePointers();
                     NotifyError("CIM", iRetVal);
@@ -233,9 +233,9 @@ namespace BelvaNia
             catch (Exception ex)
             {
                 FreePointers();
-                this.usLastError = (ushort)Constants.WOSA_WARNING.RESET_FAILURE;
+                this.usLastError = ERROR_RESET_EXCEPTION;
                 this.strLastError = ex.Message;
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((Int32)this.usLastError, strLastError));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)this.usLastError, strLastError));
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.ResetUnit, (uint)this.usLastError, true));
             }
         }
@@ -244,7 +244,7 @@ namespace BelvaNia
         {
             try
             {
-                int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+                int iRetVal = (int)WFS.WFS_SUCCESS;
                 uint durationTimeout = 60 * 1000;
                 IntPtr pResult = IntPtr.Zero;
                 WFSCDM.WFSCDMITEMPOSITION itemNos;
@@ -261,7 +261,7 @@ namespace BelvaNia
 
                 executingService = hServiceCDM;
 
-                if ((iRetVal = WFS.WFSExecute(hServiceCDM, (int)WFSCDM.WFSCDMCOMMANDS.WFS_CMD_CDM_RESET, inputStruct, durationTimeout, out pResult)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                if ((iRetVal = WFS.WFSExecute(hServiceCDM, (int)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_RESET, inputStruct, durationTimeout, ref pResult)) != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CDM", iRetVal);
                 }
@@ -271,9 +271,9 @@ namespace BelvaNia
             catch (Exception ex)
             {
                 FreePointers();
-                this.usLastError = (ushort)Constants.WOSA_WARNING.RESET_FAILURE;
+                this.usLastError = ERROR_RESET_EXCEPTION;
                 this.strLastError = ex.Message;
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((Int32)this.usLastError, strLastError));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)this.usLastError, strLastError));
             }
         }
 
@@ -281,7 +281,7 @@ namespace BelvaNia
         {
             try
             {
-                int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+                int iRetVal = (int)WFS.WFS_SUCCESS;
                 uint durationTimeout = 60 * 1000;
                 IntPtr pResult = IntPtr.Zero;
                 WFSCIM.WFSCIMITEMPOSITION itemNos;
@@ -295,7 +295,7 @@ namespace BelvaNia
 
                 executingService = hServiceCIM;
 
-                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.WFSCIMCOMMANDS.WFS_CMD_CIM_RESET, inputStruct, durationTimeout, out pResult)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                if ((iRetVal = WFS.WFSExecute(hServiceCIM, (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_RESET, inputStruct, durationTimeout, ref pResult)) != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", iRetVal);
                 }
@@ -305,9 +305,9 @@ namespace BelvaNia
             catch (Exception ex)
             {
                 FreePointers();
-                this.usLastError = (ushort)Constants.WOSA_WARNING.RESET_FAILURE;
+                this.usLastError = ERROR_RESET_EXCEPTION;
                 this.strLastError = ex.Message;
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((Int32)this.usLastError, strLastError));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)this.usLastError, strLastError));
             }
         }
 
@@ -315,7 +315,7 @@ namespace BelvaNia
         {
             this.listIPToFree = new List<IntPtr>();
             WFSCIM.WFSCIMSTARTEX startStruct = new WFSCIM.WFSCIMSTARTEX();
-            int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+            int iRetVal = (int)WFS.WFS_SUCCESS;
             uint durationTimeout = 60 * 1000 * 10;
 
             startStruct.fwExchangeType = (UInt16)(blPurge ? 4096 : 4);
@@ -332,10 +332,10 @@ namespace BelvaNia
             executingService = hServiceCIM;
 
             if ((iRetVal = WFS.WFSAsyncExecute(hServiceCIM,
-                (int)WFSCIM.WFSCIMCOMMANDS.WFS_CMD_CIM_START_EXCHANGE,
+                (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_START_EXCHANGE,
                 inputStruct, durationTimeout,
                 wndHandle,
-                out executingRequest)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                ref executingRequest)) != (int)WFS.WFS_SUCCESS)
             {
                 FreePointers();
                 NotifyError("CIM", iRetVal);
@@ -355,7 +355,7 @@ namespace BelvaNia
             IntPtr ipCashInList = IntPtr.Zero;
             IntPtr inputStruct = IntPtr.Zero;
 
-            int iRetVal = (int)WFS.WFSERRORS.WFS_SUCCESS;
+            int iRetVal = (int)WFS.WFS_SUCCESS;
             uint durationTimeout = 0;
 
             try
@@ -502,10 +502,10 @@ namespace BelvaNia
                 {
                     executingService = hServiceCIM;
                     if ((iRetVal = WFS.WFSAsyncExecute(hServiceCIM,
-                        (int)WFSCIM.WFSCIMCOMMANDS.WFS_CMD_CIM_END_EXCHANGE,
+                        (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_END_EXCHANGE,
                         inputStruct, durationTimeout,
                         wndHandle,
-                        out executingRequest)) != (int)WFS.WFSERRORS.WFS_SUCCESS)
+                        ref executingRequest)) != (int)WFS.WFS_SUCCESS)
                     {
                         FreePointers();
                         NotifyError("CIM", iRetVal);
@@ -517,8 +517,8 @@ namespace BelvaNia
                 else
                 {
                     FreePointers();
-                    this.usLastError = (ushort)Constants.WOSA_WARNING.EMPTY_FAILURE;
-                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((Int32)this.usLastError, strLastError));
+                    this.usLastError = ERROR_EMPTY_UNIT_EXCEPTION;
+                    InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)this.usLastError, strLastError));
                     InvokeCommandExecutedEvent(
                         new CommandExecutedEventArgs(
                             CommandType.EmptyUnit, (uint)this.usLastError, true));
@@ -527,9 +527,9 @@ namespace BelvaNia
             catch (Exception ex)
             {
                 FreePointers();
-                usLastError = (ushort)Constants.WOSA_WARNING.EMPTY_CASH_UNIT_END;
+                usLastError = ERROR_EMPTY_UNIT_EXCEPTION;
                 strLastError = ex.Message;
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((Int32)this.usLastError, strLastError));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((ushort)this.usLastError, strLastError));
                 InvokeCommandExecutedEvent(
                     new CommandExecutedEventArgs(
                         CommandType.EmptyUnit, (uint)this.usLastError, true));

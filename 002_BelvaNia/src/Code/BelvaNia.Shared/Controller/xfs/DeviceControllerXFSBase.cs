@@ -42,7 +42,7 @@ namespace BelvaNia
                 WFSImplementation.WFSCDM.WFSCDMDENOMINATION wfsCDMDenomination = new WFSImplementation.WFSCDM.WFSCDMDENOMINATION();
                 WFSImplementation.WFSCDM.WFSCDMDISPENSE wfsDispense = new WFSImplementation.WFSCDM.WFSCDMDISPENSE();
 
-                int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+                int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
                 uint ulTimeOut = 60000;
 
                 #region Amount dispense
@@ -80,14 +80,14 @@ namespace BelvaNia
 
                         if (blAsync)
                         {
-                            intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (uint)WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_DISPENSE, pIDispense, ulTimeOut, wndHandle, ref executingRequest);
+                            intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_DISPENSE, pIDispense, ulTimeOut, wndHandle, ref executingRequest);
                         }
                         else
                         {
-                            intResult = WFSImplementation.WFS.WFSExecute(hServiceCDM, (uint)WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_DISPENSE, pIDispense, ulTimeOut, ref pIWFSResult);
+                            intResult = WFSImplementation.WFS.WFSExecute(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_DISPENSE, pIDispense, ulTimeOut, ref pIWFSResult);
                         }
 
-                        if (intResult != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                        if (intResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                         {
                             // Free pointers
                             FreePointers();
@@ -115,7 +115,7 @@ namespace BelvaNia
                     }
                     else
                     {
-                        usLastError = (ushort)PELVEREXErrors.NO_MEMORY;
+                        usLastError = ERROR_DISPENSE_ALLOCATE;
                     }
                 }
 
@@ -148,13 +148,13 @@ namespace BelvaNia
 
 
                     List<CashUnit> cashUnitsList = new List<CashUnit>();
-                    intResult = WFSImplementation.WFS.WFSGetInfo(hServiceCDM, (uint)WFSImplementation.WFSCDM.CommandsCashDispenser.WFS_INF_CDM_CASH_UNIT_INFO, IntPtr.Zero, ulTimeOut, ref pIWFSResult);
+                    intResult = WFSImplementation.WFS.WFSGetInfo(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMInfoCommands.WFS_INF_CDM_CASH_UNIT_INFO, IntPtr.Zero, ulTimeOut, ref pIWFSResult);
 
                     if (pIWFSResult != IntPtr.Zero)
                     {
                         wfsResult = (WFSImplementation.WFS.WFSRESULT)Marshal.PtrToStructure(pIWFSResult, typeof(WFSImplementation.WFS.WFSRESULT));
                     }
-                    if (intResult == (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS && wfsResult.hResult == (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                    if (intResult == (int)WFSImplementation.WFS.WFS_SUCCESS && wfsResult.hResult == (int)WFSImplementation.WFS.WFS_SUCCESS)
                     {
                         ExtractCDMCashUnitsForDispenseByPriority(wfsResult.lpBuffer, ref cashUnitsList);
                     }
@@ -224,14 +224,14 @@ namespace BelvaNia
 
                             if (blAsync)
                             {
-                                intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (uint)WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_DISPENSE, pIDispense, ulTimeOut, wndHandle, ref executingRequest);
+                                intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_DISPENSE, pIDispense, ulTimeOut, wndHandle, ref executingRequest);
                             }
                             else
                             {
-                                intResult = WFSImplementation.WFS.WFSExecute(hServiceCDM, (uint)WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_DISPENSE, pIDispense, ulTimeOut, ref pIWFSResult);
+                                intResult = WFSImplementation.WFS.WFSExecute(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_DISPENSE, pIDispense, ulTimeOut, ref pIWFSResult);
                             }
 
-                            if (intResult != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                            if (intResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             {
                                 // Free pointers
                                 FreePointers();
@@ -259,12 +259,12 @@ namespace BelvaNia
                         }
                         else
                         {
-                            usLastError = (ushort)PELVEREXErrors.NO_MEMORY;
+                            usLastError = ERROR_DISPENSE_ALLOCATE;
                         }
                     }
                     else
                     {
-                        usLastError = (ushort)PELVEREXErrors.UNABLE_TO_GET_CASHUNITS_FORDISPENSE;
+                        usLastError = ERROR_DISPENSE_ZERO_COUNT_UNITS;
                     }
                 }
 
@@ -272,10 +272,10 @@ namespace BelvaNia
 
                 else
                 {
-                    usLastError = (ushort)PELVEREXErrors.INVALID_DATA;
+                    usLastError = ERROR_DISPENSE_ZERO_COUNT_NOTES;
                 }
 
-                if (usLastError != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                if (usLastError != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError, 0));
                     if (blAsync)
@@ -286,7 +286,7 @@ namespace BelvaNia
             }
             catch (Exception ex)
             {
-                usLastError = (ushort)PELVEREXErrors.ABORT_OPERATION;
+                usLastError = ERROR_DISPENSE_EXCEPTION;
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError, 0));
                 if (blAsync)
@@ -310,7 +310,7 @@ namespace BelvaNia
         protected void ServiceAsyncAcceptCashStart()
         {
             listIPToFree = new List<IntPtr>();
-            int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+            int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
 
             uint ulTimeOut = 60000;
 
@@ -329,7 +329,7 @@ namespace BelvaNia
 
             executingService = hServiceCIM;
 
-            if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFS.CIMCommands.WFS_CMD_CIM_CASH_IN_START, pIAcceptCash, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+            if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CASH_IN_START, pIAcceptCash, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
             {
                 FreePointers();
 
@@ -345,7 +345,7 @@ namespace BelvaNia
         {
             try
             {
-                int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+                int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
                 uint ulTimeOut = 0;
 
                 executingService = hServiceCIM;
@@ -353,7 +353,7 @@ namespace BelvaNia
                 asyncExecution = true;
                 executingAcceptCash = true;
 
-                if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFS.CIMCommands.WFS_CMD_CIM_CASH_IN, IntPtr.Zero, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CASH_IN, IntPtr.Zero, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     asyncExecution = false;
                     executingAcceptCash = false;
@@ -366,7 +366,7 @@ namespace BelvaNia
             {
                 asyncExecution = false;
                 executingAcceptCash = false;
-                usLastError = (ushort)PELVEREXErrors.CANCEL_ACCEPT;
+                usLastError = ERROR_CASHIN_EXCEPTION;
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError, 0));
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.AcceptCash, usLastError, true));
@@ -381,12 +381,12 @@ namespace BelvaNia
         {
             try
             {
-                int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+                int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
                 uint ulTimeOut = 60000;
 
                 executingService = hServiceCIM;
 
-                if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFS.CIMCommands.WFS_CMD_CIM_CASH_IN_ROLLBACK, IntPtr.Zero, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CASH_IN_ROLLBACK, IntPtr.Zero, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", intResult);
                     ServiceAsyncAcceptCashEnd();
@@ -394,7 +394,7 @@ namespace BelvaNia
             }
             catch (Exception ex)
             {
-                usLastError = (ushort)PELVEREXErrors.CANCEL_BILL;
+                usLastError = ERROR_ROLLBACK_EXCEPTION;
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError, 0));
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.RollbackAcceptCash, usLastError, true));
@@ -406,7 +406,7 @@ namespace BelvaNia
         /// </summary>
         protected void ServiceSyncAsyncRetractCashCIM(bool blValidate, bool blAsync = true)
         {
-            int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+            int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
             uint ulTimeOut = 60000;
 
             executingService = hServiceCIM;
@@ -431,14 +431,14 @@ namespace BelvaNia
 
                 if (blAsync)
                 {
-                    intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFS.CIMCommands.WFS_CMD_CIM_RETRACT, pIWFSCIMRetract, ulTimeOut, wndHandle, ref executingRequest);
+                    intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_RETRACT, pIWFSCIMRetract, ulTimeOut, wndHandle, ref executingRequest);
                 }
                 else
                 {
-                    intResult = WFSImplementation.WFS.WFSExecute(hServiceCIM, (uint)WFSImplementation.WFS.CIMCommands.WFS_CMD_CIM_RETRACT, pIWFSCIMRetract, ulTimeOut, ref pIWFSResult);
+                    intResult = WFSImplementation.WFS.WFSExecute(hServiceCIM, (uint)WFSImplementation.WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_RETRACT, pIWFSCIMRetract, ulTimeOut, ref pIWFSResult);
                 }
 
-                if (intResult != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                if (intResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     FreePointers();
 
@@ -471,7 +471,7 @@ namespace BelvaNia
         /// </summary>
         protected void ServiceSyncAsyncRejectCashCDM(bool blAsync = true)
         {
-            int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+            int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
             uint ulTimeOut = 60000;
 
             executingService = hServiceCDM;
@@ -480,14 +480,14 @@ namespace BelvaNia
 
             if (blAsync)
             {
-                intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (uint)WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_REJECT, IntPtr.Zero, ulTimeOut, wndHandle, ref executingRequest);
+                intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_REJECT, IntPtr.Zero, ulTimeOut, wndHandle, ref executingRequest);
             }
             else
             {
-                intResult = WFSImplementation.WFS.WFSExecute(hServiceCDM, (uint)WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_REJECT, IntPtr.Zero, ulTimeOut, ref pIWFSResult);
+                intResult = WFSImplementation.WFS.WFSExecute(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_REJECT, IntPtr.Zero, ulTimeOut, ref pIWFSResult);
             }
 
-            if (intResult != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+            if (intResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
             {
                 FreePointers();
 
@@ -516,7 +516,7 @@ namespace BelvaNia
         /// </summary>
         protected void ServiceSyncAsyncRetractCashCDM(bool blValidate, bool blAsync = true)
         {
-            int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+            int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
             uint ulTimeOut = 60000;
 
             executingService = hServiceCDM;
@@ -542,14 +542,14 @@ namespace BelvaNia
 
                 if (blAsync)
                 {
-                    intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (uint)WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_RETRACT, pIWFSCDMRetract, ulTimeOut, wndHandle, ref executingRequest);
+                    intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_RETRACT, pIWFSCDMRetract, ulTimeOut, wndHandle, ref executingRequest);
                 }
                 else
                 {
-                    intResult = WFSImplementation.WFS.WFSExecute(hServiceCDM, (uint)WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_RETRACT, pIWFSCDMRetract, ulTimeOut, ref pIWFSResult);
+                    intResult = WFSImplementation.WFS.WFSExecute(hServiceCDM, (uint)WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_RETRACT, pIWFSCDMRetract, ulTimeOut, ref pIWFSResult);
                 }
 
-                if (intResult != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                if (intResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     FreePointers();
 
@@ -584,7 +584,7 @@ namespace BelvaNia
         /// <param name="blAsync">Indicates if the call is asynchronous</param>
         protected void ServiceSyncAsyncPresentCashCDM(bool blPresentAll = true, bool blAsync = true)
         {
-            int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+            int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
             uint ulTimeOut = 60000;
 
             executingService = hServiceCDM;
@@ -599,7 +599,7 @@ namespace BelvaNia
                 listIPToFree.Add(pIFWPosition);
                 Marshal.WriteInt16(pIFWPosition, (short)DetermineDispensePosition(dispenseDestination));
 
-                uint ulCommand = (uint)(blPresentAll ? WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_PRESENT : WFSImplementation.WFS.CDMCommands.WFS_CMD_CDM_PRESENT_RETRY);
+                uint ulCommand = (uint)(blPresentAll ? WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_PRESENT : WFSImplementation.WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_EXT_PRESENT);
 
                 if (blAsync)
                 {
@@ -610,7 +610,7 @@ namespace BelvaNia
                     intResult = WFSImplementation.WFS.WFSExecute(hServiceCDM, ulCommand, pIFWPosition, ulTimeOut, ref pIWFSResult);
                 }
 
-                if (intResult != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                if (intResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     FreePointers();
 
@@ -644,7 +644,7 @@ namespace BelvaNia
         /// <param name="verified">List of verified notes</param>
         protected void ServiceAsyncSetAcceptedNotes(List<WFSImplementation.WFSCIM.WFSCIMNOTETYPE> verified)
         {
-            int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+            int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
             uint ulTimeOut = 60000;
 
             executingService = hServiceCIM;
@@ -668,7 +668,7 @@ namespace BelvaNia
                 }
                 Marshal.WriteIntPtr(pIAcceptedNotes + intSize - intSizeOfPointers, IntPtr.Zero);
 
-                if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFS.CIMCommands.WFS_CMD_CIM_SET_NOTE_TYPES, pIAcceptedNotes, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CONFIGURE_NOTETYPES, pIAcceptedNotes, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     FreePointers();
 
@@ -702,7 +702,7 @@ namespace BelvaNia
             Marshal.StructureToPtr(wfsCIMExtImageData, pIWFSCIMExtImageData, true);
 
             executingService = hServiceCIM;
-            if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFS.CIMCommands.WFS_CMD_CIM_STORE_EXT_IMAGEDATA, pIWFSCIMExtImageData, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+            if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_EXT_IMAGEDATA, pIWFSCIMExtImageData, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
             {
                 FreePointers();
 
@@ -718,12 +718,12 @@ namespace BelvaNia
         {
             try
             {
-                int intResult = (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS;
+                int intResult = (int)WFSImplementation.WFS.WFS_SUCCESS;
                 uint ulTimeOut = 60000;
 
                 executingService = hServiceCIM;
 
-                if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFS.CIMCommands.WFS_CMD_CIM_CASH_IN_END, IntPtr.Zero, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.ErrorNumber.WFS_SUCCESS)
+                if ((intResult = WFSImplementation.WFS.WFSAsyncExecute(hServiceCIM, (uint)WFSImplementation.WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_CASH_IN_END, IntPtr.Zero, ulTimeOut, wndHandle, ref executingRequest)) != (int)WFSImplementation.WFS.WFS_SUCCESS)
                 {
                     NotifyError("CIM", intResult);
                     InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, usLastError, true));
@@ -731,7 +731,7 @@ namespace BelvaNia
             }
             catch (Exception ex)
             {
-                usLastError = (ushort)PELVEREXErrors.CANCEL_ACCEPT;
+                usLastError = ERROR_CASHIN_EXCEPTION;
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError, 0));
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, usLastError, true));

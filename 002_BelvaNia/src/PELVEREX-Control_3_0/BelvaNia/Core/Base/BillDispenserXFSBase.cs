@@ -6,11 +6,7 @@ using Microsoft.Win32;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using BelvaNia.XFSCashManagement;
 using WFSImplementation;
-using WFSImplementation.XFSConstants;
-using WFSImplementation.Enums;
-using WFSImplementation.Structs;
 
 namespace BelvaNia
 {
@@ -62,20 +58,20 @@ namespace BelvaNia
                 }
                 int lActualResult = 0;
                 usLastError = 0;
-                executingCommand = DeviceControllerXFSBase.CommandType.Connect;
+                executingCommand = CommandType.Connect;
                 executingService = 0;
                 executingRequest = 0;
                 pAppIDCDM = new IntPtr();
 
-                if ((lActualResult = WFS.WFSCreateAppHandle(out pAppIDCDM)) == (int)WFSCoreErrors.WFS_SUCCESS)
+                if ((lActualResult = WFS.WFSCreateAppHandle(ref pAppIDCDM)) == (int)WFS.WFS_SUCCESS)
                 {
                     if (blAsync)
                     {
-                        ServiceAsyncOpen(pAppIDCDM, mServiceProviderNameCDM, out hServiceCDM, "CDM");
+                        ServiceAsyncOpen(pAppIDCDM, mServiceProviderNameCDM, ref hServiceCDM, "CDM");
                     }
                     else
                     {
-                        if ((lActualResult = ServiceOpen(pAppIDCDM, mServiceProviderNameCDM, out hServiceCDM, "CDM")) == (int)WFSCoreErrors.WFS_SUCCESS)
+                        if ((lActualResult = ServiceOpen(pAppIDCDM, mServiceProviderNameCDM, ref hServiceCDM, "CDM")) == (int)WFS.WFS_SUCCESS)
                         {
                             FreePointers();
                             RegisterForEvents(hServiceCDM, true);
@@ -191,7 +187,7 @@ namespace BelvaNia
                     if (lpResult.hService == hServiceCDM)
                     {
                         FreePointers();
-                        if (lpResult.hResult == (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult == (int)WFS.WFS_SUCCESS)
                         {
                             hServiceCDM = lpResult.hService;
                             RegisterForEvents(hServiceCDM, true, true);
@@ -215,7 +211,7 @@ namespace BelvaNia
                     {
                         hServiceCDM = 0;
                         pAppIDCDM = IntPtr.Zero;
-                        if (lpResult.hResult == (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult == (int)WFS.WFS_SUCCESS)
                         {
                             if (hServiceCIM != 0)
                             {
@@ -264,8 +260,8 @@ namespace BelvaNia
             {
                 switch (lpResult.dwEventID)
                 {
-                    case (uint)WFSCoreMessages.WFS_INF_CDM_CASH_UNIT_INFO:
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                    case (uint)WFSCDM.CDMInfoCommands.WFS_INF_CDM_CASH_UNIT_INFO:
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CDM", lpResult);
@@ -279,8 +275,8 @@ namespace BelvaNia
                         }
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_INF_CDM_STATUS:
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                    case (uint)WFSCDM.CDMInfoCommands.WFS_INF_CDM_STATUS:
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CDM", lpResult);
@@ -306,8 +302,8 @@ namespace BelvaNia
                         }
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_INF_CDM_CAPABILITIES:
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                    case (uint)WFSCDM.CDMInfoCommands.WFS_INF_CDM_CAPABILITIES:
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             WFS.WFSFreeResult(m.LParam);
                             NotifyError("CDM", lpResult);
@@ -364,10 +360,10 @@ namespace BelvaNia
             {
                 switch (lpResult.dwEventID)
                 {
-                    case (uint)WFSCDM.WFS_CDM_CMDS.WFS_CMD_CDM_START_EXCHANGE:
+                    case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_START_EXCHANGE:
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", lpResult);
                             ServiceAsyncCancelLastCommand();
@@ -383,10 +379,10 @@ namespace BelvaNia
                         }
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_CMDS.WFS_CMD_CDM_END_EXCHANGE:
+                    case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_END_EXCHANGE:
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", lpResult);
                             InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, (uint)usLastError, true));
@@ -416,47 +412,47 @@ namespace BelvaNia
                         }
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_CMDS.WFS_CMD_CDM_SET_TELLER_INFO:
-                    case (uint)WFSCDM.WFS_CDM_CMDS.WFS_CMD_CDM_SET_CASH_UNIT_INFO:
+                    case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_SET_TELLER_INFO:
+                    case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_SET_CASH_UNIT_INFO:
                         WFS.WFSFreeResult(m.LParam);
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", lpResult);
                         }
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, (uint)usLastError, true));
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_CMDS.WFS_CMD_CDM_DISPENSE:
+                    case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_DISPENSE:
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", lpResult);
                         }
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.DispenseCash, ExtractCDMDispenseCounts(lpResult.lpBuffer), (uint)usLastError, true));
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_CMDS.WFS_CMD_CDM_OPEN_SHUTTER:
+                    case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_OPEN_SHUTTER:
                         WFS.WFSFreeResult(m.LParam);
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", lpResult);
                         }
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.OpenShutter, (uint)usLastError, true));
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_CMDS.WFS_CMD_CDM_CLOSE_SHUTTER:
+                    case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_CLOSE_SHUTTER:
                         WFS.WFSFreeResult(m.LParam);
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", lpResult);
                         }
                         InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CloseShutter, (uint)usLastError, true));
                         break;
 
-                    case (uint)WFSCoreCommands.WFS_CMD_CDM_RESET:
+                    case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_RESET:
                         WFS.WFSFreeResult(m.LParam);
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", lpResult);
                             InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.ResetUnit, (uint)usLastError, true));
@@ -473,7 +469,7 @@ namespace BelvaNia
 
                     default:
                         WFS.WFSFreeResult(m.LParam);
-                        if (lpResult.hResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                        if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", lpResult);
                         }
@@ -484,7 +480,7 @@ namespace BelvaNia
             if (blCancellingLastCommand)
             {
                 blCancellingLastCommand = false;
-                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(DeviceControllerXFSBase.CommandType.CancelLastCommand, (uint)usLastError, true));
+                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CancelLastCommand, (uint)usLastError, true));
             }
         }
 
@@ -501,43 +497,43 @@ namespace BelvaNia
             {
                 switch (lpResult.dwEventID)
                 {
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_CASHUNITTHRESHOLD:
+                    case (uint)WFSCDM.CDMMessages.WFS_USRE_CDM_CASHUNITTHRESHOLD:
                         eventType = EventType.CashUnitThreshold;
                         unitEventArgs = new UnitEventArgs(eventClass, eventType, ExtractCDMCashUnit(lpResult.lpBuffer));
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SRVE_CDM_CASHUNITINFOCHANGED:
+                    case (uint)WFSCDM.CDMMessages.WFS_SRVE_CDM_CASHUNITINFOCHANGED:
                         eventType = EventType.CashUnitInfoChanged;
                         unitEventArgs = new UnitEventArgs(eventClass, eventType, ExtractCDMCashUnit(lpResult.lpBuffer));
                         break;
 
-                    case (uint)WFSCIM.WFS_CDM_SRVE.WFS_SRVE_CIM_CASHUNITERROR:
+                    case (uint)WFSCIM.CIMMessages.WFS_EXEE_CIM_CASHUNITERROR:
                         eventType = EventType.CashUnitError;
                         unitEventArgs = new UnitEventArgs(eventClass, eventType, ExtractCDMCashUnitError(lpResult.lpBuffer));
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_DELAYEDDISPENSE:
+                    case (uint)WFSCDM.CDMMessages.WFS_EXEE_CDM_DELAYEDDISPENSE:
                         eventType = EventType.DelayedDispense;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_EXEE_CDM_DEVICEPOSITION:
+                    case (uint)WFSCDM.CDMMessages.WFS_SRVE_CDM_DEVICEPOSITION:
                         eventType = EventType.DevicePosition;
                         unitEventArgs = new UnitEventArgs(eventClass, eventType, ExtractCDMDevicePosition(lpResult.lpBuffer));
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_SRVE.WFS_SRVE_CIM_INCOMPLETEDISPENSE:
+                    case (uint)WFSCDM.CDMMessages.WFS_EXEE_CDM_INCOMPLETEDISPENSE:
                         eventType = EventType.IncompleteDispense;
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_INPUTP6:
+                    case (uint)WFSCDM.CDMMessages.WFS_EXEE_CDM_INPUT_P6:
                         eventType = EventType.InputP6;
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_ITEMPRESENTED:
+                    case (uint)WFSCDM.CDMMessages.WFS_SRVE_CDM_ITEMSPRESENTED:
                         eventType = EventType.ItemsPresented;
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_ITEMSTAKEN:
+                    case (uint)WFSCDM.CDMMessages.WFS_SRVE_CDM_ITEMSTAKEN:
                         eventType = EventType.ItemsTaken;
                         if (lpResult.lpBuffer != IntPtr.Zero)
                         {
@@ -546,12 +542,12 @@ namespace BelvaNia
                         }
                         break;
 
-                    case (uint)WFSCIM.WFS_CDM_SRVE.WFS_SRVE_CIM_ITEMSINSERTED:
+                    case (uint)WFSCIM.CIMMessages.WFS_SRVE_CIM_ITEMSINSERTED:
                         eventType = EventType.MediaDetected;
                         unitEventArgs = new UnitEventArgs(eventClass, eventType, ExtractCDMItemPosition(lpResult.lpBuffer));
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_NOTEERROR:
+                    case (uint)WFSCDM.CDMMessages.WFS_EXEE_CDM_NOTEERROR:
                         eventType = EventType.NoteError;
                         if (lpResult.lpBuffer != IntPtr.Zero)
                         {
@@ -560,73 +556,73 @@ namespace BelvaNia
                         }
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_PARTIALDISPENSE:
+                    case (uint)WFSCDM.CDMMessages.WFS_EXEE_CDM_PARTIALDISPENSE:
                         eventType = EventType.PartialDispense;
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_POWERSAVECHANGE:
+                    case (uint)WFSCDM.CDMMessages.WFS_SRVE_CDM_POWER_SAVE_CHANGE:
                         eventType = EventType.PowerSaveChange;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SRVE_CDM_SAFEDOORCLOSED:
+                    case (uint)WFSCDM.CDMMessages.WFS_SRVE_CDM_SAFEDOORCLOSED:
                         eventType = EventType.SafeDoorClosed;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SRVE_CDM_SAFEDOOROPEN:
+                    case (uint)WFSCDM.CDMMessages.WFS_SRVE_CDM_SAFEDOOROPEN:
                         eventType = EventType.SafeDoorOpen;
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_SUBDISPENSEOK:
+                    case (uint)WFSCDM.CDMMessages.WFS_EXEE_CDM_SUBDISPENSEOK:
                         eventType = EventType.SubDispenseOK;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_EXEE_CDM_COUNTSCHANGED:
+                    case (uint)WFSCDM.CDMMessages.WFS_SRVE_CDM_COUNTS_CHANGED:
                         eventType = EventType.CountsChanged;
                         unitEventArgs = new UnitEventArgs(eventClass, eventType, ExtractCDMCounts(lpResult.lpBuffer));
                         break;
 
-                    case (uint)WFSCDM.WFS_CDM_EXECEVENTS.WFS_EXEE_CDM_STARTDISPENSE:
+                    case (uint)WFSCDM.CDMMessages.WFS_EXEE_CDM_STARTDISPENSE:
                         eventType = EventType.StartDispense;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SYSE_DEVICE_STATUS:
+                    case (uint)WFS.WFS_SYSTEM_EVENT_TYPES.WFS_SYSE_DEVICE_STATUS:
                         eventType = EventType.DeviceStatus;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SYSE_APP_DISCONNECT:
+                    case (uint)WFS.WFS_SYSTEM_EVENT_TYPES.WFS_SYSE_APP_DISCONNECT:
                         eventType = EventType.AppDisconnect;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SYSE_HARDWARE_ERROR:
+                    case (uint)WFS.WFS_SYSTEM_EVENT_TYPES.WFS_SYSE_HARDWARE_ERROR:
                         eventType = EventType.HardwareError;
                         unitEventArgs = new UnitEventArgs(eventClass, eventType, ExtractErrorDetails(lpResult.lpBuffer));
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SYSE_FRAUD_ATTEMPT:
+                    case (uint)WFS.WFS_SYSTEM_EVENT_TYPES.WFS_SYSE_FRAUD_ATTEMPT:
                         eventType = EventType.FraudAttempt;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SYSE_LOCK_REQUESTED:
+                    case (uint)WFS.WFS_SYSTEM_EVENT_TYPES.WFS_SYSE_LOCK_REQUESTED:
                         eventType = EventType.LockRequested;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SYSE_SOFTWARE_ERROR:
+                    case (uint)WFS.WFS_SYSTEM_EVENT_TYPES.WFS_SYSE_SOFTWARE_ERROR:
                         eventType = EventType.SoftwareError;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SYSE_USER_ERROR:
+                    case (uint)WFS.WFS_SYSTEM_EVENT_TYPES.WFS_SYSE_USER_ERROR:
                         eventType = EventType.UserError;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_USRE_CDM_TELLERINFOCHANGED:
+                    case (uint)WFSCDM.CDMMessages.WFS_SRVE_CDM_TELLERINFOCHANGED:
                         eventType = EventType.TellerInfoChanged;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SYSE_UNDELIVERABLE_MSG:
+                    case (uint)WFS.WFS_SYSTEM_EVENT_TYPES.WFS_SYSE_UNDELIVERABLE_MSG:
                         eventType = EventType.UndeliverableMessage;
                         break;
 
-                    case (uint)WFSCoreMessages.WFS_SYSE_VERSION_ERROR:
+                    case (uint)WFS.WFS_SYSTEM_EVENT_TYPES.WFS_SYSE_VERSION_ERROR:
                         eventType = EventType.VersionError;
                         break;
                 }
@@ -655,7 +651,7 @@ namespace BelvaNia
                 if (pAppIDCDM != IntPtr.Zero)
                 {
                     usLastError = 0;
-                    executingCommand = DeviceControllerXFSBase.CommandType.GetState;
+                    executingCommand = CommandType.GetState;
                     executingService = 0;
                     executingRequest = 0;
                     deviceState = new DeviceState();
@@ -833,7 +829,7 @@ namespace BelvaNia
                 if (pAppIDCDM != IntPtr.Zero)
                 {
                     usLastError = 0;
-                    executingCommand = DeviceControllerXFSBase.CommandType.GetIOPort;
+                    executingCommand = CommandType.GetIOPort;
                     executingService = 0;
                     executingRequest = 0;
                     if (blAsync)
@@ -955,7 +951,7 @@ namespace BelvaNia
                 {
                     lActualResult = WFS.WFSDeregister(hService, RegisteredEventClasses, wndHandle);
                 }
-                if (lActualResult != (int)WFSCoreErrors.WFS_SUCCESS)
+                if (lActualResult != (int)WFS.WFS_SUCCESS)
                 {
                     NotifyError("CDM", lActualResult);
                 }

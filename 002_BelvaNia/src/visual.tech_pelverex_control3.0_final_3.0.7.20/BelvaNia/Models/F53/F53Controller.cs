@@ -1,10 +1,8 @@
 using System;
 using System.Linq;
-using XFSConstants;
 using BelvaNia.Properties;
 
 namespace BelvaNia.Models.F53 {
-    using BelvaNia.Extensions;
 
 
     internal class F53Controller : BillDispenserXFSBase {
@@ -45,7 +43,7 @@ namespace BelvaNia.Models.F53 {
                                     if (cmdArgs[0].GetType().Equals(typeof(NoteDenominationAmount[]))) {
                                         if (cashUnitsGet == null || cashUnitsGet.Count == 0) ServiceGetCashUnitsCDM();
                                         bool blExcludeLowAndEmpty = (bool)cmdArgs[2];
-                                        var cashUnitsAvailable = cashUnitsGet.Where(g => g.Count != 0 && g.Status == XFS_CASH_UNIT_STATUS.XFS_STAT_OK && g.Mode == CashUnitMode.Dispense && (blExcludeLowAndEmpty ? g.Capacity != CashUnitCapacityStatus.Empty : true)).ToList();
+                                        var cashUnitsAvailable = cashUnitsGet.Where(g => g.Count != 0 && g.Status == CashUnitStatus.OK && g.Mode == CashUnitMode.Dispense && (blExcludeLowAndEmpty ? g.Capacity != CashUnitCapacityStatus.Empty : true)).ToList();
 
                                         foreach (NoteDenominationAmount nda in ((NoteDenominationAmount[])cmdArgs[0]).Where(s => s.CashType == ControllerDeviceType.Bill || s.CashType == ControllerDeviceType.NotSet)) {
                                             if (cashUnitsAvailable.Where(g => g.Currency.CurrencyCode.Equals(nda.Currency) && g.Currency.Denomination.Equals(nda.Denomination)).Sum(g => g.Count) < (uint)nda.Amount) {

@@ -5,8 +5,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BelvaNia.Properties;
-using WFSImplementation.WFSCDM;
-using WFSImplementation.WFSCIM;
+using static WFSImplementation.WFSCDM;
+using static WFSImplementation.WFSCIM;
 
 #endregion
 

@@ -28,7 +28,7 @@ namespace BelvaNia
                 }
                 if (String.IsNullOrEmpty(state.Status.Status))
                 {
-                    state.Status.Status = Enum.Parse(typeof(WFSImplementation.WFS_DEVICE_STATE), objCIMSTATUS.fwDevice.ToString()).ToString();
+                    state.Status.Status = Enum.Parse(typeof(WFSImplementation.WFS.WFS_DEVICE_STATE), objCIMSTATUS.fwDevice.ToString()).ToString();
                 }
                 if (String.IsNullOrEmpty(state.Status.DevicePosition))
                 {
@@ -50,7 +50,7 @@ namespace BelvaNia
                     {
                         state.Status.HWError = String.Empty;
                         state.Status.HWErrorTimestamp = String.Empty;
-                        state.Status.HWErrorCategory = HWErrorCategory.None;
+                        state.Status.HWErrorCategory = 0;
                     }
                 }
                 state.Status.Acceptor = Enum.Parse(typeof(WFSImplementation.WFSCIM.WFS_CIM_ACCEPTOR_STATUS), objCIMSTATUS.fwAcceptor.ToString()).ToString();
@@ -116,7 +116,7 @@ namespace BelvaNia
             var devpos = (WFSImplementation.WFS_CDM_POSITION)pos.fwPosition;
             if (devpos != WFSImplementation.WFS_CDM_POSITION.WFS_CDM_POSNOTSUPP)
             {
-                state.Status.OutputSlotState = (SlotState)(pos.fwPositionStatus == WFSImplementation.WFS_CDM_POS_STATUS.WFS_CDM_POSEMPTY ? 1 : 2);
+                state.Status.OutputSlotState = (SlotState)(pos.fwPositionStatus == (ushort)WFSImplementation.WFS_POSITION_STATUS.WFS_PSEMPTY ? 1 : 2);
                 switch ((WFSImplementation.WFS_SHUTTER_STATE)pos.fwShutter)
                 {
                     case WFSImplementation.WFS_SHUTTER_STATE.WFS_SHTCLOSED:
@@ -142,7 +142,7 @@ namespace BelvaNia
             {
                 if (devpos == WFSImplementation.WFS_CIM_POSITION.WFS_CIM_POSOUTFRONT)
                 {
-                    state.Status.OutputSlotState = (SlotState)(pos.fwPositionStatus == WFSImplementation.WFS_CDM_POS_STATUS.WFS_CDM_POSEMPTY ? 1 : 2);
+                    state.Status.OutputSlotState = (SlotState)(pos.fwPositionStatus == (ushort)WFSImplementation.WFS_POSITION_STATUS.WFS_PSEMPTY ? 1 : 2);
                     switch ((WFSImplementation.WFS_SHUTTER_STATE)pos.fwShutter)
                     {
                         case WFSImplementation.WFS_SHUTTER_STATE.WFS_SHTCLOSED:
@@ -162,7 +162,7 @@ namespace BelvaNia
                 }
                 else
                 {
-                    state.Status.InputSlotState = (SlotState)(pos.fwPositionStatus == WFSImplementation.WFS_CDM_POS_STATUS.WFS_CDM_POSEMPTY ? 1 : 2);
+                    state.Status.InputSlotState = (SlotState)(pos.fwPositionStatus == (ushort)WFSImplementation.WFS_POSITION_STATUS.WFS_PSEMPTY ? 1 : 2);
                     switch ((WFSImplementation.WFS_SHUTTER_STATE)pos.fwShutter)
                     {
                         case WFSImplementation.WFS_SHUTTER_STATE.WFS_SHTCLOSED:
