@@ -19,24 +19,6 @@ namespace BelvaNia
     }
 
     /// <summary>
-    /// Error codes the XFS controllers report; each is the DeviceControllerBase code of the same failure
-    /// </summary>
-    internal static class ErrorCodes
-    {
-        /// <summary>ERROR_SET_CASSETTES_ALLOCATE_CIM</summary>
-        public const ushort ERR_ALLOC_MEMORY = 0x418;
-
-        /// <summary>ERROR_SET_CASSETTES_EXCEPTION</summary>
-        public const ushort ERR_PARAMETERS = 0x405;
-
-        /// <summary>ERROR_SELF_AUDIT</summary>
-        public const ushort ERR_EXCHANGE_MINISELFAUDIT = 0x42A;
-
-        /// <summary>ERROR_RETRACT_CASH</summary>
-        public const ushort ERR_EXCHANGE_RETRACT = 0x437;
-    }
-
-    /// <summary>
     /// Kind of a packet in a service provider's binary trace log
     /// </summary>
     internal enum PacketType : short

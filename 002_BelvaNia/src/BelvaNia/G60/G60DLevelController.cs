@@ -10,8 +10,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 
 using DLib;
-using DLib.Framework.FileBrowser;
-using BelvaNia.Models.G50;
 
 namespace BelvaNia.Models.G60
 {
@@ -71,7 +69,7 @@ namespace BelvaNia.Models.G60
             }
             if (!bValid)
             {
-                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs((int)usErrorCode, string.Empty, 0));
+                InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usErrorCode, string.Empty, 0));
             }
             return bValid;
         }
