@@ -583,6 +583,8 @@ namespace BelvaNia
         FWUploadEnd,
         Power24VLost,
         Power24VAdded,
+        ShutterClosed,
+        ShutterStuckOpen,
     }
 
     [Serializable]
