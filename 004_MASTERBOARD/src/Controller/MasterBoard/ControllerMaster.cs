@@ -224,7 +224,7 @@ namespace MasterBoard
                     if (Task.Status == TaskStatus.Running || Task.Status == TaskStatus.WaitingForActivation)
                     {
                         Cts?.Cancel();
-                        Task.Wait();
+                        while (!Task.IsCompleted) Monitor.Wait(Lock, 100);
                         _log.Message($"Inputs [deviceAddress:{deviceAddress}, onOff : {onOff}, Disable]");
                         return true;
                         
