@@ -129,12 +129,19 @@ namespace BelvaNia
     }
 
     /// <summary>
-    /// Error codes of the shutter commands (DeviceControllerBase codes)
+    /// Error codes of the shutter commands (DeviceControllerBase codes) and of the maintenance database reads
     /// </summary>
     internal enum ErrorCode : ushort
     {
         OPEN_SHUTTER_ERROR = 0x416,
-        CLOSE_SHUTTER_ERROR = 0x417
+        CLOSE_SHUTTER_ERROR = 0x417,
+        ErrorLoadingMaintenanceRecords = 20300,
+        ErrorLoadingErrorInfo = 20301,
+        ErrorGetModelErrors = 20302,
+        ErrorLoadingPartInfo = 20303,
+        ErrorLoadingPartsInfo = 20304,
+        ErrorLoadingFruInfo = 20305,
+        ErrorLoadingFrusInfo = 20306
     }
 
     /// <summary>

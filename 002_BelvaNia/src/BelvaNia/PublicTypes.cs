@@ -162,6 +162,10 @@ namespace BelvaNia
         public string CurrencyCode;
 
         public double Denomination;
+
+        public byte Region;
+
+        public byte Version;
     }
 
     public delegate void NoteProcessedDelegate(object sender, NoteProcessedEventArgs e);
