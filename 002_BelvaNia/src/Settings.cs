@@ -8,12 +8,8 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Xml;
 using BelvaNia;
-using BelvaNia.Interface;
-using Fcl = BelvaNia.ModelEnums.G950;
-using NlFcl = BelvaNia.ModelEnums.G850;
 using G960Fcl = BelvaNia.ModelEnums.G960DL;
 using System.Data.SQLite;
-using G950Model = BelvaNia.ModelEnums.G950;
 using BelvaNia.ModelEnums.G960DL;
 
 namespace BelvaNia

@@ -5,7 +5,6 @@ using System.Text;
 using System.Runtime.InteropServices;
 using System.IO;
 using Microsoft.PointOfService;
-using Communication;
 using System.Runtime.Serialization.Formatters;
 using System.Runtime.Serialization.Formatters.Soap;
 using System.Runtime.Serialization.Formatters.Binary;

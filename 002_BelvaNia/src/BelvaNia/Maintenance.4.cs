@@ -4,9 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using WFSImplementation;
-using WFSImplementation.WFS;
-using WFSImplementation.WFSCDM;
-using WFSImplementation.WFSCIM;
+using static WFSImplementation.WFS;
+using static WFSImplementation.WFSCDM;
+using static WFSImplementation.WFSCIM;
 
 namespace BelvaNia
 {

@@ -15,7 +15,6 @@ using System.Runtime.InteropServices;
 
 using BelvaNia.Models.CX25;
 using BelvaNia.Models.GSR50;
-using BelvaNia.ModelEnums.CX25;
 using BelvaNia.ModelEnums.GSR50;
 using DLib;
 

@@ -1,6 +1,4 @@
-using BelvaNia.ClassLib.Logging;
-using BelvaNia.WFSImplementation;
-using BelvaNia.XFSWrapper;
+using WFSImplementation;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -263,7 +261,7 @@ namespace BelvaNia
                                                         LogFileHeaderInfo lfhiInHeader = new LogFileHeaderInfo
                                                         {
                                                             TimeStamp = dtEntry.ToString("yyyy/MM/dd HH:mm:ss.fff"),
-                                                            WFSCommand = StartCommand.sEntryType == (int)EntryType.Execute ?
+                                                            WFSCommand = StartCommand.sEntryType == (int)EntryType.Info ?
                                                                          Enum.Parse(typeof(I), StartCommand.iCommandCode.ToString()).ToString() :
                                                                          Enum.Parse(typeof(E), StartCommand.iCommandCode.ToString()).ToString(),
                                                             EntryType = (EntryType)StartCommand.sEntryType,
@@ -278,7 +276,7 @@ namespace BelvaNia
                                                             String.Format("{0}", lfhiInHeader.WFSCommand)
                                                         };
 
-                                                        if ((StartCommand.sEntryType == (int)EntryType.Result) && lstAdvertisingDefines.Contains(StartCommand.iCommandCode))
+                                                        if ((StartCommand.sEntryType == (int)EntryType.Exe) && lstAdvertisingDefines.Contains(StartCommand.iCommandCode))
                                                         {
                                                             int iInParamsSize = (int)StartCommand.uiDataSize - 24;
 
@@ -303,8 +301,8 @@ namespace BelvaNia
                                                         Buffer.BlockCopy(barrFileData, iLineStart, barrOutStartHeader, 0, iStopSize);
                                                         LOG_FILE_INFO_STOP_LEADING stopLeading = BytesToStructure<LOG_FILE_INFO_STOP_LEADING>(barrOutStartHeader, 0);
 
-                                                        if (((stopLeading.sEntryType == (int)EntryType.Execute) && (Enum.IsDefined(typeof(I), (int)(stopLeading.wfsResult.dwCommandCode)))) ||
-                                                            ((stopLeading.sEntryType == (int)EntryType.Result) && (Enum.IsDefined(typeof(E), (int)(stopLeading.wfsResult.dwCommandCode)))))
+                                                        if (((stopLeading.sEntryType == (int)EntryType.Info) && (Enum.IsDefined(typeof(I), (int)(stopLeading.wfsResult.dwCommandCode)))) ||
+                                                            ((stopLeading.sEntryType == (int)EntryType.Exe) && (Enum.IsDefined(typeof(E), (int)(stopLeading.wfsResult.dwCommandCode)))))
                                                         {
                                                             LOG_FILE_INFO_START_LEADING errStr = lstWfsStarts.FirstOrDefault(s => (s.iCommandCode == stopLeading.wfsResult.dwCommandCode) &&
                                                                                                                                   (s.sServiceID == stopLeading.wfsResult.hService) &&

@@ -11,8 +11,8 @@ namespace BelvaNia
     using System.Linq;
     using System.Xml.Serialization;
     using System.Xml.Schema;
-    using WFSImplementation.WFSCDM;
-    using WFSImplementation.WFSCIM;
+    using static WFSImplementation.WFSCDM;
+    using static WFSImplementation.WFSCIM;
 
     public partial class Maintenance : IMaintenance
     {

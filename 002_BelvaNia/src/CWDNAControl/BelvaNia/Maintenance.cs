@@ -8,11 +8,11 @@ using System.Text;
 using System.Linq;
 using System.Windows.Forms;
 using BelvaNia.Properties;
-using WFSImplementation.WFSCIM;
+using static WFSImplementation.WFSCIM;
 
 namespace BelvaNia
 {
-    using WFSImplementation.WFSCDM;
+    using static WFSImplementation.WFSCDM;
 
     public partial class Maintenance : IMaintenance
     {

@@ -11,8 +11,8 @@ using System.ServiceProcess;
 using System.Messaging;
 using DLib;
 using WFSImplementation;
-using WFSImplementation.WFSCDM;
-using WFSImplementation.WFSCIM;
+using static WFSImplementation.WFSCDM;
+using static WFSImplementation.WFSCIM;
 using Microsoft.PointOfService;
 
 namespace BelvaNia

@@ -14,6 +14,9 @@ using System.Management;
 using BelvaNia.Models.G60;
 using BelvaNia.Models.GSR50;
 using BelvaNia.ModelEnums.G60;
+using G0 = BelvaNia.Models.G60.G0;
+using GX = BelvaNia.Models.G60.GX;
+using LX = BelvaNia.Models.G60.LX;
 
 namespace BelvaNia
 {

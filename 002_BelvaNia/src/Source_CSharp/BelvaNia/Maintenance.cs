@@ -5,7 +5,6 @@ using System.Text;
 using DLib;
 using BelvaNia.Models.GSR50;
 using BelvaNia.ModelEnums.GSR50;
-using BelvaNia.ModelEnums.FC;
 using System.Linq.Expressions;
 
 

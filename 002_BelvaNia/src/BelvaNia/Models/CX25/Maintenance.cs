@@ -1,6 +1,4 @@
 using BelvaNia.Models.CX25;
-using FunctionalityLog;
-using IO.Ports;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using BelvaNia.Helpers;
 using BelvaNia.ModelEnums.G60;
 using System;
 using System.Collections.Generic;

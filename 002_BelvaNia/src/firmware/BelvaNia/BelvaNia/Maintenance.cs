@@ -4,10 +4,6 @@ using System.Runtime.InteropServices;
 
 namespace BelvaNia
 {
-    [ComVisible(true)]
-    [Guid("B71B048D-2A7A-4D5E-9427-9394A23F6647")]
-    [ProgId("BelvaNia.Maintenance")]
-    [ComSourceInterfaces(typeof(IMaintenanceEvents))]
     public partial class Maintenance : IMaintenance
     {
         /// <summary>
