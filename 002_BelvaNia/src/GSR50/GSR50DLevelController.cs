@@ -9,12 +9,11 @@ using System.Text;
 using System.Threading;
 using System.Timers;
 using DLib;
-using DException;
 using BelvaNia.ModelEnums;
 using BelvaNia.ModelEnums.GSR50;
-using ProcessedNoteCategory = BelvaNia.ModelEnums.GSR50.ProcessedNoteCategory;
 using Timer = System.Timers.Timer;
-using BelvaNia.Helpers;
+using NoteError = BelvaNia.Note.NoteError;
+using NoteErrorType = BelvaNia.Note.NoteErrorType;
 
 namespace BelvaNia.Models.GSR50
 {

@@ -1,8 +1,12 @@
 using DLib;
+using L78 = BelvaNia.Models.GSR50.LX;
+using L9A = BelvaNia.Models.GSR50.LX;
+using LBC = BelvaNia.Models.GSR50.LX;
+using LNO = BelvaNia.Models.GSR50.LX;
+using LPQ = BelvaNia.Models.GSR50.LX;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GALRARO.DeviceLib.Miscellaneous;
 
 namespace BelvaNia.Models.GSR50
 {

@@ -7,15 +7,8 @@ using System.Threading;
 
 namespace BelvaNia.Models.GSR50
 {
-    class GSR50DLevelController : DeviceControllerDLevelBase
+    partial class GSR50DLevelController : DeviceControllerDLevelBase
     {
-        CashUnitPosition[] presentUnits;
-        Dictionary<string, byte> listCurrencyToCode;
-        Dictionary<float, byte> listDenominationToCode;
-        List<Currency> supportedNotes;
-        List<Currency> availableNotes;
-        List<CashUnit> cashUnits;
-
         protected override void SetDeviceCashUnits(CashUnit[] cashUnits, bool blAsync = true)
         {
             usErrorCode = 0;
@@ -94,7 +87,7 @@ namespace BelvaNia.Models.GSR50
                 syncFlags.Add(CommandType.SetDeviceCashUnits, blAsync);
             }
 
-            ReadSettings(unitSettings);
+            unitSettings.ReadSettings();
             usErrorCode = 0;
             ExecuteSetConfiguration(CommandType.SetDeviceCashUnits, notes, sender);
             if (sender != null)

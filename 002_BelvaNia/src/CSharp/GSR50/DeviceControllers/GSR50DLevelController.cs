@@ -1,8 +1,7 @@
 using DLib;
+using BX = BelvaNia.Models.G60.BX;
 using BelvaNia.ModelEnums.GSR50;
-using BelvaNia.ModelStructures.GSR50;
 using BelvaNia.ModelEnums;
-using BelvaNia.ModelStructures;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +9,6 @@ using System.Text;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.IO;
-using System.Data.SQLite;
 
 namespace BelvaNia.Models.GSR50
 {

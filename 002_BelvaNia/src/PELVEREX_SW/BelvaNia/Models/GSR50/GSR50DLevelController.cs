@@ -1,8 +1,5 @@
 using CX25Lib;
 using BelvaNia.Models;
-using BelvaNia.Models.BVUParameters;
-using BelvaNia.Models.GSR50.DataContractHelpers;
-using BelvaNia.Models.GSR50.Parameters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +17,7 @@ namespace BelvaNia.Models.GSR50
       if (!blByAmount)
       {
         // By count
-        if (ndaNotes.Sum(nda => nda.Noteace) > 
+        if (ndaNotes.Sum(nda => nda.Amount) > 
           Convert.ToInt32(unitSettings.MaxNotesOut))
         {
           usErrorCode = (ushort)DeviceErrors.DispenseMethodErrors.ErrorNoterefusedoverEjectLimit;
@@ -34,7 +31,7 @@ namespace BelvaNia.Models.GSR50
       {
         double dblTotalCounted = 0.0;
         int iNotecount = 0;
-        foreach (CashUnit cu in cashUnits.Where(cu => cu.IsValid).OrderByDescending(cu => cu.Currency.Denomination))
+        foreach (CashUnit cu in cashUnits.Where(cu => cu.Status == CashUnitStatus.OK).OrderByDescending(cu => cu.Currency.Denomination))
         {
           for (int i = 0; i < cu.Count; i++)
           {
@@ -183,9 +180,9 @@ namespace BelvaNia.Models.GSR50
               partsRequiringService = partsRequiringService.OrderBy(p => p.Code).ToList();
               InvokeUnitEvent(new UnitEventArgs
               (
-                EventClass: EventClass.System,
-                EventType: EventType.MaintenanceRequired,
-                Parts: partsRequiringService.ToArray()
+                eventClass: EventClass.System,
+                eventType: EventType.MaintenanceRequired,
+                parts: partsRequiringService.ToArray()
               ));
               return;
             }
