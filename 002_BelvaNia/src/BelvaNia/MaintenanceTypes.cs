@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace BelvaNia
 {
-    // The records that Maintenance reads from the logs, and its error codes, that were missing.
+    // The records that Maintenance reads from the logs, that were missing.
 
     /// <summary>
     /// Leading of an In packet: a WFS call as it started
