@@ -14,6 +14,7 @@
 
 static const char *folder;
 static unsigned char outs[4], lights[4][7];
+static unsigned char sensors[8];
 static int buzzer[2];
 
 static void write_state(void)
@@ -34,18 +35,17 @@ static void write_state(void)
     rename(tmp, path);
 }
 
-static void read_sensors(unsigned char *sensors)
+static void read_sensors(void)
 {
-    char path[4096], text[9] = "00000000";
+    char path[4096], text[9];
     snprintf(path, sizeof path, "%s/sensors", folder);
     FILE *f = fopen(path, "r");
-    if (f) {
-        if (!fgets(text, sizeof text, f))
-            strcpy(text, "00000000");
-        fclose(f);
-    }
-    for (int i = 0; i < 8; i++)
-        sensors[i] = text[i] == '1';
+    if (!f)
+        return;
+    if (fgets(text, sizeof text, f) && strlen(text) == 8) /* a file being written keeps the last states */
+        for (int i = 0; i < 8; i++)
+            sensors[i] = text[i] == '1';
+    fclose(f);
 }
 
 int main(int argc, char **argv)
@@ -86,8 +86,7 @@ int main(int argc, char **argv)
         unsigned char reply[16] = {0x80, 0xA0, frame[2]};
         int length = 5;
         if (frame[2] == 'I') {
-            unsigned char sensors[8];
-            read_sensors(sensors);
+            read_sensors();
             for (int i = 0; i < 8; i++)
                 reply[10 - i] = sensors[i];
             for (int i = 1; i <= 3; i++)
