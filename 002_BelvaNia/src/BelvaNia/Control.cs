@@ -192,8 +192,8 @@ namespace BelvaNia
                                         tempStatus.Status.EndStatus = result.DeviceState.Status.EndStatus;
                                     if (tempStatus.Status.OutputShutterState == ShutterState.Unknown) tempStatus.Status.OutputShutterState = result.DeviceState.Status.OutputShutterState;
                                     if (tempStatus.Status.InputShutterState == ShutterState.Unknown) tempStatus.Status.InputShutterState = result.DeviceState.Status.InputShutterState;
-                                    if (tempStatus.Status.OutputSlotState == ShutterState.Unknown) tempStatus.Status.OutputSlotState = result.DeviceState.Status.OutputSlotState;
-                                    if (tempStatus.Status.InputSlotState == ShutterState.Unknown) tempStatus.Status.InputSlotState = result.DeviceState.Status.InputSlotState;
+                                    if (tempStatus.Status.OutputSlotState == SlotState.Unknown) tempStatus.Status.OutputSlotState = result.DeviceState.Status.OutputSlotState;
+                                    if (tempStatus.Status.InputSlotState == SlotState.Unknown) tempStatus.Status.InputSlotState = result.DeviceState.Status.InputSlotState;
 
                                     if (result.DeviceState.Status.Sensors != null && result.DeviceState.Status.Sensors.Length > 0)
                                     {
@@ -531,8 +531,8 @@ namespace BelvaNia
                                     tempStatus.Status.EndStatus = status.Status.EndStatus;
                                 if (tempStatus.Status.OutputShutterState == ShutterState.Unknown) tempStatus.Status.OutputShutterState = status.Status.OutputShutterState;
                                 if (tempStatus.Status.InputShutterState == ShutterState.Unknown) tempStatus.Status.InputShutterState = status.Status.InputShutterState;
-                                if (tempStatus.Status.OutputSlotState == ShutterState.Unknown) tempStatus.Status.OutputSlotState = status.Status.OutputSlotState;
-                                if (tempStatus.Status.InputSlotState == ShutterState.Unknown) tempStatus.Status.InputSlotState = status.Status.InputSlotState;
+                                if (tempStatus.Status.OutputSlotState == SlotState.Unknown) tempStatus.Status.OutputSlotState = status.Status.OutputSlotState;
+                                if (tempStatus.Status.InputSlotState == SlotState.Unknown) tempStatus.Status.InputSlotState = status.Status.InputSlotState;
                                 if (status.Status.Sensors != null && status.Status.Sensors.Length > 0)
                                 {
                                     var l = tempStatus.Status.Sensors == null ? new List<SensorInfo>() : new List<SensorInfo>(tempStatus.Status.Sensors);

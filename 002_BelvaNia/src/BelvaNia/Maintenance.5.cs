@@ -1,4 +1,7 @@
 using System;
+using L78 = BelvaNia.Models.GSR50.LX;
+using L9A = BelvaNia.Models.GSR50.LX;
+using LBC = BelvaNia.Models.GSR50.LX;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO.Ports;

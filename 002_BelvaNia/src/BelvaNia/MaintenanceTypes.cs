@@ -76,3 +76,44 @@ namespace BelvaNia
         public string Level;
     }
 }
+
+namespace BelvaNia.Models.GSR50
+{
+    /// <summary>
+    /// An entry of the FE parameter (the error history): the error code and its category
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [ComVisible(false)]
+    internal struct FE
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 2, ArraySubType = UnmanagedType.I1)]
+        public byte[] ErrorCode;
+
+        public byte ErrorCategory;
+
+        public byte Reserved;
+    }
+
+    /// <summary>
+    /// An entry of the command/event history that follows the FT parameter: when the command came and its reply left,
+    /// its function code (0xFFFF for a unit event), the command (or event) code and the error code
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    [ComVisible(false)]
+    internal struct J4
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.I1)]
+        public byte[] ReceivedTime;
+
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.I1)]
+        public byte[] SentTime;
+
+        public ushort FunctinoCode;
+
+        public ushort CommandCode;
+
+        public ushort ErrorCode;
+
+        public ushort Reserved;
+    }
+}

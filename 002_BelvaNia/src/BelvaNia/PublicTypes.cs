@@ -75,7 +75,7 @@ namespace BelvaNia
     [Serializable]
     [ComVisible(true)]
     [Guid("BAC640CF-4BCB-4B84-9C0B-E6F0DAD07D4B")]
-    public struct Note
+    public partial struct Note
     {
         [ComVisible(true)]
         public enum NoteErrorType

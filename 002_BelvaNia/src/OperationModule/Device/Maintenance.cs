@@ -1,4 +1,7 @@
 using System;
+using L78 = BelvaNia.Models.GSR50.LX;
+using L9A = BelvaNia.Models.GSR50.LX;
+using LBC = BelvaNia.Models.GSR50.LX;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -509,7 +512,7 @@ namespace BelvaNia
                     else if (par.Name.Equals("LT")) cupos = CashUnitPosition.CashBox3;
                     L9A l9 = Utilities.BytesToStructure<L9A>(par.ToBytes(), 0);
                     parameterData.Add(string.Format("\tPosition:\t{0}", cupos));
-                    parameterData.Add(string.Format("\tMode:\t{0}", (CashUnitMode)l9.Reserved2));
+                    parameterData.Add(string.Format("\tMode:\t{0}", (CashUnitMode)l9.Mode));
                     parameterData.Add(string.Format("\tCurrent Count:\t{0}", Utilities.ReverseNumber(l9.CurrentNotes)));
                     parameterData.Add(string.Format("\tCash In Count:\t{0}", Utilities.ReverseNumber(l9.NotesStored)));
                     parameterData.Add(string.Format("\tStore Jam Errors:\t{0}", l9.StoreJamErrors));

@@ -32,6 +32,7 @@ namespace BelvaNia.Models.G960
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 12, ArraySubType = UnmanagedType.U1)]
         public Byte[] ClearedTime;
         public UInt32 MechanicalErrors;
+        public UInt32 JamErrors;
         public UInt32 StoreJamErrors;
         public UInt32 FeedJamErrors;
         public UInt32 InvalidFeedErrors;
