@@ -17,7 +17,7 @@ namespace BelvaNia.Models.GSR50
             a5.Elements[5].Value = unitSettings.CounterfeitDetection;
             a5.Elements[8].Value = REPORT_LEVEL;
             if ((ReplenishmentMethods)unitSettings.ReplenishmentMethod == ReplenishmentMethods.ByNoteCount)
-                a5.Elements[17].Value = BitConverter.GetBytes((UInt16)cu.Count).Reverse().ToArray();
+                a5.Elements[17].Value = Enumerable.Reverse(BitConverter.GetBytes((UInt16)cu.Count)).ToArray();
             a5.Elements[18].Value = (cu.Position == CashUnitPosition.Cassette1 ? (byte)1 : cu.Position == CashUnitPosition.Cassette2 ? (byte)2 : (byte)3);
             a5.Elements[19].Value = (byte)unitSettings.NotesToCashBoxBeforeStop;
             a5.Elements[24].Value = (byte)unitSettings.UnRecognizeDestS1;

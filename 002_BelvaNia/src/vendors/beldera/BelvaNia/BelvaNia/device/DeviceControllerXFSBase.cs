@@ -1,6 +1,3 @@
-using csDatabase;
-using csLogger;
-using csShared.Vendor;
 using BelvaNia.ModelEnums.F56_F53;
 using BelvaNia.ModelEnums.G600;
 using BelvaNia.ModelEnums.G60;
