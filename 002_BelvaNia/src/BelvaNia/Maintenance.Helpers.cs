@@ -58,28 +58,35 @@ namespace BelvaNia
             if (lDatabaseVersion < CU_PARTS_MAP_VERSION || !modelIDs.ContainsKey(currentModel))
                 return;
 
-            using (SQLiteCommand command = new SQLiteCommand(string.Format("SELECT PartsMap.[Code], PartsMap.[Kind], PartsMap.[Position] FROM PartsMap WHERE PartsMap.[UnitID] = {0};", modelIDs[currentModel]), oleDBConnection))
+            try
             {
-                SQLiteDataReader reader = command.ExecuteReader();
-                while (reader.Read())
+                using (SQLiteCommand command = new SQLiteCommand(string.Format("SELECT PartsMap.[Code], PartsMap.[Kind], PartsMap.[Position] FROM PartsMap WHERE PartsMap.[UnitID] = {0};", modelIDs[currentModel]), oleDBConnection))
                 {
-                    string code = Convert.ToString(reader[0]);
-                    int position = Convert.ToInt32(reader[2]);
-                    switch (Convert.ToString(reader[1]))
+                    SQLiteDataReader reader = command.ExecuteReader();
+                    while (reader.Read())
                     {
-                        case "State": sensorStateNames[code] = position; break;
-                        case "Maintenance": sensorMaintNames[code] = position; break;
-                        case "Level": sensorLevelNames[code] = position; break;
-                        case "Motor": motorStateNames[code] = position; break;
-                        case "Solenoid": solenoidStateNames[code] = position; break;
-                        case "Jam":
-                            if (!sensorJamMaps.ContainsKey(code))
-                                sensorJamMaps[code] = new List<int>();
-                            sensorJamMaps[code].Add(position);
-                            break;
+                        string code = Convert.ToString(reader[0]);
+                        int position = Convert.ToInt32(reader[2]);
+                        switch (Convert.ToString(reader[1]))
+                        {
+                            case "State": sensorStateNames[code] = position; break;
+                            case "Maintenance": sensorMaintNames[code] = position; break;
+                            case "Level": sensorLevelNames[code] = position; break;
+                            case "Motor": motorStateNames[code] = position; break;
+                            case "Solenoid": solenoidStateNames[code] = position; break;
+                            case "Jam":
+                                if (!sensorJamMaps.ContainsKey(code))
+                                    sensorJamMaps[code] = new List<int>();
+                                sensorJamMaps[code].Add(position);
+                                break;
+                        }
                     }
+                    reader.Close();
                 }
-                reader.Close();
+            }
+            catch (Exception ex)
+            {
+                InvokeErrorEvent(new ErrorOccurredEventArgs(ERROR_GET_PARTS_INFO_EXCEPTION, ex.Message, 0));
             }
             foreach (string code in sensorLevelNames.Keys.Concat(sensorMaintNames.Keys).ToList())
             {
