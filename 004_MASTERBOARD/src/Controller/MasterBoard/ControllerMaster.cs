@@ -394,7 +394,7 @@ namespace MasterBoard
                                         Thread.Sleep(1000);
                                     }
                                 }
-                                Task.Delay(200, Cts.Token);
+                                Cts.Token.WaitHandle.WaitOne(200);
                             }
                             catch (Exception e)
                             {
