@@ -1,4 +1,7 @@
 using System;
+using L78 = BelvaNia.Models.GSR50.LX;
+using L9A = BelvaNia.Models.GSR50.LX;
+using LBC = BelvaNia.Models.GSR50.LX;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO.Ports;
@@ -15,7 +18,6 @@ using System.Runtime.InteropServices;
 
 using BelvaNia.Models.CX25;
 using BelvaNia.Models.GSR50;
-using BelvaNia.ModelEnums.CX25;
 using BelvaNia.ModelEnums.GSR50;
 using DLib;
 

@@ -1,6 +1,4 @@
-using BelvaNia.ClassLib.Logging;
-using BelvaNia.WFSImplementation;
-using BelvaNia.XFSWrapper;
+using WFSImplementation;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -263,7 +261,7 @@ namespace BelvaNia
                                                         LogFileHeaderInfo lfhiInHeader = new LogFileHeaderInfo
                                                         {
                                                             TimeStamp = dtEntry.ToString("yyyy/MM/dd HH:mm:ss.fff"),
-                                                            WFSCommand = StartCommand.sEntryType == (int)EntryType.Execute ?
+                                                            WFSCommand = StartCommand.sEntryType == (int)EntryType.Info ?
                                                                          Enum.Parse(typeof(I), StartCommand.iCommandCode.ToString()).ToString() :
                                                                          Enum.Parse(typeof(E), StartCommand.iCommandCode.ToString()).ToString(),
                                                             EntryType = (EntryType)StartCommand.sEntryType,
@@ -278,7 +276,7 @@ namespace BelvaNia
                                                             String.Format("{0}", lfhiInHeader.WFSCommand)
                                                         };
 
-                                                        if ((StartCommand.sEntryType == (int)EntryType.Result) && lstAdvertisingDefines.Contains(StartCommand.iCommandCode))
+                                                        if ((StartCommand.sEntryType == (int)EntryType.Exe) && lstAdvertisingDefines.Contains(StartCommand.iCommandCode))
                                                         {
                                                             int iInParamsSize = (int)StartCommand.uiDataSize - 24;
 
@@ -303,8 +301,8 @@ namespace BelvaNia
                                                         Buffer.BlockCopy(barrFileData, iLineStart, barrOutStartHeader, 0, iStopSize);
                                                         LOG_FILE_INFO_STOP_LEADING stopLeading = BytesToStructure<LOG_FILE_INFO_STOP_LEADING>(barrOutStartHeader, 0);
 
-                                                        if (((stopLeading.sEntryType == (int)EntryType.Execute) && (Enum.IsDefined(typeof(I), (int)(stopLeading.wfsResult.dwCommandCode)))) ||
-                                                            ((stopLeading.sEntryType == (int)EntryType.Result) && (Enum.IsDefined(typeof(E), (int)(stopLeading.wfsResult.dwCommandCode)))))
+                                                        if (((stopLeading.sEntryType == (int)EntryType.Info) && (Enum.IsDefined(typeof(I), (int)(stopLeading.wfsResult.dwCommandCode)))) ||
+                                                            ((stopLeading.sEntryType == (int)EntryType.Exe) && (Enum.IsDefined(typeof(E), (int)(stopLeading.wfsResult.dwCommandCode)))))
                                                         {
                                                             LOG_FILE_INFO_START_LEADING errStr = lstWfsStarts.FirstOrDefault(s => (s.iCommandCode == stopLeading.wfsResult.dwCommandCode) &&
                                                                                                                                   (s.sServiceID == stopLeading.wfsResult.hService) &&
@@ -331,7 +329,7 @@ namespace BelvaNia
                                                             lstWfsStarts.Remove(errStr);
                                                             iLineStart += iOutParamsSize + iStopSize;
 
-                                                            if (stopLeading.wfsResult.hResult != (int)WFS_CALL_ERROR.WFS_SUCCESS)
+                                                            if (stopLeading.wfsResult.hResult != (int)WFS.WFS_CALL_ERROR.WFS_SUCCESS)
                                                             {
                                                                 byte[] barrSubHeader = new byte[barrBinaryEntryDelimiter.Length];
                                                                 for (int i = iLineStart; i < (iLineStart + 20) && i < (iFileLen - (barrBinaryEntryDelimiter.Length + 18)); i++)
@@ -363,7 +361,7 @@ namespace BelvaNia
                                                                 WFSCommand = sWfsCmd,
                                                                 EntryType = (EntryType)stopLeading.sEntryType,
                                                                 Service = serviceType.ToString(),
-                                                                Error = ((WFS_CALL_ERROR)(stopLeading.wfsResult.hResult)).ToString(),
+                                                                Error = ((WFS.WFS_CALL_ERROR)(stopLeading.wfsResult.hResult)).ToString(),
                                                                 ErrorCode = sCode.ToUpper(),
                                                                 Direction = OperationDirection.Out
                                                             };
@@ -395,7 +393,7 @@ namespace BelvaNia
                                                                 WFSCommand = sWfsCmd,
                                                                 EntryType = EntryType.Event,
                                                                 Service = serviceType.ToString(),
-                                                                Error = ((WFS_CALL_ERROR)(stopLeading.wfsResult.hResult)).ToString(),
+                                                                Error = ((WFS.WFS_CALL_ERROR)(stopLeading.wfsResult.hResult)).ToString(),
                                                                 ErrorCode = sCode.ToUpper(),
                                                                 Direction = OperationDirection.Out
                                                             };
