@@ -1,6 +1,6 @@
-// Stand-in for the D-Level USB drivers of DLib: plays the device. Connect succeeds, and every command sent is
-// answered on a worker thread through CommandExecuted, with an F0 state parameter and reply parameters made
-// from the request and from the device's state.
+// Stand-in for the D-Level USB drivers of DLib: plays the device. Connect and Disconnect succeed, and every command
+// sent is answered on a worker thread through CommandExecuted, with the request's parameters (the settings taken) and
+// an F0 state parameter (device normal).
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -15,11 +15,6 @@ namespace DLib
 
         private byte[] encryptionKeySession;
 
-        protected DLevelDriver()
-        {
-            CashUnits = new List<DeviceCashUnit>();
-        }
-
         public event CommandCompletedDelegate CommandExecuted;
 
         public event ProgressReceivedDelegate ProgressReceived;
@@ -27,9 +22,6 @@ namespace DLib
         public event ErrorOccurredDelegate ErrorOccurred;
 
         public bool IsConnected { get; private set; }
-
-        /// <summary>The device's cash units and their counts</summary>
-        internal List<DeviceCashUnit> CashUnits { get; private set; }
 
         /// <summary>Number of elements of the F0 (state) parameter of this model</summary>
         protected virtual uint StateElementCount
@@ -129,13 +121,6 @@ namespace DLib
             return f0;
         }
 
-        protected void ReportProgress(string commandName, Dictionary<string, DParameter> progress)
-        {
-            ProgressReceivedDelegate handler = ProgressReceived;
-            if (handler != null)
-                handler(this, new ProgressReceivedEventArgs(commandName, progress));
-        }
-
         private void Answer(DCommand command, Dictionary<string, DParameter> reply)
         {
             new Thread(() =>
@@ -152,22 +137,5 @@ namespace DLib
             if (handler != null)
                 handler(this, new ErrorOccurredEventArgs(error));
         }
-    }
-
-    /// <summary>A cash unit of the played device: its position, the denomination code it holds and its count</summary>
-    internal class DeviceCashUnit
-    {
-        public DeviceCashUnit(byte position, uint denominationCode, ushort count)
-        {
-            Position = position;
-            DenominationCode = denominationCode;
-            Count = count;
-        }
-
-        public byte Position { get; private set; }
-
-        public uint DenominationCode { get; set; }
-
-        public ushort Count { get; set; }
     }
 }
