@@ -138,17 +138,16 @@ namespace BelvaNia
         }
 
         /// <summary>
-        /// The state (On/Off) of the named sensors in the unit's I/O data
+        /// The state (On/Off) of the named sensors in the unit's I/O data (those whose position the parts map gives)
         /// </summary>
         internal SensorInfo[] DecodeSensorData(string[] sensorNames, byte[] ioPortStatus)
         {
-            return sensorNames.Select(code =>
+            return sensorNames.Where(code => sensorStateNames != null && sensorStateNames.ContainsKey(code) && sensorStateNames[code] > 0).Select(code =>
             {
                 SensorInfo sensor = new SensorInfo();
                 sensor.Empty();
                 sensor.PartInfo.Code = code;
-                if (sensorStateNames != null && sensorStateNames.ContainsKey(code) && sensorStateNames[code] > 0)
-                    sensor.CurrentState = BitIsSet(ioPortStatus, sensorStateNames[code]) ? SensorState.On : SensorState.Off;
+                sensor.CurrentState = BitIsSet(ioPortStatus, sensorStateNames[code]) ? SensorState.On : SensorState.Off;
                 return sensor;
             }).ToArray();
         }
