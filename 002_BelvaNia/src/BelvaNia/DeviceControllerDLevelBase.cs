@@ -255,7 +255,7 @@ namespace BelvaNia
             {
                 if (timerExtractLogs != null)
                 {
-                    timerExtractLogs.Change(0, 0);
+                    timerExtractLogs.Change(Timeout.Infinite, Timeout.Infinite);
                     timerExtractLogs.Dispose();
                     timerExtractLogs = null;
                 }
