@@ -1,8 +1,9 @@
-// Stand-in for the D-Level USB drivers of DLib: plays the device. Connect and Disconnect succeed, and every command
-// sent is answered on a worker thread through CommandExecuted, with the request's parameters (the settings taken) and
-// an F0 state parameter (device normal).
+// Stand-in for the D-Level USB drivers of DLib: plays the device. Connect and Disconnect succeed; each command sent is run
+// on a worker thread against the model's device state (Execute), its progress reports come through ProgressReceived and
+// its reply (the request's parameters, the model's reply parameters and the F0 state parameter) through CommandExecuted.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace DLib
@@ -72,17 +73,20 @@ namespace DLib
                 return;
             }
 
-            Dictionary<string, DParameter> reply;
-            lock (lockDevice)
+            new Thread(() =>
             {
-                reply = Execute(command);
-            }
-            Answer(command, reply);
+                Dictionary<string, DParameter> reply;
+                lock (lockDevice)
+                {
+                    reply = Execute(command);
+                }
+                Answer(command, reply);
+            }) { IsBackground = true }.Start();
         }
 
         /// <summary>
-        /// Runs the command on the device: the reply echoes the request parameters (the settings taken) and
-        /// adds the device state
+        /// Runs the command on the device: the reply echoes the request parameters (the settings taken), adds what the
+        /// model answers (Reply) and the device state
         /// </summary>
         protected virtual Dictionary<string, DParameter> Execute(DCommand command)
         {
@@ -95,30 +99,83 @@ namespace DLib
                 reply[requestParam.Key] = echo;
             }
 
-            reply["F0"] = CreateStateParameter();
+            ushort errorCode = 0;
+            foreach (DParameter parameter in Reply(command, ref errorCode))
+                reply[parameter.Name] = parameter;
+
+            reply["F0"] = CreateStateParameter(errorCode);
             return reply;
+        }
+
+        /// <summary>What the model does with a command, and the parameters it answers (errorCode: device error, 0 none)</summary>
+        protected virtual IEnumerable<DParameter> Reply(DCommand command, ref ushort errorCode)
+        {
+            return new DParameter[0];
+        }
+
+        /// <summary>Sends a progress report of the command being run (on the device's worker thread, before the reply)</summary>
+        protected void Report(string commandName, params DParameter[] progress)
+        {
+            ProgressReceivedDelegate handler = ProgressReceived;
+            if (handler != null)
+                handler(this, new ProgressReceivedEventArgs(commandName, progress.ToDictionary(p => p.Name)));
+            Thread.Sleep(20);
         }
 
         /// <summary>
         /// F0: element 1 is the operation state ("N" normal, "E" error), 2 the reason of a progress report, 4 the error
-        /// code, 6 the error category
+        /// code, 6 the error category; the model fills its own elements (FillState)
         /// </summary>
-        protected virtual DParameter CreateStateParameter()
+        protected DParameter CreateStateParameter(ushort errorCode = 0, byte sendFactor = 0)
         {
             DParameter f0 = new DParameter("F0", null);
-            f0.Elements[1] = new Element(1, "Operation state", DataType.ASCII, 1, null, "N");
+            f0.Elements[1] = new Element(1, "Operation state", DataType.ASCII, 1, null, errorCode == 0 ? "N" : "E");
             for (uint number = 2; number <= StateElementCount; number++)
             {
                 if (number == 2)
-                    f0.Elements[number] = new Element(number, "Send factor", DataType.Byte, 1, null, (byte)0);
+                    f0.Elements[number] = new Element(number, "Send factor", DataType.Byte, 1, null, sendFactor);
                 else if (number == 4)
-                    f0.Elements[number] = new Element(number, "Error code", DataType.Opaque, 4, null, new byte[] { 0x30, 0x30, 0, 0 });
+                    f0.Elements[number] = new Element(number, "Error code", DataType.Opaque, 4, null, new byte[] { 0x30, 0x30, (byte)(errorCode >> 8), (byte)errorCode });
                 else if (number == 6)
                     f0.Elements[number] = new Element(number, "Error category", DataType.Byte, 1, null, (byte)0);
                 else
                     f0.Elements[number] = new Element(number, string.Empty, DataType.Opaque, 16, null, new byte[16]);
             }
+            FillState(f0);
             return f0;
+        }
+
+        /// <summary>Fills the model's elements of the F0 state parameter (units set, capacities, slots, shutter)</summary>
+        protected virtual void FillState(DParameter f0)
+        {
+        }
+
+        /// <summary>A reply parameter whose elements 1, 2, ... hold the values given</summary>
+        protected static DParameter Parameter(string name, params object[] values)
+        {
+            DParameter parameter = new DParameter(name, null);
+            for (int i = 0; i < values.Length; i++)
+                parameter.Elements[(uint)(i + 1)] = new Element((uint)(i + 1), string.Empty, DataType.Opaque, 0, null, values[i]);
+            return parameter;
+        }
+
+        /// <summary>Numbers as they go on the wire: big-endian, each in the given number of bytes</summary>
+        protected static byte[] BigEndian(int size, params long[] values)
+        {
+            byte[] bytes = new byte[size * values.Length];
+            for (int i = 0; i < values.Length; i++)
+                for (int b = 0; b < size; b++)
+                    bytes[i * size + b] = (byte)(values[i] >> (8 * (size - 1 - b)));
+            return bytes;
+        }
+
+        /// <summary>A ushort request element (as the controllers set them: already in wire order) as a number</summary>
+        protected static int RequestNumber(DParameter parameter, uint number)
+        {
+            Element element;
+            if (!parameter.Elements.TryGetValue(number, out element) || element.Value == null) return 0;
+            byte[] bytes = element.ToBytes();
+            return bytes.Length == 1 ? bytes[0] : bytes.Length >= 2 ? bytes[0] << 8 | bytes[1] : 0;
         }
 
         private void Answer(DCommand command, Dictionary<string, DParameter> reply)

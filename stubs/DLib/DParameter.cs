@@ -28,14 +28,32 @@ namespace DLib
         }
 
         /// <summary>
-        /// Takes the parameter's bytes as they came on the wire. The stand-in knows no layouts of the device's
-        /// parameters: the bytes become element 1.
+        /// Takes the parameter's bytes as they came on the wire. A parameter whose layout the stand-in knows (A6: 16 unit
+        /// flags, then 17 counts of two bytes, each kept as the driver reads it) is split into its elements; the bytes of
+        /// any other become element 1.
         /// </summary>
         public void FromBytes(byte[] data)
         {
             Elements.Clear();
+            int[] layout;
+            if (data != null && Layouts.TryGetValue(Name, out layout) && layout.Sum() <= data.Length)
+            {
+                int offset = 0;
+                for (int i = 0; i < layout.Length; offset += layout[i], i++)
+                {
+                    object value = layout[i] == 1 ? (object)data[offset] : BitConverter.ToUInt16(data, offset);
+                    Elements[(uint)(i + 1)] = new Element((uint)(i + 1), string.Empty, DataType.Opaque, layout[i], null, value);
+                }
+                return;
+            }
             Elements[1] = new Element(1, Name, DataType.Opaque, data == null ? 0 : data.Length, null, data);
         }
+
+        /// <summary>Sizes of the elements of the parameters whose layout the stand-in knows</summary>
+        private static readonly Dictionary<string, int[]> Layouts = new Dictionary<string, int[]>
+        {
+            { "A6", Enumerable.Repeat(1, 16).Concat(Enumerable.Repeat(2, 17)).ToArray() }
+        };
 
         public IEnumerator<byte> GetEnumerator()
         {
@@ -48,7 +66,10 @@ namespace DLib
         }
     }
 
-    /// <summary>Parameters of a command by name. Reading a name not yet there adds an empty parameter.</summary>
+    /// <summary>
+    /// Parameters of a command by name. Reading a name not yet there adds an empty parameter, with its elements already
+    /// defined where the stand-in knows how many the request parameter has (A5: 75)
+    /// </summary>
     public class ParameterCollection : Dictionary<string, DParameter>
     {
         public new DParameter this[string name]
@@ -59,11 +80,17 @@ namespace DLib
                 if (!TryGetValue(name, out parameter))
                 {
                     parameter = new DParameter(name, null);
+                    int count;
+                    RequestElementCounts.TryGetValue(name, out count);
+                    for (uint number = 1; number <= count; number++)
+                        parameter.Elements[number] = new Element(number, string.Empty, DataType.Opaque, 0);
                     base[name] = parameter;
                 }
                 return parameter;
             }
             set { base[name] = value; }
         }
+
+        private static readonly Dictionary<string, int> RequestElementCounts = new Dictionary<string, int> { { "A5", 75 } };
     }
 }

@@ -140,6 +140,7 @@ namespace BelvaNia
                         {
                             case CommandType.GetState:
                                 DeviceState tempStatus = default(DeviceState);
+                                tempStatus.Status.InputShutterState = tempStatus.Status.OutputShutterState = ShutterState.Unknown;
                                 foreach (KeyValuePair<SupportedModel, CommandExecutedEventArgs> item in controller.Results)
                                 {
                                     CommandExecutedEventArgs result = item.Value;
@@ -481,6 +482,7 @@ namespace BelvaNia
                     {
                         case CommandType.GetState:
                             DeviceState tempStatus = default(DeviceState);
+                            tempStatus.Status.InputShutterState = tempStatus.Status.OutputShutterState = ShutterState.Unknown;
                             foreach (KeyValuePair<DeviceControllerBase, object> item in resultsAsync)
                             {
                                 var status = (DeviceState)item.Value;
@@ -1812,10 +1814,10 @@ namespace BelvaNia
             if (logger != null && logger.Initialized) logger.LogData(new CLevelLogEntry(CommandType.OpenShutter, blAsync));
             var signed = new Dictionary<SupportedModel, int>();
 
-            if (IsReadyToExecuteCommand(CommandType.OpenShutter, ref signed, ref error, new object[] { mode, true }))
-                DistributeCommand(CommandType.OpenShutter, signed, true, cmdArgs);
+            if (IsReadyToExecuteCommand(CommandType.OpenShutter, ref signed, ref error, new object[] { mode, blAsync }))
+                DistributeCommand(CommandType.OpenShutter, signed, blAsync, cmdArgs);
             else
-                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.OpenShutter, error, true));
+                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.OpenShutter, error, blAsync));
         }
 
         /// <summary>
@@ -1833,10 +1835,10 @@ namespace BelvaNia
             if (logger != null && logger.Initialized) logger.LogData(new CLevelLogEntry(CommandType.CloseShutter, blAsync));
             var signed = new Dictionary<SupportedModel, int>();
 
-            if (IsReadyToExecuteCommand(CommandType.CloseShutter, ref signed, ref error, new object[] { mode, true }))
-                DistributeCommand(CommandType.CloseShutter, signed, true, cmdArgs);
+            if (IsReadyToExecuteCommand(CommandType.CloseShutter, ref signed, ref error, new object[] { mode, blAsync }))
+                DistributeCommand(CommandType.CloseShutter, signed, blAsync, cmdArgs);
             else
-                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CloseShutter, error, true));
+                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CloseShutter, error, blAsync));
         }
 
         /// <summary>

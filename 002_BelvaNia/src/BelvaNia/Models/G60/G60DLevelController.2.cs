@@ -507,6 +507,7 @@ namespace BelvaNia.Models.G60
                                 });
                             }
 
+                            cashedInNotes.AddRange(validatedNotes);
                             uint rejectedNotesCount = (uint)refusedNotes.Length;
 
                             CommandType accType = ((executingCommand & CommandType.AcceptCash) > 0 ?

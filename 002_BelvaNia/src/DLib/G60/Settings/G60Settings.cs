@@ -75,6 +75,8 @@ namespace BelvaNia
             properties.Add("PerformRollerWinding", true);
             properties.Add("ReduceStackerSpeed", false);
             properties.Add("ECB6mode", false);
+            properties.Add("SensorMaintenanceThreshold", Convert.ToByte(0));
+            properties.Add("ContinuousCashIn", false);
 
             #endregion
 
@@ -194,6 +196,8 @@ namespace BelvaNia
                 properties.Add("PerformRollerWinding", ReadValue<byte>("PerformRollerWinding", ref settings, oldProperties));
                 properties.Add("ReduceStackerSpeed", ReadValue<byte>("ReduceStackerSpeed", ref settings, oldProperties));
                 properties.Add("ECB6mode", ReadValue<bool>("ECB6mode", ref settings, oldProperties));
+                properties.Add("SensorMaintenanceThreshold", ReadValue<byte>("SensorMaintenanceThreshold", ref settings, oldProperties));
+                properties.Add("ContinuousCashIn", ReadValue<bool>("ContinuousCashIn", ref settings, oldProperties));
                 properties.Add("UpdateFirmware", ReadValue<bool>("UpdateFirmware", ref settings, oldProperties));
                 properties.Add("ValidationMode", ReadValue<ValidationMode>("ValidationMode", ref settings, oldProperties));
                 properties.Add("ValidateDuringW1", ReadValue<bool>("ValidateDuringW1", ref settings, oldProperties));

@@ -62,38 +62,38 @@ namespace BelvaNia.Models.G60
             switch (pos)
             {
                 case CashUnitPosition.Stacker1:
-                    cu.DispensedCount = dParam.FeedCountStacker1;
-                    cu.CashInCount = dParam.StoreCountStacker1;
-                    cu.RejectCount = dParam.RejectCountStacker1;
+                    cu.DispensedCount = Utilities.ReverseNumber(dParam.FeedCountStacker1);
+                    cu.CashInCount = Utilities.ReverseNumber(dParam.StoreCountStacker1);
+                    cu.RejectCount = Utilities.ReverseNumber(dParam.RejectCountStacker1);
                     break;
                 case CashUnitPosition.Stacker2:
-                    cu.DispensedCount = dParam.FeedCountStacker2;
-                    cu.CashInCount = dParam.StoreCountStacker2;
-                    cu.RejectCount = dParam.RejectCountStacker2;
+                    cu.DispensedCount = Utilities.ReverseNumber(dParam.FeedCountStacker2);
+                    cu.CashInCount = Utilities.ReverseNumber(dParam.StoreCountStacker2);
+                    cu.RejectCount = Utilities.ReverseNumber(dParam.RejectCountStacker2);
                     break;
                 case CashUnitPosition.Stacker3:
-                    cu.DispensedCount = dParam.FeedCountStacker3;
-                    cu.CashInCount = dParam.StoreCountStacker3;
-                    cu.RejectCount = dParam.RejectCountStacker3;
+                    cu.DispensedCount = Utilities.ReverseNumber(dParam.FeedCountStacker3);
+                    cu.CashInCount = Utilities.ReverseNumber(dParam.StoreCountStacker3);
+                    cu.RejectCount = Utilities.ReverseNumber(dParam.RejectCountStacker3);
                     break;
                 case CashUnitPosition.Stacker4:
-                    cu.DispensedCount = dParam.FeedCountStacker4;
-                    cu.CashInCount = dParam.StoreCountStacker4;
-                    cu.RejectCount = dParam.RejectCountStacker4;
+                    cu.DispensedCount = Utilities.ReverseNumber(dParam.FeedCountStacker4);
+                    cu.CashInCount = Utilities.ReverseNumber(dParam.StoreCountStacker4);
+                    cu.RejectCount = Utilities.ReverseNumber(dParam.RejectCountStacker4);
                     break;
                 case CashUnitPosition.Cassette1:
-                    cu.DispensedCount = dParam.FeedCountCassette1;
+                    cu.DispensedCount = Utilities.ReverseNumber(dParam.FeedCountCassette1);
                     cu.CashInCount = 0;
-                    cu.RejectCount = dParam.RejectCountCassette1;
+                    cu.RejectCount = Utilities.ReverseNumber(dParam.RejectCountCassette1);
                     break;
                 case CashUnitPosition.Cassette2:
-                    cu.DispensedCount = dParam.FeedCountCassette2;
+                    cu.DispensedCount = Utilities.ReverseNumber(dParam.FeedCountCassette2);
                     cu.CashInCount = 0;
-                    cu.RejectCount = dParam.RejectCountCassette2;
+                    cu.RejectCount = Utilities.ReverseNumber(dParam.RejectCountCassette2);
                     break;
                 case CashUnitPosition.CashBox:
                     cu.DispensedCount = 0;
-                    cu.CashInCount = dParam.StoreCountCashBox;
+                    cu.CashInCount = Utilities.ReverseNumber(dParam.StoreCountCashBox);
                     cu.RejectCount = 0;
                     break;
                 default:
@@ -320,7 +320,7 @@ namespace BelvaNia.Models.G60
                     {
                         Category = cat,
                         NoteID = supportedNotes[j].NoteID,
-                        Count = counts[j]
+                        Count = Utilities.ReverseNumber(counts[j])
                     });
                 }
                 cu.Notes = notes.ToArray();
@@ -341,7 +341,7 @@ namespace BelvaNia.Models.G60
                     {
                         Category = cat,
                         NoteID = supportedNotes[j].NoteID,
-                        Count = counts[j]
+                        Count = Utilities.ReverseNumber(counts[j])
                     });
                 }
                 cu.Notes = notes.ToArray();
@@ -350,9 +350,10 @@ namespace BelvaNia.Models.G60
 
         private void ExtractDispensedNotes(DParameter g0, ref List<CashUnit> cus)
         {
-            for (uint j = 4; j < 12 && j < g0.Elements.Count; j++)
+            ushort[] counters = (ushort[])g0.Elements[1].Value;
+            for (uint j = 4; j < 12 && j <= counters.Length; j++)
             {
-                ushort count = (ushort)g0.Elements[j].Value;
+                ushort count = Utilities.ReverseNumber(counters[j - 1]);
                 if (count > 0)
                 {
                     CashUnit cu = new CashUnit()

@@ -222,7 +222,7 @@ namespace BelvaNia.Models.G60
                     ds.Status.OutputSlotState = (input[0] & 0x10).Equals(0x10) ? SlotState.Loaded : SlotState.NotLoaded;
 
                     Byte[] sens = (Byte[])P0.Elements[13].Value;
-                    ds.Status.InputShutterState = sens[2].Equals(0) ? ShutterState.Closed : ShutterState.Open;
+                    ds.Status.InputShutterState = sens[2] == 0 ? ShutterState.Closed : ShutterState.Open;
                     ds.Status.OutputShutterState = ShutterState.Unknown;
 
                     blLogExtracted = blExtractLog == Convert.ToBoolean(((Byte[])P0.Elements[11].Value)[3]);
