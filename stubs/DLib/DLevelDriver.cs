@@ -113,13 +113,13 @@ namespace DLib
             return new DParameter[0];
         }
 
-        /// <summary>Sends a progress report of the command being run (on the device's worker thread, before the reply)</summary>
+        /// <summary>Sends a progress report of the command being run (on the device's worker thread; the device works on for 100 ms)</summary>
         protected void Report(string commandName, params DParameter[] progress)
         {
             ProgressReceivedDelegate handler = ProgressReceived;
             if (handler != null)
                 handler(this, new ProgressReceivedEventArgs(commandName, progress.ToDictionary(p => p.Name)));
-            Thread.Sleep(20);
+            Thread.Sleep(100);
         }
 
         /// <summary>

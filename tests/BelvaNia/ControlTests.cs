@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Kiosk.Tests.BelvaNia
 {
+    [Collection("DLib G60 stand-in")]
     public class ControlTests
     {
         [Fact]

@@ -8,6 +8,7 @@ using Xunit;
 namespace Kiosk.Tests.BelvaNia
 {
     /// <summary>The D-Level controllers, created as Control.Init creates them, connect to the DLib stand-in</summary>
+    [Collection("DLib G60 stand-in")]
     public class DLevelControllerTests
     {
         [Fact]

@@ -1262,12 +1262,6 @@ namespace BelvaNia.Models.G60
                     }
                 }
 
-                // This sync has to indicate the command has ended before any extra commands are executed
-                if (syncEvent != null)
-                {
-                    syncEvent.Set();
-                }
-
                 if (kcResult != KnownCommands.ST && (executingCommand & CommandType.GetDeviceCashUnits) == 0 && (executingCommand & CommandType.GetState) == 0)
                 {
                     blUnitsChanded = true;
@@ -1286,6 +1280,12 @@ namespace BelvaNia.Models.G60
                 if (eventData != null)
                 {
                     InvokeCommandExecutedEvent(eventData);
+                }
+
+                // This sync has to indicate the command has ended before any extra commands are executed
+                if (syncEvent != null)
+                {
+                    syncEvent.Set();
                 }
 
                 if (eventCommandExecuted != null)

@@ -1,0 +1,182 @@
+using System.Collections.Generic;
+using System.Linq;
+using BelvaNia;
+using G60DLevelDriver = DLib.G60DLevelDriver;
+using G60Device = DLib.G60Device;
+using Xunit;
+
+namespace Kiosk.Tests.BelvaNia
+{
+    /// <summary>The jobs of Control on a G60 over D-Level, as a caller runs them (synchronous forms), on the DLib stand-in</summary>
+    [Collection("DLib G60 stand-in")]
+    public class DLevelControlTests
+    {
+        private static readonly G60Device Device = G60DLevelDriver.Device;
+
+        private readonly List<UnitEventArgs> unitEvents = new List<UnitEventArgs>();
+
+        private readonly List<ErrorOccurredEventArgs> errors = new List<ErrorOccurredEventArgs>();
+
+        private Control Connected()
+        {
+            Control control = new Control();
+            control.UnitEvent += (sender, e) => { lock (unitEvents) unitEvents.Add(e); };
+            control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
+            control.Init(SupportedModel.G60_DL);
+            control.Connect(false);
+            return control;
+        }
+
+        private static void Close(Control control)
+        {
+            control.Disconnect(false);
+            control.Dispose();
+        }
+
+        /// <summary>Sets each stacker and cassette to count notes through the control</summary>
+        private static CashUnit[] Fill(Control control, uint count)
+        {
+            CashUnit[] units = control.GetDeviceCashUnits(false).Where(u => u.Position != CashUnitPosition.CashBox).ToArray();
+            for (int i = 0; i < units.Length; i++)
+                units[i].Count = count;
+            control.SetDeviceCashUnits(units, false);
+            return control.GetDeviceCashUnits(false);
+        }
+
+        private static CashUnit Unit(CashUnit[] units, CashUnitPosition position)
+        {
+            return units.First(u => u.Position == position);
+        }
+
+        [Fact]
+        public void GetDeviceStateReportsTheG60ItsNotesAndVersions()
+        {
+            Control control = Connected();
+            DeviceState state = control.GetDeviceState(false);
+            Close(control);
+
+            Assert.Equal("G60", state.Name);
+            Assert.Equal("Normal", state.Status.Status);
+            Assert.Contains(state.SupportedCurrencies, c => c.CurrencyCode == "EUR" && c.Denomination == 20);
+            Assert.Contains(state.Versions, v => v.Name == "BRU Main" && v.Version == Device.FirmwareVersion);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void SetDeviceCashUnitsSetsTheCountsThatGetDeviceCashUnitsReads()
+        {
+            Control control = Connected();
+            CashUnit[] units = Fill(control, 30);
+            Close(control);
+
+            Assert.Equal(30u, Unit(units, CashUnitPosition.Stacker2).Count);
+            Assert.Equal("EUR", Unit(units, CashUnitPosition.Stacker2).Currency.CurrencyCode);
+            Assert.Equal(20, Unit(units, CashUnitPosition.Stacker2).Currency.Denomination);
+            Assert.Equal(CashUnitMode.Recycle, Unit(units, CashUnitPosition.Stacker2).Mode);
+            Assert.Equal(30, Device.Stackers[1].Notes.Count);
+        }
+
+        [Fact]
+        public void DispenseCashByDenominationsAndByAmountPresentsTheNotes()
+        {
+            Control control = Connected();
+            Fill(control, 30);
+            CashUnit[] byNotes = control.DispenseCash(new[] { new NoteDenominationAmount { Currency = "EUR", Denomination = 20, Amount = 2 } }, false);
+            CashUnit[] byAmount = control.DispenseCash("EUR", 70, false);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+            Close(control);
+
+            Assert.Equal(2u, Unit(byNotes, CashUnitPosition.Stacker2).Count);
+            Assert.Equal(1u, Unit(byAmount, CashUnitPosition.Stacker3).Count);
+            Assert.Equal(1u, Unit(byAmount, CashUnitPosition.Stacker2).Count);
+            Assert.Equal(27u, Unit(units, CashUnitPosition.Stacker2).Count);
+            Assert.Equal(29u, Unit(units, CashUnitPosition.Stacker3).Count);
+            Assert.Empty(Device.ExitSlot);
+            Assert.Contains(unitEvents, e => e.Type == EventType.ItemsPresented);
+        }
+
+        [Fact]
+        public void AcceptCashStoresTheInsertedNotesRefusesUnknownOnesAndRollbackGivesThemBack()
+        {
+            Control control = Connected();
+            Fill(control, 30);
+            Device.InsertNotes(1, 4, 2);
+            Device.InsertNotes(2, 4, 1);
+            NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
+            uint afterCashIn = Unit(control.GetDeviceCashUnits(false), CashUnitPosition.Stacker1).Count;
+            control.RollbackAcceptCash(false);
+            uint afterRollback = Unit(control.GetDeviceCashUnits(false), CashUnitPosition.Stacker1).Count;
+            Device.InsertNotes(1, 6, 1);
+            control.AcceptCash(false, false);
+            control.AcceptCash(true, false);
+            uint afterDeposit = Unit(control.GetDeviceCashUnits(false), CashUnitPosition.Stacker3).Count;
+            Close(control);
+
+            NoteDenominationAmount note = Assert.Single(accepted);
+            Assert.Equal("EUR", note.Currency);
+            Assert.Equal(10u, note.Denomination);
+            Assert.Equal(2u, note.Amount);
+            Assert.Equal(32u, afterCashIn);
+            Assert.Equal(30u, afterRollback);
+            Assert.Equal(31u, afterDeposit);
+            EventType[] events = unitEvents.Select(e => e.Type).ToArray();
+            Assert.Contains(EventType.InsertItems, events);
+            Assert.Contains(EventType.ItemsInserted, events);
+            Assert.Contains(EventType.InputRefuse, events);
+        }
+
+        [Fact]
+        public void EmptyUnitMovesTheStackersToTheCashBox()
+        {
+            Control control = Connected();
+            Fill(control, 10);
+            uint inCashBox = Unit(control.GetDeviceCashUnits(false), CashUnitPosition.CashBox).Count;
+            control.EmptyUnit(false);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+            Close(control);
+
+            Assert.Equal(0u, Unit(units, CashUnitPosition.Stacker1).Count);
+            Assert.Equal(inCashBox + 40, Unit(units, CashUnitPosition.CashBox).Count);
+        }
+
+        [Fact]
+        public void OpenAndCloseShutterAreReportedByGetDeviceState()
+        {
+            Control control = Connected();
+            control.OpenShutter(ShutterMode.CashIn, false);
+            ShutterState opened = control.GetDeviceState(false).Status.InputShutterState;
+            control.CloseShutter(ShutterMode.CashIn, false);
+            ShutterState closed = control.GetDeviceState(false).Status.InputShutterState;
+            Close(control);
+
+            Assert.Equal(ShutterState.Open, opened);
+            Assert.Equal(ShutterState.Closed, closed);
+        }
+
+        [Fact]
+        public void ExtractDeviceLogReturnsTheDevicesLogAndResetDeviceRuns()
+        {
+            Control control = Connected();
+            control.ResetDevice(ResetType.Mechanical, false);
+            byte[][] log = control.ExtractDeviceLog(false, false);
+            Close(control);
+
+            Assert.Contains(" MR", System.Text.Encoding.ASCII.GetString(log.SelectMany(l => l).ToArray()));
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void DispensingMoreThanTheStackersHoldReportsTheDeviceErrorAndFeedsNothing()
+        {
+            Control control = Connected();
+            Fill(control, 3);
+            control.DispenseCash(new[] { new NoteDenominationAmount { Currency = "EUR", Denomination = 20, Amount = 5 } }, false);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+            Close(control);
+
+            Assert.Contains(errors, e => e.Error == 12837);
+            Assert.Equal(3u, Unit(units, CashUnitPosition.Stacker2).Count);
+            Assert.Contains(unitEvents, e => e.Type == EventType.IncompleteDispense);
+        }
+    }
+}
