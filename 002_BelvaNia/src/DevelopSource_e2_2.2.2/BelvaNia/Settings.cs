@@ -419,7 +419,7 @@ namespace BelvaNia
 
             if (File.Exists(settingsFilePath))
             {
-                XmlReader reader = XmlReader.Create(settingsFilePath);
+                XmlReader reader = XmlReader.Create(File.OpenRead(settingsFilePath), new XmlReaderSettings { CloseInput = true });
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.Load(reader);
                 reader.Close();

@@ -1230,7 +1230,6 @@ namespace BelvaNia.Models.CR100
 
                                     if (this.blFinishingCashIn)
                                     {
-                                        this.acceptedCoins = new List<NoteDenominationAmount>();
                                         this.processedCoins = new List<Note>();
                                     }
 
@@ -1260,6 +1259,7 @@ namespace BelvaNia.Models.CR100
                                     {
                                         this.blRefreshing = false;
                                         this.finishedEvents.TryGetValue(CommandType.RollbackAcceptCash, out are);
+                                        this.finishedEvents.Remove(CommandType.RollbackAcceptCash);
                                     }
                                 }
                                 else

@@ -1234,7 +1234,7 @@ namespace BelvaNia
             path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Pelvitia Draveria\BelvaNiaLibrary\Cashlogy1000Settings.xml");
             if (System.IO.File.Exists(path))
             {
-                XmlReader reader = XmlReader.Create(path);
+                XmlReader reader = XmlReader.Create(System.IO.File.OpenRead(path), new XmlReaderSettings { CloseInput = true });
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.Load(reader);
                 reader.Close();
@@ -1302,7 +1302,7 @@ namespace BelvaNia
             path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Pelvitia Draveria\BelvaNiaLibrary\CR100Settings.xml");
             if (System.IO.File.Exists(path))
             {
-                XmlReader reader = XmlReader.Create(path);
+                XmlReader reader = XmlReader.Create(System.IO.File.OpenRead(path), new XmlReaderSettings { CloseInput = true });
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.Load(reader);
                 reader.Close();

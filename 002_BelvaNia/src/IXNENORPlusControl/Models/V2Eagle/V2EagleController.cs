@@ -711,7 +711,6 @@ namespace BelvaNia.Models.V2Eagle
                                 syncFlags.ContainsKey(executingCommand) ? syncFlags[executingCommand] : false);
 
                     AdjustCashCounts(cashUnits.Values.ToArray());
-                    deposited.Clear();
 
                     finishedEvents.TryGetValue(executingCommand, out are);
 
@@ -931,7 +930,7 @@ namespace BelvaNia.Models.V2Eagle
                             }
                             break;
                         case CCTCommandType.SetInhibitStatus:
-                            if (executingCommand == CommandType.Connect)
+                            if (executingCommand == CommandType.Connect || executingCommand == CommandType.Reconnect)
                             {
                                 blAcceptingCash = false;
 
@@ -2088,6 +2087,7 @@ namespace BelvaNia.Models.V2Eagle
                 this.blFinishingCashIn = blFinish;
                 this.asyncExecution = blAsync;
                 this.usErrorCode = ErrorCodes.ErrorSuccess;
+                deposited.Clear();
 
                 byte btInhibitSetByte1 = (byte)0x00;
                 byte btInhibitSetByte2 = (byte)0x00;
