@@ -66,9 +66,11 @@ namespace DLib
                     case "MR":
                     case "JR":
                     case "RJ":
-                    case "RS":
                         device.ExitSlot.AddRange(device.EntrySlot);
                         device.EntrySlot.Clear();
+                        reply.AddRange(Counters(device, device.Units.Select(u => (int)u.Fed).ToArray(), device.Units.Select(u => (int)u.Stored).ToArray(), 0, null));
+                        break;
+                    case "RS":
                         reply.AddRange(Counters(device, device.Units.Select(u => (int)u.Fed).ToArray(), device.Units.Select(u => (int)u.Stored).ToArray(), 0, null));
                         break;
                     case "WC":
@@ -101,6 +103,9 @@ namespace DLib
                     case "SC":
                         device.ShutterOpen = false;
                         break;
+                    case "SG":
+                        Signature(device, command, ref errorCode);
+                        break;
                     case "LG":
                         byte[] log = Encoding.ASCII.GetBytes(string.Join("\r\n", device.Log));
                         Report(command.Name, Parameter("O0", new byte[8].Concat(log).ToArray()));
@@ -108,6 +113,33 @@ namespace DLib
                 }
                 return reply;
             }
+        }
+
+        /// <summary>
+        /// SG: the signature of a note of the last cash in (A5 43: its number, from 1, a one-byte element), as progress reports: T0 the note's
+        /// code and direction, T1 its signature data (length, check, 948 bytes whose 696-699 give the image's width and
+        /// height, the serial number, reserved bytes, then the image)
+        /// </summary>
+        private void Signature(G60Device device, DCommand command, ref ushort errorCode)
+        {
+            object number = command.requestParams["A5"].Elements[43].Value;
+            int index = Math.Max(1, number == null ? 0 : Convert.ToInt32(number)) - 1;
+            if (index >= device.LastNotesIn.Count)
+            {
+                errorCode = 0x2F01;
+                return;
+            }
+            byte[] note = device.LastNotesIn[index];
+            const int width = 64, height = 16;
+            byte[] data = new byte[1692 + 31800];
+            Buffer.BlockCopy(BigEndian(4, data.Length), 0, data, 0, 4);
+            Buffer.BlockCopy(BigEndian(2, width, height), 0, data, 8 + 696, 4);
+            byte[] serial = Encoding.ASCII.GetBytes(string.Format("G60-{0:X2}{1:X2}-{2:D4}", note[2], note[3], index + 1));
+            Buffer.BlockCopy(serial, 0, data, 8 + 948, serial.Length);
+            for (int i = 0; i < width * height; i++)
+                data[1692 + i] = (byte)(note[3] * 16 + i % width);
+            Report(command.Name, Parameter("T0", note, (byte)0));
+            Report(command.Name, Parameter("T1", data));
         }
 
         /// <summary>I3: versions (date yyMMdd, version, level) and the notes the validator knows (62: count, 63...: codes)</summary>
@@ -298,6 +330,8 @@ namespace DLib
                 perNote[u, known]++;
                 device.LastCashIn.Add(new KeyValuePair<G60Unit, byte[]>(unit, note));
             }
+            device.LastNotesIn.Clear();
+            device.LastNotesIn.AddRange(device.LastCashIn.Select(n => n.Value));
             device.EntrySlot.Clear();
             return Counters(device, new int[7], stored, refused, perNote);
         }
@@ -435,6 +469,7 @@ namespace DLib
             ExitSlot = new List<byte[]>();
             LastCashIn = new List<KeyValuePair<G60Unit, byte[]>>();
             Log = new List<string>();
+            LastNotesIn = new List<byte[]>();
             FirmwareDate = "260101";
             FirmwareVersion = "0100";
         }
@@ -469,6 +504,9 @@ namespace DLib
         internal List<KeyValuePair<G60Unit, byte[]>> LastCashIn { get; private set; }
 
         internal List<string> Log { get; private set; }
+
+        /// <summary>The notes the last cash in stored, in order (their signatures can be read)</summary>
+        internal List<byte[]> LastNotesIn { get; private set; }
 
         /// <summary>Puts notes in the entry slot (currency and denomination codes)</summary>
         public void InsertNotes(byte currencyCode, byte denominationCode, int count)

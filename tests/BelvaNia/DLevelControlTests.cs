@@ -17,11 +17,14 @@ namespace Kiosk.Tests.BelvaNia
 
         private readonly List<ErrorOccurredEventArgs> errors = new List<ErrorOccurredEventArgs>();
 
+        private readonly List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();
+
         private Control Connected()
         {
             Control control = new Control();
             control.UnitEvent += (sender, e) => { lock (unitEvents) unitEvents.Add(e); };
             control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
+            control.CommandExecuted += (sender, e) => { lock (executed) executed.Add(e); };
             control.Init(SupportedModel.G60_DL);
             control.Connect(false);
             return control;
@@ -41,6 +44,21 @@ namespace Kiosk.Tests.BelvaNia
                 units[i].Count = count;
             control.SetDeviceCashUnits(units, false);
             return control.GetDeviceCashUnits(false);
+        }
+
+        /// <summary>Waits for the event of a command that the control runs asynchronously</summary>
+        private CommandExecutedEventArgs Executed(CommandType type)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                lock (executed)
+                {
+                    CommandExecutedEventArgs e = executed.FirstOrDefault(x => x.CommandType == type);
+                    if (e != null) return e;
+                }
+                System.Threading.Thread.Sleep(50);
+            }
+            return null;
         }
 
         private static CashUnit Unit(CashUnit[] units, CashUnitPosition position)
@@ -163,6 +181,51 @@ namespace Kiosk.Tests.BelvaNia
 
             Assert.Contains(" MR", System.Text.Encoding.ASCII.GetString(log.SelectMany(l => l).ToArray()));
             Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void SetAcceptedNotesLimitsTheAvailableNotesAndGetIOPortReadingReadsTheSensors()
+        {
+            Control control = Connected();
+            DeviceState state = control.GetDeviceState(false);
+            control.SetAcceptedNotes(state.SupportedCurrencies.Where(c => c.Denomination == 10 || c.Denomination == 20).ToArray(), false);
+            Currency[] available = control.GetDeviceState(false).AvailableCurrencies;
+            control.SetAcceptedNotes(state.SupportedCurrencies, false);
+            byte[] io = control.GetIOPortReading(false);
+            Close(control);
+
+            Assert.Equal(new double[] { 10, 20 }, available.Select(c => c.Denomination).OrderBy(d => d));
+            Assert.Equal(16, io.Length);
+        }
+
+        [Fact]
+        public void RefillUnitStoresTheInsertedNotesAndGetNoteSignatureReadsOneOfThem()
+        {
+            Control control = Connected();
+            CashUnit stacker1 = Unit(Fill(control, 30), CashUnitPosition.Stacker1);
+            Device.InsertNotes(1, 4, 3);
+            control.RefillUnit(new[] { stacker1 }, false);
+            uint refilled = Unit(control.GetDeviceCashUnits(false), CashUnitPosition.Stacker1).Count;
+            byte[][] signatures = control.GetNoteSignature(NoteCategory.Genuine, 2, false);
+            Close(control);
+
+            Assert.Equal(33u, refilled);
+            Assert.Equal((byte)'B', Assert.Single(signatures)[0]);
+        }
+
+        [Fact]
+        public void ExerciseMotorAndSolenoidRunOnTheDevice()
+        {
+            Control control = Connected();
+            control.ExerciseMotor("M_A1", RotationDirection.Forward, 0);
+            CommandExecutedEventArgs motor = Executed(CommandType.ExerciseMotor);
+            System.Threading.Thread.Sleep(500);
+            control.ExerciseSolenoid("MG_A1", 0);
+            CommandExecutedEventArgs solenoid = Executed(CommandType.ExerciseSolenoid);
+            Close(control);
+
+            Assert.Equal(0u, motor.Error);
+            Assert.Equal(0u, solenoid.Error);
         }
 
         [Fact]

@@ -107,7 +107,7 @@ namespace BelvaNia.Models.G60
                     GetP6NoteImages((P6SignatureLevel[])cmdArgs[0]);
                     break;
                 case CommandType.GetNoteSignature:
-                    GetNoteSignature((NoteCategory)cmdArgs[0], (ushort)cmdArgs[1], blAsync);
+                    retVal = GetNoteSignature((NoteCategory)cmdArgs[0], (ushort)cmdArgs[1], blAsync);
                     break;
                 case CommandType.UpdateFirmware:
                     UpdateFirmware((string)cmdArgs[1]);

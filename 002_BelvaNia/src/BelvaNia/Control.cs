@@ -610,8 +610,9 @@ namespace BelvaNia
                             }
                             else if (resultsAsync.Values.ToList()[0].GetType() == typeof(NoteSignature[]))
                             {
-                                result = (NoteSignature[])resultsAsync.Values.ToList()[0];
-                                e = new CommandExecutedEventArgs(cmdType, (NoteSignature[])result, error, blAsync);
+                                NoteSignature[] signatures = (NoteSignature[])resultsAsync.Values.ToList()[0];
+                                result = signatures.Select(s => s.ImageSerial).ToArray();
+                                e = new CommandExecutedEventArgs(cmdType, signatures, error, blAsync);
                             }
                             else
                                 e = new CommandExecutedEventArgs(cmdType, error, blAsync);

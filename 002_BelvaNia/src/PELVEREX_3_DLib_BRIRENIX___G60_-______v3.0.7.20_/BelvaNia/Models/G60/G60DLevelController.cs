@@ -210,6 +210,7 @@ namespace BelvaNia.Models.G60
 
                     SensorMaintenanceEntry sme = unitMaintenance.DecodeSensorData((Byte[])P0.Elements[18].Value, (Byte[])P0.Elements[17].Value, sensorlLevelValue.ToArray(), (Byte[])P0.Elements[9].Value);
                     ds.Status.Sensors = sme.SensorInfos;
+                    ioPortReading = (Byte[])P0.Elements[18].Value;
 
                     if (eventUnitStateAvailable != null)
                     {
