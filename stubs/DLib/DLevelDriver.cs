@@ -159,6 +159,21 @@ namespace DLib
             return parameter;
         }
 
+        /// <summary>
+        /// Fills the versions of an I3 (identity) parameter's values: each firmware (BRU boot, main, sub, res; BV main, sub,
+        /// ext1, ext2) has its date (yyMMdd) and version, the BV ones also a level
+        /// </summary>
+        protected static void FillVersions(object[] values, string date, string version)
+        {
+            foreach (int number in new[] { 1, 7, 18, 24, 30, 34, 38, 42 })
+            {
+                values[number - 1] = date;
+                values[number] = version;
+            }
+            foreach (int level in new[] { 32, 36, 40, 44 })
+                values[level - 1] = "A";
+        }
+
         /// <summary>Numbers as they go on the wire: big-endian, each in the given number of bytes</summary>
         protected static byte[] BigEndian(int size, params long[] values)
         {

@@ -148,13 +148,7 @@ namespace DLib
             object[] values = new object[62 + device.SupportedNotes.Count];
             for (int i = 0; i < values.Length; i++)
                 values[i] = new byte[0];
-            foreach (int date in new[] { 1, 7, 18, 24, 30, 34, 38, 42 })
-            {
-                values[date - 1] = device.FirmwareDate;
-                values[date] = device.FirmwareVersion;
-            }
-            foreach (int level in new[] { 32, 36, 40, 44 })
-                values[level - 1] = "A";
+            FillVersions(values, device.FirmwareDate, device.FirmwareVersion);
             values[61] = (byte)device.SupportedNotes.Count;
             for (int i = 0; i < device.SupportedNotes.Count; i++)
                 values[62 + i] = device.SupportedNotes[i];

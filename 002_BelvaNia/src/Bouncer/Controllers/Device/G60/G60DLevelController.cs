@@ -288,9 +288,9 @@ namespace BelvaNia.Models.G60
 
         private void ExtractNotesFromGXParameters(DParameter param, ref List<NoteDenominationAmount> accepted)
         {
-            GX obj = Utilities.BytesToStructure<GX>(param.Elements[0].Bytes, 0);
+            GX obj = Utilities.BytesToStructure<GX>(param.ToBytes(), 0);
             if (obj.DenomCount == 0) return;
-            ushort[] denominations = Utilities.BytesToStructureArray<ushort>(param.Elements[0].Bytes, System.Runtime.InteropServices.Marshal.SizeOf(typeof(GX)), obj.DenomCount);
+            ushort[] denominations = Utilities.BytesToStructureArray<ushort>(param.ToBytes(), System.Runtime.InteropServices.Marshal.SizeOf(typeof(GX)), obj.DenomCount);
             for (int i = 0; i < denominations.Length; i++)
             {
                 if (denominations[i] == 0) continue;
