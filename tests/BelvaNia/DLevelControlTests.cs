@@ -95,6 +95,20 @@ namespace Kiosk.Tests.BelvaNia
         }
 
         [Fact]
+        public void AGsr50ConnectsThroughTheControl()
+        {
+            Control control = new Control();
+            control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
+            control.Init(SupportedModel.GSR50_DL);
+            control.Connect(false);
+            bool connected = control.IsConnected;
+            Close(control);
+
+            Assert.True(connected);
+            Assert.DoesNotContain(errors, e => e.Error == 1025);
+        }
+
+        [Fact]
         public void SetDeviceCashUnitsSetsTheCountsThatGetDeviceCashUnitsReads()
         {
             Control control = Connected();

@@ -594,7 +594,7 @@ namespace BelvaNia.Models.GSR50
         }
 
       }
-      else if (((cmdType == CommandType.Disconnect) || (cmdType == CommandType.Reconnect)) || ((cmdType == CommandType.ClearLogs) || (cmdType == CommandType.ArchiveLogs)))
+      else if (((cmdType == CommandType.Connect) || (cmdType == CommandType.Disconnect) || (cmdType == CommandType.Reconnect)) || ((cmdType == CommandType.ClearLogs) || (cmdType == CommandType.ArchiveLogs)))
       {
         blIsValid = true;
       }
