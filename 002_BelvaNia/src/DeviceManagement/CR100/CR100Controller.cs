@@ -1623,10 +1623,6 @@ namespace BelvaNia.Models.CR100
                 }
 
 
-                if (are != null)
-                {
-                    are.Set();
-                }
                 if (ceReply != null)
                 {
                     this.InvokeCommandExecutedEvent(ceReply);
@@ -1634,6 +1630,10 @@ namespace BelvaNia.Models.CR100
                 if (ceActivity != null)
                 {
                     this.InvokeCommandExecutedEvent(ceActivity);
+                }
+                if (are != null)
+                {
+                    are.Set();
                 }
                 if (this.eventCommandExecuted != null)
                 {

@@ -1130,10 +1130,6 @@ namespace BelvaNia.Models.V2Eagle
                 }
 
                 //Fire proper event
-                if (are != null)
-                {
-                    are.Set();
-                }
                 if (ceea != null)
                 {
                     InvokeCommandExecutedEvent(ceea);
@@ -1141,6 +1137,10 @@ namespace BelvaNia.Models.V2Eagle
                 if (ceca != null)
                 {
                     InvokeCommandExecutedEvent(ceca);
+                }
+                if (are != null)
+                {
+                    are.Set();
                 }
                 if (eventCommandExecuted != null)
                 {

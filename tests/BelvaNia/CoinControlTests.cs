@@ -1,0 +1,221 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BelvaNia;
+using DLib;
+using Xunit;
+
+namespace Kiosk.Tests.BelvaNia
+{
+    /// <summary>The ccTalk coin models (CR100, V2Eagle) through Control, on the DLib stand-in's coin device</summary>
+    public class CoinControlTests
+    {
+        static CoinControlTests()
+        {
+            // the maker's maintenance database is not in the first commit: the CR100 motors that GetDeviceState counts
+            SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(typeof(Control).Assembly.Location), "PELVEREXMaintenance.db"));
+            db.Open();
+            foreach (string sql in new[] {
+                "CREATE TABLE IF NOT EXISTS UnitParts (ID INTEGER PRIMARY KEY, UnitID INTEGER, Code TEXT, Class TEXT, Function TEXT, DefaultState TEXT)",
+                "CREATE TABLE IF NOT EXISTS FRUParts (FRUID INTEGER, PartID INTEGER PRIMARY KEY)",
+                "CREATE TABLE IF NOT EXISTS UnitFRUs (ID INTEGER PRIMARY KEY, Code TEXT, Class TEXT)",
+                "INSERT OR IGNORE INTO UnitParts VALUES (1201, 12, 'ROTR', 'Motor', 'Rotor', 'Off'), (1202, 12, 'SNGLB', 'Motor', 'Singulator', 'Off'), (1203, 12, 'CONVB', 'Motor', 'Conveyor', 'Off'), (1204, 12, 'CRSL', 'Motor', 'Carousel', 'Off')",
+                "INSERT OR IGNORE INTO FRUParts VALUES (1200, 1201), (1200, 1202), (1200, 1203), (1200, 1204)",
+                "INSERT OR IGNORE INTO UnitFRUs VALUES (1200, 'CR100', 'Recycler')" })
+                new SQLiteCommand(sql, db).ExecuteReader().Close();
+            db.Close();
+
+            // the V2Eagle finds its port by WMI unless a COM port is set; one bunch of coins ends 3 s after the last
+            Settings settings = new Settings();
+            settings.Init(SupportedModel.V2Eagle);
+            settings.ReadSettings();
+            settings.SaveSettings(new[] { new SettingEntry { Name = "COMName", Value = "COM7" }, new SettingEntry { Name = "RepeatAcceptMode", Value = false } });
+        }
+
+        private readonly List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();
+        private readonly List<Note> processed = new List<Note>();
+
+        private Control Connected(SupportedModel model)
+        {
+            Control control = new Control();
+            control.CommandExecuted += (sender, e) => { lock (executed) executed.Add(e); };
+            control.NoteProcessed += (sender, e) => { lock (processed) processed.Add(e.Note); };
+            control.Init(model);
+            control.Connect(false);
+            return control;
+        }
+
+        /// <summary>The coin device behind the model's DLib driver</summary>
+        private static CcTalkCoinDevice Device(Control control)
+        {
+            object controller = ((IDictionary)typeof(Control).GetField("controllerList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control)).Values.Cast<object>().Single();
+            object driver = controller.GetType().GetField("dLevel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+            return (CcTalkCoinDevice)driver.GetType().GetProperty("Device").GetValue(driver);
+        }
+
+        /// <summary>Puts coins in one by one, as a customer does while the acceptance runs</summary>
+        private static void InsertLater(CcTalkCoinDevice device, params int[] slots)
+        {
+            new Thread(() =>
+            {
+                foreach (int slot in slots)
+                {
+                    Thread.Sleep(500);
+                    device.InsertCoin(slot);
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        private static string Coins(NoteDenominationAmount[] coins)
+        {
+            return coins == null ? string.Empty : string.Join(" ", coins.OrderBy(c => c.Denomination).Select(c => c.Denomination + "x" + c.Amount));
+        }
+
+        [Fact]
+        public void Cr100ConnectsReportsItsStateUnitsAndPortsResetsReconnectsAndDisconnects()
+        {
+            Control control = Connected(SupportedModel.CR100);
+            Assert.True(control.IsConnected);
+
+            DeviceState state = control.GetDeviceState(false);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+            byte[] ports = control.GetIOPortReading(false);
+            control.ResetDevice(ResetType.Mechanical, false);
+            control.Reconnect(false);
+            bool reconnected = control.IsConnected;
+            control.Disconnect(false);
+
+            Assert.Equal("STANDIN CR100", state.Name);
+            Assert.Equal("DEVONLINE", state.Status.Status);
+            Assert.Equal(new[] { 0.05, 0.1, 0.2, 0.5, 1, 2 }, state.SupportedCurrencies.Select(c => c.Denomination));
+            Assert.Equal(4, state.Status.Motors.Length);
+            Assert.Equal(new uint[] { 50, 50, 50, 50, 50, 50, 0 }, units.Select(u => u.Count));
+            Assert.Equal(CashUnitPosition.CashBox, units.Last().Position);
+            Assert.Equal(500u, units[0].MaximumCount);
+            Assert.Equal(3, ports.Length);
+            Assert.True(reconnected);
+            Assert.False(control.IsConnected);
+            Assert.Equal("Connect GetState GetDeviceCashUnits GetIOPort ResetUnit Reconnect Disconnect", string.Join(" ", executed.Select(e => e.CommandType)));
+            Assert.All(executed, e => Assert.Equal(0u, e.Error));
+        }
+
+        [Fact]
+        public void Cr100DispensesAnAmountAndCoinsByDenominationFromItsHoppers()
+        {
+            Control control = Connected(SupportedModel.CR100);
+            CcTalkCoinDevice device = Device(control);
+
+            CashUnit[] byAmount = control.DispenseCash("EUR", 3.85, false);
+            CashUnit[] byCoins = control.DispenseCash(new[] { new NoteDenominationAmount { Currency = "EUR", Denomination = 0.5, Amount = 2, CashType = ControllerDeviceType.Coin } }, false);
+            CashUnit[] tooMuch = control.DispenseCash("EUR", 1000, false);
+            control.Disconnect(false);
+
+            Assert.Equal(new uint[] { 49, 49, 49, 47, 49, 49 }, device.HopperCounts);
+            Assert.Equal(6, byAmount.Length);
+            Assert.All(byAmount, u => Assert.Equal(1u, u.DispensedCount));
+            Assert.Equal(47u, byCoins.Single().Count);
+            Assert.Null(tooMuch);
+            Assert.NotEqual(0u, executed.Last(e => e.CommandType == CommandType.DispenseCash).Error);
+        }
+
+        [Fact]
+        public void Cr100SetsItsHopperCountsAndEmptiesThem()
+        {
+            Control control = Connected(SupportedModel.CR100);
+            CcTalkCoinDevice device = Device(control);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+
+            units[0].Count = 70;
+            control.SetDeviceCashUnits(units, false);
+            units[1].Count = 10;
+            control.EmptyUnit(new[] { units[1] }, false);
+            uint[] afterEmptyingOne = device.HopperCounts.ToArray();
+            control.EmptyUnit(false);
+            CashUnit[] emptied = control.GetDeviceCashUnits(false);
+            control.Disconnect(false);
+
+            Assert.Equal(new uint[] { 70, 10, 50, 50, 50, 50 }, afterEmptyingOne);
+            Assert.All(emptied.Where(u => u.Position != CashUnitPosition.CashBox), u => Assert.Equal(CashUnitCapacityStatus.Empty, u.Capacity));
+            Assert.All(executed, e => Assert.Equal(0u, e.Error));
+        }
+
+        [Fact]
+        public void Cr100AcceptsTheEnabledCoinsInsertedAndRollsThemBack()
+        {
+            Control control = Connected(SupportedModel.CR100);
+            CcTalkCoinDevice device = Device(control);
+            control.SetAcceptedNotes(new[] { new Currency("EUR", 1, 5), new Currency("EUR", 2, 6) }, false);
+
+            InsertLater(device, 5, 1, 6);
+            NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
+            uint[] afterAccepting = device.HopperCounts.ToArray();
+            control.RollbackAcceptCash(false);
+            control.Disconnect(false);
+
+            Assert.Equal("1x1 2x1", Coins(accepted));
+            Assert.Equal(new[] { 1f, 2f }, processed.Select(n => n.Denomination));
+            Assert.Equal(new uint[] { 50, 50, 50, 50, 51, 51 }, afterAccepting);
+            Assert.Equal(new uint[] { 50, 50, 50, 50, 50, 50 }, device.HopperCounts);
+            Assert.Equal(0u, executed.Single(e => e.CommandType == CommandType.RollbackAcceptCash).Error);
+        }
+
+        [Fact]
+        public void Cr100CancelLastCommandEndsTheAcceptance()
+        {
+            Control control = Connected(SupportedModel.CR100);
+            InsertLater(Device(control), 6);
+            new Thread(() => { Thread.Sleep(1500); control.CancelLastCommand(); }) { IsBackground = true }.Start();
+
+            DateTime started = DateTime.Now;
+            NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
+            TimeSpan took = DateTime.Now - started;
+            control.Disconnect(false);
+
+            Assert.Equal("2x1", Coins(accepted));
+            Assert.True(took < TimeSpan.FromSeconds(3), took.ToString());
+            Assert.Contains(executed, e => e.CommandType == CommandType.CancelLastCommand);
+        }
+
+        [Fact]
+        public void V2EagleConnectsReportsItsStateAndUnitsResetsAndDisconnects()
+        {
+            Control control = Connected(SupportedModel.V2Eagle);
+            Assert.True(control.IsConnected);
+
+            DeviceState state = control.GetDeviceState(false);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+            control.ResetDevice(ResetType.Mechanical, false);
+            control.Reconnect(false);
+            bool reconnected = control.IsConnected;
+            control.Disconnect(false);
+
+            Assert.Equal("DEVONLINE", state.Status.Status);
+            Assert.Equal(6, state.SupportedCurrencies.Length);
+            Assert.Equal(CashUnitPosition.CashBox, units.Single().Position);
+            Assert.True(reconnected);
+            Assert.False(control.IsConnected);
+            Assert.All(executed, e => Assert.Equal(0u, e.Error));
+        }
+
+        [Fact]
+        public void V2EagleAcceptsTheEnabledCoinsInsertedIntoItsCashBox()
+        {
+            Control control = Connected(SupportedModel.V2Eagle);
+            control.SetAcceptedNotes(new[] { new Currency("EUR", 1, 5), new Currency("EUR", 2, 6) }, false);
+
+            InsertLater(Device(control), 5, 1, 6);
+            NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
+            NoteDenominationAmount[] finished = control.AcceptCash(true, false);
+            control.Disconnect(false);
+
+            Assert.Equal("1x1 2x1", Coins(accepted));
+            Assert.Null(finished);
+            Assert.Equal(new[] { 0f, 1f, 2f }, processed.Select(n => n.Denomination).OrderBy(d => d));
+        }
+    }
+}
