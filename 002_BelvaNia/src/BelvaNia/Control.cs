@@ -140,6 +140,7 @@ namespace BelvaNia
                         {
                             case CommandType.GetState:
                                 DeviceState tempStatus = default(DeviceState);
+                                tempStatus.Status.InputShutterState = tempStatus.Status.OutputShutterState = ShutterState.Unknown;
                                 foreach (KeyValuePair<SupportedModel, CommandExecutedEventArgs> item in controller.Results)
                                 {
                                     CommandExecutedEventArgs result = item.Value;
@@ -481,6 +482,7 @@ namespace BelvaNia
                     {
                         case CommandType.GetState:
                             DeviceState tempStatus = default(DeviceState);
+                            tempStatus.Status.InputShutterState = tempStatus.Status.OutputShutterState = ShutterState.Unknown;
                             foreach (KeyValuePair<DeviceControllerBase, object> item in resultsAsync)
                             {
                                 var status = (DeviceState)item.Value;
@@ -608,8 +610,9 @@ namespace BelvaNia
                             }
                             else if (resultsAsync.Values.ToList()[0].GetType() == typeof(NoteSignature[]))
                             {
-                                result = (NoteSignature[])resultsAsync.Values.ToList()[0];
-                                e = new CommandExecutedEventArgs(cmdType, (NoteSignature[])result, error, blAsync);
+                                NoteSignature[] signatures = (NoteSignature[])resultsAsync.Values.ToList()[0];
+                                result = signatures.Select(s => s.ImageSerial).ToArray();
+                                e = new CommandExecutedEventArgs(cmdType, signatures, error, blAsync);
                             }
                             else
                                 e = new CommandExecutedEventArgs(cmdType, error, blAsync);
@@ -1812,10 +1815,10 @@ namespace BelvaNia
             if (logger != null && logger.Initialized) logger.LogData(new CLevelLogEntry(CommandType.OpenShutter, blAsync));
             var signed = new Dictionary<SupportedModel, int>();
 
-            if (IsReadyToExecuteCommand(CommandType.OpenShutter, ref signed, ref error, new object[] { mode, true }))
-                DistributeCommand(CommandType.OpenShutter, signed, true, cmdArgs);
+            if (IsReadyToExecuteCommand(CommandType.OpenShutter, ref signed, ref error, new object[] { mode, blAsync }))
+                DistributeCommand(CommandType.OpenShutter, signed, blAsync, cmdArgs);
             else
-                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.OpenShutter, error, true));
+                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.OpenShutter, error, blAsync));
         }
 
         /// <summary>
@@ -1833,10 +1836,10 @@ namespace BelvaNia
             if (logger != null && logger.Initialized) logger.LogData(new CLevelLogEntry(CommandType.CloseShutter, blAsync));
             var signed = new Dictionary<SupportedModel, int>();
 
-            if (IsReadyToExecuteCommand(CommandType.CloseShutter, ref signed, ref error, new object[] { mode, true }))
-                DistributeCommand(CommandType.CloseShutter, signed, true, cmdArgs);
+            if (IsReadyToExecuteCommand(CommandType.CloseShutter, ref signed, ref error, new object[] { mode, blAsync }))
+                DistributeCommand(CommandType.CloseShutter, signed, blAsync, cmdArgs);
             else
-                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CloseShutter, error, true));
+                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.CloseShutter, error, blAsync));
         }
 
         /// <summary>

@@ -507,6 +507,7 @@ namespace BelvaNia.Models.G60
                                 });
                             }
 
+                            cashedInNotes.AddRange(validatedNotes);
                             uint rejectedNotesCount = (uint)refusedNotes.Length;
 
                             CommandType accType = ((executingCommand & CommandType.AcceptCash) > 0 ?
@@ -1261,12 +1262,6 @@ namespace BelvaNia.Models.G60
                     }
                 }
 
-                // This sync has to indicate the command has ended before any extra commands are executed
-                if (syncEvent != null)
-                {
-                    syncEvent.Set();
-                }
-
                 if (kcResult != KnownCommands.ST && (executingCommand & CommandType.GetDeviceCashUnits) == 0 && (executingCommand & CommandType.GetState) == 0)
                 {
                     blUnitsChanded = true;
@@ -1285,6 +1280,12 @@ namespace BelvaNia.Models.G60
                 if (eventData != null)
                 {
                     InvokeCommandExecutedEvent(eventData);
+                }
+
+                // This sync has to indicate the command has ended before any extra commands are executed
+                if (syncEvent != null)
+                {
+                    syncEvent.Set();
                 }
 
                 if (eventCommandExecuted != null)

@@ -210,6 +210,7 @@ namespace BelvaNia.Models.G60
 
                     SensorMaintenanceEntry sme = unitMaintenance.DecodeSensorData((Byte[])P0.Elements[18].Value, (Byte[])P0.Elements[17].Value, sensorlLevelValue.ToArray(), (Byte[])P0.Elements[9].Value);
                     ds.Status.Sensors = sme.SensorInfos;
+                    ioPortReading = (Byte[])P0.Elements[18].Value;
 
                     if (eventUnitStateAvailable != null)
                     {
@@ -222,7 +223,7 @@ namespace BelvaNia.Models.G60
                     ds.Status.OutputSlotState = (input[0] & 0x10).Equals(0x10) ? SlotState.Loaded : SlotState.NotLoaded;
 
                     Byte[] sens = (Byte[])P0.Elements[13].Value;
-                    ds.Status.InputShutterState = sens[2].Equals(0) ? ShutterState.Closed : ShutterState.Open;
+                    ds.Status.InputShutterState = sens[2] == 0 ? ShutterState.Closed : ShutterState.Open;
                     ds.Status.OutputShutterState = ShutterState.Unknown;
 
                     blLogExtracted = blExtractLog == Convert.ToBoolean(((Byte[])P0.Elements[11].Value)[3]);
