@@ -106,6 +106,20 @@ namespace DLib
                     case "SG":
                         Signature(device, command, ref errorCode);
                         break;
+                    case "LD":
+                        DParameter chunk = command.requestParams["H0"];
+                        string file = ((string)chunk.Elements[2].Value).Trim();
+                        if (!device.Uploads.ContainsKey(file))
+                            device.Uploads[file] = new List<byte>();
+                        device.Uploads[file].AddRange((byte[])chunk.Elements[3].Value);
+                        break;
+                    case "LE":
+                        string loaded = ((string)command.requestParams["H0"].Elements[2].Value).Trim();
+                        List<byte> program;
+                        if (device.Uploads.TryGetValue(loaded, out program) && program.Count >= 8)
+                            device.FirmwareVersion = Encoding.ASCII.GetString(program.Take(8).ToArray());
+                        device.Uploads.Remove(loaded);
+                        break;
                     case "LG":
                         byte[] log = Encoding.ASCII.GetBytes(string.Join("\r\n", device.Log));
                         Report(command.Name, Parameter("O0", new byte[8].Concat(log).ToArray()));
@@ -463,6 +477,7 @@ namespace DLib
             ExitSlot = new List<byte[]>();
             LastCashIn = new List<KeyValuePair<G60Unit, byte[]>>();
             Log = new List<string>();
+            Uploads = new Dictionary<string, List<byte>>();
             LastNotesIn = new List<byte[]>();
             FirmwareDate = "260101";
             FirmwareVersion = "0100";
@@ -498,6 +513,9 @@ namespace DLib
         internal List<KeyValuePair<G60Unit, byte[]>> LastCashIn { get; private set; }
 
         internal List<string> Log { get; private set; }
+
+        /// <summary>Firmware files being loaded (LD chunks by file name); LE installs one: its header's 8 bytes become the version</summary>
+        internal Dictionary<string, List<byte>> Uploads { get; private set; }
 
         /// <summary>The notes the last cash in stored, in order (their signatures can be read)</summary>
         internal List<byte[]> LastNotesIn { get; private set; }

@@ -257,6 +257,27 @@ namespace Kiosk.Tests.BelvaNia
         }
 
         [Fact]
+        public void UpdateFirmwareLoadsANewerProgramThatTheDeviceThenReports()
+        {
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "g60fw-" + System.Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(folder, "G60BMAIN.PRG"),
+                System.Text.Encoding.ASCII.GetBytes("0200    A ").Concat(new byte[3000]).ToArray());
+            Control control = Connected();
+            control.UpdateFirmware(SupportedModel.G60_DL, folder);
+            CommandExecutedEventArgs updated = Executed(CommandType.UpdateFirmware);
+            Close(control);
+            control = Connected();
+            DeviceState state = control.GetDeviceState(false);
+            Close(control);
+            System.IO.Directory.Delete(folder, true);
+
+            Assert.Equal(0u, updated.Error);
+            Assert.Contains(state.Versions, v => v.Name == "BRU Main" && v.Version == "0200    ");
+            Assert.Contains(unitEvents, e => e.Type == EventType.FWUploadEnd);
+        }
+
+        [Fact]
         public void DispensingMoreThanTheStackersHoldReportsTheDeviceErrorAndFeedsNothing()
         {
             Control control = Connected();
