@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Threading;
 using BelvaNia;
 using DLib;
+using Microsoft.PointOfService;
 using Xunit;
 
 namespace Kiosk.Tests.BelvaNia
@@ -35,6 +36,12 @@ namespace Kiosk.Tests.BelvaNia
             settings.Init(SupportedModel.V2Eagle);
             settings.ReadSettings();
             settings.SaveSettings(new[] { new SettingEntry { Name = "COMName", Value = "COM7" }, new SettingEntry { Name = "RepeatAcceptMode", Value = false } });
+
+            // the Cashlogy's OPOS service object is the one of its currency: the stand-in's is AzkoyenRCH8EU
+            settings = new Settings();
+            settings.Init(SupportedModel.Cashlogy1000);
+            settings.ReadSettings();
+            settings.SaveSetting(new SettingEntry { Name = "Currency", Value = "EUR" });
         }
 
         private readonly List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();
@@ -50,11 +57,17 @@ namespace Kiosk.Tests.BelvaNia
             return control;
         }
 
+        /// <summary>The named field of the model's controller: the DLib driver, or the Cashlogy's OPOS service object</summary>
+        private static object Field(Control control, string name)
+        {
+            object controller = ((IDictionary)typeof(Control).GetField("controllerList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control)).Values.Cast<object>().Single();
+            return controller.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+        }
+
         /// <summary>The coin device behind the model's DLib driver</summary>
         private static CcTalkCoinDevice Device(Control control)
         {
-            object controller = ((IDictionary)typeof(Control).GetField("controllerList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control)).Values.Cast<object>().Single();
-            object driver = controller.GetType().GetField("dLevel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+            object driver = Field(control, "dLevel");
             return (CcTalkCoinDevice)driver.GetType().GetProperty("Device").GetValue(driver);
         }
 
@@ -216,6 +229,81 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Equal("1x1 2x1", Coins(accepted));
             Assert.Null(finished);
             Assert.Equal(new[] { 0f, 1f, 2f }, processed.Select(n => n.Denomination).OrderBy(d => d));
+        }
+
+        [Fact]
+        public void Cashlogy1000ConnectsReportsItsStateSetsItsUnitsReconnectsAndDisconnects()
+        {
+            Control control = Connected(SupportedModel.Cashlogy1000);
+            Assert.True(control.IsConnected);
+
+            DeviceState state = control.GetDeviceState(false);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+            units[7].Count = 35;
+            control.SetDeviceCashUnits(units, false);
+            CashUnit[] set = control.GetDeviceCashUnits(false);
+            control.Reconnect(false);
+            bool reconnected = control.IsConnected;
+            control.Disconnect(false);
+
+            Assert.Equal("Cashlogy 1000", state.Name);
+            Assert.Equal(8, state.SupportedCurrencies.Length);
+            Assert.Equal(new[] { 0.01, 0.02, 0.05, 0.1, 0.2, 0.5, 1, 2 }, units.Select(u => u.Currency.Denomination));
+            Assert.Equal(35u, set[7].Count);
+            Assert.True(reconnected);
+            Assert.False(control.IsConnected);
+            Assert.All(executed, e => Assert.Equal(0u, e.Error));
+        }
+
+        [Fact]
+        public void Cashlogy1000DispensesAnAmountAndCoinsByDenominationAndEmpties()
+        {
+            Control control = Connected(SupportedModel.Cashlogy1000);
+
+            control.DispenseCash("EUR", 3.85, false);
+            control.DispenseCash(new[] { new NoteDenominationAmount { Currency = "EUR", Denomination = 0.5, Amount = 2, CashType = ControllerDeviceType.Coin } }, false);
+            uint[] dispensed = control.GetDeviceCashUnits(false).Select(u => u.Count).ToArray();
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+            units[0].Count = 5;
+            control.EmptyUnit(new[] { units[0] }, false);
+            uint emptiedOne = control.GetDeviceCashUnits(false)[0].Count;
+            control.EmptyUnit(false);
+            CashUnit[] emptied = control.GetDeviceCashUnits(false);
+            control.Disconnect(false);
+
+            Assert.Equal(new uint[] { 20, 20, 19, 19, 19, 17, 19, 19 }, dispensed);
+            Assert.Equal(5u, emptiedOne);
+            Assert.All(emptied, u => Assert.Equal(0u, u.Count));
+            Assert.All(executed, e => Assert.Equal(0u, e.Error));
+        }
+
+        [Fact]
+        public void Cashlogy1000AcceptsTheCoinsInsertedAndRollsThemBack()
+        {
+            Control control = Connected(SupportedModel.Cashlogy1000);
+            CashlogyServiceObject recycler = (CashlogyServiceObject)Field(control, "coinChanger");
+
+            control.AcceptCash(false, true);
+            Assert.True(SpinWait.SpinUntil(() => recycler.DepositStatus == CashDepositStatus.Start, 5000));
+            recycler.InsertCoin(100);
+            recycler.InsertCoin(200);
+            Thread.Sleep(200);
+            int deposited = recycler.DepositAmount;
+            control.RollbackAcceptCash(false);
+            uint[] afterRollback = control.GetDeviceCashUnits(false).Select(u => u.Count).ToArray();
+
+            control.AcceptCash(false, true);
+            Assert.True(SpinWait.SpinUntil(() => recycler.DepositStatus == CashDepositStatus.Start, 5000));
+            recycler.InsertCoin(50);
+            Thread.Sleep(200);
+            NoteDenominationAmount[] accepted = control.AcceptCash(true, false);
+            control.Disconnect(false);
+
+            Assert.Equal(300, deposited);
+            Assert.All(afterRollback, c => Assert.Equal(20u, c));
+            Assert.Equal("0.5x1", Coins(accepted));
+            Assert.Equal(new[] { 0.5f, 1f, 2f }, processed.Select(n => n.Denomination).OrderBy(d => d));
+            Assert.Equal(0u, executed.Single(e => e.CommandType == CommandType.RollbackAcceptCash).Error);
         }
     }
 }

@@ -323,7 +323,7 @@ namespace BelvaNia.Models.Cashlogy1000
                     break;
                 case CommandType.RollbackAcceptCash:
                     {
-                        RollbackAcceptCash(((bool)cmdArgs[0]));
+                        RollbackAcceptCash(blAsync);
                     }
                     break;
                 case CommandType.DispenseCash:
@@ -778,7 +778,7 @@ namespace BelvaNia.Models.Cashlogy1000
         {
             try
             {
-                if (VerifyControllerConnected(false))
+                if (VerifyControllerConnected(true))
                 {
                     executingCommand = CommandType.RollbackAcceptCash;
                     coinChanger.EndDeposit(CashDepositAction.Repay);
