@@ -42,6 +42,10 @@ namespace Kiosk.Tests.BelvaNia
             settings.Init(SupportedModel.Cashlogy1000);
             settings.ReadSettings();
             settings.SaveSetting(new SettingEntry { Name = "Currency", Value = "EUR" });
+
+            // the CX25's coin counts are kept in the configuration file its installation brings
+            File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\CX25Configuration.xml"),
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?><device><Bins>" + string.Concat(Enumerable.Range(1, 8).Select(b => "<Bin><Position>Bin" + b + "</Position><Count>0</Count></Bin>")) + "</Bins><Currency>USD</Currency></device>");
         }
 
         private readonly List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();
@@ -304,6 +308,32 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Equal("0.5x1", Coins(accepted));
             Assert.Equal(new[] { 0.5f, 1f, 2f }, processed.Select(n => n.Denomination).OrderBy(d => d));
             Assert.Equal(0u, executed.Single(e => e.CommandType == CommandType.RollbackAcceptCash).Error);
+        }
+
+        [Fact]
+        public void Cx25SetsItsColumnsDispensesAnAmountAndCoinsByDenominationEmptiesAndResets()
+        {
+            Control control = Connected(SupportedModel.CX25);
+            DeviceState state = control.GetDeviceState(false);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+            foreach (int i in Enumerable.Range(0, units.Length))
+                units[i].Count = 50;
+            control.SetDeviceCashUnits(units, false);
+
+            control.DispenseCash("USD", 3.85, false);
+            control.DispenseCash(new[] { new NoteDenominationAmount { Currency = "USD", Denomination = 0.25, Amount = 2, CashType = ControllerDeviceType.Coin } }, false);
+            uint[] dispensed = control.GetDeviceCashUnits(false).Select(u => u.Count).ToArray();
+            units = control.GetDeviceCashUnits(false);
+            units[0].Count = 45;
+            control.EmptyUnit(new[] { units[0] }, false);
+            uint emptiedOne = control.GetDeviceCashUnits(false)[0].Count;
+            control.ResetDevice(ResetType.Mechanical, false);
+            control.Disconnect(false);
+
+            Assert.Equal("DEVONLINE", state.Status.Status);
+            Assert.Equal(new uint[] { 50, 49, 45, 47 }, dispensed);
+            Assert.Equal(45u, emptiedOne);
+            Assert.All(executed, e => Assert.Equal(0u, e.Error));
         }
     }
 }

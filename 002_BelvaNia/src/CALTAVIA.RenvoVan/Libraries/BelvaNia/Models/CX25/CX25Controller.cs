@@ -1719,7 +1719,7 @@ namespace BelvaNia.Models.CX25
                 FileInfo xmlFile = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\CX25Configuration.xml"));
                 if (xmlFile.Exists)
                 {
-                    XmlReader reader = XmlReader.Create(xmlFile.FullName);
+                    XmlReader reader = XmlReader.Create(xmlFile.OpenRead(), new XmlReaderSettings { CloseInput = true });
                     XmlDocument xmlDoc = new XmlDocument();
 
                     // read current configuration file
@@ -1751,7 +1751,7 @@ namespace BelvaNia.Models.CX25
                 FileInfo xmlFile = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\CX25Configuration.xml"));
                 if (xmlFile.Exists)
                 {
-                    XmlReader reader = XmlReader.Create(xmlFile.FullName);
+                    XmlReader reader = XmlReader.Create(xmlFile.OpenRead(), new XmlReaderSettings { CloseInput = true });
                     XmlDocument xmlDoc = new XmlDocument();
 
                     // read current configuration file
