@@ -13,7 +13,8 @@ using Xunit;
 
 namespace Kiosk.Tests.BelvaNia
 {
-    /// <summary>The ccTalk coin models (CR100, V2Eagle) through Control, on the DLib stand-in's coin device</summary>
+    /// <summary>The coin models (CR100, V2Eagle over ccTalk, Cashlogy1000 over OPOS, CX25 over its ActiveX) through Control, on their stand-ins; their forms are not made while other tests make theirs</summary>
+    [Collection("DLib G60 stand-in")]
     public class CoinControlTests
     {
         static CoinControlTests()
