@@ -336,5 +336,39 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Equal(45u, emptiedOne);
             Assert.All(executed, e => Assert.Equal(0u, e.Error));
         }
+
+        [Fact]
+        public void V2EagleCancelLastCommandEndsTheAcceptance()
+        {
+            Control control = Connected(SupportedModel.V2Eagle);
+            InsertLater(Device(control), 6);
+            new Thread(() => { Thread.Sleep(1500); control.CancelLastCommand(); }) { IsBackground = true }.Start();
+
+            DateTime started = DateTime.Now;
+            NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
+            TimeSpan took = DateTime.Now - started;
+            control.Disconnect(false);
+
+            Assert.Equal("2x1", Coins(accepted));
+            Assert.True(took < TimeSpan.FromSeconds(3), took.ToString());
+            Assert.Contains(executed, e => e.CommandType == CommandType.CancelLastCommand);
+        }
+
+        [Fact]
+        public void Cashlogy1000CancelLastCommandEndsTheAcceptanceWithTheCoinsInserted()
+        {
+            Control control = Connected(SupportedModel.Cashlogy1000);
+            CashlogyServiceObject recycler = (CashlogyServiceObject)Field(control, "coinChanger");
+
+            control.AcceptCash(false, true);
+            Assert.True(SpinWait.SpinUntil(() => recycler.DepositStatus == CashDepositStatus.Start, 5000));
+            recycler.InsertCoin(200);
+            Thread.Sleep(200);
+            control.CancelLastCommand();
+            Assert.True(SpinWait.SpinUntil(() => { lock (executed) return executed.Any(e => e.CommandType == CommandType.CancelLastCommand); }, 5000));
+            control.Disconnect(false);
+
+            Assert.Equal("2x1", Coins(executed.Last(e => e.CommandType == CommandType.AcceptCash).Notes));
+        }
     }
 }
