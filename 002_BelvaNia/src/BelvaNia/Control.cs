@@ -474,7 +474,7 @@ namespace BelvaNia
                     Application.DoEvents();
 
                     var error = 0u;
-                    foreach (var res in resultsList.Values)
+                    foreach (var res in resultsList.Values.ToArray())
                         if (error == 0) error = res.Error;
 
                     CommandExecutedEventArgs e = null;
@@ -594,7 +594,7 @@ namespace BelvaNia
                             else
                                 acceptedNotes = null;
 
-                            e = new CommandExecutedEventArgs(cmdType, (NoteDenominationAmount[])result, (uint)resultsList.Values.Sum(r => (long)r.RefusedNotes), error, blAsync);                            
+                            e = new CommandExecutedEventArgs(cmdType, (NoteDenominationAmount[])result, (uint)resultsList.Values.ToArray().Sum(r => (long)r.RefusedNotes), error, blAsync);                            
                             break;
 
                         case CommandType.GetIOPort:
