@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Kiosk.Tests.BelvaNia
 {
+    [Collection("DLib G60 stand-in")]
     public class CX25ControllerTests
     {
         [Fact]

@@ -83,7 +83,7 @@ namespace Kiosk.Tests.BelvaNia
             {
                 foreach (int slot in slots)
                 {
-                    Thread.Sleep(500);
+                    Thread.Sleep(1000);
                     device.InsertCoin(slot);
                 }
             }) { IsBackground = true }.Start();
@@ -187,7 +187,7 @@ namespace Kiosk.Tests.BelvaNia
         {
             Control control = Connected(SupportedModel.CR100);
             InsertLater(Device(control), 6);
-            new Thread(() => { Thread.Sleep(1500); control.CancelLastCommand(); }) { IsBackground = true }.Start();
+            new Thread(() => { Thread.Sleep(2000); control.CancelLastCommand(); }) { IsBackground = true }.Start();
 
             DateTime started = DateTime.Now;
             NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
@@ -195,7 +195,7 @@ namespace Kiosk.Tests.BelvaNia
             control.Disconnect(false);
 
             Assert.Equal("2x1", Coins(accepted));
-            Assert.True(took < TimeSpan.FromSeconds(3), took.ToString());
+            Assert.True(took < TimeSpan.FromSeconds(3.5), took.ToString());
             Assert.Contains(executed, e => e.CommandType == CommandType.CancelLastCommand);
         }
 
@@ -342,7 +342,7 @@ namespace Kiosk.Tests.BelvaNia
         {
             Control control = Connected(SupportedModel.V2Eagle);
             InsertLater(Device(control), 6);
-            new Thread(() => { Thread.Sleep(1500); control.CancelLastCommand(); }) { IsBackground = true }.Start();
+            new Thread(() => { Thread.Sleep(2000); control.CancelLastCommand(); }) { IsBackground = true }.Start();
 
             DateTime started = DateTime.Now;
             NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
@@ -350,7 +350,7 @@ namespace Kiosk.Tests.BelvaNia
             control.Disconnect(false);
 
             Assert.Equal("2x1", Coins(accepted));
-            Assert.True(took < TimeSpan.FromSeconds(3), took.ToString());
+            Assert.True(took < TimeSpan.FromSeconds(3.5), took.ToString());
             Assert.Contains(executed, e => e.CommandType == CommandType.CancelLastCommand);
         }
 
