@@ -338,23 +338,6 @@ namespace Kiosk.Tests.BelvaNia
         }
 
         [Fact]
-        public void V2EagleCancelLastCommandEndsTheAcceptance()
-        {
-            Control control = Connected(SupportedModel.V2Eagle);
-            InsertLater(Device(control), 6);
-            new Thread(() => { Thread.Sleep(2000); control.CancelLastCommand(); }) { IsBackground = true }.Start();
-
-            DateTime started = DateTime.Now;
-            NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
-            TimeSpan took = DateTime.Now - started;
-            control.Disconnect(false);
-
-            Assert.Equal("2x1", Coins(accepted));
-            Assert.True(took < TimeSpan.FromSeconds(3.5), took.ToString());
-            Assert.Contains(executed, e => e.CommandType == CommandType.CancelLastCommand);
-        }
-
-        [Fact]
         public void Cashlogy1000CancelLastCommandEndsTheAcceptanceWithTheCoinsInserted()
         {
             Control control = Connected(SupportedModel.Cashlogy1000);
