@@ -5,11 +5,10 @@ using OBMENEX.Enums;
 using OBMENEX.Models;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Xunit;
+using Kiosk.Tests.MasterBoard;
 using Xunit.Abstractions;
 using Xunit.Sdk;
 
@@ -21,35 +20,20 @@ namespace Kiosk.Tests.DeviceManager
     /// </summary>
     public class DeviceManagerFixture : IDisposable
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "dm-" + Guid.NewGuid().ToString("N"));
-        private readonly List<Process> _processes = new List<Process>();
+        internal readonly BoardStandIn Board = new BoardStandIn("COM12");
         public readonly global::OBMENEX.DeviceManager.DeviceManager Manager;
         public readonly DeviceResponse[] InitResult;
 
         public DeviceManagerFixture()
         {
-            Directory.CreateDirectory(Path.Combine(Folder, "spooler"));
-            Environment.SetEnvironmentVariable("KIOSK_SPOOLER", Path.Combine(Folder, "spooler"));
-            Printer("normal");
-            Sensors("00000000");
-            Directory.SetCurrentDirectory(Folder);
-            var board = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/MasterBoard/bin/board"));
-            Start("socat", "pty,raw,echo=0,link=COM12 pty,raw,echo=0,link=board");
-            for (var i = 0; i < 50 && !File.Exists("board"); i++) Thread.Sleep(100);
-            Start(board, $"{Folder}/board {Folder}");
+            Environment.SetEnvironmentVariable("KIOSK_SPOOLER", Board.Spooler);
+            Board.SetSensors("00000000");
+            Directory.SetCurrentDirectory(Board.Folder);
             Manager = new global::OBMENEX.DeviceManager.DeviceManager();
             InitResult = Manager.Init().Result;
         }
 
-        private void Start(string file, string args) => _processes.Add(Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false }));
-
-        public void Sensors(string states) => File.WriteAllText(Path.Combine(Folder, "sensors"), states);
-
-        public void Printer(string status) => File.WriteAllText(Path.Combine(Folder, "spooler", "SANEI SK1-31S-UNI-US"), status);
-
-        public string Board() => File.ReadAllText(Path.Combine(Folder, "board"));
-
-        public void Dispose() => _processes.ForEach(x => { try { x.Kill(); } catch (InvalidOperationException) { } });
+        public void Dispose() => Board.Dispose();
     }
 
     /// <summary>Runs the tests of a class in the order they are written.</summary>
@@ -156,7 +140,7 @@ namespace Kiosk.Tests.DeviceManager
         public async System.Threading.Tasks.Task TurnLightLightsOnlyThatLight()
         {
             Assert.True((await Manager.TurnLight(Light.BillAcceptorLight)).Successful);
-            var board = _fixture.Board();
+            var board = _fixture.Board.State;
             Assert.Contains("light 1 0 0 0 ", board);
             Assert.DoesNotContain("light 2 0 0 0 ", board);
         }
@@ -165,13 +149,13 @@ namespace Kiosk.Tests.DeviceManager
         public async System.Threading.Tasks.Task UnlockDoorSetsItsOutput()
         {
             Assert.True((await Manager.UnlockDoor(Door.BackDoor)).Successful);
-            Assert.Contains("out 1 1", _fixture.Board());
+            Assert.Contains("out 1 1", _fixture.Board.State);
         }
 
         [Fact]
         public async System.Threading.Tasks.Task IsSensorOpenReadsTheBoard()
         {
-            _fixture.Sensors("10000000");
+            _fixture.Board.SetSensors("10000000");
             Assert.True((await Manager.IsSensorOpen(Sensor.BackDoor)).Result);
             Assert.False((await Manager.IsSensorOpen(Sensor.FrontDoor)).Result);
         }
@@ -183,9 +167,9 @@ namespace Kiosk.Tests.DeviceManager
             var printer = new List<PrinterStatus>();
             Manager.DoorManeuvered += (sensor, state) => { lock (doors) doors.Add($"{sensor} {state}"); };
             Manager.PrinterStatusChanged += printer.Add;
-            _fixture.Sensors("01000000");
-            _fixture.Printer("paper_end");
-            for (var i = 0; i < 50 && !(doors.Contains("FrontDoor Open") && printer.Contains(PrinterStatus.Empty)); i++) Thread.Sleep(100);
+            _fixture.Board.SetSensors("01000000");
+            _fixture.Board.SetPrinter("paper_end");
+            BoardStandIn.WaitFor(() => doors.Contains("FrontDoor Open") && printer.Contains(PrinterStatus.Empty), 5000);
             Assert.Contains("FrontDoor Open", doors);
             Assert.Contains(PrinterStatus.Empty, printer);
         }

@@ -12,15 +12,16 @@ namespace Kiosk.Tests.MasterBoard
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
 
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "masterboard-" + Guid.NewGuid().ToString("N"));
-        public string Port => Path.Combine(Folder, "com");
+        public string Port { get; }
         public string Spooler => Path.Combine(Folder, "spooler");
         public string State => File.ReadAllText(Path.Combine(Folder, "board"));
 
         private readonly Process _socat;
         private readonly Process _board;
 
-        public BoardStandIn()
+        public BoardStandIn(string port = "com")
         {
+            Port = Path.Combine(Folder, port);
             Directory.CreateDirectory(Spooler);
             SetPrinter("normal");
             _socat = Process.Start("socat", $"pty,raw,echo=0,link={Port} pty,raw,echo=0,link={Folder}/board-pty");
