@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Threading;
 
 namespace DLib
@@ -193,6 +194,85 @@ namespace DLib
             return bytes.Length == 1 ? bytes[0] : bytes.Length >= 2 ? bytes[0] << 8 | bytes[1] : 0;
         }
 
+        /// <summary>
+        /// Runs what every model does alike, after logging the command: LD/LE load a firmware program (LD chunks by file name in H0;
+        /// LE installs one: its header's 8 bytes become the version), LG reports the log (O0: 8 header bytes, then the lines),
+        /// SO/SC move the shutter, SG gives a note's signature (its number in A5 element noteNumber). False: the model's own command
+        /// </summary>
+        protected bool RunCommon(DLevelDevice device, DCommand command, uint noteNumber, ref ushort errorCode)
+        {
+            device.Log.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, command.Name));
+            switch (command.Name)
+            {
+                case "SO":
+                case "SC":
+                    device.ShutterOpen = command.Name == "SO";
+                    return true;
+                case "SG":
+                    Signature(device, command, noteNumber, ref errorCode);
+                    return true;
+                case "LD":
+                    DParameter chunk = command.requestParams["H0"];
+                    string file = ((string)chunk.Elements[2].Value).Trim();
+                    if (!device.Uploads.ContainsKey(file))
+                        device.Uploads[file] = new List<byte>();
+                    device.Uploads[file].AddRange((byte[])chunk.Elements[3].Value);
+                    return true;
+                case "LE":
+                    string loaded = ((string)command.requestParams["H0"].Elements[2].Value).Trim();
+                    List<byte> program;
+                    if (device.Uploads.TryGetValue(loaded, out program) && program.Count >= 8)
+                        device.FirmwareVersion = Encoding.ASCII.GetString(program.Take(8).ToArray());
+                    device.Uploads.Remove(loaded);
+                    return true;
+                case "LG":
+                    byte[] log = Encoding.ASCII.GetBytes(string.Join("\r\n", device.Log));
+                    Report(command.Name, Parameter("O0", new byte[8].Concat(log).ToArray()));
+                    return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// SG: the signature of a note of the last cash in (its number, from 1, in A5 element noteNumber), as progress reports: T0 the
+        /// note's code and direction, T1 its signature data (length, check, 948 bytes whose 696-699 give the image's width and
+        /// height, the serial number, reserved bytes, then the image)
+        /// </summary>
+        private void Signature(DLevelDevice device, DCommand command, uint noteNumber, ref ushort errorCode)
+        {
+            object number = command.requestParams["A5"].Elements[noteNumber].Value;
+            int index = Math.Max(1, number == null ? 0 : Convert.ToInt32(number)) - 1;
+            if (index >= device.LastNotesIn.Count)
+            {
+                errorCode = 0x2F01;
+                return;
+            }
+            byte[] note = device.LastNotesIn[index];
+            const int width = 64, height = 16;
+            byte[] data = new byte[1692 + 31800];
+            Buffer.BlockCopy(BigEndian(4, data.Length), 0, data, 0, 4);
+            Buffer.BlockCopy(BigEndian(2, width, height), 0, data, 8 + 696, 4);
+            byte[] serial = Encoding.ASCII.GetBytes(string.Format("{0}-{1:X2}{2:X2}-{3:D4}", device.Model, note[2], note[3], index + 1));
+            Buffer.BlockCopy(serial, 0, data, 8 + 948, serial.Length);
+            for (int i = 0; i < width * height; i++)
+                data[1692 + i] = (byte)(note[3] * 16 + i % width);
+            Report(command.Name, Parameter("T0", note, (byte)0));
+            Report(command.Name, Parameter("T1", data));
+        }
+
+        /// <summary>GX: unrecognized notes, test notes, 7 reserved bytes, the number of denominations and a count for each</summary>
+        protected static byte[] NotesPerDenomination(int unrecognized, int[] counts)
+        {
+            return BigEndian(2, unrecognized, 0).Concat(new byte[7]).Concat(new[] { (byte)counts.Length })
+                .Concat(BigEndian(2, counts.Select(c => (long)c).ToArray())).ToArray();
+        }
+
+        /// <summary>A ushort that, put on the wire as the driver puts numbers, goes big-endian</summary>
+        protected static ushort Wire(int value)
+        {
+            return (ushort)(((value & 0xFF) << 8) | ((value >> 8) & 0xFF));
+        }
+
         private void Answer(DCommand command, Dictionary<string, DParameter> reply)
         {
             new Thread(() =>
@@ -208,6 +288,69 @@ namespace DLib
             ErrorOccurredDelegate handler = ErrorOccurred;
             if (handler != null)
                 handler(this, new ErrorOccurredEventArgs(error));
+        }
+    }
+
+    /// <summary>
+    /// What a D-Level recycler of any model holds: the notes its validator knows and accepts, the entry and exit slots, the
+    /// shutter, its firmware and command log. A note is its 4-byte code: two series bytes, the currency code, the denomination
+    /// code (the codes of the controllers' maps: EUR 1; 5 = 3, 10 = 4, 20 = 5, 50 = 6, 100 = 7, 200 = 8, 500 = 9).
+    /// </summary>
+    public class DLevelDevice
+    {
+        public DLevelDevice(string model)
+        {
+            Model = model;
+            SupportedNotes = new byte[] { 3, 4, 5, 6, 7, 8, 9 }.Select(d => new byte[] { 0, 1, 1, d }).ToList();
+            AcceptedNotes = SupportedNotes.ToList();
+            EntrySlot = new List<byte[]>();
+            ExitSlot = new List<byte[]>();
+            Log = new List<string>();
+            Uploads = new Dictionary<string, List<byte>>();
+            LastNotesIn = new List<byte[]>();
+            FirmwareDate = "260101";
+            FirmwareVersion = "0100";
+        }
+
+        public string Model { get; private set; }
+
+        public List<byte[]> SupportedNotes { get; private set; }
+
+        public List<byte[]> AcceptedNotes { get; set; }
+
+        public List<byte[]> EntrySlot { get; private set; }
+
+        public List<byte[]> ExitSlot { get; private set; }
+
+        public bool ShutterOpen { get; set; }
+
+        public string FirmwareDate { get; set; }
+
+        public string FirmwareVersion { get; set; }
+
+        internal List<string> Log { get; private set; }
+
+        /// <summary>Firmware files being loaded (LD chunks by file name); LE installs one: its header's 8 bytes become the version</summary>
+        internal Dictionary<string, List<byte>> Uploads { get; private set; }
+
+        /// <summary>The notes the last cash in stored, in order (their signatures can be read)</summary>
+        internal List<byte[]> LastNotesIn { get; private set; }
+
+        /// <summary>Puts notes in the entry slot (currency and denomination codes); a cash in waiting for notes takes them</summary>
+        public void InsertNotes(byte currencyCode, byte denominationCode, int count)
+        {
+            lock (this)
+            {
+                for (int i = 0; i < count; i++)
+                    EntrySlot.Add(new byte[] { 0, 1, currencyCode, denominationCode });
+                Monitor.PulseAll(this);
+            }
+        }
+
+        /// <summary>Same currency and denomination (the series bytes 0xFF 0xFF stand for any)</summary>
+        internal static bool SameNote(byte[] a, byte[] b)
+        {
+            return a[2] == b[2] && a[3] == b[3];
         }
     }
 }

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 
 namespace DLib
 {
@@ -46,8 +45,9 @@ namespace DLib
             G60Device device = Device;
             lock (device)
             {
-                device.Log.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, command.Name));
                 List<DParameter> reply = new List<DParameter>();
+                if (RunCommon(device, command, 43, ref errorCode))
+                    return reply;
                 switch (command.Name)
                 {
                     case "ID":
@@ -97,63 +97,9 @@ namespace DLib
                     case "W1":
                         reply.AddRange(Withdraw(device, command.requestParams["A5"]));
                         break;
-                    case "SO":
-                        device.ShutterOpen = true;
-                        break;
-                    case "SC":
-                        device.ShutterOpen = false;
-                        break;
-                    case "SG":
-                        Signature(device, command, ref errorCode);
-                        break;
-                    case "LD":
-                        DParameter chunk = command.requestParams["H0"];
-                        string file = ((string)chunk.Elements[2].Value).Trim();
-                        if (!device.Uploads.ContainsKey(file))
-                            device.Uploads[file] = new List<byte>();
-                        device.Uploads[file].AddRange((byte[])chunk.Elements[3].Value);
-                        break;
-                    case "LE":
-                        string loaded = ((string)command.requestParams["H0"].Elements[2].Value).Trim();
-                        List<byte> program;
-                        if (device.Uploads.TryGetValue(loaded, out program) && program.Count >= 8)
-                            device.FirmwareVersion = Encoding.ASCII.GetString(program.Take(8).ToArray());
-                        device.Uploads.Remove(loaded);
-                        break;
-                    case "LG":
-                        byte[] log = Encoding.ASCII.GetBytes(string.Join("\r\n", device.Log));
-                        Report(command.Name, Parameter("O0", new byte[8].Concat(log).ToArray()));
-                        break;
                 }
                 return reply;
             }
-        }
-
-        /// <summary>
-        /// SG: the signature of a note of the last cash in (A5 43: its number, from 1, a one-byte element), as progress reports: T0 the note's
-        /// code and direction, T1 its signature data (length, check, 948 bytes whose 696-699 give the image's width and
-        /// height, the serial number, reserved bytes, then the image)
-        /// </summary>
-        private void Signature(G60Device device, DCommand command, ref ushort errorCode)
-        {
-            object number = command.requestParams["A5"].Elements[43].Value;
-            int index = Math.Max(1, number == null ? 0 : Convert.ToInt32(number)) - 1;
-            if (index >= device.LastNotesIn.Count)
-            {
-                errorCode = 0x2F01;
-                return;
-            }
-            byte[] note = device.LastNotesIn[index];
-            const int width = 64, height = 16;
-            byte[] data = new byte[1692 + 31800];
-            Buffer.BlockCopy(BigEndian(4, data.Length), 0, data, 0, 4);
-            Buffer.BlockCopy(BigEndian(2, width, height), 0, data, 8 + 696, 4);
-            byte[] serial = Encoding.ASCII.GetBytes(string.Format("G60-{0:X2}{1:X2}-{2:D4}", note[2], note[3], index + 1));
-            Buffer.BlockCopy(serial, 0, data, 8 + 948, serial.Length);
-            for (int i = 0; i < width * height; i++)
-                data[1692 + i] = (byte)(note[3] * 16 + i % width);
-            Report(command.Name, Parameter("T0", note, (byte)0));
-            Report(command.Name, Parameter("T1", data));
         }
 
         /// <summary>I3: versions (date yyMMdd, version, level) and the notes the validator knows (62: count, 63...: codes)</summary>
@@ -386,7 +332,7 @@ namespace DLib
             g0[24] = Wire(stored[6]);
             g0[32] = Wire(stored.Sum());
             yield return Parameter("G0", g0);
-            yield return Parameter("G1", NotesPerDenomination(device, refused, new int[device.SupportedNotes.Count]));
+            yield return Parameter("G1", NotesPerDenomination(refused, new int[device.SupportedNotes.Count]));
             string[] names = { "G4", "G5", "G6", "G7", null, null, "G9" };
             for (int u = 0; u < 7; u++)
             {
@@ -394,21 +340,8 @@ namespace DLib
                 int[] counts = new int[device.SupportedNotes.Count];
                 for (int n = 0; n < counts.Length; n++)
                     counts[n] = perNote != null ? perNote[u, n] : device.Units[u].Notes.Count(note => G60Device.SameNote(note, device.SupportedNotes[n]));
-                yield return Parameter(names[u], NotesPerDenomination(device, 0, counts));
+                yield return Parameter(names[u], NotesPerDenomination(0, counts));
             }
-        }
-
-        /// <summary>GX: unrecognized notes, test notes, 7 reserved bytes, the number of denominations and a count for each</summary>
-        private static byte[] NotesPerDenomination(G60Device device, int unrecognized, int[] counts)
-        {
-            return BigEndian(2, unrecognized, 0).Concat(new byte[7]).Concat(new[] { (byte)counts.Length })
-                .Concat(BigEndian(2, counts.Select(c => (long)c).ToArray())).ToArray();
-        }
-
-        /// <summary>A ushort that, put on the wire as the driver puts numbers, goes big-endian</summary>
-        private static ushort Wire(int value)
-        {
-            return (ushort)(((value & 0xFF) << 8) | ((value >> 8) & 0xFF));
         }
     }
 
@@ -446,20 +379,16 @@ namespace DLib
         }
     }
 
-    /// <summary>
-    /// The G60 recycler's state. A note is its 4-byte code: two series bytes, the currency code, the denomination code
-    /// (the codes of the controller's maps: EUR 1; 5 = 3, 10 = 4, 20 = 5, 50 = 6, 100 = 7, 200 = 8, 500 = 9).
-    /// </summary>
-    public class G60Device
+    /// <summary>The G60 recycler's state: four stackers, two loading cassettes and a cash box (DLevelDevice: notes, slots, shutter, firmware, log)</summary>
+    public class G60Device : DLevelDevice
     {
         public const int StackerCapacity = 100;
 
         public const int CashBoxCapacity = 1500;
 
         public G60Device()
+            : base("G60")
         {
-            SupportedNotes = new byte[] { 3, 4, 5, 6, 7, 8, 9 }.Select(d => new byte[] { 0, 1, 1, d }).ToList();
-            AcceptedNotes = SupportedNotes.ToList();
             Stackers = new[] { new G60Unit(SupportedNotes[1]), new G60Unit(SupportedNotes[2]), new G60Unit(SupportedNotes[3]), new G60Unit(SupportedNotes[0]) };
             Cassettes = new[] { new G60Unit(SupportedNotes[4]) { Mode = 2, Capacity = StackerCapacity }, new G60Unit(SupportedNotes[5]) { Mode = 2, Capacity = StackerCapacity } };
             CashBox = new G60Unit() { Mode = 1, Capacity = CashBoxCapacity };
@@ -473,19 +402,8 @@ namespace DLib
                 for (int i = 0; i < 20; i++)
                     stacker.Notes.Add(stacker.Denominations[0]);
             }
-            EntrySlot = new List<byte[]>();
-            ExitSlot = new List<byte[]>();
             LastCashIn = new List<KeyValuePair<G60Unit, byte[]>>();
-            Log = new List<string>();
-            Uploads = new Dictionary<string, List<byte>>();
-            LastNotesIn = new List<byte[]>();
-            FirmwareDate = "260101";
-            FirmwareVersion = "0100";
         }
-
-        public List<byte[]> SupportedNotes { get; private set; }
-
-        public List<byte[]> AcceptedNotes { get; set; }
 
         public G60Unit[] Stackers { get; private set; }
 
@@ -500,40 +418,6 @@ namespace DLib
             get { return Stackers.Concat(Cassettes).Concat(new[] { CashBox }).ToArray(); }
         }
 
-        public List<byte[]> EntrySlot { get; private set; }
-
-        public List<byte[]> ExitSlot { get; private set; }
-
-        public bool ShutterOpen { get; set; }
-
-        public string FirmwareDate { get; set; }
-
-        public string FirmwareVersion { get; set; }
-
         internal List<KeyValuePair<G60Unit, byte[]>> LastCashIn { get; private set; }
-
-        internal List<string> Log { get; private set; }
-
-        /// <summary>Firmware files being loaded (LD chunks by file name); LE installs one: its header's 8 bytes become the version</summary>
-        internal Dictionary<string, List<byte>> Uploads { get; private set; }
-
-        /// <summary>The notes the last cash in stored, in order (their signatures can be read)</summary>
-        internal List<byte[]> LastNotesIn { get; private set; }
-
-        /// <summary>Puts notes in the entry slot (currency and denomination codes)</summary>
-        public void InsertNotes(byte currencyCode, byte denominationCode, int count)
-        {
-            lock (this)
-            {
-                for (int i = 0; i < count; i++)
-                    EntrySlot.Add(new byte[] { 0, 1, currencyCode, denominationCode });
-            }
-        }
-
-        /// <summary>Same currency and denomination (the series bytes 0xFF 0xFF stand for any)</summary>
-        internal static bool SameNote(byte[] a, byte[] b)
-        {
-            return a[2] == b[2] && a[3] == b[3];
-        }
     }
 }
