@@ -23,9 +23,9 @@ namespace Kiosk.Tests.TalviVo
         [Fact]
         public void DateStrings()
         {
-            Assert.Equal("2026-03-04 03:06:07", Day.DateTimeString());
+            Assert.Equal("2026-03-04 15:06:07", Day.DateTimeString());
             Assert.Equal("2026-03-04", Day.DateString());
-            Assert.Equal("03:06:07", Day.TimeString());
+            Assert.Equal("15:06:07", Day.TimeString());
             Assert.Equal(DateTime.Now.DateString(), Utils.NowDateString);
             Assert.StartsWith(Utils.NowDateString, Utils.NowDateTimeString);
             Assert.Equal(8, Utils.NowTimeString.Length);

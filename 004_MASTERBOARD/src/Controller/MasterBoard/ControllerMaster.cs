@@ -406,7 +406,7 @@ namespace MasterBoard
                     Thread.Sleep(500);
                     _log.Message($"Inputs [deviceAddress:{deviceAddress}, onOff : {onOff}, false, {Task.Status}]");
 
-                    return Task.Status == TaskStatus.Running;
+                    return !Task.IsCompleted;
                 }
                 else
                 {

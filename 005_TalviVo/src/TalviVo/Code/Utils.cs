@@ -20,9 +20,9 @@ namespace TalviVo.Controllers
                 throw new ArgumentException("Argument length greater than one");
             return (T)Enum.ToObject(typeof(T), (UInt16)@string[0]);
         }
-        public static string DateTimeString(this DateTime dateTime) => dateTime.ToString("yyyy-MM-dd hh:mm:ss");
+        public static string DateTimeString(this DateTime dateTime) => dateTime.ToString("yyyy-MM-dd HH:mm:ss");
         public static string DateString(this DateTime dateTime) => dateTime.ToString("yyyy-MM-dd");
-        public static string TimeString(this DateTime dateTime) => dateTime.ToString("hh:mm:ss");
+        public static string TimeString(this DateTime dateTime) => dateTime.ToString("HH:mm:ss");
 
         public static decimal TotalValue(this IEnumerable<Document> documents) => documents.Sum(x => x.Count * x.Value);
         public static decimal Sum(this IEnumerable<Document> documents, DocumentType? documentType = null) => documents.Where(x => x.Type == documentType || documentType == null).Select(x => x.Count * x.Value).Sum();
