@@ -165,6 +165,7 @@ namespace BelvaNia
                 this.properties.Add("DamagedLevel16Detection", ReadValue<byte>("DamagedLevel16Detection", ref settingsXml, tempProperty));
 
                 this.properties.Add("LimitLogDay", ReadValue<byte>("LimitLogDay", ref settingsXml, tempProperty));
+                this.properties.Add("ContinuousCashIn", ReadValue<bool>("ContinuousCashIn", ref settingsXml, tempProperty));
             }
         }
 
@@ -181,7 +182,7 @@ namespace BelvaNia
                 {
                     key = "PriorityofFeeding" + i.ToString();
                     object value = this.properties[key];
-                    feedingPriorities.Add(key, value == null ? null : value.ToString());
+                    feedingPriorities.Add(key, value);
                 }
             }
 

@@ -279,6 +279,23 @@ namespace BelvaNia
             this.properties.Add("PriorityofStoring7", BelvaNia.ModelEnums.G960DL.StoringPosition.None);
             this.properties.Add("PriorityofStoring8", BelvaNia.ModelEnums.G960DL.StoringPosition.None);
             this.properties.Add("LimitLogDay", (byte)20);
+            this.properties.Add("DamagedLevel01Detection", (byte)8);
+            this.properties.Add("DamagedLevel02Detection", (byte)8);
+            this.properties.Add("DamagedLevel03Detection", (byte)8);
+            this.properties.Add("DamagedLevel04Detection", (byte)8);
+            this.properties.Add("DamagedLevel05Detection", (byte)8);
+            this.properties.Add("DamagedLevel06Detection", (byte)8);
+            this.properties.Add("DamagedLevel07Detection", (byte)8);
+            this.properties.Add("DamagedLevel08Detection", (byte)8);
+            this.properties.Add("DamagedLevel09Detection", (byte)8);
+            this.properties.Add("DamagedLevel10Detection", (byte)8);
+            this.properties.Add("DamagedLevel11Detection", (byte)8);
+            this.properties.Add("DamagedLevel12Detection", (byte)8);
+            this.properties.Add("DamagedLevel13Detection", (byte)8);
+            this.properties.Add("DamagedLevel14Detection", (byte)8);
+            this.properties.Add("DamagedLevel15Detection", (byte)8);
+            this.properties.Add("DamagedLevel16Detection", (byte)8);
+            this.properties.Add("ContinuousCashIn", false);
         }
     }
 }

@@ -33,6 +33,7 @@ namespace BelvaNia.Models.G960
             int index = isNew ? 0 : cus.IndexOf(cus.Where(c => c.Position.Equals(pos)).First());
             CashUnit cu = isNew ? new CashUnit { Position = pos, CashUnitDeviceType = ControllerDeviceType.Bill } : cus[index];
             LX unit = Utilities.BytesToStructure<LX>(lX.ToBytes(), 0);
+            ExtractStoredNotes(unit.NotesInfo, ref cu);
             cu.SettingDate = unit.ClearedTime;
             cu.MechErrors = unit.MechanicalErrors;
             cu.StoreJamErrors = unit.StoreJamErrors;
@@ -45,9 +46,9 @@ namespace BelvaNia.Models.G960
 
         private void ExtractDispensedNotes(DParameter g0, ref List<CashUnit> cus)
         {
-            for (uint i = 4; i < 12 && i < g0.Elements.Count; i++)
+            for (uint i = 4; i < 12 && 2 * i < g0.ToBytes().Length; i++)
             {
-                ushort dispensedCount = (ushort)g0.Elements[i].Value;
+                ushort dispensedCount = Utilities.ReverseNumber(BitConverter.ToUInt16(g0.ToBytes(), 2 * (int)i));
                 if (dispensedCount > 0)
                 {
                     CashUnit cu = new CashUnit
@@ -147,10 +148,10 @@ namespace BelvaNia.Models.G960
 
         private void ExtractNotesFromGXParameters(DParameter param, ref List<NoteDenominationAmount> accepted)
         {
-            GX g = Utilities.BytesToStructure<GX>(param.Elements[0].Bytes, 0);
+            GX g = Utilities.BytesToStructure<GX>(param.ToBytes(), 0);
             if (g.DenomCount != 0)
             {
-                ushort[] amounts = Utilities.BytesToStructureArray<ushort>(param.Elements[0].Bytes, Marshal.SizeOf(typeof(GX)), g.DenomCount);
+                ushort[] amounts = Utilities.BytesToStructureArray<ushort>(param.ToBytes(), Marshal.SizeOf(typeof(GX)), g.DenomCount);
                 for (int i = 0; i < amounts.Length; i++)
                 {
                     if (amounts[i] != 0)
@@ -300,61 +301,61 @@ namespace BelvaNia.Models.G960
                     switch (cu.Position)
                     {
                         case CashUnitPosition.Cassette1:
-                            cu.DispensedCount = g0.FeedCountCassette1;
-                            cu.CashInCount = g0.StoreCountCassette1;
-                            cu.RejectCount = g0.RejectCountCassette1;
+                            cu.DispensedCount = Utilities.ReverseNumber(g0.FeedCountCassette1);
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCassette1);
+                            cu.RejectCount = Utilities.ReverseNumber(g0.RejectCountCassette1);
                             if (parameters.ContainsKey("G1")) RefreshStoredNotes(parameters["G1"], ref cu);
                             break;
                         case CashUnitPosition.Cassette2:
-                            cu.DispensedCount = g0.FeedCountCassette2;
-                            cu.CashInCount = g0.StoreCountCassette2;
-                            cu.RejectCount = g0.RejectCountCassette2;
+                            cu.DispensedCount = Utilities.ReverseNumber(g0.FeedCountCassette2);
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCassette2);
+                            cu.RejectCount = Utilities.ReverseNumber(g0.RejectCountCassette2);
                             if (parameters.ContainsKey("G2")) RefreshStoredNotes(parameters["G2"], ref cu);
                             break;
                         case CashUnitPosition.Cassette3:
-                            cu.DispensedCount = g0.FeedCountCassette3;
-                            cu.CashInCount = g0.StoreCountCassette3;
-                            cu.RejectCount = g0.RejectCountCassette3;
+                            cu.DispensedCount = Utilities.ReverseNumber(g0.FeedCountCassette3);
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCassette3);
+                            cu.RejectCount = Utilities.ReverseNumber(g0.RejectCountCassette3);
                             if (parameters.ContainsKey("G3")) RefreshStoredNotes(parameters["G3"], ref cu);
                             break;
                         case CashUnitPosition.Cassette4:
-                            cu.DispensedCount = g0.FeedCountCassette4;
-                            cu.CashInCount = g0.StoreCountCassette4;
-                            cu.RejectCount = g0.RejectCountCassette4;
+                            cu.DispensedCount = Utilities.ReverseNumber(g0.FeedCountCassette4);
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCassette4);
+                            cu.RejectCount = Utilities.ReverseNumber(g0.RejectCountCassette4);
                             if (parameters.ContainsKey("G4")) RefreshStoredNotes(parameters["G4"], ref cu);
                             break;
                         case CashUnitPosition.Cassette5:
-                            cu.DispensedCount = g0.FeedCountCassette5;
-                            cu.CashInCount = g0.StoreCountCassette5;
-                            cu.RejectCount = g0.RejectCountCassette5;
+                            cu.DispensedCount = Utilities.ReverseNumber(g0.FeedCountCassette5);
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCassette5);
+                            cu.RejectCount = Utilities.ReverseNumber(g0.RejectCountCassette5);
                             if (parameters.ContainsKey("G5")) RefreshStoredNotes(parameters["G5"], ref cu);
                             break;
                         case CashUnitPosition.Cassette6:
-                            cu.DispensedCount = g0.FeedCountCassette6;
-                            cu.CashInCount = g0.StoreCountCassette6;
-                            cu.RejectCount = g0.RejectCountCassette6;
+                            cu.DispensedCount = Utilities.ReverseNumber(g0.FeedCountCassette6);
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCassette6);
+                            cu.RejectCount = Utilities.ReverseNumber(g0.RejectCountCassette6);
                             if (parameters.ContainsKey("G6")) RefreshStoredNotes(parameters["G6"], ref cu);
                             break;
                         case CashUnitPosition.Cassette7:
-                            cu.DispensedCount = g0.FeedCountCassette7;
-                            cu.CashInCount = g0.StoreCountCassette7;
-                            cu.RejectCount = g0.RejectCountCassette7;
+                            cu.DispensedCount = Utilities.ReverseNumber(g0.FeedCountCassette7);
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCassette7);
+                            cu.RejectCount = Utilities.ReverseNumber(g0.RejectCountCassette7);
                             if (parameters.ContainsKey("G7")) RefreshStoredNotes(parameters["G7"], ref cu);
                             break;
                         case CashUnitPosition.Cassette8:
-                            cu.DispensedCount = g0.FeedCountCassette8;
-                            cu.CashInCount = g0.StoreCountCassette8;
-                            cu.RejectCount = g0.RejectCountCassette8;
+                            cu.DispensedCount = Utilities.ReverseNumber(g0.FeedCountCassette8);
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCassette8);
+                            cu.RejectCount = Utilities.ReverseNumber(g0.RejectCountCassette8);
                             if (parameters.ContainsKey("G8")) RefreshStoredNotes(parameters["G8"], ref cu);
                             break;
                         case CashUnitPosition.CassetteA:
-                            cu.DispensedCount = g0.FeedCountCassetteA;
-                            cu.CashInCount = g0.StoreCountCassetteA;
-                            cu.RejectCount = g0.RejectCountCassetteA;
+                            cu.DispensedCount = Utilities.ReverseNumber(g0.FeedCountCassetteA);
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCassetteA);
+                            cu.RejectCount = Utilities.ReverseNumber(g0.RejectCountCassetteA);
                             if (parameters.ContainsKey("G9")) RefreshStoredNotes(parameters["G9"], ref cu);
                             break;
                         case CashUnitPosition.Collection:
-                            cu.CashInCount = g0.StoreCountCashBox;
+                            cu.CashInCount = Utilities.ReverseNumber(g0.StoreCountCashBox);
                             if (parameters.ContainsKey("GL")) RefreshStoredNotes(parameters["GL"], ref cu);
                             break;
                     }
@@ -370,7 +371,7 @@ namespace BelvaNia.Models.G960
             for (int i = 0; i < availableNotes.Count; i++)
             {
                 if (noteIDs.Contains(availableNotes[i].NoteID))
-                    storedNotes.Add(new NoteIDCount { NoteID = availableNotes[i].NoteID, Count = Convert.ToUInt32((byte[])gX.Elements[(uint)(8 + i)].Value) });
+                    storedNotes.Add(new NoteIDCount { NoteID = availableNotes[i].NoteID, Count = Utilities.ReverseNumber(BitConverter.ToUInt16(gX.ToBytes(), Marshal.SizeOf(typeof(GX)) + 2 * i)) });
             }
             cu.Notes = storedNotes.ToArray();
         }

@@ -38,8 +38,8 @@ namespace BelvaNia.Models.G960
             {
                 param.Elements.Add((uint)(_uiStartingIndex + i), new Element((uint)(_uiStartingIndex + i), string.Format("Denomination code {0}", i + 1), DataType.Bitmapped, 4, null, this.GetDenominationCode(this.availableNotes[i])));
             }
-            param.Elements.Add((uint)param.Elements.Count + 1, new Element((uint)param.Elements.Count + 1, "BV Check", DataType.Bitmapped, 4, null, new byte[] { 0x70, 0x07, 0x1F, 0x1F }));
-            param.Elements.Add((uint)param.Elements.Count + 1, new Element((uint)param.Elements.Count + 1, "Cheque", DataType.Bitmapped, 4, null, new byte[] { 0x00, 0x00, 0x20, 0x01 }));
+            param.Elements.Add(_uiStartingIndex + (uint)this.availableNotes.Count, new Element(_uiStartingIndex + (uint)this.availableNotes.Count, "BV Check", DataType.Bitmapped, 4, null, new byte[] { 0x70, 0x07, 0x1F, 0x1F }));
+            param.Elements.Add(_uiStartingIndex + (uint)this.availableNotes.Count + 1, new Element(_uiStartingIndex + (uint)this.availableNotes.Count + 1, "Cheque", DataType.Bitmapped, 4, null, new byte[] { 0x00, 0x00, 0x20, 0x01 }));
         }
 
         #endregion Driver Level Methods

@@ -359,6 +359,7 @@ namespace BelvaNia.Models.G960
 
             CashUnit cu = create ? new CashUnit() { Position = pos, CashUnitDeviceType = ControllerDeviceType.Bill } : cus[index];
             LX lx = Utilities.BytesToStructure<LX>(lX.ToBytes(), 0);
+            ExtractStoredNotes(lx.NotesInfo, ref cu);
             cu.StoreJamErrors = lx.StoreJamErrors;
             cu.FeedJamErrors = lx.FeedJamErrors;
             cu.InvalidFeeds = lx.InvalidFeedErrors;

@@ -170,10 +170,10 @@ namespace BelvaNia.Models.G960
                             {
                                 // Check for the O0 Parameter
                                 DParameter o0 = null;
-                                if (e.Progress.TryGetValue("O0", out o0) && (logInfo != null && logInfo.Count > 0) && o0.Elements[0].Value != null)
+                                if (e.Progress.TryGetValue("O0", out o0) && logInfo != null && o0.Elements[1].Value != null)
                                 {
                                     // Get the Log Information
-                                    byte[] bytes = (byte[])o0.Elements[0].Value;
+                                    byte[] bytes = (byte[])o0.Elements[1].Value;
                                     if (logInfo.Count == 0 && bytes.Length > 4)
                                         logInfo.Add(bytes.Skip(4).ToArray());
                                     else if (logInfo.Count != 0)

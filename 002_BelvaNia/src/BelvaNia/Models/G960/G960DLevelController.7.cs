@@ -556,7 +556,7 @@ namespace BelvaNia.Models.G960
                         DCommand Req = dLevel.CreateCommand(KnownCommands.TC.ToString(), false);
                         DParameter A4 = Req.requestParams["A4"];
                         FillParameterA4(ref A4);
-                        A4.Elements[12].Value = (byte)Enum.Parse(typeof(NoteLocation), cu.Position.ToString());
+                        A4.Elements[12].Value = (byte)(NoteLocation)Enum.Parse(typeof(NoteLocation), cu.Position.ToString());
                         A4.Elements[13].Value = (byte)22;
                         A4.Elements[14].Value = (UInt16)cu.Count;
                         Req.requestParams["A4"] = A4;

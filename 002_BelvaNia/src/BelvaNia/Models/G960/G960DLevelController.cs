@@ -107,7 +107,7 @@ namespace BelvaNia.Models.G960
                         break;
 
                     case CommandType.GetNoteSignature:
-                        GetNoteSignature((NoteCategory)(cmdArgs[0]), (UInt16)(cmdArgs[1]), blAsync);
+                        objResult = GetNoteSignature((NoteCategory)(cmdArgs[0]), (UInt16)(cmdArgs[1]), blAsync);
                         break;
 
                     case CommandType.CancelLastCommand:
@@ -318,7 +318,7 @@ namespace BelvaNia.Models.G960
                                         configurationQueue.RemoveAll(
                                             delegate(CommandExecutionEntry c)
                                              {
-                                                 return ((c.CommandType & executingCommand) != 0);
+                                                 return ((c.CommandType & executingCommand & ~parentCommand.CommandType) != 0);
                                              }
                                             );
 

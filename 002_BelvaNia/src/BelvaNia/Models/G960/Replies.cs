@@ -42,6 +42,8 @@ namespace BelvaNia.Models.G960
         public UInt32 EmptyRetries;
         public UInt32 PressRetries;
         public UInt32 CommErrors;
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 100, ArraySubType = UnmanagedType.Struct)]
+        public NotesInfoParameter[] NotesInfo;
     }
 
     /// <summary>FT: the transport of one note</summary>

@@ -594,6 +594,9 @@ namespace BelvaNia.Models.G960
 
                             #region WP
 
+                            case KnownCommands.TC:
+                                if (!IsLastCommandInQueue()) break;
+                                goto case KnownCommands.WP;
                             case KnownCommands.WP:
 
                                 #region WP
@@ -608,6 +611,9 @@ namespace BelvaNia.Models.G960
 
                             #region S3
 
+                            case KnownCommands.S1:
+                                if (!IsLastCommandInQueue()) break;
+                                goto case KnownCommands.S3;
                             case KnownCommands.S3:
 
                                 #region S3
@@ -619,6 +625,12 @@ namespace BelvaNia.Models.G960
                                 #endregion //S3
 
                             #endregion //S3
+
+                            case KnownCommands.SO:
+                            case KnownCommands.SC:
+                                procEvent = new CommandExecutedEventArgs(executingCommand, (uint)usErrorCode, syncFlags.ContainsKey(executingCommand) ? syncFlags[executingCommand] : false);
+                                finishedEvents.TryGetValue(executingCommand, out eventFinished);
+                                break;
 
                             #region SB
 
@@ -1338,12 +1350,6 @@ namespace BelvaNia.Models.G960
                         };
                     }
 
-                    //Fire event finished first to avoid missing at sequential commands
-                    if (eventFinished != null)
-                    {
-                        eventFinished.Set();
-                    }
-
                     if (kCommand != KnownCommands.ST && (executingCommand & CommandType.GetDeviceCashUnits) == 0 && (executingCommand & CommandType.GetState) == 0)
                     {
                         blUnitsChanded = true;
@@ -1366,6 +1372,12 @@ namespace BelvaNia.Models.G960
                     if (procEvent != null)
                     {
                         InvokeCommandExecutedEvent(procEvent);
+                    }
+
+                    //Fire event finished first to avoid missing at sequential commands
+                    if (eventFinished != null)
+                    {
+                        eventFinished.Set();
                     }
 
                     if (!blForceExitRequired)

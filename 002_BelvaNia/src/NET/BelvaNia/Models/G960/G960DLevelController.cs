@@ -50,7 +50,7 @@ namespace BelvaNia.Models.G960
                         DCommand cmd = dLevel.CreateCommand(KnownCommands.TC.ToString());
                         DParameter p = cmd.requestParams["A4"];
                         FillParameterA4(ref p);
-                        p.Elements[12].Value = (byte)(Enum.Parse(typeof(NoteLocation), cu.Position.ToString()));
+                        p.Elements[12].Value = (byte)(NoteLocation)(Enum.Parse(typeof(NoteLocation), cu.Position.ToString()));
                         p.Elements[13].Value = (byte)22;
                         p.Elements[14].Value = (ushort)(current.Count - cu.Count);
                         cmd.requestParams["A4"] = p;
