@@ -74,6 +74,7 @@ namespace DLib
                 return;
             }
 
+            Arrive(command);
             new Thread(() =>
             {
                 Dictionary<string, DParameter> reply;
@@ -83,6 +84,11 @@ namespace DLib
                 }
                 Answer(command, reply);
             }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>What the model does with a command as soon as it arrives, while the command before it may still run</summary>
+        protected virtual void Arrive(DCommand command)
+        {
         }
 
         /// <summary>

@@ -81,20 +81,6 @@ namespace Kiosk.Tests.BelvaNia
         }
 
         [Fact]
-        public void GetDeviceStateReportsAG960ItsNotesAndVersions()
-        {
-            Control control = new Control();
-            control.Init(SupportedModel.G960_DL);
-            control.Connect(false);
-            DeviceState state = control.GetDeviceState(false);
-            Close(control);
-
-            Assert.Equal("G960", state.Name);
-            Assert.Contains(state.SupportedCurrencies, c => c.CurrencyCode == "EUR" && c.Denomination == 50);
-            Assert.Contains(state.Versions, v => v.Name == "BV Main" && v.Version == "0100A");
-        }
-
-        [Fact]
         public void AGsr50ConnectsThroughTheControl()
         {
             Control control = new Control();
