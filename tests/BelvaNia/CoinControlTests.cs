@@ -28,7 +28,11 @@ namespace Kiosk.Tests.BelvaNia
                 "CREATE TABLE IF NOT EXISTS UnitFRUs (ID INTEGER PRIMARY KEY, Code TEXT, Class TEXT)",
                 "INSERT OR IGNORE INTO UnitParts VALUES (1201, 12, 'ROTR', 'Motor', 'Rotor', 'Off'), (1202, 12, 'SNGLB', 'Motor', 'Singulator', 'Off'), (1203, 12, 'CONVB', 'Motor', 'Conveyor', 'Off'), (1204, 12, 'CRSL', 'Motor', 'Carousel', 'Off')",
                 "INSERT OR IGNORE INTO FRUParts VALUES (1200, 1201), (1200, 1202), (1200, 1203), (1200, 1204)",
-                "INSERT OR IGNORE INTO UnitFRUs VALUES (1200, 'CR100', 'Recycler')" })
+                "INSERT OR IGNORE INTO UnitFRUs VALUES (1200, 'CR100', 'Recycler')",
+                // and a CR100 error that the POS control looks up
+                "CREATE TABLE IF NOT EXISTS UnitErrorsHW (ID INTEGER PRIMARY KEY, UnitID INTEGER, Code TEXT, Message TEXT, Description TEXT)",
+                "CREATE TABLE IF NOT EXISTS UnitErrorsSP (ID INTEGER PRIMARY KEY, UnitID INTEGER, Code TEXT, Message TEXT, Recovery TEXT)",
+                "INSERT OR IGNORE INTO UnitErrorsSP (ID, UnitID, Code, Message, Recovery) VALUES (1201, 12, '0435', 'Cannot dispense', 'Refill the hoppers')" })
                 new SQLiteCommand(sql, db).ExecuteReader().Close();
             db.Close();
 
@@ -197,6 +201,29 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Equal("2x1", Coins(accepted));
             Assert.True(took < TimeSpan.FromSeconds(3.5), took.ToString());
             Assert.Contains(executed, e => e.CommandType == CommandType.CancelLastCommand);
+        }
+
+        [Fact]
+        public void Cr100ThroughThePosControlOpensIsClaimedReadsItsCoinsAndDispensesChange()
+        {
+            PosExplorer explorer = new PosExplorer();
+            CashChanger pos = (CashChanger)explorer.CreateInstance(explorer.GetDevices(DeviceCompatibilities.Opos).Single(d => d.ServiceObjectName == "FFNAPOSControl"));
+            pos.DirectIO((int)DirectIOCommandType.InitCashChanger, (int)SupportedModel.CR100, null);
+
+            pos.Open();
+            pos.Claim(1000);
+            CashCount[] counts = pos.ReadCashCounts().Counts;
+            pos.DispenseChange(385);
+            pos.DispenseCash(new[] { new CashCount(CashCountType.Coin, 5, 2) });
+            CashCount[] after = pos.ReadCashCounts().Counts;
+            DirectIOData error = pos.DirectIO((int)DirectIOCommandType.GetErrorInfo, 0, 0x435u);
+            pos.Close();
+
+            Assert.Equal("EUR", pos.CurrencyCode);
+            Assert.Equal(new[] { 5, 10, 20, 50, 100, 200, 0 }, counts.Select(c => c.NominalValue));
+            Assert.All(counts.Take(6), c => Assert.Equal(50, c.Count));
+            Assert.Equal(new[] { 47, 49, 49, 49, 49, 49 }, after.Take(6).Select(c => c.Count));
+            Assert.Equal("Refill the hoppers", ((ErrorInfo)error.Object).RecoverySteps.Single().Action);
         }
 
         [Fact]

@@ -295,7 +295,7 @@ namespace BelvaNia
                     {
                          CashType = c.Type.Equals(CashCountType.Bill) ? ControllerDeviceType.Bill : ControllerDeviceType.Coin,
                          Currency = CurrencyCode,
-                         Denomination = c.NominalValue / 100,
+                         Denomination = c.NominalValue / 100d,
                          Amount = ((uint)c.Count)
                     }).ToArray(), false);
                 }
@@ -327,7 +327,7 @@ namespace BelvaNia
             if (VerifyControl())
             {
                 belvaNia.GetDeviceCashUnits(false);
-                cashCountList = belvaNia.CurrentCashUnits.Select(c => new CashCount(c.CashUnitDeviceType.Equals(ControllerDeviceType.Bill) ? CashCountType.Bill : CashCountType.Coin, ((int)c.Currency.Denomination) * 100, (int)c.Count)).ToArray();
+                cashCountList = belvaNia.CurrentCashUnits.Select(c => new CashCount(c.CashUnitDeviceType.Equals(ControllerDeviceType.Bill) ? CashCountType.Bill : CashCountType.Coin, (int)(c.Currency.Denomination * 100), (int)c.Count)).ToArray();
             }
             return new CashCounts(cashCountList, false);
         }
@@ -619,8 +619,8 @@ namespace BelvaNia
                 int[] coinCounts = null;
                 if (VerifyControl() && acceptedCash != null)
                 {
-                    coinCounts = acceptedCash.Where(a => a.CashType.Equals(ControllerDeviceType.Bill)).Select(a => ((int)a.Denomination) * 100).ToArray();
-                    billCounts = acceptedCash.Where(a => a.CashType.Equals(ControllerDeviceType.Coin)).Select(a => ((int)a.Denomination) * 100).ToArray();
+                    coinCounts = acceptedCash.Where(a => a.CashType.Equals(ControllerDeviceType.Bill)).Select(a => (int)(a.Denomination * 100)).ToArray();
+                    billCounts = acceptedCash.Where(a => a.CashType.Equals(ControllerDeviceType.Coin)).Select(a => (int)(a.Denomination * 100)).ToArray();
                 }
                 return new CashUnits(billCounts, coinCounts);
             }
@@ -639,7 +639,7 @@ namespace BelvaNia
             get
             {
                 return acceptedCash == null ? null :
-                    acceptedCash.Select(a => new CashCount(a.CashType.Equals(ControllerDeviceType.Bill) ? CashCountType.Bill : CashCountType.Coin, ((int)a.Denomination) * 100, ((int)a.Amount))).ToArray();
+                    acceptedCash.Select(a => new CashCount(a.CashType.Equals(ControllerDeviceType.Bill) ? CashCountType.Bill : CashCountType.Coin, (int)(a.Denomination * 100), ((int)a.Amount))).ToArray();
             }
         }
 
@@ -1010,7 +1010,7 @@ namespace BelvaNia
             if (uiError != 0)
             {
                 Maintenance ResolveCategory = new Maintenance();
-                ResolveCategory.Init(selectedModels ^ SupportedModel.Cashlogy1000);
+                ResolveCategory.Init(selectedModels & ~SupportedModel.Cashlogy1000);
                 ErrorInfo errorInfo = ResolveCategory.GetErrorInfo(string.Format("{0:X4}", uiError));
                 ErrorInfo posErrorInfo = new ErrorInfo {
                     Code = errorInfo.Code,
