@@ -19,16 +19,13 @@ namespace Kiosk.Tests.BelvaNia
     {
         static CoinControlTests()
         {
-            // the maker's maintenance database is not in the first commit: the CR100 motors that GetDeviceState counts
+            // the maker's rows of the maintenance database are not shipped: the CR100 motors that GetDeviceState counts
             SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(typeof(Control).Assembly.Location), "PELVEREXMaintenance.db"));
             db.Open();
             foreach (string sql in new[] {
-                "CREATE TABLE IF NOT EXISTS UnitParts (ID INTEGER PRIMARY KEY, UnitID INTEGER, Code TEXT, Class TEXT, Function TEXT, DefaultState TEXT)",
-                "CREATE TABLE IF NOT EXISTS FRUParts (FRUID INTEGER, PartID INTEGER PRIMARY KEY)",
-                "CREATE TABLE IF NOT EXISTS UnitFRUs (ID INTEGER PRIMARY KEY, Code TEXT, Class TEXT)",
                 "INSERT OR IGNORE INTO UnitParts VALUES (1201, 12, 'ROTR', 'Motor', 'Rotor', 'Off'), (1202, 12, 'SNGLB', 'Motor', 'Singulator', 'Off'), (1203, 12, 'CONVB', 'Motor', 'Conveyor', 'Off'), (1204, 12, 'CRSL', 'Motor', 'Carousel', 'Off')",
                 "INSERT OR IGNORE INTO FRUParts VALUES (1200, 1201), (1200, 1202), (1200, 1203), (1200, 1204)",
-                "INSERT OR IGNORE INTO UnitFRUs VALUES (1200, 'CR100', 'Recycler')" })
+                "INSERT OR IGNORE INTO UnitFRUs VALUES (1200, 12, 'CR100', 'Recycler')" })
                 new SQLiteCommand(sql, db).ExecuteReader().Close();
             db.Close();
 
@@ -44,9 +41,6 @@ namespace Kiosk.Tests.BelvaNia
             settings.ReadSettings();
             settings.SaveSetting(new SettingEntry { Name = "Currency", Value = "EUR" });
 
-            // the CX25's coin counts are kept in the configuration file its installation brings
-            File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\CX25Configuration.xml"),
-                "<?xml version=\"1.0\" encoding=\"utf-8\"?><device><Bins>" + string.Concat(Enumerable.Range(1, 8).Select(b => "<Bin><Position>Bin" + b + "</Position><Count>0</Count></Bin>")) + "</Bins><Currency>USD</Currency></device>");
         }
 
         private readonly List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();

@@ -1505,7 +1505,7 @@ namespace BelvaNia.Models.V2Eagle
                 if (xFile.Exists)
                 {
                     //Read config XML file
-                    XmlReader xReader = XmlReader.Create(xFile.FullName);
+                    XmlReader xReader = XmlReader.Create(xFile.OpenRead(), new XmlReaderSettings { CloseInput = true });
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.Load(xReader);
                     xReader.Close();
@@ -1539,7 +1539,7 @@ namespace BelvaNia.Models.V2Eagle
                 if (xFile.Exists)
                 {
                     //Read config XML file
-                    XmlReader xReader = XmlReader.Create(xFile.FullName);
+                    XmlReader xReader = XmlReader.Create(xFile.OpenRead(), new XmlReaderSettings { CloseInput = true });
                     XmlDocument xDoc = new XmlDocument();
                     xDoc.Load(xReader);
                     xReader.Close();

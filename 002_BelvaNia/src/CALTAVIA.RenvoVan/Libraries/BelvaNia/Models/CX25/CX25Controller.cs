@@ -47,7 +47,7 @@ namespace BelvaNia.Models.CX25
                 FileInfo xmlFile = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\CX25Configuration.xml"));
                 if (xmlFile.Exists)
                 {
-                    XmlReader reader = XmlReader.Create(xmlFile.FullName);
+                    XmlReader reader = XmlReader.Create(xmlFile.OpenRead(), new XmlReaderSettings { CloseInput = true });
                     XmlDocument xmlDoc = new XmlDocument();
 
                     // read current configuration file
@@ -81,7 +81,7 @@ namespace BelvaNia.Models.CX25
                 FileInfo xmlFile = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\CX25Configuration.xml"));
                 if (xmlFile.Exists)
                 {
-                    XmlReader reader = XmlReader.Create(xmlFile.FullName);
+                    XmlReader reader = XmlReader.Create(xmlFile.OpenRead(), new XmlReaderSettings { CloseInput = true });
                     XmlDocument xmlDoc = new XmlDocument();
 
                     // read current configuration file
