@@ -19,16 +19,15 @@ namespace Kiosk.Tests.BelvaNia
     {
         static CoinControlTests()
         {
-            // the maker's maintenance database is not in the first commit: the CR100 motors that GetDeviceState counts
+            // the maker's rows of the maintenance database are not shipped: the CR100 motors that GetDeviceState counts
             SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(typeof(Control).Assembly.Location), "PELVEREXMaintenance.db"));
             db.Open();
             foreach (string sql in new[] {
-                "CREATE TABLE IF NOT EXISTS UnitParts (ID INTEGER PRIMARY KEY, UnitID INTEGER, Code TEXT, Class TEXT, Function TEXT, DefaultState TEXT)",
-                "CREATE TABLE IF NOT EXISTS FRUParts (FRUID INTEGER, PartID INTEGER PRIMARY KEY)",
-                "CREATE TABLE IF NOT EXISTS UnitFRUs (ID INTEGER PRIMARY KEY, Code TEXT, Class TEXT)",
                 "INSERT OR IGNORE INTO UnitParts VALUES (1201, 12, 'ROTR', 'Motor', 'Rotor', 'Off'), (1202, 12, 'SNGLB', 'Motor', 'Singulator', 'Off'), (1203, 12, 'CONVB', 'Motor', 'Conveyor', 'Off'), (1204, 12, 'CRSL', 'Motor', 'Carousel', 'Off')",
                 "INSERT OR IGNORE INTO FRUParts VALUES (1200, 1201), (1200, 1202), (1200, 1203), (1200, 1204)",
-                "INSERT OR IGNORE INTO UnitFRUs VALUES (1200, 'CR100', 'Recycler')" })
+                "INSERT OR IGNORE INTO UnitFRUs VALUES (1200, 12, 'CR100', 'Recycler')",
+                // and a CR100 error that the POS control looks up
+                "INSERT OR IGNORE INTO UnitErrorsSP VALUES (1201, 12, '0435', 'Cannot dispense', 'Refill the hoppers')" })
                 new SQLiteCommand(sql, db).ExecuteReader().Close();
             db.Close();
 
@@ -44,9 +43,6 @@ namespace Kiosk.Tests.BelvaNia
             settings.ReadSettings();
             settings.SaveSetting(new SettingEntry { Name = "Currency", Value = "EUR" });
 
-            // the CX25's coin counts are kept in the configuration file its installation brings
-            File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\CX25Configuration.xml"),
-                "<?xml version=\"1.0\" encoding=\"utf-8\"?><device><Bins>" + string.Concat(Enumerable.Range(1, 8).Select(b => "<Bin><Position>Bin" + b + "</Position><Count>0</Count></Bin>")) + "</Bins><Currency>USD</Currency></device>");
         }
 
         private readonly List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();
@@ -197,6 +193,29 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Equal("2x1", Coins(accepted));
             Assert.True(took < TimeSpan.FromSeconds(3.5), took.ToString());
             Assert.Contains(executed, e => e.CommandType == CommandType.CancelLastCommand);
+        }
+
+        [Fact]
+        public void Cr100ThroughThePosControlOpensIsClaimedReadsItsCoinsAndDispensesChange()
+        {
+            PosExplorer explorer = new PosExplorer();
+            CashChanger pos = (CashChanger)explorer.CreateInstance(explorer.GetDevices(DeviceCompatibilities.Opos).Single(d => d.ServiceObjectName == "FFNAPOSControl"));
+            pos.DirectIO((int)DirectIOCommandType.InitCashChanger, (int)SupportedModel.CR100, null);
+
+            pos.Open();
+            pos.Claim(1000);
+            CashCount[] counts = pos.ReadCashCounts().Counts;
+            pos.DispenseChange(385);
+            pos.DispenseCash(new[] { new CashCount(CashCountType.Coin, 5, 2) });
+            CashCount[] after = pos.ReadCashCounts().Counts;
+            DirectIOData error = pos.DirectIO((int)DirectIOCommandType.GetErrorInfo, 0, 0x435u);
+            pos.Close();
+
+            Assert.Equal("EUR", pos.CurrencyCode);
+            Assert.Equal(new[] { 5, 10, 20, 50, 100, 200, 0 }, counts.Select(c => c.NominalValue));
+            Assert.All(counts.Take(6), c => Assert.Equal(50, c.Count));
+            Assert.Equal(new[] { 47, 49, 49, 49, 49, 49 }, after.Take(6).Select(c => c.Count));
+            Assert.Equal("Refill the hoppers", ((ErrorInfo)error.Object).RecoverySteps.Single().Action);
         }
 
         [Fact]
