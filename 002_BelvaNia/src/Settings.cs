@@ -29,7 +29,7 @@ namespace BelvaNia
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Pelvitia Draveria\BelvaNiaLibrary\G960Settings.xml");
             if (File.Exists(path))
             {
-                XmlReader reader = XmlReader.Create(path);
+                XmlReader reader = XmlReader.Create(File.OpenRead(path), new XmlReaderSettings { CloseInput = true });
                 XmlDocument cfg = new XmlDocument();
                 cfg.Load(reader);
                 reader.Close();

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using BelvaNia;
 using Xunit;
@@ -16,6 +18,27 @@ namespace Kiosk.Tests.BelvaNia
             SettingEntry[] current = settings.CurrentSettings;
             Assert.Equal(ValidationMode.Test, current.Single(s => s.Name == "ValidationMode").Value);
             Assert.Equal((byte)20, current.Single(s => s.Name == "LimitLogDay").Value);
+        }
+
+        [Fact]
+        public void AG60OverDLevelSettingThatIsSavedIsReadBack()
+        {
+            Settings settings = new Settings();
+            settings.Init(SupportedModel.G60_DL);
+            settings.ReadSettings();
+            try
+            {
+                Assert.True(settings.SaveSetting(new SettingEntry { Name = "MaxNotesIn", Value = (byte)50 }));
+
+                Settings read = new Settings();
+                read.Init(SupportedModel.G60_DL);
+                Assert.True(read.ReadSettings());
+                Assert.Equal((byte)50, read.CurrentSettings.Single(s => s.Name == "MaxNotesIn").Value);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\G60Settings.xml"));
+            }
         }
     }
 }

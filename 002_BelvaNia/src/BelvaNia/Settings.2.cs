@@ -173,6 +173,7 @@ namespace BelvaNia
             // 1. O Options - Part 1
             this.properties.Add("UpdateFirmware", false);
             this.properties.Add("FirmwarePath", string.Empty);
+            this.properties.Add("LogFilesPath", string.Empty);
             this.properties.Add("MaxNotesIn", (ushort)250);
             this.properties.Add("MaxNotesOut", (ushort)250);
             this.properties.Add("MaxUnrecognized", (byte)50);

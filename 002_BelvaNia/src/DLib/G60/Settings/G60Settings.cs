@@ -53,6 +53,7 @@ namespace BelvaNia
             #region [ General ]
             
             properties.Add("FirmwarePath", string.Empty);
+            properties.Add("LogFilesPath", string.Empty);
 
             #endregion
 
@@ -173,7 +174,7 @@ namespace BelvaNia
 
             if (File.Exists(filePath))
             {
-                XmlReader reader = XmlReader.Create(filePath);
+                XmlReader reader = XmlReader.Create(File.OpenRead(filePath), new XmlReaderSettings { CloseInput = true });
                 XmlDocument doc = new XmlDocument();
                 doc.Load(reader);
                 reader.Close();

@@ -32,7 +32,7 @@ namespace BelvaNia
             if (File.Exists(path))
             {
                 // Create the reader.
-                reader = XmlReader.Create(path);
+                reader = XmlReader.Create(File.OpenRead(path), new XmlReaderSettings { CloseInput = true });
 
                 // Load the xml file.
                 settingsXML = new XmlDocument();

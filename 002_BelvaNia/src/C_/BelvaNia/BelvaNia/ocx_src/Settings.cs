@@ -24,7 +24,7 @@ namespace BelvaNia
 
             // explicitly distinct name for variable holdig the xml filepath in order to avoid confusion
             //
-            String xmlFilepath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Fujitsu Draveria\BelvaNiaLibrary\G960Settings.xml");
+            String xmlFilepath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Pelvitia Draveria\BelvaNiaLibrary\G960Settings.xml");
 
             //
             // generating xml with proper header specified

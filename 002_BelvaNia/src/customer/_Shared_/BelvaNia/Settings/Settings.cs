@@ -76,10 +76,10 @@ namespace BelvaNia
             AddElement("DamagedDestWC", (Byte)(int)properties["DamagedDestWC"], ref doc, ref settings);
             AddElement("CounterfeitDestWC", (Byte)(int)properties["CounterfeitDestWC"], ref doc, ref settings);
             AddElement("UnRecognizeDestWC", (Byte)(int)properties["UnRecognizeDestWC"], ref doc, ref settings);
-            AddElement("NotClearlyDestS1", Convert.ToByte(properties["NotClearlyDestS1"]), ref doc, ref settings);
-            AddElement("DamagedDestS1", (Byte)(int)properties["DamagedDestS1"], ref doc, ref settings);
-            AddElement("CounterfeitDestS1", (Byte)(int)properties["CounterfeitDestS1"], ref doc, ref settings);
-            AddElement("UnRecognizeDestS1", (Byte)(int)properties["UnRecognizeDestS1"], ref doc, ref settings);
+            AddElement("NotClearlyDestS1", Convert.ToByte(properties["NotClearlyDestIV"]), ref doc, ref settings);
+            AddElement("DamagedDestS1", (Byte)(int)properties["DamagedDestIV"], ref doc, ref settings);
+            AddElement("CounterfeitDestS1", (Byte)(int)properties["CounterfeitDestIV"], ref doc, ref settings);
+            AddElement("UnRecognizeDestS1", (Byte)(int)properties["UnRecognizeDestIV"], ref doc, ref settings);
 
             AddElement("PriorityofFeeding0", (Byte)(int)properties["PriorityofFeeding0"], ref doc, ref settings);
             AddElement("PriorityofFeeding1", (Byte)(int)properties["PriorityofFeeding1"], ref doc, ref settings);
