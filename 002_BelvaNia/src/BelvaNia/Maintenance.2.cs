@@ -173,7 +173,7 @@ namespace BelvaNia
                     command.Dispose();
                 }
                 list.Add(new KeyValuePair<string, string>(path, coordinates));
-                descriptions.Add(description);
+                if (list.Count(r => r.Key == path) == 1) descriptions.Add(description);
             }
             reader.Close();
             if (list.Count > 0)

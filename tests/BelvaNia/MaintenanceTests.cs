@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using BelvaNia;
+using Xunit;
+
+namespace Kiosk.Tests.BelvaNia
+{
+    /// <summary>Maintenance's jobs on a G60 over D-Level (unit 1), with rows the tests put in the copy of the maintenance database</summary>
+    [Collection("DLib G60 stand-in")]
+    public class MaintenanceTests
+    {
+        private readonly List<ErrorOccurredEventArgs> errors = new List<ErrorOccurredEventArgs>();
+
+        private readonly Maintenance maintenance = new Maintenance();
+
+        public MaintenanceTests()
+        {
+            string image;
+            using (Bitmap bitmap = new Bitmap(60, 60))
+            using (MemoryStream png = new MemoryStream())
+            {
+                bitmap.Save(png, ImageFormat.Png);
+                image = "X'" + BitConverter.ToString(png.ToArray()).Replace("-", "") + "'";
+            }
+            Execute("INSERT OR REPLACE INTO Units VALUES (1, 10)",
+                "INSERT OR REPLACE INTO Schemas VALUES (10, 'Transport', 'g60transport.png', " + image + "), (11, 'Gates', 'g60gates.png', " + image + ")",
+                "INSERT OR REPLACE INTO UnitParts VALUES (101, 1, 'SAV', 'Sensor', 'Entry slot', 'Off'), (102, 1, 'MPK', 'Motor', 'Pick', 'Off'), (103, 1, 'SOL1', 'Solenoid', 'Gate', 'On')",
+                "INSERT OR REPLACE INTO UnitFRUs VALUES (201, 1, 'TRAN', 'Transport'), (202, 1, 'GATE', 'Gate unit')",
+                "INSERT OR IGNORE INTO FRUParts VALUES (201, 101), (201, 102), (202, 103)",
+                "DELETE FROM PartCoordinates WHERE PartID IN (101, 102, 103)",
+                "INSERT INTO PartCoordinates VALUES (101, 10, 'Box,10,10,20,20'), (101, 10, 'Circle,30,30,40,40'), (102, 10, 'Line,0,0,50,50'), (103, 11, 'Triangle,5,5,15,5,10,15')",
+                "INSERT OR REPLACE INTO UnitErrorsHW VALUES (301, 1, '9134', 'Pick jam', 'A note jammed at the pick'), (302, 1, '92**', 'Stacker error', 'A stacker failed')",
+                "INSERT OR REPLACE INTO UnitErrorsSP VALUES (401, 1, '5001', 'Command refused', 'Reset the device'), (402, 0, '7001', 'Service stopped', 'Restart the service')",
+                "DELETE FROM UnitErrorsBV WHERE UnitID = 1",
+                "INSERT INTO UnitErrorsBV VALUES (1, 'B1', 'Validator dirty')",
+                "INSERT OR REPLACE INTO RecoverySteps VALUES (501, 'MPK', 'A note at the pick', 'Open the transport', 'Take the note out')",
+                "DELETE FROM ErrorRecoverySteps WHERE ErrorID = 301",
+                "DELETE FROM ErrorHWParts WHERE ErrorID = 301",
+                "INSERT INTO ErrorRecoverySteps VALUES (301, 501)",
+                "INSERT INTO ErrorHWParts VALUES (301, 102)",
+                "DELETE FROM UnitSettings WHERE UnitID = 1",
+                "INSERT INTO UnitSettings VALUES (1, 'MaxNotesIn', 'Notes taken in one cash in')",
+                "DELETE FROM PolymerSizes",
+                "INSERT INTO PolymerSizes VALUES ('AUD', 30), ('CAD', 40)");
+            maintenance.ErrorOccurred += (sender, e) => errors.Add(e);
+            maintenance.Init(SupportedModel.G60_DL);
+        }
+
+        /// <summary>Runs statements on the copy of the maintenance database next to BelvaNia.dll</summary>
+        private static void Execute(params string[] statements)
+        {
+            SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(typeof(Control).Assembly.Location), "PELVEREXMaintenance.db"));
+            db.Open();
+            foreach (string sql in statements)
+                new SQLiteCommand(sql, db).ExecuteReader().Close();
+            db.Close();
+        }
+
+        [Fact]
+        public void GetErrorInfoGivesTheErrorItsRecoveryStepsAndTheAffectedParts()
+        {
+            ErrorInfo info = maintenance.GetErrorInfo("9134");
+
+            Assert.Equal("Pick jam", info.Message);
+            Assert.Equal("A note jammed at the pick", info.Description);
+            Assert.Equal("Take the note out", Assert.Single(info.RecoverySteps).Action);
+            Assert.Equal("Pick", Assert.Single(info.PartsAffected).Function);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void GetErrorInfoFallsBackToTheModulesErrorThenToTheServiceErrorsOfTheUnitAndOfAllUnits()
+        {
+            ErrorInfo module = maintenance.GetErrorInfo("9201");
+            ErrorInfo service = maintenance.GetErrorInfo("5001");
+            ErrorInfo common = maintenance.GetErrorInfo("7001");
+
+            Assert.Equal("Stacker error", module.Message);
+            Assert.Equal("Reset the device", Assert.Single(service.RecoverySteps).Action);
+            Assert.Equal("Restart the service", Assert.Single(common.RecoverySteps).Action);
+        }
+
+        [Fact]
+        public void GetModelErrorsListsTheHardwareServiceAndValidatorErrors()
+        {
+            ErrorInfo[] hardware = maintenance.GetModelErrors(ErrorType.Hardware);
+            ErrorInfo[] service = maintenance.GetModelErrors(ErrorType.Software);
+            ErrorInfo[] validator = maintenance.GetModelErrors(ErrorType.BV);
+
+            Assert.Equal(new[] { "9134", "92**" }, hardware.Select(e => e.Code));
+            Assert.Equal("Take the note out", hardware[0].RecoverySteps[0].Action);
+            Assert.Equal("Reset the device", Assert.Single(service).RecoverySteps[0].Action);
+            Assert.Equal("Validator dirty", Assert.Single(validator).Message);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void GetPartInfoAndGetPartsInfoGiveEachPartWithItsFruAndSchemas()
+        {
+            PartInfo part = maintenance.GetPartInfo("SAV", false);
+            PartInfo[] parts = maintenance.GetPartsInfo();
+
+            Assert.Equal("TRAN", part.FRUData.Code);
+            Assert.Equal("Transport", Assert.Single(part.Schemas).Description);
+            Assert.Equal(new[] { "MPK", "SAV", "SOL1" }, parts.Select(p => p.Code).OrderBy(c => c));
+            Assert.Equal(SensorState.On, parts.Single(p => p.Code == "SOL1").DefaultState);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void GetFruInfoAndGetFrusInfoGiveTheFrusWithTheirPartsMarkedOnTheirSchemas()
+        {
+            FRUInfo transport = maintenance.GetFRUInfo("TRAN");
+            FRUInfo[] frus = maintenance.GetFRUsInfo(true);
+
+            Assert.Equal("Transport", transport.Name.Description);
+            Assert.Equal(new[] { "MPK", "SAV" }, transport.Parts.Select(p => p.Code).Distinct().OrderBy(c => c));
+            Assert.NotNull(Assert.Single(transport.Schemas).Image);
+            Assert.Equal(new[] { "GATE", "TRAN" }, frus.Select(f => f.Name.Code));
+            Assert.Equal("Gates", Assert.Single(frus[0].Schemas).Description);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void GetUnitSensorStateSchemaMarksTheSensorsOnTheUnitsSchema()
+        {
+            Schema schema = maintenance.GetUnitSensorStateSchema(new[] { "SAV" });
+
+            Assert.Equal("Transport", schema.Description);
+            using (Bitmap marked = new Bitmap(new MemoryStream(schema.Image)))
+                Assert.NotEqual(0, marked.GetPixel(15, 15).A);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void TheSettingsDescriptionsAndTheSuggestedPolymerSkipLengthComeFromTheDatabase()
+        {
+            SettingDescription description = Assert.Single(maintenance.GetModelSettingsDescriptions());
+            object skip = maintenance.GetSuggestedSettingValue(SuggestedSetting.PolymerSkipLenght, new List<string> { "AUD", "CAD" });
+
+            Assert.Equal("MaxNotesIn", description.Setting);
+            Assert.Equal(40, skip);
+        }
+    }
+}
