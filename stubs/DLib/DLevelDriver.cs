@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Threading;
 
 namespace DLib
@@ -30,9 +31,18 @@ namespace DLib
             get { return 32; }
         }
 
+        /// <summary>How many elements each request parameter of this model has, where it differs from the G60's (null: as the G60)</summary>
+        protected virtual Dictionary<string, int> RequestElementCounts
+        {
+            get { return null; }
+        }
+
         public DCommand CreateCommand(string name, bool isIgnorable = false)
         {
-            return new DCommand(name, isIgnorable);
+            DCommand command = new DCommand(name, isIgnorable);
+            if (RequestElementCounts != null)
+                command.requestParams.ElementCounts = RequestElementCounts;
+            return command;
         }
 
         public DParameter CreateParameter(string name, byte[] data = null)
@@ -73,6 +83,7 @@ namespace DLib
                 return;
             }
 
+            Sent(command);
             new Thread(() =>
             {
                 Dictionary<string, DParameter> reply;
@@ -82,6 +93,11 @@ namespace DLib
                 }
                 Answer(command, reply);
             }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>A command has come, before it is run in its turn (the model may let it stop the one running)</summary>
+        protected virtual void Sent(DCommand command)
+        {
         }
 
         /// <summary>
@@ -193,6 +209,96 @@ namespace DLib
             return bytes.Length == 1 ? bytes[0] : bytes.Length >= 2 ? bytes[0] << 8 | bytes[1] : 0;
         }
 
+        /// <summary>
+        /// What every model does alike with its device: SG gives the signature of a note of the last cash in, LD/LE load and
+        /// install a firmware program (its header's 8 bytes become the version), LG reports the log
+        /// </summary>
+        protected void RunCommon(DLevelDevice device, DCommand command, ref ushort errorCode)
+        {
+            switch (command.Name)
+            {
+                case "SG":
+                    Signature(device, command, ref errorCode);
+                    break;
+                case "LD":
+                    DParameter chunk = command.requestParams["H0"];
+                    string file = ((string)chunk.Elements[2].Value).Trim();
+                    if (!device.Uploads.ContainsKey(file))
+                        device.Uploads[file] = new List<byte>();
+                    device.Uploads[file].AddRange((byte[])chunk.Elements[3].Value);
+                    break;
+                case "LE":
+                    string loaded = ((string)command.requestParams["H0"].Elements[2].Value).Trim();
+                    List<byte> program;
+                    if (device.Uploads.TryGetValue(loaded, out program) && program.Count >= 8)
+                        device.Install(loaded, Encoding.ASCII.GetString(program.Take(8).ToArray()));
+                    device.Uploads.Remove(loaded);
+                    break;
+                case "LG":
+                    byte[] log = Encoding.ASCII.GetBytes(string.Join("\r\n", device.Log));
+                    Report(command.Name, Parameter("O0", new byte[device.LogHeaderSize].Concat(log).ToArray()));
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// SG: the signature of a note of the last cash in (A5 43: its number, from 1, a one-byte element), as progress reports: T0 the note's
+        /// code and direction, T1 its signature data (length, check, 948 bytes whose 696-699 give the image's width and
+        /// height, the serial number, reserved bytes, then the image)
+        /// </summary>
+        private void Signature(DLevelDevice device, DCommand command, ref ushort errorCode)
+        {
+            object number = command.requestParams["A5"].Elements[43].Value;
+            int index = Math.Max(1, number == null ? 0 : Convert.ToInt32(number)) - 1;
+            if (index >= device.LastNotesIn.Count)
+            {
+                errorCode = 0x2F01;
+                return;
+            }
+            byte[] note = device.LastNotesIn[index];
+            const int width = 64, height = 16;
+            byte[] data = new byte[1692 + 31800];
+            Buffer.BlockCopy(BigEndian(4, data.Length), 0, data, 0, 4);
+            Buffer.BlockCopy(BigEndian(2, width, height), 0, data, 8 + 696, 4);
+            byte[] serial = Encoding.ASCII.GetBytes(string.Format("{0}-{1:X2}{2:X2}-{3:D4}", device.Model, note[2], note[3], index + 1));
+            Buffer.BlockCopy(serial, 0, data, 8 + 948, serial.Length);
+            for (int i = 0; i < width * height; i++)
+                data[1692 + i] = (byte)(note[3] * 16 + i % width);
+            Report(command.Name, Parameter("T0", note, (byte)0));
+            Report(command.Name, Parameter("T1", data));
+        }
+
+        /// <summary>BX: category, reserved, mode, number of denominations, 128 denomination codes</summary>
+        protected static byte[] DenominationSet(byte category, byte mode, List<byte[]> notes)
+        {
+            byte[] bx = new byte[4 + 128 * 4];
+            bx[0] = category;
+            bx[2] = mode;
+            bx[3] = (byte)notes.Count;
+            for (int i = 0; i < notes.Count && i < 128; i++)
+                Buffer.BlockCopy(notes[i], 0, bx, 4 + i * 4, 4);
+            return bx;
+        }
+
+        /// <summary>GX: unrecognized notes, test notes, 7 reserved bytes, the number of denominations and a count for each</summary>
+        protected static byte[] NotesPerDenomination(int unrecognized, int[] counts)
+        {
+            return BigEndian(2, unrecognized, 0).Concat(new byte[7]).Concat(new[] { (byte)counts.Length })
+                .Concat(BigEndian(2, counts.Select(c => (long)c).ToArray())).ToArray();
+        }
+
+        /// <summary>A ushort that, put on the wire as the driver puts numbers, goes big-endian</summary>
+        protected static ushort Wire(int value)
+        {
+            return (ushort)(((value & 0xFF) << 8) | ((value >> 8) & 0xFF));
+        }
+
+        /// <summary>Same currency and denomination (the series bytes 0xFF 0xFF stand for any)</summary>
+        protected static bool SameNote(byte[] a, byte[] b)
+        {
+            return a[2] == b[2] && a[3] == b[3];
+        }
+
         private void Answer(DCommand command, Dictionary<string, DParameter> reply)
         {
             new Thread(() =>
@@ -208,6 +314,105 @@ namespace DLib
             ErrorOccurredDelegate handler = ErrorOccurred;
             if (handler != null)
                 handler(this, new ErrorOccurredEventArgs(error));
+        }
+    }
+
+    /// <summary>A unit of a D-Level device holding notes (as denomination codes): its mode and counters</summary>
+    public class NoteUnit
+    {
+        public NoteUnit(params byte[][] denominations)
+        {
+            Notes = new List<byte[]>();
+            Denominations = denominations.ToList();
+        }
+
+        public List<byte[]> Notes { get; private set; }
+
+        /// <summary>Denomination codes the unit takes (empty: any)</summary>
+        public List<byte[]> Denominations { get; set; }
+
+        /// <summary>CashUnitMode as the controller sends it (0 none, 1 cash in, 2 dispense, 3 recycle)</summary>
+        public byte Mode { get; set; }
+
+        public uint Fed { get; set; }
+
+        public uint Stored { get; set; }
+
+        internal int Capacity { get; set; }
+
+        /// <summary>0 empty, 1 low, 2 OK, 3 high, 4 full</summary>
+        internal byte CapacityStatus
+        {
+            get
+            {
+                int count = Notes.Count;
+                return (byte)(count == 0 ? 0 : count * 10 < Capacity ? 1 : count * 10 < Capacity * 9 ? 2 : count < Capacity ? 3 : 4);
+            }
+        }
+    }
+
+    /// <summary>
+    /// What every D-Level device played here has: the notes its validator knows (EUR 5-500: codes 0, 1, 1, 3-9) and
+    /// accepts, the entry and exit slots, the notes of the last cash in, a command log, its firmware and the files being
+    /// loaded (LD chunks by file name; LE installs one)
+    /// </summary>
+    public abstract class DLevelDevice
+    {
+        protected DLevelDevice(string model, int logHeaderSize)
+        {
+            Model = model;
+            LogHeaderSize = logHeaderSize;
+            SupportedNotes = new byte[] { 3, 4, 5, 6, 7, 8, 9 }.Select(d => new byte[] { 0, 1, 1, d }).ToList();
+            AcceptedNotes = SupportedNotes.ToList();
+            EntrySlot = new List<byte[]>();
+            ExitSlot = new List<byte[]>();
+            LastCashIn = new List<KeyValuePair<NoteUnit, byte[]>>();
+            Log = new List<string>();
+            Uploads = new Dictionary<string, List<byte>>();
+            LastNotesIn = new List<byte[]>();
+            FirmwareDate = "260101";
+        }
+
+        public string Model { get; private set; }
+
+        public List<byte[]> SupportedNotes { get; private set; }
+
+        public List<byte[]> AcceptedNotes { get; set; }
+
+        public List<byte[]> EntrySlot { get; private set; }
+
+        public List<byte[]> ExitSlot { get; private set; }
+
+        public string FirmwareDate { get; set; }
+
+        public string FirmwareVersion { get; set; }
+
+        /// <summary>Bytes before the log in the O0 parameter that LG reports</summary>
+        internal int LogHeaderSize { get; private set; }
+
+        internal List<KeyValuePair<NoteUnit, byte[]>> LastCashIn { get; private set; }
+
+        internal List<string> Log { get; private set; }
+
+        internal Dictionary<string, List<byte>> Uploads { get; private set; }
+
+        /// <summary>The notes the last cash in stored, in order (their signatures can be read)</summary>
+        internal List<byte[]> LastNotesIn { get; private set; }
+
+        /// <summary>Installs a loaded firmware file: its version becomes the device's</summary>
+        internal virtual void Install(string file, string version)
+        {
+            FirmwareVersion = version;
+        }
+
+        /// <summary>Puts notes in the entry slot (currency and denomination codes)</summary>
+        public void InsertNotes(byte currencyCode, byte denominationCode, int count)
+        {
+            lock (this)
+            {
+                for (int i = 0; i < count; i++)
+                    EntrySlot.Add(new byte[] { 0, 1, currencyCode, denominationCode });
+            }
         }
     }
 }

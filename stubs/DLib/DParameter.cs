@@ -49,10 +49,11 @@ namespace DLib
             Elements[1] = new Element(1, Name, DataType.Opaque, data == null ? 0 : data.Length, null, data);
         }
 
-        /// <summary>Sizes of the elements of the parameters whose layout the stand-in knows</summary>
+        /// <summary>Sizes of the elements of the parameters whose layout the stand-in knows (A1: 35 one-byte settings)</summary>
         private static readonly Dictionary<string, int[]> Layouts = new Dictionary<string, int[]>
         {
-            { "A6", Enumerable.Repeat(1, 16).Concat(Enumerable.Repeat(2, 17)).ToArray() }
+            { "A6", Enumerable.Repeat(1, 16).Concat(Enumerable.Repeat(2, 17)).ToArray() },
+            { "A1", Enumerable.Repeat(1, 35).ToArray() }
         };
 
         public IEnumerator<byte> GetEnumerator()
@@ -68,7 +69,7 @@ namespace DLib
 
     /// <summary>
     /// Parameters of a command by name. Reading a name not yet there adds an empty parameter, with its elements already
-    /// defined where the stand-in knows how many the request parameter has (A5: 75)
+    /// defined where the driver that made the command knows how many the request parameter has (ElementCounts)
     /// </summary>
     public class ParameterCollection : Dictionary<string, DParameter>
     {
@@ -81,7 +82,7 @@ namespace DLib
                 {
                     parameter = new DParameter(name, null);
                     int count;
-                    RequestElementCounts.TryGetValue(name, out count);
+                    ElementCounts.TryGetValue(name, out count);
                     for (uint number = 1; number <= count; number++)
                         parameter.Elements[number] = new Element(number, string.Empty, DataType.Opaque, 0);
                     base[name] = parameter;
@@ -91,6 +92,7 @@ namespace DLib
             set { base[name] = value; }
         }
 
-        private static readonly Dictionary<string, int> RequestElementCounts = new Dictionary<string, int> { { "A5", 75 } };
+        /// <summary>How many elements each request parameter has (the G60's A5: 75)</summary>
+        internal Dictionary<string, int> ElementCounts = new Dictionary<string, int> { { "A5", 75 } };
     }
 }

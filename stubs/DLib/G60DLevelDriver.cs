@@ -86,7 +86,7 @@ namespace DLib
                         device.LastCashIn.Clear();
                         break;
                     case "BK":
-                        foreach (KeyValuePair<G60Unit, byte[]> note in device.LastCashIn)
+                        foreach (KeyValuePair<NoteUnit, byte[]> note in device.LastCashIn)
                         {
                             note.Key.Notes.Remove(note.Value);
                             note.Key.Stored--;
@@ -104,56 +104,14 @@ namespace DLib
                         device.ShutterOpen = false;
                         break;
                     case "SG":
-                        Signature(device, command, ref errorCode);
-                        break;
                     case "LD":
-                        DParameter chunk = command.requestParams["H0"];
-                        string file = ((string)chunk.Elements[2].Value).Trim();
-                        if (!device.Uploads.ContainsKey(file))
-                            device.Uploads[file] = new List<byte>();
-                        device.Uploads[file].AddRange((byte[])chunk.Elements[3].Value);
-                        break;
                     case "LE":
-                        string loaded = ((string)command.requestParams["H0"].Elements[2].Value).Trim();
-                        List<byte> program;
-                        if (device.Uploads.TryGetValue(loaded, out program) && program.Count >= 8)
-                            device.FirmwareVersion = Encoding.ASCII.GetString(program.Take(8).ToArray());
-                        device.Uploads.Remove(loaded);
-                        break;
                     case "LG":
-                        byte[] log = Encoding.ASCII.GetBytes(string.Join("\r\n", device.Log));
-                        Report(command.Name, Parameter("O0", new byte[8].Concat(log).ToArray()));
+                        RunCommon(device, command, ref errorCode);
                         break;
                 }
                 return reply;
             }
-        }
-
-        /// <summary>
-        /// SG: the signature of a note of the last cash in (A5 43: its number, from 1, a one-byte element), as progress reports: T0 the note's
-        /// code and direction, T1 its signature data (length, check, 948 bytes whose 696-699 give the image's width and
-        /// height, the serial number, reserved bytes, then the image)
-        /// </summary>
-        private void Signature(G60Device device, DCommand command, ref ushort errorCode)
-        {
-            object number = command.requestParams["A5"].Elements[43].Value;
-            int index = Math.Max(1, number == null ? 0 : Convert.ToInt32(number)) - 1;
-            if (index >= device.LastNotesIn.Count)
-            {
-                errorCode = 0x2F01;
-                return;
-            }
-            byte[] note = device.LastNotesIn[index];
-            const int width = 64, height = 16;
-            byte[] data = new byte[1692 + 31800];
-            Buffer.BlockCopy(BigEndian(4, data.Length), 0, data, 0, 4);
-            Buffer.BlockCopy(BigEndian(2, width, height), 0, data, 8 + 696, 4);
-            byte[] serial = Encoding.ASCII.GetBytes(string.Format("G60-{0:X2}{1:X2}-{2:D4}", note[2], note[3], index + 1));
-            Buffer.BlockCopy(serial, 0, data, 8 + 948, serial.Length);
-            for (int i = 0; i < width * height; i++)
-                data[1692 + i] = (byte)(note[3] * 16 + i % width);
-            Report(command.Name, Parameter("T0", note, (byte)0));
-            Report(command.Name, Parameter("T1", data));
         }
 
         /// <summary>I3: versions (date yyMMdd, version, level) and the notes the validator knows (62: count, 63...: codes)</summary>
@@ -210,18 +168,6 @@ namespace DLib
                 Report(command.Name, units.ToArray());
         }
 
-        /// <summary>BX: category, reserved, mode, number of denominations, 128 denomination codes</summary>
-        private static byte[] DenominationSet(byte category, byte mode, List<byte[]> notes)
-        {
-            byte[] bx = new byte[4 + 128 * 4];
-            bx[0] = category;
-            bx[2] = mode;
-            bx[3] = (byte)notes.Count;
-            for (int i = 0; i < notes.Count && i < 128; i++)
-                Buffer.BlockCopy(notes[i], 0, bx, 4 + i * 4, 4);
-            return bx;
-        }
-
         /// <summary>A6 (in JK): 16 unit flags, then the counts (17-20 stackers, 21-22 cassettes, 25 cash box)</summary>
         private static byte[] Counts(G60Device device)
         {
@@ -255,7 +201,7 @@ namespace DLib
             {
                 uint flag = i < 6 ? i + 1 : 9;
                 if (RequestNumber(a6, flag) != 1) continue;
-                G60Unit unit = device.Units[i];
+                NoteUnit unit = device.Units[i];
                 int count = RequestNumber(a6, flag + 16);
                 while (unit.Notes.Count > count)
                     unit.Notes.RemoveAt(unit.Notes.Count - 1);
@@ -279,7 +225,7 @@ namespace DLib
                 for (int s = 0; s < 6 && count > 0; s++)
                 {
                     int index;
-                    while (count > 0 && (index = remaining[s].FindIndex(n => G60Device.SameNote(n, wanted))) >= 0)
+                    while (count > 0 && (index = remaining[s].FindIndex(n => SameNote(n, wanted))) >= 0)
                     {
                         picked.Add(remaining[s][index]);
                         remaining[s].RemoveAt(index);
@@ -321,9 +267,9 @@ namespace DLib
             device.LastCashIn.Clear();
             foreach (byte[] note in device.EntrySlot)
             {
-                int known = device.SupportedNotes.FindIndex(n => G60Device.SameNote(n, note));
-                G60Unit unit = known < 0 || !accepted.Any(a => G60Device.SameNote(a, note)) ? null
-                    : device.Stackers.FirstOrDefault(s => s.Mode != 2 && s.Notes.Count < G60Device.StackerCapacity && s.Denominations.Any(d => G60Device.SameNote(d, note)))
+                int known = device.SupportedNotes.FindIndex(n => SameNote(n, note));
+                NoteUnit unit = known < 0 || !accepted.Any(a => SameNote(a, note)) ? null
+                    : device.Stackers.FirstOrDefault(s => s.Mode != 2 && s.Notes.Count < G60Device.StackerCapacity && s.Denominations.Any(d => SameNote(d, note)))
                       ?? (device.CashBox.Notes.Count < G60Device.CashBoxCapacity ? device.CashBox : null);
                 if (unit == null)
                 {
@@ -336,7 +282,7 @@ namespace DLib
                 unit.Stored++;
                 stored[u]++;
                 perNote[u, known]++;
-                device.LastCashIn.Add(new KeyValuePair<G60Unit, byte[]>(unit, note));
+                device.LastCashIn.Add(new KeyValuePair<NoteUnit, byte[]>(unit, note));
             }
             device.LastNotesIn.Clear();
             device.LastNotesIn.AddRange(device.LastCashIn.Select(n => n.Value));
@@ -353,7 +299,7 @@ namespace DLib
             for (int s = 0; s < 4; s++)
             {
                 if (mask != 0 && (mask & (1 << s)) == 0) continue;
-                G60Unit stacker = device.Stackers[s];
+                NoteUnit stacker = device.Stackers[s];
                 int move = count == 0 ? stacker.Notes.Count : Math.Min(count, stacker.Notes.Count);
                 for (int i = 0; i < move; i++)
                 {
@@ -386,62 +332,15 @@ namespace DLib
             g0[24] = Wire(stored[6]);
             g0[32] = Wire(stored.Sum());
             yield return Parameter("G0", g0);
-            yield return Parameter("G1", NotesPerDenomination(device, refused, new int[device.SupportedNotes.Count]));
+            yield return Parameter("G1", NotesPerDenomination(refused, new int[device.SupportedNotes.Count]));
             string[] names = { "G4", "G5", "G6", "G7", null, null, "G9" };
             for (int u = 0; u < 7; u++)
             {
                 if (names[u] == null) continue;
                 int[] counts = new int[device.SupportedNotes.Count];
                 for (int n = 0; n < counts.Length; n++)
-                    counts[n] = perNote != null ? perNote[u, n] : device.Units[u].Notes.Count(note => G60Device.SameNote(note, device.SupportedNotes[n]));
-                yield return Parameter(names[u], NotesPerDenomination(device, 0, counts));
-            }
-        }
-
-        /// <summary>GX: unrecognized notes, test notes, 7 reserved bytes, the number of denominations and a count for each</summary>
-        private static byte[] NotesPerDenomination(G60Device device, int unrecognized, int[] counts)
-        {
-            return BigEndian(2, unrecognized, 0).Concat(new byte[7]).Concat(new[] { (byte)counts.Length })
-                .Concat(BigEndian(2, counts.Select(c => (long)c).ToArray())).ToArray();
-        }
-
-        /// <summary>A ushort that, put on the wire as the driver puts numbers, goes big-endian</summary>
-        private static ushort Wire(int value)
-        {
-            return (ushort)(((value & 0xFF) << 8) | ((value >> 8) & 0xFF));
-        }
-    }
-
-    /// <summary>A stacker or the cash box of the G60: its notes (as denomination codes), mode and counters</summary>
-    public class G60Unit
-    {
-        public G60Unit(params byte[][] denominations)
-        {
-            Notes = new List<byte[]>();
-            Denominations = denominations.ToList();
-        }
-
-        public List<byte[]> Notes { get; private set; }
-
-        /// <summary>Denomination codes the unit takes (empty: any)</summary>
-        public List<byte[]> Denominations { get; set; }
-
-        /// <summary>CashUnitMode as the controller sends it (0 none, 1 cash in, 2 dispense, 3 recycle)</summary>
-        public byte Mode { get; set; }
-
-        public uint Fed { get; set; }
-
-        public uint Stored { get; set; }
-
-        internal int Capacity { get; set; }
-
-        /// <summary>0 empty, 1 low, 2 OK, 3 high, 4 full</summary>
-        internal byte CapacityStatus
-        {
-            get
-            {
-                int count = Notes.Count;
-                return (byte)(count == 0 ? 0 : count * 10 < Capacity ? 1 : count * 10 < Capacity * 9 ? 2 : count < Capacity ? 3 : 4);
+                    counts[n] = perNote != null ? perNote[u, n] : device.Units[u].Notes.Count(note => SameNote(note, device.SupportedNotes[n]));
+                yield return Parameter(names[u], NotesPerDenomination(0, counts));
             }
         }
     }
@@ -450,90 +349,44 @@ namespace DLib
     /// The G60 recycler's state. A note is its 4-byte code: two series bytes, the currency code, the denomination code
     /// (the codes of the controller's maps: EUR 1; 5 = 3, 10 = 4, 20 = 5, 50 = 6, 100 = 7, 200 = 8, 500 = 9).
     /// </summary>
-    public class G60Device
+    public class G60Device : DLevelDevice
     {
         public const int StackerCapacity = 100;
 
         public const int CashBoxCapacity = 1500;
 
         public G60Device()
+            : base("G60", 8)
         {
-            SupportedNotes = new byte[] { 3, 4, 5, 6, 7, 8, 9 }.Select(d => new byte[] { 0, 1, 1, d }).ToList();
-            AcceptedNotes = SupportedNotes.ToList();
-            Stackers = new[] { new G60Unit(SupportedNotes[1]), new G60Unit(SupportedNotes[2]), new G60Unit(SupportedNotes[3]), new G60Unit(SupportedNotes[0]) };
-            Cassettes = new[] { new G60Unit(SupportedNotes[4]) { Mode = 2, Capacity = StackerCapacity }, new G60Unit(SupportedNotes[5]) { Mode = 2, Capacity = StackerCapacity } };
-            CashBox = new G60Unit() { Mode = 1, Capacity = CashBoxCapacity };
-            foreach (G60Unit cassette in Cassettes)
+            Stackers = new[] { new NoteUnit(SupportedNotes[1]), new NoteUnit(SupportedNotes[2]), new NoteUnit(SupportedNotes[3]), new NoteUnit(SupportedNotes[0]) };
+            Cassettes = new[] { new NoteUnit(SupportedNotes[4]) { Mode = 2, Capacity = StackerCapacity }, new NoteUnit(SupportedNotes[5]) { Mode = 2, Capacity = StackerCapacity } };
+            CashBox = new NoteUnit() { Mode = 1, Capacity = CashBoxCapacity };
+            foreach (NoteUnit cassette in Cassettes)
                 for (int i = 0; i < 10; i++)
                     cassette.Notes.Add(cassette.Denominations[0]);
-            foreach (G60Unit stacker in Stackers)
+            foreach (NoteUnit stacker in Stackers)
             {
                 stacker.Mode = 3;
                 stacker.Capacity = StackerCapacity;
                 for (int i = 0; i < 20; i++)
                     stacker.Notes.Add(stacker.Denominations[0]);
             }
-            EntrySlot = new List<byte[]>();
-            ExitSlot = new List<byte[]>();
-            LastCashIn = new List<KeyValuePair<G60Unit, byte[]>>();
-            Log = new List<string>();
-            Uploads = new Dictionary<string, List<byte>>();
-            LastNotesIn = new List<byte[]>();
-            FirmwareDate = "260101";
             FirmwareVersion = "0100";
         }
 
-        public List<byte[]> SupportedNotes { get; private set; }
-
-        public List<byte[]> AcceptedNotes { get; set; }
-
-        public G60Unit[] Stackers { get; private set; }
+        public NoteUnit[] Stackers { get; private set; }
 
         /// <summary>The loading cassettes 1 and 2 (dispense only)</summary>
-        public G60Unit[] Cassettes { get; private set; }
+        public NoteUnit[] Cassettes { get; private set; }
 
-        public G60Unit CashBox { get; private set; }
+        public NoteUnit CashBox { get; private set; }
 
         /// <summary>Stackers 1-4, cassettes 1-2, then the cash box</summary>
-        public G60Unit[] Units
+        public NoteUnit[] Units
         {
             get { return Stackers.Concat(Cassettes).Concat(new[] { CashBox }).ToArray(); }
         }
 
-        public List<byte[]> EntrySlot { get; private set; }
-
-        public List<byte[]> ExitSlot { get; private set; }
-
         public bool ShutterOpen { get; set; }
-
-        public string FirmwareDate { get; set; }
-
-        public string FirmwareVersion { get; set; }
-
-        internal List<KeyValuePair<G60Unit, byte[]>> LastCashIn { get; private set; }
-
-        internal List<string> Log { get; private set; }
-
-        /// <summary>Firmware files being loaded (LD chunks by file name); LE installs one: its header's 8 bytes become the version</summary>
-        internal Dictionary<string, List<byte>> Uploads { get; private set; }
-
-        /// <summary>The notes the last cash in stored, in order (their signatures can be read)</summary>
-        internal List<byte[]> LastNotesIn { get; private set; }
-
-        /// <summary>Puts notes in the entry slot (currency and denomination codes)</summary>
-        public void InsertNotes(byte currencyCode, byte denominationCode, int count)
-        {
-            lock (this)
-            {
-                for (int i = 0; i < count; i++)
-                    EntrySlot.Add(new byte[] { 0, 1, currencyCode, denominationCode });
-            }
-        }
-
-        /// <summary>Same currency and denomination (the series bytes 0xFF 0xFF stand for any)</summary>
-        internal static bool SameNote(byte[] a, byte[] b)
-        {
-            return a[2] == b[2] && a[3] == b[3];
-        }
     }
 }

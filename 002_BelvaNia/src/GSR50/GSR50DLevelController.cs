@@ -318,10 +318,10 @@ namespace BelvaNia.Models.GSR50
 
         private void ExtractNotesFromGXParameters(DParameter param, ref List<NoteDenominationAmount> accepted)
         {
-            GX gx = Utilities.BytesToStructure<GX>(param.Elements[0].Bytes, 0);
+            GX gx = Utilities.BytesToStructure<GX>(param.ToBytes(), 0);
             if (gx.DenomCount > 0)
             {
-                ushort[] denomCount = Utilities.BytesToStructureArray<ushort>(param.Elements[0].Bytes, Marshal.SizeOf(typeof(GX)), gx.DenomCount);
+                ushort[] denomCount = Utilities.BytesToStructureArray<ushort>(param.ToBytes(), Marshal.SizeOf(typeof(GX)), gx.DenomCount);
                 for (int i = 0; i < denomCount.Length; i++)
                 {
                     if (denomCount[i] > 0) accepted.Add(new NoteDenominationAmount()
@@ -341,10 +341,10 @@ namespace BelvaNia.Models.GSR50
 
         private void ExtractRemainingNotes(DParameter param, ref List<NoteDenominationAmount> accepted)
         {
-            GL gl = Utilities.BytesToStructure<GL>(param.Elements[0].Bytes, 0);
+            GL gl = Utilities.BytesToStructure<GL>(param.ToBytes(), 0);
             if (gl.DenomCount > 0)
             {
-                ushort[] denomCount = Utilities.BytesToStructureArray<ushort>(param.Elements[0].Bytes, Marshal.SizeOf(typeof(GL)), gl.DenomCount);
+                ushort[] denomCount = Utilities.BytesToStructureArray<ushort>(param.ToBytes(), Marshal.SizeOf(typeof(GL)), gl.DenomCount);
                 for (int i = 0; i < denomCount.Length; i++)
                 {
                     if (denomCount[i] > 0) accepted.Add(new NoteDenominationAmount()

@@ -164,7 +164,7 @@ namespace BelvaNia.Models.GSR50
             #region F1
             if (parameters.ContainsKey("F1"))
             {
-                F1 f1 = Utilities.BytesToStructure<F1>((byte[])parameters["F1"].Elements[0].Value, 0);
+                F1 f1 = Utilities.BytesToStructure<F1>(parameters["F1"].ToBytes(), 0);
                 CASH_STATUS_FORMAT[] cashFormat = Utilities.BytesToStructureArray<CASH_STATUS_FORMAT>(f1.CashStatus, 0, 14);
                 for (int i = 0; i < 12; i++)
                 {
@@ -192,81 +192,81 @@ namespace BelvaNia.Models.GSR50
                     switch (temp.Position)
                     {
                         case CashUnitPosition.Stacker1F:
-                            temp.DispensedCount = sup.FeedCountDualRecycling1Front;
-                            temp.CashInCount = sup.StoreCountDualRecycling1Front;
-                            temp.RejectCount = sup.RejectCountDualRecycling1Front;
+                            temp.DispensedCount = Utilities.ReverseNumber(sup.FeedCountDualRecycling1Front);
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountDualRecycling1Front);
+                            temp.RejectCount = Utilities.ReverseNumber(sup.RejectCountDualRecycling1Front);
                             if (parameters.ContainsKey("G3"))
                                 RefreshStoredNotes(parameters["G3"], ref temp);
                             break;
                         case CashUnitPosition.Stacker1R:
-                            temp.DispensedCount = sup.FeedCountDualRecycling1Rear;
-                            temp.CashInCount = sup.StoreCountDualRecycling1Rear;
-                            temp.RejectCount = sup.RejectCountDualRecycling1Rear;
+                            temp.DispensedCount = Utilities.ReverseNumber(sup.FeedCountDualRecycling1Rear);
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountDualRecycling1Rear);
+                            temp.RejectCount = Utilities.ReverseNumber(sup.RejectCountDualRecycling1Rear);
                             if (parameters.ContainsKey("G4"))
                                 RefreshStoredNotes(parameters["G4"], ref temp);
                             break;
                         case CashUnitPosition.Stacker2F:
-                            temp.DispensedCount = sup.FeedCountDualRecycling2Front;
-                            temp.CashInCount = sup.StoreCountDualRecycling2Front;
-                            temp.RejectCount = sup.RejectCountDualRecycling2Front;
+                            temp.DispensedCount = Utilities.ReverseNumber(sup.FeedCountDualRecycling2Front);
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountDualRecycling2Front);
+                            temp.RejectCount = Utilities.ReverseNumber(sup.RejectCountDualRecycling2Front);
                             if (parameters.ContainsKey("G5"))
                                 RefreshStoredNotes(parameters["G5"], ref temp);
                             break;
                         case CashUnitPosition.Stacker2R:
-                            temp.DispensedCount = sup.FeedCountDualRecycling2Rear;
-                            temp.CashInCount = sup.StoreCountDualRecycling2Rear;
-                            temp.RejectCount = sup.RejectCountDualRecycling2Rear;
+                            temp.DispensedCount = Utilities.ReverseNumber(sup.FeedCountDualRecycling2Rear);
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountDualRecycling2Rear);
+                            temp.RejectCount = Utilities.ReverseNumber(sup.RejectCountDualRecycling2Rear);
                             if (parameters.ContainsKey("G6"))
                                 RefreshStoredNotes(parameters["G6"], ref temp);
                             break;
                         case CashUnitPosition.Stacker3F:
-                            temp.DispensedCount = sup.FeedCountDualRecycling3Front;
-                            temp.CashInCount = sup.StoreCountDualRecycling3Front;
-                            temp.RejectCount = sup.RejectCountDualRecycling3Front;
+                            temp.DispensedCount = Utilities.ReverseNumber(sup.FeedCountDualRecycling3Front);
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountDualRecycling3Front);
+                            temp.RejectCount = Utilities.ReverseNumber(sup.RejectCountDualRecycling3Front);
                             if (parameters.ContainsKey("G7"))
                                 RefreshStoredNotes(parameters["G7"], ref temp);
                             break;
                         case CashUnitPosition.Stacker3R:
-                            temp.DispensedCount = sup.FeedCountDualRecycling3Rear;
-                            temp.CashInCount = sup.StoreCountDualRecycling3Rear;
-                            temp.RejectCount = sup.RejectCountDualRecycling3Rear;
+                            temp.DispensedCount = Utilities.ReverseNumber(sup.FeedCountDualRecycling3Rear);
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountDualRecycling3Rear);
+                            temp.RejectCount = Utilities.ReverseNumber(sup.RejectCountDualRecycling3Rear);
                             if (parameters.ContainsKey("G8"))
                                 RefreshStoredNotes(parameters["G8"], ref temp);
                             break;
                         case CashUnitPosition.Cassette1:
-                            temp.DispensedCount = sup.FeedCountLoadingCassette1;
-                            temp.RejectCount = sup.RejectCountLoadingCassette1;
+                            temp.DispensedCount = Utilities.ReverseNumber(sup.FeedCountLoadingCassette1);
+                            temp.RejectCount = Utilities.ReverseNumber(sup.RejectCountLoadingCassette1);
                             break;
                         case CashUnitPosition.Cassette2:
-                            temp.DispensedCount = sup.FeedCountLoadingCassette2;
-                            temp.RejectCount = sup.RejectCountLoadingCassette2;
+                            temp.DispensedCount = Utilities.ReverseNumber(sup.FeedCountLoadingCassette2);
+                            temp.RejectCount = Utilities.ReverseNumber(sup.RejectCountLoadingCassette2);
                             break;
                         case CashUnitPosition.Cassette3:
-                            temp.DispensedCount = sup.FeedCountLoadingCassette3;
-                            temp.RejectCount = sup.RejectCountLoadingCassette3;
+                            temp.DispensedCount = Utilities.ReverseNumber(sup.FeedCountLoadingCassette3);
+                            temp.RejectCount = Utilities.ReverseNumber(sup.RejectCountLoadingCassette3);
                             break;
                         case CashUnitPosition.CashBox1:
-                            temp.CashInCount = sup.StoreCountCashBox1;
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountCashBox1);
                             if (parameters.ContainsKey("G9"))
                                 RefreshStoredNotes(parameters["G9"], ref temp);
                             break;
                         case CashUnitPosition.CashBox2:
-                            temp.CashInCount = sup.StoreCountCashBox2;
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountCashBox2);
                             if (parameters.ContainsKey("GA"))
                                 RefreshStoredNotes(parameters["GA"], ref temp);
                             break;
                         case CashUnitPosition.CashBox3:
-                            temp.CashInCount = sup.StoreCountCashBox3;
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountCashBox3);
                             if (parameters.ContainsKey("GD"))
                                 RefreshStoredNotes(parameters["GD"], ref temp);
                             break;
                         case CashUnitPosition.ExceptBox1:
-                            temp.CashInCount = sup.StoreCountExceptionBox1;
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountExceptionBox1);
                             if (parameters.ContainsKey("GB"))
                                 RefreshStoredNotes(parameters["GB"], ref temp);
                             break;
                         case CashUnitPosition.ExceptBox2:
-                            temp.CashInCount = sup.StoreCountExceptionBox2;
+                            temp.CashInCount = Utilities.ReverseNumber(sup.StoreCountExceptionBox2);
                             if (parameters.ContainsKey("GC"))
                                 RefreshStoredNotes(parameters["GC"], ref temp);
                             break;
@@ -349,7 +349,7 @@ namespace BelvaNia.Models.GSR50
             GX gx = Utilities.BytesToStructure<GX>(bytes, 0);
             if (gx.DenomCount > 0)
                 notesToBeAdded = Utilities.BytesToStructureArray<ushort>(bytes, 12, gx.DenomCount).ToList();
-            uint unrecognized = gx.UnrecognizedNotes;
+            uint unrecognized = Utilities.ReverseNumber(gx.UnrecognizedNotes);
             if (unrecognized > 0)
             {
                 newNotes.Add(new NoteIDCount() { NoteID = 0, Count = unrecognized });
@@ -359,7 +359,7 @@ namespace BelvaNia.Models.GSR50
                 if (notesToBeAdded.Count < i + 1)
                     break;
                 else if (notesToBeAdded[i] > 0)
-                    newNotes.Add(new NoteIDCount() { NoteID = availableNotes[i].NoteID, Count = notesToBeAdded[i] });
+                    newNotes.Add(new NoteIDCount() { NoteID = availableNotes[i].NoteID, Count = Utilities.ReverseNumber(notesToBeAdded[i]) });
             }
             cu.Notes = newNotes.ToArray();
         }

@@ -316,7 +316,7 @@ namespace BelvaNia.Models.GSR50
 
                             #region Estado "Near Full/Near Empty"
                             case KnownCommands.ST:
-                                if ((executingCommand & CommandType.GetState) > 0 || (executingCommand & CommandType.GetState) > 0)
+                                if ((executingCommand & CommandType.GetState) > 0 || (executingCommand & CommandType.GetIOPort) > 0)
                                 {
                                     ExtractDeviceState(e.Response, e.Error, kcReceived, ref deviceState);
 
@@ -324,7 +324,7 @@ namespace BelvaNia.Models.GSR50
                                     DeviceState newDeviceState = (DeviceState)deviceState.Clone();
                                     newDeviceState.SupportedCurrencies = newDeviceState.SupportedCurrencies.Except(newDeviceState.SupportedCurrencies.Where(c => c.Type == CurrencyType.Dump)).ToArray();
 
-                                    CommandType ctAll = ((executingCommand & CommandType.GetState) > 0 ? CommandType.GetState : CommandType.GetState);
+                                    CommandType ctAll = ((executingCommand & CommandType.GetState) > 0 ? CommandType.GetState : CommandType.GetIOPort);
                                     if ((executingCommand & CommandType.GetState) > 0)
                                     {
                                         cee = new CommandExecutedEventArgs(ctAll, newDeviceState, (uint)usErrorCode, (syncFlags.ContainsKey(ctAll) ? syncFlags[ctAll] : false));
@@ -1017,7 +1017,7 @@ namespace BelvaNia.Models.GSR50
 
                             #region RS: Event/Log related
                             case KnownCommands.RS:
-                                CommandType ctEvent = ((executingCommand & CommandType.ExtractDeviceLog) > 0 ? CommandType.ExtractDeviceLog : CommandType.ExtractDeviceLog);
+                                CommandType ctEvent = ((executingCommand & CommandType.ExerciseMotor) > 0 ? CommandType.ExerciseMotor : CommandType.ExerciseSolenoid);
                                 cee = new CommandExecutedEventArgs(ctEvent, (uint)usErrorCode, (syncFlags.ContainsKey(ctEvent) ? syncFlags[ctEvent] : false));
                                 finishedEvents.TryGetValue(ctEvent, out eventFinished);
                                 blTransactionFinish = true;
@@ -1318,7 +1318,7 @@ namespace BelvaNia.Models.GSR50
                                     }
                                     break;
                                 case KnownCommands.RS:
-                                    CommandType ctEvent = ((executingCommand & CommandType.ExtractDeviceLog) > 0 ? CommandType.ExtractDeviceLog : CommandType.ExtractDeviceLog);
+                                    CommandType ctEvent = ((executingCommand & CommandType.ExerciseMotor) > 0 ? CommandType.ExerciseMotor : CommandType.ExerciseSolenoid);
                                     cee = new CommandExecutedEventArgs(ctEvent, (uint)usErrorCode, (syncFlags.ContainsKey(ctEvent) ? syncFlags[ctEvent] : false));
                                     finishedEvents.TryGetValue(ctEvent, out eventFinished);
                                     blTransactionFinish = true;

@@ -199,9 +199,9 @@ namespace BelvaNia.Models.GSR50
                             if (e.Progress.TryGetValue("O0", out paramO0))
                             {
                                 eventLogReceived.Reset();
-                                if (logInfo != null && paramO0.Elements[0].Value != null)
+                                if (logInfo != null && paramO0.Elements[1].Value != null)
                                 {
-                                    byte[] bytes = (byte[])paramO0.Elements[0].Value;
+                                    byte[] bytes = (byte[])paramO0.Elements[1].Value;
                                     if (logInfo.Count == 0 && bytes.Length > 4)
                                         logInfo.Add(bytes.Skip(4).ToArray());
                                     else if (logInfo.Count != 0)

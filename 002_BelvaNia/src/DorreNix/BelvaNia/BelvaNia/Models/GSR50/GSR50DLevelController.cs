@@ -102,7 +102,7 @@ namespace BelvaNia.Models.GSR50
                         break;
 
                     case CommandType.GetNoteSignature:
-                        GetNoteSignature((NoteCategory)cmdArgs[0], (ushort)cmdArgs[1], blAsync);
+                        retVal = GetNoteSignature((NoteCategory)cmdArgs[0], (ushort)cmdArgs[1], blAsync);
                         break;
 
                     case CommandType.CancelLastCommand:
