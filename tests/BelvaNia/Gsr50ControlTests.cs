@@ -18,16 +18,10 @@ namespace Kiosk.Tests.BelvaNia
 
         static Gsr50ControlTests()
         {
-            // the maker's maintenance database is not in the first commit: the GSR50's (unit 6) exit slot sensor TOUT2 is bit 10 of its I/O port
+            // the GSR50's (unit 6) exit slot sensor TOUT2 is bit 10 of its I/O port
             SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(typeof(Control).Assembly.Location), "PELVEREXMaintenance.db"));
             db.Open();
-            foreach (string sql in new[] {
-                "CREATE TABLE IF NOT EXISTS DatabaseVersion (VersionNumber TEXT)",
-                "INSERT INTO DatabaseVersion SELECT '2.0.7.1' WHERE NOT EXISTS (SELECT 1 FROM DatabaseVersion)",
-                "CREATE TABLE IF NOT EXISTS ErrorCategories (UnitID INTEGER, Code TEXT, Description TEXT)",
-                "CREATE TABLE IF NOT EXISTS PartsMap (UnitID INTEGER, Code TEXT, Kind TEXT, Position INTEGER)",
-                "INSERT INTO PartsMap SELECT 6, 'TOUT2', 'State', 10 WHERE NOT EXISTS (SELECT 1 FROM PartsMap WHERE UnitID = 6 AND Code = 'TOUT2')" })
-                new SQLiteCommand(sql, db).ExecuteReader().Close();
+            new SQLiteCommand("INSERT INTO PartsMap SELECT 6, 'TOUT2', 'State', 10 WHERE NOT EXISTS (SELECT 1 FROM PartsMap WHERE UnitID = 6 AND Code = 'TOUT2')", db).ExecuteReader().Close();
             db.Close();
         }
 
