@@ -31,9 +31,24 @@ namespace DLib
             get { return 32; }
         }
 
+        /// <summary>The A5 element where SG asks for a note by its number (the G60's 43)</summary>
+        protected virtual uint SignatureNoteElement
+        {
+            get { return 43; }
+        }
+
+        /// <summary>How many elements each request parameter of this model has, where it differs from the G60's (null: as the G60)</summary>
+        protected virtual Dictionary<string, int> RequestElementCounts
+        {
+            get { return null; }
+        }
+
         public DCommand CreateCommand(string name, bool isIgnorable = false)
         {
-            return new DCommand(name, isIgnorable);
+            DCommand command = new DCommand(name, isIgnorable);
+            if (RequestElementCounts != null)
+                command.requestParams.ElementCounts = RequestElementCounts;
+            return command;
         }
 
         public DParameter CreateParameter(string name, byte[] data = null)
@@ -74,7 +89,7 @@ namespace DLib
                 return;
             }
 
-            Arrive(command);
+            Sent(command);
             new Thread(() =>
             {
                 Dictionary<string, DParameter> reply;
@@ -86,8 +101,8 @@ namespace DLib
             }) { IsBackground = true }.Start();
         }
 
-        /// <summary>What the model does with a command as soon as it arrives, while the command before it may still run</summary>
-        protected virtual void Arrive(DCommand command)
+        /// <summary>A command has come, before it is run in its turn (the model may let it stop the one running)</summary>
+        protected virtual void Sent(DCommand command)
         {
         }
 
@@ -201,52 +216,45 @@ namespace DLib
         }
 
         /// <summary>
-        /// Runs what every model does alike, after logging the command: LD/LE load a firmware program (LD chunks by file name in H0;
-        /// LE installs one: its header's 8 bytes become the version), LG reports the log (O0: 8 header bytes, then the lines),
-        /// SO/SC move the shutter, SG gives a note's signature (its number in A5 element noteNumber). False: the model's own command
+        /// What every model does alike with its device: SG gives the signature of a note of the last cash in, LD/LE load and
+        /// install a firmware program (its header's 8 bytes become the version), LG reports the log
         /// </summary>
-        protected bool RunCommon(DLevelDevice device, DCommand command, uint noteNumber, ref ushort errorCode)
+        protected void RunCommon(DLevelDevice device, DCommand command, ref ushort errorCode)
         {
-            device.Log.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, command.Name));
             switch (command.Name)
             {
-                case "SO":
-                case "SC":
-                    device.ShutterOpen = command.Name == "SO";
-                    return true;
                 case "SG":
-                    Signature(device, command, noteNumber, ref errorCode);
-                    return true;
+                    Signature(device, command, ref errorCode);
+                    break;
                 case "LD":
                     DParameter chunk = command.requestParams["H0"];
                     string file = ((string)chunk.Elements[2].Value).Trim();
                     if (!device.Uploads.ContainsKey(file))
                         device.Uploads[file] = new List<byte>();
                     device.Uploads[file].AddRange((byte[])chunk.Elements[3].Value);
-                    return true;
+                    break;
                 case "LE":
                     string loaded = ((string)command.requestParams["H0"].Elements[2].Value).Trim();
                     List<byte> program;
                     if (device.Uploads.TryGetValue(loaded, out program) && program.Count >= 8)
-                        device.FirmwareVersion = Encoding.ASCII.GetString(program.Take(8).ToArray());
+                        device.Install(loaded, Encoding.ASCII.GetString(program.Take(8).ToArray()));
                     device.Uploads.Remove(loaded);
-                    return true;
+                    break;
                 case "LG":
                     byte[] log = Encoding.ASCII.GetBytes(string.Join("\r\n", device.Log));
-                    Report(command.Name, Parameter("O0", new byte[8].Concat(log).ToArray()));
-                    return true;
+                    Report(command.Name, Parameter("O0", new byte[device.LogHeaderSize].Concat(log).ToArray()));
+                    break;
             }
-            return false;
         }
 
         /// <summary>
-        /// SG: the signature of a note of the last cash in (its number, from 1, in A5 element noteNumber), as progress reports: T0 the
-        /// note's code and direction, T1 its signature data (length, check, 948 bytes whose 696-699 give the image's width and
+        /// SG: the signature of a note of the last cash in (A5 SignatureNoteElement: its number, from 1), as progress reports: T0 the note's
+        /// code and direction, T1 its signature data (length, check, 948 bytes whose 696-699 give the image's width and
         /// height, the serial number, reserved bytes, then the image)
         /// </summary>
-        private void Signature(DLevelDevice device, DCommand command, uint noteNumber, ref ushort errorCode)
+        private void Signature(DLevelDevice device, DCommand command, ref ushort errorCode)
         {
-            object number = command.requestParams["A5"].Elements[noteNumber].Value;
+            object number = command.requestParams["A5"].Elements[SignatureNoteElement].Value;
             int index = Math.Max(1, number == null ? 0 : Convert.ToInt32(number)) - 1;
             if (index >= device.LastNotesIn.Count)
             {
@@ -266,6 +274,18 @@ namespace DLib
             Report(command.Name, Parameter("T1", data));
         }
 
+        /// <summary>BX: category, reserved, mode, number of denominations, 128 denomination codes</summary>
+        protected static byte[] DenominationSet(byte category, byte mode, List<byte[]> notes)
+        {
+            byte[] bx = new byte[4 + 128 * 4];
+            bx[0] = category;
+            bx[2] = mode;
+            bx[3] = (byte)notes.Count;
+            for (int i = 0; i < notes.Count && i < 128; i++)
+                Buffer.BlockCopy(notes[i], 0, bx, 4 + i * 4, 4);
+            return bx;
+        }
+
         /// <summary>GX: unrecognized notes, test notes, 7 reserved bytes, the number of denominations and a count for each</summary>
         protected static byte[] NotesPerDenomination(int unrecognized, int[] counts)
         {
@@ -277,6 +297,12 @@ namespace DLib
         protected static ushort Wire(int value)
         {
             return (ushort)(((value & 0xFF) << 8) | ((value >> 8) & 0xFF));
+        }
+
+        /// <summary>Same currency and denomination (the series bytes 0xFF 0xFF stand for any)</summary>
+        protected static bool SameNote(byte[] a, byte[] b)
+        {
+            return a[2] == b[2] && a[3] == b[3];
         }
 
         private void Answer(DCommand command, Dictionary<string, DParameter> reply)
@@ -297,25 +323,60 @@ namespace DLib
         }
     }
 
-    /// <summary>
-    /// What a D-Level recycler of any model holds: the notes its validator knows and accepts, the entry and exit slots, the
-    /// shutter, its firmware and command log. A note is its 4-byte code: two series bytes, the currency code, the denomination
-    /// code (the codes of the controllers' maps: EUR 1; 5 = 3, 10 = 4, 20 = 5, 50 = 6, 100 = 7, 200 = 8, 500 = 9).
-    /// </summary>
-    public class DLevelDevice
+    /// <summary>A unit of a D-Level device holding notes (as denomination codes): its mode and counters</summary>
+    public class NoteUnit
     {
-        public DLevelDevice(string model)
+        public NoteUnit(params byte[][] denominations)
+        {
+            Notes = new List<byte[]>();
+            Denominations = denominations.ToList();
+        }
+
+        public List<byte[]> Notes { get; private set; }
+
+        /// <summary>Denomination codes the unit takes (empty: any)</summary>
+        public List<byte[]> Denominations { get; set; }
+
+        /// <summary>CashUnitMode as the controller sends it (0 none, 1 cash in, 2 dispense, 3 recycle)</summary>
+        public byte Mode { get; set; }
+
+        public uint Fed { get; set; }
+
+        public uint Stored { get; set; }
+
+        internal int Capacity { get; set; }
+
+        /// <summary>0 empty, 1 low, 2 OK, 3 high, 4 full</summary>
+        internal byte CapacityStatus
+        {
+            get
+            {
+                int count = Notes.Count;
+                return (byte)(count == 0 ? 0 : count * 10 < Capacity ? 1 : count * 10 < Capacity * 9 ? 2 : count < Capacity ? 3 : 4);
+            }
+        }
+    }
+
+    /// <summary>
+    /// What every D-Level device played here has: the notes its validator knows (EUR 5-500: codes 0, 1, 1, 3-9) and
+    /// accepts, the entry and exit slots, the notes of the last cash in, a command log, its firmware and the files being
+    /// loaded (LD chunks by file name; LE installs one)
+    /// </summary>
+    public abstract class DLevelDevice
+    {
+        protected DLevelDevice(string model, int logHeaderSize)
         {
             Model = model;
+            LogHeaderSize = logHeaderSize;
             SupportedNotes = new byte[] { 3, 4, 5, 6, 7, 8, 9 }.Select(d => new byte[] { 0, 1, 1, d }).ToList();
             AcceptedNotes = SupportedNotes.ToList();
             EntrySlot = new List<byte[]>();
             ExitSlot = new List<byte[]>();
+            LastCashIn = new List<KeyValuePair<NoteUnit, byte[]>>();
             Log = new List<string>();
             Uploads = new Dictionary<string, List<byte>>();
             LastNotesIn = new List<byte[]>();
             FirmwareDate = "260101";
-            FirmwareVersion = "0100";
         }
 
         public string Model { get; private set; }
@@ -328,35 +389,36 @@ namespace DLib
 
         public List<byte[]> ExitSlot { get; private set; }
 
-        public bool ShutterOpen { get; set; }
-
         public string FirmwareDate { get; set; }
 
         public string FirmwareVersion { get; set; }
 
+        /// <summary>Bytes before the log in the O0 parameter that LG reports</summary>
+        internal int LogHeaderSize { get; private set; }
+
+        internal List<KeyValuePair<NoteUnit, byte[]>> LastCashIn { get; private set; }
+
         internal List<string> Log { get; private set; }
 
-        /// <summary>Firmware files being loaded (LD chunks by file name); LE installs one: its header's 8 bytes become the version</summary>
         internal Dictionary<string, List<byte>> Uploads { get; private set; }
 
         /// <summary>The notes the last cash in stored, in order (their signatures can be read)</summary>
         internal List<byte[]> LastNotesIn { get; private set; }
 
-        /// <summary>Puts notes in the entry slot (currency and denomination codes); a cash in waiting for notes takes them</summary>
+        /// <summary>Installs a loaded firmware file: its version becomes the device's</summary>
+        internal virtual void Install(string file, string version)
+        {
+            FirmwareVersion = version;
+        }
+
+        /// <summary>Puts notes in the entry slot (currency and denomination codes)</summary>
         public void InsertNotes(byte currencyCode, byte denominationCode, int count)
         {
             lock (this)
             {
                 for (int i = 0; i < count; i++)
                     EntrySlot.Add(new byte[] { 0, 1, currencyCode, denominationCode });
-                Monitor.PulseAll(this);
             }
-        }
-
-        /// <summary>Same currency and denomination (the series bytes 0xFF 0xFF stand for any)</summary>
-        internal static bool SameNote(byte[] a, byte[] b)
-        {
-            return a[2] == b[2] && a[3] == b[3];
         }
     }
 }

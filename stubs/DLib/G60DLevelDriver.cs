@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 
 namespace DLib
 {
@@ -45,9 +46,8 @@ namespace DLib
             G60Device device = Device;
             lock (device)
             {
+                device.Log.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, command.Name));
                 List<DParameter> reply = new List<DParameter>();
-                if (RunCommon(device, command, 43, ref errorCode))
-                    return reply;
                 switch (command.Name)
                 {
                     case "ID":
@@ -86,7 +86,7 @@ namespace DLib
                         device.LastCashIn.Clear();
                         break;
                     case "BK":
-                        foreach (KeyValuePair<G60Unit, byte[]> note in device.LastCashIn)
+                        foreach (KeyValuePair<NoteUnit, byte[]> note in device.LastCashIn)
                         {
                             note.Key.Notes.Remove(note.Value);
                             note.Key.Stored--;
@@ -96,6 +96,18 @@ namespace DLib
                         break;
                     case "W1":
                         reply.AddRange(Withdraw(device, command.requestParams["A5"]));
+                        break;
+                    case "SO":
+                        device.ShutterOpen = true;
+                        break;
+                    case "SC":
+                        device.ShutterOpen = false;
+                        break;
+                    case "SG":
+                    case "LD":
+                    case "LE":
+                    case "LG":
+                        RunCommon(device, command, ref errorCode);
                         break;
                 }
                 return reply;
@@ -156,18 +168,6 @@ namespace DLib
                 Report(command.Name, units.ToArray());
         }
 
-        /// <summary>BX: category, reserved, mode, number of denominations, 128 denomination codes</summary>
-        private static byte[] DenominationSet(byte category, byte mode, List<byte[]> notes)
-        {
-            byte[] bx = new byte[4 + 128 * 4];
-            bx[0] = category;
-            bx[2] = mode;
-            bx[3] = (byte)notes.Count;
-            for (int i = 0; i < notes.Count && i < 128; i++)
-                Buffer.BlockCopy(notes[i], 0, bx, 4 + i * 4, 4);
-            return bx;
-        }
-
         /// <summary>A6 (in JK): 16 unit flags, then the counts (17-20 stackers, 21-22 cassettes, 25 cash box)</summary>
         private static byte[] Counts(G60Device device)
         {
@@ -201,7 +201,7 @@ namespace DLib
             {
                 uint flag = i < 6 ? i + 1 : 9;
                 if (RequestNumber(a6, flag) != 1) continue;
-                G60Unit unit = device.Units[i];
+                NoteUnit unit = device.Units[i];
                 int count = RequestNumber(a6, flag + 16);
                 while (unit.Notes.Count > count)
                     unit.Notes.RemoveAt(unit.Notes.Count - 1);
@@ -225,7 +225,7 @@ namespace DLib
                 for (int s = 0; s < 6 && count > 0; s++)
                 {
                     int index;
-                    while (count > 0 && (index = remaining[s].FindIndex(n => G60Device.SameNote(n, wanted))) >= 0)
+                    while (count > 0 && (index = remaining[s].FindIndex(n => SameNote(n, wanted))) >= 0)
                     {
                         picked.Add(remaining[s][index]);
                         remaining[s].RemoveAt(index);
@@ -267,9 +267,9 @@ namespace DLib
             device.LastCashIn.Clear();
             foreach (byte[] note in device.EntrySlot)
             {
-                int known = device.SupportedNotes.FindIndex(n => G60Device.SameNote(n, note));
-                G60Unit unit = known < 0 || !accepted.Any(a => G60Device.SameNote(a, note)) ? null
-                    : device.Stackers.FirstOrDefault(s => s.Mode != 2 && s.Notes.Count < G60Device.StackerCapacity && s.Denominations.Any(d => G60Device.SameNote(d, note)))
+                int known = device.SupportedNotes.FindIndex(n => SameNote(n, note));
+                NoteUnit unit = known < 0 || !accepted.Any(a => SameNote(a, note)) ? null
+                    : device.Stackers.FirstOrDefault(s => s.Mode != 2 && s.Notes.Count < G60Device.StackerCapacity && s.Denominations.Any(d => SameNote(d, note)))
                       ?? (device.CashBox.Notes.Count < G60Device.CashBoxCapacity ? device.CashBox : null);
                 if (unit == null)
                 {
@@ -282,7 +282,7 @@ namespace DLib
                 unit.Stored++;
                 stored[u]++;
                 perNote[u, known]++;
-                device.LastCashIn.Add(new KeyValuePair<G60Unit, byte[]>(unit, note));
+                device.LastCashIn.Add(new KeyValuePair<NoteUnit, byte[]>(unit, note));
             }
             device.LastNotesIn.Clear();
             device.LastNotesIn.AddRange(device.LastCashIn.Select(n => n.Value));
@@ -299,7 +299,7 @@ namespace DLib
             for (int s = 0; s < 4; s++)
             {
                 if (mask != 0 && (mask & (1 << s)) == 0) continue;
-                G60Unit stacker = device.Stackers[s];
+                NoteUnit stacker = device.Stackers[s];
                 int move = count == 0 ? stacker.Notes.Count : Math.Min(count, stacker.Notes.Count);
                 for (int i = 0; i < move; i++)
                 {
@@ -339,47 +339,16 @@ namespace DLib
                 if (names[u] == null) continue;
                 int[] counts = new int[device.SupportedNotes.Count];
                 for (int n = 0; n < counts.Length; n++)
-                    counts[n] = perNote != null ? perNote[u, n] : device.Units[u].Notes.Count(note => G60Device.SameNote(note, device.SupportedNotes[n]));
+                    counts[n] = perNote != null ? perNote[u, n] : device.Units[u].Notes.Count(note => SameNote(note, device.SupportedNotes[n]));
                 yield return Parameter(names[u], NotesPerDenomination(0, counts));
             }
         }
     }
 
-    /// <summary>A stacker or the cash box of the G60: its notes (as denomination codes), mode and counters</summary>
-    public class G60Unit
-    {
-        public G60Unit(params byte[][] denominations)
-        {
-            Notes = new List<byte[]>();
-            Denominations = denominations.ToList();
-        }
-
-        public List<byte[]> Notes { get; private set; }
-
-        /// <summary>Denomination codes the unit takes (empty: any)</summary>
-        public List<byte[]> Denominations { get; set; }
-
-        /// <summary>CashUnitMode as the controller sends it (0 none, 1 cash in, 2 dispense, 3 recycle)</summary>
-        public byte Mode { get; set; }
-
-        public uint Fed { get; set; }
-
-        public uint Stored { get; set; }
-
-        internal int Capacity { get; set; }
-
-        /// <summary>0 empty, 1 low, 2 OK, 3 high, 4 full</summary>
-        internal byte CapacityStatus
-        {
-            get
-            {
-                int count = Notes.Count;
-                return (byte)(count == 0 ? 0 : count * 10 < Capacity ? 1 : count * 10 < Capacity * 9 ? 2 : count < Capacity ? 3 : 4);
-            }
-        }
-    }
-
-    /// <summary>The G60 recycler's state: four stackers, two loading cassettes and a cash box (DLevelDevice: notes, slots, shutter, firmware, log)</summary>
+    /// <summary>
+    /// The G60 recycler's state. A note is its 4-byte code: two series bytes, the currency code, the denomination code
+    /// (the codes of the controller's maps: EUR 1; 5 = 3, 10 = 4, 20 = 5, 50 = 6, 100 = 7, 200 = 8, 500 = 9).
+    /// </summary>
     public class G60Device : DLevelDevice
     {
         public const int StackerCapacity = 100;
@@ -387,37 +356,37 @@ namespace DLib
         public const int CashBoxCapacity = 1500;
 
         public G60Device()
-            : base("G60")
+            : base("G60", 8)
         {
-            Stackers = new[] { new G60Unit(SupportedNotes[1]), new G60Unit(SupportedNotes[2]), new G60Unit(SupportedNotes[3]), new G60Unit(SupportedNotes[0]) };
-            Cassettes = new[] { new G60Unit(SupportedNotes[4]) { Mode = 2, Capacity = StackerCapacity }, new G60Unit(SupportedNotes[5]) { Mode = 2, Capacity = StackerCapacity } };
-            CashBox = new G60Unit() { Mode = 1, Capacity = CashBoxCapacity };
-            foreach (G60Unit cassette in Cassettes)
+            Stackers = new[] { new NoteUnit(SupportedNotes[1]), new NoteUnit(SupportedNotes[2]), new NoteUnit(SupportedNotes[3]), new NoteUnit(SupportedNotes[0]) };
+            Cassettes = new[] { new NoteUnit(SupportedNotes[4]) { Mode = 2, Capacity = StackerCapacity }, new NoteUnit(SupportedNotes[5]) { Mode = 2, Capacity = StackerCapacity } };
+            CashBox = new NoteUnit() { Mode = 1, Capacity = CashBoxCapacity };
+            foreach (NoteUnit cassette in Cassettes)
                 for (int i = 0; i < 10; i++)
                     cassette.Notes.Add(cassette.Denominations[0]);
-            foreach (G60Unit stacker in Stackers)
+            foreach (NoteUnit stacker in Stackers)
             {
                 stacker.Mode = 3;
                 stacker.Capacity = StackerCapacity;
                 for (int i = 0; i < 20; i++)
                     stacker.Notes.Add(stacker.Denominations[0]);
             }
-            LastCashIn = new List<KeyValuePair<G60Unit, byte[]>>();
+            FirmwareVersion = "0100";
         }
 
-        public G60Unit[] Stackers { get; private set; }
+        public NoteUnit[] Stackers { get; private set; }
 
         /// <summary>The loading cassettes 1 and 2 (dispense only)</summary>
-        public G60Unit[] Cassettes { get; private set; }
+        public NoteUnit[] Cassettes { get; private set; }
 
-        public G60Unit CashBox { get; private set; }
+        public NoteUnit CashBox { get; private set; }
 
         /// <summary>Stackers 1-4, cassettes 1-2, then the cash box</summary>
-        public G60Unit[] Units
+        public NoteUnit[] Units
         {
             get { return Stackers.Concat(Cassettes).Concat(new[] { CashBox }).ToArray(); }
         }
 
-        internal List<KeyValuePair<G60Unit, byte[]>> LastCashIn { get; private set; }
+        public bool ShutterOpen { get; set; }
     }
 }

@@ -49,8 +49,14 @@ namespace DLib
             }
         }
 
+        /// <summary>SG asks for a note by its number in A5 47</summary>
+        protected override uint SignatureNoteElement
+        {
+            get { return 47; }
+        }
+
         /// <summary>HT halts at once the command the device is running (a cash in waiting for notes)</summary>
-        protected override void Arrive(DCommand command)
+        protected override void Sent(DCommand command)
         {
             if (command.Name != "HT") return;
             lock (Device)
@@ -65,9 +71,8 @@ namespace DLib
             G960Device device = Device;
             lock (device)
             {
+                device.Log.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, command.Name));
                 List<DParameter> reply = new List<DParameter>();
-                if (RunCommon(device, command, 47, ref errorCode))
-                    return reply;
                 switch (command.Name)
                 {
                     case "ID":
@@ -103,13 +108,13 @@ namespace DLib
                         device.LastCashIn.Clear();
                         break;
                     case "BK":
-                        foreach (KeyValuePair<G960Unit, byte[]> note in device.LastCashIn)
+                        foreach (KeyValuePair<NoteUnit, byte[]> note in device.LastCashIn)
                         {
                             note.Key.Notes.Remove(note.Value);
                             note.Key.Stored--;
                             device.ExitSlot.Add(note.Value);
                         }
-                        reply.Add(Parameter("G1", NotesPerDenomination(0, device.AcceptedNotes.Select(a => device.LastCashIn.Count(n => DLevelDevice.SameNote(n.Value, a))).ToArray())));
+                        reply.Add(Parameter("G1", NotesPerDenomination(0, device.AcceptedNotes.Select(a => device.LastCashIn.Count(n => SameNote(n.Value, a))).ToArray())));
                         device.LastCashIn.Clear();
                         break;
                     case "TC":
@@ -124,10 +129,20 @@ namespace DLib
                         reply.Add(Counters(new int[13], new int[13], 0));
                         string[] names = { "G1", "G2", "G3", "G4", "G5", "G6", "G7", "G8", "G9", "GA", "GB", "GC", "GL" };
                         for (int u = 0; u < names.Length; u++)
-                            reply.Add(Parameter(names[u], NotesPerDenomination(0, device.AcceptedNotes.Select(a => device.Units[u].Notes.Count(n => DLevelDevice.SameNote(n, a))).ToArray())));
+                            reply.Add(Parameter(names[u], NotesPerDenomination(0, device.AcceptedNotes.Select(a => device.Units[u].Notes.Count(n => SameNote(n, a))).ToArray())));
                         break;
                     case "HT":
                         device.Halted = false;
+                        break;
+                    case "SO":
+                    case "SC":
+                        device.ShutterOpen = command.Name == "SO";
+                        break;
+                    case "SG":
+                    case "LD":
+                    case "LE":
+                    case "LG":
+                        RunCommon(device, command, ref errorCode);
                         break;
                 }
                 return reply;
@@ -258,7 +273,7 @@ namespace DLib
                 device.ExitSlot.Add(note.Value);
                 Report(command.Name, Transport(note.Key, 11, 0, note.Value));
             }
-            return new[] { Counters(fed, new int[13], 0), Parameter("G1", NotesPerDenomination(0, device.AcceptedNotes.Select(a => picked.Count(p => DLevelDevice.SameNote(p.Value, a))).ToArray())) };
+            return new[] { Counters(fed, new int[13], 0), Parameter("G1", NotesPerDenomination(0, device.AcceptedNotes.Select(a => picked.Count(p => SameNote(p.Value, a))).ToArray())) };
         }
 
         /// <summary>
@@ -288,9 +303,9 @@ namespace DLib
             device.LastCashIn.Clear();
             foreach (byte[] note in device.EntrySlot)
             {
-                int u = !accepted.Any(a => DLevelDevice.SameNote(a, note)) || !device.SupportedNotes.Any(s => DLevelDevice.SameNote(s, note)) ? -1
+                int u = !accepted.Any(a => SameNote(a, note)) || !device.SupportedNotes.Any(s => SameNote(s, note)) ? -1
                     : order.Where(o => device.Units[o].Set && device.Units[o].Notes.Count < device.Units[o].Capacity
-                        && (o == 12 || device.Units[o].Denominations.Any(d => DLevelDevice.SameNote(d, note)))).DefaultIfEmpty(-1).First();
+                        && (o == 12 || device.Units[o].Denominations.Any(d => SameNote(d, note)))).DefaultIfEmpty(-1).First();
                 if (u < 0)
                 {
                     device.ExitSlot.Add(note);
@@ -302,7 +317,7 @@ namespace DLib
                 unit.Notes.Add(note);
                 unit.Stored++;
                 stored[u]++;
-                device.LastCashIn.Add(new KeyValuePair<G960Unit, byte[]>(unit, note));
+                device.LastCashIn.Add(new KeyValuePair<NoteUnit, byte[]>(unit, note));
                 Report(command.Name, Transport(11, Location(u), 0, note));
             }
             device.LastNotesIn.Clear();
@@ -379,42 +394,20 @@ namespace DLib
         }
     }
 
-    /// <summary>A cassette, reject cassette or the collection box of the G960: its notes (as codes), the denominations it takes, status and counters</summary>
-    public class G960Unit
+    /// <summary>A cassette, reject cassette or the collection box of the G960 (NoteUnit: notes, denominations, counters): whether it is set, its status</summary>
+    public class G960Unit : NoteUnit
     {
         public G960Unit(bool set, int capacity, params byte[][] denominations)
+            : base(denominations)
         {
             Set = set;
             Capacity = capacity;
-            Notes = new List<byte[]>();
-            Denominations = denominations.ToList();
         }
 
         public bool Set { get; private set; }
 
-        public List<byte[]> Notes { get; private set; }
-
-        /// <summary>Denomination codes the cassette takes (the collection box takes any)</summary>
-        public List<byte[]> Denominations { get; set; }
-
         /// <summary>The status the controller set (CashUnitStatus)</summary>
         public byte Status { get; set; }
-
-        public uint Fed { get; set; }
-
-        public uint Stored { get; set; }
-
-        public int Capacity { get; private set; }
-
-        /// <summary>0 empty, 1 low, 2 OK, 3 high, 4 full</summary>
-        internal byte CapacityStatus
-        {
-            get
-            {
-                int count = Notes.Count;
-                return (byte)(count == 0 ? 0 : count * 10 < Capacity ? 1 : count * 10 < Capacity * 9 ? 2 : count < Capacity ? 3 : 4);
-            }
-        }
     }
 
     /// <summary>
@@ -424,7 +417,7 @@ namespace DLib
     public class G960Device : DLevelDevice
     {
         public G960Device()
-            : base("G960")
+            : base("G960", 4)
         {
             Cassettes = new G960Unit[9];
             int[] denominations = { 1, 2, 3, 0 };
@@ -435,7 +428,7 @@ namespace DLib
                     cassette.Notes.Add(cassette.Denominations[0]);
             Rejects = new[] { new G960Unit(true, 200), new G960Unit(false, 200), new G960Unit(false, 200) };
             Collection = new G960Unit(true, 2000);
-            LastCashIn = new List<KeyValuePair<G960Unit, byte[]>>();
+            FirmwareVersion = "0100";
         }
 
         /// <summary>Cassettes 1-8 and A</summary>
@@ -452,9 +445,9 @@ namespace DLib
             get { return Cassettes.Concat(Rejects).Concat(new[] { Collection }).ToArray(); }
         }
 
+        public bool ShutterOpen { get; set; }
+
         /// <summary>An HT came while a command ran: a cash in waiting for notes ends</summary>
         internal bool Halted { get; set; }
-
-        internal List<KeyValuePair<G960Unit, byte[]>> LastCashIn { get; private set; }
     }
 }
