@@ -310,7 +310,8 @@ namespace BelvaNia
     [Guid("EAA1D70B-DA48-4DB4-A112-81FA908D726D")]
     public enum SerialDeviceType
     {
-        AlarmBoard = 0
+        AlarmBoard = 0,
+        FKLock = 1
     }
 
     public delegate void ServiceRestartRequiredDelegate(object sender, CommandExecutedEventArgs e);
