@@ -535,6 +535,7 @@ namespace BelvaNia.Models.G960
 
                     case CommandType.ArchiveLogs:
                     case CommandType.ClearLogs:
+                    case CommandType.SetEncryptionKey:
                         blValid = true;
                         break;
                 }

@@ -106,6 +106,9 @@ namespace DLib
                     case "SG":
                         Signature(device, command, ref errorCode);
                         break;
+                    case "FK":
+                        device.EncryptionKey = (byte[])command.requestParams["A8"].Elements[1].Value;
+                        break;
                     case "LD":
                         DParameter chunk = command.requestParams["H0"];
                         string file = ((string)chunk.Elements[2].Value).Trim();
@@ -509,6 +512,9 @@ namespace DLib
         public string FirmwareDate { get; set; }
 
         public string FirmwareVersion { get; set; }
+
+        /// <summary>The fixed encryption key that FK gave the device</summary>
+        public byte[] EncryptionKey { get; set; }
 
         internal List<KeyValuePair<G60Unit, byte[]>> LastCashIn { get; private set; }
 

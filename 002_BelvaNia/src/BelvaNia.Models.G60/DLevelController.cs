@@ -100,6 +100,9 @@ namespace BelvaNia.Models.G60
                 case CommandType.CancelLastCommand:
                     CancelLastCommand();
                     break;
+                case CommandType.SetEncryptionKey:
+                    SetEncryptionKey((byte[])cmdArgs[0]);
+                    break;
                 case CommandType.ExtractTransactions:
                     GetBVInfo();
                     break;

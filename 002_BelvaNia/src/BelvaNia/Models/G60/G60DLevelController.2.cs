@@ -184,6 +184,14 @@ namespace BelvaNia.Models.G60
                             );
                             break;
 
+                        case KnownCommands.FK:
+                            encryptionKeyFixed = encryptionKeyFixedTemp;
+                            dLevel.SetEncryptionKeys(encryptionKeyFixed, encryptionKeySession);
+                            eventData = new CommandExecutedEventArgs(CommandType.SetEncryptionKey, (uint)usErrorCode,
+                                syncFlags.ContainsKey(CommandType.SetEncryptionKey) ? syncFlags[CommandType.SetEncryptionKey] : false);
+                            finishedEvents.TryGetValue(CommandType.SetEncryptionKey, out syncEvent);
+                            break;
+
                         case KnownCommands.MR:
                         case KnownCommands.JR:
                             

@@ -597,6 +597,7 @@ namespace BelvaNia.Models.G60
                         }
                     case CommandType.ArchiveLogs:
                     case CommandType.ClearLogs:
+                    case CommandType.SetEncryptionKey:
                         {
                             blRet = true;
                             break;

@@ -114,6 +114,10 @@ namespace BelvaNia.Models.G960
                         CancelLastCommand();
                         break;
 
+                    case CommandType.SetEncryptionKey:
+                        SetEncryptionKey((byte[])cmdArgs[0]);
+                        break;
+
                     case CommandType.UpdateFirmware:
                         UpdateFirmware((String)cmdArgs[1]);
                         break;

@@ -246,6 +246,13 @@ namespace BelvaNia.Models.G960
 
                                 break;
 
+                            case KnownCommands.FK:
+                                encryptionKeyFixed = encryptionKeyFixedTemp;
+                                dLevel.SetEncryptionKeys(encryptionKeyFixed, encryptionKeySession);
+                                procEvent = new CommandExecutedEventArgs(CommandType.SetEncryptionKey, (uint)usErrorCode, syncFlags.ContainsKey(CommandType.SetEncryptionKey) ? syncFlags[CommandType.SetEncryptionKey] : false);
+                                finishedEvents.TryGetValue(CommandType.SetEncryptionKey, out eventFinished);
+                                break;
+
                             #endregion //EK
 
                             #region MJ

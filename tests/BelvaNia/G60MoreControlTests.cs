@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using BelvaNia;
+using G60DLevelDriver = DLib.G60DLevelDriver;
+using G60Device = DLib.G60Device;
+using Xunit;
+
+namespace Kiosk.Tests.BelvaNia
+{
+    /// <summary>Control's other jobs on a G60 over D-Level (encryption key, note events, scans, transactions), on the DLib stand-in</summary>
+    [Collection("DLib G60 stand-in")]
+    public class G60MoreControlTests
+    {
+        private static readonly G60Device Device = G60DLevelDriver.Device;
+
+        private readonly List<ErrorOccurredEventArgs> errors = new List<ErrorOccurredEventArgs>();
+
+        private static bool Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(50);
+            return condition();
+        }
+
+        [Fact]
+        public void SetEncryptionKeyGivesTheDeviceTheNewKey()
+        {
+            byte[] newKey = Enumerable.Range(17, 16).Select(b => (byte)b).ToArray();
+            Control control = new Control();
+            control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
+            control.Init(SupportedModel.G60_DL, false, Enumerable.Range(1, 16).Select(b => (byte)b).ToArray());
+            control.Connect(false);
+            control.SetEncryptionKey(newKey);
+            bool taken = Until(() => newKey.SequenceEqual(Device.EncryptionKey ?? new byte[0]));
+            Thread.Sleep(300);
+            DeviceState state = control.GetDeviceState(false);
+            control.Disconnect(false);
+            control.Dispose();
+
+            Assert.True(taken);
+            Assert.Equal("G60", state.Name);
+            Assert.Empty(errors);
+        }
+    }
+}
