@@ -12,6 +12,9 @@ namespace DLib
         /// <summary>The G60 attached to this machine: its notes outlive the connections</summary>
         public static readonly G60Device Device = new G60Device();
 
+        /// <summary>The error a cash in ends with when a note it takes finds no unit with room</summary>
+        public const ushort NoRoomError = 0x3110;
+
         protected override void FillState(DParameter f0)
         {
             G60Device device = Device;
@@ -80,7 +83,7 @@ namespace DLib
                         device.ExitSlot.Clear();
                         break;
                     case "IV":
-                        reply.AddRange(CashIn(device, command));
+                        reply.AddRange(CashIn(device, command, ref errorCode));
                         break;
                     case "DP":
                         device.LastCashIn.Clear();
@@ -308,9 +311,10 @@ namespace DLib
 
         /// <summary>
         /// IV: takes the notes of the entry slot: known and accepted ones (A5 75: count, 76...: codes) go to the stacker of
-        /// their denomination or to the cash box, the others to the exit slot
+        /// their denomination or to the cash box, the others to the exit slot; one that no unit has room for goes back too,
+        /// and the cash in ends with an error (NoRoomError)
         /// </summary>
-        private IEnumerable<DParameter> CashIn(G60Device device, DCommand command)
+        private IEnumerable<DParameter> CashIn(G60Device device, DCommand command, ref ushort errorCode)
         {
             DParameter a5 = command.requestParams["A5"];
             List<byte[]> accepted = a5.Elements.Values.Where(e => e.Number > 75 && e.Value is byte[]).Select(e => (byte[])e.Value).ToList();
@@ -325,11 +329,14 @@ namespace DLib
             foreach (byte[] note in device.EntrySlot)
             {
                 int known = device.SupportedNotes.FindIndex(n => G60Device.SameNote(n, note));
-                G60Unit unit = known < 0 || !accepted.Any(a => G60Device.SameNote(a, note)) ? null
+                bool taken = known >= 0 && accepted.Any(a => G60Device.SameNote(a, note));
+                G60Unit unit = !taken ? null
                     : device.Stackers.FirstOrDefault(s => s.Mode != 2 && s.Notes.Count < G60Device.StackerCapacity && s.Denominations.Any(d => G60Device.SameNote(d, note)))
                       ?? (device.CashBox.Notes.Count < G60Device.CashBoxCapacity ? device.CashBox : null);
                 if (unit == null)
                 {
+                    if (taken)
+                        errorCode = NoRoomError;
                     device.ExitSlot.Add(note);
                     refused++;
                     continue;

@@ -43,5 +43,37 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Equal("G60", state.Name);
             Assert.Empty(errors);
         }
+
+        [Fact]
+        public void ACashInThatEndsOnFullUnitsReportsEachNote()
+        {
+            List<Note> notes = new List<Note>();
+            Control control = new Control();
+            control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
+            control.NoteProcessed += (sender, e) => { lock (notes) notes.Add(e.Note); };
+            control.Init(SupportedModel.G60_DL);
+            control.Connect(false);
+            CashUnit[] units = control.GetDeviceCashUnits(false).Where(u => u.Position != CashUnitPosition.CashBox).ToArray();
+            for (int i = 0; i < units.Length; i++)
+                units[i].Count = G60Device.StackerCapacity - 1;
+            control.SetDeviceCashUnits(units, false);
+            int inCashBox = Device.CashBox.Notes.Count;
+            lock (Device)
+                Device.CashBox.Notes.AddRange(Enumerable.Repeat(Device.SupportedNotes[0], G60Device.CashBoxCapacity - inCashBox));
+            Device.InsertNotes(1, 4, 2);
+            control.AcceptCash(false, false);
+            Until(() => notes.Count >= 2);
+            control.Disconnect(false);
+            control.Dispose();
+            lock (Device)
+            {
+                Device.CashBox.Notes.RemoveRange(inCashBox, Device.CashBox.Notes.Count - inCashBox);
+                Device.ExitSlot.Clear();
+            }
+
+            Assert.Equal(2, notes.Count);
+            Assert.Contains(notes, n => n.Currency == "EUR" && n.Denomination == 10 && n.Destination == CashUnitPosition.Stacker1);
+            Assert.Contains(errors, e => e.Error == G60DLevelDriver.NoRoomError);
+        }
     }
 }

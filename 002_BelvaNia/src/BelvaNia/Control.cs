@@ -825,6 +825,7 @@ namespace BelvaNia
                 var g60DCtrl = new G60DLevelController(encryptionKey);
                 g60DCtrl.ErrorOccurred += controller_ErrorOccurred;
                 g60DCtrl.UnitEvent += controller_UnitEvent;
+                g60DCtrl.NoteProcessed += controller_NoteProcessed;
                 g60DCtrl.CommandExecuted += controller_CommandExecuted;
                 controllerList.Add(SupportedModel.G60_DL, g60DCtrl);
             }
@@ -890,6 +891,7 @@ namespace BelvaNia
                 var g960DCtrl = new G960DLevelController(encryptionKey);
                 g960DCtrl.ErrorOccurred += controller_ErrorOccurred;
                 g960DCtrl.UnitEvent += controller_UnitEvent;
+                g960DCtrl.NoteProcessed += controller_NoteProcessed;
                 g960DCtrl.CommandExecuted += controller_CommandExecuted;
                 controllerList.Add(SupportedModel.G960_DL, g960DCtrl);
             }
