@@ -55,7 +55,7 @@ namespace DLib
             get { return 47; }
         }
 
-        /// <summary>HT halts at once the command the device is running (a cash in waiting for notes)</summary>
+        /// <summary>HT halts at once the command the device is running (a cash in waiting for notes); its own answer comes 100 ms after that command's</summary>
         protected override void Sent(DCommand command)
         {
             if (command.Name != "HT") return;
@@ -133,6 +133,7 @@ namespace DLib
                         break;
                     case "HT":
                         device.Halted = false;
+                        Thread.Sleep(100);
                         break;
                     case "SO":
                     case "SC":
