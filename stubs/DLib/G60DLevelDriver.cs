@@ -109,6 +109,22 @@ namespace DLib
                     case "FK":
                         device.EncryptionKey = (byte[])command.requestParams["A8"].Elements[1].Value;
                         break;
+                    case "CL":
+                        Report(command.Name, CreateStateParameter(0, 1));
+                        if (device.EntrySlot.Count > 0)
+                            Report(command.Name, CreateStateParameter(0, 2));
+                        device.Scanned.Clear();
+                        device.Scanned.AddRange(device.EntrySlot);
+                        device.ExitSlot.AddRange(device.EntrySlot);
+                        device.EntrySlot.Clear();
+                        break;
+                    case "PI":
+                        foreach (byte[] note in device.Scanned)
+                            Report(command.Name, Parameter("S3", ScannedImages()));
+                        break;
+                    case "SB":
+                        Report(command.Name, Parameter("S0", ValidatorData(device)));
+                        break;
                     case "SG":
                     case "LD":
                     case "LE":
@@ -256,9 +272,69 @@ namespace DLib
         }
 
         /// <summary>
+        /// S3 (PI): the images of a scanned note as the controller's ScannedImagesFormat lays them out, little-endian: the total
+        /// size, then the front and the back (size, reserved, position, dots across and down, reserved, 738358 bytes: blank)
+        /// </summary>
+        private static byte[] ScannedImages()
+        {
+            const int imageSize = 738358;
+            byte[] data = new byte[4 + 2 * (24 + imageSize)];
+            BitConverter.GetBytes(data.Length).CopyTo(data, 0);
+            for (int side = 0; side < 2; side++)
+                BitConverter.GetBytes(imageSize).CopyTo(data, 4 + side * (24 + imageSize));
+            return data;
+        }
+
+        /// <summary>
+        /// S0 (SB): the validator's data, 2054056 bytes: its header "GBVXMAIN SUB" and 74 bytes, a ring of 420000 bytes with
+        /// the records of the cash ins (the latest that fit), its serial number at 2051032 (16 bytes)
+        /// </summary>
+        private static byte[] ValidatorData(G60Device device)
+        {
+            byte[] data = new byte[2054056];
+            Encoding.ASCII.GetBytes("GBVXMAIN SUB").CopyTo(data, 0);
+            int size = 0, first = device.Transactions.Count;
+            while (first > 0 && size + device.Transactions[first - 1].Length <= 420000)
+                size += device.Transactions[--first].Length;
+            device.Transactions.Skip(first).SelectMany(t => t).ToArray().CopyTo(data, 86);
+            Encoding.ASCII.GetBytes(device.ValidatorSerial).CopyTo(data, 2051032);
+            return data;
+        }
+
+        /// <summary>
+        /// A cash in as the validator records it, 10 bytes an entry: the start (0x0F, number, operation 0: deposit, date and
+        /// time yy MM dd hh mm ss in BCD), the notes (NoteEntry) and the end (0x5F, number, 0, validation level, 2 bytes of
+        /// repair code, time hh mm ss)
+        /// </summary>
+        private static byte[] TransactionRecord(int number, List<byte[]> notes)
+        {
+            DateTime now = DateTime.Now;
+            Func<int, byte> bcd = v => (byte)(v / 10 << 4 | v % 10);
+            byte[] start = new[] { 0x0F, number >> 8, number & 0xFF, 0 }.Select(b => (byte)b)
+                .Concat(new[] { now.Year % 100, now.Month, now.Day, now.Hour, now.Minute, now.Second }.Select(bcd)).ToArray();
+            byte[] end = new byte[] { 0x5F, start[1], start[2], 0, 0, 0, 0, start[7], start[8], start[9] };
+            return start.Concat(notes.SelectMany(n => n)).Concat(end).ToArray();
+        }
+
+        /// <summary>A note of a cash in record: currency (3 bytes), denomination (4 bytes), category 1, destination (stacker 1-4, cash box 5), rejected flag</summary>
+        private static byte[] NoteEntry(int known, int destination)
+        {
+            byte[] entry = new byte[10];
+            if (known >= 0)
+            {
+                Encoding.ASCII.GetBytes("EUR").CopyTo(entry, 0);
+                BigEndian(4, new[] { 5, 10, 20, 50, 100, 200, 500 }[known]).CopyTo(entry, 3);
+                entry[7] = 1;
+            }
+            entry[8] = (byte)destination;
+            entry[9] = (byte)(destination == 0 ? 1 : 0);
+            return entry;
+        }
+
+        /// <summary>
         /// IV: takes the notes of the entry slot: known and accepted ones (A5 75: count, 76...: codes) go to the stacker of
         /// their denomination or to the cash box, the others to the exit slot; one that no unit has room for goes back too,
-        /// and the cash in ends with an error (NoRoomError)
+        /// and the cash in ends with an error (NoRoomError); the validator records the cash in (TransactionRecord)
         /// </summary>
         private IEnumerable<DParameter> CashIn(G60Device device, DCommand command, ref ushort errorCode)
         {
@@ -271,6 +347,7 @@ namespace DLib
             int[] stored = new int[7];
             int[,] perNote = new int[7, device.SupportedNotes.Count];
             int refused = 0;
+            List<byte[]> entries = new List<byte[]>();
             device.LastCashIn.Clear();
             foreach (byte[] note in device.EntrySlot)
             {
@@ -285,9 +362,11 @@ namespace DLib
                         errorCode = NoRoomError;
                     device.ExitSlot.Add(note);
                     refused++;
+                    entries.Add(NoteEntry(known, 0));
                     continue;
                 }
                 int u = Array.IndexOf(device.Units, unit);
+                entries.Add(NoteEntry(known, u < 4 ? u + 1 : 5));
                 unit.Notes.Add(note);
                 unit.Stored++;
                 stored[u]++;
@@ -297,6 +376,8 @@ namespace DLib
             device.LastNotesIn.Clear();
             device.LastNotesIn.AddRange(device.LastCashIn.Select(n => n.Value));
             device.EntrySlot.Clear();
+            if (entries.Count > 0)
+                device.Transactions.Add(TransactionRecord((device.Transactions.Count + 1) & 0xFFFF, entries));
             return Counters(device, new int[7], stored, refused, perNote);
         }
 
@@ -382,6 +463,9 @@ namespace DLib
                     stacker.Notes.Add(stacker.Denominations[0]);
             }
             FirmwareVersion = "0100";
+            Scanned = new List<byte[]>();
+            Transactions = new List<byte[]>();
+            ValidatorSerial = "G60BV-0000001";
         }
 
         public NoteUnit[] Stackers { get; private set; }
@@ -401,5 +485,14 @@ namespace DLib
 
         /// <summary>The fixed encryption key that FK gave the device</summary>
         public byte[] EncryptionKey { get; set; }
+
+        /// <summary>The serial number of the validator (in the data SB gives)</summary>
+        public string ValidatorSerial { get; set; }
+
+        /// <summary>The notes the last CL scanned (PI gives their images)</summary>
+        internal List<byte[]> Scanned { get; private set; }
+
+        /// <summary>The validator's record of each cash in (TransactionRecord)</summary>
+        internal List<byte[]> Transactions { get; private set; }
     }
 }

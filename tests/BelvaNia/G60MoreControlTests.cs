@@ -75,5 +75,65 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Contains(notes, n => n.Currency == "EUR" && n.Denomination == 10 && n.Destination == CashUnitPosition.Stacker1);
             Assert.Contains(errors, e => e.Error == G60DLevelDriver.NoRoomError);
         }
+
+        [Fact]
+        public void ScanMediaGivesTheImagesOfTheScannedNote()
+        {
+            List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();
+            Control control = new Control();
+            control.CommandExecuted += (sender, e) => { lock (executed) executed.Add(e); };
+            control.Init(SupportedModel.G60_DL);
+            control.Connect(false);
+            Device.InsertNotes(1, 5, 1);
+            control.ScanMedia(System.IO.Path.GetTempPath());
+            Until(() => executed.Any(e => e.CommandType == CommandType.ScanMedia));
+            control.Disconnect(false);
+            control.Dispose();
+            lock (Device)
+                Device.ExitSlot.Clear();
+
+            CommandExecutedEventArgs scanned = executed.First(e => e.CommandType == CommandType.ScanMedia);
+            Assert.Equal(0u, scanned.Error);
+            Assert.Equal(2, scanned.Images.Length);
+            Assert.All(scanned.Images, image => Assert.Equal(738358, image.Length));
+        }
+
+        /// <summary>Runs without xunit's app domain: there the entry assembly is null and the controller's logger, next to whose file the BV data is saved, does not start</summary>
+        [Fact]
+        [Trait("Run", "NoAppDomain")]
+        public void TransactionsAndTheValidatorSerialComeFromTheUnit()
+        {
+            List<CommandExecutedEventArgs> results = new List<CommandExecutedEventArgs>();
+            Transaction transaction = new Transaction();
+            transaction.CommandExecuted += (sender, e) => { lock (results) results.Add(e); };
+            Control control = new Control();
+            control.Init(SupportedModel.G60_DL);
+            control.Connect(false);
+            Device.InsertNotes(1, 6, 1);
+            control.AcceptCash(false, false);
+            control.AcceptCash(true, false);
+            Thread.Sleep(1100);
+            long since = DateTime.Now.Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond;
+            Device.InsertNotes(1, 4, 2);
+            Device.InsertNotes(1, 5, 1);
+            control.AcceptCash(false, false);
+            control.AcceptCash(true, false);
+            transaction.ExtractTransactionsFromUnit(control);
+            Until(() => results.Count == 1);
+            transaction.FindTransactionsInUnit(control, since);
+            Until(() => results.Count == 2);
+            transaction.ExtractBVSerialFromUnit(control);
+            Until(() => results.Count == 3);
+            control.Disconnect(false);
+            control.Dispose();
+
+            Assert.Equal(3, results.Count);
+            Assert.True(results[0].Transactions.Length >= 2);
+            TransactionInfo found = Assert.Single(results[1].Transactions);
+            Assert.Equal(results[0].Transactions.Last().Number, found.Number);
+            Assert.Equal(new[] { 10f, 10f, 20f }, found.Notes.Select(n => n.Denomination).OrderBy(d => d));
+            Assert.All(found.Notes, n => Assert.Equal("EUR", n.Currency));
+            Assert.Equal(Device.ValidatorSerial, results[2].BVSerialNumber);
+        }
     }
 }

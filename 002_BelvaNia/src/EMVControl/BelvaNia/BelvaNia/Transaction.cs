@@ -179,7 +179,7 @@ namespace BelvaNia
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(
                     new ErrorOccurredEventArgs(usLastError, strLastError, 0));
-                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.ExtractTransactions, usLastError, true)); 
+                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.GetBVSerialNumber, usLastError, true)); 
             }
         }
 
@@ -245,6 +245,7 @@ namespace BelvaNia
 
         private void BVSerial(string strFileName)
         {
+            usLastError = 0;
             try
             {
                 if (string.IsNullOrEmpty(strFileName))
@@ -280,6 +281,7 @@ namespace BelvaNia
 
         private void TransactionsFromFile(string strFileName)
         {
+            usLastError = 0;
             try
             {
                 if (string.IsNullOrEmpty(strFileName))
@@ -322,6 +324,7 @@ namespace BelvaNia
 
         private void TransactionsFromFolder(string strFolderName)
         {
+            usLastError = 0;
             try
             {
                 if (string.IsNullOrEmpty(strFolderName))
