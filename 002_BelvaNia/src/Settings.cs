@@ -29,7 +29,7 @@ namespace BelvaNia
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Pelvitia Draveria\BelvaNiaLibrary\G960Settings.xml");
             if (File.Exists(path))
             {
-                XmlReader reader = XmlReader.Create(path);
+                XmlReader reader = XmlReader.Create(File.OpenRead(path), new XmlReaderSettings { CloseInput = true });
                 XmlDocument cfg = new XmlDocument();
                 cfg.Load(reader);
                 reader.Close();
@@ -165,6 +165,7 @@ namespace BelvaNia
                 this.properties.Add("DamagedLevel16Detection", ReadValue<byte>("DamagedLevel16Detection", ref settingsXml, tempProperty));
 
                 this.properties.Add("LimitLogDay", ReadValue<byte>("LimitLogDay", ref settingsXml, tempProperty));
+                this.properties.Add("ContinuousCashIn", ReadValue<bool>("ContinuousCashIn", ref settingsXml, tempProperty));
             }
         }
 
@@ -181,7 +182,7 @@ namespace BelvaNia
                 {
                     key = "PriorityofFeeding" + i.ToString();
                     object value = this.properties[key];
-                    feedingPriorities.Add(key, value == null ? null : value.ToString());
+                    feedingPriorities.Add(key, value);
                 }
             }
 
