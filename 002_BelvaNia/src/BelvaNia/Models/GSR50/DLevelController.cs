@@ -1378,11 +1378,6 @@ namespace BelvaNia.Models.GSR50
                             this.usTransactionNumber = 1;
                     }
 
-                    if (null != eventFinished)
-                    {
-                        eventFinished.Set();
-                    }
-
                     if (kcReceived != KnownCommands.ST && (executingCommand & CommandType.GetDeviceCashUnits) == 0 && (executingCommand & CommandType.GetState) == 0)
                     {
                         blUnitsChanded = true;
@@ -1400,6 +1395,11 @@ namespace BelvaNia.Models.GSR50
                     if (null != cee)
                     {
                         InvokeCommandExecutedEvent(cee);
+                    }
+                    // the sync caller goes on once the executing command is cleared
+                    if (null != eventFinished)
+                    {
+                        eventFinished.Set();
                     }
                     if (!blTransactionFinish)
                     {
