@@ -47,7 +47,18 @@ namespace DLib
 
         public DParameter CreateParameter(string name, byte[] data = null)
         {
-            return new DParameter(name, data);
+            DParameter parameter = new DParameter(name, null) { Template = Template(name) };
+            if (data != null)
+                parameter.FromBytes(data);
+            return parameter;
+        }
+
+        /// <summary>The model's own parameter of that name (F0 its state, I2 its clock; null: none), whose elements DLib splits bytes by</summary>
+        protected virtual DParameter Template(string name)
+        {
+            if (name == "F0")
+                return CreateStateParameter();
+            return name == "I2" ? Parameter("I2", DateTime.Now.ToString("yyyyMMdd"), DateTime.Now.ToString("HHmmss")) : null;
         }
 
         public void SetEncryptionKeys(byte[] fixedKey, byte[] sessionKey)

@@ -21,6 +21,9 @@ namespace DLib
 
         public ElementCollection Elements { get; private set; }
 
+        /// <summary>The device's own parameter of this name (set by the driver): FromBytes splits bytes as its elements are</summary>
+        internal DParameter Template { get; set; }
+
         /// <summary>The parameter as it goes on the wire: the bytes of its elements, in the order of their numbers</summary>
         public byte[] ToBytes()
         {
@@ -29,12 +32,25 @@ namespace DLib
 
         /// <summary>
         /// Takes the parameter's bytes as they came on the wire. A parameter whose layout the stand-in knows (A6: 16 unit
-        /// flags, then 17 counts of two bytes, each kept as the driver reads it) is split into its elements; the bytes of
-        /// any other become element 1.
+        /// flags, then 17 counts of two bytes, each kept as the driver reads it; one the device makes itself: as its
+        /// elements, text, a byte, a count of two bytes or bytes) is split into its elements; the bytes of any other become element 1.
         /// </summary>
         public void FromBytes(byte[] data)
         {
             Elements.Clear();
+            if (data != null && Template != null && Template.ToBytes().Length == data.Length)
+            {
+                int start = 0;
+                foreach (Element element in Template.Elements.Values.OrderBy(e => e.Number))
+                {
+                    byte[] bytes = data.Skip(start).Take(element.ToBytes().Length).ToArray();
+                    start += bytes.Length;
+                    object value = element.Value is string ? Encoding.ASCII.GetString(bytes) : element.Value is byte ? (object)bytes[0]
+                        : element.Value is ushort ? BitConverter.ToUInt16(bytes, 0) : (object)bytes;
+                    Elements[element.Number] = new Element(element.Number, element.Name, element.Type, bytes.Length, element.Format, value);
+                }
+                return;
+            }
             int[] layout;
             if (data != null && Layouts.TryGetValue(Name, out layout) && layout.Sum() <= data.Length)
             {
@@ -56,9 +72,11 @@ namespace DLib
             { "A1", Enumerable.Repeat(1, 35).ToArray() }
         };
 
+        /// <summary>The parameter as DLib hands it on (its name, the length of its bytes and its bytes), as the D-Level logs keep it</summary>
         public IEnumerator<byte> GetEnumerator()
         {
-            return ((IEnumerable<byte>)ToBytes()).GetEnumerator();
+            byte[] bytes = ToBytes();
+            return Encoding.ASCII.GetBytes(Name).Concat(BitConverter.GetBytes(bytes.Length)).Concat(bytes).GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

@@ -41,6 +41,29 @@ namespace DLib
             }
         }
 
+        /// <summary>
+        /// The G60's I3 (its identity), A1 (operation settings 1: a byte at 1-6 and 11-14) and A6 as CR takes it (flags at
+        /// 1-6 and 9, counts at 17-22 and 25)
+        /// </summary>
+        protected override DParameter Template(string name)
+        {
+            switch (name)
+            {
+                case "I3": return Identity(Device);
+                case "A1": return Elements(new DParameter("A1", null), (byte)0, 1, 2, 3, 4, 5, 6, 11, 12, 13, 14);
+                case "A6": return Elements(Elements(new DParameter("A6", null), (byte)0, 1, 2, 3, 4, 5, 6, 9), (ushort)0, 17, 18, 19, 20, 21, 22, 25);
+            }
+            return base.Template(name);
+        }
+
+        /// <summary>The parameter with an element holding the value at each number given</summary>
+        private static DParameter Elements(DParameter parameter, object value, params uint[] numbers)
+        {
+            foreach (uint number in numbers)
+                parameter.Elements[number] = new Element(number, string.Empty, DataType.Opaque, 0, null, value);
+            return parameter;
+        }
+
         protected override IEnumerable<DParameter> Reply(DCommand command, ref ushort errorCode)
         {
             G60Device device = Device;
@@ -114,13 +137,18 @@ namespace DLib
             }
         }
 
-        /// <summary>I3: versions (date yyMMdd, version, level) and the notes the validator knows (62: count, 63...: codes)</summary>
+        /// <summary>
+        /// I3: versions (date yyMMdd, version, level), the numbers of stackers, cassettes, cash boxes and except boxes (54-57),
+        /// the IDs and serial numbers of 22 modules (61) and the notes the validator knows (62: count, 63...: codes)
+        /// </summary>
         private static DParameter Identity(G60Device device)
         {
             object[] values = new object[62 + device.SupportedNotes.Count];
             for (int i = 0; i < values.Length; i++)
                 values[i] = new byte[0];
             FillVersions(values, device.FirmwareDate, device.FirmwareVersion);
+            values[53] = (byte)4; values[54] = (byte)2; values[55] = (byte)1; values[56] = (byte)0;
+            values[60] = new byte[22 * 32];
             values[61] = (byte)device.SupportedNotes.Count;
             for (int i = 0; i < device.SupportedNotes.Count; i++)
                 values[62 + i] = device.SupportedNotes[i];

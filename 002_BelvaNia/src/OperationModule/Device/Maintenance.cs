@@ -275,13 +275,13 @@ namespace BelvaNia
                 case "GA": // Re-Direction Unit 4 Sensor Statistics
                 case "GB": // Re-Direction Unit 5 Sensor Statistics
                 case "GC": // Re-Direction Unit 6 Sensor Statistics
-                    GX gx = Utilities.BytesToStructure<GX>((byte[])par.Elements[0].Value, 0);
+                    GX gx = Utilities.BytesToStructure<GX>(par.ToBytes(), 0);
                     parameterData.Add(string.Format("\tNot Recognized:\t{0}", Utilities.ReverseNumber(gx.UnrecognizedNotes)));
                     parameterData.Add(string.Format("\tTest Notes:\t{0}", Utilities.ReverseNumber(gx.TestNotes)));
                     if (gx.DenomCount > 0)
                     {
-                        byte[] denomData = new byte[((byte[])par.Elements[0].Value).Length - 12];
-                        Array.Copy((byte[])par.Elements[0].Value, 12, denomData, 0, denomData.Length);
+                        byte[] denomData = new byte[par.ToBytes().Length - 12];
+                        Array.Copy(par.ToBytes(), 12, denomData, 0, denomData.Length);
                         ushort[] counts = Utilities.BytesToStructureArray<ushort>(denomData, 0, denomData.Length / 2);
                         parameterData.Add("\tDenomination counts");
                         for (int d = 0; d < counts.Length; d++)

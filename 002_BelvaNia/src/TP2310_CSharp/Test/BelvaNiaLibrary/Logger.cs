@@ -136,7 +136,7 @@ namespace BelvaNia
         {
             if (Utilities.IsLinux)
             {
-                strAppUserFolder = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "Log");
+                strAppUserFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
                 strLogFile = Path.Combine(strAppUserFolder, strFileBase);
             }
             else
