@@ -31,6 +31,12 @@ namespace DLib
             get { return 32; }
         }
 
+        /// <summary>The A5 element where SG asks for a note by its number (the G60's 43)</summary>
+        protected virtual uint SignatureNoteElement
+        {
+            get { return 43; }
+        }
+
         /// <summary>How many elements each request parameter of this model has, where it differs from the G60's (null: as the G60)</summary>
         protected virtual Dictionary<string, int> RequestElementCounts
         {
@@ -253,13 +259,13 @@ namespace DLib
         }
 
         /// <summary>
-        /// SG: the signature of a note of the last cash in (A5 43: its number, from 1, a one-byte element), as progress reports: T0 the note's
+        /// SG: the signature of a note of the last cash in (A5 SignatureNoteElement: its number, from 1), as progress reports: T0 the note's
         /// code and direction, T1 its signature data (length, check, 948 bytes whose 696-699 give the image's width and
         /// height, the serial number, reserved bytes, then the image)
         /// </summary>
         private void Signature(DLevelDevice device, DCommand command, ref ushort errorCode)
         {
-            object number = command.requestParams["A5"].Elements[43].Value;
+            object number = command.requestParams["A5"].Elements[SignatureNoteElement].Value;
             int index = Math.Max(1, number == null ? 0 : Convert.ToInt32(number)) - 1;
             if (index >= device.LastNotesIn.Count)
             {

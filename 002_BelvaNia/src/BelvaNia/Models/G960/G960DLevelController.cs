@@ -107,11 +107,15 @@ namespace BelvaNia.Models.G960
                         break;
 
                     case CommandType.GetNoteSignature:
-                        GetNoteSignature((NoteCategory)(cmdArgs[0]), (UInt16)(cmdArgs[1]), blAsync);
+                        objResult = GetNoteSignature((NoteCategory)(cmdArgs[0]), (UInt16)(cmdArgs[1]), blAsync);
                         break;
 
                     case CommandType.CancelLastCommand:
                         CancelLastCommand();
+                        break;
+
+                    case CommandType.SetEncryptionKey:
+                        SetEncryptionKey((byte[])cmdArgs[0]);
                         break;
 
                     case CommandType.UpdateFirmware:
@@ -318,7 +322,7 @@ namespace BelvaNia.Models.G960
                                         configurationQueue.RemoveAll(
                                             delegate(CommandExecutionEntry c)
                                              {
-                                                 return ((c.CommandType & executingCommand) != 0);
+                                                 return ((c.CommandType & executingCommand & ~parentCommand.CommandType) != 0);
                                              }
                                             );
 
