@@ -136,7 +136,7 @@ namespace BelvaNia
         {
             if (Utilities.IsLinux)
             {
-                strAppUserFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log");
+                strAppUserFolder = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "Log");
                 strLogFile = Path.Combine(strAppUserFolder, strFileBase);
             }
             else
