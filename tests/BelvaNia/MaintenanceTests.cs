@@ -17,7 +17,6 @@ namespace Kiosk.Tests.BelvaNia
         private readonly List<ErrorOccurredEventArgs> errors = new List<ErrorOccurredEventArgs>();
 
         private readonly Maintenance maintenance = new Maintenance();
-
         public MaintenanceTests()
         {
             string image;
