@@ -5,7 +5,9 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using BelvaNia;
+using G60DLevelDriver = DLib.G60DLevelDriver;
 using Xunit;
 
 namespace Kiosk.Tests.BelvaNia
@@ -144,6 +146,72 @@ namespace Kiosk.Tests.BelvaNia
 
             Assert.Equal("MaxNotesIn", description.Setting);
             Assert.Equal(40, skip);
+        }
+
+        /// <summary>The logs of a G60 that connects and runs the job (cleared first), and their folder: the entry assembly's Log/,
+        /// so the log tests run without xunit's app domain (trait Run=NoAppDomain), where there is an entry assembly</summary>
+        private static string LogOfAG60(Action<Control> job)
+        {
+            Control control = new Control();
+            control.Init(SupportedModel.G60_DL);
+            control.Connect(false);
+            control.ClearControllerLogs();
+            control.Disconnect(false);
+            control.Connect(false);
+            job(control);
+            Thread.Sleep(500); // the loggers write what was logged (a logger ends without writing what it still holds)
+            control.Disconnect(false);
+            control.Dispose();
+            return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "Log");
+        }
+
+        [Fact]
+        [Trait("Run", "NoAppDomain")]
+        public void TheLogJobsReadTheControlLogAndTheDLevelLogOfAG60()
+        {
+            string folder = LogOfAG60(control =>
+            {
+                ManualResetEvent signed = new ManualResetEvent(false);
+                control.CommandExecuted += (sender, e) => { if (e.CommandType == CommandType.GetNoteSignature) signed.Set(); };
+                control.ResetDevice(ResetType.Soft, false);
+                control.GetNoteSignature(NoteCategory.Genuine, 99, true);
+                signed.WaitOne(10000);
+            });
+
+            LogFileEntryInfo[] entries = maintenance.GetLogEntries(folder);
+            LogFileErrorInfo[] logErrors = maintenance.GetLogErrors(folder);
+            VersionInfo[] versions = maintenance.GetComponentVersions(folder);
+
+            Assert.Contains(entries, e => e.HeaderInfo.Service == "CLIB" && e.HeaderInfo.WFSCommand == "ResetUnit");
+            Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "RT" && e.LogEntries.Any(l => l.StartsWith("\tDate:\t20")));
+            Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "FP" && e.LogEntries.Contains("\tMax Unrecognized:\t10"));
+            Assert.Contains(logErrors, e => e.WFSCommand == "SG" && e.ErrorCode == "002F01");
+            Assert.Contains(logErrors, e => e.Service == "CLIB" && e.ErrorCode == "0x2F01");
+            Assert.Contains(versions, v => v.Name == "BRU Main" && v.Version == G60DLevelDriver.Device.FirmwareVersion);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        [Trait("Run", "NoAppDomain")]
+        public void GetSensorMaintenanceStatisticsReadsTheSensorsOfThePartsMapInTheDLevelLog()
+        {
+            Execute("DELETE FROM PartsMap WHERE UnitID = 1", "INSERT INTO PartsMap VALUES (1, 'SAV', 'State', 1), (1, 'SAV', 'Maintenance', 1), (1, 'SAV', 'Level', 1)");
+            try
+            {
+                Maintenance mapped = new Maintenance();
+                mapped.Init(SupportedModel.G60_DL);
+                string folder = LogOfAG60(control => control.GetDeviceState(false));
+
+                SensorInfo sensor = Assert.Single(Assert.Single(mapped.GetSensorMaintenanceStatistics(folder)).SensorInfos);
+
+                Assert.Equal("Entry slot", sensor.PartInfo.Function);
+                Assert.Equal(SensorState.Off, sensor.CurrentState);
+                Assert.Equal(SensorMaintenanceLevel.Normal, sensor.MaintenanceLevel);
+            }
+            finally
+            {
+                Execute("DELETE FROM PartsMap WHERE UnitID = 1");
+            }
         }
     }
 }
