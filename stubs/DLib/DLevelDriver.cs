@@ -193,18 +193,23 @@ namespace DLib
         }
 
         /// <summary>
-        /// Fills the versions of an I3 (identity) parameter's values: each firmware (BRU boot, main, sub, res; BV main, sub,
-        /// ext1, ext2) has its date (yyMMdd) and version, the BV ones also a level
+        /// The values of an I3 (identity) parameter, empty but for the versions and, from index notesAt, the codes of the notes
+        /// known: each firmware (BRU boot, main, sub, res; BV main, sub, ext1, ext2) has its date (yyMMdd) and version, the BV
+        /// ones also a level
         /// </summary>
-        protected static void FillVersions(object[] values, string date, string version)
+        protected static object[] IdentityValues(DLevelDevice device, int notesAt)
         {
+            object[] values = new object[notesAt + device.SupportedNotes.Count];
+            for (int i = 0; i < values.Length; i++)
+                values[i] = i < notesAt ? new byte[0] : device.SupportedNotes[i - notesAt];
             foreach (int number in new[] { 1, 7, 18, 24, 30, 34, 38, 42 })
             {
-                values[number - 1] = date;
-                values[number] = version;
+                values[number - 1] = device.FirmwareDate;
+                values[number] = device.FirmwareVersion;
             }
             foreach (int level in new[] { 32, 36, 40, 44 })
                 values[level - 1] = "A";
+            return values;
         }
 
         /// <summary>Numbers as they go on the wire: big-endian, each in the given number of bytes</summary>
@@ -302,6 +307,23 @@ namespace DLib
         {
             return BigEndian(2, unrecognized, 0).Concat(new byte[7]).Concat(new[] { (byte)counts.Length })
                 .Concat(BigEndian(2, counts.Select(c => (long)c).ToArray())).ToArray();
+        }
+
+        /// <summary>The GX of each named unit (null: none): its count of each note of the list, from perNote or (null) from the notes it holds</summary>
+        protected static IEnumerable<DParameter> NotesPerUnit(string[] names, NoteUnit[] units, List<byte[]> notes, int[,] perNote)
+        {
+            for (int u = 0; u < names.Length; u++)
+                if (names[u] != null)
+                    yield return Parameter(names[u], NotesPerDenomination(0, notes.Select((note, n) => perNote != null ? perNote[u, n] : units[u].Notes.Count(held => SameNote(held, note))).ToArray()));
+        }
+
+        /// <summary>Makes a unit hold count notes (of its first denomination, or the first note known)</summary>
+        protected static void Fill(DLevelDevice device, NoteUnit unit, int count)
+        {
+            while (unit.Notes.Count > count)
+                unit.Notes.RemoveAt(unit.Notes.Count - 1);
+            while (unit.Notes.Count < count)
+                unit.Notes.Add(unit.Denominations.Count > 0 ? unit.Denominations[0] : device.SupportedNotes[0]);
         }
 
         /// <summary>A ushort that, put on the wire as the driver puts numbers, goes big-endian</summary>

@@ -165,15 +165,10 @@ namespace DLib
         /// </summary>
         private static DParameter Identity(G60Device device)
         {
-            object[] values = new object[62 + device.SupportedNotes.Count];
-            for (int i = 0; i < values.Length; i++)
-                values[i] = new byte[0];
-            FillVersions(values, device.FirmwareDate, device.FirmwareVersion);
+            object[] values = IdentityValues(device, 62);
             values[53] = (byte)4; values[54] = (byte)2; values[55] = (byte)1; values[56] = (byte)0;
             values[60] = new byte[22 * 32];
             values[61] = (byte)device.SupportedNotes.Count;
-            for (int i = 0; i < device.SupportedNotes.Count; i++)
-                values[62 + i] = device.SupportedNotes[i];
             return Parameter("I3", values);
         }
 
@@ -251,12 +246,7 @@ namespace DLib
             {
                 uint flag = i < 6 ? i + 1 : 9;
                 if (RequestNumber(a6, flag) != 1) continue;
-                NoteUnit unit = device.Units[i];
-                int count = RequestNumber(a6, flag + 16);
-                while (unit.Notes.Count > count)
-                    unit.Notes.RemoveAt(unit.Notes.Count - 1);
-                while (unit.Notes.Count < count)
-                    unit.Notes.Add(unit.Denominations.Count > 0 ? unit.Denominations[0] : device.SupportedNotes[0]);
+                Fill(device, device.Units[i], RequestNumber(a6, flag + 16));
             }
         }
 
@@ -452,15 +442,8 @@ namespace DLib
             g0[32] = Wire(stored.Sum());
             yield return Parameter("G0", g0);
             yield return Parameter("G1", NotesPerDenomination(refused, new int[device.SupportedNotes.Count]));
-            string[] names = { "G4", "G5", "G6", "G7", null, null, "G9" };
-            for (int u = 0; u < 7; u++)
-            {
-                if (names[u] == null) continue;
-                int[] counts = new int[device.SupportedNotes.Count];
-                for (int n = 0; n < counts.Length; n++)
-                    counts[n] = perNote != null ? perNote[u, n] : device.Units[u].Notes.Count(note => SameNote(note, device.SupportedNotes[n]));
-                yield return Parameter(names[u], NotesPerDenomination(0, counts));
-            }
+            foreach (DParameter gx in NotesPerUnit(new[] { "G4", "G5", "G6", "G7", null, null, "G9" }, device.Units, device.SupportedNotes, perNote))
+                yield return gx;
         }
     }
 

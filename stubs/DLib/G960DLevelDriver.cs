@@ -127,9 +127,7 @@ namespace DLib
                         device.ExitSlot.AddRange(device.EntrySlot);
                         device.EntrySlot.Clear();
                         reply.Add(Counters(new int[13], new int[13], 0));
-                        string[] names = { "G1", "G2", "G3", "G4", "G5", "G6", "G7", "G8", "G9", "GA", "GB", "GC", "GL" };
-                        for (int u = 0; u < names.Length; u++)
-                            reply.Add(Parameter(names[u], NotesPerDenomination(0, device.AcceptedNotes.Select(a => device.Units[u].Notes.Count(n => SameNote(n, a))).ToArray())));
+                        reply.AddRange(NotesPerUnit(new[] { "G1", "G2", "G3", "G4", "G5", "G6", "G7", "G8", "G9", "GA", "GB", "GC", "GL" }, device.Units, device.AcceptedNotes, null));
                         break;
                     case "HT":
                         device.Halted = false;
@@ -153,13 +151,8 @@ namespace DLib
         /// <summary>I3: versions at 1-44 (date yyMMdd, version, level), the number of notes known at 0x40 (two bytes), their codes from 0x41</summary>
         private static DParameter Identity(G960Device device)
         {
-            object[] values = new object[0x40 + device.SupportedNotes.Count];
-            for (int i = 0; i < values.Length; i++)
-                values[i] = new byte[0];
-            FillVersions(values, device.FirmwareDate, device.FirmwareVersion);
+            object[] values = IdentityValues(device, 0x40);
             values[0x40 - 1] = Wire(device.SupportedNotes.Count);
-            for (int i = 0; i < device.SupportedNotes.Count; i++)
-                values[0x40 + i] = device.SupportedNotes[i];
             return Parameter("I3", values);
         }
 
@@ -228,12 +221,7 @@ namespace DLib
             for (int u = 0; u < flags.Length; u++)
             {
                 if (RequestNumber(a6, (uint)flags[u]) != 1) continue;
-                G960Unit unit = device.Units[u];
-                int count = RequestNumber(a6, (uint)flags[u] + 20);
-                while (unit.Notes.Count > count)
-                    unit.Notes.RemoveAt(unit.Notes.Count - 1);
-                while (unit.Notes.Count < count)
-                    unit.Notes.Add(unit.Denominations.Count > 0 ? unit.Denominations[0] : device.SupportedNotes[0]);
+                Fill(device, device.Units[u], RequestNumber(a6, (uint)flags[u] + 20));
             }
         }
 

@@ -138,10 +138,7 @@ namespace DLib
         /// </summary>
         private static DParameter Identity(Gsr50Device device)
         {
-            object[] values = new object[69 + device.SupportedNotes.Count];
-            for (int i = 0; i < values.Length; i++)
-                values[i] = new byte[0];
-            FillVersions(values, device.FirmwareDate, device.FirmwareVersion);
+            object[] values = IdentityValues(device, 69);
             values[53] = (byte)3;
             values[54] = (byte)1;
             values[55] = (byte)1;
@@ -157,8 +154,6 @@ namespace DLib
             values[60] = modules;
             values[61] = values[66] = values[67] = (byte)0;
             values[68] = (byte)device.SupportedNotes.Count;
-            for (int i = 0; i < device.SupportedNotes.Count; i++)
-                values[69 + i] = device.SupportedNotes[i];
             return Parameter("I3", values);
         }
 
@@ -295,15 +290,6 @@ namespace DLib
                 Fill(device, device.Cassette, RequestNumber(aa, 7));
             if (command.requestParams.TryGetValue("AA3031", out aa) && RequestNumber(aa, 1) == 30)
                 Fill(device, device.CashBox, RequestNumber(aa, 3));
-        }
-
-        /// <summary>Makes a unit hold count notes (of its first denomination, or the first note known)</summary>
-        private static void Fill(Gsr50Device device, NoteUnit unit, int count)
-        {
-            while (unit.Notes.Count > count)
-                unit.Notes.RemoveAt(unit.Notes.Count - 1);
-            while (unit.Notes.Count < count)
-                unit.Notes.Add(unit.Denominations.Count > 0 ? unit.Denominations[0] : device.SupportedNotes[0]);
         }
 
         /// <summary>
@@ -463,15 +449,8 @@ namespace DLib
             g0[27] = Wire(stored[7]);
             g0[32] = Wire(stored.Sum());
             yield return Parameter("G0", g0);
-            string[] names = { "G3", "G4", "G5", "G6", "G7", "G8", null, "G9" };
-            for (int u = 0; u < 8; u++)
-            {
-                if (names[u] == null) continue;
-                int[] counts = new int[device.AcceptedNotes.Count];
-                for (int n = 0; n < counts.Length; n++)
-                    counts[n] = perNote != null ? perNote[u, n] : device.Units[u].Notes.Count(note => SameNote(note, device.AcceptedNotes[n]));
-                yield return Parameter(names[u], NotesPerDenomination(0, counts));
-            }
+            foreach (DParameter gx in NotesPerUnit(new[] { "G3", "G4", "G5", "G6", "G7", "G8", null, "G9" }, device.Units, device.AcceptedNotes, perNote))
+                yield return gx;
         }
     }
 
