@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using BelvaNia;
 using G60DLevelDriver = DLib.G60DLevelDriver;
@@ -9,31 +8,13 @@ namespace Kiosk.Tests.BelvaNia
 {
     /// <summary>The jobs of Control on a G60 over D-Level, as a caller runs them (synchronous forms), on the DLib stand-in</summary>
     [Collection("DLib G60 stand-in")]
-    public class DLevelControlTests
+    public class DLevelControlTests : DLevelControlTestBase
     {
         private static readonly G60Device Device = G60DLevelDriver.Device;
 
-        private readonly List<UnitEventArgs> unitEvents = new List<UnitEventArgs>();
-
-        private readonly List<ErrorOccurredEventArgs> errors = new List<ErrorOccurredEventArgs>();
-
-        private readonly List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();
-
-        private Control Connected()
+        public DLevelControlTests()
+            : base(SupportedModel.G60_DL)
         {
-            Control control = new Control();
-            control.UnitEvent += (sender, e) => { lock (unitEvents) unitEvents.Add(e); };
-            control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
-            control.CommandExecuted += (sender, e) => { lock (executed) executed.Add(e); };
-            control.Init(SupportedModel.G60_DL);
-            control.Connect(false);
-            return control;
-        }
-
-        private static void Close(Control control)
-        {
-            control.Disconnect(false);
-            control.Dispose();
         }
 
         /// <summary>Sets each stacker and cassette to count notes through the control</summary>
@@ -44,26 +25,6 @@ namespace Kiosk.Tests.BelvaNia
                 units[i].Count = count;
             control.SetDeviceCashUnits(units, false);
             return control.GetDeviceCashUnits(false);
-        }
-
-        /// <summary>Waits for the event of a command that the control runs asynchronously</summary>
-        private CommandExecutedEventArgs Executed(CommandType type)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                lock (executed)
-                {
-                    CommandExecutedEventArgs e = executed.FirstOrDefault(x => x.CommandType == type);
-                    if (e != null) return e;
-                }
-                System.Threading.Thread.Sleep(50);
-            }
-            return null;
-        }
-
-        private static CashUnit Unit(CashUnit[] units, CashUnitPosition position)
-        {
-            return units.First(u => u.Position == position);
         }
 
         [Fact]

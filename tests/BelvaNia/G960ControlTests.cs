@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using BelvaNia;
 using G960DLevelDriver = DLib.G960DLevelDriver;
@@ -9,31 +8,13 @@ namespace Kiosk.Tests.BelvaNia
 {
     /// <summary>The jobs of Control on a G960 over D-Level, as a caller runs them (synchronous forms), on the DLib stand-in</summary>
     [Collection("DLib G60 stand-in")]
-    public class G960ControlTests
+    public class G960ControlTests : DLevelControlTestBase
     {
         private static readonly G960Device Device = G960DLevelDriver.Device;
 
-        private readonly List<UnitEventArgs> unitEvents = new List<UnitEventArgs>();
-
-        private readonly List<ErrorOccurredEventArgs> errors = new List<ErrorOccurredEventArgs>();
-
-        private readonly List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();
-
-        private Control Connected()
+        public G960ControlTests()
+            : base(SupportedModel.G960_DL)
         {
-            Control control = new Control();
-            control.UnitEvent += (sender, e) => { lock (unitEvents) unitEvents.Add(e); };
-            control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
-            control.CommandExecuted += (sender, e) => { lock (executed) executed.Add(e); };
-            control.Init(SupportedModel.G960_DL);
-            control.Connect(false);
-            return control;
-        }
-
-        private static void Close(Control control)
-        {
-            control.Disconnect(false);
-            control.Dispose();
         }
 
         /// <summary>Sets cassettes 1-4 to count notes through the control; the cash pocket is emptied</summary>
@@ -49,26 +30,6 @@ namespace Kiosk.Tests.BelvaNia
                 cassettes[i].Count = count;
             control.SetDeviceCashUnits(cassettes, false);
             return control.GetDeviceCashUnits(false);
-        }
-
-        private static CashUnit Unit(CashUnit[] units, CashUnitPosition position)
-        {
-            return units.First(u => u.Position == position);
-        }
-
-        /// <summary>Waits for an event the control raises later</summary>
-        private static T Wait<T>(List<T> list, System.Func<T, bool> match)
-        {
-            for (int i = 0; i < 200; i++)
-            {
-                lock (list)
-                {
-                    T found = list.FirstOrDefault(match);
-                    if (found != null) return found;
-                }
-                System.Threading.Thread.Sleep(50);
-            }
-            return default(T);
         }
 
         [Fact]

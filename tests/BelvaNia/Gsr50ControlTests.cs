@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
@@ -12,7 +11,7 @@ namespace Kiosk.Tests.BelvaNia
 {
     /// <summary>The jobs of Control on a GSR50 over D-Level, as a caller runs them (synchronous forms), on the DLib stand-in</summary>
     [Collection("DLib G60 stand-in")]
-    public class Gsr50ControlTests
+    public class Gsr50ControlTests : DLevelControlTestBase
     {
         private static readonly Gsr50Device Device = Gsr50DLevelDriver.Device;
 
@@ -25,27 +24,9 @@ namespace Kiosk.Tests.BelvaNia
             db.Close();
         }
 
-        private readonly List<UnitEventArgs> unitEvents = new List<UnitEventArgs>();
-
-        private readonly List<ErrorOccurredEventArgs> errors = new List<ErrorOccurredEventArgs>();
-
-        private readonly List<CommandExecutedEventArgs> executed = new List<CommandExecutedEventArgs>();
-
-        private Control Connected()
+        public Gsr50ControlTests()
+            : base(SupportedModel.GSR50_DL)
         {
-            Control control = new Control();
-            control.UnitEvent += (sender, e) => { lock (unitEvents) unitEvents.Add(e); };
-            control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
-            control.CommandExecuted += (sender, e) => { lock (executed) executed.Add(e); };
-            control.Init(SupportedModel.GSR50_DL);
-            control.Connect(false);
-            return control;
-        }
-
-        private static void Close(Control control)
-        {
-            control.Disconnect(false);
-            control.Dispose();
         }
 
         /// <summary>Sets each stacker to count notes through the control</summary>
@@ -56,26 +37,6 @@ namespace Kiosk.Tests.BelvaNia
                 units[i].Count = count;
             control.SetDeviceCashUnits(units, false);
             return control.GetDeviceCashUnits(false);
-        }
-
-        /// <summary>Waits for the event of a command that the control runs asynchronously</summary>
-        private CommandExecutedEventArgs Executed(CommandType type, int seconds = 5)
-        {
-            for (int i = 0; i < seconds * 20; i++)
-            {
-                lock (executed)
-                {
-                    CommandExecutedEventArgs e = executed.FirstOrDefault(x => x.CommandType == type);
-                    if (e != null) return e;
-                }
-                Thread.Sleep(50);
-            }
-            return null;
-        }
-
-        private static CashUnit Unit(CashUnit[] units, CashUnitPosition position)
-        {
-            return units.First(u => u.Position == position);
         }
 
         [Fact]
