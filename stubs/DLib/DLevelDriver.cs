@@ -438,6 +438,12 @@ namespace DLib
         /// <summary>The notes the last cash in stored, in order (their signatures can be read)</summary>
         internal List<byte[]> LastNotesIn { get; private set; }
 
+        /// <summary>Adds a command, with its time, to the log</summary>
+        internal void LogCommand(string name)
+        {
+            Log.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, name));
+        }
+
         /// <summary>Installs a loaded firmware file: its version becomes the device's</summary>
         internal virtual void Install(string file, string version)
         {

@@ -72,7 +72,7 @@ namespace DLib
             G60Device device = Device;
             lock (device)
             {
-                device.Log.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, command.Name));
+                device.LogCommand(command.Name);
                 List<DParameter> reply = new List<DParameter>();
                 switch (command.Name)
                 {

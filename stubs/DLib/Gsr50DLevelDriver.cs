@@ -60,7 +60,7 @@ namespace DLib
                 return CashIn(device, command, ref errorCode);
             lock (device)
             {
-                device.Log.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, command.Name));
+                device.LogCommand(command.Name);
                 List<DParameter> reply = new List<DParameter>();
                 switch (command.Name)
                 {
@@ -302,7 +302,7 @@ namespace DLib
         {
             DParameter a5 = command.requestParams["A5"];
             lock (device)
-                device.Log.Add(string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}", DateTime.Now, command.Name));
+                device.LogCommand(command.Name);
             Report(command.Name, CreateStateParameter(0, 1));
             for (int waited = 0; device.EntrySlot.Count == 0 && !device.Halted && waited < Math.Max(1, RequestNumber(a5, 7)); waited++)
                 Thread.Sleep(100);
