@@ -24,16 +24,23 @@ namespace DLib
         /// <summary>The device's own parameter of this name (set by the driver): FromBytes splits bytes as its elements are</summary>
         internal DParameter Template { get; set; }
 
-        /// <summary>The parameter as it goes on the wire: the bytes of its elements, in the order of their numbers</summary>
+        /// <summary>
+        /// The parameter as it goes on the wire: the bytes of its elements, in the order of their numbers, each of the size that
+        /// the layout gives where the stand-in knows it (an element not filled: zeros)
+        /// </summary>
         public byte[] ToBytes()
         {
-            return Elements.Values.OrderBy(e => e.Number).SelectMany(e => e.ToBytes()).ToArray();
+            int[] layout;
+            Layouts.TryGetValue(Name, out layout);
+            return Elements.Values.OrderBy(e => e.Number).SelectMany(e => layout == null || e.Number > layout.Length ? e.ToBytes()
+                : e.ToBytes().Concat(new byte[layout[e.Number - 1]]).Take(layout[e.Number - 1])).ToArray();
         }
 
         /// <summary>
         /// Takes the parameter's bytes as they came on the wire. A parameter whose layout the stand-in knows (A6: 16 unit
-        /// flags, then 17 counts of two bytes, each kept as the driver reads it; one the device makes itself: as its
-        /// elements, text, a byte, a count of two bytes or bytes) is split into its elements; the bytes of any other become element 1.
+        /// flags, then 17 counts of two bytes, each kept as the driver reads it, and what follows in elements of four bytes;
+        /// one the device makes itself: as its elements, text, a byte, a count of two bytes or bytes) is split into its
+        /// elements; the bytes of any other become element 1.
         /// </summary>
         public void FromBytes(byte[] data)
         {
@@ -60,14 +67,20 @@ namespace DLib
                     object value = layout[i] == 1 ? (object)data[offset] : BitConverter.ToUInt16(data, offset);
                     Elements[(uint)(i + 1)] = new Element((uint)(i + 1), string.Empty, DataType.Opaque, layout[i], null, value);
                 }
+                for (uint number = (uint)layout.Length + 1; offset + 4 <= data.Length; offset += 4, number++)
+                    Elements[number] = new Element(number, string.Empty, DataType.Opaque, 4, null, data.Skip(offset).Take(4).ToArray());
                 return;
             }
             Elements[1] = new Element(1, Name, DataType.Opaque, data == null ? 0 : data.Length, null, data);
         }
 
-        /// <summary>Sizes of the elements of the parameters whose layout the stand-in knows (A1: 35 one-byte settings)</summary>
+        /// <summary>
+        /// Sizes of the elements of the parameters whose layout the stand-in knows (A1: 35 one-byte settings; A5: the G60's 75
+        /// settings as its controller fills them, two bytes at 1, 7, 14, 39 and 43, then the denomination codes of four bytes)
+        /// </summary>
         private static readonly Dictionary<string, int[]> Layouts = new Dictionary<string, int[]>
         {
+            { "A5", Enumerable.Range(1, 75).Select(n => new[] { 1, 7, 14, 39, 43 }.Contains(n) ? 2 : 1).ToArray() },
             { "A6", Enumerable.Repeat(1, 16).Concat(Enumerable.Repeat(2, 17)).ToArray() },
             { "A1", Enumerable.Repeat(1, 35).ToArray() }
         };

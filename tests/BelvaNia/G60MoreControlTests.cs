@@ -104,7 +104,7 @@ namespace Kiosk.Tests.BelvaNia
         public void TransactionsAndTheValidatorSerialComeFromTheUnit()
         {
             List<CommandExecutedEventArgs> results = new List<CommandExecutedEventArgs>();
-            Transaction transaction = new Transaction();
+            Transaction transaction = new Transaction(SupportedModel.G60_DL);
             transaction.CommandExecuted += (sender, e) => { lock (results) results.Add(e); };
             Control control = new Control();
             control.Init(SupportedModel.G60_DL);

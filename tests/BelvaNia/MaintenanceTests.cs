@@ -157,6 +157,9 @@ namespace Kiosk.Tests.BelvaNia
             control.Connect(false);
             control.ClearControllerLogs();
             control.Disconnect(false);
+            control.Dispose();
+            control = new Control(); // its Init logs its version, which tells the log's format
+            control.Init(SupportedModel.G60_DL);
             control.Connect(false);
             job(control);
             Thread.Sleep(500); // the loggers write what was logged (a logger ends without writing what it still holds)
@@ -171,9 +174,14 @@ namespace Kiosk.Tests.BelvaNia
         {
             string folder = LogOfAG60(control =>
             {
-                ManualResetEvent signed = new ManualResetEvent(false);
+                AutoResetEvent signed = new AutoResetEvent(false);
                 control.CommandExecuted += (sender, e) => { if (e.CommandType == CommandType.GetNoteSignature) signed.Set(); };
                 control.ResetDevice(ResetType.Soft, false);
+                control.GetNoteSignature(NoteCategory.Genuine, 99, true);
+                signed.WaitOne(10000);
+                G60DLevelDriver.Device.InsertNotes(1, 4, 3);
+                control.AcceptCash(false, false);
+                control.AcceptCash(true, false);
                 control.GetNoteSignature(NoteCategory.Genuine, 99, true);
                 signed.WaitOne(10000);
             });
@@ -185,8 +193,13 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Contains(entries, e => e.HeaderInfo.Service == "CLIB" && e.HeaderInfo.WFSCommand == "ResetUnit");
             Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "RT" && e.LogEntries.Any(l => l.StartsWith("\tDate:\t20")));
             Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "FP" && e.LogEntries.Contains("\tMax Unrecognized:\t10"));
-            Assert.Contains(logErrors, e => e.WFSCommand == "SG" && e.ErrorCode == "002F01");
-            Assert.Contains(logErrors, e => e.Service == "CLIB" && e.ErrorCode == "0x2F01");
+            Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "IV" && e.LogEntries.Contains("\tValidation Mode:\tTest") && e.LogEntries.Contains("\tIV Mode:\tFalse"));
+            Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "DP");
+            Assert.Equal(2, logErrors.Count(e => e.WFSCommand == "SG" && e.ErrorCode == "002F01"));
+            Assert.Equal(new[] { "Init", "Connect", "Connect", "ResetUnit", "ResetUnit", "GetNoteSignature", "GetNoteSignature", "AcceptCash", "AcceptCash", "AcceptCash", "AcceptCash", "GetNoteSignature", "GetNoteSignature", "Disconnect" },
+                entries.Where(e => e.HeaderInfo.Service == "CLIB" && e.HeaderInfo.EntryType == EntryType.Exe).Select(e => e.HeaderInfo.WFSCommand).SkipWhile(c => c != "Init").ToArray());
+            Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "AcceptCash" && e.LogEntries.Contains("EUR10:\t3"));
+            Assert.Equal(2, logErrors.Count(e => e.Service == "CLIB" && e.ErrorCode == "0x2F01"));
             Assert.Contains(versions, v => v.Name == "BRU Main" && v.Version == G60DLevelDriver.Device.FirmwareVersion);
             Assert.Empty(errors);
         }

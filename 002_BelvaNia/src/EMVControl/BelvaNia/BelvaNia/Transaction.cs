@@ -473,6 +473,7 @@ namespace BelvaNia
             switch (model)
             {
                 case SupportedModel.G60_SP:
+                case SupportedModel.G60_DL:
                     arrTransactions = LoadTransactionsG60(fileName);
                     break;
                 case SupportedModel.G600_SP:
