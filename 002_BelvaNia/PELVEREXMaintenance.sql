@@ -1,5 +1,5 @@
 -- The maintenance database that BelvaNia's Maintenance opens next to BelvaNia.dll: the tables and columns it reads, and
--- its version (the parts map is read from 2.0.7.1 on); the units' rows are the maker's and are not shipped.
+-- its version (the parts map is read from 2.0.7.1 on); the units' rows are the maker's: only the parts at the end ship.
 -- PELVEREXMaintenance.db is made from this file: sqlite3 PELVEREXMaintenance.db < PELVEREXMaintenance.sql
 CREATE TABLE DatabaseVersion (VersionNumber TEXT);
 INSERT INTO DatabaseVersion VALUES ('2.0.7.1');
@@ -19,3 +19,7 @@ CREATE TABLE ErrorRecoverySteps (ErrorID INTEGER, StepID INTEGER);
 CREATE TABLE ErrorHWParts (ErrorID INTEGER, PartID INTEGER);
 CREATE TABLE UnitSettings (UnitID INTEGER, SettingName TEXT, SettingDescription TEXT);
 CREATE TABLE PolymerSizes (CurrencyCode TEXT, PolymerSkipLength INTEGER);
+-- The parts that the coin controllers look up by code and then need, in a FRU (GetPartInfo joins them): the CR100's motors
+INSERT INTO UnitParts VALUES (1201, 12, 'ROTR', 'Motor', NULL, 'Off'), (1202, 12, 'SNGLB', 'Motor', NULL, 'Off'), (1203, 12, 'CONVB', 'Motor', NULL, 'Off'), (1204, 12, 'CRSL', 'Motor', NULL, 'Off');
+INSERT INTO UnitFRUs VALUES (1200, 12, 'CR100', NULL);
+INSERT INTO FRUParts VALUES (1200, 1201), (1200, 1202), (1200, 1203), (1200, 1204);

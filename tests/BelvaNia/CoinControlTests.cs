@@ -19,16 +19,10 @@ namespace Kiosk.Tests.BelvaNia
     {
         static CoinControlTests()
         {
-            // the maker's rows of the maintenance database are not shipped: the CR100 motors that GetDeviceState counts
+            // the maker's rows of the maintenance database are not shipped: a CR100 error that the POS control looks up
             SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(typeof(Control).Assembly.Location), "PELVEREXMaintenance.db"));
             db.Open();
-            foreach (string sql in new[] {
-                "INSERT OR IGNORE INTO UnitParts VALUES (1201, 12, 'ROTR', 'Motor', 'Rotor', 'Off'), (1202, 12, 'SNGLB', 'Motor', 'Singulator', 'Off'), (1203, 12, 'CONVB', 'Motor', 'Conveyor', 'Off'), (1204, 12, 'CRSL', 'Motor', 'Carousel', 'Off')",
-                "INSERT OR IGNORE INTO FRUParts VALUES (1200, 1201), (1200, 1202), (1200, 1203), (1200, 1204)",
-                "INSERT OR IGNORE INTO UnitFRUs VALUES (1200, 12, 'CR100', 'Recycler')",
-                // and a CR100 error that the POS control looks up
-                "INSERT OR IGNORE INTO UnitErrorsSP VALUES (1201, 12, '0435', 'Cannot dispense', 'Refill the hoppers')" })
-                new SQLiteCommand(sql, db).ExecuteReader().Close();
+            new SQLiteCommand("INSERT OR IGNORE INTO UnitErrorsSP VALUES (1201, 12, '0435', 'Cannot dispense', 'Refill the hoppers')", db).ExecuteReader().Close();
             db.Close();
 
             // the V2Eagle finds its port by WMI unless a COM port is set; one bunch of coins ends 3 s after the last
