@@ -203,6 +203,14 @@ namespace Kiosk.Tests.BelvaNia
             pos.DispenseCash(new[] { new CashCount(CashCountType.Coin, 5, 2) });
             CashCount[] after = pos.ReadCashCounts().Counts;
             DirectIOData error = pos.DirectIO((int)DirectIOCommandType.GetErrorInfo, 0, 0x435u);
+            CashUnits cashList = pos.CurrencyCashList;
+            CashChangerStatus ok = pos.DeviceStatus;
+            CcTalkCoinDevice device = Device((Control)pos.GetType().GetField("belvaNia", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pos));
+            device.HopperCounts[1] = 0;
+            device.HopperCounts[2] = 500;
+            CashChangerStatus empty = pos.DeviceStatus;
+            CashChangerFullStatus full = pos.FullStatus;
+            PowerState power = pos.PowerState;
             pos.Close();
 
             Assert.Equal("EUR", pos.CurrencyCode);
@@ -210,6 +218,11 @@ namespace Kiosk.Tests.BelvaNia
             Assert.All(counts.Take(6), c => Assert.Equal(50, c.Count));
             Assert.Equal(new[] { 47, 49, 49, 49, 49, 49 }, after.Take(6).Select(c => c.Count));
             Assert.Equal("Refill the hoppers", ((ErrorInfo)error.Object).RecoverySteps.Single().Action);
+            Assert.Equal(new[] { 5, 10, 20, 50, 100, 200 }, cashList.Coins);
+            Assert.Equal(CashChangerStatus.Ok, ok);
+            Assert.Equal(CashChangerStatus.Empty, empty);
+            Assert.Equal(CashChangerFullStatus.Full, full);
+            Assert.Equal(PowerState.Online, power);
         }
 
         [Fact]

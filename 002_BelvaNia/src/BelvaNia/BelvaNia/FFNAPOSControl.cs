@@ -556,8 +556,8 @@ namespace BelvaNia
                 if (VerifyControl())
                 {
                     belvaNia.GetDeviceCashUnits(false);
-                    billCounts = belvaNia.CurrentCashUnits.Where(u => u.CashUnitDeviceType.Equals(ControllerDeviceType.Bill)).Select(u => (int)(u.Currency.Denomination * 100)).ToArray();
-                    coinCounts = belvaNia.CurrentCashUnits.Where(u => u.CashUnitDeviceType.Equals(ControllerDeviceType.Coin)).Select(u => (int)(u.Currency.Denomination * 100)).ToArray();
+                    billCounts = belvaNia.CurrentCashUnits.Where(u => u.CashUnitDeviceType.Equals(ControllerDeviceType.Bill) && u.Currency.Denomination > 0).Select(u => (int)(u.Currency.Denomination * 100)).ToArray();
+                    coinCounts = belvaNia.CurrentCashUnits.Where(u => u.CashUnitDeviceType.Equals(ControllerDeviceType.Coin) && u.Currency.Denomination > 0).Select(u => (int)(u.Currency.Denomination * 100)).ToArray();
                 }
                 return new CashUnits(coinCounts, billCounts);
             }
@@ -698,7 +698,7 @@ namespace BelvaNia
                     belvaNia.GetDeviceCashUnits(false);
                     foreach (CashUnit CU in belvaNia.CurrentCashUnits)
                     {
-                        switch ((WFSImplementation.WFSCIM.WFS_CIM_STATE)CU.Status)
+                        switch ((WFSImplementation.WFSCIM.WFS_CIM_STATE)(CU.Status == CashUnitStatus.OK ? (int)CU.Capacity : (int)CU.Status))
                         {
                             case WFSImplementation.WFSCIM.WFS_CIM_STATE.WFS_CIM_STATCUINOP:
                             case WFSImplementation.WFSCIM.WFS_CIM_STATE.WFS_CIM_STATCUMISSING:
@@ -753,7 +753,7 @@ namespace BelvaNia
                     belvaNia.GetDeviceCashUnits(false);
                     foreach (CashUnit CU in belvaNia.CurrentCashUnits)
                     {
-                        switch ((WFSImplementation.WFSCIM.WFS_CIM_STATE)CU.Status)
+                        switch ((WFSImplementation.WFSCIM.WFS_CIM_STATE)(CU.Status == CashUnitStatus.OK ? (int)CU.Capacity : (int)CU.Status))
                         {
                             case WFSImplementation.WFSCIM.WFS_CIM_STATE.WFS_CIM_STATCUFULL:
                                 status = CashChangerFullStatus.Full;
@@ -781,7 +781,8 @@ namespace BelvaNia
                 if (VerifyControl())
                 {
                     belvaNia.GetDeviceState(false);
-                    switch ((WFSImplementation.WFS.WFS_DEVICE_STATE)Enum.Parse(typeof(WFSImplementation.WFS.WFS_DEVICE_STATE), belvaNia.CurrentDevice.Status.Status))
+                    string deviceStatus = belvaNia.CurrentDevice.Status.Status.Replace("WFS_STAT_", "").Replace("Abnormal", "DEVHWERROR").Replace("Normal", "DEVONLINE");
+                    switch ((WFSImplementation.WFS.WFS_DEVICE_STATE)Enum.Parse(typeof(WFSImplementation.WFS.WFS_DEVICE_STATE), "WFS_STAT_" + deviceStatus))
                     {
                         case WFSImplementation.WFS.WFS_DEVICE_STATE.WFS_STAT_DEVPOWEROFF:
                             powerState = Microsoft.PointOfService.PowerState.Off;
