@@ -19,16 +19,10 @@ namespace Kiosk.Tests.BelvaNia
     {
         static CoinControlTests()
         {
-            // the maker's rows of the maintenance database are not shipped: the CR100 motors that GetDeviceState counts
+            // the maker's rows of the maintenance database are not shipped: a CR100 error that the POS control looks up
             SQLiteConnection db = new SQLiteConnection("Data Source=" + Path.Combine(Path.GetDirectoryName(typeof(Control).Assembly.Location), "PELVEREXMaintenance.db"));
             db.Open();
-            foreach (string sql in new[] {
-                "INSERT OR IGNORE INTO UnitParts VALUES (1201, 12, 'ROTR', 'Motor', 'Rotor', 'Off'), (1202, 12, 'SNGLB', 'Motor', 'Singulator', 'Off'), (1203, 12, 'CONVB', 'Motor', 'Conveyor', 'Off'), (1204, 12, 'CRSL', 'Motor', 'Carousel', 'Off')",
-                "INSERT OR IGNORE INTO FRUParts VALUES (1200, 1201), (1200, 1202), (1200, 1203), (1200, 1204)",
-                "INSERT OR IGNORE INTO UnitFRUs VALUES (1200, 12, 'CR100', 'Recycler')",
-                // and a CR100 error that the POS control looks up
-                "INSERT OR IGNORE INTO UnitErrorsSP VALUES (1201, 12, '0435', 'Cannot dispense', 'Refill the hoppers')" })
-                new SQLiteCommand(sql, db).ExecuteReader().Close();
+            new SQLiteCommand("INSERT OR IGNORE INTO UnitErrorsSP VALUES (1201, 12, '0435', 'Cannot dispense', 'Refill the hoppers')", db).ExecuteReader().Close();
             db.Close();
 
             // the V2Eagle finds its port by WMI unless a COM port is set; one bunch of coins ends 3 s after the last
@@ -209,6 +203,14 @@ namespace Kiosk.Tests.BelvaNia
             pos.DispenseCash(new[] { new CashCount(CashCountType.Coin, 5, 2) });
             CashCount[] after = pos.ReadCashCounts().Counts;
             DirectIOData error = pos.DirectIO((int)DirectIOCommandType.GetErrorInfo, 0, 0x435u);
+            CashUnits cashList = pos.CurrencyCashList;
+            CashChangerStatus ok = pos.DeviceStatus;
+            CcTalkCoinDevice device = Device((Control)pos.GetType().GetField("belvaNia", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pos));
+            device.HopperCounts[1] = 0;
+            device.HopperCounts[2] = 500;
+            CashChangerStatus empty = pos.DeviceStatus;
+            CashChangerFullStatus full = pos.FullStatus;
+            PowerState power = pos.PowerState;
             pos.Close();
 
             Assert.Equal("EUR", pos.CurrencyCode);
@@ -216,6 +218,11 @@ namespace Kiosk.Tests.BelvaNia
             Assert.All(counts.Take(6), c => Assert.Equal(50, c.Count));
             Assert.Equal(new[] { 47, 49, 49, 49, 49, 49 }, after.Take(6).Select(c => c.Count));
             Assert.Equal("Refill the hoppers", ((ErrorInfo)error.Object).RecoverySteps.Single().Action);
+            Assert.Equal(new[] { 5, 10, 20, 50, 100, 200 }, cashList.Coins);
+            Assert.Equal(CashChangerStatus.Ok, ok);
+            Assert.Equal(CashChangerStatus.Empty, empty);
+            Assert.Equal(CashChangerFullStatus.Full, full);
+            Assert.Equal(PowerState.Online, power);
         }
 
         [Fact]
