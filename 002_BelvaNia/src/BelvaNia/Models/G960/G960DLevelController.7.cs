@@ -558,7 +558,7 @@ namespace BelvaNia.Models.G960
                         FillParameterA4(ref A4);
                         A4.Elements[12].Value = (byte)(NoteLocation)Enum.Parse(typeof(NoteLocation), cu.Position.ToString());
                         A4.Elements[13].Value = (byte)22;
-                        A4.Elements[14].Value = (UInt16)cu.Count;
+                        A4.Elements[14].Value = Utilities.ReverseNumber((UInt16)cu.Count);
                         Req.requestParams["A4"] = A4;
 
                         DParameter AD = Req.requestParams["AD"];

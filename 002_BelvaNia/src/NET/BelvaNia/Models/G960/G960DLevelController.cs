@@ -52,7 +52,7 @@ namespace BelvaNia.Models.G960
                         FillParameterA4(ref p);
                         p.Elements[12].Value = (byte)(NoteLocation)(Enum.Parse(typeof(NoteLocation), cu.Position.ToString()));
                         p.Elements[13].Value = (byte)22;
-                        p.Elements[14].Value = (ushort)(current.Count - cu.Count);
+                        p.Elements[14].Value = Utilities.ReverseNumber((ushort)(current.Count - cu.Count));
                         cmd.requestParams["A4"] = p;
                         DParameter q = cmd.requestParams["AD"];
                         FillParameterADForTC(ref q);
