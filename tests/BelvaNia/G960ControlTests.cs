@@ -163,11 +163,13 @@ namespace Kiosk.Tests.BelvaNia
             control.AcceptCash(false, false);
             control.AcceptCash(true, false);
             byte[][] signatures = control.GetNoteSignature(NoteCategory.Genuine, 1, false);
+            byte[][] missing = control.GetNoteSignature(NoteCategory.Genuine, 5, false);
             Close(control);
 
             Assert.Equal(new double[] { 5, 10, 20, 50 }, available.Select(c => c.Denomination).OrderBy(d => d));
             Assert.Equal((byte)'B', Assert.Single(signatures)[0]);
-            Assert.Empty(errors);
+            Assert.Empty(missing);
+            Assert.Equal(12033, Assert.Single(errors).Error);
         }
 
         [Fact]

@@ -167,10 +167,13 @@ namespace Kiosk.Tests.BelvaNia
             control.AcceptCash(true, false);
             control.SetAcceptedNotes(state.SupportedCurrencies, false);
             byte[][] signatures = control.GetNoteSignature(NoteCategory.Genuine, 1, false);
+            byte[][] missing = control.GetNoteSignature(NoteCategory.Genuine, 5, false);
             Close(control);
 
             Assert.Equal(new double[] { 10, 20 }, available.Select(c => c.Denomination).OrderBy(d => d));
             Assert.Equal((byte)'B', Assert.Single(signatures)[0]);
+            Assert.Empty(missing);
+            Assert.Equal(12033, Assert.Single(errors).Error);
         }
 
         [Fact]

@@ -306,6 +306,7 @@ namespace BelvaNia.Models.G960
         {
             bvInfo = new List<byte[]>();
             processedSignature = new NoteSignature();
+            signatures = new List<NoteSignature>();
             var eventExecuted = blAsync ? null : new AutoResetEvent(false);
             if (!syncFlags.ContainsKey(CommandType.GetNoteSignature))
             {

@@ -251,6 +251,7 @@ namespace BelvaNia.Models.GSR50
         {
             bvInfo = new List<byte[]>();
             processedSignature = new NoteSignature();
+            signatures = new List<NoteSignature>();
 
             AutoResetEvent lockObject = blAsync ? null : new AutoResetEvent(false);
 
