@@ -232,13 +232,17 @@ namespace DLib
         }
 
         /// <summary>
-        /// What every model does alike with its device: SG gives the signature of a note of the last cash in, LD/LE load and
-        /// install a firmware program (its header's 8 bytes become the version), LG reports the log
+        /// What every model does alike with its device: FK gives it a new fixed encryption key (A8 1), SG gives the signature
+        /// of a note of the last cash in, LD/LE load and install a firmware program (its header's 8 bytes become the version),
+        /// LG reports the log
         /// </summary>
         protected void RunCommon(DLevelDevice device, DCommand command, ref ushort errorCode)
         {
             switch (command.Name)
             {
+                case "FK":
+                    device.EncryptionKey = (byte[])command.requestParams["A8"].Elements[1].Value;
+                    break;
                 case "SG":
                     Signature(device, command, ref errorCode);
                     break;
@@ -425,6 +429,9 @@ namespace DLib
         public string FirmwareDate { get; set; }
 
         public string FirmwareVersion { get; set; }
+
+        /// <summary>The fixed encryption key that FK gave the device</summary>
+        public byte[] EncryptionKey { get; set; }
 
         /// <summary>Bytes before the log in the O0 parameter that LG reports</summary>
         internal int LogHeaderSize { get; private set; }

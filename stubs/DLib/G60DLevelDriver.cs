@@ -129,9 +129,6 @@ namespace DLib
                     case "SC":
                         device.ShutterOpen = false;
                         break;
-                    case "FK":
-                        device.EncryptionKey = (byte[])command.requestParams["A8"].Elements[1].Value;
-                        break;
                     case "CL":
                         Report(command.Name, CreateStateParameter(0, 1));
                         if (device.EntrySlot.Count > 0)
@@ -148,6 +145,7 @@ namespace DLib
                     case "SB":
                         Report(command.Name, Parameter("S0", ValidatorData(device)));
                         break;
+                    case "FK":
                     case "SG":
                     case "LD":
                     case "LE":
@@ -493,9 +491,6 @@ namespace DLib
         }
 
         public bool ShutterOpen { get; set; }
-
-        /// <summary>The fixed encryption key that FK gave the device</summary>
-        public byte[] EncryptionKey { get; set; }
 
         /// <summary>The serial number of the validator (in the data SB gives)</summary>
         public string ValidatorSerial { get; set; }

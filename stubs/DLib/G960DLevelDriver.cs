@@ -137,6 +137,7 @@ namespace DLib
                     case "SC":
                         device.ShutterOpen = command.Name == "SO";
                         break;
+                    case "FK":
                     case "SG":
                     case "LD":
                     case "LE":

@@ -194,6 +194,24 @@ namespace Kiosk.Tests.BelvaNia
         }
 
         [Fact]
+        public void SetEncryptionKeyGivesTheDeviceTheNewKeyAndADisconnectFollows()
+        {
+            byte[] newKey = Enumerable.Range(33, 16).Select(b => (byte)b).ToArray();
+            Control control = new Control();
+            control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
+            control.Init(SupportedModel.G960_DL, false, Enumerable.Range(1, 16).Select(b => (byte)b).ToArray());
+            control.Connect(false);
+            control.SetEncryptionKey(newKey);
+            control.Disconnect(false);
+            bool connected = control.IsConnected;
+            control.Dispose();
+
+            Assert.Equal(newKey, Device.EncryptionKey);
+            Assert.False(connected);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
         public void RefillUnitStoresTheInsertedNotes()
         {
             Control control = Connected();

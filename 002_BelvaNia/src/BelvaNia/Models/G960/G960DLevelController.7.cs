@@ -71,9 +71,11 @@ namespace BelvaNia.Models.G960
             //add to final queue
             commandQueue.Add(new CommandQueueEntry(KnownCommands.FK, reqInit, false));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandQueue, null));
+            var eventExecuted = new AutoResetEvent(false);
+            configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandQueue, eventExecuted));
 
             eventQueueAdded.Set();
+            eventExecuted.WaitOne();
         }
         protected override void ResetDevice(ResetType resetType = ResetType.Mechanical, bool blAsync = true)
         {
