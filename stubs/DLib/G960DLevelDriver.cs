@@ -160,7 +160,8 @@ namespace DLib
         /// <summary>
         /// SI: what A0 asks for. JA (the notes accepted: 3 reserved bytes, their number, 32 codes) comes as a progress report;
         /// the reply holds JK (fed and stored notes of cassettes 1-8, A and rejects A-C, four bytes each), JB/JC/JD (the B1 of
-        /// three cassettes each, at elements 1, 3 and 5), L6-LE, LI-LK and LO (each unit's counters and the notes it holds)
+        /// three cassettes each, at elements 1, 3 and 5), L6-LE, LI-LK and LO (each unit's counters and the notes it holds), MI-MK
+        /// and MO (MX of rejects A-C and the collection box: 8 bytes of clearing time, fed, stored (the notes it holds) and passed notes, 20 reserved bytes)
         /// </summary>
         private IEnumerable<DParameter> Information(G960Device device, DCommand command)
         {
@@ -198,6 +199,10 @@ namespace DLib
                     Buffer.BlockCopy(units[u].Notes[n], 0, lx, 56 + n * 20, 4);
                 reply.Add(Parameter(counters[u], lx));
             }
+            string[] counts = { "MI", "MJ", "MK", "MO" };
+            for (int u = 0; u < counts.Length; u++)
+                if (asked.Contains(counts[u]))
+                    reply.Add(Parameter(counts[u], new byte[8].Concat(BigEndian(4, units[9 + u].Fed, units[9 + u].Notes.Count, 0)).Concat(new byte[20]).ToArray()));
             return reply;
         }
 

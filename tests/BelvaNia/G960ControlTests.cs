@@ -176,20 +176,22 @@ namespace Kiosk.Tests.BelvaNia
         public void EmptyUnitMovesTheGivenCassettesOrAllToTheCollectionBox()
         {
             Control control = Connected();
-            CashUnit[] units = Fill(control, 10);
+            CashUnit[] units = Fill(control, 22);
             int inCollection = Device.Collection.Notes.Count;
-            CashUnit cassette1 = Unit(units, CashUnitPosition.Cassette1);
+            CashUnit cassette1 = Unit(units, CashUnitPosition.Cassette1), cassette2 = Unit(units, CashUnitPosition.Cassette2);
             cassette1.Count = 0;
-            control.EmptyUnit(new[] { cassette1 }, false);
+            cassette2.Count = 5;
+            control.EmptyUnit(new[] { cassette1, cassette2 }, false);
             CashUnit[] afterOne = control.GetDeviceCashUnits(false);
             control.EmptyUnit(false);
             CashUnit[] afterAll = control.GetDeviceCashUnits(false);
             Close(control);
 
             Assert.Equal(0u, Unit(afterOne, CashUnitPosition.Cassette1).Count);
-            Assert.Equal(10u, Unit(afterOne, CashUnitPosition.Cassette2).Count);
+            Assert.Equal(5u, Unit(afterOne, CashUnitPosition.Cassette2).Count);
             Assert.All(afterAll.Where(u => u.Position <= CashUnitPosition.Cassette4), u => Assert.Equal(0u, u.Count));
-            Assert.Equal(inCollection + 40, Device.Collection.Notes.Count);
+            Assert.Equal(inCollection + 88, Device.Collection.Notes.Count);
+            Assert.Equal((uint)Device.Collection.Notes.Count, Unit(afterAll, CashUnitPosition.Collection).Count);
             Assert.Empty(errors);
         }
 

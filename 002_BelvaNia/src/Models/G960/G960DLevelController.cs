@@ -301,12 +301,16 @@ namespace BelvaNia.Models.G960
 
                 //LI
                 if (parameters.ContainsKey("LI") && presentUnits.Contains(CashUnitPosition.RejectA)) ExtractCashBoxStats(parameters["LI"], CashUnitPosition.RejectA, ref cus);
+                if (parameters.ContainsKey("MI") && presentUnits.Contains(CashUnitPosition.RejectA)) ExtractCassetteCounts(parameters["MI"], CashUnitPosition.RejectA, ref cus);
                 //LJ
                 if (parameters.ContainsKey("LJ") && presentUnits.Contains(CashUnitPosition.RejectB)) ExtractCashBoxStats(parameters["LJ"], CashUnitPosition.RejectB, ref cus);
+                if (parameters.ContainsKey("MJ") && presentUnits.Contains(CashUnitPosition.RejectB)) ExtractCassetteCounts(parameters["MJ"], CashUnitPosition.RejectB, ref cus);
                 //LK
                 if (parameters.ContainsKey("LK") && presentUnits.Contains(CashUnitPosition.RejectC)) ExtractCashBoxStats(parameters["LK"], CashUnitPosition.RejectC, ref cus);
+                if (parameters.ContainsKey("MK") && presentUnits.Contains(CashUnitPosition.RejectC)) ExtractCassetteCounts(parameters["MK"], CashUnitPosition.RejectC, ref cus);
                 //LO
                 if (parameters.ContainsKey("LO") && presentUnits.Contains(CashUnitPosition.Collection)) ExtractCashBoxStats(parameters["LO"], CashUnitPosition.Collection, ref cus);
+                if (parameters.ContainsKey("MO") && presentUnits.Contains(CashUnitPosition.Collection)) ExtractCassetteCounts(parameters["MO"], CashUnitPosition.Collection, ref cus);
             }
         }
         private void ExtractCassetteInfo(JK jK, CashUnitPosition pos, ref List<CashUnit> cus)
