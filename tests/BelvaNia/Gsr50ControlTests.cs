@@ -110,6 +110,7 @@ namespace Kiosk.Tests.BelvaNia
         {
             Control control = Connected();
             Fill(control, 30);
+            control.DispenseCash(new[] { new NoteDenominationAmount { Currency = "EUR", Denomination = 20, Amount = 21 } }, false);
             Device.InsertNotes(1, 4, 2);
             Device.InsertNotes(2, 4, 1);
             NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
@@ -133,6 +134,7 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Contains(EventType.InsertItems, events);
             Assert.Contains(EventType.ItemsInserted, events);
             Assert.Contains(EventType.InputRefuse, events);
+            Assert.Equal(20510, Assert.Single(errors).Error);
         }
 
         [Fact]

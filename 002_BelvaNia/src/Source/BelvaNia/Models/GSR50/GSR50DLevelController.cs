@@ -12,6 +12,7 @@ namespace BelvaNia.Models.GSR50
         private bool VerifyInitialConditionsForCommand(CommandType cType, bool blSilent = false)
         {
             bool result = false;
+            usErrorCode = 0;
             bool flag = eventUnitStateAvailable != null && eventUnitStateAvailable.WaitOne(0);
             if (flag)
             {
