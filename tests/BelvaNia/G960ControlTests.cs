@@ -163,31 +163,53 @@ namespace Kiosk.Tests.BelvaNia
             control.AcceptCash(false, false);
             control.AcceptCash(true, false);
             byte[][] signatures = control.GetNoteSignature(NoteCategory.Genuine, 1, false);
+            byte[][] missing = control.GetNoteSignature(NoteCategory.Genuine, 5, false);
             Close(control);
 
             Assert.Equal(new double[] { 5, 10, 20, 50 }, available.Select(c => c.Denomination).OrderBy(d => d));
             Assert.Equal((byte)'B', Assert.Single(signatures)[0]);
-            Assert.Empty(errors);
+            Assert.Empty(missing);
+            Assert.Equal(12033, Assert.Single(errors).Error);
         }
 
         [Fact]
         public void EmptyUnitMovesTheGivenCassettesOrAllToTheCollectionBox()
         {
             Control control = Connected();
-            CashUnit[] units = Fill(control, 10);
+            CashUnit[] units = Fill(control, 22);
             int inCollection = Device.Collection.Notes.Count;
-            CashUnit cassette1 = Unit(units, CashUnitPosition.Cassette1);
+            CashUnit cassette1 = Unit(units, CashUnitPosition.Cassette1), cassette2 = Unit(units, CashUnitPosition.Cassette2);
             cassette1.Count = 0;
-            control.EmptyUnit(new[] { cassette1 }, false);
+            cassette2.Count = 5;
+            control.EmptyUnit(new[] { cassette1, cassette2 }, false);
             CashUnit[] afterOne = control.GetDeviceCashUnits(false);
             control.EmptyUnit(false);
             CashUnit[] afterAll = control.GetDeviceCashUnits(false);
             Close(control);
 
             Assert.Equal(0u, Unit(afterOne, CashUnitPosition.Cassette1).Count);
-            Assert.Equal(10u, Unit(afterOne, CashUnitPosition.Cassette2).Count);
+            Assert.Equal(5u, Unit(afterOne, CashUnitPosition.Cassette2).Count);
             Assert.All(afterAll.Where(u => u.Position <= CashUnitPosition.Cassette4), u => Assert.Equal(0u, u.Count));
-            Assert.Equal(inCollection + 40, Device.Collection.Notes.Count);
+            Assert.Equal(inCollection + 88, Device.Collection.Notes.Count);
+            Assert.Equal((uint)Device.Collection.Notes.Count, Unit(afterAll, CashUnitPosition.Collection).Count);
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void SetEncryptionKeyGivesTheDeviceTheNewKeyAndADisconnectFollows()
+        {
+            byte[] newKey = Enumerable.Range(33, 16).Select(b => (byte)b).ToArray();
+            Control control = new Control();
+            control.ErrorOccurred += (sender, e) => { lock (errors) errors.Add(e); };
+            control.Init(SupportedModel.G960_DL, false, Enumerable.Range(1, 16).Select(b => (byte)b).ToArray());
+            control.Connect(false);
+            control.SetEncryptionKey(newKey);
+            control.Disconnect(false);
+            bool connected = control.IsConnected;
+            control.Dispose();
+
+            Assert.Equal(newKey, Device.EncryptionKey);
+            Assert.False(connected);
             Assert.Empty(errors);
         }
 

@@ -110,6 +110,7 @@ namespace Kiosk.Tests.BelvaNia
         {
             Control control = Connected();
             Fill(control, 30);
+            control.DispenseCash(new[] { new NoteDenominationAmount { Currency = "EUR", Denomination = 20, Amount = 21 } }, false);
             Device.InsertNotes(1, 4, 2);
             Device.InsertNotes(2, 4, 1);
             NoteDenominationAmount[] accepted = control.AcceptCash(false, false);
@@ -133,6 +134,7 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Contains(EventType.InsertItems, events);
             Assert.Contains(EventType.ItemsInserted, events);
             Assert.Contains(EventType.InputRefuse, events);
+            Assert.Equal(20510, Assert.Single(errors).Error);
         }
 
         [Fact]
@@ -167,10 +169,13 @@ namespace Kiosk.Tests.BelvaNia
             control.AcceptCash(true, false);
             control.SetAcceptedNotes(state.SupportedCurrencies, false);
             byte[][] signatures = control.GetNoteSignature(NoteCategory.Genuine, 1, false);
+            byte[][] missing = control.GetNoteSignature(NoteCategory.Genuine, 5, false);
             Close(control);
 
             Assert.Equal(new double[] { 10, 20 }, available.Select(c => c.Denomination).OrderBy(d => d));
             Assert.Equal((byte)'B', Assert.Single(signatures)[0]);
+            Assert.Empty(missing);
+            Assert.Equal(12033, Assert.Single(errors).Error);
         }
 
         [Fact]

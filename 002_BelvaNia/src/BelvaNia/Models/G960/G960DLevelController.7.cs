@@ -71,9 +71,11 @@ namespace BelvaNia.Models.G960
             //add to final queue
             commandQueue.Add(new CommandQueueEntry(KnownCommands.FK, reqInit, false));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandQueue, null));
+            var eventExecuted = new AutoResetEvent(false);
+            configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandQueue, eventExecuted));
 
             eventQueueAdded.Set();
+            eventExecuted.WaitOne();
         }
         protected override void ResetDevice(ResetType resetType = ResetType.Mechanical, bool blAsync = true)
         {
@@ -306,6 +308,7 @@ namespace BelvaNia.Models.G960
         {
             bvInfo = new List<byte[]>();
             processedSignature = new NoteSignature();
+            signatures = new List<NoteSignature>();
             var eventExecuted = blAsync ? null : new AutoResetEvent(false);
             if (!syncFlags.ContainsKey(CommandType.GetNoteSignature))
             {
@@ -558,7 +561,7 @@ namespace BelvaNia.Models.G960
                         FillParameterA4(ref A4);
                         A4.Elements[12].Value = (byte)(NoteLocation)Enum.Parse(typeof(NoteLocation), cu.Position.ToString());
                         A4.Elements[13].Value = (byte)22;
-                        A4.Elements[14].Value = (UInt16)cu.Count;
+                        A4.Elements[14].Value = Utilities.ReverseNumber((UInt16)cu.Count);
                         Req.requestParams["A4"] = A4;
 
                         DParameter AD = Req.requestParams["AD"];
