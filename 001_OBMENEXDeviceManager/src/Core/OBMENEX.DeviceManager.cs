@@ -68,8 +68,8 @@ namespace OBMENEX.DeviceManager
                     Task.WaitAll(tasks, millisecondsTimeout: 15000);
                     var result = new[]
                     {
-                        new DeviceResponse{ Device = Device.Sc, Response = scTask.Result },
-                        new DeviceResponse{ Device = Device.CcTalk, Response = ccTalkTask.Result },
+                        new DeviceResponse{ Device = Device.Sc, Response = scTask.IsCompleted ? scTask.Result : null },
+                        new DeviceResponse{ Device = Device.CcTalk, Response = ccTalkTask.IsCompleted ? ccTalkTask.Result : null },
                     };
                     var status = result.Any(x => x.Response?.Successful != true) ? "ERROR" : "OK";
                     Logger.Message(result.Serialize(Serializer.Xml), $"RESULT-DISABLE-{status}");
@@ -189,7 +189,7 @@ namespace OBMENEX.DeviceManager
                 if (prev != null)
                 {
                     exactChange.DocsToIgnoreNext = exactChange.DocsToIgnoreNext.Select(x => x.Clone() as Document).Concat(prev.DocsToIgnoreNext).OrderByDescending(x => x.Value).ToArray();
-                    exactChange.TotalDispensedDocs = exactChange.DispensedDocs.Select(x => x.Clone() as Document).Concat(prev.DispensedDocs).OrderByDescending(x => x.Value).ToArray();
+                    exactChange.TotalDispensedDocs = exactChange.DispensedDocs.Select(x => x.Clone() as Document).Concat(prev.TotalDispensedDocs).OrderByDescending(x => x.Value).ToArray();
                     exactChange.TotalAmountDispensed += prev.TotalAmountDispensed;
                 }
                 var status = exactChange.DeviceResponses?.Any(x => !x.Response.Successful) == true ? "ERROR" : "OK";
@@ -227,7 +227,7 @@ namespace OBMENEX.DeviceManager
                     {
                         Action = DeviceAction.EmptyDispenser,
                         Result = t.Result.Result,
-                        Successful = true,
+                        Successful = t.Result.Successful,
                     };
                     var status = response.Successful ? "OK" : "ERROR";
                     Logger.Message(response.Serialize(Serializer.Xml), $"RESULT-EMPTY-DISPENSER-{status}");
@@ -282,8 +282,8 @@ namespace OBMENEX.DeviceManager
                     Task.WaitAll(tasks, millisecondsTimeout: 15000);
                     var result = new[]
                     {
-                        new DeviceResponse{ Device = Device.Sc, Response = scTask.Result },
-                        new DeviceResponse{ Device = Device.CcTalk, Response = ccTalkTask.Result },
+                        new DeviceResponse{ Device = Device.Sc, Response = scTask.IsCompleted ? scTask.Result : null },
+                        new DeviceResponse{ Device = Device.CcTalk, Response = ccTalkTask.IsCompleted ? ccTalkTask.Result : null },
                     };
                     var status = result.Any(x => x.Response?.Successful != true) ? "ERROR" : "OK";
                     Logger.Message(result.Serialize(Serializer.Xml), $"RESULT-ENABLE-{status}");
@@ -455,7 +455,7 @@ namespace OBMENEX.DeviceManager
                     var t1 = _cctalk.Reset();
                     var tasks = new[] { t1 };
                     Task.WaitAll(tasks, millisecondsTimeout: 15000);
-                    var result = new[] { new DeviceResponse { Device = Device.CcTalk, Response = t1.Result } };
+                    var result = new[] { new DeviceResponse { Device = Device.CcTalk, Response = t1.IsCompleted ? t1.Result : null } };
                     var status = result.Any(x => x.Response?.Successful != true) ? "ERROR" : "OK";
                     Logger.Message(result.Serialize(Serializer.Xml), $"RESULT-RESET-{status}");
                     return result;
@@ -487,7 +487,7 @@ namespace OBMENEX.DeviceManager
                     var t4 = _masterboard.Close();
                     var tasks = new Task<Response>[] { t1, t2, t3, t4 };
                     Task.WaitAll(tasks, millisecondsTimeout: 30000);
-                    var result = new[] { new DeviceResponse { Device = Device.Sc, Response = t1.Result }, new DeviceResponse { Device = Device.CcTalk, Response = t2.Result }, new DeviceResponse { Device = Device.F53, Response = t3.Result }, new DeviceResponse { Device = Device.Masterboard, Response = t4.Result } };
+                    var result = new[] { new DeviceResponse { Device = Device.Sc, Response = t1.IsCompleted ? t1.Result : null }, new DeviceResponse { Device = Device.CcTalk, Response = t2.IsCompleted ? t2.Result : null }, new DeviceResponse { Device = Device.F53, Response = t3.IsCompleted ? t3.Result : null }, new DeviceResponse { Device = Device.Masterboard, Response = t4.IsCompleted ? t4.Result : null } };
                     var status = result.Any(x => x.Response?.Successful != true) ? "ERROR" : "OK";
                     Logger.Message(result.Serialize(Serializer.Xml), $"RESULT-TERMINATE-{status}");
                     return result;
