@@ -7,6 +7,7 @@ namespace OBMENEX.DeviceManager.Models
     {
         private Document[] _docsToDispense;
         private Document[] _dispensedDocs;
+        private Document[] _totalDispensedDocs;
         private decimal _amountRequested = -1;
         private decimal _amountDispensed = -1;
 
@@ -75,8 +76,8 @@ namespace OBMENEX.DeviceManager.Models
 
         public Document[] TotalDispensedDocs
         {
-            get => _dispensedDocs;
-            set => _dispensedDocs = value != null ? value.OrderByDescending(x => x.Value).ToArray() : null;
+            get => _totalDispensedDocs ?? _dispensedDocs;
+            set => _totalDispensedDocs = value != null ? value.OrderByDescending(x => x.Value).ToArray() : null;
         }
 
         public DeviceResponse<Document[]>[] DeviceResponses { get; set; }
