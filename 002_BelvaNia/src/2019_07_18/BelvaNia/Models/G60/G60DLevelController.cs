@@ -118,6 +118,10 @@ namespace BelvaNia.Models.G60
                         {
                             usErrorCode = (int)ErrorCodes.G60_START_SCANNING_IN_ERROR_INSERT_TRANSPORT_DISPENSE;  // Insert sensor and dispense sensor Active
                         }
+                        else if (activeDispenseSensors != null && activeDispenseSensors.Length > 0)
+                        {
+                            usErrorCode = (int)ErrorCodes.G60_START_SCANNING_IN_ERROR_INSERT_TRANSPORT_DISPENSE;  // Dispense sensor Active
+                        }
                         else if (!deviceState.Status.Status.Equals(DeviceComponentStatus.Normal.ToString()))
                         {
                             usErrorCode = (int)ErrorCodes.G60_DEVICE_ERROR;  // Device Error
