@@ -39,6 +39,7 @@ namespace BelvaNia
         ManualResetEvent eventItemInserted;
         ManualResetEvent eventAcceptingCash;
         CashDepositStatus depositStatus = CashDepositStatus.None;
+        Dispatcher ownerDispatcher;
 
         public override event DataEventHandler DataEvent;
         public override event StatusUpdateEventHandler StatusUpdateEvent;
@@ -126,7 +127,7 @@ namespace BelvaNia
                 default:
                     depositStatus = CashDepositStatus.Jam;
                     eventRaiseDataEvent.Reset();
-                    new Thread(delegate () { DataEventThread((int)uiErrorCode); }).Start();
+                    new Thread(delegate () { DataEventThread((int)e.Error); }).Start();
                     Thread.Sleep(0);
                     break;
             }
@@ -764,6 +765,7 @@ namespace BelvaNia
                             default:
                                 break;
                         }
+                        if (status == CashChangerFullStatus.Full) break;
                     }
                 }
                 return status;
@@ -859,6 +861,7 @@ namespace BelvaNia
         private void InitCashChanger(SupportedModel models)
         {
             selectedModels = models;
+            ownerDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
             belvaNia = new Control();
             belvaNia.UnitEvent += new UnitEventDelegate(belvaNia_UnitEvent);
             belvaNia.ErrorOccurred += new ErrorOccurredDelegate(belvaNia_ErrorOccurred);
@@ -1143,7 +1146,7 @@ namespace BelvaNia
 
         private void DataEventThread(int iError)
         {
-            System.Windows.Threading.Dispatcher.CurrentDispatcher.Invoke(new System.Action(() => { InvokeDataEvent(new DataEventArgs(iError)); }));
+            ownerDispatcher.Invoke(new System.Action(() => { InvokeDataEvent(new DataEventArgs(iError)); }));
         }
 
         #endregion Private Methods
