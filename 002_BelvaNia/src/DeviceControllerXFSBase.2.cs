@@ -171,6 +171,7 @@ namespace BelvaNia
                     try
                     {
                         WFS.WFSFreeResult(ipResult);
+                        ipResult = IntPtr.Zero;
                         List<CashUnit> cashUnitsDone = new List<CashUnit>();
                         List<IntPtr> listCashUnitPtr = new List<IntPtr>();
                         WFSCDM.WFSCDMCUINFO head;

@@ -45,6 +45,7 @@ namespace BelvaNia
 				{
 					this.ExtractCIMCashUnitNoteIDs(wfsCIMStartExResult.lpBuffer);
 					WFSImplementation.WFS.WFSFreeResult(pResult);
+					pResult = IntPtr.Zero;
 
 					List<CashUnit> configuredCUs = new List<CashUnit>();
 

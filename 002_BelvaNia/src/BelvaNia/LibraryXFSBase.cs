@@ -420,6 +420,7 @@ namespace BelvaNia
                                 listIPToFree.Add(ipWFSCDMCashUnitsExchange);
 
                                 WFSImplementation.WFS.WFSFreeResult(ipWFSResult);
+                                ipWFSResult = IntPtr.Zero;
                                 if (ipWFSCDMCashUnitsExchange != IntPtr.Zero && Marshal.ReadIntPtr(ipWFSCDMCashUnitsExchange) != IntPtr.Zero)
                                 {
                                     this.executingService = hServiceCDM;

@@ -139,6 +139,7 @@ namespace BelvaNia
 
                     Marshal.StructureToPtr(ceCashInfoOut, pExecuteData, true);
                     WFSImplementation.WFS.WFSFreeResult(pOutputData);
+                    pOutputData = IntPtr.Zero;
                     if (pExecuteData != IntPtr.Zero)
                     {
                         iReturn = WFSImplementation.WFS.WFSExecute(hServiceCIM, (uint)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_END_EXCHANGE,
