@@ -1274,6 +1274,7 @@ namespace BelvaNia
                         }
 
                         availableCashUnitsPerController.Add(controller, cashUnits.Where(u => u.Status == CashUnitStatus.OK && u.Currency.Denomination != 0 && u.Count != 0
+                            && string.Equals(u.Currency.CurrencyCode, strCurrency, StringComparison.OrdinalIgnoreCase)
                             && (u.Mode.Equals(CashUnitMode.Dispense) || u.Mode.Equals(CashUnitMode.Recycle))).ToArray());
                     }
                 }
