@@ -33,10 +33,10 @@ namespace BelvaNia.Models.G960
                     "CTDS"
                 };
                 SensorInfo[] units = this.unitMaintenance.DecodeSensorData(sensorMaps, (byte[])f0UnitState.Elements[18].Value);
-                SensorInfo[] cassetteRemoved = units.Where(s => (s.PartInfo.Code.StartsWith("FNTS") ||
-                        s.PartInfo.Code.StartsWith("FLCS")) && s.CurrentState == SensorState.On).ToArray();
-                SensorInfo[] cassetteMissing = units.Where(s => (s.PartInfo.Code.StartsWith("FNTS") ||
-                        s.PartInfo.Code.StartsWith("FLCS")) && s.CurrentState == SensorState.On).ToArray();
+                SensorInfo[] cassetteRemoved = units.Where(s => s.PartInfo.Code.StartsWith("FNTS") &&
+                        s.CurrentState == SensorState.On).ToArray();
+                SensorInfo[] cassetteMissing = units.Where(s => s.PartInfo.Code.StartsWith("FLCS") &&
+                        s.CurrentState == SensorState.On).ToArray();
                 SensorInfo[] physicalySafe = units.Where(s => s.CurrentState == SensorState.On && (s.PartInfo.Code.Equals("UTDS") ||
                         s.PartInfo.Code.Equals("UTRS") ||
                         s.PartInfo.Code.Equals("JNRS") ||
