@@ -161,7 +161,7 @@ namespace BelvaNia
         {
             try
             {
-                logInfo.Insert(0, Encoding.ASCII.GetBytes(DateTime.Now.ToString("yyyyMMddhhmmss")));
+                logInfo.Insert(0, Encoding.ASCII.GetBytes(DateTime.Now.ToString("yyyyMMddHHmmss")));
                 logInfo.Insert(0, new byte[82]);
                 logInfo.Insert(0, BitConverter.GetBytes((ushort)1));//version
                 logInfo.Insert(0, BitConverter.GetBytes((ushort)50));//record payload length
@@ -198,7 +198,7 @@ namespace BelvaNia
                     data.Insert(0, ListI3Info.ToArray());
                 }
 
-                data.Insert(0, Encoding.ASCII.GetBytes(DateTime.Now.ToString("yyyyMMddhhmmss")));
+                data.Insert(0, Encoding.ASCII.GetBytes(DateTime.Now.ToString("yyyyMMddHHmmss")));
             }
             catch { ; }
         }
