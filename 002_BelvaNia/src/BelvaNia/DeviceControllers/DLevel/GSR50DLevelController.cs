@@ -118,7 +118,7 @@ namespace BelvaNia.Models.GSR50
                     G0 g0 = Utilities.BytesToStructure<G0>(g0_par.ToBytes(), 0);
                     uiRejected = Utilities.ReverseNumber(g0.StoreCountExitSlot);
                     var exitslotNotes = processedNotes.Where(pn => pn.Destination == NoteLocation.ExitSlot).GroupBy(pn => new { pn.Currency, pn.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() });
-                    for (int i = (exitslotNotes != null && exitslotNotes.Count() > 0) ? (int)(exitslotNotes.ElementAt(0).Count - uiRejected) : (int)uiRejected; i > 0; i--)
+                    for (int i = (exitslotNotes != null && exitslotNotes.Count() > 0) ? (int)uiRejected - exitslotNotes.Sum(g => g.Count) : (int)uiRejected; i > 0; i--)
                         InvokeNoteProcessedEvent(new NoteProcessedEventArgs(new Note() { Currency = "", Denomination = 0, Category = NoteCategory.None }));
                 }
 
