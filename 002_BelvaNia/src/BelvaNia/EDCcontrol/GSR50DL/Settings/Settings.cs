@@ -222,7 +222,7 @@ namespace BelvaNia
                 for (int i = 0; i < 8; i++)
                 {
                     name = "PriorityofFeeding" + i;
-                    tmp.Add(name, (string)this.properties[name]);
+                    tmp.Add(name, this.properties[name].ToString());
                 }
             }
 
