@@ -245,9 +245,11 @@ namespace BelvaNia.Models.G60
         }
         private void UnitStateWatchTimer(object state)
         {
-            if (eventUnitStateAvailable != null && eventUnitStateAvailable.WaitOne(0))
+            var stateAvailable = eventUnitStateAvailable;
+            var suspendTimer = eventSuspendTimer;
+            if (stateAvailable != null && stateAvailable.WaitOne(0))
             {
-                eventUnitStateAvailable.Reset();
+                stateAvailable.Reset();
 
                 if (sensorsToWatch.Keys.Count > 0)
                 {
@@ -342,7 +344,7 @@ namespace BelvaNia.Models.G60
                 }
             }
 
-            if (eventSuspendTimer != null && !eventSuspendTimer.WaitOne(0))
+            if (suspendTimer != null && !suspendTimer.WaitOne(0))
             {
                 eventHeartbeat.Set();
             }
