@@ -354,7 +354,7 @@ namespace BelvaNia
                         string fileDate = file.Name.Substring(7, 0x13).Replace("_", " ").Remove(15, 1).Insert(15, ".").Insert(13, ":").Insert(11, ":").Insert(6, "/").Insert(4, "/");
                         DateTime time = DateTime.Parse(fileDate);
                         fileTicks = time.Ticks;
-                        if (((lFromTicks != 0L) && (fileTicks < lFromTicks)) && ((lToTicks != 0L) && (fileTicks > lToTicks)))
+                        if (((lFromTicks != 0L) && (fileTicks < lFromTicks)) || ((lToTicks != 0L) && (fileTicks > lToTicks)))
                         {
                             processedSize += file.Length;
                         }
