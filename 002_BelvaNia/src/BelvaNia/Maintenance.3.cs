@@ -278,7 +278,7 @@ namespace BelvaNia
                                                     else deviceStateFormatter = new SoapFormatter();
                                                     if (bProtocolV2) ((BinaryFormatter)deviceStateFormatter).AssemblyFormat = FormatterAssemblyStyle.Simple;
                                                     else ((SoapFormatter)deviceStateFormatter).AssemblyFormat = FormatterAssemblyStyle.Simple;
-                                                    deviceStateFormatter.Binder = new Version1ToVersion2DeserializationBinder();
+                                                    deviceStateFormatter.Binder = new DeviceStateTypeBinder();
                                                     try
                                                     {
                                                         DeviceState lDeviceState = (DeviceState)deviceStateFormatter.Deserialize(deviceStateObjectStream);
@@ -364,6 +364,26 @@ namespace BelvaNia
             }
             catch { }
             return lFileInfo;
+        }
+        private sealed class DeviceStateTypeBinder : SerializationBinder
+        {
+            private readonly SerializationBinder mInner = new Version1ToVersion2DeserializationBinder();
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type lType = mInner.BindToType(assemblyName, typeName) ?? Type.GetType(String.Format("{0}, {1}", typeName, assemblyName)) ?? typeof(DeviceState).Assembly.GetType(typeName);
+                if (lType == null || !IsAllowed(lType))
+                    throw new SerializationException(String.Format("Type not permitted: {0}", typeName));
+                return lType;
+            }
+
+            private static bool IsAllowed(Type t)
+            {
+                if (t.IsArray) return IsAllowed(t.GetElementType());
+                if (t.IsGenericType)
+                    return (t.GetGenericTypeDefinition() == typeof(List<>) || t.GetGenericTypeDefinition() == typeof(Nullable<>)) && t.GetGenericArguments().All(IsAllowed);
+                return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(DateTime) || t == typeof(TimeSpan) || t == typeof(Guid) || t.Assembly == typeof(DeviceState).Assembly;
+            }
         }
         private List<LogFileEntryInfo> GetParsedCCTalkLogEntries(string strLogFolderPath, string fileBase, string strService, long lFromTicks, long lToTicks)
         {
