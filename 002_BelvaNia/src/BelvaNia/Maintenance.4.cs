@@ -84,7 +84,7 @@ namespace BelvaNia
                     int offset = 0;
                     int summaryIndex = 0;
                     output.Add(string.Empty);
-                    while (offset < Marshal.SizeOf(typeof(WFSCIM.WFSCIMP6INFO)))
+                    while (offset + Marshal.SizeOf(typeof(WFSCIM.WFSCIMP6INFO)) <= data.Length)
                     {
                         WFSCIMP6INFO p6ItemInfoSummary = Utilities.BytesToStructure<WFSCIMP6INFO>(data, offset);
                         if (p6ItemInfoSummary.usLevel == 0 || p6ItemInfoSummary.lpNoteNumberList == IntPtr.Zero)
