@@ -352,7 +352,7 @@ namespace BelvaNia
                                 output.Add((string.Format("\tDenominations:\t{0}", par.Elements[139].Value)));
                                 for (var di = 0; di < Convert.ToUInt32(par.Elements[139].Value); di++)
                                 {
-                                    output.Add((string.Format("\t\t0x{0:X4} - {1}", (byte[]) par.Elements[(uint) (140 + di)].Value,
+                                    output.Add((string.Format("\t\t0x{0:X4} - {1}", Utilities.ReverseNumber(BitConverter.ToUInt32((byte[]) par.Elements[(uint) (140 + di)].Value, 0)),
                                         par.Elements[(uint) (7 + di)].Value)));
                                 }
                             }
@@ -1001,7 +1001,7 @@ namespace BelvaNia
                             }
                             for (var hk = 16; hk < data.Length; hk += 18)
                             {
-                                if (!string.IsNullOrEmpty((Encoding.ASCII.GetString(data, hk, 12).Remove(0))))
+                                if (!string.IsNullOrEmpty((Encoding.ASCII.GetString(data, hk, 12).Trim('\0', '0'))))
                                 {
                                     var hr = DateTime.ParseExact(Encoding.ASCII.GetString(data, hk, 12), "yyMMddHHmmss", enCul);
                                     var hs = hr.ToString("yyyy/MM/dd HH:mm:ss");
