@@ -149,7 +149,7 @@ namespace BelvaNia {
                 }
             }
             catch(Exception ex) {
-                InvokeErrorEvent(new ErrorOccurredEventArgs(ERROR_CREATE_INSTANCE, string.Format("{0} {1}", ex.Message, oleDBConnection.State.ToString()), 0));
+                InvokeErrorEvent(new ErrorOccurredEventArgs(ERROR_CREATE_INSTANCE, string.Format("{0} {1}", ex.Message, oleDBConnection != null ? oleDBConnection.State.ToString() : string.Empty), 0));
             }
         }
 
