@@ -58,6 +58,8 @@ namespace BelvaNia
                             {
                                 if (!string.IsNullOrEmpty(strLine))
                                 {
+                                    try
+                                    {
                                     #region Evaluate Timestamp
                                     string strTimeStamp = strLine.Substring(1, 23);
                                     int ix = strTimeStamp.ToCharArray().ToList<char>().IndexOf(':');
@@ -126,6 +128,11 @@ namespace BelvaNia
                                     #endregion
                                     if (dtMsg.Ticks > 0 && dtMsg.ToLocalTime() > dtTo)
                                         break;
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // malformed line, skip it
+                                    }
                                 }
 
                             }
@@ -196,7 +203,7 @@ namespace BelvaNia
                             {
                                 byte[] temp = new byte[lookup.Length];
                                 Buffer.BlockCopy(btLogFileBytes, i, temp, 0, lookup.Length);
-                                if (temp.SequenceEqual(lookup))
+                                if (temp.SequenceEqual(lookup) && i + lookup.Length + 23 <= iSize)
                                 {
                                     i += lookup.Length;
 
@@ -269,12 +276,14 @@ namespace BelvaNia
                                                         for (int j = i; j < i + 20; j++)
                                                         {
 
-                                                            if (j < iSize - (lookup.Length + 18))
+                                                            if (j >= 0 && j < iSize - (lookup.Length + 18))
                                                             {
                                                                 Buffer.BlockCopy(btLogFileBytes, j, temp, 0, lookup.Length);
                                                                 if (temp.SequenceEqual(lookup))
                                                                 {
                                                                     i = j + lookup.Length;
+                                                                    if (i + sizeOfLogErrorLeading > iSize)
+                                                                        break;
                                                                     byte[] LogFileErrorLeading = new byte[sizeOfLogErrorLeading];
                                                                     Buffer.BlockCopy(btLogFileBytes, i, LogFileErrorLeading, 0, sizeOfLogErrorLeading);
 
@@ -284,13 +293,15 @@ namespace BelvaNia
                                                                         break;
 
                                                                     i += sizeOfLogErrorLeading;
+                                                                    if (i + (long)fileErrorLeading.uiDataSize > iSize)
+                                                                        break;
 
                                                                     byte[] errorBytes = new byte[fileErrorLeading.uiDataSize];
                                                                     Buffer.BlockCopy(btLogFileBytes, i, errorBytes, 0, (int)fileErrorLeading.uiDataSize);
 
                                                                     string strCommandCode = Encoding.ASCII.GetString(errorBytes.Take(2).ToArray());
 
-                                                                    if (knownCommands.Contains(strCommandCode))
+                                                                    if (knownCommands.Contains(strCommandCode) && errorBytes.Length >= 6)
                                                                     {
                                                                         lstLogFileErrorInfo.Add(new LogFileErrorInfo()
                                                                         {
