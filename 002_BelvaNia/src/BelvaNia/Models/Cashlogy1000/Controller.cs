@@ -488,6 +488,8 @@ namespace BelvaNia.Models.Cashlogy1000
                 {
                     coinChanger.Close();
                     coinChanger.Open();
+                    coinChanger.Claim(1000);
+                    coinChanger.DeviceEnabled = true;
                 }
             }
             catch (Exception ex)
@@ -781,6 +783,7 @@ namespace BelvaNia.Models.Cashlogy1000
                 if (VerifyControllerConnected(true))
                 {
                     executingCommand = CommandType.RollbackAcceptCash;
+                    StopAcceptCashTimer();
                     coinChanger.EndDeposit(CashDepositAction.Repay);
                 }
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.RollbackAcceptCash, (UInt32)usLastError, blAsync));
@@ -975,6 +978,7 @@ namespace BelvaNia.Models.Cashlogy1000
             }
             catch (Exception ex)
             {
+                eventCancelling.Reset();
                 usLastError = (UInt16)ControllerErrorCodes.CannotCancel;
                 strLastError = ex.Message;
                 InvokeErrorOccurredEvent(new ErrorOccurredEventArgs(usLastError, strLastError));
