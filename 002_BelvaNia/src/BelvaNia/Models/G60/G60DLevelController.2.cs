@@ -684,7 +684,10 @@ namespace BelvaNia.Models.G60
                                         System.Drawing.Bitmap bm = new System.Drawing.Bitmap((int)processedSignature.Width, (int)processedSignature.Height, System.Drawing.Imaging.PixelFormat.Format8bppIndexed);
 
                                         var bd = bm.LockBits(new System.Drawing.Rectangle(0, 0, (int)processedSignature.Width, (int)processedSignature.Height), System.Drawing.Imaging.ImageLockMode.WriteOnly, bm.PixelFormat);
-                                        Marshal.Copy(imageBytes, 0, bd.Scan0, imageBytes.Length);
+                                        for (int row = 0; row < (int)processedSignature.Height; row++)
+                                        {
+                                            Marshal.Copy(imageBytes, row * (int)processedSignature.Width, new IntPtr(bd.Scan0.ToInt64() + (long)row * bd.Stride), (int)processedSignature.Width);
+                                        }
                                         bm.UnlockBits(bd);
 
                                         System.Drawing.Imaging.ColorPalette pal = bm.Palette;
