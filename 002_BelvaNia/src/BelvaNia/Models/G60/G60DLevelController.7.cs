@@ -376,7 +376,16 @@ namespace BelvaNia.Models.G60
 
                         foreach (var cu in cus)
                         {
-                            priority_cus.Add(1d / cu.Currency.Denomination, cu);
+                            if (!priority_cus.ContainsKey(1d / cu.Currency.Denomination))
+                            {
+                                priority_cus.Add(1d / cu.Currency.Denomination, cu);
+                            }
+                            else
+                            {
+                                CashUnit same = priority_cus[1d / cu.Currency.Denomination];
+                                same.Count += cu.Count;
+                                priority_cus[1d / cu.Currency.Denomination] = same;
+                            }
                         }
 
                         List<CashUnit> priority_cus_list = priority_cus.Values.ToList();
