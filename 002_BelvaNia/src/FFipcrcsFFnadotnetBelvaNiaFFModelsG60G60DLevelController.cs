@@ -188,7 +188,7 @@ namespace BelvaNia.Models.G60
                     {
                         CashUnit cashUnit = cashUnits.First(c => c.Position == pos);
                         List<NoteIDCount> lstNoteIDCount = new List<NoteIDCount>();
-                        XmlNodeList noteList = nodelist[i].SelectNodes(@"Genuine\NoteData");
+                        XmlNodeList noteList = nodelist[i].SelectNodes(@"Genuine/NoteData");
                         for (int j = 0; j < noteList.Count; j++)
                         {
                             lstNoteIDCount.Add(new NoteIDCount
@@ -210,7 +210,7 @@ namespace BelvaNia.Models.G60
                     {
                         CashUnit cashUnit = cashUnits.First(c => c.Position == pos);
                         List<NoteIDCount> lstNoteIDCount = new List<NoteIDCount>();
-                        XmlNodeList noteList = nodelist[i].SelectNodes(@"Genuine\NoteData");
+                        XmlNodeList noteList = nodelist[i].SelectNodes(@"Genuine/NoteData");
                         for (int j = 0; j < noteList.Count; j++)
                         {
                             lstNoteIDCount.Add(new NoteIDCount()
@@ -220,7 +220,7 @@ namespace BelvaNia.Models.G60
                                 Count = Convert.ToUInt32(noteList[j].SelectSingleNode("Count").InnerText)
                             });
                         }
-                        noteList = nodelist[i].SelectNodes(@"Damaged\NoteData");
+                        noteList = nodelist[i].SelectNodes(@"Damaged/NoteData");
                         for (int j = 0; j < noteList.Count; j++)
                         {
                             lstNoteIDCount.Add(new NoteIDCount()
@@ -230,7 +230,7 @@ namespace BelvaNia.Models.G60
                                 Count = Convert.ToUInt32(noteList[j].SelectSingleNode("Count").InnerText)
                             });
                         }
-                        noteList = nodelist[i].SelectNodes(@"NotClearly\NoteData");
+                        noteList = nodelist[i].SelectNodes(@"NotClearly/NoteData");
                         for (int j = 0; j < noteList.Count; j++)
                         {
                             lstNoteIDCount.Add(new NoteIDCount()
@@ -240,7 +240,7 @@ namespace BelvaNia.Models.G60
                                 Count = Convert.ToUInt32(noteList[j].SelectSingleNode("Count").InnerText)
                             });
                         }
-                        noteList = nodelist[i].SelectNodes(@"Counterfeit\NoteData");
+                        noteList = nodelist[i].SelectNodes(@"Counterfeit/NoteData");
                         for (int j = 0; j < noteList.Count; j++)
                         {
                             lstNoteIDCount.Add(new NoteIDCount()

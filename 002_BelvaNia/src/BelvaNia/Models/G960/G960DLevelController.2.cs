@@ -245,13 +245,13 @@ namespace BelvaNia.Models.G960
 
                         // Extract the cash unit notes
                         List<NoteIDCount> notes = new List<NoteIDCount>();
-                        XmlNodeList nList = nodeList[x].SelectNodes("Genuine\\NoteData");
+                        XmlNodeList nList = nodeList[x].SelectNodes("Genuine/NoteData");
                         for (int y = 0; y < nList.Count; y++)
                         {
                             notes.Add(new NoteIDCount()
                             {
                                 Category = NoteCategory.Genuine,
-                                NoteID = Convert.ToUInt32(nList[y].SelectSingleNode("NoteID").InnerText),
+                                NoteID = ParseNoteID(nList[y].SelectSingleNode("NoteID").InnerText),
                                 Count = Convert.ToUInt32(nList[y].SelectSingleNode("Count").InnerText)
                             });
                         }
@@ -272,43 +272,43 @@ namespace BelvaNia.Models.G960
 
                         // Extract the cash unit notes
                         List<NoteIDCount> notes = new List<NoteIDCount>();
-                        XmlNodeList nList = nodeListB[x].SelectNodes("Genuine\\NoteData");
+                        XmlNodeList nList = nodeListB[x].SelectNodes("Genuine/NoteData");
                         for (int y = 0; y < nList.Count; y++)
                         {
                             notes.Add(new NoteIDCount()
                             {
                                 Category = NoteCategory.Genuine,
-                                NoteID = Convert.ToUInt32(nList[y].SelectSingleNode("NoteID").InnerText),
+                                NoteID = ParseNoteID(nList[y].SelectSingleNode("NoteID").InnerText),
                                 Count = Convert.ToUInt32(nList[y].SelectSingleNode("Count").InnerText)
                             });
                         }
-                        nList = nodeListB[x].SelectNodes("Damaged\\NoteData");
+                        nList = nodeListB[x].SelectNodes("Damaged/NoteData");
                         for (int y = 0; y < nList.Count; y++)
                         {
                             notes.Add(new NoteIDCount()
                             {
                                 Category = NoteCategory.Damaged,
-                                NoteID = Convert.ToUInt32(nList[y].SelectSingleNode("NoteID").InnerText),
+                                NoteID = ParseNoteID(nList[y].SelectSingleNode("NoteID").InnerText),
                                 Count = Convert.ToUInt32(nList[y].SelectSingleNode("Count").InnerText)
                             });
                         }
-                        nList = nodeListB[x].SelectNodes("NotClearly\\NoteData");
+                        nList = nodeListB[x].SelectNodes("NotClearly/NoteData");
                         for (int y = 0; y < nList.Count; y++)
                         {
                             notes.Add(new NoteIDCount()
                             {
                                 Category = NoteCategory.Category3,
-                                NoteID = Convert.ToUInt32(nList[y].SelectSingleNode("NoteID").InnerText),
+                                NoteID = ParseNoteID(nList[y].SelectSingleNode("NoteID").InnerText),
                                 Count = Convert.ToUInt32(nList[y].SelectSingleNode("Count").InnerText)
                             });
                         }
-                        nList = nodeListB[x].SelectNodes("Counterfeit\\NoteData");
+                        nList = nodeListB[x].SelectNodes("Counterfeit/NoteData");
                         for (int y = 0; y < nList.Count; y++)
                         {
                             notes.Add(new NoteIDCount()
                             {
                                 Category = NoteCategory.Category2,
-                                NoteID = Convert.ToUInt32(nList[y].SelectSingleNode("NoteID").InnerText),
+                                NoteID = ParseNoteID(nList[y].SelectSingleNode("NoteID").InnerText),
                                 Count = Convert.ToUInt32(nList[y].SelectSingleNode("Count").InnerText)
                             });
                         }
@@ -329,43 +329,43 @@ namespace BelvaNia.Models.G960
 
                         // Extract the cash unit notes
                         List<NoteIDCount> notes = new List<NoteIDCount>();
-                        XmlNodeList nList = nodeListE[x].SelectNodes("Genuine\\NoteData");
+                        XmlNodeList nList = nodeListE[x].SelectNodes("Genuine/NoteData");
                         for (int y = 0; y < nList.Count; y++)
                         {
                             notes.Add(new NoteIDCount()
                             {
                                 Category = NoteCategory.Genuine,
-                                NoteID = Convert.ToUInt32(nList[y].SelectSingleNode("NoteID").InnerText),
+                                NoteID = ParseNoteID(nList[y].SelectSingleNode("NoteID").InnerText),
                                 Count = Convert.ToUInt32(nList[y].SelectSingleNode("Count").InnerText)
                             });
                         }
-                        nList = nodeListE[x].SelectNodes("Damaged\\NoteData");
+                        nList = nodeListE[x].SelectNodes("Damaged/NoteData");
                         for (int y = 0; y < nList.Count; y++)
                         {
                             notes.Add(new NoteIDCount()
                             {
                                 Category = NoteCategory.Damaged,
-                                NoteID = Convert.ToUInt32(nList[y].SelectSingleNode("NoteID").InnerText),
+                                NoteID = ParseNoteID(nList[y].SelectSingleNode("NoteID").InnerText),
                                 Count = Convert.ToUInt32(nList[y].SelectSingleNode("Count").InnerText)
                             });
                         }
-                        nList = nodeListE[x].SelectNodes("NotClearly\\NoteData");
+                        nList = nodeListE[x].SelectNodes("NotClearly/NoteData");
                         for (int y = 0; y < nList.Count; y++)
                         {
                             notes.Add(new NoteIDCount()
                             {
                                 Category = NoteCategory.Category3,
-                                NoteID = Convert.ToUInt32(nList[y].SelectSingleNode("NoteID").InnerText),
+                                NoteID = ParseNoteID(nList[y].SelectSingleNode("NoteID").InnerText),
                                 Count = Convert.ToUInt32(nList[y].SelectSingleNode("Count").InnerText)
                             });
                         }
-                        nList = nodeListE[x].SelectNodes("Counterfeit\\NoteData");
+                        nList = nodeListE[x].SelectNodes("Counterfeit/NoteData");
                         for (int y = 0; y < nList.Count; y++)
                         {
                             notes.Add(new NoteIDCount()
                             {
                                 Category = NoteCategory.Category2,
-                                NoteID = Convert.ToUInt32(nList[y].SelectSingleNode("NoteID").InnerText),
+                                NoteID = ParseNoteID(nList[y].SelectSingleNode("NoteID").InnerText),
                                 Count = Convert.ToUInt32(nList[y].SelectSingleNode("Count").InnerText)
                             });
                         }
@@ -373,6 +373,11 @@ namespace BelvaNia.Models.G960
                     }
                 }
             }
+        }
+
+        private static uint ParseNoteID(string text)
+        {
+            return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? Convert.ToUInt32(text, 16) : Convert.ToUInt32(text);
         }
 
         /// <summary>
@@ -412,7 +417,7 @@ namespace BelvaNia.Models.G960
                                         {
                                             XmlNode noteData = doc.CreateElement("NoteData");
                                             XmlNode noteID = doc.CreateElement("NoteID");
-                                            noteID.InnerText = string.Format("0x{0:8}", cunit.Notes[z].NoteID);
+                                            noteID.InnerText = string.Format("0x{0:X8}", cunit.Notes[z].NoteID);
                                             noteData.AppendChild(noteID);
 
                                             XmlNode count = doc.CreateElement("Count");
@@ -439,7 +444,7 @@ namespace BelvaNia.Models.G960
                                         {
                                             XmlNode noteData = doc.CreateElement("NoteData");
                                             XmlNode noteID = doc.CreateElement("NoteID");
-                                            noteID.InnerText = string.Format("0x{0:8}", n.NoteID);
+                                            noteID.InnerText = string.Format("0x{0:X8}", n.NoteID);
                                             noteData.AppendChild(noteID);
 
                                             XmlNode count = doc.CreateElement("Count");
@@ -455,7 +460,7 @@ namespace BelvaNia.Models.G960
                                         {
                                             XmlNode noteData = doc.CreateElement("NoteData");
                                             XmlNode noteID = doc.CreateElement("NoteID");
-                                            noteID.InnerText = string.Format("0x{0:8}", n.NoteID);
+                                            noteID.InnerText = string.Format("0x{0:X8}", n.NoteID);
                                             noteData.AppendChild(noteID);
 
                                             XmlNode count = doc.CreateElement("Count");
@@ -471,7 +476,7 @@ namespace BelvaNia.Models.G960
                                         {
                                             XmlNode noteData = doc.CreateElement("NoteData");
                                             XmlNode noteID = doc.CreateElement("NoteID");
-                                            noteID.InnerText = string.Format("0x{0:8}", n.NoteID);
+                                            noteID.InnerText = string.Format("0x{0:X8}", n.NoteID);
                                             noteData.AppendChild(noteID);
 
                                             XmlNode count = doc.CreateElement("Count");
@@ -487,7 +492,7 @@ namespace BelvaNia.Models.G960
                                         {
                                             XmlNode noteData = doc.CreateElement("NoteData");
                                             XmlNode noteID = doc.CreateElement("NoteID");
-                                            noteID.InnerText = string.Format("0x{0:8}", n.NoteID);
+                                            noteID.InnerText = string.Format("0x{0:X8}", n.NoteID);
                                             noteData.AppendChild(noteID);
 
                                             XmlNode count = doc.CreateElement("Count");
@@ -516,7 +521,7 @@ namespace BelvaNia.Models.G960
                                         {
                                             XmlNode noteData = doc.CreateElement("NoteData");
                                             XmlNode noteID = doc.CreateElement("NoteID");
-                                            noteID.InnerText = string.Format("0x{0:8}", n.NoteID);
+                                            noteID.InnerText = string.Format("0x{0:X8}", n.NoteID);
                                             noteData.AppendChild(noteID);
 
                                             XmlNode count = doc.CreateElement("Count");
@@ -532,7 +537,7 @@ namespace BelvaNia.Models.G960
                                         {
                                             XmlNode noteData = doc.CreateElement("NoteData");
                                             XmlNode noteID = doc.CreateElement("NoteID");
-                                            noteID.InnerText = string.Format("0x{0:8}", n.NoteID);
+                                            noteID.InnerText = string.Format("0x{0:X8}", n.NoteID);
                                             noteData.AppendChild(noteID);
 
                                             XmlNode count = doc.CreateElement("Count");
@@ -548,7 +553,7 @@ namespace BelvaNia.Models.G960
                                         {
                                             XmlNode noteData = doc.CreateElement("NoteData");
                                             XmlNode noteID = doc.CreateElement("NoteID");
-                                            noteID.InnerText = string.Format("0x{0:8}", n.NoteID);
+                                            noteID.InnerText = string.Format("0x{0:X8}", n.NoteID);
                                             noteData.AppendChild(noteID);
 
                                             XmlNode count = doc.CreateElement("Count");
@@ -564,7 +569,7 @@ namespace BelvaNia.Models.G960
                                         {
                                             XmlNode noteData = doc.CreateElement("NoteData");
                                             XmlNode noteID = doc.CreateElement("NoteID");
-                                            noteID.InnerText = string.Format("0x{0:8}", n.NoteID);
+                                            noteID.InnerText = string.Format("0x{0:X8}", n.NoteID);
                                             noteData.AppendChild(noteID);
 
                                             XmlNode count = doc.CreateElement("Count");
