@@ -35,49 +35,49 @@ namespace BelvaNia.Models.G960
                         switch (file.Name.ToUpper())
                         {
                             case "VGBRBOOT.PRG":
-                                vers = ds.Versions.FirstOrDefault(v => v.Name.Equals("BRU Boot"));
+                                vers = FindVersion(ds, "BRU Boot");
                                 fwFileHeader = GetFWFileHeader(file.FullName);
                                 if (Encoding.ASCII.GetString(fwFileHeader.Version).ToUpper().Equals(vers.Version))
                                     continue;
                                 fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 1 });
                                 break;
                             case "VGBRMAIN.PRG":
-                                vers = ds.Versions.FirstOrDefault(v => v.Name.Equals("BRU Main"));
+                                vers = FindVersion(ds, "BRU Main");
                                 fwFileHeader = GetFWFileHeader(file.FullName);
                                 if (Encoding.ASCII.GetString(fwFileHeader.Version).ToUpper().Equals(vers.Version))
                                     continue;
                                 fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 2 });
                                 break;
                             case "VGBRSUB.PRG":
-                                vers = ds.Versions.FirstOrDefault(v => v.Name.Equals("BRU Sub"));
+                                vers = FindVersion(ds, "BRU Sub");
                                 fwFileHeader = GetFWFileHeader(file.FullName);
                                 if (Encoding.ASCII.GetString(fwFileHeader.Version).ToUpper().Equals(vers.Version))
                                     continue;
                                 fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 3 });
                                 break;
                             case "BV_MAN.PRG":
-                                vers = ds.Versions.FirstOrDefault(v => v.Name.Equals("BV Main"));
+                                vers = FindVersion(ds, "BV Main");
                                 fwFileHeader = GetFWFileHeader(file.FullName);
                                 if (string.Format("{0}{1}", Encoding.ASCII.GetString(fwFileHeader.Version), Encoding.ASCII.GetString(fwFileHeader.Level)).ToUpper().Equals(vers.Version))
                                     continue;
                                 fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 4 });
                                 break;
                             case "BV_SUB.PRG":
-                                vers = ds.Versions.FirstOrDefault(v => v.Name.Equals("BV Sub"));
+                                vers = FindVersion(ds, "BV Sub");
                                 fwFileHeader = GetFWFileHeader(file.FullName);
                                 if (string.Format("{0}{1}", Encoding.ASCII.GetString(fwFileHeader.Version), Encoding.ASCII.GetString(fwFileHeader.Level)).ToUpper().Equals(vers.Version))
                                     continue;
                                 fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 5 });
                                 break;
                             case "BV_EX1.DAT":
-                                vers = ds.Versions.FirstOrDefault(v => v.Name.Equals("BV Ext1"));
+                                vers = FindVersion(ds, "BV Ext1");
                                 fwFileHeader = GetFWFileHeader(file.FullName);
                                 if (string.Format("{0}{1}", Encoding.ASCII.GetString(fwFileHeader.Version), Encoding.ASCII.GetString(fwFileHeader.Level)).ToUpper().Equals(vers.Version))
                                     continue;
                                 fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 6 });
                                 break;
                             case "BV_EX2.DAT":
-                                vers = ds.Versions.FirstOrDefault(v => v.Name.Equals("BV Ext2"));
+                                vers = FindVersion(ds, "BV Ext2");
                                 fwFileHeader = GetFWFileHeader(file.FullName);
                                 if (!string.Format("{0}{1}", Encoding.ASCII.GetString(fwFileHeader.Version), Encoding.ASCII.GetString(fwFileHeader.Level)).ToUpper().Equals(vers.Version))
                                     fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 7 });
@@ -93,6 +93,11 @@ namespace BelvaNia.Models.G960
             }
 
             return fwUpload.Count > 0;
+        }
+
+        private VersionInfo FindVersion(DeviceState ds, string name)
+        {
+            return ds.Versions != null ? ds.Versions.FirstOrDefault(v => v.Name.Equals(name)) : new VersionInfo();
         }
 
         private FWFileHeader GetFWFileHeader(string strFileName)
