@@ -10,6 +10,8 @@ namespace BelvaNia.Models.G960
 {
     internal partial class G960DLevelController : DeviceControllerDLevelBase
     {
+        private readonly object loggerLock = new object();
+
         public override object ExecuteCommand(CommandType cmdType, Boolean blAsync = true, object[] cmdArgs = null)
         {
             object objResult = null;
@@ -147,19 +149,28 @@ namespace BelvaNia.Models.G960
                         break;
 
                     case CommandType.ClearLogs:
-                        if (logger != null)
+                        lock (loggerLock)
                         {
-                            logger.Dispose();
-                            logger = null;
-                        }
-                        ClearControllerLogs((String)cmdArgs[0], "G960BinaryLog*.dat");
-                        if (logger == null)
-                        {
-                            logger = new Logger();
-                        }
-                        if (!logger.Initialized)
-                        {
-                            logger.InitializeLogger("G960BinaryLog.dat", 4194304, unitSettings.LimitLogDay);
+                            try
+                            {
+                                if (logger != null)
+                                {
+                                    logger.Dispose();
+                                    logger = null;
+                                }
+                                ClearControllerLogs((String)cmdArgs[0], "G960BinaryLog*.dat");
+                            }
+                            finally
+                            {
+                                if (logger == null)
+                                {
+                                    logger = new Logger();
+                                }
+                                if (!logger.Initialized)
+                                {
+                                    logger.InitializeLogger("G960BinaryLog.dat", 4194304, unitSettings.LimitLogDay);
+                                }
+                            }
                         }
                         break;
                 }
@@ -476,12 +487,18 @@ namespace BelvaNia.Models.G960
 
             if (!dNewCommand.IsIgnorable)
             {
-                logger.LogData(new DLevelLogEntry(BinaryLogPacketType.In, BinaryLogDataType.Cmd,
-                    dNewCommand.Name,
-                    dNewCommand.requestParams.SelectMany(r =>
-                        (Encoding.ASCII.GetBytes(r.Value.Name.Substring(0, 2))).Concat
-                        (BitConverter.GetBytes(r.Value.ToBytes().Length)).Concat
-                        (r.Value.ToBytes())).ToArray()));
+                lock (loggerLock)
+                {
+                    if (logger != null)
+                    {
+                        logger.LogData(new DLevelLogEntry(BinaryLogPacketType.In, BinaryLogDataType.Cmd,
+                            dNewCommand.Name,
+                            dNewCommand.requestParams.SelectMany(r =>
+                                (Encoding.ASCII.GetBytes(r.Value.Name.Substring(0, 2))).Concat
+                                (BitConverter.GetBytes(r.Value.ToBytes().Length)).Concat
+                                (r.Value.ToBytes())).ToArray()));
+                    }
+                }
             }
 
             dLevel.Send(dNewCommand);
