@@ -51,7 +51,10 @@ namespace BelvaNia.Models.GSR50
                                 {
                                     Bitmap image = new Bitmap((int)ni.Width, (int)ni.Height, PixelFormat.Format8bppIndexed);
                                     BitmapData bmpData = image.LockBits(new Rectangle(0, 0, (int)ni.Width, (int)ni.Height), ImageLockMode.WriteOnly, image.PixelFormat);
-                                    Marshal.Copy(ni.ImageData, 0, bmpData.Scan0, ni.ImageData.Length);
+                                    for (int row = 0; row < (int)ni.Height; row++)
+                                    {
+                                        Marshal.Copy(ni.ImageData, row * (int)ni.Width, IntPtr.Add(bmpData.Scan0, row * bmpData.Stride), (int)ni.Width);
+                                    }
                                     image.UnlockBits(bmpData);
                                     
                                     ColorPalette grayPalette = image.Palette;

@@ -736,7 +736,10 @@ namespace BelvaNia.Models.GSR50
 
                                             Bitmap bmp = new Bitmap((int)processedSignature.Width, (int)processedSignature.Height, PixelFormat.Format8bppIndexed);
                                             BitmapData bmd = bmp.LockBits(new Rectangle(0, 0, (int)processedSignature.Width, (int)processedSignature.Height), ImageLockMode.WriteOnly, bmp.PixelFormat);
-                                            Marshal.Copy(rawImage, 0, bmd.Scan0, rawImage.Length);
+                                            for (int row = 0; row < (int)processedSignature.Height; row++)
+                                            {
+                                                Marshal.Copy(rawImage, row * (int)processedSignature.Width, IntPtr.Add(bmd.Scan0, row * bmd.Stride), (int)processedSignature.Width);
+                                            }
                                             bmp.UnlockBits(bmd);
                                             ColorPalette gray = bmp.Palette;
                                             for (int i = 0; i < 256; i++)
