@@ -151,7 +151,7 @@ namespace BelvaNia.Models.GSR50
         public UInt32 NotClearly;
         public UInt32 Counterfeit;
         public UInt32 Test;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.I4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6 * 4, ArraySubType = UnmanagedType.I1)]
         public byte[] Reserved;
         public UInt32 MaxFed;
         public UInt32 Errors;
