@@ -294,7 +294,6 @@ namespace BelvaNia
                         throw new Exception(Properties.Resources.ERROR_ALLOC_STRUCT);
                     }
 
-                    FreePointers();
                 }
                 else
                 {
@@ -354,16 +353,17 @@ namespace BelvaNia
                         KeyValuePair<CashUnitPosition, UInt32> kv = new KeyValuePair<CashUnitPosition, UInt32>(notesToMove[idx].Key, notesToMove[idx].Value);
 
                         UInt16 srcPos = physicalIndexes.ContainsKey(kv.Key) ? (UInt16)physicalIndexes[kv.Key] : (UInt16)0;
+                        UInt16 moveDstPos = dstPos;
 
                         if (model == SupportedModel.G960_SP && srcPos >= 7)
                         {
-                            dstPos = 5;
+                            moveDstPos = 5;
                             notesToMove.Insert(idx + 1, new KeyValuePair<CashUnitPosition, UInt32>(CashUnitPosition.CassetteA, 0));
                         }
 
                         int size = Marshal.SizeOf(typeof(UInt16));
 
-                        WFSCIM.WFSCIMEXTINCCMOVE2 cim = new WFSCIM.WFSCIMEXTINCCMOVE2() { usSrcPhysicalPositionName = srcPos, usDstPhysicalPositionName = dstPos, ulCount = kv.Value, bCountMode = kv.Value.Equals(0) ? 2 : 0 };
+                        WFSCIM.WFSCIMEXTINCCMOVE2 cim = new WFSCIM.WFSCIMEXTINCCMOVE2() { usSrcPhysicalPositionName = srcPos, usDstPhysicalPositionName = moveDstPos, ulCount = kv.Value, bCountMode = kv.Value.Equals(0) ? 2 : 0 };
                         IntPtr ip = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WFSCIM.WFSCIMEXTINCCMOVE2)));
 
                         if (ip != IntPtr.Zero)
