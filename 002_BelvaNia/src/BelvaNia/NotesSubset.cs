@@ -152,7 +152,7 @@ namespace BelvaNia
         EnterNewPinNumber = 0xDB,
         OneShotCredit = 0xDC,
         GetSorterOverrideStatus = 0xDD,
-        SetSorterOverrideStatus = 0xDF,
+        SetSorterOverrideStatus = 0xDE,
         DispenseChange = 0xDF,
         DispenseCoins = 0xE0,
         GetCashInCount = 0xE1,
