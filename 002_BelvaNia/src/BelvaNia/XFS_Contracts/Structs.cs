@@ -409,6 +409,7 @@ namespace BelvaNia
 			this.CurrencyCode = cur;
 			this.Denomination = denom;
 			this.NoteID = noteid;
+			this.Type = default(CurrencyType);
 		}
 	}
 
