@@ -221,7 +221,7 @@ namespace BelvaNia
 
                 this.listIPToFree.Add(inputStruct);
 
-                executingService = hServiceCDM;
+                executingService = hServiceCIM;
 
                 if ((iRetVal = WFS.WFSAsyncExecute(hServiceCIM, (int)WFSCIM.CIMExecuteCommands.WFS_CMD_CIM_RESET, inputStruct, durationTimeout, this.wndHandle, ref this.executingRequest)) != (int)WFS.WFS_SUCCESS)
                 {
