@@ -515,6 +515,7 @@ namespace BelvaNia.Models.CX25
         {
             try
             {
+                StartLogger();
                 if (VerifyController() && (int)(axCX25.Tag) == 1)
                 {
                     string strpConfiguration = string.Empty;
@@ -522,6 +523,8 @@ namespace BelvaNia.Models.CX25
                     axCX25.CommunicationChannel = false;
                     axCX25.SetProtocol(2);
                     axCX25.InitPortSettings(ref strpConfiguration);
+
+                    axCX25.Tag = 2;
 
                     WriteLog(axCX25.CommString);
                 }
@@ -782,7 +785,7 @@ namespace BelvaNia.Models.CX25
             {
                 if (VerifyControllerConnected(false))
                 {
-                    dblAmount = Math.Round(((dblAmount * 100) - ((int)(dblAmount) * 100)));
+                    dblAmount = iAmount;
                     List<CashCount> ccCounts = new List<CashCount>();
                     CashCounts ccCashCounts = ReadCashCounts();
 
@@ -867,11 +870,12 @@ namespace BelvaNia.Models.CX25
 
         public object ExecuteDispenseCash(NoteDenominationAmount[] ndaNotes, bool blByAmount = true, bool blAsync = true)
         {
-            List<CashUnit> cashUnits = ExtractDeviceCashUnits();
+            List<CashUnit> cashUnits = new List<CashUnit>();
             List<CashUnit> dispensed = null;
 
             try
             {
+                cashUnits = ExtractDeviceCashUnits();
                 NoteDenominationAmount[] filtered = ndaNotes.Where(s => s.CashType == ControllerDeviceType.Coin && s.Amount != 0).ToArray();
 
                 if (VerifyControllerConnected(false))
@@ -1059,11 +1063,12 @@ namespace BelvaNia.Models.CX25
         /// <param name="blAsync"> specifies if the command is to be fulfilled asynchronous (true) or synchronous (false) </param>
         public object ExecuteRollbackCash(NoteDenominationAmount[] ndaNotes, bool blAsync = true)
         {
-            List<CashUnit> cashUnits = ExtractDeviceCashUnits();
+            List<CashUnit> cashUnits = new List<CashUnit>();
             List<CashUnit> dispensed = new List<CashUnit>();
 
             try
             {
+                cashUnits = ExtractDeviceCashUnits();
                 if (VerifyControllerConnected(false))
                 {
                     executingCommand = CommandType.RollbackAcceptCash;
@@ -1238,6 +1243,7 @@ namespace BelvaNia.Models.CX25
             bool done = false;
             DateTime startTimeStamp = DateTime.Now;
             TimeSpan elapsed = TimeSpan.FromSeconds(0);
+            byte lastErr = 0;
             while (!done && elapsed < MAX_DISPENSE_TIMEOUT)
             {
                 elapsed = DateTime.Now - startTimeStamp;
@@ -1248,11 +1254,12 @@ namespace BelvaNia.Models.CX25
                 if (error != null)
                 {
                     byte err = (byte)error;
-                    if (err != 0)
+                    done = !(((err & 8)) == 8);
+                    if (err != 0 && err != lastErr)
                     {
-                        done = !(((err & 8)) == 8);
-                        startTimeStamp = DateTime.Now; // reset time to wait if there are errors being received
+                        startTimeStamp = DateTime.Now; // reset time to wait when a new error is received
                     }
+                    lastErr = err;
                 }
             }
             WriteLog(axCX25.CommString);
