@@ -79,7 +79,7 @@ namespace BelvaNia
         {
             registry = new Dictionary<string, object>();
 
-            RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_XCDM\", false);
+            RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_XCIM\", false);
             if (reg != null)
             {
                 registry.Add("CIMdllname", (String)ReadValue<String>(reg, "dllname", String.Empty));
@@ -88,7 +88,7 @@ namespace BelvaNia
                 reg.Close();
             }
 
-            reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_XCIM\", false);
+            reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_XCDM\", false);
             if (reg != null)
             {
                 registry.Add("CDMdllname", (String)ReadValue<String>(reg, "dllname", String.Empty));
@@ -291,7 +291,7 @@ namespace BelvaNia
         {
             registry = new Dictionary<string, object>();
 
-            RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_XCDM\", false);
+            RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_XCIM\", false);
             if (reg != null)
             {
                 registry.Add("CIMdllname", (String)ReadValue<String>(reg, "dllname", String.Empty));
@@ -300,7 +300,7 @@ namespace BelvaNia
                 reg.Close();
             }
 
-            reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_XCIM\", false);
+            reg = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_XCDM\", false);
             if (reg != null)
             {
                 registry.Add("CDMdllname", (String)ReadValue<String>(reg, "dllname", String.Empty));

@@ -164,6 +164,7 @@ namespace BelvaNia
             AddElement("PriorityofStoring3", (byte)(int)this.properties["PriorityofStoring3"], ref doc, ref pxeSettings);
             AddElement("PriorityofStoring4", (byte)(int)this.properties["PriorityofStoring4"], ref doc, ref pxeSettings);
             AddElement("PriorityofStoring5", (byte)(int)this.properties["PriorityofStoring5"], ref doc, ref pxeSettings);
+            AddElement("PriorityofStoring6", (byte)(int)this.properties["PriorityofStoring6"], ref doc, ref pxeSettings);
             AddElement("PriorityofStoring7", (byte)(int)this.properties["PriorityofStoring7"], ref doc, ref pxeSettings);
             AddElement("PriorityofStoring8", (byte)(int)this.properties["PriorityofStoring8"], ref doc, ref pxeSettings);
 
@@ -201,7 +202,7 @@ namespace BelvaNia
             registry = new Dictionary<string, object>();
 
             // CIM
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_G960CDM\", false);
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_G960CIM\", false);
             if (key != null)
             {
                 registry.Add("CIMdllname", (string)ReadValue<string>(key, @"dllname", string.Empty));
@@ -211,7 +212,7 @@ namespace BelvaNia
             }
 
             // CDM
-            key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_G960CIM\", false);
+            key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_G960CDM\", false);
             if (key != null)
             {
                 registry.Add("CDMdllname", (string)ReadValue<string>(key, @"dllname", string.Empty));
