@@ -101,6 +101,7 @@ namespace BelvaNia
                             {
                                 WFSImplementation.WFS.WFSFreeResult(pIWFSResult);
                             }
+                            return blAsync ? null : result;
                         }
                         else
                         {
@@ -245,6 +246,7 @@ namespace BelvaNia
                                 {
                                     WFSImplementation.WFS.WFSFreeResult(pIWFSResult);
                                 }
+                                return blAsync ? null : result;
                             }
                             else
                             {
