@@ -157,7 +157,7 @@ namespace BelvaNia
             startArg.fwExchangeType = 1;
             startArg.usTellerID = 0;
             startArg.usCount = 0; // must be 0
-            startArg.lpusCUNumList = 0; // must be NULL!
+            startArg.lpusCUNumList = IntPtr.Zero; // must be NULL!
             IntPtr ipCDMStart = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WFSCDM.WFSCDMSTARTEX)));
             Marshal.StructureToPtr(startArg, ipCDMStart, true);
             listIPToFree.Add(ipCDMStart);

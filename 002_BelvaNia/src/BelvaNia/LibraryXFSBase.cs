@@ -76,7 +76,7 @@ namespace BelvaNia
                     StartEx.fwExchangeType = 2;
                     StartEx.usTellerID = 0;
                     StartEx.usCount = (UInt16)lCashUnitNumber.Count;
-                    StartEx.lpusCUNumList = (uint)ipCashUnits;
+                    StartEx.lpusCUNumList = ipCashUnits;
                     ip = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WFSImplementation.WFSCDM.WFSCDMSTARTEX)));
                     listIPToFree.Add(ip);
                     Marshal.StructureToPtr(StartEx, ip, true);
@@ -316,7 +316,7 @@ namespace BelvaNia
                     StartEx.fwExchangeType = 2;
                     StartEx.usTellerID = 0;
                     StartEx.usCount = (UInt16)lCashUnitNumber.Count;
-                    StartEx.lpusCUNumList = (uint)ipCashUnits;
+                    StartEx.lpusCUNumList = ipCashUnits;
                     ip = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WFSImplementation.WFSCDM.WFSCDMSTARTEX)));
                     listIPToFree.Add(ip);
                     Marshal.StructureToPtr(StartEx, ip, true);

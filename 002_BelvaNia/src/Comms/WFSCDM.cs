@@ -470,7 +470,7 @@ namespace WFSImplementation
             public ushort usMixType;                      /* type of mix algorithm */
             [MarshalAs(UnmanagedType.U2)]
             public ushort usSubType;                      /* content of if supported, otherwise zero */
-            [MarshalAs(UnmanagedType.LPStr)]
+            [MarshalAs(UnmanagedType.SysInt)]
             public IntPtr lpszName;                       /* name associated with mix algorithm */
         }
 
@@ -580,8 +580,8 @@ namespace WFSImplementation
             [MarshalAs(UnmanagedType.U2)]
             public ushort usCount;                        /* if fwExchangeType is equal to WFS_CDM_EXTOCASSETTES cash
                                                                unit numbers to be exchanged; otherwise zero */
-            [MarshalAs(UnmanagedType.U4)]
-            public uint lpusCUNumList;                  /* if fwExchangeType is equal to WFS_CDM_EXTOCASSETTES list
+            [MarshalAs(UnmanagedType.SysInt)]
+            public IntPtr lpusCUNumList;                  /* if fwExchangeType is equal to WFS_CDM_EXTOCASSETTES list
                                                                of cash unit numbers to be exchanged; otherwise NULL */
         }
 

@@ -233,7 +233,7 @@ namespace BelvaNia
             startEx.fwExchangeType = 1;
             startEx.usTellerID = 0;//not currently used
             startEx.usCount = 0;
-            startEx.lpusCUNumList = 0;
+            startEx.lpusCUNumList = IntPtr.Zero;
 
             IntPtr intPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WFSCDMSTARTEX)));
             Marshal.StructureToPtr(startEx, intPtr, true);
