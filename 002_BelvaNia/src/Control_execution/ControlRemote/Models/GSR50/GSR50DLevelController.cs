@@ -65,11 +65,13 @@ namespace BelvaNia.Models.GSR50
 
         private void UnitStateWatchTimer(object state)
         {
-            if(eventUnitStateAvailable != null && eventUnitStateAvailable.WaitOne(0))
+            var stateAvailable = eventUnitStateAvailable;
+            var suspendTimer = eventSuspendTimer;
+            if(stateAvailable != null && stateAvailable.WaitOne(0))
             {
                 try
                 {
-                    eventUnitStateAvailable.Reset();
+                    stateAvailable.Reset();
                     //Check if any of the tracked sensors has changed
                     if (sensorsToWatch.Keys.Count > 0)
                     {
@@ -168,7 +170,7 @@ namespace BelvaNia.Models.GSR50
 
             }
 
-            if(eventSuspendTimer != null && !eventSuspendTimer.WaitOne(0))
+            if(suspendTimer != null && !suspendTimer.WaitOne(0))
                 //push the Heartbeat thread 
                 eventHeartbeat.Set();
         }
@@ -446,6 +448,7 @@ namespace BelvaNia.Models.GSR50
 
                 foreach (CashUnit cu in cus)
                 {
+                    queue = new List<CommandQueueEntry>();
                     //throw MW command to reset configuration for specified cash unit
                     DCommand MWCmd = dLevel.CreateCommand(KnownCommands.MW.ToString(), false);
                     DParameter MWAAParam = MWCmd.requestParams["AA"];
