@@ -238,7 +238,7 @@ namespace BelvaNia.Models.G960
                     G0 g0 = Utilities.BytesToStructure<G0>(dpG0.ToBytes(), 0);
                     uiRejected = Utilities.ReverseNumber(g0.StoreCountCashPocket);
                     var groups = processedNotes.Where(n => n.Destination == NoteLocation.CashPocket).GroupBy(n => new { n.Currency, n.Denomination }).Select(group => new { Note = group.Key, Count = group.Count() });
-                    int passToCashPocket = groups != null && groups.Count() > 0 ? (int)(groups.ElementAt(0).Count - uiRejected) : (int)uiRejected;
+                    int passToCashPocket = groups != null && groups.Count() > 0 ? (int)uiRejected - groups.Sum(g => g.Count) : (int)uiRejected;
                     for (int i = 0; i < passToCashPocket; i++)
                         InvokeNoteProcessedEvent(new NoteProcessedEventArgs(new Note { Currency = string.Empty, Denomination = 0, Category = NoteCategory.None }));
                 }
@@ -251,8 +251,8 @@ namespace BelvaNia.Models.G960
                         foreach (NoteDenominationAmount nda in item.Value)
                         {
                             int count = (int)nda.Amount;
-                            if (groups.Where(n => n.Note.Equals(nda)).Count() > 0)
-                                count = (int)(nda.Amount - groups.Where(n => n.Note.Equals(nda)).First().Count);
+                            if (groups.Where(n => n.Note.Currency == nda.Currency && n.Note.Denomination == nda.Denomination).Count() > 0)
+                                count = (int)(nda.Amount - groups.Where(n => n.Note.Currency == nda.Currency && n.Note.Denomination == nda.Denomination).First().Count);
                             for (int i = 0; i < count; i++)
                                 InvokeNoteProcessedEvent(new NoteProcessedEventArgs(new Note
                                 {
