@@ -161,7 +161,7 @@ namespace BelvaNia
             properties.Add("DamagedLevel14Detection", Convert.ToByte(8));               
             properties.Add("DamagedLevel15Detection", Convert.ToByte(8));               
             properties.Add("DamagedLevel16Detection", Convert.ToByte(8));               
-            properties.Add("RollbackOperationDestination", 0);          
+            properties.Add("RollbackOperationDestination", Convert.ToByte(0));          
             properties.Add("StorageOperationDestination", ReceiptOperationDestinations.DamagedCassette);
             properties.Add("TransportDestinationOnExclusiveCassetteFull", 0);
             properties.Add("LimitLogDay", Convert.ToByte(20));                          
@@ -194,8 +194,8 @@ namespace BelvaNia
                 properties.Add("PresentOnReset", ReadValue<bool>("PresentOnReset", ref settings, oldProperties));
                 properties.Add("LoadingCassetteRetry", ReadValue<LoadingCassetteRetries>("LoadingCassetteRetry", ref settings, oldProperties));
                 properties.Add("InsertionSlotRetry", ReadValue<InsertionSlotRetries>("InsertionSlotRetry", ref settings, oldProperties));
-                properties.Add("PerformRollerWinding", ReadValue<byte>("PerformRollerWinding", ref settings, oldProperties));
-                properties.Add("ReduceStackerSpeed", ReadValue<byte>("ReduceStackerSpeed", ref settings, oldProperties));
+                properties.Add("PerformRollerWinding", ReadValue<bool>("PerformRollerWinding", ref settings, oldProperties));
+                properties.Add("ReduceStackerSpeed", ReadValue<bool>("ReduceStackerSpeed", ref settings, oldProperties));
                 properties.Add("ECB6mode", ReadValue<bool>("ECB6mode", ref settings, oldProperties));
                 properties.Add("SensorMaintenanceThreshold", ReadValue<byte>("SensorMaintenanceThreshold", ref settings, oldProperties));
                 properties.Add("ContinuousCashIn", ReadValue<bool>("ContinuousCashIn", ref settings, oldProperties));
@@ -274,7 +274,7 @@ namespace BelvaNia
                 properties.Add("DamagedLevel14Detection", ReadValue<byte>("DamagedLevel14Detection", ref settings, oldProperties));
                 properties.Add("DamagedLevel15Detection", ReadValue<byte>("DamagedLevel15Detection", ref settings, oldProperties));
                 properties.Add("DamagedLevel16Detection", ReadValue<byte>("DamagedLevel16Detection", ref settings, oldProperties));
-                properties.Add("RollbackOperationDestination", ReadValue<byte>("CounterfeitDetection", ref settings, oldProperties));
+                properties.Add("RollbackOperationDestination", ReadValue<byte>("RollbackOperationDestination", ref settings, oldProperties));
                 properties.Add("StorageOperationDestination", ReadValue<ReceiptOperationDestinations>("StorageOperationDestination", ref settings, oldProperties));
 
                 properties.Add("TransportDestinationOnExclusiveCassetteFull", ReadValue<CassetteFullDestinations>("TransportDestinationOnExclusiveCassetteFull", ref settings, oldProperties));
