@@ -103,7 +103,7 @@ namespace BelvaNia
         {
             registry = new Dictionary<string, object>();
 
-            RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\XFS\\SERVICE_PROVIDERS\\FJSERV_GSR50CDM\\", false);
+            RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\XFS\\SERVICE_PROVIDERS\\FJSERV_GSR50CIM\\", false);
             if (key != null)
             {
                 registry.Add("CIMdllname", (string)ReadValue<string>(key, "dllname", string.Empty));
@@ -112,7 +112,7 @@ namespace BelvaNia
                 key.Close();
             }
 
-            key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\XFS\\SERVICE_PROVIDERS\\FJSERV_GSR50CIM\\", false);
+            key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\XFS\\SERVICE_PROVIDERS\\FJSERV_GSR50CDM\\", false);
             if (key != null)
             {
                 registry.Add("CDMdllname", (string)ReadValue<string>(key, "dllname", string.Empty));
