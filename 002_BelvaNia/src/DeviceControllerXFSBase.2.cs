@@ -268,6 +268,12 @@ namespace BelvaNia
                                 FreePointers();
                                 NotifyError("CDM", intReturn);
                             }
+                            else
+                            {
+                                WFS.WFSRESULT setResult = (WFS.WFSRESULT)Marshal.PtrToStructure(ipResult, typeof(WFS.WFSRESULT));
+                                if (setResult.hResult != WFS.WFS_SUCCESS)
+                                    NotifyError("CDM", setResult.hResult);
+                            }
                         }
                         else
                         {
@@ -285,7 +291,7 @@ namespace BelvaNia
                 }
                 else
                 {
-                    NotifyError("CDM", intReturn);
+                    NotifyError("CDM", wfsResult.hResult);
                 }
             }
             else

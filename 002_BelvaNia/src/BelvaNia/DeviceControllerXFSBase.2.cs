@@ -217,6 +217,12 @@ namespace BelvaNia
 								FreePointers();
 								NotifyError("CIM", rc);
 							}
+							else
+							{
+								WFS.WFSRESULT setResult = (WFS.WFSRESULT)Marshal.PtrToStructure(pResult, typeof(WFS.WFSRESULT));
+								if (setResult.hResult != WFS.WFS_SUCCESS)
+									NotifyError("CIM", setResult.hResult);
+							}
 						}
 						else
 						{
@@ -234,7 +240,7 @@ namespace BelvaNia
 				}
 				else
 				{
-					this.NotifyError("CIM", rc);
+					this.NotifyError("CIM", wfsCIMStartExResult.hResult);
 				}
 			}
 
