@@ -234,6 +234,7 @@ namespace BelvaNia
                     WFSImplementation.WFS.WFSRESULT result = (WFSImplementation.WFS.WFSRESULT)Marshal.PtrToStructure(ipResult, typeof(WFSImplementation.WFS.WFSRESULT));
                     P6SignatureData[] p6Info = ExtractCIMP6Info(result.lpBuffer, false);
                     WFSImplementation.WFS.WFSFreeResult(ipResult);
+                    ipResult = IntPtr.Zero;
 
                     if (p6Info != null && p6Info.Length > 0)
                     {
