@@ -671,6 +671,7 @@ namespace BelvaNia.Models.CR100
                             }
                             catch
                             {
+                                this.DropEmptyEntry(cl);
                             }
 
                             if (cq != null)
@@ -737,6 +738,7 @@ namespace BelvaNia.Models.CR100
                             }
                             catch
                             {
+                                this.DropEmptyEntry(cl);
                             }
 
                             if (cq != null)
@@ -787,6 +789,29 @@ namespace BelvaNia.Models.CR100
             
             this.dLevel.Send(commandEntry.GetBytes());
 
+        }
+
+        /// <summary>
+        /// Removes a queue entry without commands and reports its command back
+        /// </summary>
+        /// <param name="cl">Entry at the head of the queue</param>
+        private void DropEmptyEntry(CCTCommandExecutionEntry cl)
+        {
+            if (this.configurationQueue.Count > 0)
+            {
+                this.configurationQueue.RemoveAt(0);
+            }
+            if (cl.CommandType != CommandType.None)
+            {
+                AutoResetEvent are = null;
+                this.finishedEvents.TryGetValue(cl.CommandType, out are);
+                this.InvokeCommandExecutedEvent(new CommandExecutedEventArgs(cl.CommandType, (uint)this.usErrorCode, (this.syncFlags.ContainsKey(cl.CommandType) && this.syncFlags[cl.CommandType])));
+                if (are != null)
+                {
+                    are.Set();
+                }
+            }
+            this.eventCommandExecuted.Set();
         }
 
         #endregion
@@ -2717,9 +2742,9 @@ namespace BelvaNia.Models.CR100
             }
             else
             {
-                if (are != null && !this.finishedEvents.ContainsKey(CommandType.Reconnect))
+                if (are != null && !this.finishedEvents.ContainsKey(CommandType.Connect))
                 {
-                    this.finishedEvents.Add(CommandType.Reconnect, are);
+                    this.finishedEvents.Add(CommandType.Connect, are);
                 }
 
                 this.deviceState = new DeviceState();
@@ -3680,9 +3705,12 @@ namespace BelvaNia.Models.CR100
                 if (VerifyControllerConnected(false) && this.GetFirmwareFilesToUpdate(this.deviceState, strFirmwareFolder))
                 {
                     this.executingCommand = CommandType.UpdateFirmware;
+                    this.StartFWUpload();
                 }
-
-                this.InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.UpdateFirmware, (uint)this.usLastError, false));
+                else
+                {
+                    this.InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.UpdateFirmware, (uint)this.usLastError, false));
+                }
             }
             catch (Exception e)
             {
