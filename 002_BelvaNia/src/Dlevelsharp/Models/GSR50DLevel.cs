@@ -33,7 +33,7 @@ namespace BelvaNia.Models.GSR50
                                 #region BRU - GSR_BOOT.PRG
                                 case "GSR_BOOT.PRG":
                                     {
-                                        fileVersion = ds.Versions.FirstOrDefault(v => v.Name.Equals("BRU Boot"));
+                                        fileVersion = ds.Versions?.FirstOrDefault(v => v.Name.Equals("BRU Boot")) ?? default(VersionInfo);
                                         header = GetFWFileHeader(file.FullName);
                                         if (!Encoding.ASCII.GetString(header.Version).ToUpper().Equals(fileVersion.Version))
                                             fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 1 });
@@ -44,7 +44,7 @@ namespace BelvaNia.Models.GSR50
                                 #region BRU - GSR_MAIN.PRG
                                 case "GSR_MAIN.PRG":
                                     {
-                                        fileVersion = ds.Versions.FirstOrDefault(v => v.Name.Equals("BRU Main"));
+                                        fileVersion = ds.Versions?.FirstOrDefault(v => v.Name.Equals("BRU Main")) ?? default(VersionInfo);
                                         header = GetFWFileHeader(file.FullName);
                                         if (!Encoding.ASCII.GetString(header.Version).ToUpper().Equals(fileVersion.Version))
                                             fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 2 });
@@ -55,7 +55,7 @@ namespace BelvaNia.Models.GSR50
                                 #region BRU - GSR_SUB.PRG
                                 case "GSR_SUB.PRG":
                                     {
-                                        fileVersion = ds.Versions.FirstOrDefault(v => v.Name.Equals("BRU Sub"));
+                                        fileVersion = ds.Versions?.FirstOrDefault(v => v.Name.Equals("BRU Sub")) ?? default(VersionInfo);
                                         header = GetFWFileHeader(file.FullName);
                                         if (!Encoding.ASCII.GetString(header.Version).ToUpper().Equals(fileVersion.Version))
                                             fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 3 });
@@ -66,7 +66,7 @@ namespace BelvaNia.Models.GSR50
                                 #region BV - BV_MAN.PRG
                                 case "BV_MAN.PRG":
                                     {
-                                        fileVersion = ds.Versions.FirstOrDefault(v => v.Name.Equals("BV Main"));
+                                        fileVersion = ds.Versions?.FirstOrDefault(v => v.Name.Equals("BV Main")) ?? default(VersionInfo);
                                         header = GetFWFileHeader(file.FullName);
                                         if (!string.Format("{0}{1}", Encoding.ASCII.GetString(header.Version), Encoding.ASCII.GetString(header.Level)).ToUpper().Equals(fileVersion.Version))
                                             fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 4 });
@@ -77,7 +77,7 @@ namespace BelvaNia.Models.GSR50
                                 #region BV - BV_SUB.PRG
                                 case "BV_SUB.PRG":
                                     {
-                                        fileVersion = ds.Versions.FirstOrDefault(v => v.Name.Equals("BV Sub"));
+                                        fileVersion = ds.Versions?.FirstOrDefault(v => v.Name.Equals("BV Sub")) ?? default(VersionInfo);
                                         header = GetFWFileHeader(file.FullName);
                                         if (!string.Format("{0}{1}", Encoding.ASCII.GetString(header.Version), Encoding.ASCII.GetString(header.Level)).ToUpper().Equals(fileVersion.Version))
                                             fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 5 });
@@ -87,7 +87,7 @@ namespace BelvaNia.Models.GSR50
                                 #region BV - BV_EX1.DAT
                                 case "BV_EX1.DAT":
                                     {
-                                        fileVersion = ds.Versions.FirstOrDefault(v => v.Name.Equals("BV Ext1"));
+                                        fileVersion = ds.Versions?.FirstOrDefault(v => v.Name.Equals("BV Ext1")) ?? default(VersionInfo);
                                         header = GetFWFileHeader(file.FullName);
                                         if (!string.Format("{0}{1}", Encoding.ASCII.GetString(header.Version), Encoding.ASCII.GetString(header.Level)).ToUpper().Equals(fileVersion.Version))
                                             fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 6 });
@@ -96,7 +96,7 @@ namespace BelvaNia.Models.GSR50
                                 #endregion
                                 #region BV - BV_EX2.DAT
                                 case "BV_EX2.DAT":
-                                    fileVersion = ds.Versions.FirstOrDefault(v => v.Name.Equals("BV Ext2"));
+                                    fileVersion = ds.Versions?.FirstOrDefault(v => v.Name.Equals("BV Ext2")) ?? default(VersionInfo);
                                     header = GetFWFileHeader(file.FullName);
                                     if (!string.Format("{0}{1}", Encoding.ASCII.GetString(header.Version), Encoding.ASCII.GetString(header.Level)).ToUpper().Equals(fileVersion.Version))
                                         fwUpload.Add(file.Name.ToUpper(), new UploadChunk { ChunkNumber = 1, Buffer = GetFWFileBytes(file.FullName), Priority = 7 });
@@ -113,7 +113,11 @@ namespace BelvaNia.Models.GSR50
                         #endregion
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    fwUpload.Clear();
+                    logger?.LogData(new DLevelLogEntry(BinaryLogPacketType.Error, BinaryLogDataType.Event, Encoding.ASCII.GetBytes(ex.Message)));
+                }
             }
             return fwUpload.Count>0;
         }
@@ -202,7 +206,7 @@ namespace BelvaNia.Models.GSR50
 
             try
             {
-                string settingFolder = Path.Combine(rootFolder, @"SD\Setting");
+                string settingFolder = Path.Combine(rootFolder, "SD", "Setting");
                 string datFileName = Path.Combine(settingFolder, "Setting.dat");
                 if (!File.Exists(datFileName))
                 {
@@ -224,7 +228,7 @@ namespace BelvaNia.Models.GSR50
                     }
                     #endregion
                 }
-                rootFolder = Path.Combine(rootFolder, string.Format(@"SD\{0}\{1}", deviceState.Identifier, DateTime.Now.ToString("yyyyMMdd")));
+                rootFolder = Path.Combine(rootFolder, "SD", string.Format("{0}", deviceState.Identifier), DateTime.Now.ToString("yyyyMMdd"));
                 if (!Directory.Exists(rootFolder))
                 {
                     Directory.CreateDirectory(rootFolder);
