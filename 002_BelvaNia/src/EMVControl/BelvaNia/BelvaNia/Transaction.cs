@@ -394,7 +394,20 @@ namespace BelvaNia
             {
                 #region BelvaNia: Extract Transactions
 
-                List<TransactionInfo> arrTransactions = LoadTransactions(e.BVDataFilePath);
+                List<TransactionInfo> arrTransactions = new List<TransactionInfo>();
+                var usError = e.Error;
+                try
+                {
+                    arrTransactions = LoadTransactions(e.BVDataFilePath);
+                }
+                catch (Exception ex)
+                {
+                    usLastError = Transaction.ERROR_EXTRACT_FROM_UNIT;
+                    strLastError = ex.Message;
+                    usError = usLastError;
+                    InvokeErrorOccurredEvent(
+                        new ErrorOccurredEventArgs(usLastError, strLastError, 0));
+                }
                 if (this.startTicks != 0 || this.stopTicks != 0)
                 {
                     arrTransactions = (from t in arrTransactions
@@ -417,14 +430,27 @@ namespace BelvaNia
                 }
 
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.ExtractTransactions,
-                    arrTransactions.ToArray(), (this.blPreserveFile) ? e.BVDataFilePath : string.Empty, e.Error, true));
+                    arrTransactions.ToArray(), (this.blPreserveFile) ? e.BVDataFilePath : string.Empty, usError, true));
                 #endregion
             }
             else if (command == CommandType.GetBVSerialNumber)
             {
                 #region BelvaNia: Extract GetBVSerialNumber
                 
-                string strSerial = GetBVSerialFromFile(e.BVDataFilePath);
+                string strSerial = string.Empty;
+                var usError = e.Error;
+                try
+                {
+                    strSerial = GetBVSerialFromFile(e.BVDataFilePath);
+                }
+                catch (Exception ex)
+                {
+                    usLastError = Transaction.ERROR_EXTRACT_BV_SERIAL_FROM_UNIT;
+                    strLastError = ex.Message;
+                    usError = usLastError;
+                    InvokeErrorOccurredEvent(
+                        new ErrorOccurredEventArgs(usLastError, strLastError, 0));
+                }
                 try
                 {
                     // Deletes
@@ -438,7 +464,7 @@ namespace BelvaNia
                 }
 
                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.GetBVSerialNumber,
-                    strSerial, e.Error, true, true));
+                    strSerial, usError, true, true));
                 #endregion
             }
             else
@@ -541,7 +567,7 @@ namespace BelvaNia
                             {
                                 int k = i + arrAllBVDataSearchPattern.Length + 74;
                                 blReadStarted = true;
-                                for (; i < iBuffLength; i++)
+                                for (i = k; i < iBuffLength; i++)
                                 {
                                    if( arrBV[i] == 0x0f ) // BV record start code
                                    {
