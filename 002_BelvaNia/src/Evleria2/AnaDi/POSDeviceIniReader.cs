@@ -63,7 +63,7 @@ namespace BelvaNia
 			if (!string.IsNullOrEmpty(this.iniPath))
 			{
 				// 打開StreamWriter，而且append是false，所以會把原本檔案裡面的內容刪除，再將content寫進去
-				StreamWriter writer = new StreamWriter(this.iniPath, false, Encoding.ASCII);
+				StreamWriter writer = new StreamWriter(this.iniPath, false, new UTF8Encoding(false));
 				writer.Write(content);
 				writer.Close();
 			}
@@ -125,7 +125,7 @@ namespace BelvaNia
 						while (!ln.StartsWith("["))
 						{
 							// 參數的值就是 “=” 和 行完成符號 \r\n 之間的值
-							if (ln.StartsWith(setting))
+							if (ln.StartsWith(setting) && ln.Substring(setting.Length).TrimStart().StartsWith("="))
 							{
 								int lastQuote = ln.IndexOf("=") + 1;
 								value = ln.Substring(lastQuote, ln.Length - lastQuote).Trim();
@@ -169,7 +169,12 @@ namespace BelvaNia
 				int headPos = content.IndexOf(string.Format("[{0}]", section), 0);
 				if (headPos >= 0)
 				{   // 在section header裡面搜尋所需要的參數頭[setting=]
-					int settingHeadPos = content.IndexOf(string.Format("{0}=", setting), headPos);
+					int sectionEnd = content.IndexOf("\r\n[", headPos + 1);
+					if (sectionEnd < 0)
+						sectionEnd = content.Length;
+					int settingHeadPos = content.IndexOf(string.Format("\r\n{0}=", setting), headPos, sectionEnd - headPos);
+					if (settingHeadPos >= 0)
+						settingHeadPos += 2;
 
 					// 如果所需要的setting是存在的參數，就會有以下的流程
 					if (settingHeadPos > 0)
@@ -184,13 +189,13 @@ namespace BelvaNia
 							string post = string.Format("{0}={1}", setting, value);
 
 							// 在string object content 裡面，把這一行指定的參數和值換成新的參數和值，這個步驟完成以後，content裡面的所有字串都保持一樣，除了這一行
-							content = content.Replace(prv, post);
+							content = content.Remove(settingHeadPos, prv.Length).Insert(settingHeadPos, post);
 						}
 						else
 						{
 							// 如果為空的話，代表要把此行刪除，就把這一行抓出來，然後取代掉。
 							string prv = content.Substring(settingHeadPos, nCut + 2 - settingHeadPos);	// 這裡多取"\r\n"兩個字元
-							content = content.Replace(prv, string.Empty);
+							content = content.Remove(settingHeadPos, prv.Length);
 						}
 					} // end if (settingHeadPos > 0)
 					else	// 這段code的目的是當參數不存在時，為了要加入參數
