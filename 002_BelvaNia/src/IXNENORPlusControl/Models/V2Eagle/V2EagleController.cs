@@ -1687,9 +1687,9 @@ namespace BelvaNia.Models.V2Eagle
             }
             else
             {
-                if (are != null && !finishedEvents.ContainsKey(CommandType.Reconnect))
+                if (are != null && !finishedEvents.ContainsKey(CommandType.Connect))
                 {
-                    finishedEvents.Add(CommandType.Reconnect, are);
+                    finishedEvents.Add(CommandType.Connect, are);
                 }
 
                 deviceState = new DeviceState();
@@ -2347,14 +2347,16 @@ namespace BelvaNia.Models.V2Eagle
                     
                     foreach (CashUnit unit in cashUnits.Where(c => c.CashUnitDeviceType.Equals(ControllerDeviceType.Coin)))
                     {
-                        if (scannedUnits.Where(s => s.Currency.Denomination == unit.Currency.Denomination).Count() != 0)
+                        CashUnitPosition binPos;
+                        if (binMap.TryGetValue(unit.Currency.Denomination, out binPos) && scannedUnits.Where(s => s.Position == binPos).Count() != 0)
                         {
-                            CashUnit scanned = scannedUnits.Where(s => s.Currency.Denomination == unit.Currency.Denomination).First();
+                            CashUnit scanned = scannedUnits.Where(s => s.Position == binPos).First();
                             if (scanned.Count > unit.Count)
                             {
                                 updateCounts.Add(new CashUnit() 
                                     { 
                                         Number = unit.Number, 
+                                        Position = scanned.Position,
                                         Count = scanned.Count - unit.Count 
                                     });
                             }
