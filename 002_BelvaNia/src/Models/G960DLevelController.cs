@@ -287,7 +287,8 @@ namespace BelvaNia.Models.G960
 
 		private void UnitStateWatchTimer( object state )
 		{
-			if( eventUnitStateAvailable != null && eventUnitStateAvailable.WaitOne( 0 ) )
+			ManualResetEvent	stateAvailable	= eventUnitStateAvailable;
+			if( stateAvailable != null && stateAvailable.WaitOne( 0 ) )
 			{
 				try
 				{
@@ -420,7 +421,8 @@ namespace BelvaNia.Models.G960
 				catch{}
 			}
 			
-			if( eventSuspendTimer != null && !eventSuspendTimer.WaitOne( 0 ) )
+			ManualResetEvent	suspendTimer	= eventSuspendTimer;
+			if( suspendTimer != null && !suspendTimer.WaitOne( 0 ) )
 			{
 				eventHeartbeat.Set( );
 			}
