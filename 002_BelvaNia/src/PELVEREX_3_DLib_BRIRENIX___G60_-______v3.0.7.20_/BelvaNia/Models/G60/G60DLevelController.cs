@@ -29,6 +29,8 @@ namespace BelvaNia.Models.G60
 
                     foreach (FileInfo f in di.GetFiles().Where(d => d.Extension.ToUpper().Equals(".PRG") || d.Extension.ToUpper().Equals(".DAT")).ToArray())
                     {
+                        try
+                        {
                         switch (f.Name.ToUpper())
                         {
                             case "G60BBOOT.PRG":
@@ -74,6 +76,8 @@ namespace BelvaNia.Models.G60
                                     fwUpload.Add(f.Name.ToUpper(), new UploadChunk() { ChunkNumber = 1, Buffer = GetFWFileBytes(f.FullName), Priority = 7 });
                                 break;
                         }
+                        }
+                        catch { }
                     }
 
                     fwUpload = fwUpload.OrderBy(u => u.Value.Priority).ToDictionary(u => u.Key, u => u.Value);
