@@ -98,11 +98,11 @@ namespace BelvaNia.Models.GSR50
                 else if ((dblLength >= 100) &&
                   dblLength <= tMap.Length - 10)
                 {
-                  dblThickness = pn.Thicknesses.Where(t => t != dblThickness).Max();
+                  dblThickness = pn.Thicknesses.Where(t => t != dblThickness).Select(t => (double)t).DefaultIfEmpty(dblThickness).Max();
                 }
                 else
                 {
-                  double dblMax = pn.Thicknesses.Where(t => t != dblThickness).Max();
+                  double dblMax = pn.Thicknesses.Where(t => t != dblThickness).Select(t => (double)t).DefaultIfEmpty(dblThickness).Max();
                   if (dblMax < dblThickness / 2.0)
                   {
                     dblThickness = pn.Thicknesses.Select(t => (int)t).Sum() - dblThickness;
