@@ -216,7 +216,7 @@ namespace BelvaNia
         {
             registry = new Dictionary<string, object>();
 
-            var cim_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_CDM\", false);
+            var cim_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_CIM\", false);
             if (cim_key != null)
             {
                 registry.Add("CIMdllname", ReadValue<string>(cim_key, "dllname", string.Empty));
@@ -225,7 +225,7 @@ namespace BelvaNia
                 cim_key.Close();
             }            
 
-            cim_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_CIM\", false);
+            cim_key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_CDM\", false);
             if (cim_key != null)
             {
                 registry.Add("CDMdllname", ReadValue<string>(cim_key, "dllname", string.Empty));
