@@ -47,7 +47,7 @@ namespace BelvaNia
                                 + tstamp.Substring(10, 2);
                         try
                         {
-                            tstampMin = DateTime.Parse(serst).Ticks;
+                            tstampMin = DateTime.Parse(serst, System.Globalization.CultureInfo.InvariantCulture).Ticks;
                         }
                         catch { tstampMin = 0; }
 
