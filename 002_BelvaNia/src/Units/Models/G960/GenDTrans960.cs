@@ -701,7 +701,11 @@ namespace BelvaNia.Models.G960
                                             var bmpData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0,
                                                 (int)processedSignature.Width, (int)processedSignature.Height),
                                                 System.Drawing.Imaging.ImageLockMode.WriteOnly, bitmap.PixelFormat);
-                                            System.Runtime.InteropServices.Marshal.Copy(imgData, 0, bmpData.Scan0, imgData.Length);
+                                            for (int row = 0; row < (int)processedSignature.Height; row++)
+                                            {
+                                                System.Runtime.InteropServices.Marshal.Copy(imgData, row * (int)processedSignature.Width,
+                                                    new IntPtr(bmpData.Scan0.ToInt64() + (long)row * bmpData.Stride), (int)processedSignature.Width);
+                                            }
                                             bitmap.UnlockBits(bmpData);
 
                                             //Recreate the palette as a grayscale ramp
