@@ -62,7 +62,7 @@ namespace BelvaNia
             {
                 SerialPinStates onPin = OnPinStates[(int)PinSetting];
                 if (onPin.ChangeCtsFlow && ps.CtsFlow && onPin.ChangeRtsControl && ps.RtsControl == SerialRtsControl.Enable
-                    || onPin.ChangeDsrFlow && ps.ChangeDsrFlow && onPin.ChangeDtrControl && ps.DtrControl == SerialDtrControl.Enable)
+                    || onPin.ChangeDsrFlow && ps.DsrFlow && onPin.ChangeDtrControl && ps.DtrControl == SerialDtrControl.Enable)
                 {
                     status = AlarmBoardDeviceStatus.On;
                 }
