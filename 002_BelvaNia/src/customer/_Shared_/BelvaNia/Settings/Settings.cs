@@ -149,7 +149,7 @@ namespace BelvaNia
         private void ReadSettingsG60SP()
         {
             this.registry = new Dictionary<string, object>();
-            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_G60CDM\", false);
+            var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_G60CIM\", false);
             if (key != null)
             {
                 registry.Add("CIMdllname", (string)ReadValue<string>(key, "dllname", String.Empty));
@@ -157,7 +157,7 @@ namespace BelvaNia
                 registry.Add("CIMversion", (string)ReadValue<string>(key, "version", String.Empty));
                 key.Close();
             }
-            key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_G60CIM\", false);
+            key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\XFS\SERVICE_PROVIDERS\FJSERV_G60CDM\", false);
             if (key != null)
             {
                 registry.Add("CDMdllname", (string)ReadValue<string>(key, "dllname", String.Empty));
