@@ -41,7 +41,7 @@ namespace BelvaNia.Models.GSR50
                             strDateTime.Substring(6, 2),
                             strDateTime.Substring(8, 2),
                             strDateTime.Substring(10, 2)
-                            ));
+                            ), System.Globalization.CultureInfo.InvariantCulture);
 
                         tempDateTime = dtTemp.Ticks;
                         if (tempDateTime > lastDateTime)
