@@ -377,7 +377,7 @@ namespace BelvaNia
                                     case CommandType.GetNoteSignature:
                                         var info = p6Infos.FirstOrDefault(pi => pi.usLevel == (ushort)lP6SignatureLevel);
 
-                                        if (info.usNumOfSignatures > 0 && info.usNumOfSignatures < iP6ImageIndex)
+                                        if (info.usNumOfSignatures > 0 && iP6ImageIndex < info.usNumOfSignatures)
                                             ServiceAsyncGetP6Signature(info.usLevel, (ushort)iP6ImageIndex);
                                         else
                                             InvokeCommandExecutedEvent(new CommandExecutedEventArgs(executingCommand, (uint)usLastError));
@@ -967,11 +967,12 @@ namespace BelvaNia
                     #endregion
                     case 302: //WFS_CMD_CDM_DISPENSE
                         #region WFS_CMD_CDM_DISPENSE
+                        var dispenseCounts = ExtractCDMDispenseCounts(recRes.lpBuffer);
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
                         if (recRes.hResult != (int)WFSImplementation.WFS.WFS_SUCCESS)
                             NotifyError("CDM", recRes);
-                        InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.DispenseCash, ExtractCDMDispenseCounts(recRes.lpBuffer), (uint)usLastError));
+                        InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.DispenseCash, dispenseCounts, (uint)usLastError));
                         break;
                     #endregion
                     case 307: //WFS_CMD_CDM_OPEN_SHUTTER
@@ -2270,7 +2271,7 @@ namespace BelvaNia
                                                     cuInOperation.Add(new KeyValuePair<CashUnitPosition, uint>(cUnit.Position, 0));
                                                 else
                                                 {
-                                                    if (curCurrentUnit.Count - cUnit.Count > 0)
+                                                    if (curCurrentUnit.Count > cUnit.Count)
                                                         cuInOperation.Add(new KeyValuePair<CashUnitPosition, uint>(cUnit.Position, curCurrentUnit.Count - cUnit.Count));
                                                 }
                                             }
@@ -2286,7 +2287,7 @@ namespace BelvaNia
                                                     cuInOperation.Add(new KeyValuePair<CashUnitPosition, uint>(cUnit.Position, curCurrentUnit.Count));
                                                 else
                                                 {
-                                                    if (curCurrentUnit.Count - cUnit.Count > 0)
+                                                    if (curCurrentUnit.Count > cUnit.Count)
                                                         cuInOperation.Add(new KeyValuePair<CashUnitPosition, uint>(cUnit.Position, curCurrentUnit.Count - cUnit.Count));
                                                 }
                                             }

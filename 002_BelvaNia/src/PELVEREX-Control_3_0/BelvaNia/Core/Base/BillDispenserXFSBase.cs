@@ -423,13 +423,14 @@ namespace BelvaNia
                         break;
 
                     case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_DISPENSE:
+                        var dispenseCounts = ExtractCDMDispenseCounts(lpResult.lpBuffer);
                         WFS.WFSFreeResult(m.LParam);
                         FreePointers();
                         if (lpResult.hResult != (int)WFS.WFS_SUCCESS)
                         {
                             NotifyError("CDM", lpResult);
                         }
-                        InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.DispenseCash, ExtractCDMDispenseCounts(lpResult.lpBuffer), (uint)usLastError, true));
+                        InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.DispenseCash, dispenseCounts, (uint)usLastError, true));
                         break;
 
                     case (uint)WFSCDM.CDMExecuteCommands.WFS_CMD_CDM_OPEN_SHUTTER:
