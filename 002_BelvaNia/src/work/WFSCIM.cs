@@ -542,7 +542,7 @@ namespace WFSImplementation
         public struct WFSCHANGENOTENUMBER
         {
             public ushort usNoteID;
-            public long lCount;
+            public int lCount;
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -1289,7 +1289,7 @@ namespace WFSImplementation
 	    [StructLayout(LayoutKind.Sequential, Pack=1)]
 	    public struct WFSCIMREPINFORES
 	    {
-            [MarshalAs(UnmanagedType.U2)]
+            [MarshalAs(UnmanagedType.U4)]
             public UInt32 lppReplenishTargets;     
 	    }
 
@@ -1316,9 +1316,9 @@ namespace WFSImplementation
 	    {
             [MarshalAs(UnmanagedType.U2)]
             public UInt16 usNumberTarget;		
-            [MarshalAs(UnmanagedType.U2)]
+            [MarshalAs(UnmanagedType.U4)]
             public UInt32 ulNumberOfItemsToMove;  	
-            [MarshalAs(UnmanagedType.U2)]
+            [MarshalAs(UnmanagedType.Bool)]
             public bool bRemoveAll;     
 	    }
 
