@@ -161,7 +161,7 @@ namespace OBMENEX.LX_Manager
 
             var transactions = GetPreviousTransaction();
 
-            var accounting = transactions.Accounting
+            var accounting = (transactions?.Accounting ?? Enumerable.Empty<Document>())
                 .Where(x => isFullWithdrawal || containerIds.Contains(x.ContainerId))
                 .Select(x => x.Clone() as Document)
                 .ToArray();
