@@ -212,6 +212,7 @@ namespace MasterBoard.UpdSdk
 			
 			// ファイルを読み込む
 			bytes = br.ReadBytes( nLength );
+			br.Close();
 			
 			// プリンタへ送信
 			success = SendBytesToPrinter(szPrinterName, bytes, bytes.Length);
@@ -225,8 +226,7 @@ namespace MasterBoard.UpdSdk
 		{
 			// 文字列をコンバーターでバイトに変換して 送れば出る。
 			byte[] bytes = Encoding.Unicode.GetBytes(szString);
-			SendBytesToPrinter(szPrinterName, bytes, bytes.Length);
-			return true;
+			return SendBytesToPrinter(szPrinterName, bytes, bytes.Length);
 		}
 		public static bool ReadRawData(string prn_name, ref byte[] i_dat, ref int i_size)
 		{// プリンターから送られたデータ(基本は書き込んだコマンドのリプライ)を取得する。
@@ -242,6 +242,7 @@ namespace MasterBoard.UpdSdk
 				if (bResult && (buffSize != 0))
 				{
 					Marshal.Copy(buff, i_dat, 0, buffSize);
+					i_size = buffSize;
 					break;}
 			}
 
