@@ -67,6 +67,7 @@ namespace Kiosk.Tests.LXManager
         [Fact]
         public void RegisterFullWithdrawalEmptiesEveryContainer()
         {
+            Assert.Empty(_database.RegisterWithdrawal(TransactionType.FullWithdrawal, null, Day.AddHours(-1)).Documents);
             Pay();
             var withdrawal = _database.RegisterWithdrawal(TransactionType.FullWithdrawal, new[] { "ana" }, Day.AddHours(1));
 
