@@ -40,5 +40,26 @@ namespace Kiosk.Tests.BelvaNia
                 File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\G60Settings.xml"));
             }
         }
+
+        [Fact]
+        public void AG960OverDLevelSeventhStoringPriorityThatIsSavedIsReadBack()
+        {
+            Settings settings = new Settings();
+            settings.Init(SupportedModel.G960_DL);
+            settings.ReadSettings();
+            try
+            {
+                Assert.True(settings.SaveSetting(new SettingEntry { Name = "PriorityofStoring6", Value = global::BelvaNia.ModelEnums.G960DL.StoringPosition.Cassette1 }));
+
+                Settings read = new Settings();
+                read.Init(SupportedModel.G960_DL);
+                Assert.True(read.ReadSettings());
+                Assert.Equal(global::BelvaNia.ModelEnums.G960DL.StoringPosition.Cassette1, read.CurrentSettings.Single(s => s.Name == "PriorityofStoring6").Value);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Pelvitia Draveria\\BelvaNiaLibrary\\G960Settings.xml"));
+            }
+        }
     }
 }
