@@ -199,8 +199,9 @@ namespace DLib
         }
 
         /// <summary>
-        /// LX: a unit's information: its module ID (28), the notes it holds (1064), fed (1068) and stored (1072), status
-        /// and mode (1124, 1125), the denominations it takes (BX, 1252) and up to 100 of its notes (1952, 20 bytes each)
+        /// LX: a unit's information: its module ID (28), the serial numbers set on it (364, 28 bytes each: the number, then when
+        /// it was set), the notes it holds (1064), fed (1068) and stored (1072), status and mode (1124, 1125), the denominations
+        /// it takes (BX, 1252) and up to 100 of its notes (1952, 20 bytes each)
         /// </summary>
         private static byte[] Block(Gsr50Device device, NoteUnit unit, string module, long fed, long stored)
         {
@@ -208,6 +209,9 @@ namespace DLib
             Encoding.ASCII.GetBytes(module).CopyTo(lx, 28);
             Buffer.BlockCopy(BigEndian(4, fed, stored), 0, lx, 1068, 8);
             if (unit == null) return lx;
+            int stacker = Array.IndexOf(device.Stackers, unit);
+            for (int i = 0; stacker >= 0 && i < device.SerialNumbers[stacker].Count && i < 25; i++)
+                Encoding.ASCII.GetBytes(device.SerialNumbers[stacker][i].Key.PadRight(16, '\0') + device.SerialNumbers[stacker][i].Value).CopyTo(lx, 364 + i * 28);
             Buffer.BlockCopy(BigEndian(2, unit.Notes.Count), 0, lx, 1064, 2);
             lx[1125] = unit.Mode;
             Buffer.BlockCopy(DenominationSet(1, unit.Mode, unit.Denominations), 0, lx, 1252, 516);
@@ -475,6 +479,7 @@ namespace DLib
             for (int i = 0; i < 50; i++)
                 Cassette.Notes.Add(SupportedNotes[1]);
             CashBox = new NoteUnit() { Mode = 1, Capacity = CashBoxCapacity };
+            SerialNumbers = Stackers.Select(s => new List<KeyValuePair<string, string>>()).ToArray();
             Settings = new byte[35];
             FirmwareVersion = "010000";
             uint factory = (uint)(new DateTime(2026, 1, 1) - new DateTime(1970, 1, 1)).TotalSeconds;
@@ -492,6 +497,9 @@ namespace DLib
         {
             get { return Stackers.Concat(new[] { Cassette, CashBox }).ToArray(); }
         }
+
+        /// <summary>The serial numbers set on stackers 1F-3R: the number and when it was set ("yyMMddHHmmss")</summary>
+        public List<KeyValuePair<string, string>>[] SerialNumbers { get; private set; }
 
         /// <summary>The session key the controller gave (EK)</summary>
         public byte[] SessionKey { get; internal set; }
