@@ -87,6 +87,29 @@ namespace Kiosk.Tests.BelvaNia
         }
 
         [Fact]
+        public void GetDeviceCashUnitsReportsTheSerialNumberSetLastAlsoWhereTheDayComesFirst()
+        {
+            System.Globalization.CultureInfo culture = System.Globalization.CultureInfo.DefaultThreadCurrentCulture;
+            Device.SerialNumbers[0].Add(new System.Collections.Generic.KeyValuePair<string, string>("SN-JANUARY", "260102080000"));
+            Device.SerialNumbers[0].Add(new System.Collections.Generic.KeyValuePair<string, string>("SN-MARCH", "260301080000"));
+            CashUnit[] units;
+            try
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("en-GB");
+                Control control = Connected();
+                units = control.GetDeviceCashUnits(false);
+                Close(control);
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = culture;
+                Device.SerialNumbers[0].Clear();
+            }
+
+            Assert.Equal("SN-MARCH", Unit(units, CashUnitPosition.Stacker1F).SerialNumber);
+        }
+
+        [Fact]
         public void DispenseCashByNotesAndByAmountFeedsTheNotesFromTheStackers()
         {
             Control control = Connected();
