@@ -45,6 +45,9 @@ namespace Kiosk.Tests.BelvaNia
             AlarmBoardDeviceStatus ledOn = board.GetDeviceStatus(AlarmBoardDevice.LED1);
             board.SetDeviceStatus(AlarmBoardDevice.LED1, AlarmBoardDeviceStatus.Off);
             AlarmBoardDeviceStatus ledOff = board.GetDeviceStatus(AlarmBoardDevice.LED1);
+            board.SetDeviceStatus(AlarmBoardDevice.LED2, AlarmBoardDeviceStatus.On);
+            File.WriteAllText(folder + "/lines", folder + "/com0 1 0\n");
+            AlarmBoardDeviceStatus ledWithoutDsr = board.GetDeviceStatus(AlarmBoardDevice.LED2);
             File.WriteAllText(folder + "/lines", folder + "/com1 1 0\n");
             AlarmBoardDeviceStatus doorOpen = board.GetDeviceStatus(AlarmBoardDevice.DoorSensor1);
             File.WriteAllText(folder + "/lines", folder + "/com1 0 0\n");
@@ -64,6 +67,7 @@ namespace Kiosk.Tests.BelvaNia
             Assert.True(initialized);
             Assert.Equal(AlarmBoardDeviceStatus.On, ledOn);
             Assert.Equal(AlarmBoardDeviceStatus.Off, ledOff);
+            Assert.Equal(AlarmBoardDeviceStatus.Off, ledWithoutDsr);
             Assert.Equal(AlarmBoardDeviceStatus.On, doorOpen);
             Assert.Equal(AlarmBoardDeviceStatus.Off, doorClosed);
             Assert.True(locksInitialized);

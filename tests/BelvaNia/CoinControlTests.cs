@@ -275,6 +275,7 @@ namespace Kiosk.Tests.BelvaNia
             CashUnit[] set = control.GetDeviceCashUnits(false);
             control.Reconnect(false);
             bool reconnected = control.IsConnected;
+            CashUnit[] afterReconnect = control.GetDeviceCashUnits(false);
             control.Disconnect(false);
 
             Assert.Equal("Cashlogy 1000", state.Name);
@@ -282,6 +283,7 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Equal(new[] { 0.01, 0.02, 0.05, 0.1, 0.2, 0.5, 1, 2 }, units.Select(u => u.Currency.Denomination));
             Assert.Equal(35u, set[7].Count);
             Assert.True(reconnected);
+            Assert.Equal(35u, afterReconnect[7].Count);
             Assert.False(control.IsConnected);
             Assert.All(executed, e => Assert.Equal(0u, e.Error));
         }
