@@ -302,13 +302,14 @@ namespace DLib
         }
 
         /// <summary>
-        /// S0 (SB): the validator's data, 2054056 bytes: its header "GBVXMAIN SUB" and 74 bytes, a ring of 420000 bytes with
+        /// S0 (SB): the validator's data, 2054056 bytes: its header "GBVXMAIN SUB" and 74 bytes (ValidatorHeader), a ring of 420000 bytes with
         /// the records of the cash ins (the latest that fit), its serial number at 2051032 (16 bytes)
         /// </summary>
         private static byte[] ValidatorData(G60Device device)
         {
             byte[] data = new byte[2054056];
             Encoding.ASCII.GetBytes("GBVXMAIN SUB").CopyTo(data, 0);
+            device.ValidatorHeader.CopyTo(data, 12);
             int size = 0, first = device.Transactions.Count;
             while (first > 0 && size + device.Transactions[first - 1].Length <= 420000)
                 size += device.Transactions[--first].Length;
@@ -475,6 +476,7 @@ namespace DLib
             Scanned = new List<byte[]>();
             Transactions = new List<byte[]>();
             ValidatorSerial = "G60BV-0000001";
+            ValidatorHeader = new byte[74];
         }
 
         public NoteUnit[] Stackers { get; private set; }
@@ -494,6 +496,9 @@ namespace DLib
 
         /// <summary>The serial number of the validator (in the data SB gives)</summary>
         public string ValidatorSerial { get; set; }
+
+        /// <summary>The 74 bytes after the header "GBVXMAIN SUB" of the validator's data</summary>
+        public byte[] ValidatorHeader { get; set; }
 
         /// <summary>The notes the last CL scanned (PI gives their images)</summary>
         internal List<byte[]> Scanned { get; private set; }
