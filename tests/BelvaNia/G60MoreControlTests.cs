@@ -135,5 +135,30 @@ namespace Kiosk.Tests.BelvaNia
             Assert.All(found.Notes, n => Assert.Equal("EUR", n.Currency));
             Assert.Equal(Device.ValidatorSerial, results[2].BVSerialNumber);
         }
+
+        /// <summary>The validator's data has a byte 0x0F, as a record starts with, in the 74 bytes after its header</summary>
+        [Fact]
+        [Trait("Run", "NoAppDomain")]
+        public void TransactionsComeFromTheUnitWhenTheValidatorHeaderHoldsTheRecordStartByte()
+        {
+            List<CommandExecutedEventArgs> results = new List<CommandExecutedEventArgs>();
+            Transaction transaction = new Transaction(SupportedModel.G60_DL);
+            transaction.CommandExecuted += (sender, e) => { lock (results) results.Add(e); };
+            Control control = new Control();
+            control.Init(SupportedModel.G60_DL);
+            control.Connect(false);
+            Device.ValidatorHeader[8] = 0x0F;
+            Device.InsertNotes(1, 5, 1);
+            control.AcceptCash(false, false);
+            control.AcceptCash(true, false);
+            transaction.ExtractTransactionsFromUnit(control);
+            Until(() => results.Count == 1);
+            Device.ValidatorHeader[8] = 0;
+            control.Disconnect(false);
+            control.Dispose();
+
+            Assert.Equal(1, results.Count);
+            Assert.Equal(20f, Assert.Single(results[0].Transactions.Last().Notes).Denomination);
+        }
     }
 }

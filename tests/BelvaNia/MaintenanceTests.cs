@@ -226,5 +226,26 @@ namespace Kiosk.Tests.BelvaNia
                 Execute("DELETE FROM PartsMap WHERE UnitID = 1");
             }
         }
+
+        [Fact]
+        public void GetLogEntriesOfACx25ReadsTheLinesAfterAShortOne()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            File.WriteAllLines(Path.Combine(folder, "CX25Log.dat"), new[]
+            {
+                "[01/02/2026:10:20:30.400] > Reset",
+                "[01/02/2026:10:20:31.500]" + new string(' ', 9) + "Recv" + new string(' ', 8) + "06 15"
+            });
+            Maintenance cx25 = new Maintenance();
+            cx25.Init(SupportedModel.CX25);
+
+            LogFileEntryInfo[] entries = cx25.GetLogEntries(folder);
+            Directory.Delete(folder, true);
+
+            LogFileEntryInfo entry = Assert.Single(entries, e => e.HeaderInfo.Service == "CX25");
+            Assert.Equal(OperationDirection.Recieve, entry.HeaderInfo.Direction);
+            Assert.Equal(new[] { "06 15" }, entry.LogEntries);
+        }
     }
 }
