@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using BelvaNia;
 using G60DLevelDriver = DLib.G60DLevelDriver;
@@ -86,6 +87,43 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Equal(29u, Unit(units, CashUnitPosition.Stacker3).Count);
             Assert.Empty(Device.ExitSlot);
             Assert.Contains(unitEvents, e => e.Type == EventType.ItemsPresented);
+        }
+
+        [Fact]
+        public void DispensingAnAmountOfACurrencyTheUnitsDoNotHoldFeedsNothing()
+        {
+            Control control = Connected();
+            Fill(control, 30);
+            CashUnit[] dispensed = control.DispenseCash("USD", 20, false);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
+            Close(control);
+
+            Assert.Null(dispensed);
+            Assert.Equal(30u, Unit(units, CashUnitPosition.Stacker2).Count);
+            Assert.Empty(Device.ExitSlot);
+        }
+
+        [Fact]
+        public void DispensingAnAmountFromTwoStackersOfOneDenominationTakesTheNotesOfBoth()
+        {
+            Control control = Connected();
+            CashUnit[] units = Fill(control, 0).Where(u => u.Position != CashUnitPosition.CashBox).ToArray();
+            int stacker4 = Array.FindIndex(units, u => u.Position == CashUnitPosition.Stacker4);
+            Currency own = units[stacker4].Currency;
+            units[stacker4].Currency = Unit(units, CashUnitPosition.Stacker2).Currency;
+            for (int i = 0; i < units.Length; i++)
+                units[i].Count = 1;
+            control.SetDeviceCashUnits(units, false);
+            CashUnit[] dispensed = control.DispenseCash("EUR", 40, false);
+            CashUnit[] after = control.GetDeviceCashUnits(false);
+            units[stacker4].Currency = own;
+            units[stacker4].Count = 0;
+            control.SetDeviceCashUnits(units, false);
+            Close(control);
+
+            Assert.NotNull(dispensed);
+            Assert.Equal(0u, Unit(after, CashUnitPosition.Stacker2).Count);
+            Assert.Equal(0u, Unit(after, CashUnitPosition.Stacker4).Count);
         }
 
         [Fact]
