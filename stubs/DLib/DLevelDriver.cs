@@ -282,7 +282,7 @@ namespace DLib
                 return;
             }
             byte[] note = device.LastNotesIn[index];
-            const int width = 64, height = 16;
+            int width = device.SignatureWidth, height = 16;
             byte[] data = new byte[1692 + 31800];
             Buffer.BlockCopy(BigEndian(4, data.Length), 0, data, 0, 4);
             Buffer.BlockCopy(BigEndian(2, width, height), 0, data, 8 + 696, 4);
@@ -414,6 +414,7 @@ namespace DLib
             Uploads = new Dictionary<string, List<byte>>();
             LastNotesIn = new List<byte[]>();
             FirmwareDate = "260101";
+            SignatureWidth = 64;
         }
 
         public string Model { get; private set; }
@@ -429,6 +430,9 @@ namespace DLib
         public string FirmwareDate { get; set; }
 
         public string FirmwareVersion { get; set; }
+
+        /// <summary>The width of the signature images that SG gives</summary>
+        public int SignatureWidth { get; set; }
 
         /// <summary>The fixed encryption key that FK gave the device</summary>
         public byte[] EncryptionKey { get; set; }
