@@ -163,11 +163,16 @@ namespace Kiosk.Tests.BelvaNia
             control.AcceptCash(false, false);
             control.AcceptCash(true, false);
             byte[][] signatures = control.GetNoteSignature(NoteCategory.Genuine, 1, false);
+            Device.SignatureWidth = 62;
+            byte[][] narrow = control.GetNoteSignature(NoteCategory.Genuine, 1, false);
+            Device.SignatureWidth = 64;
             byte[][] missing = control.GetNoteSignature(NoteCategory.Genuine, 5, false);
             Close(control);
 
             Assert.Equal(new double[] { 5, 10, 20, 50 }, available.Select(c => c.Denomination).OrderBy(d => d));
             Assert.Equal((byte)'B', Assert.Single(signatures)[0]);
+            using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(new System.IO.MemoryStream(Assert.Single(narrow))))
+                Assert.All(Enumerable.Range(0, 16), y => Assert.Equal(80, image.GetPixel(0, y).R));
             Assert.Empty(missing);
             Assert.Equal(12033, Assert.Single(errors).Error);
         }
