@@ -150,8 +150,8 @@ namespace OBMENEX.LX_Manager
 
         public MoneyTransaction RegisterWithdrawal(TransactionType type, System.Collections.Generic.IEnumerable<string> users = null, DateTime date = default, string details = null, params string[] containerIds)
         {
-            bool y = type == TransactionType.Withdrawal || type == TransactionType.FullWithdrawal || type == TransactionType.SalaryWithdrawal || type == TransactionType.IncompleteSalaryWithdrawal;
-            if (!y) throw new ObmenexException("Se intentó registrar un retiro con un tipo de transacción inválido");
+            bool isWithdrawal = type == TransactionType.Withdrawal || type == TransactionType.FullWithdrawal || type == TransactionType.SalaryWithdrawal || type == TransactionType.IncompleteSalaryWithdrawal;
+            if (!isWithdrawal) throw new ObmenexException("Se intentó registrar un retiro con un tipo de transacción inválido");
 
             if (details == null) details = string.Empty;
             if (date == default) date = DateTime.Now;
@@ -204,8 +204,8 @@ namespace OBMENEX.LX_Manager
         {
             var withdrawal = GetTransaction(id);
 
-            bool y = withdrawal.Type == TransactionType.Withdrawal || withdrawal.Type == TransactionType.FullWithdrawal || withdrawal.Type == TransactionType.SalaryWithdrawal || withdrawal.Type == TransactionType.IncompleteSalaryWithdrawal;
-            if (!y) throw new ObmenexException("Se indicó un ID de una transacción que no corresponde a un retiro al intentar actualizar los documentos de un retiro existente.");
+            bool isWithdrawal = withdrawal.Type == TransactionType.Withdrawal || withdrawal.Type == TransactionType.FullWithdrawal || withdrawal.Type == TransactionType.SalaryWithdrawal || withdrawal.Type == TransactionType.IncompleteSalaryWithdrawal;
+            if (!isWithdrawal) throw new ObmenexException("Se indicó un ID de una transacción que no corresponde a un retiro al intentar actualizar los documentos de un retiro existente.");
 
             withdrawal.Documents = withdrawal.Documents.Merge(documents, false);
 
