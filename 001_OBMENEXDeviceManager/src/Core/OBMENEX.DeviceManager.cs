@@ -671,8 +671,7 @@ namespace OBMENEX.DeviceManager
                     result.Add(ignore);
                 }
             }
-            var r2 = result.OrderByDescending(x => x.Value).ToArray();
-            return r2;
+            return result.OrderByDescending(x => x.Value).ToArray();
         }
 
         #endregion Helpers
