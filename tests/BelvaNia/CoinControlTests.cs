@@ -141,7 +141,8 @@ namespace Kiosk.Tests.BelvaNia
             units[0].Count = 70;
             control.SetDeviceCashUnits(units, false);
             units[1].Count = 10;
-            control.EmptyUnit(new[] { units[1] }, false);
+            units[2].Count = 60; // more than it holds: it keeps its coins
+            control.EmptyUnit(new[] { units[1], units[2] }, false);
             uint[] afterEmptyingOne = device.HopperCounts.ToArray();
             control.EmptyUnit(false);
             CashUnit[] emptied = control.GetDeviceCashUnits(false);

@@ -3499,7 +3499,7 @@ namespace BelvaNia.Models.CR100
                                                                         && cashUnits.Select(p => p.Position).Contains(c.Position)))
             {
                 CashUnit cuNeed = cashUnits.First(p => p.Position == cu.Position);
-                if (cu.Count - cuNeed.Count > 0)
+                if (cu.Count > cuNeed.Count)
                 {
                     cl.Add(new CCTCommandQueueEntry(CCTCommandType.PurgeHopper, new CCTCommand(CCTCommandType.PurgeHopper, new byte[] { (byte)cu.Number, (byte)(cu.Count - cuNeed.Count) })));
                 }
