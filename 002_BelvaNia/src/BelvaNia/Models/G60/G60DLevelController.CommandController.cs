@@ -273,7 +273,7 @@ namespace BelvaNia.Models.G60
                             if (cqe != null)
                             {
                                 if(cqe.CommandCode.Equals(KnownCommands.HT))
-                                    configurationQueue.RemoveAll(c => (c.CommandType & executingCommand) != 0);
+                                    configurationQueue.RemoveAll(c => (c.CommandType & executingCommand & ~cee.CommandType) != 0);
 
                                 SendDLevelCommad(cqe);
                             }
