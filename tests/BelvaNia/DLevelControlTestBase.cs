@@ -33,9 +33,15 @@ namespace Kiosk.Tests.BelvaNia
             return control;
         }
 
-        protected static void Close(Control control)
+        /// <summary>Disconnects and disposes the control; a Disconnect right after an async job's event is refused as busy
+        /// (the controller frees itself just after), and a controller left connected keeps its threads</summary>
+        internal static void Close(Control control)
         {
-            control.Disconnect(false);
+            for (int i = 0; i < 100 && control.IsConnected; i++)
+            {
+                control.Disconnect(false);
+                if (control.IsConnected) Thread.Sleep(50);
+            }
             control.Dispose();
         }
 

@@ -36,8 +36,7 @@ namespace Kiosk.Tests.BelvaNia
             bool taken = Until(() => newKey.SequenceEqual(Device.EncryptionKey ?? new byte[0]));
             Thread.Sleep(300);
             DeviceState state = control.GetDeviceState(false);
-            control.Disconnect(false);
-            control.Dispose();
+            DLevelControlTestBase.Close(control);
 
             Assert.True(taken);
             Assert.Equal("G60", state.Name);
@@ -63,8 +62,7 @@ namespace Kiosk.Tests.BelvaNia
             Device.InsertNotes(1, 4, 2);
             control.AcceptCash(false, false);
             Until(() => notes.Count >= 2);
-            control.Disconnect(false);
-            control.Dispose();
+            DLevelControlTestBase.Close(control);
             lock (Device)
             {
                 Device.CashBox.Notes.RemoveRange(inCashBox, Device.CashBox.Notes.Count - inCashBox);
@@ -87,8 +85,7 @@ namespace Kiosk.Tests.BelvaNia
             Device.InsertNotes(1, 5, 1);
             control.ScanMedia(System.IO.Path.GetTempPath());
             Until(() => executed.Any(e => e.CommandType == CommandType.ScanMedia));
-            control.Disconnect(false);
-            control.Dispose();
+            DLevelControlTestBase.Close(control);
             lock (Device)
                 Device.ExitSlot.Clear();
 
@@ -124,8 +121,7 @@ namespace Kiosk.Tests.BelvaNia
             Until(() => results.Count == 2);
             transaction.ExtractBVSerialFromUnit(control);
             Until(() => results.Count == 3);
-            control.Disconnect(false);
-            control.Dispose();
+            DLevelControlTestBase.Close(control);
 
             Assert.Equal(3, results.Count);
             Assert.True(results[0].Transactions.Length >= 2);
@@ -154,8 +150,7 @@ namespace Kiosk.Tests.BelvaNia
             transaction.ExtractTransactionsFromUnit(control);
             Until(() => results.Count == 1);
             Device.ValidatorHeader[8] = 0;
-            control.Disconnect(false);
-            control.Dispose();
+            DLevelControlTestBase.Close(control);
 
             Assert.Equal(1, results.Count);
             Assert.Equal(20f, Assert.Single(results[0].Transactions.Last().Notes).Denomination);

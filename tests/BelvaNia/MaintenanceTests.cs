@@ -156,15 +156,13 @@ namespace Kiosk.Tests.BelvaNia
             control.Init(SupportedModel.G60_DL);
             control.Connect(false);
             control.ClearControllerLogs();
-            control.Disconnect(false);
-            control.Dispose();
+            DLevelControlTestBase.Close(control);
             control = new Control(); // its Init logs its version, which tells the log's format
             control.Init(SupportedModel.G60_DL);
             control.Connect(false);
             job(control);
             Thread.Sleep(500); // the loggers write what was logged (a logger ends without writing what it still holds)
-            control.Disconnect(false);
-            control.Dispose();
+            DLevelControlTestBase.Close(control);
             return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "Log");
         }
 
