@@ -235,6 +235,12 @@ namespace BelvaNia
             catch { ; }
         }
 
+        /// <summary>A note ID as the note data files keep it: hex with 0x, else decimal</summary>
+        protected static uint ParseNoteID(string text)
+        {
+            return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? Convert.ToUInt32(text, 16) : Convert.ToUInt32(text);
+        }
+
         protected void StartLogExtractionTimer(ref ManualResetEvent eventExtractingMaintenanceLogs)
         {
             if (eventExtractingMaintenanceLogs == null)

@@ -256,11 +256,6 @@ namespace BelvaNia.Models.G60
             }
         }
 
-        private static uint ParseNoteID(string text)
-        {
-            return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? Convert.ToUInt32(text, 16) : Convert.ToUInt32(text);
-        }
-
         private void SaveNoteData()
         {
             string noteDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Pelvitia Draveria\BelvaNiaLibrary\G60NoteData.xml");

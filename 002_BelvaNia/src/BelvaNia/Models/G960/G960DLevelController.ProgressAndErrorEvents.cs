@@ -375,11 +375,6 @@ namespace BelvaNia.Models.G960
             }
         }
 
-        private static uint ParseNoteID(string text)
-        {
-            return text.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? Convert.ToUInt32(text, 16) : Convert.ToUInt32(text);
-        }
-
         /// <summary>
         /// Save the note data to the xml file
         /// </summary>
