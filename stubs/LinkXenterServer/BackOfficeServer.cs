@@ -50,7 +50,7 @@ namespace LinkXenterServer
 
         private void Answer(HttpListenerContext context)
         {
-            var path = context.Request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+            var path = context.Request.RawUrl.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
             var body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
             var method = context.Request.HttpMethod;
             Console.WriteLine($"{method} /{string.Join("/", path)}");

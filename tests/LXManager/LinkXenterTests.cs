@@ -50,6 +50,17 @@ namespace Kiosk.Tests.LXManager
         }
 
         [Fact]
+        public void LoginWithAPasswordHoldingUrlCharactersTakesTheIssuedToken()
+        {
+            var host = $"http://127.0.0.1:{FreePort()}/";
+            using (var server = new BackOfficeServer(host, "kiosk", "se/c?r#t%"))
+            {
+                Assert.Equal(HttpStatusCode.OK, new LinkXenter(host, "kiosk", "se/c?r#t%", 7, "not-issued").Login().Code);
+                Assert.Single(server.Tokens);
+            }
+        }
+
+        [Fact]
         public void PostEventAfterLogin()
         {
             Assert.Equal(HttpStatusCode.Unauthorized, _linkXenter.PostEvent(DateTime.Now, "VAULT", "vault_opened").Code);

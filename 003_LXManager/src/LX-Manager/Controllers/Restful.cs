@@ -17,7 +17,8 @@ namespace OBMENEX.LX_Manager.Controllers
 
         internal Models.Schemas.LoginResponse SolutionLogin(string username, string password, long kioskId)
         {
-            RestRequest  restRequest  = new RestRequest($"/v1/auth/{username}/{password}/{kioskId}", Method.GET);
+            RestRequest  restRequest  = new RestRequest("/v1/auth/{username}/{password}/{kioskId}", Method.GET);
+            restRequest.AddUrlSegment("username", username).AddUrlSegment("password", password).AddUrlSegment("kioskId", kioskId);
             IRestResponse restResponse = restClient.Execute(restRequest);
 
             Models.Schemas.LoginResponse response = OBMENEX.Utils.Extensions.Deserialize<Models.Schemas.LoginResponse>(restResponse.Content);
