@@ -58,7 +58,7 @@ namespace BelvaNia
                         lstrMessageDetails.AddRange(strTod.Split('\n'));
                     }
 
-                    usMsg = udmMsg.dwMsg;
+                    usMsg = (ushort)udmMsg.dwMsg;
 
                     if (udmMsg.lpWFSResult != IntPtr.Zero)
                     {

@@ -177,9 +177,9 @@ namespace WFSImplementation
             public IntPtr lpszLogicalName;
             public IntPtr lpszWorkstationName;
             public IntPtr lpszAppID;
-            public ushort dwSize;
+            public int dwSize;
             public IntPtr lpbDescription;
-            public ushort dwMsg;
+            public int dwMsg;
             public IntPtr lpWFSResult;
         }
 
