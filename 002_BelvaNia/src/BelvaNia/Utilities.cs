@@ -252,7 +252,7 @@ namespace BelvaNia
             {
                 if (ipBuffer != IntPtr.Zero)
                 {
-                    int blockSize = Marshal.SizeOf(typeof(IntPtr));
+                    int blockSize = Marshal.SizeOf(typeof(T));
                     for (int i = 0; i < iElements; i++)
                     {
                         //the array will never have a null pointer, so just read them back
