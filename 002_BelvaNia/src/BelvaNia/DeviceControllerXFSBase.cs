@@ -491,7 +491,7 @@ namespace BelvaNia
 
         protected override void Dispose(bool disposing)
         {
-            if (!disposing)
+            if (disposing)
             {
                 if (hServiceCIM != 0)
                 {
