@@ -13,6 +13,6 @@ namespace BelvaNia.Models.G960
         public UInt32 StoredNotes;
         public UInt32 PassedNotes;
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5, ArraySubType = UnmanagedType.U4)]
-        public Byte[] Reserved;
+        public UInt32[] Reserved;
     }
 }
