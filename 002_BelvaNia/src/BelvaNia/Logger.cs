@@ -51,10 +51,13 @@ namespace BelvaNia
             {
                 eventExitThread.Set();
                 eventThreadExited.WaitOne();
-                eventExitThread = null;
-                eventThreadExited = null;
-                eventLogEntryAvailable = null;
-                threadLogging = null;
+                lock (thisLock)
+                {
+                    eventExitThread = null;
+                    eventThreadExited = null;
+                    eventLogEntryAvailable = null;
+                    threadLogging = null;
+                }
             }
 
             if (streamFile != null) streamFile.Close();
@@ -77,6 +80,7 @@ namespace BelvaNia
                         {
                             eventLogEntryAvailable.Reset();
 
+                            lock (thisLock)
                             while (logEntries.Count > 0)
                             {
                                 if (logEntries[0] != null)
@@ -190,6 +194,7 @@ namespace BelvaNia
 
         public void LogData(CLevelLogEntry clle)
         {
+            lock (thisLock)
             if (eventLogEntryAvailable != null)
             {
                 logEntries.Add(clle);
@@ -199,6 +204,7 @@ namespace BelvaNia
 
         public void LogData(DLevelLogEntry dlle)
         {
+            lock (thisLock)
             if (eventLogEntryAvailable != null)
             {
                 logEntries.Add(dlle);
@@ -208,6 +214,7 @@ namespace BelvaNia
 
         public void LogText(TextLogEntry tle)
         {
+            lock (thisLock)
             if (eventLogEntryAvailable != null)
             {
                 logEntries.Add(tle);
