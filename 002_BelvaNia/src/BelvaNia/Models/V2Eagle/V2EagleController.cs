@@ -507,7 +507,7 @@ namespace BelvaNia.Models.V2Eagle
 
             threadMainControl = null;
 
-            configurationQueue.Clear();
+            lock (configurationQueue) configurationQueue.Clear();
 
             if (logger != null)
             {
@@ -521,6 +521,7 @@ namespace BelvaNia.Models.V2Eagle
             WaitHandle[] wHandles = { eventExitMainThread, eventCommandExecuted, eventQueueAdded };
 
             int index = -1;
+            CCTCommandQueueEntry cqe = null;
             while ((index = WaitHandle.WaitAny(wHandles)) >= 0)
             {
                 switch (index)
@@ -539,6 +540,7 @@ namespace BelvaNia.Models.V2Eagle
                         if (eventErrorExecuting.WaitOne(0))
                         {
                             eventErrorExecuting.Reset();
+                            lock (configurationQueue)
                             if (configurationQueue.Count > 0 &&
                                 (configurationQueue.ElementAt(0).CommandType & executingCommand) > 0)
                             {
@@ -547,6 +549,8 @@ namespace BelvaNia.Models.V2Eagle
                         }
 
                         //If there is still elements in queue execute it
+                        cqe = null;
+                        lock (configurationQueue)
                         if (configurationQueue.Count > 0)
                         {
                             eventExecutingCommand.Set();
@@ -562,7 +566,7 @@ namespace BelvaNia.Models.V2Eagle
                                 finishedEvents.Add(cee.CommandType, cee.FinishedEvent);
                             }
 
-                            CCTCommandQueueEntry cqe = cee.Queue.ElementAt(0);
+                            cqe = cee.Queue.ElementAt(0);
                             cee.Queue.RemoveAt(0);
                             if (cee.Queue.Count > 0)
                             {
@@ -572,8 +576,6 @@ namespace BelvaNia.Models.V2Eagle
                             {
                                 configurationQueue.RemoveAt(0);
                             }
-
-                            SendDLevelCommad(cqe);
                         }
                         else
                         {
@@ -583,11 +585,14 @@ namespace BelvaNia.Models.V2Eagle
                                 eventSuspendTimer.Reset();
                             }
                         }
+                        if (cqe != null) SendDLevelCommad(cqe);
                         break;
 
                     //New element has been added to queue so execute it if no other commands are executing
                     case 2:
                         eventQueueAdded.Reset();
+                        cqe = null;
+                        lock (configurationQueue)
                         if (!eventExecutingCommand.WaitOne(0) && configurationQueue.Count > 0)
                         {
                             eventExecutingCommand.Set();
@@ -603,7 +608,7 @@ namespace BelvaNia.Models.V2Eagle
                                 finishedEvents.Add(cee.CommandType, cee.FinishedEvent);
                             }
 
-                            CCTCommandQueueEntry cqe = cee.Queue.ElementAt(0);
+                            cqe = cee.Queue.ElementAt(0);
                             cee.Queue.RemoveAt(0);
                             if (cee.Queue.Count > 0)
                             {
@@ -613,9 +618,8 @@ namespace BelvaNia.Models.V2Eagle
                             {
                                 configurationQueue.RemoveAt(0);
                             }
-
-                            SendDLevelCommad(cqe);
                         }
+                        if (cqe != null) SendDLevelCommad(cqe);
                         break;
 
                     default:
@@ -751,7 +755,7 @@ namespace BelvaNia.Models.V2Eagle
                                 cmds.Add(new CCTCommandQueueEntry(CCTCommandType.GetDeviceID, new CCTCommand(CCTCommandType.GetDeviceID)));
                                 cmds.Add(new CCTCommandQueueEntry(CCTCommandType.SetMasterInhibitStatus, new CCTCommand(CCTCommandType.SetMasterInhibitStatus, new byte[] { 0x01 })));
                                 cmds.Add(new CCTCommandQueueEntry(CCTCommandType.SetInhibitStatus, new CCTCommand(CCTCommandType.SetInhibitStatus, new byte[] { 0x00, 0x00 })));
-                                configurationQueue.Add(new CCTCommandExecutionEntry(executingCommand, cmds));
+                                lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(executingCommand, cmds));
                                 eventQueueAdded.Set();
                             }
                             else if ((executingCommand & CommandType.Disconnect) > 0)
@@ -1278,7 +1282,7 @@ namespace BelvaNia.Models.V2Eagle
 
                                 commands.Add(new CCTCommandQueueEntry(CCTCommandType.SetInhibitStatus, coinAcceptestIhibitStatus));
 
-                                configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, commands));
+                                lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, commands));
                                 eventQueueAdded.Set();
                             }
                         }
@@ -1342,7 +1346,7 @@ namespace BelvaNia.Models.V2Eagle
 
             if (configurationQueue != null)
             {
-                configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
+                lock (configurationQueue) configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
             }
         }
 
@@ -1358,7 +1362,7 @@ namespace BelvaNia.Models.V2Eagle
                 List<CCTCommandQueueEntry> cmds = new List<CCTCommandQueueEntry>();
                 cmds.Add(new CCTCommandQueueEntry(commandUnitState.CommandType, commandUnitState));
 
-                configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.None, cmds));
+                lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.None, cmds));
                 eventQueueAdded.Set();
 
                 lastPingedTime = DateTime.Now;
@@ -1388,7 +1392,7 @@ namespace BelvaNia.Models.V2Eagle
 
             if (configurationQueue != null)
             {
-                configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.ExerciseSolenoid));
+                lock (configurationQueue) configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.ExerciseSolenoid));
             }
         }
 
@@ -1406,7 +1410,7 @@ namespace BelvaNia.Models.V2Eagle
                 cmds.Add(new CCTCommandQueueEntry(CCTCommandType.TestSolenoids,
                                                 new CCTCommand(CCTCommandType.TestSolenoids, new byte[] { btSolenoid })));
 
-                configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseSolenoid, cmds));
+                lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseSolenoid, cmds));
                 eventQueueAdded.Set();
             }
         }
@@ -1455,6 +1459,7 @@ namespace BelvaNia.Models.V2Eagle
         private bool IsLastCommandInQueue()
         {
             bool retVal = true;
+            lock (configurationQueue)
             if (configurationQueue.Count > 0)
             {
                 if (configurationQueue.Where(q => !q.CommandType.Equals(CommandType.None)).Count() > 0)
@@ -1643,7 +1648,7 @@ namespace BelvaNia.Models.V2Eagle
                     List<CCTCommandQueueEntry> cmds = new List<CCTCommandQueueEntry>();
                     cmds.Add(new CCTCommandQueueEntry(CCTCommandType.Reset, new CCTCommand(CCTCommandType.Reset)));
 
-                    configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.Disconnect, cmds, are));
+                    lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.Disconnect, cmds, are));
                     eventQueueAdded.Set();
 
                     if (are != null)
@@ -1682,7 +1687,7 @@ namespace BelvaNia.Models.V2Eagle
                 List<CCTCommandQueueEntry> cmds = new List<CCTCommandQueueEntry>();
                 cmds.Add(new CCTCommandQueueEntry(CCTCommandType.Reset, new CCTCommand(CCTCommandType.Reset)));
 
-                configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.Reconnect, cmds, are));
+                lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.Reconnect, cmds, are));
                 eventQueueAdded.Set();
             }
             else
@@ -1758,7 +1763,7 @@ namespace BelvaNia.Models.V2Eagle
 
                 commands.Add(new CCTCommandQueueEntry(CCTCommandType.SetInhibitStatus, coinAcceptWorkIhibitStatus));
 
-                configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.CancelLastCommand, commands));
+                lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.CancelLastCommand, commands));
 
                 eventQueueAdded.Set();
                 eventCommandExecuted.Set();
@@ -1813,7 +1818,7 @@ namespace BelvaNia.Models.V2Eagle
             cmds.Add(new CCTCommandQueueEntry(CCTCommandType.GetStatus, new CCTCommand(CCTCommandType.GetStatus)));
             cmds.Add(new CCTCommandQueueEntry(CCTCommandType.GetDeviceID, new CCTCommand(CCTCommandType.GetDeviceID)));
 
-            configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetState, cmds, are));
+            lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetState, cmds, are));
             eventQueueAdded.Set();
 
             if (are != null)
@@ -1860,7 +1865,7 @@ namespace BelvaNia.Models.V2Eagle
                                 new CCTCommand(CCTCommandType.GetCoinID, new byte[] { (byte)i })));
             }
 
-            configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetDeviceCashUnits, cmds, are));
+            lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetDeviceCashUnits, cmds, are));
             eventQueueAdded.Set();
 
             if (are != null)
@@ -2128,7 +2133,7 @@ namespace BelvaNia.Models.V2Eagle
 
                     cmds.Add(new CCTCommandQueueEntry(CCTCommandType.GetInhibitStatus, coinAcceptestIhibitStatus));
 
-                    configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cmds, are));
+                    lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cmds, are));
                     eventQueueAdded.Set();
                     lastDepositedTime = DateTime.Now;
                     blAcceptingCash = true;
@@ -2151,7 +2156,7 @@ namespace BelvaNia.Models.V2Eagle
 
                     cmds.Add(new CCTCommandQueueEntry(CCTCommandType.SetInhibitStatus, coinAcceptestIhibitStatus));
 
-                    configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cmds, are));
+                    lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cmds, are));
                     eventQueueAdded.Set();
 
                     if (are != null)
@@ -2189,7 +2194,7 @@ namespace BelvaNia.Models.V2Eagle
 
             cmds.Add(new CCTCommandQueueEntry(CCTCommandType.Reset, new CCTCommand(CCTCommandType.Reset, null, false)));
 
-            configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ResetUnit, cmds, are));
+            lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ResetUnit, cmds, are));
             eventQueueAdded.Set();
 
             if (are != null)
@@ -2245,7 +2250,7 @@ namespace BelvaNia.Models.V2Eagle
                 cmds.Add(new CCTCommandQueueEntry(CCTCommandType.TestSolenoids,
                                                 new CCTCommand(CCTCommandType.TestSolenoids, new byte[] { btSolenoid }, false)));
 
-                configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseSolenoid, cmds, are));
+                lock (configurationQueue) configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseSolenoid, cmds, are));
                 eventQueueAdded.Set();
             }
         }
