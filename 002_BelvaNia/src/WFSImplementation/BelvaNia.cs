@@ -208,7 +208,7 @@ namespace WFSImplementation
             public IntPtr lpszLogicalName;
             public IntPtr lpszWorkstationName;
             public IntPtr lpszAppID;
-            public ushort dwSize;
+            public int dwSize;
             public IntPtr lpbDescription;
             public IntPtr lpWFSVersion;
         }
