@@ -93,7 +93,7 @@ namespace BelvaNia.Models.G960
                                     FillParameterI2(ref parameterRTI2);
                                     cmdRT.requestParams["I2"] = parameterRTI2;
                                     cmdQueueRT.Add(new CommandQueueEntry(KnownCommands.RT, cmdRT, false));
-                                    configurationQueue.Add(new CommandExecutionEntry(executingCommand, cmdQueueRT));
+                                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, cmdQueueRT));
 
                                     eventQueueAdded.Set();
 
@@ -186,7 +186,7 @@ namespace BelvaNia.Models.G960
                                         parameterA8.Elements[1].Value = encryptionKeySession;
                                         cmdSetEncryptionKey.requestParams["A8"] = parameterA8;
                                         cmdQueueSetEncryptionKey.Add(new CommandQueueEntry(KnownCommands.EK, cmdSetEncryptionKey, false));
-                                        configurationQueue.Add(new CommandExecutionEntry((executingCommand & CommandType.Connect) > 0 ? CommandType.Connect : CommandType.Reconnect, cmdQueueSetEncryptionKey));
+                                        lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry((executingCommand & CommandType.Connect) > 0 ? CommandType.Connect : CommandType.Reconnect, cmdQueueSetEncryptionKey));
 
                                         eventQueueAdded.Set();
 
@@ -759,7 +759,7 @@ namespace BelvaNia.Models.G960
                                         FillParameterI2(ref parameterI2);
                                         cmdID.requestParams["I2"] = parameterI2;
                                         cmdQueue.Add(new CommandQueueEntry(KnownCommands.ID, cmdID, false));
-                                        configurationQueue.Insert(0, new CommandExecutionEntry(executingCommand, cmdQueue));
+                                        lock (configurationQueue) configurationQueue.Insert(0, new CommandExecutionEntry(executingCommand, cmdQueue));
                                         eventQueueAdded.Set();
                                     }
                                     else
@@ -800,7 +800,7 @@ namespace BelvaNia.Models.G960
                                     cmdQueue.Add(new CommandQueueEntry(KnownCommands.SI, dLevel.CreateCommand(KnownCommands.SI.ToString(), false), true));
 
                                     //Add command into queue.
-                                    configurationQueue.Add(new CommandExecutionEntry((executingCommand & CommandType.Connect) > 0 ? CommandType.Connect : CommandType.Reconnect, cmdQueue));
+                                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry((executingCommand & CommandType.Connect) > 0 ? CommandType.Connect : CommandType.Reconnect, cmdQueue));
 
                                     eventQueueAdded.Set();
 
@@ -979,6 +979,7 @@ namespace BelvaNia.Models.G960
                         if (executingCommand != CommandType.None)
                         {
                             #region Remove Failed Command
+                            lock (configurationQueue)
                             if (configurationQueue.Count > 0 && (configurationQueue.ElementAt(0).CommandType & executingCommand) > 0)
                             {
                                 configurationQueue.RemoveAt(0);
@@ -1375,7 +1376,7 @@ namespace BelvaNia.Models.G960
                         strLogError = string.IsNullOrWhiteSpace(deviceState.Status.HWError) ? string.Empty : deviceState.Status.HWError;
                         List<CommandQueueEntry> cmdQueueLD = new List<CommandQueueEntry>();
                         cmdQueueLD.Add(new CommandQueueEntry(KnownCommands.LG, dLevel.CreateCommand(KnownCommands.LG.ToString(), false), false));
-                        configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.None, cmdQueueLD, eventFinished));
+                        lock (configurationQueue) configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.None, cmdQueueLD, eventFinished));
                         #endregion
                     }
                     #endregion

@@ -72,7 +72,7 @@ namespace BelvaNia.Models.G960
             commandQueue.Add(new CommandQueueEntry(KnownCommands.FK, reqInit, false));
 
             var eventExecuted = new AutoResetEvent(false);
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandQueue, eventExecuted));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandQueue, eventExecuted));
 
             eventQueueAdded.Set();
             eventExecuted.WaitOne();
@@ -150,7 +150,7 @@ namespace BelvaNia.Models.G960
                 if (command != null)
                 {
                     commandQueue.Add(new CommandQueueEntry(token, command, false));
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.ResetUnit, commandQueue, eventExecuted));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ResetUnit, commandQueue, eventExecuted));
 
                     eventQueueAdded.Set();
 
@@ -218,7 +218,7 @@ namespace BelvaNia.Models.G960
                     Req.requestParams["AD"] = AD;
 
                     commandQueue.Add(new CommandQueueEntry(token, Req, false));
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, eventExecuted));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, eventExecuted));
 
                     eventQueueAdded.Set();
 
@@ -252,7 +252,7 @@ namespace BelvaNia.Models.G960
 
                             commandQueue.Add(new CommandQueueEntry(KnownCommands.DP, Req, false));
                         }
-                        configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, eventExecuted));
+                        lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, eventExecuted));
                         eventCommandExecuted.Set();
                         if (eventExecuted != null)
                         {
@@ -276,7 +276,7 @@ namespace BelvaNia.Models.G960
                             Req.requestParams["AD"] = AD;
 
                             commandQueue.Add(new CommandQueueEntry(KnownCommands.DP, Req, false));
-                            configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, eventExecuted));
+                            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, eventExecuted));
 
                             eventQueueAdded.Set();
 
@@ -337,7 +337,7 @@ namespace BelvaNia.Models.G960
             List<CommandQueueEntry> commandQueue = new List<CommandQueueEntry>();
             commandQueue.Add(new CommandQueueEntry(KnownCommands.SG, Req, false));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.GetNoteSignature, commandQueue, eventExecuted));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.GetNoteSignature, commandQueue, eventExecuted));
 
             eventQueueAdded.Set();
 
@@ -389,7 +389,7 @@ namespace BelvaNia.Models.G960
 
                 commandQueue.Add(new CommandQueueEntry(KnownCommands.BK, Req, false));
 
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.RollbackAcceptCash, commandQueue, eventExecuted));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.RollbackAcceptCash, commandQueue, eventExecuted));
 
                 eventQueueAdded.Set();
 
@@ -505,7 +505,7 @@ namespace BelvaNia.Models.G960
                     {
                         syncFlags.Add(CommandType.DispenseCash, blAsync);
                     }
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.DispenseCash, commandQueue, eventExecuted));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.DispenseCash, commandQueue, eventExecuted));
                     eventQueueAdded.Set();
 
                     if (eventExecuted != null)
@@ -574,7 +574,7 @@ namespace BelvaNia.Models.G960
 
                 if (commandQueue.Count > 0)
                 {
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, commandQueue, eventExecuted));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, commandQueue, eventExecuted));
 
                     eventQueueAdded.Set();
 

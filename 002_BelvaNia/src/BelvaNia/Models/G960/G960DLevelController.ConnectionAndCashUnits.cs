@@ -103,7 +103,7 @@ namespace BelvaNia.Models.G960
                     List<CommandQueueEntry> cmds = new List<CommandQueueEntry>();
                     cmds.Add(new CommandQueueEntry(KnownCommands.HT, this.dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
                     cmds.Add(new CommandQueueEntry(KnownCommands.SY, this.dLevel.CreateCommand(KnownCommands.SY.ToString(), false), false));
-                    this.configurationQueue.Add(new CommandExecutionEntry(CommandType.Disconnect, cmds, waiter));
+                    lock (this.configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.Disconnect, cmds, waiter));
 
                     this.eventQueueAdded.Set();
 
@@ -138,7 +138,7 @@ namespace BelvaNia.Models.G960
                 List<CommandQueueEntry> cmds = new List<CommandQueueEntry>();
                 cmds.Add(new CommandQueueEntry(KnownCommands.HT, this.dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
                 cmds.Add(new CommandQueueEntry(KnownCommands.SY, this.dLevel.CreateCommand(KnownCommands.SY.ToString(), false), false));
-                this.configurationQueue.Add(new CommandExecutionEntry(CommandType.Reconnect, cmds, waiter));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.Reconnect, cmds, waiter));
 
                 this.eventQueueAdded.Set();
             }
@@ -190,7 +190,7 @@ namespace BelvaNia.Models.G960
             cmds.Add(new CommandQueueEntry(KnownCommands.SI, cmd_SI, false));//Issue status request
 
             cmds.Add(new CommandQueueEntry(KnownCommands.ST, this.dLevel.CreateCommand(KnownCommands.ST.ToString(), false), false));//Get error status
-            this.configurationQueue.Add(new CommandExecutionEntry(CommandType.GetState, cmds, waiter));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.GetState, cmds, waiter));
 
             this.eventQueueAdded.Set();
 
@@ -219,7 +219,7 @@ namespace BelvaNia.Models.G960
                 cmd_SI.requestParams["A0"] = paramSI_A0;
 
                 cmds.Add(new CommandQueueEntry(KnownCommands.SI, cmd_SI, false));
-                this.configurationQueue.Add(new CommandExecutionEntry(CommandType.GetDeviceCashUnits, cmds, waiter));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.GetDeviceCashUnits, cmds, waiter));
 
                 this.eventQueueAdded.Set();
 

@@ -163,7 +163,7 @@ namespace BelvaNia.Models.G960
                 };
             }
 
-            configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue));
 
             eventQueueAdded.Set();
         }
@@ -181,7 +181,7 @@ namespace BelvaNia.Models.G960
 
             fwUpload.Remove(chunk.Key);
 
-            configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue));
 
             eventQueueAdded.Set();
         }

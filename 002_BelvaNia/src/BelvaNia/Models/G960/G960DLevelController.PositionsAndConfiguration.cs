@@ -413,7 +413,7 @@ namespace BelvaNia.Models.G960
 			appliedCashUnits = cus;
 
 			//Chốt hạ:
-			configurationQueue.Add(new CommandExecutionEntry(type, list, are));
+			lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(type, list, are));
 			eventQueueAdded.Set();
 		}
 	}

@@ -64,7 +64,7 @@ namespace BelvaNia.Models.G960
 
                 if (queue.Count > 0)
                 {
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, queue, syncFlag));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, queue, syncFlag));
 
                     eventQueueAdded.Set();
 
@@ -127,7 +127,7 @@ namespace BelvaNia.Models.G960
                     queue.Add(new CommandQueueEntry(KnownCommands.S1, cmd));
                 }
 
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.RefillUnit, queue, syncFlag));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.RefillUnit, queue, syncFlag));
 
                 eventQueueAdded.Set();
 
@@ -166,7 +166,7 @@ namespace BelvaNia.Models.G960
 
                     queue.Add(new CommandQueueEntry(KnownCommands.HT, dLevel.CreateCommand(KnownCommands.HT.ToString())));
 
-                    configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.CancelLastCommand, queue));
+                    lock (configurationQueue) configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.CancelLastCommand, queue));
 
                     eventCommandExecuted.Set();
 
@@ -220,7 +220,7 @@ namespace BelvaNia.Models.G960
             List<CommandQueueEntry> queue = new List<CommandQueueEntry>();
 
             queue.Add(new CommandQueueEntry(KnownCommands.ST, dLevel.CreateCommand(KnownCommands.ST.ToString())));
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.GetIOPort, queue, syncFlag));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.GetIOPort, queue, syncFlag));
 
             eventQueueAdded.Set();
 
@@ -246,7 +246,7 @@ namespace BelvaNia.Models.G960
             List<CommandQueueEntry> queue = new List<CommandQueueEntry>();
 
             queue.Add(new CommandQueueEntry(KnownCommands.SB, dLevel.CreateCommand(KnownCommands.SB.ToString())));
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractTransactions, queue));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractTransactions, queue));
 
             eventQueueAdded.Set();
         }
@@ -276,7 +276,7 @@ namespace BelvaNia.Models.G960
             List<CommandQueueEntry> queue = new List<CommandQueueEntry>();
 
             queue.Add(new CommandQueueEntry(KnownCommands.LG, dLevel.CreateCommand(KnownCommands.LG.ToString())));
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractDeviceLog, queue, syncFlag));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractDeviceLog, queue, syncFlag));
 
             eventQueueAdded.Set();
 
@@ -304,7 +304,7 @@ namespace BelvaNia.Models.G960
             }
 
             queue.Add(new CommandQueueEntry(KnownCommands.SO, dLevel.CreateCommand(KnownCommands.SO.ToString())));
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.OpenShutter, queue, syncFlag));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.OpenShutter, queue, syncFlag));
 
             eventQueueAdded.Set();
 
@@ -325,7 +325,7 @@ namespace BelvaNia.Models.G960
             }
 
             queue.Add(new CommandQueueEntry(KnownCommands.SC, dLevel.CreateCommand(KnownCommands.SC.ToString())));
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.CloseShutter, queue, syncFlag));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.CloseShutter, queue, syncFlag));
 
             eventQueueAdded.Set();
 

@@ -277,7 +277,7 @@ namespace BelvaNia.Models.G960
 
 			if( configurationQueue != null )
 			{
-				configurationQueue.RemoveAll(
+				lock( configurationQueue ) configurationQueue.RemoveAll(
 					delegate( CommandExecutionEntry s )
 					{
 						return s.CommandType.Equals( CommandType.None );
@@ -454,7 +454,7 @@ namespace BelvaNia.Models.G960
 				DCommand				cmdSB		= dLevel.CreateCommand( KnownCommands.SB.ToString( ), false );
 				cqeList.Add( new CommandQueueEntry( KnownCommands.SB, cmdSB, false ) );
 
-				configurationQueue.Add( new CommandExecutionEntry( CommandType.None, cqeList, null ) );
+				lock( configurationQueue ) configurationQueue.Add( new CommandExecutionEntry( CommandType.None, cqeList, null ) );
 				eventQueueAdded.Set( );
 
 				base.LogExtractionTimer( state );
@@ -471,7 +471,7 @@ namespace BelvaNia.Models.G960
 				DCommand				cmdHT		= dLevel.CreateCommand( KnownCommands.HT.ToString( ), false );
 				cqeList.Add( new CommandQueueEntry( KnownCommands.HT, cmdHT, false ) );
 
-				configurationQueue.Add( new CommandExecutionEntry( executingCommand, cqeList, null ) );
+				lock( configurationQueue ) configurationQueue.Add( new CommandExecutionEntry( executingCommand, cqeList, null ) );
 				eventQueueAdded.Set( );
 
 				eventCommandExecuted.Set( );
@@ -496,7 +496,7 @@ namespace BelvaNia.Models.G960
 			cmdRT.requestParams["I2"]	= paramI1;
 			cqeList.Add( new CommandQueueEntry( KnownCommands.RT, cmdRT, false ) );
 
-			configurationQueue.Add( new CommandExecutionEntry( executingCommand, cqeList, null ) );
+			lock( configurationQueue ) configurationQueue.Add( new CommandExecutionEntry( executingCommand, cqeList, null ) );
 			eventQueueAdded.Set( );
 		}
 
@@ -504,6 +504,7 @@ namespace BelvaNia.Models.G960
 		{
 			bool	blResult	= true;
 
+			lock( configurationQueue )
 			if( configurationQueue.Count > 0 )
 			{
 				var cc	= configurationQueue.Where( q => !q.CommandType.Equals( CommandType.None ) );

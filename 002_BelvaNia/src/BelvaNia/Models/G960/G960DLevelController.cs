@@ -259,7 +259,7 @@ namespace BelvaNia.Models.G960
             eventHeartbeat = null;
             threadMainControl = null;
 
-            configurationQueue.Clear();
+            lock (configurationQueue) configurationQueue.Clear();
             if (logger != null)
             {
                 logger.Dispose();
@@ -273,6 +273,7 @@ namespace BelvaNia.Models.G960
             WaitHandle[] whQueueHandles = { eventExitMainThread, eventCommandExecuted, eventQueueAdded, eventHeartbeat };
             Int32 iHandleFired = -1;
             Boolean blExitThread = false;
+            CommandQueueEntry commandToSend = null;
 
             while (!blExitThread && (iHandleFired = WaitHandle.WaitAny(whQueueHandles)) >= 0)
             {
@@ -286,6 +287,7 @@ namespace BelvaNia.Models.G960
                             if (eventErrorExecuting.WaitOne(0))
                             {
                                 eventErrorExecuting.Reset();
+                                lock (configurationQueue)
                                 if ((configurationQueue.Count > 0) &&
                                     ((configurationQueue.ElementAt(0).CommandType & executingCommand) != 0))
                                 {
@@ -293,6 +295,8 @@ namespace BelvaNia.Models.G960
                                 }
                             }
 
+                            commandToSend = null;
+                            lock (configurationQueue)
                             if (configurationQueue.Count > 0)
                             {
                                 // Inform this is going to execute some command, to prevent log extraction while it is happening
@@ -307,7 +311,7 @@ namespace BelvaNia.Models.G960
                                 }
 
                                 // Get and remove the command from the queue
-                                CommandQueueEntry commandToSend = parentCommand.Queue.Count > 0 ?
+                                commandToSend = parentCommand.Queue.Count > 0 ?
                                     parentCommand.Queue.ElementAt(0) : null;
                                 if (parentCommand.Queue.Count > 0)
                                 {
@@ -338,7 +342,6 @@ namespace BelvaNia.Models.G960
                                             );
 
                                     }
-                                    SendDLevelCommad(commandToSend);
                                 }
                                 // Nothing to send
                                 else
@@ -362,6 +365,7 @@ namespace BelvaNia.Models.G960
                                     eventSuspendTimer.Reset();
                                 }
                             }
+                            if (commandToSend != null) SendDLevelCommad(commandToSend);
                             break;
                         }
 
@@ -375,6 +379,8 @@ namespace BelvaNia.Models.G960
                             if (!eventExecutingCommand.WaitOne(0))
                             {
                                 // There are commands to execute
+                                commandToSend = null;
+                                lock (configurationQueue)
                                 if (configurationQueue.Count > 0)
                                 {
                                     // Inform this is going to execute some command, to prevent log extraction while it is happening
@@ -389,7 +395,7 @@ namespace BelvaNia.Models.G960
                                     }
 
                                     // Get and remove the command from the queue
-                                    CommandQueueEntry commandToSend = parentCommand.Queue.Count > 0 ?
+                                    commandToSend = parentCommand.Queue.Count > 0 ?
                                         parentCommand.Queue.ElementAt(0) : null;
                                     if (parentCommand.Queue.Count > 0)
                                     {
@@ -409,7 +415,7 @@ namespace BelvaNia.Models.G960
                                     // Send the command if there is one
                                     if (commandToSend != null)
                                     {
-                                        SendDLevelCommad(commandToSend);
+                                        // sent below, outside the lock
                                     }
                                     // Nothing to send
                                     else
@@ -423,6 +429,7 @@ namespace BelvaNia.Models.G960
                                         }
                                     }
                                 }
+                                if (commandToSend != null) SendDLevelCommad(commandToSend);
                             }
                             break;
                         }
