@@ -213,7 +213,7 @@ namespace BelvaNia.Models.G60
             eventHeartbeat = null;
 
             threadMainControl = null;
-            configurationQueue.Clear();
+            lock (configurationQueue) configurationQueue.Clear();
 
             if(logger != null)
             {
@@ -231,6 +231,7 @@ namespace BelvaNia.Models.G60
 
             int intHandleSignaled = -1;
             bool blExit = false;
+            CommandQueueEntry cqe = null;
             while(!blExit && (intHandleSignaled = WaitHandle.WaitAny(handles)) >= 0)
             {
                 switch(intHandleSignaled)
@@ -245,10 +246,13 @@ namespace BelvaNia.Models.G60
                         {
                             eventErrorExecuting.Reset();
 
+                            lock (configurationQueue)
                             if (configurationQueue.Count > 0 && (configurationQueue.ElementAt(0).CommandType & executingCommand) > 0)
                                 configurationQueue.RemoveAt(0);
                         }
 
+                        cqe = null;
+                        lock (configurationQueue)
                         if(configurationQueue.Count > 0)
                         {
                             eventExecutingCommand.Set();
@@ -260,7 +264,7 @@ namespace BelvaNia.Models.G60
                             if (cee.FinishedEvent != null && !finishedEvents.ContainsKey(cee.CommandType))
                                 finishedEvents.Add(cee.CommandType, cee.FinishedEvent);
 
-                            CommandQueueEntry cqe = cee.Queue.Count > 0 ? cee.Queue.ElementAt(0) : null;
+                            cqe = cee.Queue.Count > 0 ? cee.Queue.ElementAt(0) : null;
 
                             if (cee.Queue.Count > 0) 
                                 cee.Queue.RemoveAt(0);
@@ -274,8 +278,6 @@ namespace BelvaNia.Models.G60
                             {
                                 if(cqe.CommandCode.Equals(KnownCommands.HT))
                                     configurationQueue.RemoveAll(c => (c.CommandType & executingCommand & ~cee.CommandType) != 0);
-
-                                SendDLevelCommad(cqe);
                             }
                             else if (!eventQueueAdded.WaitOne(0) && eventSuspendTimer != null && executingCommand == CommandType.None)
                             {
@@ -291,10 +293,13 @@ namespace BelvaNia.Models.G60
                                 eventSuspendTimer.Reset();
                             }
                         }
+                        if (cqe != null) SendDLevelCommad(cqe);
                         break;
                     case 2:
                         eventQueueAdded.Reset();
 
+                        cqe = null;
+                        lock (configurationQueue)
                         if(!eventExecutingCommand.WaitOne(0) && configurationQueue.Count > 0)
                         {
                             eventExecutingCommand.Set();
@@ -306,7 +311,7 @@ namespace BelvaNia.Models.G60
                             if (cee.FinishedEvent != null && !finishedEvents.ContainsKey(cee.CommandType))
                                 finishedEvents.Add(cee.CommandType, cee.FinishedEvent);
 
-                            CommandQueueEntry cqe = cee.Queue.Count > 0 ?cee.Queue.ElementAt(0) : null;
+                            cqe = cee.Queue.Count > 0 ?cee.Queue.ElementAt(0) : null;
 
                             if (cee.Queue.Count > 0)
                                 cee.Queue.RemoveAt(0);
@@ -318,7 +323,7 @@ namespace BelvaNia.Models.G60
 
                             if (cqe != null)
                             {
-                                SendDLevelCommad(cqe);
+                                // sent below, outside the lock
                             }
                             else if(!eventQueueAdded.WaitOne(0) && eventSuspendTimer != null && executingCommand == CommandType.None)
                             {
@@ -326,6 +331,7 @@ namespace BelvaNia.Models.G60
                                 eventSuspendTimer.Reset();
                             }
                         }
+                        if (cqe != null) SendDLevelCommad(cqe);
                         break;
                     case 3:
                         eventHeartbeat.Reset();

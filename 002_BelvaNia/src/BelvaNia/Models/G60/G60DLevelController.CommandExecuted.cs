@@ -69,7 +69,7 @@ namespace BelvaNia.Models.G60
                                 command.requestParams["I2"] = dpickA2;
                                 configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.ID, command));
                                 configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.SI, dLevel.CreateCommand(KnownCommands.SI.ToString()), true));
-                                configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance));
+                                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance));
                                 eventQueueAdded.Set();
                             }
                             else if ((executingCommand & CommandType.Disconnect) > 0)
@@ -137,7 +137,7 @@ namespace BelvaNia.Models.G60
 
                                         configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.EK, command));
 
-                                        configurationQueue.Add(new CommandExecutionEntry(
+                                        lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(
                                             (executingCommand & CommandType.Connect) > 0 ?
                                                 CommandType.Connect : CommandType.Reconnect,
                                             configurationQueueInstance
@@ -216,7 +216,7 @@ namespace BelvaNia.Models.G60
 
                                 configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.TO, command));
 
-                                configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance));
+                                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance));
                                 eventQueueAdded.Set();
                             }
 
@@ -314,7 +314,7 @@ namespace BelvaNia.Models.G60
 
                                 configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.MR, command));
 
-                                configurationQueue.Add(new CommandExecutionEntry(
+                                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(
                                     (executingCommand & CommandType.Connect) > 0 ?
                                     CommandType.Connect : CommandType.Reconnect,
                                     configurationQueueInstance
@@ -494,7 +494,7 @@ namespace BelvaNia.Models.G60
                                 command.requestParams["A5"] = dpickA5;
 
                                 configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.TO, command));
-                                configurationQueue.Add(new CommandExecutionEntry(CommandType.None, configurationQueueInstance));
+                                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.None, configurationQueueInstance));
                                 eventQueueAdded.Set();
                             }
 
@@ -552,7 +552,7 @@ namespace BelvaNia.Models.G60
 
                                 configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.TO, command));
 
-                                configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance));
+                                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance));
                                 eventQueueAdded.Set();
                             }
 
@@ -573,7 +573,7 @@ namespace BelvaNia.Models.G60
 
                             configurationQueueInstance2.Add(new CommandQueueEntry(KnownCommands.TO, command2));
 
-                            configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance2));
+                            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance2));
                             eventQueueAdded.Set();
                             
                             break;
@@ -738,7 +738,7 @@ namespace BelvaNia.Models.G60
                                         FillParameterI2(ref dpickA2);
                                         command.requestParams["I2"] = dpickA2;
                                         configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.ID, command));
-                                        configurationQueue.Insert(0, new CommandExecutionEntry(executingCommand, configurationQueueInstance));
+                                        lock (configurationQueue) configurationQueue.Insert(0, new CommandExecutionEntry(executingCommand, configurationQueueInstance));
                                         eventQueueAdded.Set();
                                     }
                                     else
@@ -769,7 +769,7 @@ namespace BelvaNia.Models.G60
                                         command.requestParams["I2"] = dpickA2;
                                         configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.ID, command));
                                         configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.SI, dLevel.CreateCommand(KnownCommands.SI.ToString()), true));
-                                        configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance));
+                                        lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationQueueInstance));
                                         eventQueueAdded.Set();
                                     }
                                     else if ((executingCommand & CommandType.UpdateFirmware) > 0)
@@ -917,7 +917,7 @@ namespace BelvaNia.Models.G60
 
                                     configurationQueueInstance.Add(new CommandQueueEntry(KnownCommands.EK, command));
 
-                                    configurationQueue.Add(new CommandExecutionEntry(tmp2, configurationQueueInstance));
+                                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(tmp2, configurationQueueInstance));
                                     eventQueueAdded.Set();
                                 }
                             }
@@ -1222,7 +1222,7 @@ namespace BelvaNia.Models.G60
                     }
                     else if ((executingCommand & CommandType.EmptyUnit) > 0)
                     {                        
-                        configurationQueue.Clear();
+                        lock (configurationQueue) configurationQueue.Clear();
 
                         if (kcResult == KnownCommands.W1)
                         {
@@ -1285,7 +1285,7 @@ namespace BelvaNia.Models.G60
 
                     List<CommandQueueEntry> ccQueueInstance = new List<CommandQueueEntry>();
                     ccQueueInstance.Add(new CommandQueueEntry(KnownCommands.LG, dLevel.CreateCommand(KnownCommands.LG.ToString())));
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.None, ccQueueInstance, syncEvent));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.None, ccQueueInstance, syncEvent));
                 }
 
                 if (eventData != null)

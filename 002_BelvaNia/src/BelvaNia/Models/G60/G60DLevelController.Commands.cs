@@ -41,7 +41,7 @@ namespace BelvaNia.Models.G60
 
             commandQueue.Add(new CommandQueueEntry(KnownCommands.FK, fk, false));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandQueue, null));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandQueue, null));
             eventQueueAdded.Set();
         }
 
@@ -109,7 +109,7 @@ namespace BelvaNia.Models.G60
 				{
 					commandQueue.Add(new CommandQueueEntry(kc2issue, commandIssue, false));
 
-					configurationQueue.Add(new CommandExecutionEntry(CommandType.ResetUnit, commandQueue, waitHandle));
+					lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ResetUnit, commandQueue, waitHandle));
 
                     eventQueueAdded.Set();
 					if (waitHandle != null)
@@ -164,7 +164,7 @@ namespace BelvaNia.Models.G60
 
                     commandQueue.Add(new CommandQueueEntry(KnownCommands.IV, iv, false));
 
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, waitHandle));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, waitHandle));
 
                     eventQueueAdded.Set();
                 }
@@ -178,7 +178,7 @@ namespace BelvaNia.Models.G60
                     
                     commandQueue.Add(new CommandQueueEntry(KnownCommands.DP, dp, false));
 
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, waitHandle));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueue, waitHandle));
 
                     eventQueueAdded.Set();
                 }
@@ -239,7 +239,7 @@ namespace BelvaNia.Models.G60
             List<CommandQueueEntry> commandQueue = new List<CommandQueueEntry>();
             commandQueue.Add(new CommandQueueEntry(KnownCommands.SG, sg, false));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.GetNoteSignature, commandQueue, waitHandle));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.GetNoteSignature, commandQueue, waitHandle));
 
             eventQueueAdded.Set();
 
@@ -282,7 +282,7 @@ namespace BelvaNia.Models.G60
             commandQueue.Add(new CommandQueueEntry(KnownCommands.CL, cl, false));
             commandQueue.Add(new CommandQueueEntry(KnownCommands.PI, dLevel.CreateCommand(KnownCommands.PI.ToString(), false), false));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.ScanMedia, commandQueue, null));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ScanMedia, commandQueue, null));
 
             eventQueueAdded.Set();
         }
@@ -319,7 +319,7 @@ namespace BelvaNia.Models.G60
 
                 commandQueue.Add(new CommandQueueEntry(KnownCommands.BK, bk, false));
 
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.RollbackAcceptCash, commandQueue, waitHandle));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.RollbackAcceptCash, commandQueue, waitHandle));
 
                 eventQueueAdded.Set();
 
@@ -457,7 +457,7 @@ namespace BelvaNia.Models.G60
                         syncFlags.Add(CommandType.DispenseCash, blAsync);
                     }
 
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.DispenseCash, commandQueue, waitHandle));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.DispenseCash, commandQueue, waitHandle));
 
                     eventQueueAdded.Set();
 
@@ -521,7 +521,7 @@ namespace BelvaNia.Models.G60
 
                 commandQueue.Add(new CommandQueueEntry(KnownCommands.W1, w1, false));
 
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, commandQueue, waitHandle));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, commandQueue, waitHandle));
 
                 eventQueueAdded.Set();
 
@@ -586,7 +586,7 @@ namespace BelvaNia.Models.G60
 
                 if (commandQueue.Count > 0)
                 {
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, commandQueue, waitHandle));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, commandQueue, waitHandle));
 
                     eventQueueAdded.Set();
 
@@ -648,7 +648,7 @@ namespace BelvaNia.Models.G60
                     commandQueue.Add(new CommandQueueEntry(KnownCommands.IV, iv, false));
                 }
 
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.RefillUnit, commandQueue, waitHandle));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.RefillUnit, commandQueue, waitHandle));
 
                 eventQueueAdded.Set();
 
@@ -691,7 +691,7 @@ namespace BelvaNia.Models.G60
                         List<CommandQueueEntry> commandQueue = new List<CommandQueueEntry>();
                         commandQueue.Add(new CommandQueueEntry(KnownCommands.HT, dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
 
-                        configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.CancelLastCommand, commandQueue, null));
+                        lock (configurationQueue) configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.CancelLastCommand, commandQueue, null));
 
                         eventCommandExecuted.Set();
                     }
@@ -744,7 +744,7 @@ namespace BelvaNia.Models.G60
             List<CommandQueueEntry> commandQueue = new List<CommandQueueEntry>();
             commandQueue.Add(new CommandQueueEntry(KnownCommands.ST, dLevel.CreateCommand(KnownCommands.ST.ToString(), false), false));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.GetIOPort, commandQueue, waitHandle));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.GetIOPort, commandQueue, waitHandle));
 
             eventQueueAdded.Set();
 
@@ -770,7 +770,7 @@ namespace BelvaNia.Models.G60
             List<CommandQueueEntry> commandQueue = new List<CommandQueueEntry>();
             commandQueue.Add(new CommandQueueEntry(KnownCommands.SB, dLevel.CreateCommand(KnownCommands.SB.ToString(), false), false));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractTransactions, commandQueue, null));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractTransactions, commandQueue, null));
 
             eventQueueAdded.Set();
         }
@@ -855,7 +855,7 @@ namespace BelvaNia.Models.G60
                 {
                     timerUnitStateWatch = new Timer(this.RASCommandControlTimer, eventRASRunning, duration, 0);
                 }
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.ExerciseMotor, commandQueue, null));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ExerciseMotor, commandQueue, null));
 
                 eventQueueAdded.Set();
             }
@@ -936,7 +936,7 @@ namespace BelvaNia.Models.G60
                 {
                     timerUnitStateWatch = new Timer(this.RASCommandControlTimer, eventRASRunning, duration, 0);
                 }
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.ExerciseSolenoid, commandQueue, null));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ExerciseSolenoid, commandQueue, null));
 
                 eventQueueAdded.Set();
             }
@@ -961,7 +961,7 @@ namespace BelvaNia.Models.G60
             List<CommandQueueEntry> commandQueue = new List<CommandQueueEntry>();
             commandQueue.Add(new CommandQueueEntry(KnownCommands.LG, dLevel.CreateCommand(KnownCommands.LG.ToString(), false), false));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractDeviceLog, commandQueue, waitHandle));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractDeviceLog, commandQueue, waitHandle));
 
             eventQueueAdded.Set();
 

@@ -111,7 +111,7 @@ namespace BelvaNia.Models.G60
                     List<CommandQueueEntry> commandQueue = new List<CommandQueueEntry>();
                     commandQueue.Add(new CommandQueueEntry(KnownCommands.HT, dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
                     commandQueue.Add(new CommandQueueEntry(KnownCommands.SY, dLevel.CreateCommand(KnownCommands.SY.ToString(), false), false));
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.Disconnect, commandQueue, eventWaiter));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.Disconnect, commandQueue, eventWaiter));
                     eventQueueAdded.Set();
 
                     if (eventWaiter!=null)
@@ -145,7 +145,7 @@ namespace BelvaNia.Models.G60
                 List<CommandQueueEntry> commandQueue = new List<CommandQueueEntry>();
                 commandQueue.Add(new CommandQueueEntry(KnownCommands.HT, dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
                 commandQueue.Add(new CommandQueueEntry(KnownCommands.SY, dLevel.CreateCommand(KnownCommands.SY.ToString(), false), false));
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.Reconnect, commandQueue, eventWaiter));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.Reconnect, commandQueue, eventWaiter));
                 eventQueueAdded.Set();
             }
             else
@@ -196,7 +196,7 @@ namespace BelvaNia.Models.G60
             }
 
             commandQueue.Add(new CommandQueueEntry(KnownCommands.ST, dLevel.CreateCommand(KnownCommands.ST.ToString(), false), false));
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.GetState, commandQueue, eventWaiter));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.GetState, commandQueue, eventWaiter));
             eventQueueAdded.Set();
             if (eventWaiter != null)
             {
@@ -229,7 +229,7 @@ namespace BelvaNia.Models.G60
                 cmd.requestParams["A0"] = param;
                 
                 commandQueue.Add(new CommandQueueEntry(KnownCommands.SI, cmd, false));
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.GetDeviceCashUnits, commandQueue, eventWaiter));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.GetDeviceCashUnits, commandQueue, eventWaiter));
                 eventQueueAdded.Set();
                 if (eventWaiter != null)
                 {

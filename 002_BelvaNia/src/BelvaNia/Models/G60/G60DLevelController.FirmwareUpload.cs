@@ -170,7 +170,7 @@ namespace BelvaNia.Models.G60
                 fwUpload[fw.Key] = new UploadChunk() { ChunkNumber = fw.Value.ChunkNumber + 1, Buffer = moreBytes, Priority = fw.Value.Priority };
             }
 
-            configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationList));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationList));
             eventQueueAdded.Set();
         }
 
@@ -190,7 +190,7 @@ namespace BelvaNia.Models.G60
             configurationList.Add(new CommandQueueEntry(KnownCommands.LE, command));
 
             fwUpload.Remove(fw.Key);
-            configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationList));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, configurationList));
             eventQueueAdded.Set();
         }
         #endregion

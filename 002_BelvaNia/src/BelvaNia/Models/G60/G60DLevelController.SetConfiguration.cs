@@ -143,7 +143,7 @@ namespace BelvaNia.Models.G60
                 cqes.Add(new CommandQueueEntry(KnownCommands.CR, crCommand, false));
             }
 
-            configurationQueue.Add(new CommandExecutionEntry(type, cqes, are));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(type, cqes, are));
             eventQueueAdded.Set();
         }
     }

@@ -36,7 +36,7 @@ namespace BelvaNia.Models.G60
 
               
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.OpenShutter, commandQueue, syncHandle));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.OpenShutter, commandQueue, syncHandle));
             eventQueueAdded.Set();
 
             if (syncHandle != null)
@@ -52,7 +52,7 @@ namespace BelvaNia.Models.G60
                 syncFlags.Add(CommandType.CloseShutter, blAsync);
 
               commandQueue.Add(new CommandQueueEntry(KnownCommands.SC, dLevel.CreateCommand(KnownCommands.SC.ToString(), false),false));
-              configurationQueue.Add(new CommandExecutionEntry(CommandType.CloseShutter, commandQueue, syncHandle));
+              lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.CloseShutter, commandQueue, syncHandle));
               eventQueueAdded.Set();
 
             if (syncHandle != null)

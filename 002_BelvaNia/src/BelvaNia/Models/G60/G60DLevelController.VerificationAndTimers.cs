@@ -240,7 +240,7 @@ namespace BelvaNia.Models.G60
             }
             if (configurationQueue != null)
             {
-                configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
+                lock (configurationQueue) configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
             }
         }
         private void UnitStateWatchTimer(object state)
@@ -368,7 +368,7 @@ namespace BelvaNia.Models.G60
             cmdLINF.requestParams["A0"] = paramSITargetDevices;
             req.Add(new CommandQueueEntry(KnownCommands.SI, cmdLINF, false));
             req.Add(new CommandQueueEntry(KnownCommands.SB, dLevel.CreateCommand(KnownCommands.SB.ToString(), false), false));
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.None, req, null));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.None, req, null));
             eventQueueAdded.Set();
 
 
@@ -383,7 +383,7 @@ namespace BelvaNia.Models.G60
                 List<CommandQueueEntry> req = new List<CommandQueueEntry>();
 
                 req.Add(new CommandQueueEntry(KnownCommands.HT, dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
-                configurationQueue.Add(new CommandExecutionEntry(executingCommand, req, null));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, req, null));
                 eventQueueAdded.Set();
                 eventCommandExecuted.Set();
             }
@@ -406,7 +406,7 @@ namespace BelvaNia.Models.G60
             cmdSettings.requestParams["I2"] = paramMode;
 
             req.Add(new CommandQueueEntry(KnownCommands.RT, cmdSettings, false));
-            configurationQueue.Add(new CommandExecutionEntry(executingCommand, req, null));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, req, null));
 
             eventQueueAdded.Set();
         }
@@ -414,6 +414,7 @@ namespace BelvaNia.Models.G60
         private bool IsLastCommandInQueue()
         {
             bool bResult = true;
+            lock (configurationQueue)
             if (configurationQueue.Count > 0)
             {
                 if (configurationQueue.Where(q => !q.CommandType.Equals(CommandType.None)).Count() > 0)
