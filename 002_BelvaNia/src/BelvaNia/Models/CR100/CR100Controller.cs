@@ -590,7 +590,7 @@ namespace BelvaNia.Models.CR100
 
                 this.threadMainControl = null;
 
-                this.configurationQueue.Clear();
+                lock (this.configurationQueue) this.configurationQueue.Clear();
 
                 if (this.logger != null)
                 {
@@ -610,6 +610,7 @@ namespace BelvaNia.Models.CR100
         {
             WaitHandle[] hQueue = { this.eventExitMainThread, this.eventCommandExecuted, this.eventQueueAdded };
             Int32 hIndex = -1;
+            CCTCommandQueueEntry cq = null;
 
             while ((hIndex = WaitHandle.WaitAny(hQueue)) >= 0)
             {
@@ -630,12 +631,15 @@ namespace BelvaNia.Models.CR100
                         {
                             this.eventErrorExecuting.Reset();
 
+                            lock (this.configurationQueue)
                             if (this.configurationQueue.Count > 0 && ((CommandType)this.configurationQueue.ElementAt(0).CommandType & this.executingCommand) > 0)
                             {
                                 this.configurationQueue.RemoveAt(0);
                             }
                         }
 
+                        cq = null;
+                        lock (this.configurationQueue)
                         if (this.configurationQueue.Count > 0)
                         {
                             this.eventExecutingCommand.Set();
@@ -649,8 +653,6 @@ namespace BelvaNia.Models.CR100
                             {
                                 this.finishedEvents.Add(cl.CommandType, cl.FinishedEvent);
                             }
-
-                            CCTCommandQueueEntry cq = null;
 
                             try
                             {
@@ -676,7 +678,7 @@ namespace BelvaNia.Models.CR100
 
                             if (cq != null)
                             {
-                                SendDLevelCommad(cq);
+                                // sent below, outside the lock
                             }
                             else if (!this.eventQueueAdded.WaitOne(0) && this.eventSuspendTimer != null)
                             {
@@ -696,6 +698,7 @@ namespace BelvaNia.Models.CR100
                                 this.eventSuspendTimer.Reset();
                             }
                         }
+                        if (cq != null) SendDLevelCommad(cq);
                         break;
                     case 2:
                         /*
@@ -703,6 +706,8 @@ namespace BelvaNia.Models.CR100
                          */
                         this.eventQueueAdded.Reset();
 
+                        cq = null;
+                        lock (this.configurationQueue)
                         if (!this.eventExecutingCommand.WaitOne(0) && this.configurationQueue.Count > 0)
                         {
                             this.eventExecutingCommand.Set();
@@ -716,8 +721,6 @@ namespace BelvaNia.Models.CR100
                             {
                                 this.finishedEvents.Add(cl.CommandType, cl.FinishedEvent);
                             }
-
-                            CCTCommandQueueEntry cq = null;
 
                             try
                             {
@@ -743,7 +746,7 @@ namespace BelvaNia.Models.CR100
 
                             if (cq != null)
                             {
-                                SendDLevelCommad(cq);
+                                // sent below, outside the lock
                             }
                             else if (!this.eventQueueAdded.WaitOne(0) && this.eventSuspendTimer != null)
                             {
@@ -755,6 +758,7 @@ namespace BelvaNia.Models.CR100
                                 }
                             }
                         }
+                        if (cq != null) SendDLevelCommad(cq);
                         break;
                 }
 
@@ -903,7 +907,7 @@ namespace BelvaNia.Models.CR100
                                 cl.Add(new CCTCommandQueueEntry(CCTCommandType.GetCashBoxValue, new CCTCommand(CCTCommandType.GetCashBoxValue, null)));
                                 cl.Add(new CCTCommandQueueEntry(CCTCommandType.SetInhibitStatus, new CCTCommand(CCTCommandType.SetInhibitStatus, new byte[2])));
 
-                                this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl, null));
+                                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl, null));
                                 this.eventQueueAdded.Set();
                             }
                             else if (((Int64)this.executingCommand & (Int64)CommandType.Disconnect) > 0)
@@ -1099,7 +1103,7 @@ namespace BelvaNia.Models.CR100
 
                                                 if (cl.Count > 0)
                                                 {
-                                                    this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.None, cl, null));
+                                                    lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.None, cl, null));
                                                 }
                                             }
                                         }
@@ -1143,6 +1147,7 @@ namespace BelvaNia.Models.CR100
 
                             if (IsLastCommandInQueue())
                             {
+                                lock (this.configurationQueue)
                                 if (this.executingCommand == CommandType.None && this.configurationQueue.Count() == 0)
                                 {
                                     List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
@@ -1210,7 +1215,7 @@ namespace BelvaNia.Models.CR100
 
                                 if (cl.Count > 0)
                                 {
-                                    this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl, null));
+                                    lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl, null));
                                 }
                             }
 
@@ -1382,7 +1387,7 @@ namespace BelvaNia.Models.CR100
                                     this.eventSuspendTimer.Set();
                                     if (this.configurationQueue != null)
                                     {
-                                        this.configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
+                                        lock (this.configurationQueue) this.configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
                                     }
                                     this.lastDepositedTime = DateTime.Now;
                                     this.StartCashInWatchTimer();
@@ -1534,7 +1539,7 @@ namespace BelvaNia.Models.CR100
                                 List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
                                 CCTCommand cmdStartUpgd = new CCTCommand(CCTCommandType.StartUpdateFirmware, new byte[] { (byte)c.Priority });
                                 cl.Add(new CCTCommandQueueEntry(cmdStartUpgd.CommandType, cmdStartUpgd));
-                                this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl));
+                                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl));
                             }
                             else
                             {
@@ -1613,7 +1618,7 @@ namespace BelvaNia.Models.CR100
                             this.eventErrorExecuting.Set();
                         }
 
-                        this.configurationQueue.Clear();
+                        lock (this.configurationQueue) this.configurationQueue.Clear();
 
                         ceReply = new CommandExecutedEventArgs(CommandType.Connect, (uint)this.usErrorCode, (this.syncFlags.ContainsKey(CommandType.Connect) && this.syncFlags[CommandType.Connect]));
                         this.finishedEvents.TryGetValue(CommandType.Connect, out are);
@@ -1734,7 +1739,7 @@ namespace BelvaNia.Models.CR100
 
                 if (this.configurationQueue != null)
                 {
-                    this.configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
+                    lock (this.configurationQueue) this.configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
                 }
             }
             catch
@@ -1759,7 +1764,7 @@ namespace BelvaNia.Models.CR100
                 {
                     List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
                     cl.Add(new CCTCommandQueueEntry(commandUnitState.CommandType, commandUnitState));
-                    this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.None, cl, null));
+                    lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.None, cl, null));
                     this.eventQueueAdded.Set();
                 }
             }
@@ -1788,7 +1793,7 @@ namespace BelvaNia.Models.CR100
 
             if (this.configurationQueue != null)
             {
-                this.configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.ExerciseSolenoid));
+                lock (this.configurationQueue) this.configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.ExerciseSolenoid));
 
                 if (this.executingCommand != CommandType.None)
                 {
@@ -1811,7 +1816,7 @@ namespace BelvaNia.Models.CR100
             {
                 List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
                 cl.Add(new CCTCommandQueueEntry(CCTCommandType.TestSolenoids, new CCTCommand(CCTCommandType.TestSolenoids, BitConverter.GetBytes(usSolenoid))));
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseSolenoid, cl, null));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseSolenoid, cl, null));
                 this.eventQueueAdded.Set();
             }
         }
@@ -1871,7 +1876,7 @@ namespace BelvaNia.Models.CR100
 
                 if (this.configurationQueue != null)
                 {
-                    this.configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
+                    lock (this.configurationQueue) this.configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
                 }
             }
             catch
@@ -1889,7 +1894,7 @@ namespace BelvaNia.Models.CR100
             {
                 List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
                 cl.Add(new CCTCommandQueueEntry(commandCashInWatch.CommandType, commandCashInWatch));
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.None, cl, null));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.None, cl, null));
                 this.eventQueueAdded.Set();
             }
         }
@@ -1940,6 +1945,7 @@ namespace BelvaNia.Models.CR100
         {
             Boolean retVal = true;
 
+            lock (this.configurationQueue)
             if (this.configurationQueue.Count > 0)
             {
                 if (this.configurationQueue.Where(q => q.CommandType != CommandType.None).Count() > 0)
@@ -1961,6 +1967,7 @@ namespace BelvaNia.Models.CR100
             List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.GetActivityStatus, new CCTCommand(CCTCommandType.GetActivityStatus, null)));
 
+            lock (this.configurationQueue)
             if (this.configurationQueue.Count == 0)
             {
                 this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl, null));
@@ -1982,7 +1989,7 @@ namespace BelvaNia.Models.CR100
             CCTCommand cmdInhibitStatus = new CCTCommand(CCTCommandType.SetInhibitStatus, new byte[2]);
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.SetInhibitStatus, cmdInhibitStatus));
 
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cl, are));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cl, are));
         }
 
         /// <summary>
@@ -1993,7 +2000,7 @@ namespace BelvaNia.Models.CR100
             List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.GetCashIn, new CCTCommand(CCTCommandType.GetCashIn, null)));
             
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cl));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cl));
         }
 
         /// <summary>
@@ -2013,7 +2020,7 @@ namespace BelvaNia.Models.CR100
             }
             if (cl.Count > 0)
             {
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(cmd, cl));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(cmd, cl));
             }
         }
 
@@ -2114,7 +2121,7 @@ namespace BelvaNia.Models.CR100
                 cl.Add(new CCTCommandQueueEntry(cmdFWupgd.CommandType, cmdFWupgd));
             }
 
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl));
             this.eventQueueAdded.Set();
         }
 
@@ -2188,7 +2195,7 @@ namespace BelvaNia.Models.CR100
                                                                Buffer = remArray, Priority = c.Value.Priority };
                 }
                 cl.Add(new CCTCommandQueueEntry(cmd.CommandType, cmd));
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl));
             }
             else
             {
@@ -2201,7 +2208,7 @@ namespace BelvaNia.Models.CR100
                     cmd = new CCTCommand(CCTCommandType.CoinSetProgramming, new Byte[] { (Byte)CoinProgramming.FinishDownload, c.Value.BlockNumber });
                 }
                 cl.Add(new CCTCommandQueueEntry(cmd.CommandType, cmd));
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(this.executingCommand, cl));
                 this.fwUpload.Remove(c.Key);
             }
 
@@ -2699,7 +2706,7 @@ namespace BelvaNia.Models.CR100
                     List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
                     cl.Add(new CCTCommandQueueEntry(CCTCommandType.GetProductCode, new CCTCommand(CCTCommandType.GetProductCode, null)));
 
-                    this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.Disconnect, cl, are));
+                    lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.Disconnect, cl, are));
                     this.eventQueueAdded.Set();
 
                     if (are != null)
@@ -2737,7 +2744,7 @@ namespace BelvaNia.Models.CR100
                 List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
                 cl.Add(new CCTCommandQueueEntry(CCTCommandType.GetProductCode, new CCTCommand(CCTCommandType.GetProductCode, null)));
 
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.Reconnect, cl, are));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.Reconnect, cl, are));
                 this.eventQueueAdded.Set();
             }
             else
@@ -2805,7 +2812,7 @@ namespace BelvaNia.Models.CR100
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.GetAuditCounter, new CCTCommand(CCTCommandType.GetAuditCounter, new byte[] { (byte)AuditType.CarouselStarts, 0x00 })));
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.GetOptoStates, new CCTCommand(CCTCommandType.GetOptoStates, null)));
 
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetState, cl, are));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetState, cl, are));
             this.eventQueueAdded.Set();
 
             if (are != null)
@@ -2837,7 +2844,7 @@ namespace BelvaNia.Models.CR100
             }
             this.FillCashUnitCommandSequence(ref cl);
 
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetDeviceCashUnits, cl, are));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetDeviceCashUnits, cl, are));
             this.eventQueueAdded.Set();
 
             if (are != null)
@@ -2905,7 +2912,7 @@ namespace BelvaNia.Models.CR100
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.GetOptoStates, new CCTCommand(CCTCommandType.GetOptoStates, null)));
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.GetInputLines, new CCTCommand(CCTCommandType.GetInputLines, null)));
             
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetIOPort, cl, are));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.GetIOPort, cl, are));
             this.eventQueueAdded.Set();
 
             if (are != null)
@@ -2994,7 +3001,7 @@ namespace BelvaNia.Models.CR100
 
                 if (cl.Count > 0)
                 {
-                    this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.SetDeviceCashUnits, cl, are));
+                    lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.SetDeviceCashUnits, cl, are));
                     this.eventQueueAdded.Set();
 
                     if (are != null)
@@ -3093,7 +3100,7 @@ namespace BelvaNia.Models.CR100
                     cl.Add(new CCTCommandQueueEntry(CCTCommandType.ClearCounts, new CCTCommand(CCTCommandType.ClearCounts, null)));
                     cl.Add(new CCTCommandQueueEntry(CCTCommandType.SetInhibitStatus, new CCTCommand(CCTCommandType.SetInhibitStatus, new byte[] { bEnable1, bEnable2 })));
 
-                    this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cl, are));
+                    lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.AcceptCash, cl, are));
                     this.eventQueueAdded.Set();
 
                     if (are != null)
@@ -3145,7 +3152,7 @@ namespace BelvaNia.Models.CR100
                 AutoResetEvent are = new AutoResetEvent(false);
                 this.FillCashUnitCommandSequence(ref cl);
 
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.RollbackAcceptCash, cl, are));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.RollbackAcceptCash, cl, are));
                 this.eventQueueAdded.Set();
 
                 are.WaitOne();
@@ -3275,7 +3282,7 @@ namespace BelvaNia.Models.CR100
                     {
                         this.syncFlags.Add(CommandType.RollbackAcceptCash, blAsync);
                     }
-                    this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.RollbackAcceptCash, cl, are));
+                    lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.RollbackAcceptCash, cl, are));
                     this.eventQueueAdded.Set();
                     if (are != null)
                     {
@@ -3322,7 +3329,7 @@ namespace BelvaNia.Models.CR100
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.ClearCounts, new CCTCommand(CCTCommandType.ClearCounts, null)));
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.DispenseCash, new CCTCommand(CCTCommandType.DispenseCash, new Byte[] { bTarget[0], bTarget[1], bTarget[2], bTarget[3] })));
 
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.DispenseCash, cl, are));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.DispenseCash, cl, are));
             this.eventQueueAdded.Set();
 
             List<CashUnit> updatedUnits = new List<CashUnit>();
@@ -3393,7 +3400,7 @@ namespace BelvaNia.Models.CR100
                     cl.Add(new CCTCommandQueueEntry(CCTCommandType.PurgeHopper, new CCTCommand(CCTCommandType.PurgeHopper, new byte[] { ent.Key, ent.Value })));
                 }
 
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.DispenseCash, cl, are));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.DispenseCash, cl, are));
                 this.eventQueueAdded.Set();
 
                 if (are != null)
@@ -3469,7 +3476,7 @@ namespace BelvaNia.Models.CR100
                     this.syncFlags.Add(CommandType.EmptyUnit, blAsync);
                 }
 
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.EmptyUnit, cl, are));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.EmptyUnit, cl, are));
                 this.eventQueueAdded.Set();
 
                 if (are != null)
@@ -3515,7 +3522,7 @@ namespace BelvaNia.Models.CR100
                     this.syncFlags.Add(CommandType.EmptyUnit, blAsync);
                 }
 
-                this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.EmptyUnit, cl, are));
+                lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.EmptyUnit, cl, are));
                 this.eventQueueAdded.Set();
 
                 if (are != null)
@@ -3548,7 +3555,7 @@ namespace BelvaNia.Models.CR100
             List<CCTCommandQueueEntry> cl = new List<CCTCommandQueueEntry>();
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.Reset, new CCTCommand(CCTCommandType.Reset, null)));
 
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ResetUnit, cl, are));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ResetUnit, cl, are));
             this.eventQueueAdded.Set();
 
             if (are != null)
@@ -3633,7 +3640,7 @@ namespace BelvaNia.Models.CR100
 
             this.usSolenoid = BitConverter.ToUInt16(new Byte[] { byte1, byte2}, 0);
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.TestSolenoids, new CCTCommand(CCTCommandType.TestSolenoids, new Byte[] { byte1, byte2})));
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseSolenoid, cl, are));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseSolenoid, cl, are));
             this.eventQueueAdded.Set();
 
             if (this.lDuration != 0)
@@ -3685,7 +3692,7 @@ namespace BelvaNia.Models.CR100
             }
 
             cl.Add(new CCTCommandQueueEntry(CCTCommandType.TestMotors, new CCTCommand(CCTCommandType.TestMotors, new Byte[] { byte1, byte2, byte3 })));
-            this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseMotor, cl, are));
+            lock (this.configurationQueue) this.configurationQueue.Add(new CCTCommandExecutionEntry(CommandType.ExerciseMotor, cl, are));
             this.eventQueueAdded.Set();
 
             if (this.lDuration != 0)
