@@ -207,7 +207,7 @@ namespace BelvaNia.Models.GSR50
             eventErrorExecuting = null;
             eventHeartbeat = null;
             threadMainControl = null;
-            configurationQueue.Clear();
+            lock (configurationQueue) configurationQueue.Clear();
             if (logger != null)
             {
                 logger.Dispose();
@@ -221,6 +221,7 @@ namespace BelvaNia.Models.GSR50
         {
             WaitHandle[] eventArray = new WaitHandle[] { eventExitMainThread, eventCommandExecuted, eventQueueAdded, eventHeartbeat };
             int index = -1;
+            CommandQueueEntry cqeEntry = null;
 
             while ((index = WaitHandle.WaitAny(eventArray)) >= 0)
             {
@@ -243,9 +244,12 @@ namespace BelvaNia.Models.GSR50
                         if (eventErrorExecuting.WaitOne(0))
                         {
                             eventErrorExecuting.Reset();
+                            lock (configurationQueue)
                             if (configurationQueue.Count > 0 && ((configurationQueue.ElementAt(0).CommandType & executingCommand) > 0))
                                 configurationQueue.RemoveAt(0);
                         }
+                        cqeEntry = null;
+                        lock (configurationQueue)
                         if (configurationQueue.Count > 0)
                         {
                             eventExecutingCommand.Set();
@@ -256,7 +260,7 @@ namespace BelvaNia.Models.GSR50
                             if (ceeEntry.FinishedEvent != null && !finishedEvents.ContainsKey(ceeEntry.CommandType))
                                 finishedEvents.Add(ceeEntry.CommandType, ceeEntry.FinishedEvent);
                             /* Get the first remaining command. */
-                            CommandQueueEntry cqeEntry = ceeEntry.Queue.Count > 0 ? ceeEntry.Queue.ElementAt(0) : null;
+                            cqeEntry = ceeEntry.Queue.Count > 0 ? ceeEntry.Queue.ElementAt(0) : null;
                             /* Remove it. */
                             if (ceeEntry.Queue.Count > 0)
                                 ceeEntry.Queue.RemoveAt(0);
@@ -272,7 +276,6 @@ namespace BelvaNia.Models.GSR50
                                 /* If cash in has been aborted, remove any await command from the command queue. */
                                 if (cqeEntry.CommandCode.Equals(KnownCommands.HT) && !blCashInAbortFinish && ((executingCommand & CommandType.Disconnect) == 0))
                                     configurationQueue.RemoveAll(c => (c.CommandType & executingCommand) != 0);
-                                SendDLevelCommad(cqeEntry);
                             }
                             else if (!eventQueueAdded.WaitOne(0) && (eventSuspendTimer != null) && executingCommand == 0)
                             {
@@ -293,12 +296,15 @@ namespace BelvaNia.Models.GSR50
                                     eventSuspendTimer.Reset();
                             }
                         }
+                        if (cqeEntry != null) SendDLevelCommad(cqeEntry);
                         break;
 
                     case 2:
                         /* This event indicates that a new command has been added in the queue and thus
                          * if there is no other command issued to device session, begin execution of commands. */
                         eventQueueAdded.Reset();
+                        cqeEntry = null;
+                        lock (configurationQueue)
                         if (!eventExecutingCommand.WaitOne(0) && configurationQueue.Count > 0)
                         {
                             eventExecutingCommand.Set();
@@ -309,7 +315,7 @@ namespace BelvaNia.Models.GSR50
                             if (ceeEntry.FinishedEvent != null && !finishedEvents.ContainsKey(ceeEntry.CommandType))
                                 finishedEvents.Add(ceeEntry.CommandType, ceeEntry.FinishedEvent);
                             /* Get the first remaining command. */
-                            CommandQueueEntry cqeEntry = ceeEntry.Queue.Count > 0 ? ceeEntry.Queue.ElementAt(0) : null;
+                            cqeEntry = ceeEntry.Queue.Count > 0 ? ceeEntry.Queue.ElementAt(0) : null;
                             /* Remove it. */
                             if (ceeEntry.Queue.Count > 0)
                                 ceeEntry.Queue.RemoveAt(0);
@@ -322,7 +328,7 @@ namespace BelvaNia.Models.GSR50
                             /* If command is valid, send it to device. */
                             if (cqeEntry != null)
                             {
-                                SendDLevelCommad(cqeEntry);
+                                // sent below, outside the lock
                             }
                             else if (!eventQueueAdded.WaitOne(0) && (eventSuspendTimer != null))
                             {
@@ -334,6 +340,7 @@ namespace BelvaNia.Models.GSR50
                                 }
                             }
                         }
+                        if (cqeEntry != null) SendDLevelCommad(cqeEntry);
                         break;
 
                     case 3:

@@ -96,7 +96,7 @@ namespace BelvaNia.Models.GSR50
                                     commandQueues.Add(new CommandQueueEntry(KnownCommands.ID, dCommand, false));
                                     commandQueues.Add(new CommandQueueEntry(KnownCommands.SI, dLevel.CreateCommand(KnownCommands.SI.ToString(), false), true));
                                     commandQueues.Add(new CommandQueueEntry(KnownCommands.NS, dLevel.CreateCommand(KnownCommands.NS.ToString(), false), false));
-                                    configurationQueue.Add(new CommandExecutionEntry(executingCommand, commandQueues));
+                                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, commandQueues));
                                     eventQueueAdded.Set();
                                 }
                                 // Lanzar la operación de desconexión
@@ -134,7 +134,7 @@ namespace BelvaNia.Models.GSR50
                                             // Comando automático de actualización de firmware
                                             StopStateWatchTimer();
                                             InvokeUnitEvent(new UnitEventArgs(EventClass.Service, EventType.FWUploadStart));
-                                            configurationQueue.Clear();
+                                            lock (configurationQueue) configurationQueue.Clear();
                                             StartFWUpload();
                                         }
                                     }
@@ -151,7 +151,7 @@ namespace BelvaNia.Models.GSR50
                                         }
                                         else
                                         {
-                                            configurationQueue.Clear();
+                                            lock (configurationQueue) configurationQueue.Clear();
                                             StartFWUpload();
                                         }
                                     }
@@ -257,7 +257,7 @@ namespace BelvaNia.Models.GSR50
                                         ((Dictionary<uint, Element>)dParam.Elements)[1].Value = encryptionKeySession;
                                         dCommand.requestParams["A8"] = dParam;
                                         commandQueues.Add(new CommandQueueEntry(KnownCommands.EK, dCommand, false));
-                                        configurationQueue.Add(new CommandExecutionEntry(((executingCommand & CommandType.Connect) > 0 ? CommandType.Connect : CommandType.Reconnect), commandQueues));
+                                        lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(((executingCommand & CommandType.Connect) > 0 ? CommandType.Connect : CommandType.Reconnect), commandQueues));
                                         eventQueueAdded.Set();
                                     }
                                 }
@@ -549,7 +549,7 @@ namespace BelvaNia.Models.GSR50
                                         FillParameterA5ForPN(ref dParam);
                                         dCommand.requestParams["A5"] = dParam;
                                         commandQueues.Add(new CommandQueueEntry(KnownCommands.PN, dCommand));
-                                        configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueues));
+                                        lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueues));
                                     }
                                     else
                                     {
@@ -785,7 +785,7 @@ namespace BelvaNia.Models.GSR50
                                         FillParameterI2(ref dParam);
                                         dCommand.requestParams["I2"] = dParam;
                                         commandQueues.Add(new CommandQueueEntry(KnownCommands.ID, dCommand, false));
-                                        configurationQueue.Insert(0, new CommandExecutionEntry(executingCommand, commandQueues));
+                                        lock (configurationQueue) configurationQueue.Insert(0, new CommandExecutionEntry(executingCommand, commandQueues));
                                         eventQueueAdded.Set();
                                     }
                                     else
@@ -822,7 +822,7 @@ namespace BelvaNia.Models.GSR50
                                         commandQueues.Add(new CommandQueueEntry(KnownCommands.ID, dCommand, false));
                                         commandQueues.Add(new CommandQueueEntry(KnownCommands.SI, dLevel.CreateCommand(KnownCommands.SI.ToString(), false), true));
                                         commandQueues.Add(new CommandQueueEntry(KnownCommands.NS, dLevel.CreateCommand(KnownCommands.NS.ToString(), false), false));
-                                        configurationQueue.Add(new CommandExecutionEntry(((executingCommand & CommandType.Connect) > 0 ? CommandType.Connect : CommandType.Reconnect), commandQueues));
+                                        lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(((executingCommand & CommandType.Connect) > 0 ? CommandType.Connect : CommandType.Reconnect), commandQueues));
                                         eventQueueAdded.Set();
                                     }
                                     else if ((executingCommand & CommandType.UpdateFirmware) > 0)
@@ -847,7 +847,7 @@ namespace BelvaNia.Models.GSR50
                                         ((Dictionary<uint, Element>)dParam.Elements).Add((uint)(((Dictionary<uint, Element>)dParam.Elements).Count + 1), new Element((uint)(((Dictionary<uint, Element>)dParam.Elements).Count + 1), string.Empty, DataType.String, 2, null, "J7"));
                                         dCommand.requestParams["A0"] = dParam;
                                         commandQueues.Add(new CommandQueueEntry(KnownCommands.SI, dCommand, false));
-                                        configurationQueue.Add(new CommandExecutionEntry(CommandType.UpdateFirmware, commandQueues));
+                                        lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.UpdateFirmware, commandQueues));
                                     }
                                 }
                                 break;
@@ -919,7 +919,7 @@ namespace BelvaNia.Models.GSR50
                                             FillParameterA5ForPN(ref dParam);
                                             dCommand.requestParams["A5"] = dParam;
                                             commandQueues.Add(new CommandQueueEntry(KnownCommands.PN, dCommand));
-                                            configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueues));
+                                            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, commandQueues));
                                         }
                                     }
                                     else
@@ -1069,6 +1069,7 @@ namespace BelvaNia.Models.GSR50
                             {
                                 blFPError = true;
                             }
+                            lock (configurationQueue)
                             if (configurationQueue.Count > 0 && ((configurationQueue.ElementAt(0).CommandType & executingCommand) > 0))
                             {
                                 configurationQueue.RemoveAt(0);
@@ -1392,7 +1393,7 @@ namespace BelvaNia.Models.GSR50
                         logInfo = new List<byte[]>();
                         List<CommandQueueEntry> commandQueues = new List<CommandQueueEntry>();
                         commandQueues.Add(new CommandQueueEntry(KnownCommands.LG, dLevel.CreateCommand(KnownCommands.LG.ToString(), false)));
-                        configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.None, commandQueues, eventFinished));
+                        lock (configurationQueue) configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.None, commandQueues, eventFinished));
                     }
 
                     if (null != cee)

@@ -65,7 +65,7 @@ namespace BelvaNia.Models.GSR50
             command.requestParams["A8"] = parameter;
             commandList.Add(new CommandQueueEntry(KnownCommands.FK, command));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandList));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.SetEncryptionKey, commandList));
             eventQueueAdded.Set();
         }
 
@@ -122,7 +122,7 @@ namespace BelvaNia.Models.GSR50
                 {
                     commandList.Add(new CommandQueueEntry(commandType, command));
 
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.ResetUnit, commandList, lockObject));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ResetUnit, commandList, lockObject));
                     eventQueueAdded.Set();
 
                     if (lockObject != null) { lockObject.WaitOne(); }
@@ -172,7 +172,7 @@ namespace BelvaNia.Models.GSR50
 
                     entries.Add(new CommandQueueEntry(KnownCommands.IV, command));
 
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, entries, lockObject));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, entries, lockObject));
                     eventQueueAdded.Set();
 
                     if (lockObject != null) { lockObject.WaitOne(); }
@@ -201,7 +201,7 @@ namespace BelvaNia.Models.GSR50
                             entries.Add(new CommandQueueEntry(KnownCommands.DP, commandDP));
                         }
 
-                        configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, entries, lockObject));
+                        lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, entries, lockObject));
                         eventCommandExecuted.Set();
 
                         if (lockObject != null) { lockObject.WaitOne(); }
@@ -221,7 +221,7 @@ namespace BelvaNia.Models.GSR50
                             commandDP.requestParams["A5"].Elements[1].Value = usTransactionNumber;
                             entries.Add(new CommandQueueEntry(KnownCommands.DP, commandDP));
 
-                            configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, entries, lockObject));
+                            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.AcceptCash, entries, lockObject));
                             eventQueueAdded.Set();
 
                             if (lockObject != null) { lockObject.WaitOne(); }
@@ -282,7 +282,7 @@ namespace BelvaNia.Models.GSR50
             List<CommandQueueEntry> commandList = new List<CommandQueueEntry>();
 
             commandList.Add(new CommandQueueEntry(KnownCommands.SG, command));
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.GetNoteSignature, commandList, lockObject));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.GetNoteSignature, commandList, lockObject));
             eventQueueAdded.Set();
 
             if (lockObject != null) { lockObject.WaitOne(); }
@@ -318,7 +318,7 @@ namespace BelvaNia.Models.GSR50
             DLib.DCommand commandPI = dLevel.CreateCommand(KnownCommands.PI.ToString(), false);
             commandList.Add(new CommandQueueEntry(KnownCommands.PI, commandPI));
 
-            configurationQueue.Add(new CommandExecutionEntry(CommandType.ScanMedia, commandList));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.ScanMedia, commandList));
             eventQueueAdded.Set();
         }
 
@@ -355,7 +355,7 @@ namespace BelvaNia.Models.GSR50
                 command.requestParams["A5"] = parameter;
                 entries.Add(new CommandQueueEntry(KnownCommands.BK, command));
 
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.RollbackAcceptCash, entries, lockObject));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.RollbackAcceptCash, entries, lockObject));
 
                 if (blCashInAbortFinish) { eventCommandExecuted.Set(); }
                 else { eventQueueAdded.Set(); }
@@ -471,7 +471,7 @@ namespace BelvaNia.Models.GSR50
                         this.syncFlags.Add(CommandType.DispenseCash, blAsync);
                     }
 
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.DispenseCash, entries, lockObject));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.DispenseCash, entries, lockObject));
                     eventQueueAdded.Set();
 
                     if (lockObject != null) { lockObject.WaitOne(); }
@@ -526,7 +526,7 @@ namespace BelvaNia.Models.GSR50
                 command.requestParams["A5"] = parameter;
                 entries.Add(new CommandQueueEntry(KnownCommands.W1, command));
 
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, entries, lockObject));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, entries, lockObject));
                 eventQueueAdded.Set();
 
                 if (lockObject != null) { lockObject.WaitOne(); }

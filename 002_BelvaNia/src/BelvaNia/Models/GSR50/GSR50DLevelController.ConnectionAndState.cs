@@ -95,7 +95,7 @@ namespace BelvaNia.Models.GSR50
 			command.requestParams["A0"] = param1;
 			list.Add(new CommandQueueEntry(KnownCommands.SI, command, false));
 			list.Add(new CommandQueueEntry(KnownCommands.NS, dLevel.CreateCommand(KnownCommands.NS.ToString(), false), false));
-			this.configurationQueue.Add(new CommandExecutionEntry(cTpe, list, are));
+			lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(cTpe, list, are));
 		}
 		#endregion
 
@@ -152,7 +152,7 @@ namespace BelvaNia.Models.GSR50
 					FillParameterA9(ref list);
 					list.Add(new CommandQueueEntry(KnownCommands.HT, dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
 					list.Add(new CommandQueueEntry(KnownCommands.SY, this.dLevel.CreateCommand(KnownCommands.SY.ToString(), false), false));
-					configurationQueue.Add(new CommandExecutionEntry(CommandType.Disconnect, list, are));
+					lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.Disconnect, list, are));
 					this.eventQueueAdded.Set();
 					if (are != null)
 						are.WaitOne();
@@ -180,7 +180,7 @@ namespace BelvaNia.Models.GSR50
 				var list = new List<CommandQueueEntry>();
 				list.Add(new CommandQueueEntry(KnownCommands.HT, dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
 				list.Add(new CommandQueueEntry(KnownCommands.SY, this.dLevel.CreateCommand(KnownCommands.SY.ToString(), false), false));
-				this.configurationQueue.Add(new CommandExecutionEntry(CommandType.Reconnect, list, are));
+				lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.Reconnect, list, are));
 				this.eventQueueAdded.Set();
 			}
 			else
@@ -230,7 +230,7 @@ namespace BelvaNia.Models.GSR50
 			list.Add(new CommandQueueEntry(KnownCommands.SI, command, false));
 			// get status
 			list.Add(new CommandQueueEntry(KnownCommands.ST, dLevel.CreateCommand(KnownCommands.ST.ToString(), false), false));
-			this.configurationQueue.Add(new CommandExecutionEntry(CommandType.GetState, list, are));
+			lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.GetState, list, are));
 			this.eventQueueAdded.Set();
 			if (are != null)
 				are.WaitOne();

@@ -175,7 +175,7 @@ namespace BelvaNia.Models.GSR50
                 Buffer.BlockCopy(cFile.Value.Buffer, chunkLength, tBuffer, 0, tBuffer.Length);
                 fwUpload[cFile.Key] = new UploadChunk { ChunkNumber = cFile.Value.ChunkNumber + 1, Buffer = tBuffer, Priority = cFile.Value.Priority };
             }
-            configurationQueue.Add(new CommandExecutionEntry(executingCommand, remQueue));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, remQueue));
             eventQueueAdded.Set();
         }
 
@@ -190,7 +190,7 @@ namespace BelvaNia.Models.GSR50
             cCommand.requestParams["H0"] = allParams;
             remQueue.Add(new CommandQueueEntry(KnownCommands.LE, cCommand));
             fwUpload.Remove(cFile.Key);
-            configurationQueue.Add(new CommandExecutionEntry(executingCommand, remQueue));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, remQueue));
             eventQueueAdded.Set();
         }
         #endregion

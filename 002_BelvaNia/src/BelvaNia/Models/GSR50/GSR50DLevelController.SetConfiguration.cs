@@ -477,7 +477,7 @@ namespace BelvaNia.Models.GSR50
             if (ss_cmd != null)
                 cce.Add(new CommandQueueEntry(KnownCommands.SS, ss_cmd));
 
-            configurationQueue.Add(new CommandExecutionEntry(type, cce, are));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(type, cce, are));
 
             if (type == CommandType.SetAcceptedNotes || type == CommandType.SetDeviceCashUnits || type == CommandType.Connect || type == CommandType.Reconnect)
             {

@@ -43,7 +43,7 @@ namespace BelvaNia.Models.GSR50
                 }
                 if (commands.Count > 0)
                 {
-                    this.configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, commands, sync));
+                    lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.EmptyUnit, commands, sync));
                     this.eventQueueAdded.Set();
                     if (sync != null)
                     {
@@ -87,7 +87,7 @@ namespace BelvaNia.Models.GSR50
                     s1.requestParams["A5"] = a5;
                     commands.Add(new CommandQueueEntry(KnownCommands.S1, s1));
                 }
-                this.configurationQueue.Add(new CommandExecutionEntry(CommandType.RefillUnit, commands, sync));
+                lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.RefillUnit, commands, sync));
                 this.eventQueueAdded.Set();
                 if (sync != null)
                 {
@@ -119,7 +119,7 @@ namespace BelvaNia.Models.GSR50
                     //put cancel command ahead of the queue
                     var commands = new List<CommandQueueEntry>();
                     commands.Add(new CommandQueueEntry(KnownCommands.PN, this.dLevel.CreateCommand(KnownCommands.HT.ToString())));
-                    this.configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.CancelLastCommand, commands));
+                    lock (configurationQueue) this.configurationQueue.Insert(0, new CommandExecutionEntry(CommandType.CancelLastCommand, commands));
                     this.eventCommandExecuted.Set();
                     break;
                 default:
@@ -160,7 +160,7 @@ namespace BelvaNia.Models.GSR50
             }
             var commands = new List<CommandQueueEntry>();
             commands.Add(new CommandQueueEntry(KnownCommands.ST, this.dLevel.CreateCommand(KnownCommands.ST.ToString())));
-            this.configurationQueue.Add(new CommandExecutionEntry(CommandType.GetIOPort, commands, sync));
+            lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.GetIOPort, commands, sync));
             this.eventQueueAdded.Set();
             if (sync != null)
             {
@@ -178,7 +178,7 @@ namespace BelvaNia.Models.GSR50
             this.uiBVBlockNumber = 0;
             var commands = new List<CommandQueueEntry>();
             commands.Add(new CommandQueueEntry(KnownCommands.SB, this.dLevel.CreateCommand(KnownCommands.SB.ToString())));
-            this.configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractTransactions, commands));
+            lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractTransactions, commands));
             this.eventQueueAdded.Set();
         }
         protected override void ExerciseMotor(string motorCode, RotationDirection rotationDir, long duration)
@@ -250,7 +250,7 @@ namespace BelvaNia.Models.GSR50
                 {
                     this.timerUnitStateWatch = new System.Threading.Timer(RASCommandControlTimer, this.eventRASRunning, duration, 0);
                 }
-                this.configurationQueue.Add(new CommandExecutionEntry(CommandType.ExerciseMotor, commands));
+                lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.ExerciseMotor, commands));
                 this.eventQueueAdded.Set();
             }
             else
@@ -363,7 +363,7 @@ namespace BelvaNia.Models.GSR50
                 {
                     this.timerUnitStateWatch = new System.Threading.Timer(RASCommandControlTimer, this.eventRASRunning, duration, 0);
                 }
-                this.configurationQueue.Add(new CommandExecutionEntry(CommandType.ExerciseSolenoid, commands));
+                lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.ExerciseSolenoid, commands));
                 this.eventQueueAdded.Set();
             }
             else
@@ -385,7 +385,7 @@ namespace BelvaNia.Models.GSR50
             }
             var commands = new List<CommandQueueEntry>();
             commands.Add(new CommandQueueEntry(KnownCommands.LG, this.dLevel.CreateCommand(KnownCommands.LG.ToString())));
-            this.configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractDeviceLog, commands, sync));
+            lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(CommandType.ExtractDeviceLog, commands, sync));
             this.eventQueueAdded.Set();
             if (sync != null)
             {
@@ -418,7 +418,7 @@ namespace BelvaNia.Models.GSR50
                 FillParameterA2(this.cashUnits.First(c => c.Position == srcPos), ref a2);
                 commands.Add(new CommandQueueEntry(KnownCommands.WC, wc));
                 this.cmdSelfAuditEntry = new CommandExecutionEntry(CommandType.SelfAudit, commands, sync);
-                this.configurationQueue.Add(new CommandExecutionEntry(this.cmdSelfAuditEntry.CommandType, new List<CommandQueueEntry>(this.cmdSelfAuditEntry.Queue), this.cmdSelfAuditEntry.FinishedEvent));
+                lock (configurationQueue) this.configurationQueue.Add(new CommandExecutionEntry(this.cmdSelfAuditEntry.CommandType, new List<CommandQueueEntry>(this.cmdSelfAuditEntry.Queue), this.cmdSelfAuditEntry.FinishedEvent));
                 this.eventQueueAdded.Set();
                 if (sync != null)
                 {

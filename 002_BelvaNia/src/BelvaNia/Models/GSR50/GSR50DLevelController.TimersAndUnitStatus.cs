@@ -59,7 +59,7 @@ namespace BelvaNia.Models.GSR50
             //Reset Configuration Queue
             if (configurationQueue != null)
             {
-                configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
+                lock (configurationQueue) configurationQueue.RemoveAll(s => s.CommandType.Equals(CommandType.None));
             }
         }
 
@@ -98,7 +98,7 @@ namespace BelvaNia.Models.GSR50
                                         //If a self-audit is running, queue its commands again after the bottom shutter has been closed
                                         if ((executingCommand & CommandType.SelfAudit) > 0)
                                         {
-                                            configurationQueue.Add(new CommandExecutionEntry(cmdSelfAuditEntry.CommandType, new List<CommandQueueEntry>(cmdSelfAuditEntry.Queue), cmdSelfAuditEntry.FinishedEvent));
+                                            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(cmdSelfAuditEntry.CommandType, new List<CommandQueueEntry>(cmdSelfAuditEntry.Queue), cmdSelfAuditEntry.FinishedEvent));
 
                                             eventQueueAdded.Set();
                                         }
@@ -362,7 +362,7 @@ namespace BelvaNia.Models.GSR50
 
 
                 //Execute Log Extraction command, only after the queue has been completed
-                configurationQueue.Add(new CommandExecutionEntry(CommandType.None, queue, default(AutoResetEvent)));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.None, queue, default(AutoResetEvent)));
 
                 eventQueueAdded.Set();
 
@@ -381,7 +381,7 @@ namespace BelvaNia.Models.GSR50
                 //peform a connect command to restore RAS connection
                 List<CommandQueueEntry> queue = new List<CommandQueueEntry>();
                 queue.Add(new CommandQueueEntry(KnownCommands.HT, dLevel.CreateCommand(KnownCommands.HT.ToString(), false), false));
-                configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue, default(AutoResetEvent)));
+                lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue, default(AutoResetEvent)));
 
                 eventQueueAdded.Set();
                 eventCommandExecuted.Set();
@@ -407,7 +407,7 @@ namespace BelvaNia.Models.GSR50
             queue.Add(new CommandQueueEntry(KnownCommands.RT, RTCmd, false));
 
             //Throw RT Command 
-            configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue, default(AutoResetEvent)));
+            lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(executingCommand, queue, default(AutoResetEvent)));
 
             eventQueueAdded.Set();
         }
@@ -417,6 +417,7 @@ namespace BelvaNia.Models.GSR50
             Boolean retVal = true;
 
 
+            lock (configurationQueue)
             if (configurationQueue.Count > 0)
             {
                 if (configurationQueue.Where(q => q.CommandType != CommandType.None).Count() > 0)
@@ -430,6 +431,7 @@ namespace BelvaNia.Models.GSR50
         {
             Boolean retVal = true;
 
+            lock (configurationQueue)
             if (configurationQueue.Count > 0)
             {
                 if (configurationQueue.Where(q => q.CommandType == tpe).Count() > 0)
@@ -486,7 +488,7 @@ namespace BelvaNia.Models.GSR50
                     SICmd.requestParams["A0"] = SIA0Param;
                     queue.Add(new CommandQueueEntry(KnownCommands.SI, SICmd, false));
 
-                    configurationQueue.Add(new CommandExecutionEntry(CommandType.None, queue, default(AutoResetEvent)));
+                    lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.None, queue, default(AutoResetEvent)));
 
                     eventQueueAdded.Set();
                 }
