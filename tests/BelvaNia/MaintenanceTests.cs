@@ -161,7 +161,6 @@ namespace Kiosk.Tests.BelvaNia
             control.Init(SupportedModel.G60_DL);
             control.Connect(false);
             job(control);
-            Thread.Sleep(500); // the loggers write what was logged (a logger ends without writing what it still holds)
             DLevelControlTestBase.Close(control);
             return Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "Log");
         }
@@ -194,8 +193,8 @@ namespace Kiosk.Tests.BelvaNia
             Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "IV" && e.LogEntries.Contains("\tValidation Mode:\tTest") && e.LogEntries.Contains("\tIV Mode:\tFalse"));
             Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "DP");
             Assert.Equal(2, logErrors.Count(e => e.WFSCommand == "SG" && e.ErrorCode == "002F01"));
-            Assert.Equal(new[] { "Init", "Connect", "Connect", "ResetUnit", "ResetUnit", "GetNoteSignature", "GetNoteSignature", "AcceptCash", "AcceptCash", "AcceptCash", "AcceptCash", "GetNoteSignature", "GetNoteSignature", "Disconnect" },
-                entries.Where(e => e.HeaderInfo.Service == "CLIB" && e.HeaderInfo.EntryType == EntryType.Exe).Select(e => e.HeaderInfo.WFSCommand).SkipWhile(c => c != "Init").Take(14).ToArray()); // the Disconnect's second line is written or not as the logger ends
+            Assert.Equal(new[] { "Init", "Connect", "Connect", "ResetUnit", "ResetUnit", "GetNoteSignature", "GetNoteSignature", "AcceptCash", "AcceptCash", "AcceptCash", "AcceptCash", "GetNoteSignature", "GetNoteSignature", "Disconnect", "Disconnect" },
+                entries.Where(e => e.HeaderInfo.Service == "CLIB" && e.HeaderInfo.EntryType == EntryType.Exe).Select(e => e.HeaderInfo.WFSCommand).SkipWhile(c => c != "Init").ToArray());
             Assert.Contains(entries, e => e.HeaderInfo.WFSCommand == "AcceptCash" && e.LogEntries.Contains("EUR10:\t3"));
             Assert.Equal(2, logErrors.Count(e => e.Service == "CLIB" && e.ErrorCode == "0x2F01"));
             Assert.Contains(versions, v => v.Name == "BRU Main" && v.Version == G60DLevelDriver.Device.FirmwareVersion);

@@ -66,7 +66,7 @@ namespace BelvaNia
         }
         private void LoggingThread()
         {
-            WaitHandle[] waitors = new WaitHandle[] { eventExitThread, eventLogEntryAvailable };
+            WaitHandle[] waitors = new WaitHandle[] { eventLogEntryAvailable, eventExitThread };
             int signaledWaiter = -1;
 
             try
@@ -75,8 +75,8 @@ namespace BelvaNia
                 {
                     try
                     {
-                        if (signaledWaiter == 0) break;
-                        if (signaledWaiter == 1)
+                        if (signaledWaiter == 1) break;
+                        if (signaledWaiter == 0)
                         {
                             eventLogEntryAvailable.Reset();
 
