@@ -465,7 +465,7 @@ namespace BelvaNia
                     Param.Add(string.Format("\t\tDouble:\t{0}", Utilities.ReverseNumber(g0.ReasonCountDoubleNote)));
                     Param.Add(string.Format("\t\tLong:\t{0}", Utilities.ReverseNumber(g0.ReasonCountLongNote)));
                     Param.Add(string.Format("\t\tSkewed:\t{0}", Utilities.ReverseNumber(g0.ReasonCountSkewedNote)));
-                    Param.Add(string.Format("\t\tClose:\t{0}", Utilities.ReverseNumber(g0.ReasonCountSkewedNote)));
+                    Param.Add(string.Format("\t\tClose:\t{0}", Utilities.ReverseNumber(g0.ReasonCountTooCloseNote)));
                     Param.Add(string.Format("\t\tOther:\t{0}", Utilities.ReverseNumber(g0.ReasonCountOthers)));
 
                     Param.Add("\tEstimated Overlap");
