@@ -97,8 +97,8 @@ namespace BelvaNia
                                 Currencies = uNotes.Select(n => new Currency
                                 {
                                     NoteID = n.NoteID,
-                                    CurrencyCode = bankNotes.Where(b => b.usNoteID == n.NoteID).Count() > 0 ? Encoding.ASCII.GetString(bankNotes.Where(b => b.usNoteID == n.NoteID).First().cCurrencyID) : string.Empty,
-                                    Denomination = (uint)(bankNotes.Where(b => b.usNoteID == n.NoteID).Count() > 0 ? (int)bankNotes.Where(b => b.usNoteID == n.NoteID).First().ulValues : 0)
+                                    CurrencyCode = bankNotes != null && bankNotes.Where(b => b.usNoteID == n.NoteID).Count() > 0 ? Encoding.ASCII.GetString(bankNotes.Where(b => b.usNoteID == n.NoteID).First().cCurrencyID) : string.Empty,
+                                    Denomination = (uint)(bankNotes != null && bankNotes.Where(b => b.usNoteID == n.NoteID).Count() > 0 ? (int)bankNotes.Where(b => b.usNoteID == n.NoteID).First().ulValues : 0)
                                 }).ToArray(),
                                 Number = bUnit.usNumber,
                                 CashUnitDeviceType = ControllerDeviceType.Bill,
@@ -161,8 +161,8 @@ namespace BelvaNia
                         Currencies = uNotes.Select(n => new Currency
                         {
                             NoteID = n.NoteID,
-                            CurrencyCode = bankNotes.Where(b => b.usNoteID == n.NoteID).Count() > 0 ? Encoding.ASCII.GetString(bankNotes.Where(b => b.usNoteID == n.NoteID).First().cCurrencyID) : string.Empty,
-                            Denomination = (uint)(bankNotes.Where(b => b.usNoteID == n.NoteID).Count() > 0 ? (int)bankNotes.Where(b => b.usNoteID == n.NoteID).First().ulValues : 0)
+                            CurrencyCode = bankNotes != null && bankNotes.Where(b => b.usNoteID == n.NoteID).Count() > 0 ? Encoding.ASCII.GetString(bankNotes.Where(b => b.usNoteID == n.NoteID).First().cCurrencyID) : string.Empty,
+                            Denomination = (uint)(bankNotes != null && bankNotes.Where(b => b.usNoteID == n.NoteID).Count() > 0 ? (int)bankNotes.Where(b => b.usNoteID == n.NoteID).First().ulValues : 0)
                         }).ToArray(),
                         Number = bUnit.usNumber,
                         CashUnitDeviceType = ControllerDeviceType.Bill,
@@ -204,10 +204,16 @@ namespace BelvaNia
                         wfsRes = (WFSRESULT)Marshal.PtrToStructure(ipResult, typeof(WFSRESULT));
                     }
                     cashInStatus = (WFSCIMCASHINSTATUS)Marshal.PtrToStructure(wfsRes.lpBuffer, typeof(WFSCIMCASHINSTATUS));
-                    WFSFreeResult(wfsRes.lpBuffer);
                 }
             }
             catch { }
+            finally
+            {
+                if (ipResult != IntPtr.Zero)
+                {
+                    WFSFreeResult(ipResult);
+                }
+            }
 
 
             return cashInStatus;
