@@ -737,7 +737,8 @@ namespace BelvaNia
                     if (manufacturerValueProp != null)
                     {
                         string result = manufacturerValueProp.Value.ToString();
-                        ports.Add(result.Substring(result.LastIndexOf("(COM")).Replace("(", string.Empty).
+                        if (result.LastIndexOf("(COM") >= 0)
+                            ports.Add(result.Substring(result.LastIndexOf("(COM")).Replace("(", string.Empty).
                             Replace(")", string.Empty)); //from the caption, we can copy the name of the com port from the string, and remove (COM)'s
                     }
                 }
