@@ -66,6 +66,11 @@ namespace BelvaNia.Models.G60
                         bValid = true;
                     }
                 }
+                else
+                {
+                    // can not meet
+                    usErrorCode = 12837;
+                }
             }
             if (!bValid)
             {

@@ -61,6 +61,10 @@ namespace BelvaNia.Models.G960
 						blResult	= true;
 					}
 				}
+				else
+				{
+					usErrorCode	= (int)ASBRAError.HAS_NO_CASH_TO_DISPENSE;
+				}
 			}
 			
 			if( !blResult )

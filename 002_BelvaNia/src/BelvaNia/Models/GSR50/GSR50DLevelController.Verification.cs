@@ -54,6 +54,10 @@ namespace BelvaNia.Models.GSR50
             blOk = true;
           }
         }
+        else
+        {
+          usErrorCode = 12837;
+        }
       }
       if (!blOk)
       {
