@@ -123,6 +123,9 @@ namespace DLib
                     case "W1":
                         reply.AddRange(Withdraw(device, command.requestParams["A5"]));
                         break;
+                    case "S1":
+                        reply.AddRange(Replenish(device, command.requestParams["A5"]));
+                        break;
                     case "SO":
                         device.ShutterOpen = true;
                         break;
@@ -421,6 +424,28 @@ namespace DLib
             }
             int[] stored = new int[7];
             stored[6] = fed.Sum();
+            return Counters(device, fed, stored, 0, null);
+        }
+
+        /// <summary>S1: feeds notes of a loading cassette (A5 8: 1 or 2; A5 7: how many, 0 all) to the first stacker that takes them, or to the cash box</summary>
+        private IEnumerable<DParameter> Replenish(G60Device device, DParameter a5)
+        {
+            int c = RequestNumber(a5, 8) == 1 ? 0 : 1;
+            NoteUnit cassette = device.Cassettes[c];
+            int count = RequestNumber(a5, 7);
+            int[] fed = new int[7], stored = new int[7];
+            for (int move = count == 0 ? cassette.Notes.Count : Math.Min(count, cassette.Notes.Count); move > 0; move--)
+            {
+                byte[] note = cassette.Notes[cassette.Notes.Count - 1];
+                NoteUnit unit = device.Stackers.FirstOrDefault(s => s.Mode != 2 && s.Notes.Count < G60Device.StackerCapacity && s.Denominations.Any(d => SameNote(d, note)))
+                    ?? device.CashBox;
+                cassette.Notes.RemoveAt(cassette.Notes.Count - 1);
+                cassette.Fed++;
+                fed[4 + c]++;
+                unit.Notes.Add(note);
+                unit.Stored++;
+                stored[Array.IndexOf(device.Units, unit)]++;
+            }
             return Counters(device, fed, stored, 0, null);
         }
 

@@ -212,17 +212,22 @@ namespace Kiosk.Tests.BelvaNia
         }
 
         [Fact]
-        public void RefillUnitStoresTheInsertedNotesAndGetNoteSignatureReadsOneOfThem()
+        public void RefillUnitFeedsNotesOfTheCassetteAndGetNoteSignatureReadsANoteOfTheLastCashIn()
         {
             Control control = Connected();
-            CashUnit stacker1 = Unit(Fill(control, 30), CashUnitPosition.Stacker1);
+            CashUnit[] filled = Fill(control, 30);
+            CashUnit cassette1 = Unit(filled, CashUnitPosition.Cassette1);
+            cassette1.Count = 5;
+            control.RefillUnit(new[] { cassette1 }, false);
+            CashUnit[] units = control.GetDeviceCashUnits(false);
             Device.InsertNotes(1, 4, 3);
-            control.RefillUnit(new[] { stacker1 }, false);
-            uint refilled = Unit(control.GetDeviceCashUnits(false), CashUnitPosition.Stacker1).Count;
+            control.AcceptCash(false, false);
+            control.AcceptCash(true, false);
             byte[][] signatures = control.GetNoteSignature(NoteCategory.Genuine, 2, false);
             Close(control);
 
-            Assert.Equal(33u, refilled);
+            Assert.Equal(25u, Unit(units, CashUnitPosition.Cassette1).Count);
+            Assert.Equal(Unit(filled, CashUnitPosition.CashBox).Count + 5, Unit(units, CashUnitPosition.CashBox).Count);
             Assert.Equal((byte)'B', Assert.Single(signatures)[0]);
         }
 

@@ -388,6 +388,7 @@ namespace BelvaNia.Models.G60
                             break;
 
                         case KnownCommands.IV:
+                        case KnownCommands.S1:
                             ExtractProcessedNotes(e.Response, ref processedNotes);
 
                             List<P6SignatureData> p6signatures = new List<P6SignatureData>();

@@ -637,15 +637,15 @@ namespace BelvaNia.Models.G60
 
                 for (int i = 0; i < cus.Length; i++)
                 {
-                    DCommand iv = dLevel.CreateCommand(KnownCommands.IV.ToString(), false);
+                    DCommand s1 = dLevel.CreateCommand(KnownCommands.S1.ToString(), false);
 
-                    DParameter paramA5 = iv.requestParams["A5"];
+                    DParameter paramA5 = s1.requestParams["A5"];
 
                     FillParameterA5ForS1(cus[i], ref paramA5);
 
-                    iv.requestParams["A5"] = paramA5;
+                    s1.requestParams["A5"] = paramA5;
 
-                    commandQueue.Add(new CommandQueueEntry(KnownCommands.IV, iv, false));
+                    commandQueue.Add(new CommandQueueEntry(KnownCommands.S1, s1, false));
                 }
 
                 lock (configurationQueue) configurationQueue.Add(new CommandExecutionEntry(CommandType.RefillUnit, commandQueue, waitHandle));
