@@ -203,6 +203,21 @@ namespace Kiosk.Tests.BelvaNia
 
         [Fact]
         [Trait("Run", "NoAppDomain")]
+        public void TheControlLogGoesOnAfterAnEntryItCannotWrite()
+        {
+            string folder = LogOfAG60(control =>
+            {
+                CashUnit[] units = control.GetDeviceCashUnits(false);
+                units[0].Currency.CurrencyCode = "EU"; // its entry has no three-letter code to write
+                Assert.ThrowsAny<Exception>(() => control.SetDeviceCashUnits(units, false)); // a G60 refuses it so
+                control.ResetDevice(ResetType.Soft, false);
+            });
+
+            Assert.Contains(maintenance.GetLogEntries(folder), e => e.HeaderInfo.Service == "CLIB" && e.HeaderInfo.WFSCommand == "ResetUnit");
+        }
+
+        [Fact]
+        [Trait("Run", "NoAppDomain")]
         public void GetSensorMaintenanceStatisticsReadsTheSensorsOfThePartsMapInTheDLevelLog()
         {
             Execute("DELETE FROM PartsMap WHERE UnitID = 1", "INSERT INTO PartsMap VALUES (1, 'SAV', 'State', 1), (1, 'SAV', 'Maintenance', 1), (1, 'SAV', 'Level', 1)");

@@ -83,11 +83,15 @@ namespace BelvaNia
                             lock (thisLock)
                             while (logEntries.Count > 0)
                             {
-                                if (logEntries[0] != null)
+                                try
                                 {
-                                    byte[] abEntryAsBytes = logEntries[0].GetBytes();
-                                    binaryWriter.Write(abEntryAsBytes, 0, abEntryAsBytes.Length);
+                                    if (logEntries[0] != null)
+                                    {
+                                        byte[] abEntryAsBytes = logEntries[0].GetBytes();
+                                        binaryWriter.Write(abEntryAsBytes, 0, abEntryAsBytes.Length);
+                                    }
                                 }
+                                catch { }
 
                                 logEntries.RemoveAt(0);
                             }
@@ -166,7 +170,11 @@ namespace BelvaNia
                 writer.Close();
 
                 FileInfo fiLogFile = new FileInfo(strLogFile);
-                RemoveExcessLogs(fiLogFile);
+                try
+                {
+                    RemoveExcessLogs(fiLogFile);
+                }
+                catch { }
 
                 stream = new FileStream(strLogFile, FileMode.Append);
                 writer = new BinaryWriter(stream);
