@@ -78,6 +78,7 @@ namespace Kiosk.Tests.MasterBoard
 
             Assert.True(Controller.Out(Board04, OUTS.OUT02, false).Ok);
             Assert.Contains("out 2 0", Board.State);
+            Assert.False(Controller.Out(DeviceAddress.Address01, OUTS.OUT02, true).Ok); // no board answers there
         }
 
         [Fact]

@@ -198,7 +198,7 @@ namespace MasterBoard
                         return new Response
                         {
                             DeviceAction = DeviceActions.Lights,
-                            Ok = result.Buffer.Length < 16,
+                            Ok = result.Buffer.Length > 0 && result.Buffer.Length < 16,
                             OutLight = (byte) OUT,
                             Error = result.Ex,
                             Buffer = result.Buffer
@@ -575,12 +575,12 @@ namespace MasterBoard
                     if (ReadBuffer)
                         _log.Message(ByteArrayToString("Out", result.Buffer));
 
-                    _log.Message($"Outs : [{deviceAddress},{OUT},{value}] Ok : {result.Buffer.Length < 16}");
+                    _log.Message($"Outs : [{deviceAddress},{OUT},{value}] Ok : {result.Buffer.Length > 0 && result.Buffer.Length < 16}");
 
                     return new Response
                     {
                         DeviceAction = DeviceActions.Outs,
-                        Ok = result.Buffer.Length < 16,
+                        Ok = result.Buffer.Length > 0 && result.Buffer.Length < 16,
                         OutLight = (byte)OUT,
                         Error = result.Ex,
                         Buffer = result.Buffer
@@ -642,7 +642,7 @@ namespace MasterBoard
                     return new Response
                     {
                         DeviceAction = DeviceActions.Buzzer,
-                        Ok = result.Buffer.Length < 16,
+                        Ok = result.Buffer.Length > 0 && result.Buffer.Length < 16,
                         Error = result.Ex,
                         Buffer = result.Buffer
                     };
