@@ -382,7 +382,7 @@ namespace BelvaNia
                 }
             }
             if (!string.IsNullOrEmpty(propVal))
-                byteVal.AddRange(propVal.ToCharArray().Select(ca => Convert.ToByte(ca)));
+                byteVal.AddRange(Enumerable.Range(0, propVal.Length / 2).Select(i => Convert.ToByte(propVal.Substring(i * 2, 2), 16)));
 
             return byteVal.ToArray();
         }
@@ -730,7 +730,7 @@ namespace BelvaNia
             {
                 var manufacturerValueProp = envVar.Properties["Manufacturer"];
                 if (manufacturerValueProp != null &&
-                    manufacturerValueProp.Name.Equals("Manufacturer") &&
+                    manufacturerValueProp.Name.Equals("Manufacturer") && manufacturerValueProp.Value != null &&
                     manufacturerValueProp.Value.ToString().ToUpper().Equals(manuName.ToUpper()))
                 {
                     manufacturerValueProp = envVar.Properties["Caption"]; //with the manufacturer value also grab the caption
