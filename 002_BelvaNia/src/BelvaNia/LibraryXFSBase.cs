@@ -100,6 +100,12 @@ namespace BelvaNia
                     }
                 }
             }
+            else
+            {
+                if (iResult != 0 || WFSResult.hResult != 0)
+                    NotifyError("CDM", iResult != 0 ? iResult : WFSResult.hResult);
+                InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.RefillUnit, usLastError, true));
+            }
         }
 
         /// <summary>
@@ -222,6 +228,7 @@ namespace BelvaNia
                                 FreePointers();
                                 NotifyError("CDM", iResult);
                                 InvokeCommandExecutedEvent(new CommandExecutedEventArgs(CommandType.RefillUnit, usLastError, true));
+                                return;
                             }
                         }
                         else

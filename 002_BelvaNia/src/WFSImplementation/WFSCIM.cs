@@ -1479,8 +1479,7 @@ namespace WFSImplementation
 	    {
             [MarshalAs(UnmanagedType.U2)]
             public UInt16 usAction;				
-            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.Struct)]
-            public WFSCIMTELLERDETAILS[] lpTellerDetails;			
+            public IntPtr lpTellerDetails;			
 	    }
 
 	    [StructLayout(LayoutKind.Sequential, Pack=1)]
