@@ -11,7 +11,8 @@ namespace Kiosk.Tests.MasterBoard
         public const string Printer = "SANEI SK1-31S-UNI-US";
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
 
-        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "masterboard-" + Guid.NewGuid().ToString("N"));
+        /// <summary>On tmpfs where there is one: the board reads the next frame only once its state is written, which can wait on a busy disk</summary>
+        public string Folder { get; } = Path.Combine(Directory.Exists("/dev/shm") ? "/dev/shm" : Path.GetTempPath(), "masterboard-" + Guid.NewGuid().ToString("N"));
         public string Port { get; }
         public string Spooler => Path.Combine(Folder, "spooler");
         public string State => File.ReadAllText(Path.Combine(Folder, "board"));
