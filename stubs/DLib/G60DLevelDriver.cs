@@ -374,7 +374,7 @@ namespace DLib
                 int known = device.SupportedNotes.FindIndex(n => SameNote(n, note));
                 bool taken = known >= 0 && accepted.Any(a => SameNote(a, note));
                 NoteUnit unit = !taken ? null
-                    : device.Stackers.FirstOrDefault(s => s.Mode != 2 && s.Notes.Count < G60Device.StackerCapacity && s.Denominations.Any(d => SameNote(d, note)))
+                    : StackerFor(device, note)
                       ?? (device.CashBox.Notes.Count < G60Device.CashBoxCapacity ? device.CashBox : null);
                 if (unit == null)
                 {
@@ -427,6 +427,12 @@ namespace DLib
             return Counters(device, fed, stored, 0, null);
         }
 
+        /// <summary>The first stacker that takes the note and has room for it (null: none)</summary>
+        private static NoteUnit StackerFor(G60Device device, byte[] note)
+        {
+            return device.Stackers.FirstOrDefault(s => s.Mode != 2 && s.Notes.Count < G60Device.StackerCapacity && s.Denominations.Any(d => SameNote(d, note)));
+        }
+
         /// <summary>S1: feeds notes of a loading cassette (A5 8: 1 or 2; A5 7: how many, 0 all) to the first stacker that takes them, or to the cash box</summary>
         private IEnumerable<DParameter> Replenish(G60Device device, DParameter a5)
         {
@@ -437,8 +443,7 @@ namespace DLib
             for (int move = count == 0 ? cassette.Notes.Count : Math.Min(count, cassette.Notes.Count); move > 0; move--)
             {
                 byte[] note = cassette.Notes[cassette.Notes.Count - 1];
-                NoteUnit unit = device.Stackers.FirstOrDefault(s => s.Mode != 2 && s.Notes.Count < G60Device.StackerCapacity && s.Denominations.Any(d => SameNote(d, note)))
-                    ?? device.CashBox;
+                NoteUnit unit = StackerFor(device, note) ?? device.CashBox;
                 cassette.Notes.RemoveAt(cassette.Notes.Count - 1);
                 cassette.Fed++;
                 fed[4 + c]++;
