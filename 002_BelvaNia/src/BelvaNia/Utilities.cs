@@ -439,6 +439,8 @@ namespace BelvaNia
 
                         foreach (var prop in props)
                         {
+                            if (prop.Value == null)
+                                continue;
                             var found = (from searchType in prop.Value.GetType().GetProperties()
                                         where (searchType.PropertyType == matchingType) &&
                                                 (searchType.Name == fieldName || prop.Name + "."  + searchType.Name == fieldName) &&
