@@ -463,7 +463,7 @@ namespace BelvaNia
                 {
                     executingCommand = cmdType;
                     var resultsAsync = new Dictionary<DeviceControllerBase, object>();
-                    resultsList.Clear();
+                    resultsList = new Dictionary<SupportedModel, CommandExecutedEventArgs>();
                     foreach (var idx in signed.Values)
                     {
                         var controller = controllerList.Values.ToList()[idx];
